@@ -1,0 +1,14 @@
+using Cloud.Public;
+using System.Collections.Generic;
+
+
+namespace BRARINO.Queue.DataAccess
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    public class DARetail
+    {
+       
+    }
+}

@@ -1,0 +1,63 @@
+using System.Linq;
+using Cloud.Public;
+using Cloud.Public.Entity;
+
+namespace BRARINO.Tmbox.DataAccess
+{
+    public class DATmboxOutdepot
+    {
+
+        public void addRefsub(DbBase db, string code)
+        {
+            // Rebuilds the reference list from the outbound stock lines, one row per item. The
+            // highest price per item is kept.
+            string s = @"DELETE FROM u_tmboxref WHERE code=@code;
+INSERT INTO u_tmboxref(id,code,clothing_id,nums,j_cost,j_price,x_price,s_price,discount)
+SELECT dbo.func_newid() AS id,
+	a.code,a.clothing_id,
+	SUM(nums) AS nums,MAX(a.j_cost) AS j_cost,
+	MAX(a.j_price) AS j_price,MAX(a.x_price) AS x_price,
+	MAX(a.s_price) AS s_price,MAX(a.discount) AS discount
+FROM dbo.u_outdepotsub a WHERE a.code=@code
+GROUP BY a.code,a.clothing_id";
+
+            db.Execute(s, new object[] { new { code } });
+
+
+        }
+
+        public void updateBoxSummary(DbBase db, string id)
+        {
+            // Recounts the box total from its lines. An empty box gets 0.
+            string s = @"with sub as
+(
+    select @id as code,sum(nums) as znums from u_tmboxsub where code=@id
+)
+update a
+set a.znums = isnull(b.znums,0)
+from u_tmbox a,sub b where a.id=b.code;";
+            db.Execute(s, new object[] { new { id } });
+        }
+
+        public void copySubTobox(DbBase db, string id, string box_id)
+        {
+            // Clears this box, then stores the outbound quantity minus what other boxes of the
+            // document already hold. For example, 9 - 3 = 6, and over-packed items come out
+            // negative.
+            string s = @"DELETE FROM dbo.u_tmboxsub WHERE code = @boxid;
+WITH sub AS
+(
+	SELECT clothing_id,nums FROM u_outdepotsub WHERE code = @id
+	UNION ALL
+    SELECT clothing_id,-1*nums FROM dbo.u_tmboxsub a,dbo.u_tmbox b 
+	WHERE a.code=b.id AND b.cz_id = @id
+	)
+INSERT INTO u_tmboxsub(id,code,clothing_id,nums)
+SELECT dbo.func_newid(),@boxid,sub.clothing_id,SUM(sub.nums)
+FROM sub 
+GROUP BY sub.clothing_id;";
+            db.Execute(s, new object[] { new { id, boxid = box_id } });
+        }
+
+    }
+}
