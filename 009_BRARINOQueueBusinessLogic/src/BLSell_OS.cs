@@ -3,15 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Cloud.Public;
-using Cloud.Public.ApiSql.Business;
 using Cloud.Public.BusinessLogic;
 using Cloud.Public.BusinessLogic.commodity.stylebarcode.batch.MessageQuict;
 using Cloud.Public.BusinessLogic.tools;
-using Cloud.Public.Common;
 using Cloud.Public.DataAccess.system;
 using Cloud.Public.Entity;
-using Cloud.Public.ApiSql;
-using Cloud.Public.BusinessLogic.commodity.price;
 using Cloud.Domain.BusinessLogic;
 using BRARINO.Queue.DataAccess;
 

@@ -1,0 +1,32 @@
+// Helpers of the tests: one API call through the start's own entry, with the SQL Server
+// stand-in behind it.
+using System.Collections.Generic;
+using System.Linq;
+using Cloud.Public;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    public static class Api
+    {
+        /// <summary>Clears the stand-in, queues the given answers, and runs the call.</summary>
+        public static CloudDataEntity Call(string api, string json = null, params DbArray[] answers)
+        {
+            SqlServerStandIn.Reset();
+            foreach (var rows in answers) SqlServerStandIn.QueueRows(rows);
+            return BackEnd.Program.Run(api, json);
+        }
+
+        public static List<SqlServerStandIn.Statement> Statements { get { return SqlServerStandIn.Statements; } }
+
+        /// <summary>The statements whose SQL holds the text.</summary>
+        public static List<SqlServerStandIn.Statement> Sql(string text)
+        {
+            return Statements.Where(s => s.Sql.Contains(text)).ToList();
+        }
+
+        public static DbArray Rows(params DbObject[] rows) { return new DbArray(rows); }
+    }
+}
