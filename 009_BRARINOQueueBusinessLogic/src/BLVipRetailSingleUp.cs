@@ -86,25 +86,23 @@ namespace BRARINO.Queue.BusinessLogic
 
                         foreach (var item in currPageSource)
                         {
-                            // summark and viptype_id2 carry the member's current type id alongside
-                            // the target type.
                             da.edit_vip_user(db, new
                             {
-                                viptype_id = item.GetValue("toviptype_id"),
-                                retail_up_date = this.self.GetDate,
-                                retail_up_comment = "单笔消费升级",
-                                sid = item.GetValue("vipuser_id"),
-                                summark = item.GetValue("viptype_id")
+                                toviptype_id = item.GetValue("toviptype_id"),
+                                update_date = this.self.GetDate,
+                                update_name = "单笔消费升级",
+                                vipuser_id = item.GetValue("vipuser_id"),
+                                viptype_id = item.GetValue("viptype_id")
                             });
 
                             da.edit_vip_cardvip(db, new
                             {
-                                viptype_id = item.GetValue("toviptype_id"),
-                                vstatedate = this.self.GetDate,
-                                stypename = "单笔消费升级",
+                                toviptype_id = item.GetValue("toviptype_id"),
+                                up_date = this.self.GetDate,
+                                up_name = "单笔消费升级",
                                 comment = "单笔消费达标,自动升级",
-                                id = item.GetValue("vipcard_id"),
-                                viptype_id2 = item.GetValue("viptype_id")
+                                vipcard_id = item.GetValue("vipcard_id"),
+                                viptype_id = item.GetValue("viptype_id")
                             });
                         }
 

@@ -86,8 +86,8 @@ namespace BRARINO.Queue.BusinessLogic
                             foreach (DbObject _d in Units)
                             {
                                 //会员资料修改;会员卡修改
-                                dac.edit_vip_user(da, new { toviptype_id = _d.GetValue("toviptype_id"), editdate = self.GetDate, comment = "单笔消费升级", id = _d.GetValue("vipuser_id"), viptype_id = _d.GetValue("viptype_id") });
-                                dac.edit_vip_cardvip(da, new { toviptype_id = _d.GetValue("toviptype_id"), editdate = self.GetDate, CNOTE = "单笔消费升级", description = "单笔消费达标,自动升级", id = _d.GetValue("vipcard_id"), viptype_id = _d.GetValue("viptype_id") });
+                                dac.edit_vip_user(da, new { toviptype_id = _d.GetValue("toviptype_id"), update_date = self.GetDate, update_name = "单笔消费升级", vipuser_id = _d.GetValue("vipuser_id"), viptype_id = _d.GetValue("viptype_id") });
+                                dac.edit_vip_cardvip(da, new { toviptype_id = _d.GetValue("toviptype_id"), up_date = self.GetDate, up_name = "单笔消费升级", comment = "单笔消费达标,自动升级", vipcard_id = _d.GetValue("vipcard_id"), viptype_id = _d.GetValue("viptype_id") });
                             }
                             // Until a score adjustment form is created, the log rows record this
                             // placeholder text instead of a form code.

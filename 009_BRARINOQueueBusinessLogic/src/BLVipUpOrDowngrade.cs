@@ -92,8 +92,8 @@ namespace BRARINO.Queue.BusinessLogic
                                     issuedesc1 = "累计消费不达标,自动降级";
                                 }
                                 //会员资料修改;会员卡修改
-                                dac.edit_vip_user(da, new { toviptype_id = _d.GetValue("toviptype_id"), editdate = self.GetDate, comment = issuedesc, id = _d.GetValue("vipuser_id"), viptype_id = _d.GetValue("viptype_id") });
-                                dac.edit_vip_cardvip(da, new { toviptype_id = _d.GetValue("toviptype_id"), editdate = self.GetDate, CNOTE = issuedesc, description = issuedesc1, id = _d.GetValue("vipcard_id"), viptype_id = _d.GetValue("viptype_id") });
+                                dac.edit_vip_user(da, new { toviptype_id = _d.GetValue("toviptype_id"), update_date = self.GetDate, update_name = issuedesc, vipuser_id = _d.GetValue("vipuser_id"), viptype_id = _d.GetValue("viptype_id") });
+                                dac.edit_vip_cardvip(da, new { toviptype_id = _d.GetValue("toviptype_id"), up_date = self.GetDate, up_name = issuedesc, comment = issuedesc1, vipcard_id = _d.GetValue("vipcard_id"), viptype_id = _d.GetValue("viptype_id") });
                             }
                             int issock = 0;
                             // A score adjustment form is created only when some member in the

@@ -94,20 +94,20 @@ namespace BRARINO.Queue.BusinessLogic
                             }
                             da.edit_vip_user(db, new
                             {
-                                viptype_id = item.GetValue("toviptype_id"),
-                                up_date = base.self.GetDate,
-                                upgrade = code,
+                                toviptype_id = item.GetValue("toviptype_id"),
+                                update_date = base.self.GetDate,
+                                update_name = code,
                                 vipuser_id = item.GetValue("vipuser_id"),
-                                oldviptype_id = item.GetValue("viptype_id")
+                                viptype_id = item.GetValue("viptype_id")
                             });
                             da.edit_vip_cardvip(db, new
                             {
-                                viptype_id = item.GetValue("toviptype_id"),
+                                toviptype_id = item.GetValue("toviptype_id"),
                                 up_date = base.self.GetDate,
-                                upgrade = code,
+                                up_name = code,
                                 comment = comment,
                                 vipcard_id = item.GetValue("vipcard_id"),
-                                oldviptype_id = item.GetValue("viptype_id")
+                                viptype_id = item.GetValue("viptype_id")
                             });
 
                         }

@@ -102,17 +102,19 @@ namespace Cloud.Public
 
         public DbArray Query(string sql) { return Query(sql, null); }
 
-        public DbArray Query(string sql, object param) { return ToArray(Run(sql, param, true).Item1); }
+        public DbArray Query(string sql, object param) { return ToArray(QueryTable(sql, param)); }
 
         public DataTable QueryTable(string sql) { return QueryTable(sql, null); }
 
-        public DataTable QueryTable(string sql, object param) { return Run(sql, param, true).Item1; }
+        public DataTable QueryTable(string sql, object param)
+        {
+            var set = Run(sql, param, true).Item1;
+            return set.Tables.Count > 0 ? set.Tables[0] : new DataTable();
+        }
 
         public DataSet QueryDataSet(string sql, object param)
         {
-            var set = new DataSet();
-            set.Tables.Add(QueryTable(sql, param));
-            return set;
+            return Run(sql, param, true).Item1;
         }
 
         public DbObject QueryItem(string sql) { return QueryItem(sql, null); }
@@ -246,7 +248,7 @@ namespace Cloud.Public
         static readonly Regex ParamName = new Regex(@"(?<![@\w])@(\w+)");
 
         /// <summary>Runs one statement; returns the rows of a query and the rows a statement affected.</summary>
-        Tuple<DataTable, int> Run(string sql, object param, bool query)
+        Tuple<DataSet, int> Run(string sql, object param, bool query)
         {
             sql = DbName.Replace(sql, m => DatabaseName(m.Groups[1].Value));
             var all = Parameters(param);
@@ -264,10 +266,10 @@ namespace Cloud.Public
                     var p = cmd.Parameters.AddWithValue("@" + kv.Key, kv.Value ?? DBNull.Value);
                     if (kv.Value is DataTable) p.SqlDbType = SqlDbType.Structured;
                 }
-                if (!query) return Tuple.Create((DataTable)null, cmd.ExecuteNonQuery());
-                var table = new DataTable();
-                using (var reader = cmd.ExecuteReader()) table.Load(reader);
-                return Tuple.Create(table, table.Rows.Count);
+                if (!query) return Tuple.Create((DataSet)null, cmd.ExecuteNonQuery());
+                var set = new DataSet();
+                using (var adapter = new SqlDataAdapter(cmd)) adapter.Fill(set);
+                return Tuple.Create(set, set.Tables.Count > 0 ? set.Tables[0].Rows.Count : 0);
             }
         }
 

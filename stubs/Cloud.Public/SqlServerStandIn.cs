@@ -43,14 +43,16 @@ namespace Cloud.Public
             lock (Gate) { statements.Clear(); answers.Clear(); }
         }
 
-        internal static Tuple<DataTable, int> Run(string sql, Dictionary<string, object> parameters, bool query)
+        internal static Tuple<DataSet, int> Run(string sql, Dictionary<string, object> parameters, bool query)
         {
             lock (Gate)
             {
                 statements.Add(new Statement { Sql = sql, Parameters = parameters ?? new Dictionary<string, object>() });
-                if (!query) return Tuple.Create((DataTable)null, 0);
+                if (!query) return Tuple.Create((DataSet)null, 0);
                 var rows = answers.Count > 0 ? answers.Dequeue() : new DbArray();
-                return Tuple.Create(DbFactory.ToTable(rows), rows.Count);
+                var set = new DataSet();
+                set.Tables.Add(DbFactory.ToTable(rows));
+                return Tuple.Create(set, rows.Count);
             }
         }
     }
