@@ -1,6 +1,5 @@
 using Cloud.DataService.BusinessLogic;
 using Cloud.Public;
-using Cloud.Public.BusinessLogic.account.checknodepower;
 using Cloud.Public.BusinessLogic.domain;
 using Cloud.Public.Entity;
 using BRARINO.Tmbox.DataAccess;
