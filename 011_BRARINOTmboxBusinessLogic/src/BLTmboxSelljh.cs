@@ -34,7 +34,7 @@ namespace BRARINO.Tmbox.BusinessLogic
                 DA.copySubTobox(db, id, boxid);
                 // The picking document's update user and time are stamped between the line copy
                 // and the summary refresh.
-                DA.UpdateBoxTakeInfo(db, new { upd = self.UserName, upddate = self.GetDate, code = id });
+                DA.UpdateBoxTakeInfo(db, new { take_name = self.UserName, take_date = self.GetDate, code = id });
                 DA.updateBoxSummary(db, boxid);
             }
         }
