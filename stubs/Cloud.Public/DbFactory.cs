@@ -212,7 +212,8 @@ namespace Cloud.Public
 
         public void ClearParameters() { extraParameters.Clear(); }
 
-        /// <summary>The named values of an anonymous object, a DbObject, a CloudParamEntity or a dictionary.</summary>
+        /// <summary>The named values of an anonymous object, a DbObject, a CloudParamEntity, a dictionary,
+        /// or an array of these (a later value of a name wins).</summary>
         public static Dictionary<string, object> Parameters(object param)
         {
             var values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
@@ -224,6 +225,11 @@ namespace Cloud.Public
             else if (param is IDictionary<string, object>)
             {
                 foreach (var kv in (IDictionary<string, object>)param) values[kv.Key] = kv.Value;
+            }
+            else if (param is object[])
+            {
+                foreach (var part in (object[])param)
+                    foreach (var kv in Parameters(part)) values[kv.Key] = kv.Value;
             }
             else if (param is IEnumerable<CloudParameter>)
             {
