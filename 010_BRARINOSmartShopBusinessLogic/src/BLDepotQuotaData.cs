@@ -9,13 +9,10 @@ using Cloud.Public.DataAccess.system;
 using Cloud.Public.BusinessLogic.system;
 using Cloud.Public.BusinessLogic.domain;
 using Cloud.Domain.BusinessLogic.business;
-using Cloud.Domain.BusinessLogic.formisure;
 using Cloud.Domain.BusinessLogic.formchksure;
 using Cloud.Domain.BusinessLogic;
-using Cloud.Domain.BusinessLogic.depot;
 using BRARINO.SmartShop.DataAccess;
 using Cloud.Public.BusinessLogic.refbill;
-using Cloud.Domain.BusinessLogic.visit;
 
 namespace BRARINO.SmartShop.BusinessLogic
 {

@@ -1,0 +1,59 @@
+// Stand-ins for small types of the outside framework (Cloud.Public.Entity): the system
+// parameters (from the start's App.config, as the signed-in request has them), the data of a
+// bill approval step, and the register of a user-defined (cross-tab) report that a handler hands
+// to the front end's report engine (a plain description, serialized as it is).
+using System;
+using System.Collections.Generic;
+using Cloud.Public;
+
+namespace Cloud.Public.Entity
+{
+    public static partial class SystemParamsHelper
+    {
+        public static DbObject GetParams() { return JsonHelper.JsonToDbObject(ConfigHelper.GetValue("SystemParams")); }
+    }
+
+    public partial class FormChksureEntity
+    {
+        public FormChksureEntity() { }
+
+        public FormChksureEntity(DbObject data)
+        {
+            id = data.GetString("id");
+            states = data.GetInt32("states");
+            date = data.GetDateTime("date");
+            comment = data.GetString("comment");
+        }
+
+        public string id { get; set; }
+        public int states { get; set; }
+        public DateTime date { get; set; }
+        public string comment { get; set; }
+        public string userid { get; set; }
+        public string username { get; set; }
+    }
+
+    public enum EnumDefineReport { cross, 按表ID30定制报表 }
+
+    public partial class DefineReportRegister
+    {
+        public DefineReportRegister()
+        {
+            GroupFields = new List<CustomReportFields>();
+            CrossFields = new List<CustomReportFields>();
+            SummanyFields = new List<CustomReportFields>();
+        }
+
+        public bool bycross { get; set; }
+        public EnumDefineReport report_type { get; set; }
+        /// <summary>The name of the handler method that answers the report's rows.</summary>
+        public string report_query { get; set; }
+        public List<CustomReportFields> GroupFields { get; private set; }
+        public List<CustomReportFields> CrossFields { get; private set; }
+        public List<CustomReportFields> SummanyFields { get; private set; }
+
+        public void AddGroupFields(CustomReportFieldsArray fields) { GroupFields.AddRange(fields); }
+        public void AddCrossFields(CustomReportFields[] fields) { CrossFields.AddRange(fields); }
+        public void AddSummanyFields(CustomReportFields[] fields) { SummanyFields.AddRange(fields); }
+    }
+}
