@@ -33,7 +33,7 @@ namespace Cloud.Public.Entity
         public string username { get; set; }
     }
 
-    public enum EnumDefineReport { cross, 按表ID30定制报表 }
+    public enum EnumDefineReport { mdbypxys, Sub_Cross, 不可设定显示列, cross, 按表ID30定制报表 }
 
     public partial class DefineReportRegister
     {
