@@ -1,5 +1,4 @@
 using Cloud.DataService.BusinessLogic;
-using Cloud.Domain.BusinessLogic.business;
 using Cloud.Public;
 using Cloud.Public.BusinessLogic;
 using Cloud.Public.BusinessLogic.form;

@@ -788,7 +788,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                 // are then removed together.
                 sellDA.checkBatchSellDelete(db, id);
                 db.BeginTransaction();
-                sellDA.batchdel(db, id, EnumFormType.Sell);
+                sellDA.batchdel(db, id, (int)EnumFormType.Sell);
                 BLFormTmBoxPublic blFormTmBox = new BLFormTmBoxPublic();
                 blFormTmBox.BatchDel(db, id);
                 db.Commit();

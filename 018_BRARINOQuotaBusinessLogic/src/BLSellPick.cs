@@ -125,7 +125,7 @@ namespace BRARINO.Quota.BusinessLogic
                 DbObject objbn = das.getBoxNumsAndCount(db, ls_code);
                 int? boxnums = objbn.GetInt32("box_nums");
                 int? boxcount = objbn.GetInt32("box_count");
-                entity.Tag = boxnums;
+                entity.Tag = (int)boxnums;
                 das.edit(db,
                     new
                     {

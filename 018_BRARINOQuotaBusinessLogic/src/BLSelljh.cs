@@ -9,19 +9,14 @@ using Cloud.Public.Helper;
 using Cloud.Public.Domain;
 using Cloud.Public.DataAccess;
 using Cloud.Public.DataAccess.fields;
-using Cloud.Public.DataAccess.form;
-using Cloud.Public.DataAccess.setting;
 using Cloud.Public.DataAccess.system;
 using Cloud.Public.BusinessLogic;
 using Cloud.Public.BusinessLogic.system;
 using Cloud.Public.BusinessLogic.form;
-using Cloud.Public.BusinessLogic.clothing;
 using Cloud.Public.BusinessLogic.domain;
 using Cloud.DataService.BusinessLogic;
 using Cloud.Domain.BusinessLogic;
 using BRARINO.Quota.DataAccess;
-using BRARINO.Quota.BusinessLogic.delivery;
-using BRARINO.Quota.BusinessLogic.delivery_rules;
 using System.Net;
 
 namespace BRARINO.Quota.BusinessLogic

@@ -3,7 +3,6 @@ using System.Data;
 using System.Text;
 using Cloud.Public.Entity;
 using Cloud.Public;
-using Cloud.Public.Extension;
 
 namespace BRARINO.Move.DataAccess
 {
