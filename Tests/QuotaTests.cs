@@ -1,0 +1,123 @@
+using System.Linq;
+using Cloud.Public;
+using Xunit;
+
+namespace Tests
+{
+    public class QuotaTests
+    {
+        // One call a handler class: the call answers and its SQL reaches the stand-in with the
+        // request's value bound.
+        [Theory]
+        [InlineData("business.quota.logistics.item.get", "{\"code\":\"S001\"}", "from u_logistics where code=@code", "code", "S001")]             // BLEditLogistics
+        [InlineData("business.quota.item.del", "{\"id\":\"Q1\"}", "FROM dbo.u_quota_sp", "cz_id", "Q1")]                                        // BLQuota
+        [InlineData("business.retail.item.del", "{\"id\":\"R1\"}", "delete from u_retailemp where code=@code", "code", "R1")]                    // BLRetail
+        [InlineData("business.quota.selljh.item.del", "{\"id\":\"J1\"}", "SET a.byselljh = 0", "id", "J1")]                                      // BLSelljh
+        [InlineData("business.sell.pick.boxnums.refresh", "{\"code\":\"P1\"}", "update u_sellpick set box_nums=@box_nums", "w_code", "P1")]     // BLSellPick
+        [InlineData("business.quotarz.quotadata.ref", "{\"id\":\"Q1\"}", "FROM dbo.u_quota AS a", null, null)]                                 // BLSellref
+        [InlineData("business.quotarz.indentdata.ref", "{\"id\":\"I1\"}", "@d_type AS d_type", null, null)]                                   // BLQuotaref
+        [InlineData("business.inventory.page.get", "{\"pageindex\":\"1\",\"pagesize\":\"20\"}", "FROM dbo.u_inventory a", null, null)]         // BLInventory
+        [InlineData("business.inventory.plan.page.get", "{\"pageindex\":\"1\",\"pagesize\":\"20\"}", "FROM dbo.u_inventorytz a", null, null)]  // BLInventoryTz
+        [InlineData("business.sellboxget.data.page.get", "{\"pageindex\":\"1\",\"pagesize\":\"20\"}", "LEFT JOIN u_logistics", null, null)]    // BLSellBoxGet
+        [InlineData("business.over.order.item.get", "{\"filter_type\":\"1\",\"pageindex\":\"1\"}", "FROM dbo.u_plan a", null, null)]                       // BLOver
+        public void HandlerRunsItsSql(string api, string json, string sql, string key, string value)
+        {
+            var r = Api.Call(api, json);
+            Assert.True(r.Success, r.MessageInfo);
+            var st = Api.Sql(sql);
+            Assert.NotEmpty(st);
+            if (key != null) Assert.Equal(value, st[0].Parameters[key]?.ToString());
+        }
+
+        [Fact]
+        public void SellDeleteRunsInOneTransaction() // BLSell
+        {
+            var r = Api.Call("business.sell.item.del", "{\"id\":\"S1\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal("begin transaction", Api.Statements.First().Sql.Trim());
+            Assert.Equal("commit transaction", Api.Statements.Last().Sql.Trim());
+        }
+
+        [Fact]
+        public void TargetSetDeleteCommits() // BLTargetSet (its SQL is the framework's DATargetSet)
+        {
+            var r = Api.Call("business.month.targetset.item.del", "{\"id\":\"T1\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Single(Api.Sql("commit transaction"));
+        }
+
+        [Fact]
+        public void DiffHandleWithoutScanSaysSo() // BLDiffHandle
+        {
+            var r = Api.Call("business.selltooutsetdiff.item.hdl", "{\"id\":\"S1\"}");
+            Assert.False(r.Success);
+            Assert.Equal("未进行条码扫描！", r.MessageInfo);
+            Assert.Equal("S1", Api.Sql("FROM dbo.u_tmtake a")[0].Parameters["sell_id"]?.ToString());
+        }
+
+        // The field-list handlers answer their lists without SQL.
+        [Theory]
+        [InlineData("business.inventory.sub.inventoryfields.get", "\"report_query\":\"Query\"")] // BLInventoryFields
+        [InlineData("business.quota.sub.crossfields.get", "\"bycross\":true")]                  // BLQuotaFields
+        [InlineData("business.quota.sub.sellfields.get", "\"report_query\":\"Query\"")]         // BLSellFields
+        [InlineData("business.inventory.plan.fields.ref", "[]")]                                 // BLInventoryref
+        public void FieldListsAnswer(string api, string text)
+        {
+            var r = Api.Call(api, "{}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Contains(text, r.Data);
+        }
+
+        [Fact]
+        public void CrossFieldsCrossOnTypeThenSize()
+        {
+            var r = Api.Call("business.depot.sub.inventoryfields.get", "{}");
+            var reg = JsonHelper.JsonToDbObject(r.Data);
+            var cross = reg.GetArray("CrossFields");
+            Assert.Equal(new[] { "tb.d_type", "tb.sizeid" }, cross.Select(f => f.GetString("Field")).ToArray());
+        }
+
+        // A required parameter left out gives Success false with the handler's own message.
+        [Theory]
+        [InlineData("business.quota.item.del", "单据编号不能为空！")]
+        [InlineData("business.retail.item.del", "单据编号不能为空！")]
+        [InlineData("business.sell.item.del", "单据编号不能为空！")]
+        [InlineData("business.quotarz.quotatosell.ref", "单据编号不能为空！")]
+        public void MissingIdIsRefused(string api, string message)
+        {
+            var r = Api.Call(api, "{}");
+            Assert.False(r.Success);
+            Assert.Equal(message, r.MessageInfo);
+            Assert.Empty(Api.Sql("transaction"));
+        }
+
+        [Fact]
+        public void UnapprovedCreditApplicationBlocksQuotaDelete()
+        {
+            var r = Api.Call("business.quota.item.del", "{\"id\":\"Q1\"}", Api.Rows(new DbObject { { "id", "SP1" }, { "chk_sure", 0 } }));
+            Assert.False(r.Success);
+            Assert.Equal("已申请临时信誉额度，不允许删除单据！", r.MessageInfo);
+            Assert.Empty(Api.Sql("begin transaction"));
+        }
+
+        [Fact]
+        public void BoxNumsRefreshWritesTheCountedBoxes()
+        {
+            var r = Api.Call("business.sell.pick.boxnums.refresh", "{\"code\":\"P1\"}", Api.Rows(new DbObject { { "box_nums", 12 }, { "box_count", 3 } }));
+            Assert.True(r.Success, r.MessageInfo);
+            var update = Api.Sql("update u_sellpick set box_nums")[0];
+            Assert.Equal("12", update.Parameters["box_nums"]?.ToString());
+            Assert.Equal("3", update.Parameters["box_count"]?.ToString());
+        }
+
+        // business.sellsub.list.get stands on BLInventory and BLSell; the start answers with the
+        // first by class name, BLInventory (its own message names the stock-count number).
+        [Fact]
+        public void SellSubListIsAnsweredByBLInventory()
+        {
+            var r = Api.Call("business.sellsub.list.get", "{}");
+            Assert.False(r.Success);
+            Assert.Equal("盘点单号不能为空！", r.MessageInfo);
+        }
+    }
+}
