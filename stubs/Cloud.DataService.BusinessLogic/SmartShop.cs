@@ -8,9 +8,6 @@ namespace Cloud.DataService.BusinessLogic
 {
     public partial class DSQuota
     {
-        public DSQuota(CloudParamEntity p) { }
-        public void ChkSure(DbBase db, string id, DateTime date, string comment) { }
-        public void Sure(DbBase db, string id, DateTime date, string comment) { }
         public void DeleteSub(DbBase db, string id) { }
         public void AddSub(DbBase db, string id, string boxId, string clothingId, int nums) { }
     }
@@ -35,20 +32,17 @@ namespace Cloud.DataService.BusinessLogic
 
     public partial class DSMovePlan
     {
-        public DSMovePlan(CloudParamEntity p) { }
         public void ChkSure(DbBase db, string id, DateTime date, string comment) { }
         public void Sure(DbBase db, string id, DateTime date, string comment) { }
     }
 
     public partial class DSSell
     {
-        public DSSell(CloudParamEntity p) { }
         public void GetSure(DbBase db, string id, DateTime date, string comment, bool check) { }
     }
 
     public partial class DSSellJh
     {
-        public DSSellJh(CloudParamEntity p) { }
         public void GetSure(DbBase db, string id, DateTime date, string comment) { }
     }
 }

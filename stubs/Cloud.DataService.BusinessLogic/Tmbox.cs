@@ -7,6 +7,5 @@ namespace Cloud.DataService.BusinessLogic
 {
     public partial class DSFormPublic
     {
-        public bool CheckDepotForStore(DbBase db, string depotId) { return true; }
     }
 }

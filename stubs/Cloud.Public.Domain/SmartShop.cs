@@ -20,17 +20,12 @@ namespace Cloud.Public.Domain.business
 {
     public partial class BLFormCheckCommon
     {
-        public BLFormCheckCommon(CloudParamEntity p) { }
-        public void CheckLockzmDate(DbBase db, string depotId, DateTime date) { }
         public FormCheckCommon GetMovePlan(DbBase db, string id) { return new FormCheckCommon(); }
         public FormCheckCommon GetMsellPlan(DbBase db, string id) { return new FormCheckCommon(); }
-        public FormCheckCommon GetQuota(DbBase db, string id) { return new FormCheckCommon(); }
     }
 
     /// <summary>The outcome of a check: tag 0 when it passes.</summary>
     public partial class FormCheckCommon
     {
-        public int tag { get; set; }
-        public string tagMsg { get; set; }
     }
 }

@@ -4,6 +4,5 @@ namespace Cloud.Public.Entity
 {
     public partial class CloudParameter
     {
-        public bool AsBoolean { get { return ToBool(); } }
     }
 }

@@ -28,24 +28,10 @@ namespace Cloud.Public.Entity
         public string username { get; set; }
     }
 
-    public enum EnumDefineReport { mdbypxys, Sub_Cross, 不可设定显示列, cross, 按表ID30定制报表 }
 
     public partial class DefineReportRegister
     {
-        public DefineReportRegister()
-        {
-            GroupFields = new List<CustomReportFields>();
-            CrossFields = new List<CustomReportFields>();
-            SummanyFields = new List<CustomReportFields>();
-        }
 
-        public bool bycross { get; set; }
-        public EnumDefineReport report_type { get; set; }
-        /// <summary>The name of the handler method that answers the report's rows.</summary>
-        public string report_query { get; set; }
-        public List<CustomReportFields> GroupFields { get; private set; }
-        public List<CustomReportFields> CrossFields { get; private set; }
-        public List<CustomReportFields> SummanyFields { get; private set; }
 
         public void AddGroupFields(CustomReportFieldsArray fields) { GroupFields.AddRange(fields); }
         public void AddCrossFields(CustomReportFields[] fields) { CrossFields.AddRange(fields); }

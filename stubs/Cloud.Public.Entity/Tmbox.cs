@@ -9,12 +9,6 @@ namespace Cloud.Public.Entity
 {
     public static partial class SystemParamsHelper
     {
-        /// <summary>The system parameters (P... switches).</summary>
-        public static DbObject GetParams()
-        {
-            var text = ConfigHelper.GetValue("SystemParams");
-            return string.IsNullOrWhiteSpace(text) ? new DbObject() : JsonHelper.JsonToDbObject(text);
-        }
     }
 
     public partial class BLThreadExecute

@@ -1,21 +1,19 @@
-// Stand-in for the outside framework's CloudFieldEntity (Cloud.Public): one column of a result
-// grid as a handler describes it to the front end (id, field, title, width, group header, sum
-// kind, shown, fixed); a plain field list, serialized as it is.
+// Stand-in for the outside framework's CloudFieldEntity (Cloud.Public): one column of a list or
+// report as the client shows it (id, field name, title, width, group, summary, shown, locked, kind).
 namespace Cloud.Public
 {
     public partial class CloudFieldEntity
     {
-        public CloudFieldEntity(int fieldId, string field, string title, int width)
-            : this(fieldId, field, title, width, "", "", true, false) { }
-
-        public CloudFieldEntity(int fieldId, string field, string title, int width, string summary, bool visible, bool fixedColumn)
-            : this(fieldId, field, title, width, "", summary, visible, fixedColumn) { }
-
-        public CloudFieldEntity(int fieldId, string field, string title, int width, string group, string summary, bool visible, bool fixedColumn)
+        public CloudFieldEntity(int fieldId, string field, string title, int width = 0, string group = "", string summary = "",
+            bool visible = true, bool locked = false, int kind = 0)
         {
-            FieldId = fieldId; Field = field; Title = title; Width = width;
-            Group = group; Summary = summary; Visible = visible; Fixed = fixedColumn;
+            FieldId = fieldId; Field = field; Title = title; Width = width; Group = group; Summary = summary;
+            Visible = visible; Locked = locked; Kind = kind;
         }
+
+        /// <summary>The form without a group: summary, shown, locked.</summary>
+        public CloudFieldEntity(int fieldId, string field, string title, int width, string summary, bool visible, bool locked)
+            : this(fieldId, field, title, width, "", summary, visible, locked) { }
 
         public int FieldId { get; set; }
         public string Field { get; set; }
@@ -24,6 +22,7 @@ namespace Cloud.Public
         public string Group { get; set; }
         public string Summary { get; set; }
         public bool Visible { get; set; }
-        public bool Fixed { get; set; }
+        public bool Locked { get; set; }
+        public int Kind { get; set; }
     }
 }

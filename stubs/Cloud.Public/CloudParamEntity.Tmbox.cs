@@ -6,6 +6,5 @@ namespace Cloud.Public
 {
     public partial class CloudParamEntity
     {
-        public CloudParameter this[string name] { get { return Get(name); } }
     }
 }
