@@ -156,5 +156,17 @@ WHERE a.userid = @userid AND ISNULL(a.qc_centum,0) <= ISNULL(a.qm_centum,0)", ne
             // Clears this user's scratch rows after the work is done.
             db.Delete("s_vipclearcentum", new { userid = p.UserId });
         }
-    }
+    
+        /// <summary>
+        /// 添加积分清零单据明细：只取该店铺的会员，明细备注为单据备注
+        /// </summary>
+        public void AddSub(DbBase db, String new_id, CloudParamEntity p, string comment, string depot_id)
+        {
+            db.Execute(@"
+INSERT INTO dbo.vip_jfchangesub(id,code,vipuser_id,centum,cr_date,cr_name,comment)
+SELECT dbo.func_newid(),@id,a.vipuser_id,-1 * a.qc_centum, GETDATE(),@userid,@comment
+FROM s_vipclearcentum a
+WHERE a.userid = @userid AND a.depot_id = @depot_id AND ISNULL(a.qc_centum,0) <= ISNULL(a.qm_centum,0)", new { id = new_id, userid = p.UserId, comment = comment, depot_id = depot_id });
+        }
+}
 }

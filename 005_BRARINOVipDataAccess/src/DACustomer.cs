@@ -232,5 +232,37 @@ WHERE a.sure>0");
             });
             return sqlb.TableName;
         }
-    }
+    
+        /// <summary> 手机号码在同一商户内是否已使用 </summary>
+        public bool existsMerchantMobtel(DbBase db, object where)
+        {
+            const string sql = "SELECT TOP 1 * FROM h_customer WHERE mobtel = @mobtel AND id <> @id AND ISNULL(s_merchant,'') = ISNULL(@s_merchant,'')";
+            return db.ExistsSql(sql, where);
+        }
+        /// <summary> 客户名称在同一商户内是否已存在 </summary>
+        public bool existsMerchantName(DbBase db, object where)
+        {
+            const string sql = "SELECT TOP 1 * FROM h_customer WHERE name = @name AND id <> @id AND ISNULL(s_merchant,'') = ISNULL(@s_merchant,'')";
+            return db.ExistsSql(sql, where);
+        }
+        /// <summary> 批发客户使用的品牌（selection = 1 为已选） </summary>
+        public DbArray DAGetCustomerBrand(DbBase db, CloudParamEntity p)
+        {
+            return db.Query(@"SELECT a.brand_id,a.selection FROM h_customer_brand a WHERE a.customer_id = @id", new { id = p.Get("id").Value });
+        }
+        /// <summary> 选中的批发客户（客户权限表中的客户） </summary>
+        public DbArray DAGetCustomerCount(DbBase db, CloudParamEntity p, string power_cstmer)
+        {
+            return db.Query(@"SELECT COUNT(1) AS counts FROM h_customer a WHERE EXISTS(SELECT 1 FROM " + power_cstmer + " t WHERE t.id = a.id)");
+        }
+        /// <summary> 批量设置批发客户使用的品牌 </summary>
+        public void SetCustomerBrand(DbBase db, CloudParamEntity p, string customerIds, string selection)
+        {
+            db.Execute(@"MERGE INTO h_customer_brand AS a
+USING (SELECT c.value AS customer_id, @brand_id AS brand_id FROM STRING_SPLIT(@ids, ',') c) AS b
+    ON a.customer_id = b.customer_id AND a.brand_id = b.brand_id
+WHEN NOT MATCHED THEN INSERT(customer_id,brand_id,selection) VALUES(b.customer_id,b.brand_id,@selection)
+WHEN MATCHED THEN UPDATE SET a.selection = @selection;", new { ids = customerIds, brand_id = p.Get("brand_id").Value, selection = selection });
+        }
+}
 }

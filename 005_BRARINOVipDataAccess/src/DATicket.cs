@@ -202,5 +202,19 @@ where a.style_id = b.id
             //生成表，并插入数据 --> #power_style
             sqlbuild.Execute(new { id = id });
         }
-    }
+            /// <summary>
+        /// 删除券的全部款色
+        /// </summary>
+        public void delStyleFroId(DbBase db, string id)
+        {
+            db.Execute("delete from vip_ticket_style where code = @id;", new { id = id });
+        }
+        /// <summary>
+        /// 修改券的款式范围
+        /// </summary>
+        public void editStyle(DbBase db, string id, int by_style, CloudParamEntity p)
+        {
+            db.Update("vip_ticket", new { by_style = by_style }, new { id = id });
+        }
+}
 }

@@ -106,5 +106,44 @@ where 1=1");
             string sql = "select * from vip_jfchange where cz_id = @id";
             return db.ExistsSql(sql, new { id = id });
         }
-    }
+            /// <summary>
+        /// 可参与兑换方案的VIP资料（按卡号/姓名/手机筛选，nozerovip 为 1 时不含零积分会员）
+        /// </summary>
+        public DbArray GetVIPData(DbFactory db, CloudParamEntity p, string vipdata, string vipcode, string ticketcode, string nozerovip)
+        {
+            return db.Query(@"SELECT u.id,u.vipcode,u.name,u.mobtel,u.viptype_id,ISNULL(b.centum,0) AS centum
+FROM vip_user u
+LEFT JOIN vip_account b ON u.id = b.vipuser_id
+WHERE (ISNULL(@data,'') = '' OR u.vipcode LIKE '%' + @data + '%' OR u.name LIKE '%' + @data + '%' OR u.mobtel LIKE '%' + @data + '%')
+    AND (ISNULL(@vipcode,'') = '' OR u.vipcode = @vipcode)
+    AND (ISNULL(@nozerovip,'') <> '1' OR ISNULL(b.centum,0) > 0)
+    AND EXISTS(SELECT 1 FROM vip_ticket_change a WHERE a.code = @ticketcode
+        AND (ISNULL(a.d_type,0) = 0 OR EXISTS(SELECT 1 FROM vip_ticket_changesub s WHERE s.member_id = a.id AND s.vip_type_id = u.viptype_id)))",
+                new { data = vipdata, vipcode = vipcode, ticketcode = ticketcode, nozerovip = nozerovip });
+        }
+        /// <summary>
+        /// 会员可兑换的券（有效期内、会员卡类型可用的方案）
+        /// </summary>
+        public DbArray GetVIPExchangeCoupon(DbFactory db, CloudParamEntity p, string vipcode)
+        {
+            return db.Query(@"SELECT a.id,a.code,a.set_name,a.centum,a.ticket_id,b.name AS ticket_name,b.ticket_value
+FROM vip_ticket_change a
+INNER JOIN vip_ticket b ON a.ticket_id = b.id
+INNER JOIN vip_user u ON u.vipcode = @vipcode
+WHERE CAST(GETDATE() AS DATE) BETWEEN a.begdate AND a.enddate
+    AND (ISNULL(a.d_type,0) = 0 OR EXISTS(SELECT 1 FROM vip_ticket_changesub s WHERE s.member_id = a.id AND s.vip_type_id = u.viptype_id))",
+                new { vipcode = vipcode });
+        }
+        /// <summary>
+        /// 兑换方案可兑换的会员卡类型
+        /// </summary>
+        public DbArray GetVIPtypebyTicket(DbFactory db, CloudParamEntity p, string code)
+        {
+            return db.Query(@"SELECT t.id,t.code,t.name
+FROM vip_ticket_change a
+INNER JOIN vip_ticket_changesub s ON s.member_id = a.id
+INNER JOIN vip_type t ON t.id = s.vip_type_id
+WHERE a.code = @code", new { code = code });
+        }
+}
 }

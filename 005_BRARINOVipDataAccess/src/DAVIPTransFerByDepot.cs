@@ -39,5 +39,31 @@ UPDATE vip_user SET depot_id=@depot_idM WHERE depot_id=@depot_idY;
         ";
             db.QueryItem(sql, new { depot_idY = depot_idY, depot_idM = depot_idM });
         }
-    }
+    
+        /// <summary>
+        /// 执行vip转仓；clear_emp 为真时同时清空会员的所属店员
+        /// </summary>
+        public void edituser(DbBase db, string depot_idY, string depot_idM, bool clear_emp)
+        {
+            edituser(db, depot_idY, depot_idM);
+            if (clear_emp)
+                db.Execute("UPDATE vip_user SET employe_id = NULL WHERE depot_id = @depot_idM;", new { depot_idM = depot_idM });
+        }
+
+        /// <summary>
+        /// 某店铺的会员
+        /// </summary>
+        public DbArray GetVIPforDepot(DbBase db, string depot_id)
+        {
+            return db.Query("SELECT id FROM vip_user WHERE depot_id = @depot_id", new { depot_id = depot_id });
+        }
+
+        /// <summary>
+        /// 增加一条会员转店记录
+        /// </summary>
+        public void addVIPTransrecord(DbBase db, string vipuser_id, string depot_idY, string depot_idM, string username, string date)
+        {
+            db.Insert("vip_transrecord", new { vipuser_id = vipuser_id, depot_idY = depot_idY, depot_idM = depot_idM, cr_name = username, cr_date = date });
+        }
+}
 }

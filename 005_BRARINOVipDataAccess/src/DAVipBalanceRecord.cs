@@ -175,5 +175,17 @@ WHERE a.code=@id");
             // record may still change.
             return db.Single("select id,chk_sure,sure,selltype from vip_balance where id = @id", new { id = id });
         }
-    }
+            /// <summary>
+        /// 会员资料及账户余额
+        /// </summary>
+        public DbObject GetVipItem(DbBase db, string vipuser_id)
+        {
+            return db.QueryItem(@"SELECT a.id,a.vipcode,a.name,a.mobtel,
+    b.centum account_centum,account_amount,account_money,a.image_url,
+    b.balance as account_balance,b.waysums as account_way
+FROM dbo.vip_user a
+LEFT JOIN dbo.vip_account b ON a.id=b.vipuser_id
+WHERE a.id = @vipuser_id", new { vipuser_id = vipuser_id });
+        }
+}
 }

@@ -1,4 +1,5 @@
 #region 命名空间引用
+using System;
 using System.Text;
 using Cloud.Public;
 using Cloud.Public.Entity;

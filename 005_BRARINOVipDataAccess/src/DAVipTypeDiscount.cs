@@ -202,5 +202,32 @@ WHERE t1.id = @id AND t1.id = t2.code;");
 DELETE FROM vip_typedis_rule_brand WHERE code = @id;");
             ((DbFactory)db).Execute(Sql.ToString(), new { id = id});
         }
-    }
+    
+        public void saveJfRuleBrand(DbBase db, object p)
+        {
+            // Matched on new_id, as saveRuleBrand; the points rules keep their brands in
+            // vip_typejf_rule_brand.
+            ((DbFactory)db).Execute(@"MERGE INTO vip_typejf_rule_brand AS a
+USING
+(
+	SELECT @new_id AS id,@brand_id AS brand_id,@selection AS selection,@rule_id AS code
+	) b ON a.id = b.id
+WHEN NOT MATCHED THEN INSERT(id,code,brand_id,selection)VALUES(b.id,b.code,b.brand_id,b.selection)
+WHEN MATCHED THEN UPDATE SET a.selection=b.selection;", p);
+        }
+
+        /// <summary>
+        /// 会员按款式折扣积分政策，放入临时表，返回表名
+        /// </summary>
+        public string getJfRuledata(DbBase db, CloudParamEntity p)
+        {
+            var sql = new SqlBuilderEntity(db, p);
+            sql.AppendLine(@"SELECT a.*,b.name AS viptype_name
+into @@temptable
+FROM vip_typejf_rule a
+LEFT JOIN vip_type b ON a.viptype_id = b.id;");
+            sql.Execute();
+            return sql.TableName;
+        }
+}
 }

@@ -411,5 +411,15 @@ WHERE a.code = @id;
                          "delete from s_followcentum_style where code = @id;";
             db.Execute(sqlStr, new { id = id });
         }
-    }
+    
+        /// <summary>
+        /// Adds the user's permitted depots to the plan, as addDepot above, at the given rate for
+        /// the depots added now.
+        /// </summary>
+        public void addDepot(DbBase db, string id, decimal scales, CloudParamEntity p)
+        {
+            addDepot(db, id, p);
+            db.Execute("UPDATE u_vipcentumtj_depot SET scales = @scales WHERE code = @code AND scales IS NULL;", new { scales = scales, code = id });
+        }
+}
 }

@@ -2,7 +2,6 @@ using Cloud.Public;
 using Cloud.Public.DataAccess;
 using Cloud.Public.Entity;
 using Cloud.Public.DataAccess.fields;
-using Cloud.Public.DataAccess.vip;
 using BRARINO.Vip.DataAccess;
 
 namespace BRARINO.Vip.BusinessLogic

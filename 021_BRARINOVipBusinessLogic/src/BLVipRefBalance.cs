@@ -5,7 +5,6 @@ using Cloud.Public.DataAccess.system;
 using Cloud.Public.Entity;
 using Cloud.Public.DataAccess.fields;
 using Cloud.Public.BusinessLogic.domain;
-using Cloud.Public.DataAccess.vip;
 using BRARINO.Vip.DataAccess;
 using Cloud.Domain.BusinessLogic;
 using Cloud.Domain.BusinessLogic.formchksure;

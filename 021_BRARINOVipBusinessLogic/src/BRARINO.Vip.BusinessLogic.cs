@@ -386,7 +386,7 @@ namespace BRARINO.Vip.BusinessLogic
                 DAVipupSet da = new DAVipupSet();
                 var dbp = Cloud.Public.JsonHelper.JsonToDbObject(self.Data);
                 string temp = self.GetTempTable;
-                var ch = da.VipLevelUpDownLog_LANVAVEX(dbr, this.self.GetDbLog(), self.Params, dbp);
+                var ch = da.VipLevelUpDownLog(dbr, this.self.GetDbLog(), self.Params, dbp);
                 // Same two-table layout as the other reports: summary into MessageInfo, rows into
                 // Data.
                 if (ch != null && ch.Tables.Count > 0)
@@ -419,7 +419,7 @@ namespace BRARINO.Vip.BusinessLogic
                 DAVipupSet da = new DAVipupSet();
                 var dbp = Cloud.Public.JsonHelper.JsonToDbObject(self.Data);
                 string temp = self.GetTempTable;
-                var ch = da.VipRetailSingleUpLog_LANVAVEX(dbr, this.self.GetDbLog(), self.Params, dbp);
+                var ch = da.VipRetailSingleUpLog(dbr, this.self.GetDbLog(), self.Params, dbp);
                 // Same two-table layout as the other reports: summary into MessageInfo, rows into
                 // Data.
                 if (ch != null && ch.Tables.Count > 0)

@@ -1,0 +1,24 @@
+// Stand-in for the outside framework's RedisHelper (Cloud.Public.Entity): string values in Redis,
+// on the server of the start's setting Redis.Host (the local redis-server), through
+// StackExchange.Redis. One connection is shared by all helpers; disposing a helper keeps it.
+using System;
+using StackExchange.Redis;
+
+namespace Cloud.Public.Entity
+{
+    public partial class RedisHelper : IDisposable
+    {
+        static readonly Lazy<ConnectionMultiplexer> connection = new Lazy<ConnectionMultiplexer>(() =>
+            ConnectionMultiplexer.Connect(Cloud.Public.ConfigHelper.GetValue("Redis.Host", "127.0.0.1:6379") + ",abortConnect=false"));
+
+        IDatabase Db { get { return connection.Value.GetDatabase(); } }
+
+        public bool ExistsKey(string key) { return Db.KeyExists(key); }
+
+        public string GetString(string key) { return Db.StringGet(key); }
+
+        public bool Set(string key, string value) { return Db.StringSet(key, value); }
+
+        public void Dispose() { }
+    }
+}

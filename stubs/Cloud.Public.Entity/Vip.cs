@@ -1,0 +1,113 @@
+// Stand-ins for the outside framework's helpers of Cloud.Public.Entity that the member (Vip)
+// handlers call: a list of grid columns, the approval request of a bill, the system log, the SMS
+// record writer, depot parameters, a key maker, and plain enums/constants. The log, the SMS record
+// and the depot parameters are the framework's own business: plain stand-ins that change nothing.
+using System;
+using System.Collections.Generic;
+using System.Security.Cryptography;
+using System.Text;
+using Cloud.Public;
+
+namespace Cloud.Public.Entity
+{
+    /// <summary>The columns of a grid, as the front end receives them.</summary>
+    public partial class CloudFieldList : List<CloudFieldEntity>
+    {
+        public void AddFields(params CloudFieldEntity[] fields) { AddRange(fields); }
+    }
+
+    /// <summary>One approval step asked for on a bill: id, kind of step, date, comment, user.</summary>
+    public partial class FormChksureEntity
+    {
+        public FormChksureEntity() { date = DateTime.Now; comment = ""; }
+
+        public FormChksureEntity(DbObject obj) : this()
+        {
+            id = obj.GetString("id");
+            states = (EnumFormSureType)obj.GetInt32("states");
+            if (obj.ContainsKey("date") && !obj.IsNullOrEmpty("date")) date = obj.GetDateTime("date");
+            comment = obj.GetString("comment");
+        }
+
+        public string id { get; set; }
+        public EnumFormSureType states { get; set; }
+        public DateTime date { get; set; }
+        public string comment { get; set; }
+        public string userid { get; set; }
+        public string username { get; set; }
+    }
+
+    public static partial class LogHelper2
+    {
+        public static void AddSysLog(string name, object param, string result, int status) { }
+        public static void AddSysLog1(string name, string code, string param, string result, string message, int status) { }
+    }
+
+    /// <summary>Writes a sent (or failed) SMS to the SMS record; here it records nothing.</summary>
+    public partial class SendSmsHelper
+    {
+        public SendSmsHelper(DbFactory db) { SmsEntity = new SmsEntity(); }
+        public BaseBusiness Self { get; set; }
+        public string TelPhone { get; set; }
+        public string Fmt_Message { get; set; }
+        public string TemplateParam { get; set; }
+        public string TemplateParam_Type { get; set; }
+        public SmsEntity SmsEntity { get; set; }
+        public void Add(CloudParamEntity p, DateTime date, string result) { }
+        public void Add_Sure(CloudParamEntity p, DateTime date, string result) { }
+    }
+
+    public partial class SmsEntity
+    {
+        public string Vipcode { get; set; }
+        public decimal Sums { get; set; }
+        public decimal LastSums { get; set; }
+    }
+
+    /// <summary>Makes a key from a text (a hex digest), e.g. the Redis key of a mobile number.</summary>
+    public partial class AesHelp
+    {
+        public string Eecode(string text)
+        {
+            using (var sha = SHA256.Create())
+                return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(text ?? ""))).Replace("-", "").ToLowerInvariant();
+        }
+    }
+
+    /// <summary>The parameters set on a depot; none here.</summary>
+    public static partial class myHelper
+    {
+        public static DbObject GetDepotParams(DbFactory db, string depotId) { return new DbObject(); }
+    }
+
+    public static partial class enum_u_retail_d_type
+    {
+        public const int 单品 = 0;
+    }
+
+    public enum enum_vip_upset_d_type { degrading, upgrade, ticket }
+}
+
+namespace Cloud.Public.Entity.common
+{
+    public static partial class yesNo
+    {
+        public const int No = 0, Yes = 1;
+    }
+}
+
+namespace Cloud.Public.DataAccess
+{
+    public static partial class ApiReturnStateType
+    {
+        public const int ParamIsNull = 301;
+    }
+}
+
+namespace Cloud.Public.BusinessLogic.RabbitMQ
+{
+    public static partial class UsingStatusType
+    {
+        public const int DEFAULT = 1;
+    }
+}
