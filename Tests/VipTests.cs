@@ -1,0 +1,112 @@
+// Tests of the member (Vip) parts 005 and 021: one call of each handler class through the start,
+// then the rules and branches the jobs rest on.
+using System.Linq;
+using Cloud.Public;
+using Xunit;
+
+namespace Tests
+{
+    public class VipTests
+    {
+        // One call of each handler class: the result and the statement that reached the stand-in.
+        [Theory]
+        [InlineData("BLBalanceArea", "business.vip.balance.area.item.del", "{\"id\":\"A1\"}", "delete from vip_balance_area where id = @id")]
+        [InlineData("BLCentumClearZero", "business.vip.centum.clear.get", "{}", "DELETE s_vipclearcentum WHERE userid=@userid")]
+        [InlineData("BLCustomer", "business.customer.brand.data.get", "{\"id\":\"C1\"}", "FROM h_customer_brand a WHERE a.customer_id = @id")]
+        [InlineData("BLJfchangeStyle", "business.vipjfchange.style.item.del", "{\"id\":\"J1\"}", "delete from vip_jfchangestyle where id=@id")]
+        [InlineData("BLMallCard", "business.vipuser.mallcard.item.del", "{\"id\":\"M1\"}", "delete from vip_mall_card where id=@id")]
+        [InlineData("BLTickType", "business.vipticktype.list.get", "{}", "from vip_ticktype a")]
+        [InlineData("BLTicket", "business.vipticket.item.del", "{\"id\":\"T1\"}", "delete from vip_ticket where id=@id")]
+        [InlineData("BLTicketChange", "business.vipticket.change.viptypebyticketxsy", "{\"ticketcode\":\"C1\"}", "INNER JOIN vip_ticket_changesub s ON s.member_id = a.id")]
+        [InlineData("BLVIPTransFerByDepot", "business.vipzy.depot.get", "{}", "FROM dbo.b_depot b")]
+        [InlineData("BLVipBalance", "business.vipbalance.item.del", "{\"id\":\"B1\"}", "delete from u_vipbalanceprosub where code=@id")]
+        [InlineData("BLVipBalanceRecord", "business.vip.balance.item.del", "{\"id\":\"B1\"}", "delete from vip_balancesub where code=@id")]
+        [InlineData("BLVipCard", "business.vipcard.item.get", "{\"viptype_id\":\"T1\"}", "case a.dtype when 0 then '实体卡' else '虚拟卡' end as dtype_name")]
+        [InlineData("BLVipPointsChange", "business.vip.jfchange.item.del", "{\"id\":\"J1\"}", "delete from vip_jfchange where id=@id")]
+        [InlineData("BLVipRecharge", "business.viprecharge.balance.list.get", "{\"viptype_id\":\"T1\"}", "FROM dbo.u_vipbalancepro a")]
+        [InlineData("BLVipRefBalance", "business.vip.refbalance.item.del", "{\"id\":\"R1\"}", "delete from vip_balancesub where code=@id")]
+        [InlineData("BLVipType", "business.viptype.list.get", "{}", "select a.*")]
+        [InlineData("BLVipTypeDiscount", "business.vipcarddiscount.rule.page.get", "{}", "order by viptype_name,boxid")]
+        [InlineData("BLVipupSet", "business.vipupset.item.del", "{\"id\":\"U1\"}", "delete from vip_upset where id=@id")]
+        public void EachHandlerClassAnswersFromTheStart(string handler, string api, string json, string sql)
+        {
+            var r = Api.Call(api, json);
+            Assert.True(r.Success, handler + ": " + r.MessageInfo);
+            Assert.NotEmpty(Api.Sql(sql));
+        }
+
+        // Handler classes whose first step reads the row and refuses when it is missing.
+        [Theory]
+        [InlineData("BLViptypeArea", "business.vip.typearea.item.del", "select * from vip_type_area where id = @id", "区域不存在，不允许此操作！")]
+        [InlineData("BLVipBirthdayDiscount", "business.vipuser.birthdaydis.item.del", "SELECT * FROM u_vipbirthdaydis WHERE id = @id", "单据不存在，不允许此操作！")]
+        [InlineData("BLVipcentumTj", "business.viptype.centumtj.item.del", "select * from u_vipcentumtj where id = @id", "单据不存在，不允许此操作！")]
+        [InlineData("BLViptypeCash", "business.viptype.cash.item.del", "select * from vip_typecash where id = @id", "方案不存在，不允许此操作！")]
+        public void AMissingRowIsRefusedWithTheHandlersMessage(string handler, string api, string sql, string message)
+        {
+            var r = Api.Call(api, "{\"id\":\"X1\"}");
+            Assert.False(r.Success, handler);
+            Assert.Equal(message, r.MessageInfo);
+            Assert.Equal("X1", Api.Sql(sql).Single().Parameters["id"]);
+        }
+
+        [Fact]
+        public void VipTemplateMsgQueryAnswersAnEmptyList()
+        {
+            var r = Api.Call("business.template.msg.query", "{}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal("[]", r.Data);
+        }
+
+        [Fact]
+        public void BalanceUseRefusesMoreThanTheStoredValue()
+        {
+            var r = Api.Call("business.vip.balance.item.jud", "{\"vipcode\":\"V1\"}");
+            Assert.False(r.Success);
+            Assert.Equal("使用的储值金额不能大于储值余额！", r.MessageInfo);
+            Assert.NotEmpty(Api.Sql("FROM vip_account"));
+        }
+
+        [Fact]
+        public void DepotTransferClearsTheEmployeeOnlyWhenAsked()
+        {
+            var r = Api.Call("business.vipuser.transferby.depot.set", "{\"depot_idY\":\"D1\",\"depot_idM\":\"D2\",\"filter_clear_emp\":\"1\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            var move = Api.Sql("UPDATE vip_user SET depot_id=@depot_idM WHERE depot_id=@depot_idY").Single();
+            Assert.Equal("D1", move.Parameters["depot_idY"]);
+            Assert.Equal("D2", Api.Sql("SET employe_id = NULL").Single().Parameters["depot_idM"]);
+
+            Api.Call("business.vipuser.transferby.depot.set", "{\"depot_idY\":\"D1\",\"depot_idM\":\"D2\"}");
+            Assert.Empty(Api.Sql("SET employe_id = NULL"));
+        }
+
+        [Fact]
+        public void DepotTransferNeedsTheSourceDepot()
+        {
+            var r = Api.Call("business.vipuser.transferby.depot.set", "{\"depot_idM\":\"D2\"}");
+            Assert.False(r.Success);
+            Assert.Equal("店铺编号不能为空！", r.MessageInfo);
+            Assert.Empty(Api.Statements);
+        }
+
+        [Fact]
+        public void TransferRecordIsWrittenForEachMemberOfTheSourceDepot()
+        {
+            var r = Api.Call("business.vipuser.transferrecord.depot.add", "{\"depot_idY\":\"D1\",\"depot_idM\":\"D2\"}",
+                Api.Rows(new DbObject { { "id", "V1" } }, new DbObject { { "id", "V2" } }));
+            Assert.True(r.Success, r.MessageInfo);
+            var rows = Api.Sql("vip_transrecord");
+            Assert.Equal(new[] { "V1", "V2" }, rows.Select(s => (string)s.Parameters["vipuser_id"]).ToArray());
+        }
+
+        [Fact]
+        public void RechargePlansEndWithTheFixedOtherPlan()
+        {
+            var r = Api.Call("business.viprecharge.balance.list.get", "{\"viptype_id\":\"T1\"}",
+                Api.Rows(new DbObject { { "id", "P1" }, { "label0", "方案1" } }));
+            Assert.True(r.Success, r.MessageInfo);
+            var rows = JsonHelper.JsonToDbArray(r.Data);
+            Assert.Equal(new[] { "P1", "-1" }, rows.Select(o => o.GetString("id")).ToArray());
+            Assert.Equal("T1", Api.Sql("FROM dbo.u_vipbalancepro a").Single().Parameters["viptype_id"]);
+        }
+    }
+}
