@@ -50,6 +50,19 @@ namespace Tests
         }
 
         [Fact]
+        public void VipRechargeBalanceFieldsListTheColumnsAndThePageQueryRunsNothing()
+        {
+            var r = Api.Call("business.viprechargebalance.query.fields.get", "{}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Contains("\"Field\":\"code\"", r.Data);
+
+            r = Api.Call("business.viprechargebalance.page.get", "{}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Null(r.Data);
+            Assert.Empty(Api.Statements);
+        }
+
+        [Fact]
         public void VipTemplateMsgQueryAnswersAnEmptyList()
         {
             var r = Api.Call("business.template.msg.query", "{}");
