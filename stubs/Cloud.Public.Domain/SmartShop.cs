@@ -24,8 +24,4 @@ namespace Cloud.Public.Domain.business
         public FormCheckCommon GetMsellPlan(DbBase db, string id) { return new FormCheckCommon(); }
     }
 
-    /// <summary>The outcome of a check: tag 0 when it passes.</summary>
-    public partial class FormCheckCommon
-    {
-    }
 }

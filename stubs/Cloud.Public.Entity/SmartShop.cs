@@ -8,20 +8,21 @@ using Cloud.Public;
 
 namespace Cloud.Public.Entity
 {
+    /// <summary>One approval step asked for on a bill: id, kind of step, date, comment, user.</summary>
     public partial class FormChksureEntity
     {
-        public FormChksureEntity() { }
+        public FormChksureEntity() { date = DateTime.Now; comment = ""; }
 
-        public FormChksureEntity(DbObject data)
+        public FormChksureEntity(DbObject obj) : this()
         {
-            id = data.GetString("id");
-            states = data.GetInt32("states");
-            date = data.GetDateTime("date");
-            comment = data.GetString("comment");
+            id = obj.GetString("id");
+            states = (EnumFormSureType)obj.GetInt32("states");
+            if (obj.ContainsKey("date") && !obj.IsNullOrEmpty("date")) date = obj.GetDateTime("date");
+            comment = obj.GetString("comment");
         }
 
         public string id { get; set; }
-        public int states { get; set; }
+        public EnumFormSureType states { get; set; }
         public DateTime date { get; set; }
         public string comment { get; set; }
         public string userid { get; set; }

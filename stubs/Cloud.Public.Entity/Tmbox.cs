@@ -7,9 +7,6 @@ using Cloud.Public;
 
 namespace Cloud.Public.Entity
 {
-    public static partial class SystemParamsHelper
-    {
-    }
 
     public partial class BLThreadExecute
     {
