@@ -4,13 +4,11 @@ using System.Data.Common;
 
 using Cloud.Public;
 
-using Cloud.Public.Util;
 using Cloud.Public.Entity;
 using Cloud.Public.DataAccess;
 
 using BRARINO.Depot.DataAccess;
 using Cloud.Public.DataAccess.system;
-using Cloud.Public.Entity.Service;
 
 namespace BRARINO.Depot.BusinessLogic 
 {

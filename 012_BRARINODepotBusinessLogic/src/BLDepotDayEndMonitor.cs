@@ -2,7 +2,6 @@ using System.Data.Common;
 
 using Cloud.Public;
 
-using Cloud.Public.Util;
 using Cloud.Public.Entity;
 
 using BRARINO.Depot.DataAccess;

@@ -1,7 +1,6 @@
 using System;
 using Cloud.Public;
 using BRARINO.Depot.DataAccess;
-using Cloud.Public.Util;
 using Cloud.Public.Entity;
 
 namespace BRARINO.Depot.BusinessLogic

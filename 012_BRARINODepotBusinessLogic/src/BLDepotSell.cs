@@ -8,7 +8,6 @@ using Cloud.Public;
 using Cloud.Public.BusinessLogic; 
 using Cloud.Public.BusinessLogic.tools;
 using Cloud.Public.DataAccess;
-using Cloud.Public.DataAccess.business;
 using Cloud.Public.DataAccess.fields;
 using Cloud.Public.DataAccess.system;
 using Cloud.Public.Entity;

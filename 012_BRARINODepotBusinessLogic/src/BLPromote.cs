@@ -179,7 +179,7 @@ namespace BRARINO.Depot.BusinessLogic
                     bool by_fcalc3 = SystemParamsHelper.GetParams().GetBoolean("P1009033");
 
                     DbArray sub1 = da.getordersubs(DbBase, order_id);
-                    DbArray sub2 = da.getordersubs2(DbBase, order_id);
+                    DbArray subs2 = da.getordersubs2(DbBase, order_id);
                     DbArray skfs = da.getskfs(DbBase);
 
                     bool has_qiandan = false;
@@ -262,9 +262,9 @@ namespace BRARINO.Depot.BusinessLogic
                                 d_sums = d_sums + (nums * s_price);
                             }
                         }
-                        for (int i = 0; i < sub2.Count; i++)
+                        for (int i = 0; i < subs2.Count; i++)
                         {
-                            DbObject sub = sub2[i];
+                            DbObject sub = subs2[i];
                             int nums = sub.GetInt32("nums");
                             decimal s_price = sub.GetDecimal("s_price");
                             string id = sub.GetString("id");
@@ -275,7 +275,7 @@ namespace BRARINO.Depot.BusinessLogic
                             {
                                 continue;
                             }
-                            else if (i != sub2.Count - 1)
+                            else if (i != subs2.Count - 1)
                             {
                                 decimal uprice = 0;//无成交金额的按原价显示
                                 if (d_sums == 0)

@@ -7,7 +7,6 @@ using BRARINO.Depot.DataAccess;
 using Cloud.Public.BusinessLogic.tools;
 using Cloud.Public.DataAccess.system;
 using Cloud.Public.BusinessLogic;
-using Cloud.Public.Entity.table;
 using Cloud.DataService.BusinessLogic;
 using Cloud.ALiYun.Entity.Alidayu;
 using System.Linq;

@@ -1,6 +1,5 @@
 using Cloud.Public;
 using Cloud.Public.Entity;
-using Cloud.Public.Entity.table;
 using BRARINO.Depot.DataAccess;
 using System.Text;
 

@@ -1,7 +1,6 @@
 using Cloud.Public;
 using Cloud.Public.BusinessLogic.tools;
 using Cloud.Public.Entity;
-using Cloud.Public.Entity.table;
 using BRARINO.Depot.DataAccess;
 using System.Text;
 

@@ -1,0 +1,34 @@
+// Stand-ins for outside helpers of Cloud.Public.BusinessLogic.tools used by the Depot parts:
+// the vip SMS settings (plain: no SMS kinds, platform or template parameters are set up) and
+// BulkCopyHelper, which copies a table of rows into a new table of the temp database (DbTemp)
+// that other connections can read, and gives its name.
+using System.Data;
+using System.Linq;
+using Cloud.Public;
+using Cloud.Public.Entity;
+
+namespace Cloud.Public.BusinessLogic.tools
+{
+    public partial class VipSendMSMHelp
+    {
+        public DbArray GetSmsParamType() { return new DbArray(); }
+        public DbObject GetSmsPlatParam(DbBase db, string d_type) { return new DbObject(); }
+        public DbArray GetSmsPlatParamSub(DbBase db, string id) { return new DbArray(); }
+    }
+
+    public partial class BulkCopyHelper
+    {
+        public string GetTMPtable(DataTable table, BaseBusiness self)
+        {
+            using (var db = self.GetDbTemp())
+            {
+                string name = db.Database + ".dbo.tmp_" + CloudHelper.NewId();
+                var columns = (table == null ? Enumerable.Empty<DataColumn>() : table.Columns.Cast<DataColumn>()).Select(c => "[" + c.ColumnName + "] nvarchar(max)").ToList();
+                if (columns.Count == 0) columns.Add("[id] nvarchar(max)");
+                db.Execute("create table " + name + " (" + string.Join(", ", columns) + ")");
+                if (table != null) db.InsertDbArry(name, DbFactory.ToArray(table));
+                return name;
+            }
+        }
+    }
+}
