@@ -113,7 +113,7 @@ AND EXISTS (
             return db.PageQuery(pt, new
             {
                 filter_term = p.Get("filter_term").ToInt32(),
-                filter_d_type = p.Get("filter_d_type").ToInt32(),
+                d_type = p.Get("filter_d_type").ToInt32(),
                 filter_depot = p.Get("filter_depot").Value,
                 filter_states = p.Get("filter_states").ToInt32(),
                 filter_begdate = p.Get("filter_begdate").Value,
