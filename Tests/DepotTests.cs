@@ -57,6 +57,7 @@ namespace Tests
         {
             Ok(Api.Call("business.depot.dayend.monitor.date.set", "{\"depot_id\":\"D01\"}"));
             Assert.Equal("D01", Param("MERGE dbo.u_depotdayend", "depot_id"));
+            Assert.Equal("admin", Param("MERGE dbo.u_depotdayend", "up_name"));
             Fails(Api.Call("business.depot.dayend.monitor.date.set", "{}"), "店铺编号不能为空！");
             Assert.Empty(Api.Statements);
         }
@@ -95,6 +96,18 @@ namespace Tests
                 Api.Rows(new DbObject { { "code", "M001" } }));
             Ok(r);
             Assert.Equal("仓店调拨发货单[M001]生成成功!", r.MessageInfo);
+            Assert.Single(Api.Sql("commit transaction"));
+        }
+
+        [Fact]
+        public void DepotMoveNeedsSubEditReplacesTheLineOfTheSku()
+        {
+            Ok(Api.Call("business.moveplan.need.sub.edit", "{\"id\":\"MP1\",\"style_id\":\"S1\",\"color_id\":\"C1\",\"sizeid\":\"Z1\",\"style_code\":\"SC1\",\"nums\":\"2\"}",
+                Api.Rows(new DbObject { { "clothing_id", "K1" } }), Api.Rows(new DbObject { { "znums", 2 }, { "spsums", 0 }, { "jcsums", 0 }, { "xpsums", 0 }, { "jpsums", 0 }, { "getxpsums", 0 }, { "getspsums", 0 } })));
+            var edit = Api.Sql("UPDATE u_moveplansub SET nums=@nums").Single();
+            Assert.StartsWith("delete from u_moveplansub", edit.Sql);
+            Assert.Equal("K1", edit.Parameters["clothing_id"]);
+            Assert.Equal("2", edit.Parameters["nums"]);
             Assert.Single(Api.Sql("commit transaction"));
         }
 

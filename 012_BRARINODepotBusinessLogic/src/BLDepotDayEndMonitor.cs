@@ -71,8 +71,8 @@ namespace BRARINO.Depot.BusinessLogic
                 var obj = new
                 {
                     dayend_date = self.Get("dayend_date").Value,
-                    cr_date = self.GetDate,
-                    cr_name = self.UserName
+                    up_date = self.GetDate,
+                    up_name = self.UserName
                 };
                 dadepotdayendmonitor.BatchSetDepotDayEndMonitorDate(dbBase, obj, self.Params);
                 dadepotdayendmonitor.BatchSetDepotDayEndMonitorDateLog(dbBase, obj, self.Params);
@@ -121,8 +121,8 @@ namespace BRARINO.Depot.BusinessLogic
                 {
                     depot_id = depot_id,
                     dayend_date = dayend_date,
-                    cr_date = self.GetDate,
-                    cr_name = self.UserName
+                    up_date = self.GetDate,
+                    up_name = self.UserName
                 };
                 dadepotdayendmonitor.SetDepotDayEndMonitorDate(dbBase, obj);
                 dadepotdayendmonitor.SetDepotDayEndMonitorDateLog(dbBase, obj);

@@ -432,7 +432,7 @@ namespace BRARINO.Depot.BusinessLogic
 
                 DbObject s_qualitycheck = da.Get_productmaintain(db, ruid);
 
-                if (da.Existsoutindentsq(db, new { type = s_qualitycheck.GetString("by3") }))
+                if (da.Existsoutindentsq(db, new { code = s_qualitycheck.GetString("by3") }))
                 {
                     entity.MessageInfo = "已生成退货申请单!";
                     return entity;

@@ -50,9 +50,7 @@ namespace BRARINO.Depot.DataAccess
             }
             page.Sql = s.ToString();
             page.PrimaryKey = "cr_date desc";
-            // filter_states is used in the SQL but is not in this parameter object, so it has to
-            // reach the query some other way when that filter is set.
-            return db.PageQuery(page, new { filter_search_text = p.Get("filter_search_text").Value, filter_begdate = p.Get("filter_begdate").Value, filter_enddate = p.Get("filter_enddate").Value });
+            return db.PageQuery(page, new { filter_search_text = p.Get("filter_search_text").Value, filter_begdate = p.Get("filter_begdate").Value, filter_enddate = p.Get("filter_enddate").Value, filter_states = p.Get("filter_states").Value });
         }        
         public void Add(DbBase db, object data)
         {
