@@ -20,10 +20,6 @@ namespace Cloud.ALiYun.Entity.ManDao
 
 namespace Cloud.ALiYun.Entity.Alidayu
 {
-    public partial class SendSmsPlat
-    {
-        public string GetSmsPlat(string mobile, string accessKeyId, string accessKeySecret, string signName, string templateCode, string param) { return ""; }
-    }
 }
 
 namespace Cloud.ALiYun.Entity.Tencentyu

@@ -9,10 +9,6 @@ namespace Cloud.DataService.BusinessLogic
 {
     public enum EnumLogType2 { 删除, Sell, isChkSure, isSure, isChkSure_Cancel, isSure_Cancel, FormOper }
 
-    public partial class DSFormPublic
-    {
-        public bool CheckDepotForStore(DbBase db, string depot_id) { return true; }
-    }
 
     public partial class DSQuota
     {
@@ -26,7 +22,6 @@ namespace Cloud.DataService.BusinessLogic
 
     public partial class DSSell
     {
-        public DSSell(CloudParamEntity p) { }
         public void ChkSure(DbBase db, string id, DateTime date, string comment, bool check) { }
         public void Sure(DbBase db, string id, DateTime date, string comment) { }
         public void UnChksure(DbBase db, string id) { }
@@ -38,7 +33,6 @@ namespace Cloud.DataService.BusinessLogic
 
     public partial class DSSellJh
     {
-        public DSSellJh(CloudParamEntity p) { }
         public void ChkSure(DbBase db, string id, DateTime date, string comment) { }
         public void Sure(DbBase db, string id, DateTime date, string comment) { }
     }

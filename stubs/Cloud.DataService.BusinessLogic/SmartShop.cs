@@ -14,20 +14,16 @@ namespace Cloud.DataService.BusinessLogic
 
     public partial class DSMove
     {
-        public DSMove(CloudParamEntity p) { }
         public void ChkSure(DbBase db, string id, DateTime date, string comment) { }
         public void Sure(DbBase db, string id, DateTime date, string comment) { }
         public void GetSure(DbBase db, string id, DateTime date) { }
-        public void GetSure(DbBase db, string id, DateTime date, string comment) { }
     }
 
     public partial class DSMsell
     {
-        public DSMsell(CloudParamEntity p) { }
         public void ChkSure(DbBase db, string id, DateTime date, string comment) { }
         public void Sure(DbBase db, string id, DateTime date, string comment) { }
         public void GetSure(DbBase db, string id, DateTime date) { }
-        public void GetSure(DbBase db, string id, DateTime date, string comment) { }
     }
 
     public partial class DSMovePlan
@@ -36,15 +32,7 @@ namespace Cloud.DataService.BusinessLogic
         public void Sure(DbBase db, string id, DateTime date, string comment) { }
     }
 
-    public partial class DSSell
-    {
-        public void GetSure(DbBase db, string id, DateTime date, string comment, bool check) { }
-    }
 
-    public partial class DSSellJh
-    {
-        public void GetSure(DbBase db, string id, DateTime date, string comment) { }
-    }
 }
 
 namespace Cloud.DataService.System.DataAccess.Field

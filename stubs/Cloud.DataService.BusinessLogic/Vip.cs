@@ -9,7 +9,6 @@ namespace Cloud.DataService.BusinessLogic
 {
     public partial class DSVipUser
     {
-        public DSVipUser(CloudParamEntity p) { }
         public void SetCentum(DbBase db, string vipuserId, decimal centum, string title, string comment, string billId) { }
         public void SetCentumExGoods(DbBase db, string vipuserId, decimal centum, string title, string comment, string billId) { }
         public void SetCentumBatch(DbBase db, DbArray rows, string title, string comment, string billId) { }

@@ -8,7 +8,6 @@ namespace Cloud.Public.BusinessLogic.domain
 {
     public partial class BLRefreshSummary
     {
-        public void RefreshVipBalanceRecord(DbBase db, string id) { }
         public void RefreshTicket(DbBase db, string id) { }
         public void RefreshRetail(DbBase db, string id) { }
     }

@@ -8,7 +8,6 @@ namespace Cloud.Public.BusinessLogic.tools
 {
     public partial class VipSendMSMHelp
     {
-        public DbArray GetSmsParamType() { return new DbArray(); }
         public DbObject GetSmsPlatParam(DbFactory db, string templateId) { return new DbObject(); }
         public DbArray GetSmsPlatParamSub(DbFactory db, string id) { return new DbArray(); }
         public void VipSendSMS(string mobtel, RedisHelper redis) { }

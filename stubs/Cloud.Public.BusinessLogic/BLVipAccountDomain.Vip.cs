@@ -8,7 +8,6 @@ namespace Cloud.Domain.BusinessLogic
     public partial class BLVipAccountDomain
     {
         public void JFChangeUnSure(DbBase db, string id) { }
-        public void VipBalanceRecordSure(DbBase db, string id) { }
         public void VipRefBalanceRecordSure(DbBase db, string id) { }
     }
 }

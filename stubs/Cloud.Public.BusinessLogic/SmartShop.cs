@@ -47,8 +47,6 @@ namespace Cloud.Public.BusinessLogic.refbill
 {
     public partial class BLFromRefPubilc
     {
-        public void MoveRefMovePlan(DbBase db, string billId, string refId, BaseBusiness self) { }
-        public void MoveSellRefMovePlan(DbBase db, string billId, string refId, BaseBusiness self) { }
         public void QuotaRefIndent(DbBase db, string billId, string refId, string comment2, string comment3, BaseBusiness self) { }
         public void SellRefQuota(DbBase db, string billId, string refId, BaseBusiness self) { }
     }

@@ -6,8 +6,6 @@ namespace Cloud.Public.Entity
 {
     public partial class CloudParameter
     {
-        public DateTime AsDateTime { get { return ToDateTime(); } }
-        public bool AsBoolean { get { return ToBool(); } }
         public Cloud.Public.DbObject AsDbObject { get { return Cloud.Public.JsonHelper.JsonToDbObject(Value); } }
     }
 }

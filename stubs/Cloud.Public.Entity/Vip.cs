@@ -23,19 +23,6 @@ namespace Cloud.Public.Entity
         public static void AddSysLog1(string name, string code, string param, string result, string message, int status) { }
     }
 
-    /// <summary>Writes a sent (or failed) SMS to the SMS record; here it records nothing.</summary>
-    public partial class SendSmsHelper
-    {
-        public SendSmsHelper(DbFactory db) { SmsEntity = new SmsEntity(); }
-        public BaseBusiness Self { get; set; }
-        public string TelPhone { get; set; }
-        public string Fmt_Message { get; set; }
-        public string TemplateParam { get; set; }
-        public string TemplateParam_Type { get; set; }
-        public SmsEntity SmsEntity { get; set; }
-        public void Add(CloudParamEntity p, DateTime date, string result) { }
-        public void Add_Sure(CloudParamEntity p, DateTime date, string result) { }
-    }
 
     public partial class SmsEntity
     {

@@ -4,7 +4,6 @@ namespace Cloud.Public
 {
     public partial class CloudParamEntity
     {
-        public Cloud.Public.Entity.CloudParameter this[string name] { get { return Get(name); } }
         public int Tag { get { return Get("tag").ToInt32(); } }
     }
 }

@@ -131,15 +131,12 @@ namespace Cloud.Public
 
         public int GetRowsCount(string sql) { return Query(sql).Count; }
 
-        /// <summary>The first row of a query, or of the table whose key columns match.</summary>
+        /// <summary>The first row of a query, or of the table whose key columns match; null when there is none.</summary>
         public DbObject Single(string sqlOrTable, object where)
         {
-            if (IsTableName(sqlOrTable))
-            {
-                var w = Parameters(where);
-                return QueryItem("select top 1 * from " + sqlOrTable + Where(w, ""), w);
-            }
-            return QueryItem(sqlOrTable, where);
+            var w = Parameters(where);
+            var rows = IsTableName(sqlOrTable) ? Query("select top 1 * from " + sqlOrTable + Where(w, ""), w) : Query(sqlOrTable, where);
+            return rows.Count > 0 ? rows[0] : null;
         }
 
         public bool Exists(string table, object where)
