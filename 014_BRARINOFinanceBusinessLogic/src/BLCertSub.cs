@@ -3,7 +3,6 @@ using Cloud;
 using Cloud.DataService;
 using Cloud.Public;
 using Cloud.Public.Entity;
-using Cloud.Public.Utils;
 using BRARINO.Finance.DataAccess;
 
 namespace BRARINO.Finance.BusinessLogic {

@@ -43,7 +43,7 @@ namespace BRARINO.Finance.BusinessLogic
                 // The page index comes straight from the request; the other filters are taken from
                 // the full parameter set.
                 pt.PageIndex = self.Get("pageindex").ToInt32();
-                pt = da.query(dba, pt, self.Params);
+                pt = da.query(dba, pt, self.Params, self.Get("d_type").ToInt32());
                 ret.Data = pt.ToJson();
                 ret.RecordCount = pt.RecordCount;
             }

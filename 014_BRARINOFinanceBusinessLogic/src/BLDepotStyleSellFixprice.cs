@@ -34,7 +34,7 @@ namespace BRARINO.Finance.BusinessLogic
                 var dahsfp = new DADepotStyleSellFixprice();
                 var pageTable = new DbPageTable();
                 pageTable.PageIndex = self.Get("pageindex").ToInt32();
-                pageTable = dahsfp.query(db, pageTable, self.Params);
+                pageTable = dahsfp.query(db, pageTable, self.Params, self.Get("d_type").ToInt32());
                 entity.Data = pageTable.ToJson();
                 entity.RecordCount = pageTable.RecordCount;
             }

@@ -4,7 +4,6 @@ using Cloud.DataService;
 using Cloud.Public;
 using Cloud.Public.BusinessLogic.tools;
 using Cloud.Public.DataAccess;
-using Cloud.Public.DataAccess.basedata;
 using Cloud.Public.DataAccess.system;
 using Cloud.Public.Entity;
 using BRARINO.Finance.DataAccess;
@@ -240,7 +239,7 @@ namespace BRARINO.Finance.BusinessLogic {
               PostHelper postHelper = new PostHelper();
               postHelper.AddData(JsonHelper.ModelToJson(depots));
               postHelper.AddItem("filter_date" , end_date);
-              Cloud.Public.Entity.CloudDataEntity entity = postHelper.Invoke(self , "archives.depot.zmlockdate.list.set");
+              Cloud.Public.CloudDataEntity entity = postHelper.Invoke(self , "archives.depot.zmlockdate.list.set");
               if ( !entity.Success ) {
                 self.ShowRaiseMessage(entity.MessageInfo);
               }

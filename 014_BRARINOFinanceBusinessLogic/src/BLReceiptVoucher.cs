@@ -7,7 +7,6 @@ using System.Data;
 using BRARINO.Finance.DataAccess;
 using Cloud.Public.DataAccess.system;
 using Cloud.Public.DataAccess.auth;
-using BRARINO.Finance.DataAccess.Entity;
 using Cloud.DataService.BusinessLogic;
 
 namespace BRARINO.Finance.BusinessLogic {

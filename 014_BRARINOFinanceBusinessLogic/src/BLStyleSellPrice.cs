@@ -4,7 +4,6 @@ using Cloud.Public.Entity;
 
 using Cloud.DataService;
 
-using Cloud.DataService.Entity;
 
 using System.Web;
 
