@@ -29,7 +29,7 @@ namespace Cloud.Public.BusinessLogic.tools
             var p = Request(self);
             foreach (var item in items.Items) p.Set(item.Key, item.Value);
             if (info != null) foreach (var kv in info) p.Set(kv.Key, kv.Value is string || kv.Value == null ? kv.Value : JsonHelper.ModelToJson(kv.Value));
-            p.Data = data != null && data.Count > 0 ? JsonHelper.ModelToJson(data) : JsonHelper.ModelToJson(info ?? new DbObject());
+            p.Data = items.Data ?? (data != null && data.Count > 0 ? JsonHelper.ModelToJson(data) : JsonHelper.ModelToJson(info ?? new DbObject()));
             return Call(api, p);
         }
 

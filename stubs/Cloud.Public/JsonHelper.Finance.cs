@@ -1,5 +1,5 @@
-// Stand-in for the outside framework's JsonHelper (Cloud.Public): the typed form of
-// ModelTofastJSON, the same JSON as ModelToJson.
+// Stand-in for the outside framework's JsonHelper (Cloud.Public), the typed form of
+// ModelTofastJSON that the Finance parts call: the JSON of a model.
 namespace Cloud.Public
 {
     public static partial class JsonHelper
