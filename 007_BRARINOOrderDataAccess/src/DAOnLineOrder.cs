@@ -2610,5 +2610,17 @@ when matched then update set aa.nums=isnull(aa.nums,0)+@nums;
                 nums
             });
         }
+
+        /// <summary>
+        /// 获取店铺API接口: the API shortcut (by_shortcut) of the online order's depot.
+        /// </summary>
+        public DbObject GetApiStart(DbBase db, object param)
+        {
+            return ((DbFactory)db).QueryItem(@"
+SELECT TOP 1 b.by_shortcut
+FROM dbo.u_order_online AS a
+INNER JOIN dbo.b_depot AS b ON a.depot_id = b.id
+WHERE a.id = @id", param);
+        }
     }
 }

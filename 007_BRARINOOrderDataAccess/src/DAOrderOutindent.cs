@@ -743,5 +743,92 @@ WHERE a.code = @id");
             db.Insert("u_retailsalespro", data_promotepro);
         }
 
+
+        //支付 单笔明细
+        public DbObject Get_hx_micropay(DbBase db, string id)
+        {
+            string spl = @"
+SELECT b.id,
+       A.[mchtNo],
+       A.[storeNo],
+       A.[barCode],
+       A.[outOrderNo],
+       A.[transAmount],
+       A.[callbackUrl],
+       A.[confirmCode],
+       A.[ledgerModel],
+       A.[RorderNo],
+       A.[RtradeTime],
+       A.[RtransAmount],
+       A.[RconfirmCode],
+       A.[RpaymentType],
+       A.[RneedPasswd],
+       A.[RchannelOrderNo],
+       A.[RpayChannelOrderNo],
+       A.[RsubAppId],
+       A.[RsubOpenId],
+       A.[RuserPayAmount],
+       A.[RplatformAmount],
+       A.[RshopCounponAmount],
+       A.[RoutOrderNo],
+       A.[RtradeStatus],
+       A.[cr_date],
+       A.[edit_date],
+	   b.code,
+	   CONVERT(VARCHAR(23),b.sure_date,120) AS sure_date
+FROM [dbo].[lzj_hd_micropay] A
+    INNER JOIN dbo.view_u_retail B
+        ON A.code = B.id
+WHERE A.code = @id and b.sure=1 ";
+            // Only confirmed receipts (sure = 1) return payment data.
+            return ((DbFactory)db).QueryItem(spl, new { id = id });
+        }
+
+        /// <summary>
+        /// 根据扫码枪订单号获取订单记录
+        /// </summary>
+        /// <param name="db"></param>
+        /// <param name="barCode">扫码枪上传的Barcode</param>
+        /// <returns></returns>
+        public DbObject Get_hx_micropayBypay_hx_number(DbBase db, string barCode)
+        {
+            // Only retail sales with sure = 1 are returned. A barcode that is unknown or not yet
+            // confirmed gives no row. sure_date is formatted as text in style 120, yyyy-mm-dd
+            // hh:mi:ss.
+            string strSql = @"
+SELECT b.id,
+       A.[mchtNo],
+       A.[storeNo],
+       A.[barCode],
+       A.[outOrderNo],
+       A.[transAmount],
+       A.[callbackUrl],
+       A.[confirmCode],
+       A.[ledgerModel],
+       A.[RorderNo],
+       A.[RtradeTime],
+       A.[RtransAmount],
+       A.[RconfirmCode],
+       A.[RpaymentType],
+       A.[RneedPasswd],
+       A.[RchannelOrderNo],
+       A.[RpayChannelOrderNo],
+       A.[RsubAppId],
+       A.[RsubOpenId],
+       A.[RuserPayAmount],
+       A.[RplatformAmount],
+       A.[RshopCounponAmount],
+       A.[RoutOrderNo],
+       A.[RtradeStatus],
+       A.[cr_date],
+       A.[edit_date],
+	   b.code,
+	   CONVERT(VARCHAR(23),b.sure_date,120) AS sure_date
+FROM [dbo].[lzj_hd_micropay] A
+INNER JOIN dbo.view_u_retail B ON A.code = B.id
+WHERE A.barCode = @barCode and b.sure=1 ";
+
+            return db.QueryItem(strSql, new { barCode = barCode });
+        }
     }
 }

@@ -483,6 +483,32 @@ WHERE a.code = @id
 SELECT @fcalcsums AS s1,@emp_sums AS s2", new { id = id });
         }
 
+        /// <summary>
+        /// 顺序执行的促销方案: true when the order has lines and the scheme holds a 主推赠送组合
+        /// activity (act_id 26).
+        /// </summary>
+        public bool CheckValtevikSales(DbBase db, string order_id, string sales_id)
+        {
+            return db.ExistsSql(@"
+SELECT TOP 1 1
+FROM dbo.u_orderpcsub AS a
+WHERE a.code = @order_id
+AND EXISTS (SELECT 1 FROM dbo.u_salespro_act AS b WHERE b.code = @sales_id AND b.act_id = 26)", new { order_id = order_id, sales_id = sales_id });
+        }
+
+        /// <summary>
+        /// 选择方案执行: true when the order has lines and the chosen activity of the scheme is a
+        /// 主推赠送组合 activity (act_id 26).
+        /// </summary>
+        public bool CheckValtevikSalesAct(DbBase db, string order_id, string sales_id, string act_id)
+        {
+            return db.ExistsSql(@"
+SELECT TOP 1 1
+FROM dbo.u_orderpcsub AS a
+WHERE a.code = @order_id
+AND EXISTS (SELECT 1 FROM dbo.u_salespro_act AS b WHERE b.code = @sales_id AND b.id = @act_id AND b.act_id = 26)", new { order_id = order_id, sales_id = sales_id, act_id = act_id });
+        }
+
         public void AddOrderEmp(DbBase db, string code)
         {
             // The delete and the insert run in one batch, so repeated calls replace the shares

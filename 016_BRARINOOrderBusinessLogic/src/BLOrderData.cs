@@ -1,10 +1,8 @@
 namespace BRARINO.Order.BusinessLogic
 {
     using Cloud.Public;
-    using Cloud.Public.BusinessLogic.btype;
     using Cloud.Public.BusinessLogic.depot;
     using Cloud.Public.BusinessLogic.domain;
-    using Cloud.Public.BusinessLogic.order.po;
     using Cloud.Public.Entity;
     using BRARINO.Order.DataAccess;
     using System;
@@ -24,11 +22,11 @@ namespace BRARINO.Order.BusinessLogic
                 bool _ispdt = base.Self.UserParams.GetBoolean("P100042");
                 if(self.Params.UserType == EnumUserType.Dpt)
                 {
-                    _data.Data = _da.searchVipUserdpt(_db, self.Params, _ispdt);
+                    _data.Data = _da.searchVipUserdpt(_db, self.Params);
                 }
                 else
                 {
-                    _data.Data = _da.searchVipUser(_db, self.Params, _ispdt);
+                    _data.Data = _da.searchVipUser(_db, self.Params);
                 }
             }
             return _data;

@@ -2,8 +2,6 @@ using System;
 using System.Text;
 using Cloud.Public;
 using Cloud.Public.DataAccess.system;
-using Cloud.Public.DataAccess.Public;
-using Cloud.Public.DataAccess.Business;
 using BRARINO.Order.DataAccess;
 using Cloud.Public.Entity;
 using Cloud.Domain.BusinessLogic;

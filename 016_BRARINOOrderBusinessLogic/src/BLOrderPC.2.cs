@@ -9,7 +9,6 @@ using Cloud.Public.BusinessLogic;
 using Cloud.Public.BusinessLogic.tools;
 using Cloud.Public.BusinessLogic.system;
 using System.Threading;
-using Cloud.Public.BusinessLogic.mktAct;
 
 namespace BRARINO.Order.BusinessLogic
 {
@@ -561,7 +560,7 @@ AND (b.act_id = 10 OR b.act_id = 22)", new { id = id }))
                 // above is off.
                 if (!SystemParams.GetBoolean("P1009006"))
                 {
-                    daOrder.AddOrderEmp(db, id, self.SystemParams.GetBoolean("P1009005"));
+                    daOrder.AddOrderEmp(db, id);
                 }
                
 

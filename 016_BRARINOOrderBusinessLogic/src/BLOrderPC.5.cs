@@ -118,7 +118,7 @@ WHERE a.id = @vipuser_id", new { vipuser_id = obj_vip.GetString("vipuser_id") })
 
                     // Day discounts read their birthday-overlap settings from p1035 and p1036.
                     // Level discounts read theirs from p1033 and p1034.
-                    dao.EditOrderSubByVipDay(db, table_tmp, dis_day.GetDecimal("discount"), by_viptypediscount_birth, birth_mindiscount_ontime);
+                    dao.EditOrderSubByVipDay(db, table_tmp, dis_day.GetDecimal("discount"));
                 }
                 else
                 {
@@ -130,7 +130,7 @@ WHERE a.id = @vipuser_id", new { vipuser_id = obj_vip.GetString("vipuser_id") })
                     DbArray arr = dao.GetOrderSubTemp(db, table_tmp);
                     foreach (DbObject r in arr)
                     {
-                        dao.EditOrderSubByVip(db, table_tmp, r.GetString("id"), r.GetString("viptype_id"), r.GetString("brand_id"), r.GetDecimal("centum"), r.GetDecimal("vipdiscount"), by_viptypediscount_birth, birth_mindiscount_ontime);
+                        dao.EditOrderSubByVip(db, table_tmp, r.GetString("id"), r.GetString("viptype_id"), r.GetString("brand_id"), r.GetDecimal("centum"), r.GetDecimal("vipdiscount"));
                     }
                 }
                 #endregion

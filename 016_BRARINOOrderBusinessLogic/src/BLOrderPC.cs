@@ -9,7 +9,7 @@ namespace BRARINO.Order.BusinessLogic
     using System.Text;
 
     [ApiAttr("销售订单-业务管理-新收银")]
-    public class BLOrderPC : BaseBusiness
+    public partial class BLOrderPC : BaseBusiness
     {
         [ApiAttr("business.order.item.add.pc", "添加销售订单")]
         public void AddOrder()

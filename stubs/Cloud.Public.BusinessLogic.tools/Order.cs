@@ -1,0 +1,15 @@
+// Plain stand-ins for the outside framework's member-SMS settings (Cloud.Public.BusinessLogic.tools):
+// the SMS kinds and platform settings are the framework's; none are set up here (empty answers).
+using Cloud.Public;
+
+namespace Cloud.Public.BusinessLogic.tools
+{
+    public enum EnumQmOrderType { Onlineorder }
+
+    public partial class VipSendMSMHelp
+    {
+        public DbArray GetSmsParamType() { return new DbArray(); }
+        public DbObject GetSmsPlatParam(DbBase db, string type) { return new DbObject(); }
+        public DbArray GetSmsPlatParamSub(DbBase db, string id) { return new DbArray(); }
+    }
+}

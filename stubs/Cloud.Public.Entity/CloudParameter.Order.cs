@@ -1,0 +1,14 @@
+// More of the stand-in for the outside framework's CloudParameter (see Entities.cs): the value
+// as a date, a switch and a list of rows (JSON text).
+using System;
+using Cloud.Public;
+
+namespace Cloud.Public.Entity
+{
+    public partial class CloudParameter
+    {
+        public DateTime AsDateTime { get { return ToDateTime(); } }
+        public bool AsBoolean { get { return ToBool(); } }
+        public DbArray AsDbArray { get { return JsonHelper.JsonToDbArray(Value); } }
+    }
+}
