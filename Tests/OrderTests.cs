@@ -1,0 +1,221 @@
+// Tests of the Order parts (007 DataAccess, 016 BusinessLogic): one call per handler class
+// through the start's entry, then the rules and branches the jobs rest on.
+using System.Linq;
+using Cloud.Public;
+using Xunit;
+
+namespace Tests
+{
+    public class OrderTests
+    {
+        /// <summary>A call with system parameters (P... switches) set for this call only.</summary>
+        static CloudDataEntity CallWith(string api, string json, DbObject systemParams, params DbArray[] answers)
+        {
+            SqlServerStandIn.Reset();
+            foreach (var rows in answers) SqlServerStandIn.QueueRows(rows);
+            var request = BackEnd.Program.Request(json);
+            foreach (var kv in systemParams) request.SystemParams[kv.Key] = kv.Value;
+            return BackEnd.Program.Invoke(api, request);
+        }
+
+        static object Param(SqlServerStandIn.Statement s, string name) { return s.Parameters[name]; }
+
+        // ---- one call per handler class ----
+
+        [Fact]
+        public void OmniChannelHandsTheDataToThePlatform()
+        {
+            var r = Api.Call("business.omni.data.handle", "{\"ids\":\"A1\",\"omniType\":\"2\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Empty(Api.Statements);
+        }
+
+        [Fact]
+        public void OnLineOrderRouteListIsPagedFromTheOutStockTable()
+        {
+            var r = Api.Call("business.online.order.route.item.get", "{\"pageindex\":\"2\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal("[]", r.Data);
+            Assert.Single(Api.Sql("FROM u_orderoutstock AS a (NOLOCK)"));
+            var page = Api.Sql("row_num between @page_from and @page_to").Single();
+            Assert.Equal(21, Param(page, "page_from"));
+            Assert.Equal(40, Param(page, "page_to"));
+        }
+
+        [Fact]
+        public void OrderVipBalanceWithoutRecordsIsZero()
+        {
+            var r = Api.Call("business.order.vip.balance.check", "{\"depot_id\":\"D01\",\"vipuser_id\":\"V1\",\"filter_type\":\"1\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            var data = JsonHelper.JsonToDbObject(r.Data);
+            Assert.Equal(0m, data.GetDecimal("balance"));
+            Assert.Equal(0m, data.GetDecimal("centum"));
+        }
+
+        [Fact]
+        public void OrderDataSearchesMembersIntoATempTable()
+        {
+            var r = Api.Call("business.order.data.searchvip.getpage", "{\"vipuser\":\"V01\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.StartsWith("#", r.Data);
+            var s = Api.Sql("into " + r.Data).Single();
+            Assert.Equal("V01", Param(s, "s"));
+        }
+
+        [Fact]
+        public void OrderExchangeRefusedByTheDepotParameter()
+        {
+            var r = Api.Call("business.exchange.item.get", "{\"code\":\"R001\"}",
+                Api.Rows(new DbObject { { "id", "R1" } }),
+                Api.Rows(new DbObject { { "paramjson", "{\"P1131\":-1}" } }));
+            Assert.False(r.Success);
+            Assert.Equal("店铺参数【P1131】控制不允许换货！", r.MessageInfo);
+            Assert.Equal("D01", Param(Api.Sql("SELECT paramjson FROM dbo.b_depot").Single(), "depot_id"));
+        }
+
+        [Fact]
+        public void OrderGetListsTheUsersDepot()
+        {
+            var r = Api.Call("business.order.tmpget.list.get", "{}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal("D01", Param(Api.Sql("FROM u_order_get").Single(), "depot_id"));
+        }
+
+        [Fact]
+        public void OrderNetPayUnpaidMakesNoSale()
+        {
+            var r = Api.Call("business.order.netpay.do", "{\"id\":\"O1\",\"money\":\"10\",\"barcode\":\"281234567890\"}",
+                Api.Rows(new DbObject { { "lf_Key", "k" }, { "scr_Key", "s" } }));
+            Assert.False(r.Success);
+            Assert.Empty(Api.Sql("insert into u_retail"));
+        }
+
+        [Fact]
+        public void PublicOrderToRetailMakesThePointsExchangeSale()
+        {
+            var r = Api.Call("business.order.netpay.mispos.do", "{\"order_id\":\"O1\",\"io_type\":\"1\"}",
+                Api.Rows(new DbObject { { "id", "R9" }, { "d_type", 2 }, { "selltype", "正常" }, { "depot_id", "D01" } }));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal("O1", Param(Api.Sql("FROM dbo.u_orderpc AS a").First(), "id"));
+            var insert = Api.Sql("insert into u_retail ").Single();
+            Assert.Equal("积分换购", Param(insert, "selltype"));
+            Assert.Equal(2, Param(insert, "d_type"));
+            Assert.Equal("R9", Param(insert, "id"));
+        }
+
+        [Fact]
+        public void OrderOutindentCheckOfAMissingSale()
+        {
+            var r = Api.Call("business.order.outindent.item.chk", "{\"code\":\"R404\"}");
+            Assert.False(r.Success);
+            Assert.Equal("【系统提示】销售单不存在！", r.MessageInfo);
+        }
+
+        [Fact]
+        public void OrderPCPromotionWithoutGiftComboActivityRunsAsUsual()
+        {
+            var r = Api.Call("business.depot.promote.pro.chk.pc", "{\"order_id\":\"O1\",\"sales_id\":\"S1\",\"sales_type\":\"0\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal(0, r.Tag);
+            Assert.Equal("S1", Param(Api.Sql("FROM dbo.u_salespro AS a").Single(), "sales_id"));
+        }
+
+        [Fact]
+        public void OrderActproPagesTheGiftTableOfTheDepot()
+        {
+            var r = Api.Call("business.order.actpro.givesty.get", "{\"tablename\":\"#give\",\"pageindex\":\"1\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            var s = Api.Sql("FROM #give a").Single();
+            Assert.Equal("D01", Param(s, "depot_id"));
+        }
+
+        [Fact]
+        public void SingleCodeSelListsItsFields()
+        {
+            var r = Api.Call("business.singlecode.sel.fields.get");
+            Assert.True(r.Success, r.MessageInfo);
+            var fields = JsonHelper.JsonToDbArray(r.Data);
+            Assert.Equal(13, fields.Count);
+            Assert.Equal("code", fields[0].GetString("Field"));
+            Assert.Empty(Api.Statements);
+        }
+
+        // ---- rules and branches ----
+
+        [Theory]
+        [InlineData("business.order.outindent.item.out", "销售单号不能为空！")]
+        [InlineData("business.exchange.item.get", "单号不能为空！")]
+        [InlineData("business.online.order.route.sell.get", "订单编号不能为空！")]
+        [InlineData("business.online.order.item.outcustomer", "单据编号不能为空！")]
+        [InlineData("business.order.netpay.do", "订单编号不能为空！")]
+        [InlineData("business.depot.promote.pro.chk.pc", "订单编号不能为空！")]
+        public void RequiredParameterMissing(string api, string message)
+        {
+            var r = Api.Call(api, "{}");
+            Assert.False(r.Success);
+            Assert.Equal(message, r.MessageInfo);
+        }
+
+        [Theory]
+        [InlineData("0", "启用充值区域控制，不允许会员在当前店铺充值！")]
+        [InlineData("1", "启用充值区域控制，不允许会员在当前店铺使用储值！")]
+        [InlineData("2", "启用充值区域控制，不允许会员在当前店铺反充值！")]
+        public void VipBalanceAreaOfTheDepotKeepsOutOtherMembers(string filterType, string message)
+        {
+            var r = Api.Call("business.order.vip.balance.check", "{\"depot_id\":\"D01\",\"vipuser_id\":\"V1\",\"filter_type\":\"" + filterType + "\"}",
+                Api.Rows(new DbObject { { "depot_id", "D09" } }),
+                Api.Rows(),
+                Api.Rows(new DbObject { { "code", "A1" } }));
+            Assert.False(r.Success);
+            Assert.Equal(message, r.MessageInfo);
+        }
+
+        [Theory]
+        [InlineData("{\"id\":\"O1\",\"money\":\"0\",\"barcode\":\"281234\"}", "支付金额必须大于0！")]
+        [InlineData("{\"id\":\"O1\",\"money\":\"5\",\"barcode\":\"991234\"}", "无效的付款码！")]
+        public void NetPayRefusesBadAmountOrBarcode(string json, string message)
+        {
+            var r = Api.Call("business.order.netpay.do", json, Api.Rows(new DbObject { { "lf_Key", "k" }, { "scr_Key", "s" } }));
+            Assert.False(r.Success);
+            Assert.EndsWith(message, r.MessageInfo);
+        }
+
+        [Theory]
+        [InlineData("0", "{\"order_id\":\"O1\",\"sales_id\":\"S1\",\"sales_type\":\"0\"}", "b.code = @sales_id AND b.act_id = 26")]
+        [InlineData("1", "{\"order_id\":\"O1\",\"sales_id\":\"S1\",\"act_id\":\"A7\",\"sales_type\":\"1\"}", "b.code = @sales_id AND b.id = @act_id AND b.act_id = 26")]
+        public void GiftComboPromotionGoesToThePlugin(string salesType, string json, string check)
+        {
+            var r = Api.Call("business.depot.promote.pro.chk.pc", json,
+                Api.Rows(new DbObject { { "id", "1" }, { "act_id", 26 } }),
+                Api.Rows(new DbObject { { "x", 1 } }));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal(10000, r.Tag);
+            Assert.Contains("BLValtevikExecuteSalesproBuyHighGiveLow", r.MessageInfo);
+            var s = Api.Sql(check).Single();
+            Assert.Equal("O1", Param(s, "order_id"));
+            if (salesType == "1") Assert.Equal("A7", Param(s, "act_id"));
+        }
+
+        [Fact]
+        public void GiftComboPromotionTwiceInASequenceIsRefused()
+        {
+            var r = Api.Call("business.depot.promote.pro.chk.pc", "{\"order_id\":\"O1\",\"sales_id\":\"S1\",\"sales_type\":\"0\"}",
+                Api.Rows(new DbObject { { "id", "1" }, { "act_id", 26 } }, new DbObject { { "id", "2" }, { "act_id", 26 } }));
+            Assert.False(r.Success);
+            Assert.Equal("活动异常，顺序执行的方案不允许出现相同的【主推赠送组合促销活动】活动", r.MessageInfo);
+        }
+
+        [Fact]
+        public void WmsOrderBackToServiceCancelsInTheWarehouseFirst()
+        {
+            var r = CallWith("business.online.order.item.outcustomer", "{\"id\":\"OL1\"}", new DbObject { { "P1050001", true } },
+                Api.Rows(new DbObject { { "d_type", 0 }, { "setdepot_id", "S1" } }),
+                Api.Rows(new DbObject { { "x", 1 } }),
+                Api.Rows(new DbObject { { "by_shortcut", "bbjdwms" } }));
+            Assert.False(r.Success);
+            Assert.StartsWith("WMS单据取消失败:", r.MessageInfo);
+            Assert.Contains("bbjdwms.order.cancel", r.MessageInfo);
+            Assert.Equal("OL1", Param(Api.Sql("b.by_shortcut").Single(), "id"));
+        }
+    }
+}
