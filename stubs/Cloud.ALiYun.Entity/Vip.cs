@@ -5,17 +5,7 @@ using Cloud.Public;
 
 namespace Cloud.ALiYun.Entity.ManDao
 {
-    public partial class ManDaoEntity
-    {
-        public string mobile { get; set; }
-        public string content { get; set; }
-    }
 
-    public partial class ManDaoSmsSend
-    {
-        public ManDaoSmsSend(CloudParamEntity p) { }
-        public CloudDataEntity SendSms(DbFactory db, ManDaoEntity entity) { return new CloudDataEntity { Success = false }; }
-    }
 }
 
 namespace Cloud.ALiYun.Entity.Alidayu
@@ -24,10 +14,6 @@ namespace Cloud.ALiYun.Entity.Alidayu
 
 namespace Cloud.ALiYun.Entity.Tencentyu
 {
-    public partial class TencentSMSSend
-    {
-        public DbObject Send(string mobile, List<string> param, string sign, string templateId) { return new DbObject(); }
-    }
 
     public enum EnumFormVipBalanceRecordDType { 明细储值调整 }
 }

@@ -7,7 +7,6 @@ using Cloud.Public;
 
 namespace Cloud.DataService.BusinessLogic
 {
-    public enum EnumLogType2 { 删除, Sell, isChkSure, isSure, isChkSure_Cancel, isSure_Cancel, FormOper }
 
 
     public partial class DSQuota
@@ -39,9 +38,6 @@ namespace Cloud.DataService.BusinessLogic
 
     public partial class DSInventory
     {
-        public DSInventory(CloudParamEntity p) { }
-        public void Chksure(DbBase db, string id, DateTime date, string comment) { }
-        public void Sure(DbBase db, string id, DateTime date, string comment) { }
         public void UnChksure(DbBase db, string id) { }
         public void Unsure(DbBase db, string id) { }
     }

@@ -9,7 +9,6 @@ namespace Cloud.DataService.BusinessLogic
 {
     public partial class DSVipUser
     {
-        public void SetCentum(DbBase db, string vipuserId, decimal centum, string title, string comment, string billId) { }
         public void SetCentumExGoods(DbBase db, string vipuserId, decimal centum, string title, string comment, string billId) { }
         public void SetCentumBatch(DbBase db, DbArray rows, string title, string comment, string billId) { }
         public DbObject SetTicket(DbBase db, string vipuserId, string ticketId) { return new DbObject(); }
@@ -19,7 +18,6 @@ namespace Cloud.DataService.BusinessLogic
 
     public partial class DSTicket
     {
-        public DSTicket(CloudParamEntity p) { }
         public DbObject BatchAdd(DbBase db, string code, DataTable codes, int use) { return new DbObject(); }
         public bool Exists(DbBase db, string code) { return false; }
         public void AddSub(DbBase db, string code, string ticketCode, string serial, int use) { }

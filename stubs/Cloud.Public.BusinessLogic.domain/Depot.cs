@@ -6,11 +6,6 @@ using Cloud.Public;
 
 namespace Cloud.Public.BusinessLogic.domain
 {
-    public partial class BLRefreshSummary
-    {
-        public void RefreshOrderFooter(DbBase db, string id) { }
-        public void RefreshVipBalanceRecord(DbBase db, string id) { }
-    }
 
     public static partial class StringFormCheckType
     {

@@ -70,12 +70,4 @@ namespace Cloud.Public.Entity
         public const int f_WEB = 9;
     }
 
-    public static partial class sfStringHelper
-    {
-        /// <summary>The values of one field of the rows, joined with the separator.</summary>
-        public static string GetArrayJoinStr(DbArray rows, string field, string separator)
-        {
-            return string.Join(separator, rows.Select(r => r.GetString(field)));
-        }
-    }
 }

@@ -19,6 +19,13 @@ namespace Cloud.Public.Entity
 
         public bool Set(string key, string value) { return Db.StringSet(key, value); }
 
+        /// <summary>Stores a value (JSON unless text) under a key for the given seconds (0: no expiry).</summary>
+        public bool Set<T>(string key, T value, int seconds)
+        {
+            string text = value is string ? (string)(object)value : Cloud.Public.JsonHelper.ModelToJson(value);
+            return Db.StringSet(key, text, seconds > 0 ? TimeSpan.FromSeconds(seconds) : (TimeSpan?)null);
+        }
+
         public void Dispose() { }
     }
 }

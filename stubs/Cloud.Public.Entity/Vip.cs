@@ -24,12 +24,6 @@ namespace Cloud.Public.Entity
     }
 
 
-    public partial class SmsEntity
-    {
-        public string Vipcode { get; set; }
-        public decimal Sums { get; set; }
-        public decimal LastSums { get; set; }
-    }
 
     /// <summary>Makes a key from a text (a hex digest), e.g. the Redis key of a mobile number.</summary>
     public partial class AesHelp

@@ -1,11 +1,12 @@
-// Plain stand-in for the outside framework's vip accounts (Cloud.Domain.BusinessLogic), more
-// members: what follows the approval of a vip balance bill. Changes nothing.
+// Further calls of the outside framework's member-account domain (see Domain.cs): plain stand-ins
+// that change nothing.
 using Cloud.Public;
 
 namespace Cloud.Domain.BusinessLogic
 {
     public partial class BLVipAccountDomain
     {
+        public void RetailSure(DbBase db, string id) { }
         public void VipBalanceRecordSure(DbBase db, string id) { }
     }
 }
