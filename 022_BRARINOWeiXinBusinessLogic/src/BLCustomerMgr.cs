@@ -1,8 +1,6 @@
-using Cloud.Domain.DataAccess;
 using Cloud.Public;
 using Cloud.Public.DataAccess.system;
 using Cloud.Public.Entity;
-using Cloud.Public.Entity.system;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
 using BRARINO.WeiXin.DataAccess;

@@ -1,13 +1,10 @@
 using BRARINO.WeiXin.DataAccess;
-using Cloud.ALiYun.Entity;
 using Cloud.Public;
 using Cloud.Public.BusinessLogic.domain;
 using Cloud.Public.BusinessLogic.tools;
 using Cloud.Public.DataAccess;
 using Cloud.Public.DataAccess.system;
-using Cloud.WeiXin.Entity;
 using Cloud.DataService.BusinessLogic;
-using Cloud.NetPay.Entity;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -16,7 +13,6 @@ using System.Text;
 using System.Web;
 using Cloud.Public.Entity;
 using Cloud.Public.BusinessLogic.refbill;
-using Cloud.Public.Domain;
 using Cloud.Public.BusinessLogic;
 using Cloud.Domain.BusinessLogic;
 

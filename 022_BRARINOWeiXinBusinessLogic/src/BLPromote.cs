@@ -7,13 +7,9 @@ using BRARINO.WeiXin.DataAccess;
 using Cloud.Public;
 using Cloud.Public.DataAccess;
 using Cloud.Public.Entity;
-using Cloud.Public.Domain;
 using System.Data.SqlClient;
-using iTextSharp.text;
-using iTextSharp.text.pdf;
 using Cloud.Public.BusinessLogic.domain;
 using Cloud.Public.BusinessLogic;
-using Cloud.NetPay.Entity;
 namespace BRARINO.WeiXin.BusinessLogic
 {
     /// <summary>

@@ -13,8 +13,6 @@ using Cloud.Public.BusinessLogic.tools;
 using Cloud.Public.BusinessLogic.domain;
 using Cloud.Public.DataAccess;
 using Cloud.Public.DataAccess.system;
-using Cloud.Public.DataAccess.tools;
-using Cloud.Domain.DataAccess;
 using Cloud.Domain.BusinessLogic;
 using Cloud.DataService.BusinessLogic;
 

@@ -9,7 +9,6 @@ using System.Web;
 using System.Collections.Specialized;
 using System.IO;
 using System.Data;
-using Cloud.Public.SQL;
 using System.Text.RegularExpressions;
 
 namespace BRARINO.WeiXin.BusinessLogic

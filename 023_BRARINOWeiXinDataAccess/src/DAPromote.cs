@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Cloud.Public;
-using Cloud.Public.Cores;
 using System.Data.SqlClient;
-using Cloud.Public.Extensions;
 using Cloud.Public.Entity;
 
 
