@@ -8,6 +8,8 @@ using Cloud.Public;
 using Cloud.Public.DataAccess;
 using Cloud.Public.Entity;
 using System.Data.SqlClient;
+using iTextSharp.text;
+using iTextSharp.text.pdf;
 using Cloud.Public.BusinessLogic.domain;
 using Cloud.Public.BusinessLogic;
 namespace BRARINO.WeiXin.BusinessLogic
