@@ -1,7 +1,9 @@
-// Stand-ins for the outside framework's approval and posting of sales and quota bills
+// Stand-ins for the outside framework's approval and posting of sales, quota, move, stock-take and
+// return bills
 // (Cloud.DataService.BusinessLogic): the framework's own business logic. Plain stand-ins: they
 // change nothing; the checks pass.
 using System;
+using System.Data;
 using Cloud.Public;
 using Cloud.Public.Entity;
 
@@ -9,6 +11,53 @@ namespace Cloud.DataService.BusinessLogic
 {
     public partial class DSFormPublic
     {
+        public bool CheckDepotForStore(DbBase db, string depot_id) { return true; }
+    }
+
+    public partial class DSSellJh
+    {
+        public DSSellJh(CloudParamEntity p) { }
+        public void GetSure(DbBase db, string id, DateTime date, string comment) { }
+    }
+
+    public partial class DSMove
+    {
+        public DSMove(CloudParamEntity p) { }
+        public void GetSure(DbBase db, string id, DateTime date, string comment) { }
+        /// <summary>The borrow lines a received move returns (the stand-in: none).</summary>
+        public DataTable Getborrow_return(DbBase db, string move_id, string online_id) { return new DataTable(); }
+        public void UpdateTmid(DbBase db, string move_id, string online_id) { }
+    }
+
+    public partial class DSInventory
+    {
+        public DSInventory(CloudParamEntity p) { }
+        public void Chksure(DbBase db, string id, DateTime date, string comment) { }
+        public void Sure(DbBase db, string id, DateTime date, string comment) { }
+        public void UnChksure(DbBase db, string id) { }
+        public void Unsure(DbBase db, string id) { }
+    }
+
+    public partial class DSOutindentChk
+    {
+        public DSOutindentChk(CloudParamEntity p) { }
+        public void ChkSure(DbBase db, string id, DateTime date, string comment) { }
+        public void Sure(DbBase db, string id, DateTime date, string comment) { }
+    }
+
+    public partial class DSOutindentSet
+    {
+        public DSOutindentSet(CloudParamEntity p) { }
+        public void ChkSure(DbBase db, string id, DateTime date, string comment) { }
+        public void Sure(DbBase db, string id, DateTime date, string comment) { }
+        public void UnChksure(DbBase db, string id) { }
+        public void Unsure(DbBase db, string id) { }
+    }
+
+    /// <summary>Kinds of entry of the operation log, a plain declaration.</summary>
+    public enum EnumLogType2
+    {
+        isChkSure, isSure, isChkSure_Cancel, isSure_Cancel
     }
 
     public partial class DSSell

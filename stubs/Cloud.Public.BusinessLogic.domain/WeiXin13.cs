@@ -11,5 +11,6 @@ namespace Cloud.Public.BusinessLogic.domain
         public void RefreshIndepotplan(DbBase db, string id) { }
         public void RefreshOrderFooter(DbBase db, string id) { }
         public void RefreshSell(DbBase db, string id) { }
+        public void RefreshInventory(DbBase db, string id) { }
     }
 }
