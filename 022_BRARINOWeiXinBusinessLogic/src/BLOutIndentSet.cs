@@ -5,7 +5,6 @@ using System.Text;
 using System.Data;
 using Cloud.Public;
 using Cloud.Public.Entity;
-using Cloud.Public.DataAccess.utils;
 using Cloud.Public.DataAccess.system;
 using System.Drawing.Imaging;
 using Cloud.DataService.BusinessLogic;

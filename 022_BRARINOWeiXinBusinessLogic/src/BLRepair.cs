@@ -4,14 +4,11 @@ using Cloud.Public;
 using Cloud.Public.DataAccess.system;
 using Cloud.Public.Entity;
 using System.Data;
-using Cloud.WeiXin.Entity;
 using System.Collections.Generic;
-using Cloud.Public.Domain;
 using Cloud.Public.BusinessLogic.refbill;
 using Cloud.Public.BusinessLogic.system;
 using Cloud.Domain.BusinessLogic;
 using Cloud.DataService.BusinessLogic;
-using Cloud.Public.Entity.system;
 
 namespace BRARINO.WeiXin.BusinessLogic {   
 
