@@ -5,7 +5,6 @@ using Cloud.Public.BusinessLogic.tools;
 using Cloud.Public.DataAccess.system;
 using Cloud.Domain.DataAccess.business;
 using Cloud.Public.Entity;
-using Cloud.WeiXin.Entity.system;
 using BRARINO.WeiXin.DataAccess;
 using System;
 using System.Collections.Generic;

@@ -24,6 +24,10 @@ namespace Cloud.DataService.BusinessLogic
     {
         public DSMove(CloudParamEntity p) { }
         public void GetSure(DbBase db, string id, DateTime date, string comment) { }
+        public void ChkSure(DbBase db, string id, DateTime date, string comment) { }
+        public void Sure(DbBase db, string id, DateTime date, string comment) { }
+        public void UnChksure(DbBase db, string id) { }
+        public void Unsure(DbBase db, string id) { }
         /// <summary>The borrow lines a received move returns (the stand-in: none).</summary>
         public DataTable Getborrow_return(DbBase db, string move_id, string online_id) { return new DataTable(); }
         public void UpdateTmid(DbBase db, string move_id, string online_id) { }
@@ -52,6 +56,29 @@ namespace Cloud.DataService.BusinessLogic
         public void Sure(DbBase db, string id, DateTime date, string comment) { }
         public void UnChksure(DbBase db, string id) { }
         public void Unsure(DbBase db, string id) { }
+        public void IntoOutindent(DbBase db, string id) { }
+        public void OutIndentSetOvSure(DbBase db, string id) { }
+    }
+
+    public partial class DSMsell
+    {
+        public DSMsell(CloudParamEntity p) { }
+        public void ChkSure(DbBase db, string id, DateTime date, string comment) { }
+        public void Sure(DbBase db, string id, DateTime date, string comment) { }
+        public void UnSure(DbBase db, string id) { }
+        public void GetSure(DbBase db, string id, DateTime date, string comment) { }
+    }
+
+    public partial class DSMovePlan
+    {
+        public DSMovePlan(CloudParamEntity p) { }
+        public void OvSureMove(DbBase db, string id) { }
+    }
+
+    public partial class DSVipUser
+    {
+        public DSVipUser(CloudParamEntity p) { }
+        public void SetCentum(DbBase db, string vipuser_id, decimal centum, string kind, string title, string comment) { }
     }
 
     /// <summary>Kinds of entry of the operation log, a plain declaration.</summary>

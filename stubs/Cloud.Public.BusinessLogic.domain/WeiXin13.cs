@@ -12,5 +12,8 @@ namespace Cloud.Public.BusinessLogic.domain
         public void RefreshOrderFooter(DbBase db, string id) { }
         public void RefreshSell(DbBase db, string id) { }
         public void RefreshInventory(DbBase db, string id) { }
+        public void RefreshMove(DbBase db, string id) { }
+        public void RefreshMsell(DbBase db, string id) { }
+        public void RefreshOutindentset(DbBase db, string id) { }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the outside framework's approval of return applications and of received sales
+// Stand-in for the outside framework's approval of return applications, received sales and retail
 // (BLFormSureDomain): the framework's own business logic. Plain stand-in: it changes nothing.
 using System;
 using Cloud.Public.Entity;
@@ -9,5 +9,6 @@ namespace Cloud.Domain.BusinessLogic
     {
         public void ChkSureOutIndentSQ(EnumFormSureType type, string id, DateTime date, string comment) { }
         public void ChkSureSellGet(EnumFormSureType type, string id, DateTime date, string comment) { }
+        public void ChkSureRetail(EnumFormSureType type, string id, DateTime date, string comment) { }
     }
 }

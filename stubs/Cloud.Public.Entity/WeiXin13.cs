@@ -49,6 +49,12 @@ namespace Cloud.Public.Entity
         }
     }
 
+    /// <summary>Kinds of retail bill, plain declarations.</summary>
+    public static partial class enum_u_retail_d_type
+    {
+        public const int r_Cash_Return_Sale = 1;
+    }
+
     public static partial class sfStringHelper
     {
         /// <summary>The values of one column of the rows, joined with the separator.</summary>
