@@ -60,6 +60,22 @@ namespace Tests
             Assert.Contains("u_ordersalespro", r.Data);
         }
 
+        [Theory]
+        [InlineData(1, true)]
+        [InlineData(-1, false)]
+        public void PurchPlanApprovalWritesPricesInATransactionRejectionOnlyTheState(int states, bool transaction)
+        {
+            var r = Api.Call("business.weixin.purchplan.states.update",
+                "{\"id\":\"D1\",\"states\":\"" + states + "\",\"buy_price\":\"12.5\",\"comment\":\"ok\"}",
+                Api.Rows(new DbObject("x", 1)), Api.Rows(new DbObject("x", 1)));
+            Assert.True(r.Success, r.MessageInfo);
+            var update = Api.Sql("UPDATE b_style_desgin SET").Single();
+            Assert.Equal(states, update.Parameters["states"]);
+            Assert.Equal("D1", update.Parameters["id"]);
+            Assert.Equal(transaction, update.Sql.Contains("buy_price"));
+            Assert.Equal(transaction, Api.Sql("begin transaction").Any());
+        }
+
         [Fact]
         public void SellPickApprovalRebuildsTheBoxAndSetsState3()
         {
@@ -163,11 +179,21 @@ namespace Tests
         [InlineData("business.weixin.depot.promote.act.run", "{\"order_id\":\"O1\"}", "促销活动不能为空！")]
         [InlineData("business.weixin.wholesale.style.page.get", "{}", "登陆帐号不能为空！")]
         [InlineData("business.weixin.wholesale.sellpick.states.edit", "{\"states\":\"1\"}", "单据编号不能为空！")]
+        [InlineData("business.weixin.purchplan.states.update", "{\"states\":\"1\"}", "单据编号不能为空！")]
         public void RequiredParametersAreChecked(string api, string json, string message)
         {
             var r = Api.Call(api, json);
             Assert.False(r.Success);
             Assert.Equal(message, r.MessageInfo);
+        }
+
+        [Fact]
+        public void PurchPlanApprovalWithoutAKnownSupplierIsNotCommitted()
+        {
+            var r = Api.Call("business.weixin.purchplan.states.update", "{\"id\":\"D1\",\"states\":\"1\"}");
+            Assert.False(r.Success);
+            Assert.Equal("供应商不存在！", r.MessageInfo);
+            Assert.Empty(Api.Sql("commit transaction"));
         }
 
         [Fact]
