@@ -52,7 +52,9 @@ namespace Tests
         [Fact]
         public void PromoteRunCallsTheProcedureAndAnswersTheOrdersPromotions()
         {
-            var r = Api.Call("business.weixin.depot.promote.pro.run", "{\"order_id\":\"O1\",\"sales_id\":\"S1\"}");
+            // The depot, the order, its lines, then the total of its cancelled lines (an aggregate: one row on a server).
+            var r = Api.Call("business.weixin.depot.promote.pro.run", "{\"order_id\":\"O1\",\"sales_id\":\"S1\"}",
+                Api.Rows(), Api.Rows(), Api.Rows(), Api.Rows(new DbObject("sums", 0m)));
             Assert.True(r.Success, r.MessageInfo);
             var proc = Api.Sql("exec proc_run_salespro").Single();
             Assert.Equal("O1", proc.Parameters["order_id"]);
@@ -169,7 +171,8 @@ namespace Tests
         {
             var r = Api.Call("business.weixin.depot.promote.pro.run", "{\"order_id\":\"O1\",\"sales_id\":\"S1\"}",
                 Api.Rows(new DbObject("paramjson", "{\"P1102\":\"" + rule + "\",\"P1103\":" + places + "}")),
-                Api.Rows(new DbObject { { "id", "O1" }, { "spsums", 10.25m }, { "cxsums", 0m }, { "yhsums", 0m } }));
+                Api.Rows(new DbObject { { "id", "O1" }, { "spsums", 10.25m }, { "cxsums", 0m }, { "yhsums", 0m } }),
+                Api.Rows(), Api.Rows(new DbObject("sums", 0m)));
             Assert.True(r.Success, r.MessageInfo);
             Assert.Equal(expected, (decimal)Param("update dbo.u_order", "spsums"));
         }

@@ -1,15 +1,7 @@
-// Stand-ins for the outside framework's form checks (Cloud.Public.BusinessLogic.form): the lock
-// check of a bill (plain: passes) and the states of a stock-take, a plain declaration.
-using Cloud.Public;
-
+// Stand-in for the outside framework's form states (Cloud.Public.BusinessLogic.form): the states of
+// a stock-take as the handlers pass them, a plain declaration.
 namespace Cloud.Public.BusinessLogic.form
 {
-    public partial class BLFormCheckPublic
-    {
-        public BLFormCheckPublic(CloudParamEntity p) { }
-        public void CheckBillStates(DbBase db, string id) { }
-    }
-
     public enum EnumStates
     {
         init = 0, Chksure = 1, Sure = 2, UnChksure = 3, Unsure = 4

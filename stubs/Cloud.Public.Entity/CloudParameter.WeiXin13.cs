@@ -1,11 +1,9 @@
-// Stand-in for the outside framework's request parameter (Cloud.Public.Entity.CloudParameter):
-// its value read as a switch, and the parameter taken as its text where the code wants a string.
+// Stand-in for the outside framework's request parameter (Cloud.Public.Entity.CloudParameter): the
+// parameter taken as its text where the code wants a string.
 namespace Cloud.Public.Entity
 {
     public partial class CloudParameter
     {
-        public bool AsBoolean { get { return ToBool(); } }
-
         public static implicit operator string(CloudParameter p) { return p == null ? null : p.Value; }
     }
 }
