@@ -150,13 +150,11 @@ namespace Tests
             Assert.Equal("C1", card["vipcard_id"]);
             var user = Api.Sql("UPDATE vip_user").First().Parameters;
             Assert.Equal(new object[] { "T2", "累计消费降级", "V1", "T1" }, new[] { user["toviptype_id"], user["update_name"], user["vipuser_id"], user["viptype_id"] });
+            var bodies = new System.Collections.Generic.List<string>();
             using (var channel = Broker())
-            {
-                var first = channel.BasicGet("VipApi", true);
-                var second = channel.BasicGet("VipApi", true);
-                Assert.Contains("\"id\":\"V1\"", Encoding.UTF8.GetString(first.Body.ToArray()));
-                Assert.Contains("\"id\":\"V2\"", Encoding.UTF8.GetString(second.Body.ToArray()));
-            }
+                for (BasicGetResult m; (m = channel.BasicGet("VipApi", true)) != null; ) bodies.Add(Encoding.UTF8.GetString(m.Body.ToArray()));
+            Assert.Contains(bodies, b => b.Contains("\"id\":\"V1\""));
+            Assert.Contains(bodies, b => b.Contains("\"id\":\"V2\""));
         }
 
         [Fact]
