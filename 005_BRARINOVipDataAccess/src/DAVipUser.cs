@@ -829,6 +829,126 @@ WHERE a.id = @viptype_id
             }
             return name;
         }
+        /// <summary>
+        /// 获取会员的密码：有会员ID按ID，否则按会员卡号或手机号
+        /// </summary>
+        public string getvipuserPass(DbBase db, string vipuser_id, string vipcode)
+        {
+            if (!string.IsNullOrWhiteSpace(vipuser_id))
+            {
+                return getvipuserPass(db, vipuser_id);
+            }
+            return db.QueryItem("select password from vip_user where vipcode=@vipcode or mobtel=@vipcode", new { vipcode = vipcode }).GetString("password");
+        }
+        /// <summary>
+        /// 读取券兑换方案；centums 为兑换 ticket_count 张所需的积分
+        /// </summary>
+        public DbObject getTicketChange(DbBase db, string vipticket_change_id, int ticket_count)
+        {
+            return db.QueryItem(@"select *,centum*@ticket_count as centums from vip_ticket_change where id = @vipticket_change_id", new { vipticket_change_id = vipticket_change_id, ticket_count = ticket_count });
+        }
+        /// <summary>
+        /// 按名称读取会员类别
+        /// </summary>
+        public DbObject GetVipTypeByName(DbBase db, object data)
+        {
+            return db.QueryItem("select top 1 * from vip_type where name=@name", data);
+        }
+        /// <summary>
+        /// 读取店铺信息
+        /// </summary>
+        public DbObject getDepotItem(DbBase db, string depot_id)
+        {
+            return db.QueryItem("select * from b_depot where id = @depot_id", new { depot_id = depot_id });
+        }
+        /// <summary>
+        /// 按会员卡号或手机号查询当前店铺可用的会员
+        /// </summary>
+        public DbArray QueryVipUserByVipcodeOrMobtel(DbBase db, string vipcode, string depot_id)
+        {
+            return db.Query(@"SELECT a.id,a.vipcode,a.mobtel
+FROM vip_user a(nolock)
+LEFT JOIN dbo.func_get_depot_viptype(@depot_id) AS s1 ON a.viptype_id = s1.viptype_id
+WHERE (s1.viptype_id is not null or a.depot_id = @depot_id) AND (a.vipcode = @vipcode OR a.mobtel = @vipcode)", new { vipcode = vipcode, depot_id = depot_id });
+        }
+        /// <summary>
+        /// 以CDP返回的手机号更新会员手机号
+        /// </summary>
+        public void edit_cdp_vipmobtel(DbBase db, string mobtel, string username, string id)
+        {
+            db.Execute("UPDATE vip_user SET mobtel=@mobtel,ed_name=@username,ed_date=GETDATE() WHERE id=@id", new { mobtel = mobtel, username = username, id = id });
+        }
+        /// <summary>
+        /// 以CDP返回的会员码更新会员卡号
+        /// </summary>
+        public void edit_cdp_vipcode(DbBase db, string vipcode, string username, string id)
+        {
+            db.Execute("UPDATE vip_user SET vipcode=@vipcode,ed_name=@username,ed_date=GETDATE() WHERE id=@id", new { vipcode = vipcode, username = username, id = id });
+        }
+        /// <summary>
+        /// 修改会员及其会员卡的会员类型
+        /// </summary>
+        public void edit_vip_user_typeid(DbBase db, object data)
+        {
+            db.Execute(@"UPDATE vip_user SET viptype_id=@viptype_id,ed_date=@ed_date WHERE id=@id
+UPDATE vip_cardvip SET viptype_id=@viptype_id,up_date=@ed_date,up_name=@sure_name,comment=@comment WHERE id=@vipcard_id", data);
+        }
+        /// <summary>
+        /// 添加积分调整单
+        /// </summary>
+        public void addJfChange(DbBase db, object data)
+        {
+            db.Insert("vip_jfchange", data);
+        }
+        /// <summary>
+        /// 添加积分调整明细
+        /// </summary>
+        public void addJfChangeSub(DbBase db, object data)
+        {
+            db.Insert("vip_jfchangesub", data);
+        }
+        /// <summary>
+        /// 会员的期望礼品与服务
+        /// </summary>
+        public void EditDepotExt(DbBase db, object data)
+        {
+            db.Execute("UPDATE vip_user SET st_hope_gift=@st_hope_gift,st_hope_service=@st_hope_service WHERE id=@vipuser_id", data);
+        }
+        /// <summary>
+        /// 记下会员的修改人与修改时间
+        /// </summary>
+        public void addVIPupdate(DbBase db, DateTime date, string username, string id)
+        {
+            db.Execute("UPDATE vip_user SET ed_date=@date,ed_name=@username WHERE id=@id", new { date = date, username = username, id = id });
+        }
+        /// <summary>
+        /// 插入一行到指定的表
+        /// </summary>
+        public void AddTable(DbBase db, string table, object data)
+        {
+            db.Insert(table, data);
+        }
+        /// <summary>
+        /// 零售单明细（CDP积分券查询用的金额、数量、款号、条码）
+        /// </summary>
+        public DbArray getVipRetailSub(DbBase db, object data)
+        {
+            return db.Query(@"SELECT a.fcalcsums AS amount,a.nums AS num,c.styleid AS spu,b.clothingid AS sku
+FROM u_retailsub a
+LEFT JOIN dbo.b_clothing b ON a.clothing_id = b.id
+LEFT JOIN dbo.b_style c ON b.style_id = c.id
+WHERE a.code = @id", data);
+        }
+        /// <summary>
+        /// 记录CDP接口日志
+        /// </summary>
+        public void AddLog(BaseBusiness log_self, CDPAPI_LogMsg log)
+        {
+            using (DbLog dblog = log_self.GetDbLog())
+            {
+                dblog.Insert("CDPAPI_LogMsg", new { typename = log.typename, status = log.status, ApiID = log.ApiID, ApiCode = log.ApiCode, ApiParam = log.ApiParam, ApiResult = log.ApiResult });
+            }
+        }
         #endregion
     }
 }

@@ -627,7 +627,7 @@ SELECT dbo.func_id(),@id,@viptype_id,@viptype_id,@cr_date,'初始开卡','初始
                 DAVipUser dAVipUser = new DAVipUser();
                 DbPageTable pageTable = new DbPageTable();
                 pageTable.PageIndex = base.self.Get("pageindex").ToInt32();
-                pageTable = dAVipUser.query_new(db, pageTable, base.self.Params);
+                pageTable = dAVipUser.query(db, pageTable, base.self.Params);
                 cloudDataEntity.Data = pageTable.ToJson();
                 cloudDataEntity.RecordCount = pageTable.RecordCount;
             }
@@ -994,7 +994,7 @@ SELECT dbo.func_id(),@id,@viptype_id,@viptype_id,@cr_date,'初始开卡','初始
                             {
                                 if (filter_orderout == "1")
                                 {
-                                    DbObject baseObj = myDal.getVipBaseInfo(db, vipcode, filter_orderuoid);
+                                    DbObject baseObj = myDal.getVipBaseInfo(db, vipcode);
                                     if (baseObj != null && baseObj.Count > 0)
                                     {
                                         string vipcodestring = baseObj.GetString("vipcode");
@@ -1031,7 +1031,7 @@ SELECT dbo.func_id(),@id,@viptype_id,@viptype_id,@cr_date,'初始开卡','初始
                                 string vipnew = vipuserObj.GetString("id");//CDP会员码
                                 string mobtelnew = vipuserObj.GetString("mobile");//手机号
 
-                                dbobj = myDal.getVipBaseInfo(db, vipnew, filter_orderuoid);
+                                dbobj = myDal.getVipBaseInfo(db, vipnew);
                                 if (dbobj.Count != 0)
                                 {
                                     #region 如果不一样同步
@@ -1043,7 +1043,7 @@ SELECT dbo.func_id(),@id,@viptype_id,@viptype_id,@cr_date,'初始开卡','初始
                                 }
                                 else
                                 {
-                                    dbobj = myDal.getVipBaseInfo(db, mobtelnew, filter_orderuoid);
+                                    dbobj = myDal.getVipBaseInfo(db, mobtelnew);
                                     if (dbobj.Count != 0)//电话查询有，卡号查询无
                                     {
                                         if (vipnew != dbobj.GetString("vipcode"))
@@ -1057,7 +1057,7 @@ SELECT dbo.func_id(),@id,@viptype_id,@viptype_id,@cr_date,'初始开卡','初始
                                 if (dbobj.Count == 0)
                                 {
                                     string id = CdpVipAdd(base.self.Depot_Id, base.self.User_Id, base.self.UserId, base.self.UserName, vipnew, mobtelnew);
-                                    dbobj = myDal.getVipBaseInfo(db, id, filter_orderuoid);
+                                    dbobj = myDal.getVipBaseInfo(db, id);
                                 }
                                 #endregion
                                 #region 返回积分，手机号，到dbobj
@@ -1117,7 +1117,7 @@ SELECT dbo.func_id(),@id,@viptype_id,@viptype_id,@cr_date,'初始开卡','初始
                             {
                                 string vipnew = vipuserObj.GetString("id");//CDP会员码
                                 string mobtelnew = vipuserObj.GetString("mobile");//手机号
-                                dbobj = myDal.getVipBaseInfo(db, vipnew, filter_orderuoid);
+                                dbobj = myDal.getVipBaseInfo(db, vipnew);
                                 if (dbobj.Count != 0)
                                 {
                                     #region 如果不一样同步
@@ -1139,7 +1139,7 @@ SELECT dbo.func_id(),@id,@viptype_id,@viptype_id,@cr_date,'初始开卡','初始
                                 }
                                 else
                                 {
-                                    dbobj = myDal.getVipBaseInfo(db, mobtelnew, filter_orderuoid);
+                                    dbobj = myDal.getVipBaseInfo(db, mobtelnew);
                                     if (dbobj.Count != 0)//电话查询有，卡号查询无
                                     {
                                         if (vipnew != dbobj.GetString("vipcode"))
@@ -1163,7 +1163,7 @@ SELECT dbo.func_id(),@id,@viptype_id,@viptype_id,@cr_date,'初始开卡','初始
                                 if (dbobj.Count == 0)
                                 {
                                     string id = CdpVipAdd(base.self.Depot_Id, base.self.User_Id, base.self.UserId, base.self.UserName, vipnew, mobtelnew);
-                                    dbobj = myDal.getVipBaseInfo(db, id, filter_orderuoid);
+                                    dbobj = myDal.getVipBaseInfo(db, id);
                                 }
                                 #endregion
                             }
@@ -1303,7 +1303,7 @@ WHERE (s1.viptype_id IS NOT NULL OR a.depot_id = @depot_id)
                                     db.BeginTransaction();
                                     try
                                     {
-                                        DbObject localVip = myDal.getVipItem(db, vipuser_id, base.self.Depot_Id, filter_orderuoid);
+                                        DbObject localVip = myDal.getVipItem(db, vipuser_id, base.self.Depot_Id);
                                         string levelName = memberObj.GetString("levelName");
                                         string localLevelName = localVip.GetString("viptype_name_f100");
                                         if (!localLevelName.Equals(levelName))
@@ -1417,7 +1417,7 @@ WHERE (s1.viptype_id IS NOT NULL OR a.depot_id = @depot_id)
                             }
                         }
                         #endregion
-                        dbobj = myDal.getVipItem(db, vipuser_id, base.Self.Depot_Id, filter_orderuoid);
+                        dbobj = myDal.getVipItem(db, vipuser_id, base.Self.Depot_Id);
 
                         #region 查询会员可用优惠券数量
                         DbObject ticksobj = db.QueryItem(@"SELECT COUNT(id) AS tick_count 
@@ -1445,7 +1445,7 @@ WHERE isnull(vipuser_id,-1) = @vipuser_id
 
                     else
                     {
-                        dbobj = myDal.getVipBaseInfo(db, vipcode, filter_orderuoid);
+                        dbobj = myDal.getVipBaseInfo(db, vipcode);
                     }
                 }
 
@@ -1543,7 +1543,7 @@ WHERE isnull(vipuser_id,-1) = @vipuser_id
             {
                 DAVipUser myDal = new DAVipUser();
 
-                string sql = myDal.getQueryTable_new(db, base.self.Params);
+                string sql = myDal.getQueryTable(db, base.self.Params);
 
                 #region 拼接特殊查询字段行
 
@@ -2039,7 +2039,7 @@ FROM #temp_data", new
                         }, dbobj.GetString("id"));
                     }
                         //插入VIP转店日志
-                        dAVipUser.addVIPTransrecord(db, dbobj.GetString("id"), old_depot_id, depot_id, CrName, CrDate);
+                        new DAVIPTransFerByDepot().addVIPTransrecord(db, dbobj.GetString("id"), old_depot_id, depot_id, CrName, CrDate);
                     //插入VIP修改记录     
                     dAVipUser.addVIPupdate(db, base.self.GetDate, base.self.UserName, dbobj.GetString("id"));
                 }
@@ -2252,7 +2252,7 @@ FROM #temp_data", new
                 DAVipUser dAVipUser = new DAVipUser();
                 DASystemFormBill dASystemFormBill = new DASystemFormBill();
                 string cdpViptypeName = string.IsNullOrEmpty(base.self.SystemParams.GetString("P1040004")) ? "" : base.self.SystemParams.GetString("P1040004");
-                DbObject obj = dAVipUser.GetVipType(db, new { name = cdpViptypeName });//CDP注册会员默认卡类型
+                DbObject obj = dAVipUser.GetVipTypeByName(db, new { name = cdpViptypeName });//CDP注册会员默认卡类型
                 if (obj == null || obj.Count == 0)
                 {
                     throw new ResultException("注册CDP会员卡类型无效！");
