@@ -27,6 +27,7 @@ namespace Tests
         [InlineData("BLVipRefBalance", "business.vip.refbalance.item.del", "{\"id\":\"R1\"}", "delete from vip_balancesub where code=@id")]
         [InlineData("BLVipType", "business.viptype.list.get", "{}", "select a.*")]
         [InlineData("BLVipTypeDiscount", "business.vipcarddiscount.rule.page.get", "{}", "order by viptype_name,boxid")]
+        [InlineData("BLVipUser", "business.vipuser.item.del", "{\"id\":\"V1\"}", "delete from vip_user where id=@id")]
         [InlineData("BLVipupSet", "business.vipupset.item.del", "{\"id\":\"U1\"}", "delete from vip_upset where id=@id")]
         public void EachHandlerClassAnswersFromTheStart(string handler, string api, string json, string sql)
         {
@@ -120,6 +121,79 @@ namespace Tests
             var rows = JsonHelper.JsonToDbArray(r.Data);
             Assert.Equal(new[] { "P1", "-1" }, rows.Select(o => o.GetString("id")).ToArray());
             Assert.Equal("T1", Api.Sql("FROM dbo.u_vipbalancepro a").Single().Parameters["viptype_id"]);
+        }
+            // The member's password is read by id when one is given, else by card number or phone.
+        [Theory]
+        [InlineData("{\"vipcode\":\"V1\",\"password\":\"123\"}", "123", true, "where vipcode=@vipcode or mobtel=@vipcode", "vipcode", "V1")]
+        [InlineData("{\"vipcode\":\"V1\",\"password\":\"123\"}", "999", false, "where vipcode=@vipcode or mobtel=@vipcode", "vipcode", "V1")]
+        [InlineData("{\"vipuser_id\":\"7\",\"vipcode\":\"V1\",\"password\":\"123\"}", "123", true, "select * from vip_user where id = @id", "id", "7")]
+        public void PasswordCheckComparesTheStoredPassword(string json, string stored, bool success, string sql, string name, string value)
+        {
+            var r = Api.Call("business.vipuser.password.check", json, Api.Rows(new DbObject { { "password", stored } }));
+            Assert.Equal(success, r.Success);
+            if (!success) Assert.Equal("会员密码不正确！", r.MessageInfo);
+            Assert.Equal(value, Api.Sql(sql).Single().Parameters[name]);
+        }
+
+        [Fact]
+        public void PasswordCheckNeedsTheMember()
+        {
+            var r = Api.Call("business.vipuser.password.check", "{\"password\":\"123\"}");
+            Assert.False(r.Success);
+            Assert.Equal("会员卡号不能为空！", r.MessageInfo);
+            Assert.Empty(Api.Statements);
+        }
+
+        // The member's base data is answered only for a card in use.
+        [Theory]
+        [InlineData(null, false, "会员不存在或卡类型在当前区域不可使用！")]
+        [InlineData("0", false, "会员卡未启用！")]
+        [InlineData("-1", false, "会员卡已失效！")]
+        [InlineData("1", true, "")]
+        public void BaseInfoIsAnsweredOnlyForACardInUse(string states, bool success, string message)
+        {
+            var rows = states == null ? Api.Rows() : Api.Rows(new DbObject { { "id", "7" }, { "vipcode", "V1" }, { "vipuser_states", states } });
+            var r = Api.Call("business.vipuser.baseinfo.get", "{\"vipcode\":\"V1\"}", rows);
+            Assert.Equal(success, r.Success);
+            Assert.Equal(message, r.MessageInfo);
+            if (success) Assert.Equal("V1", JsonHelper.JsonToDbObject(r.Data).GetString("vipcode"));
+            Assert.Equal("V1", Api.Sql("FROM vip_user a").Single().Parameters["vipcode"]);
+        }
+
+        // Points for coupons: the plan's points for the number asked must be covered, and a plan
+        // by multiples allows no more than its largest multiple.
+        [Theory]
+        [InlineData(false, 20, "会员积分小于兑换积分！")]
+        [InlineData(true, 40, "兑换倍数不能大于最大倍数！")]
+        public void CentumTicketRefusesTooFewPointsOrTooManyMultiples(bool byFold, int memberCentum, string message)
+        {
+            var r = Api.Call("business.vipuser.centum.ticket.set", "{\"vipuser_id\":\"7\",\"vipticket_change_id\":\"C1\",\"ticket_id\":\"T1\",\"ticket_count\":\"3\"}",
+                Api.Rows(new DbObject { { "centum", 10 }, { "centums", 30 }, { "by_fold", byFold }, { "fold_value", 2 } }),
+                Api.Rows(new DbObject { { "centum", memberCentum } }));
+            Assert.False(r.Success);
+            Assert.Equal(message, r.MessageInfo);
+            var plan = Api.Sql("from vip_ticket_change where id = @vipticket_change_id").Single();
+            Assert.Equal("C1", plan.Parameters["vipticket_change_id"]);
+            Assert.Equal(3, plan.Parameters["ticket_count"]);
+            Assert.Empty(Api.Sql("insert"));
+        }
+
+        [Fact]
+        public void BatchDepotMoveRecordsTheTransferFromTheOldDepot()
+        {
+            var r = Api.Call("business.vipuser.batch.depot.set", "{\"depot_id\":\"D2\",\"id\":\"7\"}",
+                Api.Rows(new DbObject { { "id", "D1" }, { "comment", "" }, { "s_name", "老店" } }),
+                Api.Rows(new DbObject { { "id", "D1" }, { "comment", "" }, { "s_name", "老店" } }),
+                Api.Rows(new DbObject { { "id", "D1" }, { "comment", "" }, { "s_name", "老店" } }));
+            Assert.True(r.Success, r.MessageInfo);
+            var move = Api.Sql("update vip_user set depot_id=@depot_id").Single();
+            Assert.Equal("D2", move.Parameters["depot_id"]);
+            Assert.Equal("由老店转入", move.Parameters["comment"]);
+            var record = Api.Sql("insert into vip_transrecord").Single();
+            Assert.Equal("D1", record.Parameters["depot_idY"]);
+            Assert.Equal("D2", record.Parameters["depot_idM"]);
+            Assert.Equal("7", Api.Sql("UPDATE vip_user SET ed_date=@date").Single().Parameters["id"]);
+            Assert.NotEmpty(Api.Sql("commit transaction"));
         }
     }
 }

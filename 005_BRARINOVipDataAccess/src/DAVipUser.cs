@@ -174,7 +174,7 @@ AND a.id = @vipuser_id;");
         /// <returns>店铺信息</returns>
         public DbObject getdepot(DbBase db, string id)
         {
-            return db.QueryItem(@"SELECT a.comment,a.s_name FROM dbo.b_depot a
+            return db.QueryItem(@"SELECT a.id,a.comment,a.s_name FROM dbo.b_depot a
 INNER JOIN vip_user b ON a.id=b.depot_id
 WHERE b.id=@id", new { id = id });
         }
