@@ -10,7 +10,7 @@ namespace BRARINO.WeiXin.DataAccess
     /// BI报表
     /// </summary>
     [ApiAttr("BI报表-配货业务-业务处理")]
-    public class DABiReport
+    public partial class DABiReport
     {
         /// <summary>
         /// 一款多仓

@@ -7,7 +7,7 @@ using Cloud.Public.Entity;
 namespace BRARINO.WeiXin.DataAccess
 {
     [ApiAttr("BI报表-配货业务-业务处理")]
-    public class DABiReport
+    public partial class DABiReport
     {
         /// <summary>
         /// Builds and runs one SQL batch that returns a single summary row for the stores and

@@ -4,7 +4,7 @@ using Cloud.Public;
 namespace BRARINO.WeiXin.DataAccess
 {
 	[ApiAttr("BI报表-配货业务-业务处理")]
-	public class DABiReport
+	public partial class DABiReport
 	{
 		/// <summary>
 		/// BI报表-门店业务分析-会员类型概况

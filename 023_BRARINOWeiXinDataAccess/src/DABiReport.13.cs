@@ -7,7 +7,7 @@ namespace BRARINO.WeiXin.DataAccess
     using Cloud.Public.Entity;
 
     [ApiAttr("BI报表-配货业务-业务处理")]
-    public class DABiReport
+    public partial class DABiReport
     {
         /// <summary>
         /// 【1002103 BI报表－配货业务－零售看板】会员汇总（根据不同分组查询）

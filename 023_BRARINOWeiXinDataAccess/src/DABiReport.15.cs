@@ -3,9 +3,7 @@ using System.Data;
 using System.Data.Common;
 using System.Data.SqlClient;
 using Cloud.Public;
-using Cloud.Public.Data;
 using Cloud.Public.Entity;
-using BRARINO.WeiXin.DataAction;
 
 namespace BRARINO.WeiXin.DataAccess {
     /// <summary>
@@ -13,7 +11,7 @@ namespace BRARINO.WeiXin.DataAccess {
     /// its result.
     /// </summary>
     [ApiAttr("BI报表-配货业务-业务处理")]
-    public class DABiReport {
+    public partial class DABiReport {
         /// <summary>
         /// 配货申请-按款销售量排行-列表
         /// </summary>

@@ -6,7 +6,7 @@ using System.Text;
 namespace BRARINO.WeiXin.DataAccess
 {
     [ApiAttr("BI报表-配货业务-业务处理")]
-    public class DABiReport
+    public partial class DABiReport
     {
         /// <summary>
         /// 库存情况表

@@ -13,7 +13,7 @@ namespace BRARINO.WeiXin.DataAccess
     /// member.
     /// </summary>
     [ApiAttr("BI报表-配货业务-业务处理")]
-    public class DABiReport
+    public partial class DABiReport
     {
         #region 销售排名
 

@@ -9,7 +9,7 @@ namespace BRARINO.WeiXin.DataAccess
     /// BI报表-配货业务-业务处理
     /// </summary>
     [ApiAttr("BI报表-配货业务-业务处理")]
-    public class DABiReport
+    public partial class DABiReport
     {
         /// <summary>
         /// Builds one T-SQL batch that ranks retail sales by the grouping in filter_group and sets

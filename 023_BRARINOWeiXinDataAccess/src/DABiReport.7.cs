@@ -5,7 +5,7 @@ using System.Text;
 namespace BRARINO.WeiXin.DataAccess
 {
     [ApiAttr("BI报表-配货业务-业务处理")]
-    public class DABiReport
+    public partial class DABiReport
     {
         /// <summary>
         /// Builds and runs one SQL batch that narrows confirmed retail receipts by store rights,

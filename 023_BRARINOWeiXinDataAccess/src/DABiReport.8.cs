@@ -8,7 +8,7 @@ namespace BRARINO.WeiXin.DataAccess{
     /// BI报表
     /// </summary>
     [ApiAttr("BI报表-配货业务-业务处理")]
-    public class DABiReport {
+    public partial class DABiReport {
         #region 分页列表_畅销款式零售榜
         /// <summary>
         /// 分页列表_畅销款式零售榜

@@ -1,7 +1,6 @@
 using System.Text;
 using Cloud.Public;
 using Cloud.Public.Entity;
-using Public.DataConvert;
 using BRARINO.WeiXin.DataAccess;
 
 namespace BRARINO.WeiXin.DataAccess

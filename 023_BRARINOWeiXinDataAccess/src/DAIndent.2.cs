@@ -9,7 +9,7 @@ namespace BRARINO.WeiXin.DataAccess
     /// Data access for replenishment requests: the filtered list, per-request totals, a stock
     /// coverage check, and a summary row.
     /// </summary>
-    public class DAIndent
+    public partial class DAIndent
     {
         /// <summary>
         /// Builds the filtered request list into the temp table named by temp_main, then pages it.

@@ -8,7 +8,7 @@ namespace BRARINO.WeiXin.DataAccess
     /// <summary>
     /// Data access for wholesale replenishment orders, queried per warehouse.
     /// </summary>
-    public class DAIndent
+    public partial class DAIndent
     {
         #region 按款式/单件查询
         /// <summary>

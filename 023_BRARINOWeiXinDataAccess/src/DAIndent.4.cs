@@ -9,7 +9,7 @@ namespace BRARINO.WeiXin.DataAccess
     /// <summary>
     /// 订单数据访问
     /// </summary>
-    public class DAIndent
+    public partial class DAIndent
     {
         /// <summary>
         /// 按SKU/按单/按客户 查询批发订单的数据信息

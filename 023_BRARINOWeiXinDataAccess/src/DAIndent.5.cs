@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using System.Text;
 using Cloud.Public;
-using Cloud.Public.Log;
-using Cloud.Public.Cache;
 using System.Data;
 using Cloud.Public.Entity;
 using System.Data.SqlClient;

@@ -2,7 +2,7 @@ using System.Text;
 
 namespace BRARINO.WeiXin.DataAccess
 {
-    public class DAIndent
+    public partial class DAIndent
     {        
         /// <summary>
         /// Builds the caller-named table from this order's lines. nums is what is still open: the

@@ -8,7 +8,7 @@ namespace BRARINO.WeiXin.DataAccess
     /// <summary>
     /// 订货单数据访问类
     /// </summary>
-    public class DAIndent
+    public partial class DAIndent
     {        
         /// <summary>
         /// Returns one page of orders for the current store, with each row's ordered, allocated,
