@@ -142,14 +142,14 @@ namespace BRARINO.WeiXin.BusinessLogic
                     Filter = FilterExactType(db, Filter, "dpt_sup_area", Filter.Count());
                     Filter = FilterExactType(db, Filter, "dpt_agent", Filter.Count());
                 }
-                // This title uses FilterExactType_New with an empty extra text and 0. Only brand,
+                // This title offers the style groups by their type names. Only brand,
                 // year, month and type are offered for this ranking.
                 if (title == "畅销款排名")
                 {
-                    Filter = FilterExactType_New(db, Filter, "filter_sty_brand", Filter.Count(), "", 0);//这里支持品牌，年份，月份，品类
-                    Filter = FilterExactType_New(db, Filter, "filter_sty_year", Filter.Count(), "", 0);
-                    Filter = FilterExactType_New(db, Filter, "filter_sty_month", Filter.Count(), "", 0);
-                    Filter = FilterExactType_New(db, Filter, "filter_sty_type", Filter.Count(), "", 0);
+                    Filter = FilterExactType(db, Filter, "sty_brand", Filter.Count());//这里支持品牌，年份，月份，品类
+                    Filter = FilterExactType(db, Filter, "sty_year", Filter.Count());
+                    Filter = FilterExactType(db, Filter, "sty_month", Filter.Count());
+                    Filter = FilterExactType(db, Filter, "sty_type", Filter.Count());
                 }
                 // A title that matches none of the branches returns an empty filter object rather
                 // than an error.

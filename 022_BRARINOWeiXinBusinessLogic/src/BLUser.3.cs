@@ -16,7 +16,6 @@ using Cloud.Public.Domain.styleprice;
 using Cloud.Public.Domain.look;
 using BRARINO.WeiXin.DataAccess;
 using Cloud.NetPay.Entity;
-using Cloud.WeiXin.Entity;
 
 namespace BRARINO.WeiXin.BusinessLogic
 {
@@ -510,7 +509,7 @@ namespace BRARINO.WeiXin.BusinessLogic
             using (DbBase db = this.self.GetDbBase())
             {
                 DAUser B = new DAUser();
-                DbObject adou_Params = this.self.Params;
+                CloudParamEntity adou_Params = this.self.Params;
                 int code = this.self.Get("code").AsInt32;
                 int s_type = 0;
                 // Code 3000 selects filter type 2; every other code uses 0.

@@ -5,7 +5,6 @@ using Cloud.Public;
 using Cloud.Public.DataAccess;
 using Cloud.Public.Entity;
 using Cloud.Public.BusinessLogic;
-using Cloud.Public.DataAccess.domain;
 using BRARINO.WeiXin.DataAccess;
 using Cloud.DataService.BusinessLogic;
 using Cloud.Public.BusinessLogic.domain;

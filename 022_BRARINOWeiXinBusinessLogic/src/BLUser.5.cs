@@ -5,13 +5,9 @@ using Cloud.Public.DataAccess;
 using Cloud.Public.Entity;
 using Cloud.Public.BusinessLogic;
 using Cloud.ALiYun.Entity;
-using Cloud.WeiXin.Entity;
 using Cloud.DataService.BusinessLogic;
-using Cloud.DataService.IBusinessLogic;
 using Cloud.Domain.BusinessLogic;
 using Cloud.Domain.DataAccess;
-using Cloud.Domain.Entity;
-using Cloud.Domain.IBusinessLogic;
 using System.Web;
 using Cloud.NetPay.Entity;
 

@@ -8,7 +8,7 @@ namespace BRARINO.WeiXin.BusinessLogic
     /// Turns the choices made in the combined-selection dialog into the selected rows of one
     /// permission table. The title picks both the source table and the power table.
     /// </summary>
-    public class BLUser : BaseBusiness
+    public partial class BLUser : BaseBusiness
     {
         /// <summary>
         /// 点击组合选择对话框里面的【确定】按钮

@@ -11,23 +11,12 @@ using Cloud.Public.Entity;
 using Cloud.Public.Domain;
 using Cloud.Public.DataAccess;
 using Cloud.Public.BusinessLogic;
-using Cloud.Public.Domain.global;
 using Cloud.Public.Domain.business;
-using Cloud.Public.Domain.Flow;
-using Cloud.Public.Domain.service.config;
-using Cloud.Public.Domain.system;
-using Cloud.Public.MemCached;
-using Cloud.Public.BusinessLogic.global;
 using Cloud.Public.BusinessLogic.system;
 
-using Cloud.DataService.BusinessLogic.LojaClient;
-using Cloud.WeiXin.Entity.Wxwx;
 using Cloud.NetPay.Entity;
-using Cloud.Public.BusinessLogic.dpos;
-using Cloud.Public.Domain.store;
 using Cloud.Domain.BusinessLogic.business;
 using Cloud.Domain.DataAccess.business;
-using Cloud.Domain.BusinessLogic.sendcloud;
 
 using BRARINO.WeiXin.DataAccess;
 

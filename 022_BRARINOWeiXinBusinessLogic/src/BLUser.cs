@@ -13,7 +13,7 @@ namespace BRARINO.WeiXin.BusinessLogic
 	/// <summary>
 	/// 用户业务逻辑类
 	/// </summary>
-    public class BLUser : BaseBusiness
+    public partial class BLUser : BaseBusiness
 	{
 		/// <summary>
 		/// 应用权限
