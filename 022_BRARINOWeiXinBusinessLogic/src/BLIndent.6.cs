@@ -3,13 +3,11 @@ using System.Collections.Generic;
 using System.Text;
 using Cloud.NetPay.Entity;
 using Cloud.Public;
-using Cloud.Public.ADO;
 using Cloud.Public.BusinessLogic;
 using Cloud.Public.BusinessLogic.tools;
 using Cloud.Public.DataAccess;
 using Cloud.Public.Domain;
 using Cloud.Public.Entity;
-using Cloud.Public.Entity.Config;
 
 using BRARINO.WeiXin.DataAccess;
 

@@ -8,14 +8,13 @@ using Cloud.Public.BusinessLogic;
 using Cloud.ALiYun.Entity;
 using BRARINO.WeiXin.DataAccess;
 using Cloud.DataService.BusinessLogic;
-using Cloud.WeiXin.Entity;
 using System.Data;
 using System.Drawing.Imaging;
 using System.Resources;
 
 namespace BRARINO.WeiXin.BusinessLogic
 {
-    public class BLIndent : BaseBusiness
+    public partial class BLIndent : BaseBusiness
     {
 		[ApiAttr("business.weixin.wholesale.indent.scheduling.sub.get", "获取需求排单主数据")]
 		public CloudDataEntity QueryIndentSchedulingSubInfo()
@@ -36,7 +35,7 @@ namespace BRARINO.WeiXin.BusinessLogic
 				string tempTable = self.GetTempTable;
 				
 
-				dai.QueryIndentSchedulingSubInfo(db, id, tempTable,self.Params);
+				dai.QueryIndentBhSchedulingBySub(db, id, tempTable,self.Params);
 				//调用分页sql
 				int _pageSize = self.Get("pagenumber").AsInt32;//分页条数
 				DbPageTable dt = new DbPageTable();

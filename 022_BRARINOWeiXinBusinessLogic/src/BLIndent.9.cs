@@ -1,7 +1,6 @@
 using Cloud.Public;
 using Cloud.Public.BusinessLogic.refbill;
 using Cloud.Public.BusinessLogic.tools;
-using Cloud.Public.DataAccess.tools;
 using Cloud.Public.Domain.tools;
 using Cloud.Public.Entity;
 using BRARINO.WeiXin.DataAccess;
