@@ -7,7 +7,6 @@ using System.Data;
 using Cloud.Public;
 using Cloud.Public.Entity;
 using Cloud.Public.DataAccess;
-using Cloud.WeiXin.Entity;
 using BRARINO.WeiXin.DataAccess;
 
 namespace BRARINO.WeiXin.BusinessLogic

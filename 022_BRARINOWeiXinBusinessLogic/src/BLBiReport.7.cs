@@ -3,7 +3,6 @@ using System.Text;
 using Cloud.Public;
 using Cloud.Public.Entity;
 using BRARINO.WeiXin.DataAccess;
-using Cloud.WeiXin.Entity;
 using Cloud.DataService.BusinessLogic;
 using Cloud.Public.DataAccess;
 using Cloud.Domain.DataAccess;

@@ -4,22 +4,12 @@ using System.Text;
 using System.Web.Script.Serialization;
 
 using Cloud.Public;
-using Cloud.Public.Enum;
-using Cloud.Public.Logic;
 using Cloud.Public.Entity;
-using Cloud.Public.Dictionary;
 using Cloud.Public.DataAccess;
 using Cloud.Public.BusinessLogic;
 
-using Cloud.DataService.BusinessLogic.Biz;
 
-using Cloud.Domain.BusinessLogic.Biz;
-using Cloud.Domain.BusinessLogic.Dict;
-using Cloud.Domain.BusinessLogic.Dal;
 
-using Cloud.WeiXin.Entity.Dal;
-using Cloud.WeiXin.Entity.Biz;
-using Cloud.NetPay.Entity.Dal;
 
 using BRARINO.WeiXin.DataAccess;
 
@@ -633,6 +623,17 @@ namespace BRARINO.WeiXin.BusinessLogic
 
             }
             return result;
+        }
+
+        /// <summary>
+        /// The filter groups of BLUser.FilterExactType (BLUser.7.cs), asked here by their
+        /// group_filter name: "filter_dpt_type" is the group of type "dpt_type".
+        /// check_params and level are passed by the callers and read by no form of it here.
+        /// </summary>
+        private DbObject FilterExactType(DbBase db, DbObject obj, string filter, int count, string check_params, int level = 0)
+        {
+            string type = filter.StartsWith("filter_") ? filter.Substring("filter_".Length) : filter;
+            return new BLUser { Params = self.Params }.FilterExactType(db, obj, type, count);
         }
     }
 }

@@ -29,7 +29,7 @@ namespace BRARINO.WeiXin.BusinessLogic
         /// <param name="obj">传入对象dbo</param>
         /// <param name="type">类型</param>
         /// <param name="count">计数器</param>
-        private DbObject FilterExactType(DbBase db, DbObject obj, string type, int count)
+        internal DbObject FilterExactType(DbBase db, DbObject obj, string type, int count)
         {
             // Builds one filter group for the requested type and adds it to obj, which is the same
             // object that is returned. Type is a single string and every branch tests a different
