@@ -1,0 +1,113 @@
+using System.Linq;
+using Cloud.Public;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>The WeiXin user, requisition and BI report handlers (022) of issue 12, through the start.</summary>
+    public class WeiXinUserTests
+    {
+        static object Param(string sqlText, string name)
+        {
+            return Api.Sql(sqlText).Single().Parameters[name];
+        }
+
+        static DbArray Group(CloudDataEntity r, string key)
+        {
+            return JsonHelper.JsonToDbObject(r.Data).GetArray(key);
+        }
+
+        // ---- one call a handler class ----
+
+        [Fact]
+        public void UserRankingFilterOffersTheUsersBrandsAsAGroup()
+        {
+            var r = Api.Call("business.weixin.cashier.filter.template.get", "{\"title\":\"畅销款排名\"}",
+                Api.Rows(new DbObject { { "id", "B1" }, { "name", "Brand One" } }));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal("U0001", Param("plat_user_brand", "user_id"));
+            var brand = (DbObject)Group(r, "0").Single();
+            Assert.Equal("filter_sty_brand", brand.GetString("group_filter"));
+            Assert.Equal("B1", brand.GetString("group_id"));
+            Assert.Equal("Brand One", brand.GetString("group_value"));
+            // year, month and type are read too; without rows they add no group
+            Assert.Equal(new[] { "1001", "1002", "1007" }, Api.Sql("FROM dbo.b_looksub AS a\nWHERE").Select(s => s.Parameters["code"].ToString()).ToArray());
+            Assert.Equal(1, JsonHelper.JsonToDbObject(r.Data).Count);
+        }
+
+        [Fact]
+        public void IndentSchedulingBySkuFillsTheTempTableOfTheRequisition()
+        {
+            var r = Api.Call("business.weixin.wholesale.indent.scheduling.sub.get", "{\"id\":\"I1\",\"pagenumber\":\"20\",\"pageindex\":\"1\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal("I1", Param("SELECT a.setdepot_id FROM dbo.u_indent", "indent_id"));
+            Assert.Contains(Api.Statements, s => s.Sql.Contains("#temp_scheduling_data") && "I1".Equals(s.Parameters["indent_id"]));
+        }
+
+        [Fact]
+        public void BiFilterTemplateOffersTheDepotTypesFirst()
+        {
+            var r = Api.Call("business.weixin.bi.filter.template.get", "{\"title\":\"all\"}",
+                Api.Rows(new DbObject { { "id", 2 }, { "name", "Franchise" } }));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal("SELECT d_type AS id,typename AS name FROM dbo.view_dptype", Api.Statements.First().Sql);
+            var type = (DbObject)Group(r, "0").Single();
+            Assert.Equal("filter_dpt_type", type.GetString("group_filter"));
+            Assert.Equal("Franchise", type.GetString("group_value"));
+        }
+
+        // ---- rules and branches ----
+
+        [Theory]
+        [InlineData("business.weixin.wholesale.indent.scheduling.sub.get", "单据编号不能为空！")]
+        [InlineData("business.weixin.wholesale.lookpicture.indent.item.get", "登陆帐号不能为空！")]
+        [InlineData("business.weixin.wholesale.indentbygroup.page.get", "汇总类型不能为空！")]
+        [InlineData("business.weixin.dialog.power.get", "选择类型不能为空！")]
+        [InlineData("business.weixin.bi.styleinfo.main.item.get", "款式编号不能为空！")]
+        public void ARequiredParameterLeftOutGivesTheHandlersMessage(string api, string message)
+        {
+            var r = Api.Call(api, "{}");
+            Assert.False(r.Success);
+            Assert.Equal(message, r.MessageInfo);
+            Assert.Empty(Api.Statements);
+        }
+
+        [Theory]
+        [InlineData("畅销款排名", 4)]
+        [InlineData("no such title", 0)]
+        public void AnUnknownFilterTitleGivesAnEmptyFilter(string title, int lookups)
+        {
+            var r = Api.Call("business.weixin.cashier.filter.template.get", "{\"title\":\"" + title + "\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal("{}", r.Data);
+            Assert.Equal(lookups, Api.Sql("dbo.b_looksub").Count);
+        }
+
+        [Fact]
+        public void StyleInfoChecksBothPowersOfTheSignedInUser()
+        {
+            var r = Api.Call("business.weixin.bi.styleinfo.main.item.get", "{\"style_id\":\"S1\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal("U0001", Param("power_id = '100034'", "user_id"));
+            Assert.Equal("U0001", Param("power_id = '100043'", "user_id"));
+        }
+
+        [Fact]
+        public void IndentByGroupReadsTheEmployeesDiscountFlagByCode()
+        {
+            var r = Api.Call("business.weixin.wholesale.indentbygroup.page.get", "{\"group_type\":\"1\",\"pageindex\":\"1\"}",
+                Api.Rows(new DbObject { { "by_editdis", 1 } }));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal("U0001", Param("from b_employe where code = @code", "code"));
+            Assert.Equal(0, r.RecordCount);
+        }
+
+        [Fact]
+        public void LookFilterReadsTheLookupsOfTheGivenCode()
+        {
+            var r = Api.Call("business.weixin.lookfilter.get", "{\"code\":\"1029\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal("1029", Param("AND code = @code", "code"));
+        }
+    }
+}
