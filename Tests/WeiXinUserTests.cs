@@ -109,5 +109,37 @@ namespace Tests
             Assert.True(r.Success, r.MessageInfo);
             Assert.Equal("1029", Param("AND code = @code", "code"));
         }
+
+        [Theory]
+        [InlineData("1", false, "insert into")]
+        [InlineData("1", true, "【系统】单据款式流水码重复！")]
+        [InlineData("-1", false, "【系统】单据没有扫描过此流水码或已扫出！")]
+        [InlineData("-1", true, "delete from")]
+        public void ASerialCodeScanAddsOnceAndRemovesOnlyWhatWasScanned(string nums, bool scanned, string outcome)
+        {
+            var r = Api.Call("business.weixin.cashier.tmrule.item.add",
+                "{\"input_nums\":\"" + nums + "\",\"input_nums_out_args\":\"false\",\"menuid\":\"2001010\",\"code\":\"B1\",\"tmid\":\"T9\",\"clothingid\":\"K9\",\"clothing_id\":\"C9\"}",
+                scanned ? Api.Rows(new DbObject("id", "F1")) : Api.Rows());
+            var check = Api.Statements.First();
+            Assert.Equal("T9", check.Parameters["tmid"]);
+            Assert.Equal(1, check.Parameters["dtype"]);
+            if (outcome.StartsWith("【"))
+            {
+                Assert.False(r.Success);
+                Assert.Equal(outcome, r.MessageInfo);
+                Assert.Single(Api.Statements);
+                return;
+            }
+            Assert.True(r.Success, r.MessageInfo);
+            var write = Api.Statements.Last();
+            Assert.Contains(outcome, write.Sql, System.StringComparison.OrdinalIgnoreCase);
+            Assert.Equal("T9", write.Parameters["tmid"]);
+            if (nums == "1")
+            {
+                Assert.Equal("K9", write.Parameters["clothingid"]);
+                Assert.Equal("C9", write.Parameters["clothing_id"]);
+                Assert.Equal("admin", write.Parameters["cr_name"]);
+            }
+        }
     }
 }

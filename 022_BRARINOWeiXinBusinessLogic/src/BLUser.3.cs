@@ -101,14 +101,14 @@ namespace BRARINO.WeiXin.BusinessLogic
                 id = self.NewId,
                 menuid = menuid,
                 code = self.Get("code").Value,
-                tm_id = obj_data.GetString("tmid"),
-                clothing_id = obj_data.GetString("clothingid"),
-                clothing_code = obj_data.GetString("clothing_id"),
+                tmid = obj_data.GetString("tmid"),
+                clothingid = obj_data.GetString("clothingid"),
+                clothing_id = obj_data.GetString("clothing_id"),
                 nums = obj_data.GetInt32("input_nums"),
-                user_id = self.UserName,
-                s_date = self.GetDate,
+                cr_name = self.UserName,
+                cr_date = self.GetDate,
                 box_id = self.Get("box_id").Value,
-                m_type = m_type
+                dtype = m_type
             };
 
             int getout = 0;
