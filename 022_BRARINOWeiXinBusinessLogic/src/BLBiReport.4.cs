@@ -80,7 +80,7 @@ namespace BRARINO.WeiXin.BusinessLogic
                 //销售排名报表，先检测下是否有大类或者中类、是否有款式
                 if (self.Get(key: "filter_report_menu_name").Value == "销售排名")
                 {
-                    if (String.IsNullOrWhiteSpace(self.Params.Get("filter_group").Value))
+                    if (String.IsNullOrWhiteSpace(self.Params.Get(key: "filter_group").Value))
                     {
                         return res;
                     }
@@ -413,7 +413,7 @@ FROM {tableName} AS a"));//售罄率合计数据
                     //读取基本参数，来判断商家类型，是否需要判断人员权限。
                     if (!self.SystemParams.GetBoolean(key: "P1002023"))
                     {
-                        if (!db.ExistsSql(sql: "SELECT * FROM dbo.plat_user_powerext WHERE power_id = '100034' AND [user_id] = @user_id", new { user_id = self.User_Id }))
+                        if (!db.ExistsSql(sql: "SELECT * FROM dbo.plat_user_powerext WHERE power_id = '100034' AND [user_id] = @user_id", new f<string>(value: self.User_Id)))
                         {
                             Flag = true;
                         }
@@ -422,7 +422,7 @@ FROM {tableName} AS a"));//售罄率合计数据
                 else
                 {
                     //人员主动获取的话需要进行权限判定
-                    if (!db.ExistsSql(sql: @"SELECT * FROM dbo.plat_user_powerext WHERE power_id = '100034' AND [user_id] = @user_id", new { user_id = self.User_Id }))
+                    if (!db.ExistsSql(sql: @"SELECT * FROM dbo.plat_user_powerext WHERE power_id = '100034' AND [user_id] = @user_id", new f<string>(value: self.User_Id)))
                     {
                         Flag = true;
                     }
@@ -430,7 +430,7 @@ FROM {tableName} AS a"));//售罄率合计数据
                 
                 //是否需要按品牌进行模糊:没有销售地区权限不允许查询，不需开启系统参数
                 bool Brandflag = false;
-                if (!db.ExistsSql(sql: @"SELECT * FROM dbo.plat_user_powerext WHERE power_id = '100043' AND [user_id] = @user_id", new { user_id = self.User_Id }))
+                if (!db.ExistsSql(sql: @"SELECT * FROM dbo.plat_user_powerext WHERE power_id = '100043' AND [user_id] = @user_id", new f<string>(value: self.User_Id)))
                 {
                     Brandflag = true;
                 }
@@ -442,7 +442,7 @@ FROM {tableName} AS a"));//售罄率合计数据
                 {
                     user_id= self.UserInfo.GetString(key: "id");
                 }
-                res.MessageInfo = JsonHelper.ModelToJson(db.QueryItem($@"SELECT TOP 1 a.byviewcost,a.byviewprice FROM dbo.plat_user AS a WHERE a.id = @user_id",new { user_id = user_id }));
+                res.MessageInfo = JsonHelper.ModelToJson(db.QueryItem($@"SELECT TOP 1 a.byviewcost,a.byviewprice FROM dbo.plat_user AS a WHERE a.id = @user_id",new f<string>(value:user_id)));
             }
             return res;
         }

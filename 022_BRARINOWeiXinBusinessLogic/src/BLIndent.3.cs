@@ -104,7 +104,7 @@ namespace BRARINO.WeiXin.BusinessLogic
                 string tempTable = self.GetTempTable;
                 // The employee's by_editdis flag defaults to 0 when the column is null. It is
                 // passed to the data layer along with the group type.
-                var userInfo = db.QueryItem(@"select isnull(by_editdis,0) as by_editdis from b_employe where code = @code", new { code = self.UserId });
+                var userInfo = db.QueryItem(@"select isnull(by_editdis,0) as by_editdis from b_employe where code = @code", self.UserId.Q());
 
 
                 var service = new DAIndent();
@@ -253,7 +253,7 @@ namespace BRARINO.WeiXin.BusinessLogic
                 // Paging is keyed on xuhao, so the temp table must contain that column with unique
                 // values. The layouts, however, display sys_row_number.
                 page.PrimaryKey = "xuhao";
-                page = db.PageQuery(page, new { });
+                page = db.PageQuery(page, new k());
 
                 var obj = new DbObject();
                 obj.Set("Fields", JsonHelper.ModelToJson(fields));

@@ -207,8 +207,8 @@ namespace BRARINO.WeiXin.BusinessLogic
                 {
                     // The filter key, the label, the row id and the row name fill the four it
                     // slots in this order. Every branch keeps that order.
-                    var it = new { group_filter = "filter_supptype", group_name = "供应商类别", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_supptype", "供应商类别", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -223,8 +223,8 @@ namespace BRARINO.WeiXin.BusinessLogic
                 query_li = dab.GetLookSubInfo(db, "2020");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_suppbuyer", group_name = "供应商买手", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_suppbuyer", "供应商买手", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -239,8 +239,8 @@ namespace BRARINO.WeiXin.BusinessLogic
                 query_li = dab.GetLookSubInfo(db, "2021");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_suppclass", group_name = "供应商品类", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_suppclass", "供应商品类", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -258,8 +258,8 @@ namespace BRARINO.WeiXin.BusinessLogic
                 query_li = dab.GetLookSubInfo(db, "2006");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_mch_area", group_name = "按地区", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_mch_area", "按地区", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -291,8 +291,8 @@ ORDER BY a.lookid;";
                 query_li = db.Query(sql);
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_mch_province", group_name = "按省份", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_mch_province", "按省份", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -320,8 +320,8 @@ ORDER BY a.lookid;";
                 query_li = db.Query(sql);
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_mch_city", group_name = "按城市", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_mch_city", "按城市", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -348,8 +348,8 @@ ORDER BY a.lookid;";
                 query_li = db.Query(sql);
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_mch_district", group_name = "按区域", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_mch_district", "按区域", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -377,8 +377,8 @@ ORDER BY a.lookid;";
                 query_li = db.Query(sql);
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_mch_type", group_name = "按结算方类别", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_mch_type", "按结算方类别", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -400,8 +400,8 @@ ORDER BY a.merchantid;";
                 query_li = db.Query(sql);
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_mch_onemch", group_name = "一级结算方", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_mch_onemch", "一级结算方", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -422,8 +422,8 @@ ORDER BY a.merchantid;";
                 query_li = db.Query(sql);
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_dpt_type", group_name = "店铺类别", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_dpt_type", "店铺类别", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -445,8 +445,8 @@ ORDER BY a.merchantid;";
                 query_li = db.Query(sql);
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_dpt_mch", group_name = "按结算方", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_dpt_mch", "按结算方", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -461,8 +461,8 @@ ORDER BY a.merchantid;";
                 query_li = dab.GetLookSubInfo(db, "2006");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_dpt_area", group_name = "店铺区域", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_dpt_area", "店铺区域", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -477,8 +477,8 @@ ORDER BY a.merchantid;";
                 query_li = dab.GetLookSubInfo(db, "2007");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_dpt_level", group_name = "店铺等级", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_dpt_level", "店铺等级", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -493,8 +493,8 @@ ORDER BY a.merchantid;";
                 query_li = dab.GetLookSubInfo(db, "2008");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_dpt_classify", group_name = "店铺分级", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_dpt_classify", "店铺分级", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -509,8 +509,8 @@ ORDER BY a.merchantid;";
                 query_li = dab.GetLookSubInfo(db, "2009");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_dpt_dptarea", group_name = "店铺分区", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_dpt_dptarea", "店铺分区", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -525,8 +525,8 @@ ORDER BY a.merchantid;";
                 query_li = dab.GetLookSubInfo(db, "2010");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_dpt_commissioner", group_name = "专员分区", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_dpt_commissioner", "专员分区", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -541,8 +541,8 @@ ORDER BY a.merchantid;";
                 query_li = dab.GetLookSubInfo(db, "2011");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_dpt_sup_area", group_name = "督导分区", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_dpt_sup_area", "督导分区", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -564,8 +564,8 @@ ORDER BY merchantid";
                 query_li = db.Query(sql);
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_dpt_agent", group_name = "按代理商", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_dpt_agent", "按代理商", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -586,8 +586,8 @@ ORDER BY merchantid";
                 query_li = dab.GetLookSubInfo(db, "1000", base.self.User_Id);
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_sty_brand", group_name = "款式品牌", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_sty_brand", "款式品牌", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -602,8 +602,8 @@ ORDER BY merchantid";
                 query_li = dab.GetLookSubInfo(db, "1001");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_sty_year", group_name = "款式年份", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_sty_year", "款式年份", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -618,8 +618,8 @@ ORDER BY merchantid";
                 query_li = dab.GetLookSubInfo(db, "1002");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_sty_month", group_name = "款式季节", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_sty_month", "款式季节", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -634,8 +634,8 @@ ORDER BY merchantid";
                 query_li = dab.GetLookSubInfo(db, "1003");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_sty_dl", group_name = "款式大类", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_sty_dl", "款式大类", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -650,8 +650,8 @@ ORDER BY merchantid";
                 query_li = dab.GetLookSubInfo(db, "1004");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_sty_xl", group_name = "款式小类", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_sty_xl", "款式小类", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -666,8 +666,8 @@ ORDER BY merchantid";
                 query_li = dab.GetLookSubInfo(db, "1005");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_sty_cloth", group_name = "款式布种", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_sty_cloth", "款式布种", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -682,8 +682,8 @@ ORDER BY merchantid";
                 query_li = dab.GetLookSubInfo(db, "1006");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_sty_xz", group_name = "款式科目", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_sty_xz", "款式科目", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -698,8 +698,8 @@ ORDER BY merchantid";
                 query_li = dab.GetLookSubInfo(db, "1007");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_sty_type", group_name = "款式种类", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_sty_type", "款式种类", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -714,8 +714,8 @@ ORDER BY merchantid";
                 query_li = dab.GetLookSubInfo(db, "1008");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_sty_sex", group_name = "款式性别", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_sty_sex", "款式性别", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -730,8 +730,8 @@ ORDER BY merchantid";
                 query_li = dab.GetLookSubInfo(db, "1009");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_sty_pitch", group_name = "款式定位", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_sty_pitch", "款式定位", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -749,8 +749,8 @@ ORDER BY merchantid";
                 query_li = dab.GetLookSubInfo(db, "1010");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_sty_patern", group_name = "款式定位", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_sty_patern", "款式定位", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -765,8 +765,8 @@ ORDER BY merchantid";
                 query_li = dab.GetLookSubInfo(db, "1011");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_sty_bd", group_name = "款式波段", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_sty_bd", "款式波段", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -781,8 +781,8 @@ ORDER BY merchantid";
                 query_li = dab.GetLookSubInfo(db, "1013");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_sty_selltype", group_name = "销售类型", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_sty_selltype", "销售类型", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -797,8 +797,8 @@ ORDER BY merchantid";
                 query_li = dab.GetLookSubInfo(db, "1014");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_sty_unit", group_name = "计量单位", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_sty_unit", "计量单位", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -813,8 +813,8 @@ ORDER BY merchantid";
                 query_li = dab.GetLookSubInfo(db, "1015");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_sty_form", group_name = "打板师傅", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_sty_form", "打板师傅", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -829,8 +829,8 @@ ORDER BY merchantid";
                 query_li = dab.GetLookSubInfo(db, "1016");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_sty_stylist", group_name = "设计师", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_sty_stylist", "设计师", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -845,8 +845,8 @@ ORDER BY merchantid";
                 query_li = dab.GetLookSubInfo(db, "1017");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_sty_price", group_name = "价格带", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_sty_price", "价格带", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -861,8 +861,8 @@ ORDER BY merchantid";
                 query_li = dab.GetLookSubInfo(db, "1018");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_sty_material", group_name = "面料", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_sty_material", "面料", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -877,8 +877,8 @@ ORDER BY merchantid";
                 query_li = dab.GetLookSubInfo(db, "1020");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_sty_template", group_name = "版型", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_sty_template", "版型", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -893,8 +893,8 @@ ORDER BY merchantid";
                 query_li = dab.GetLookSubInfo(db, "1021");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_sty_element", group_name = "领型", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_sty_element", "领型", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -909,8 +909,8 @@ ORDER BY merchantid";
                 query_li = dab.GetLookSubInfo(db, "1022");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_sty_colour", group_name = "元素", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_sty_colour", "元素", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -925,8 +925,8 @@ ORDER BY merchantid";
                 query_li = dab.GetLookSubInfo(db, "1024");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_sty_clothlen", group_name = "衣长", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_sty_clothlen", "衣长", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -941,8 +941,8 @@ ORDER BY merchantid";
                 query_li = dab.GetLookSubInfo(db, "1025");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_sty_outside", group_name = "袖长", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_sty_outside", "袖长", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -957,8 +957,8 @@ ORDER BY merchantid";
                 query_li = dab.GetLookSubInfo(db, "1026");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_sty_thickness", group_name = "厚度", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_sty_thickness", "厚度", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -973,8 +973,8 @@ ORDER BY merchantid";
                 query_li = dab.GetLookSubInfo(db, "1027");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_sty_buyer", group_name = "买手", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_sty_buyer", "买手", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -989,8 +989,8 @@ ORDER BY merchantid";
                 query_li = dab.GetLookSubInfo(db, "1028");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_sty_dh_month", group_name = "订货季度", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_sty_dh_month", "订货季度", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -1005,8 +1005,8 @@ ORDER BY merchantid";
                 query_li = dab.GetLookSubInfo(db, "1029");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_sty_dh_type", group_name = "订货类型", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_sty_dh_type", "订货类型", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -1021,8 +1021,8 @@ ORDER BY merchantid";
                 query_li = dab.GetLookSubInfo(db, "1031");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_sty_attribute", group_name = "款式属性", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_sty_attribute", "款式属性", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -1037,8 +1037,8 @@ ORDER BY merchantid";
                 query_li = dab.GetLookSubInfo(db, "1032");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_sty_color_system", group_name = "款式色系", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_sty_color_system", "款式色系", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -1053,8 +1053,8 @@ ORDER BY merchantid";
                 query_li = dab.GetLookSubInfo(db, "1033");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_sty_color_block", group_name = "款式色块", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_sty_color_block", "款式色块", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -1069,8 +1069,8 @@ ORDER BY merchantid";
                 query_li = dab.GetLookSubInfo(db, "1034");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_sty_ages", group_name = "年龄段", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_sty_ages", "年龄段", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -1085,8 +1085,8 @@ ORDER BY merchantid";
                 query_li = dab.GetLookSubInfo(db, "1035");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_sty_mbtype", group_name = "目标类别", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_sty_mbtype", "目标类别", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -1101,8 +1101,8 @@ ORDER BY merchantid";
                 query_li = dab.GetLookSubInfo(db, "1036");
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_sty_produces", group_name = "产地", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_sty_produces", "产地", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -1124,9 +1124,9 @@ ORDER BY a.code;";
                 query_li = db.Query(tsql);
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = 
-                        new { group_filter = "filter_sty_sizegroup", group_name = "报表尺码组", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = 
+                        new it<String, String, String, String>("filter_sty_sizegroup", "报表尺码组", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {
@@ -1178,8 +1178,8 @@ AND EXISTS(SELECT power.id FROM " + pwdb + @" AS power WHERE access = 1 AND powe
                 query_li = db.Query(tsql);
                 foreach (DbObject item in (List<DbObject>)query_li)
                 {
-                    var it = new { group_filter = "filter_sty_supplier", group_name = "款式供应商", group_id = item.GetString("id"), group_value = item.GetString("name") };
-                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson(it)));
+                    it<String, String, String, String> it = new it<String, String, String, String>("filter_sty_supplier", "款式供应商", item.GetString("id"), item.GetString("name"));
+                    doary.Add(Cloud.Public.JsonHelper.JsonToDbObject(Cloud.Public.JsonHelper.ModelToJson<it<String, String, String, String>>(it)));
                 }
                 if (doary.Count > 0)
                 {

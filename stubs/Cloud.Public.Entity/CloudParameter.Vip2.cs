@@ -9,9 +9,6 @@ using Newtonsoft.Json.Linq;
 namespace Cloud.Public.Entity
 {
     [JsonConverter(typeof(CloudParameterJsonConverter))]
-    public partial class CloudParameter
-    {
-    }
 
     public class CloudParameterJsonConverter : JsonConverter
     {

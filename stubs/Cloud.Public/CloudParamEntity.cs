@@ -42,9 +42,9 @@ namespace Cloud.Public
         public DbObject UserInfo { get; set; }
         public DbObject SystemParams { get; set; }
 
-        public CloudParameter Get(string name)
+        public CloudParameter Get(string key)
         {
-            return Items.FirstOrDefault(t => string.Equals(t.Key, name, StringComparison.OrdinalIgnoreCase)) ?? new CloudParameter(name, "");
+            return Items.FirstOrDefault(t => string.Equals(t.Key, key, StringComparison.OrdinalIgnoreCase)) ?? new CloudParameter(key, "");
         }
 
         /// <summary>True when the parameter was given with a value.</summary>
