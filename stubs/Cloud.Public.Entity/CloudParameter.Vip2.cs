@@ -1,4 +1,4 @@
-// More of the stand-in for the outside framework's CloudParameter (see Entities.cs): its JSON form
+// More of the stand-in for the outside framework's CloudParameter (see Entities.cs, which names this converter): its JSON form
 // is the parameter itself (Key, Value, Type), so that the request parameters, copied through JSON
 // before a message is sent (JsonHelper.ModelToJson<CloudParamEntity>), do not read the computed
 // views (AsDbArray, AsDbObject, ...) that fail on a value that is not of that kind.
@@ -8,8 +8,6 @@ using Newtonsoft.Json.Linq;
 
 namespace Cloud.Public.Entity
 {
-    [JsonConverter(typeof(CloudParameterJsonConverter))]
-
     public class CloudParameterJsonConverter : JsonConverter
     {
         public override bool CanConvert(Type objectType) { return objectType == typeof(CloudParameter); }

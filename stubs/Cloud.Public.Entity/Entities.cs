@@ -6,6 +6,7 @@ using Cloud.Public;
 
 namespace Cloud.Public.Entity
 {
+    [Newtonsoft.Json.JsonConverter(typeof(CloudParameterJsonConverter))]
     public partial class CloudParameter
     {
         public CloudParameter(string key, string value) : this(key, value, CloudDataType.String, "") { }
