@@ -5,7 +5,7 @@ using Cloud.Public.Entity;
 
 namespace BRARINO.WeiXin.DataAccess
 {
-    public class DAOrder
+    public partial class DAOrder
     {
         #region 删除单据
 

@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using Cloud.Public.Ext;
 using Cloud.Public;
 using Cloud.Public.Entity;
 

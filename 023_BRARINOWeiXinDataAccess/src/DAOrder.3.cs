@@ -7,7 +7,7 @@ namespace BRARINO.WeiXin.DataAccess
     /// <summary>
     /// 下单数据层
     /// </summary>
-    public class DAOrder
+    public partial class DAOrder
     {
         /// <summary>
         /// 获取付款方式

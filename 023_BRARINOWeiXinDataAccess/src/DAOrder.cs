@@ -5,7 +5,7 @@ using Cloud.Public;
 
 namespace BRARINO.WeiXin.DataAccess
 {
-    public class DAOrder
+    public partial class DAOrder
     {
         /// <summary>
         /// 根据openid一取导购ID

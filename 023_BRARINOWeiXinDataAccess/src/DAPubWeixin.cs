@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using Cloud.Public.Cores;
-using Cloud.Public.Json;
 using System.Security.Cryptography;
 using Cloud.Public;
 
