@@ -144,7 +144,7 @@ namespace BRARINO.WeiXin.BusinessLogic
                                     System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(map);
                                     g.Clear(System.Drawing.Color.LightGray);
                                     System.Drawing.Image image1 = map;
-                                    image = Image.GetInstance(image1, iTextSharp.text.BaseColor.WHITE);
+                                    System.IO.MemoryStream ms1 = new System.IO.MemoryStream(); image1.Save(ms1, System.Drawing.Imaging.ImageFormat.Png); image = Image.GetInstance(ms1.ToArray());
                                 }
                                 else
                                 {
@@ -165,7 +165,7 @@ namespace BRARINO.WeiXin.BusinessLogic
                                 System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(map);
                                 g.Clear(System.Drawing.Color.LightGray);
                                 System.Drawing.Image image1 = map;
-                                image = Image.GetInstance(image1, iTextSharp.text.BaseColor.WHITE);
+                                System.IO.MemoryStream ms1 = new System.IO.MemoryStream(); image1.Save(ms1, System.Drawing.Imaging.ImageFormat.Png); image = Image.GetInstance(ms1.ToArray());
                             }
                             else
                             {
@@ -320,14 +320,14 @@ namespace BRARINO.WeiXin.BusinessLogic
                     }
                     // A 100 percent LineSeparator is drawn as a Chunk through ShowTextAligned at
                     // pdfX, as a rule across the totals block.
-                    ColumnText.ShowTextAligned(content, Element.ALIGN_LEFT, new Paragraph(new Chunk(new LineSeparator(0.0F, 100.0F, BaseColor.BLACK, Element.ALIGN_LEFT, 1.0F))), pdfX, pdfY, 0);
+                    ColumnText.ShowTextAligned(content, Element.ALIGN_LEFT, new Paragraph(new Chunk(new LineSeparator(0.0F, 100.0F, BaseColor.Black, Element.ALIGN_LEFT, 1.0F))), pdfX, pdfY, 0);
                     pdfY = pdfY - 20;
                     ColumnText.ShowTextAligned(content, Element.ALIGN_LEFT, new Phrase(string.Format("合计"), FontChinese), pdfX, pdfY, 0);
                     ColumnText.ShowTextAligned(content, Element.ALIGN_LEFT, new Phrase(string.Format("销售:  {0}   {1}   总额:{1}", oMain.GetString("总数量"), oMain.GetString("总金额")), FontChinese), pdfX + 30, pdfY, 0);
 
 
                     pdfY = pdfY - 15;
-                    ColumnText.ShowTextAligned(content, Element.ALIGN_LEFT, new Paragraph(new Chunk(new LineSeparator(0.0F, 100.0F, BaseColor.BLACK, Element.ALIGN_LEFT, 1.0F))), pdfX, pdfY, 0);
+                    ColumnText.ShowTextAligned(content, Element.ALIGN_LEFT, new Paragraph(new Chunk(new LineSeparator(0.0F, 100.0F, BaseColor.Black, Element.ALIGN_LEFT, 1.0F))), pdfX, pdfY, 0);
                     pdfY = pdfY - 20;
 
                     if (pdfY < 30f)
@@ -353,7 +353,7 @@ namespace BRARINO.WeiXin.BusinessLogic
                         ColumnText.ShowTextAligned(content, Element.ALIGN_LEFT, new Phrase(string.Format("本单后余额:  {0}", oMain.GetString("本单后余额")), FontChinese), pdfX + 240, pdfY, 0);
                     }
                     pdfY = pdfY - 15;
-                    ColumnText.ShowTextAligned(content, Element.ALIGN_LEFT, new Paragraph(new Chunk(new LineSeparator(0.0F, 100.0F, BaseColor.BLACK, Element.ALIGN_LEFT, 1.0F))), pdfX, pdfY, 0);
+                    ColumnText.ShowTextAligned(content, Element.ALIGN_LEFT, new Paragraph(new Chunk(new LineSeparator(0.0F, 100.0F, BaseColor.Black, Element.ALIGN_LEFT, 1.0F))), pdfX, pdfY, 0);
                     pdfY = pdfY - 30;
 
                     // The footer needs about 120 points: address, two phone lines, up to ten bank

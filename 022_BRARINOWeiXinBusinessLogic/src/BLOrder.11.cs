@@ -13,8 +13,6 @@ using Cloud.Public.BusinessLogic.RabbitMQ;
 using Cloud.Public.DataAccess;
 using Cloud.Public.BusinessLogic;
 using FastReport;
-using FastReport.Utils;
-using FastReport.Export.Pdf;
 using FastReport.Data;
 using System.Drawing.Printing;
 

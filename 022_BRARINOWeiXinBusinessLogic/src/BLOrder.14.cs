@@ -6,10 +6,7 @@ using System.Web;
 using Cloud.Public;
 using Cloud.Public.Entity;
 using Cloud.Public.Domain;
-using Cloud.Public.BusinessLogic.Domain;
-using Cloud.Public.DataAccess.Domain;
 using BRARINO.WeiXin.DataAccess;
-using BRARINO.WeiXin.Entity;
 using System.Security.Cryptography;
 using Cloud.Public.BusinessLogic.tools;
 
@@ -476,9 +473,9 @@ ORDER BY c.styleid,d.colorid,e.showorder,e.sizeid"));
                             {
                                 DbArray depotClothingItem = JsonHelper.JsonToDbArray(JsonHelper.ModelToJson(item.Value.Select(p => new { clothing_id = p.GetString("clothing_id"), nums = p.GetInt32("nums") }).ToList()));
                                 //创建条码临时表
-                                BulkCopyHelper bulk = new BulkCopyHelper();
+                                BulkCopyHelper bulk2 = new BulkCopyHelper();
                                 DataTable depotClothingInfo = JsonHelper.JsonToModel<DataTable>(JsonHelper.ModelToJson(depotClothingItem));
-                                string depotClothingTableName = bulk.GetTMPtable(depotClothingInfo, self);
+                                string depotClothingTableName = bulk2.GetTMPtable(depotClothingInfo, self);
                                 DbArray temp_items = dbase.Query(@"
 SELECT a.clothing_id,a.style_id,CAST(b.nums AS INT) AS nums,a.comment,a.j_cost,a.j_price,a.x_price,a.discount,a.s_price
 FROM " + tempOutTable + @" AS a

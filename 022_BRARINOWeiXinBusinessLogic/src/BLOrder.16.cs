@@ -1,11 +1,9 @@
 namespace BRARINO.WeiXin.BusinessLogic
 {
-    using Cloud.DataService.BusinessLogic.tools;
     using Cloud.Domain.BusinessLogic;
     using Cloud.Public;
     using Cloud.Public.BusinessLogic.tools;
     using Cloud.Public.Entity;
-    using Cloud.Public.JSON;
     using BRARINO.WeiXin.DataAccess;
     using System;
     using System.Collections.Generic;

@@ -213,7 +213,7 @@ UNION ALL");
                     BLVipAccountDomain opration = new BLVipAccountDomain(self.Params);
                     opration.RetailSure(dbBase, retailInfo.Data);
                     data.Tag = 1;
-                    data.Data = retinfo.code;
+                    data.Data = retinfo.code.ToString();
                     //只有是环迅才退
                     if (orde.GetString("pay_hx_number") != ""
                         && ((-1) * orde.GetDecimal("pay_hx_sums")) < 0)

@@ -16,7 +16,7 @@ namespace BRARINO.WeiXin.BusinessLogic
     /// 订单
     /// </summary>
     [ApiAttr("订单管理")]
-    public class BLOrder:BaseBusiness
+    public partial class BLOrder:BaseBusiness
     {
         #region 商品开单/批发开单
 

@@ -3,35 +3,19 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Cloud.DataService.BusinessLogic;
-using Cloud.DataService.BusinessLogic.print.template.Bussiness;
 using Cloud.Domain.BusinessLogic;
-using Cloud.NetPay.Entity.allinpay;
 using Cloud.Public;
 using Cloud.Public.BusinessLogic;
 using Cloud.Public.BusinessLogic.domain;
-using Cloud.Public.BusinessLogic.Public;
-using Cloud.Public.BusinessLogic.Public.print;
 using Cloud.Public.BusinessLogic.RabbitMQ;
 using Cloud.Public.BusinessLogic.system;
-using Cloud.Public.BusinessLogic.system.cache;
-using Cloud.Public.BusinessLogic.wap;
 using Cloud.Public.DataAccess;
 using Cloud.Public.DataAccess.business;
-using Cloud.Public.DataAccess.report;
 using Cloud.Public.DataAccess.system;
-using Cloud.Public.Domain.Forms.business;
 using Cloud.Public.Entity;
-using Cloud.Public.Entity.Wms;
-using Cloud.Public.Entity.mobile;
-using Cloud.Public.Entity.system;
 using BRARINO.WeiXin.DataAccess;
 using Cloud.WeiXin.Entity;
-using Cloud.Public.BusinessLogic.Public.print.TemplateBusiness;
-using Cloud.Public.DataAccess.system.Cache;
 using Cloud.ALiYun.Entity;
-using Cloud.Public.Entity.system.Cache;
-using Cloud.Public.Domain.Base;
-using Cloud.Public.BusinessLogic.Public.print.cache;
 
 namespace BRARINO.WeiXin.BusinessLogic
 {

@@ -1,7 +1,6 @@
 using Cloud.Domain.BusinessLogic;
 using Cloud.Public;
 using Cloud.Public.BusinessLogic.tools;
-using Cloud.Public.DataAccess.tools;
 using Cloud.Public.Entity;
 using Cloud.WeiXin;
 using BRARINO.WeiXin.DataAccess;

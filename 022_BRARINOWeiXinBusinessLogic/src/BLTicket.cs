@@ -4,11 +4,9 @@ using System.Text;
 
 using System.Security.Cryptography;
 
-using Cloud.DataAccess;
 using Cloud.Public;
 using Cloud.Domain;
 using Cloud.Public.Entity;
-using Cloud.BusinessLogic;
 
 using BRARINO.WeiXin.DataAccess;
 using BRARINO.WeiXin.BusinessLogic;

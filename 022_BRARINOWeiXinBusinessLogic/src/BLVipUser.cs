@@ -6,24 +6,18 @@ using Cloud.Public.DataAccess;
 using Cloud.Public.BusinessLogic;
 using Cloud.Public.Entity;
 using Cloud.Public.DataAccess.system;
-using Cloud.Public.DataAccess.enum_system;
 using BRARINO.WeiXin.DataAccess;
 using System.Collections;  //引用包
-using Cloud.Public.Services.picture;
 using Cloud.Public.Domain;
-using Cloud.Public.BusinessLogic.entity;
 using Cloud.Public.BusinessLogic.domain;
 using System.Data;
 
 using Cloud.Domain.BusinessLogic;
 using Cloud.Domain.BusinessLogic.formchksure;
 using Cloud.DataService.BusinessLogic;
-using Cloud.Domain.DataAccess.pos;
 
-using Cloud.Public.Entity.service;
 using Cloud.Public.BusinessLogic.webservice;
 using Cloud.Public.Helper;
-using Cloud.Public.DataAccess.returnreason;
 using Cloud.WeiXin.Entity.Business;
 using Cloud.WeiXin.Entity;
 
