@@ -436,10 +436,10 @@ EXEC proc_calc_stock_share", new { bill = dr_cloud.GetString("bill") });
 		                    new
 		                    {
 		                        order_id = order_id,
-		                        create_user = this.self.UserInfo.GetString("username"),
-		                        skf_code = "2007",
-		                        remark = "使用优惠券",
-		                        sfje = yh_sums
+		                        user_name = this.self.UserInfo.GetString("username"),
+		                        skfs_id = "2007",
+		                        comment = "使用优惠券",
+		                        sums = yh_sums
 		                    });
 		            }
 		

@@ -1,0 +1,184 @@
+using System.Linq;
+using Cloud.Public;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>The WeiXin orders, WeChat account, member, coupon and printing handlers (022) of issue 11,
+    /// through the start.</summary>
+    public class WeiXinOrderTests
+    {
+        /// <summary>BLOrder*.cs stay out of the build until DAIndent (issue 12) is in; then this is null.</summary>
+        const string NeedsDAIndent = "BLOrder is in the build once DAIndent (issue 12) is";
+
+        static DbObject Member(string id)
+        {
+            return new DbObject { { "id", id }, { "depot_id", "D9" }, { "vipcode", "VC" + id } };
+        }
+
+        // ---- one call a handler class ----
+
+        [Fact]
+        public void TicketListLooksTheMemberUpByOpenidAndListsTheCouponsForHim()
+        {
+            var r = Api.Call("business.weixin.tickets.list", "{\"weixin_openid\":\"OID1\"}",
+                Api.Rows(Member("V1")),
+                Api.Rows(new DbObject { { "id", "T1" }, { "name", "Ten off" } }));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Contains("Ten off", r.Data);
+            Assert.Equal("OID1", Api.Sql("FROM vip_user a WHERE a.weixin_openid=@open_id").Single().Parameters["open_id"]);
+            Assert.Equal("V1", Api.Sql("FROM vip_ticket a").Single().Parameters.Values.First());
+        }
+
+        [Fact]
+        public void BalanceAddWritesAnEmptyTopUpOfThePlanForTheMember()
+        {
+            var r = Api.Call("business.weixin.vip.balance.add", "{\"id\":\"P1\",\"weixin_openid\":\"OID1\"}",
+                Api.Rows(new DbObject { { "id", "P1" }, { "card_sums", 100m }, { "card_way", 10m } }),
+                Api.Rows(Member("V1")));
+            Assert.True(r.Success, r.MessageInfo);
+            var head = Api.Sql("insert into vip_balance ").Single().Parameters;
+            Assert.Equal(r.Data, head["id"]);
+            Assert.Equal("D9", head["org_id"]);
+            Assert.Equal(0, head["sh_state"]);
+            var sub = Api.Sql("insert into vip_balancesub").Single().Parameters;
+            Assert.Equal(r.Data, sub["balance_id"]);
+            Assert.Equal("V1", sub["vipuser_id"]);
+            Assert.Equal(100m, sub["Amount"]);
+            Assert.Equal(10m, sub["give_amount"]);
+            Assert.Equal("commit transaction", Api.Statements.Last().Sql);
+        }
+
+        [Fact]
+        public void EmployePasswordEditWritesThePasswordOfThatEmploye()
+        {
+            var r = Api.Call("business.weixin.employe.password.edit", "{\"id\":\"E1\",\"password\":\"pw\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            var update = Api.Sql("update b_employe").Single().Parameters;
+            Assert.Equal("pw", update["password"]);
+            Assert.Contains("E1", update.Values);
+        }
+
+        [Fact]
+        public void PrintSettingEditEnablesOnlyTheChosenFormatOfItsType()
+        {
+            var r = Api.Call("business.weixin.print.setting.edit", "{\"id\":\"F2\"}",
+                Api.Rows(new DbObject("print_type", "2")));
+            Assert.True(r.Success, r.MessageInfo);
+            var sql = Api.Statements.Select(s => s.Sql).ToList();
+            int off = sql.FindIndex(s => s.Contains("SET a.byenable = 0")), on = sql.FindIndex(s => s.Contains("SET a.byenable = 1"));
+            Assert.True(sql.IndexOf("begin transaction") < off && off < on && on < sql.IndexOf("commit transaction"));
+            Assert.Equal("2", Api.Statements[off].Parameters["print_type"]);
+            Assert.Equal("F2", Api.Statements[on].Parameters["id"]);
+        }
+
+        [Fact(Skip = NeedsDAIndent)]
+        public void OrderNewAddWritesAnOpenOrderOfTheSignedInDepot()
+        {
+            var r = Api.Call("business.weixin.order.new.add", "{}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal(1, r.Tag);
+            var order = Api.Sql("insert into u_order ").Single().Parameters;
+            Assert.Equal(r.Data, order["id"]);
+            Assert.Equal(0, order["states"]);
+            Assert.Equal(0, order["sure"]);
+        }
+
+        // ---- rules the jobs rest on ----
+
+        [Theory]
+        [InlineData("business.weixin.tickets.list")]
+        [InlineData("business.weixin.viprecharge.balance.list.get")]
+        [InlineData("business.weixin.vip.account.records.get")]
+        public void AnOpenidOfNoMemberIsRefused(string api)
+        {
+            var r = Api.Call(api, "{\"weixin_openid\":\"NOBODY\"}");
+            Assert.False(r.Success);
+            Assert.Contains("当前会员不存在，请登陆或注册！", r.MessageInfo);
+        }
+
+        [Theory]
+        [InlineData("business.weixin.employe.password.edit", "{\"id\":\"E1\"}", "密码不能为空！")]
+        [InlineData("business.weixin.duanxin.send", "{}", "手机号码不能为空！")]
+        [InlineData("business.weixin.vipuser.item.reg", "{}", "微信唯一标识不能为空！")]
+        [InlineData("business.weixin.print.retail.fields.get", "{}", "格式编码不能为空！")]
+        [InlineData("business.weixin.cashier.lyprn.get", "{\"id\":\"R1\"}", "格式编码不能为空！")]
+        public void ARequiredParameterLeftOutGivesTheHandlersMessage(string api, string json, string message)
+        {
+            var r = Api.Call(api, json);
+            Assert.False(r.Success);
+            Assert.Equal(message, r.MessageInfo);
+            Assert.Empty(Api.Sql("insert into"));
+        }
+
+        [Fact]
+        public void BalanceAddOfAPlanNotInForceWritesNothing()
+        {
+            var r = Api.Call("business.weixin.vip.balance.add", "{\"id\":\"OLD\",\"weixin_openid\":\"OID1\"}");
+            Assert.False(r.Success);
+            Assert.Contains("未找到该充值方案或充值方案已失效", r.MessageInfo);
+            Assert.Single(Api.Statements);
+        }
+
+        [Fact]
+        public void AnUnpaidTopUpIsNotApproved()
+        {
+            // The payment stand-in answers unpaid, so the top-up stays unapproved: the call only
+            // looks the record up inside its transaction.
+            var r = Api.Call("business.weixin.vip.balance.sure", "{\"id\":\"B1\",\"cz_code\":\"WX1\"}",
+                Api.Rows(new DbObject { { "id", "B1" }, { "sure", 0 } }));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal("WX1", Api.Sql("from vip_balance WHERE cz_code=@cz_code").Single().Parameters["cz_code"]);
+            Assert.Equal(new[] { "begin transaction", "commit transaction" },
+                Api.Statements.Select(s => s.Sql).Where(s => s.EndsWith("transaction")).ToArray());
+            Assert.Equal(3, Api.Statements.Count);
+        }
+
+        [Fact]
+        public void UnifiedOrderWithoutOpenidIsRefusedAndWithItAnswersThePaymentStandIn()
+        {
+            var missing = Api.Call("business.weixin.unifiedorder.pay", "{\"total_amount\":\"100\"}");
+            Assert.False(missing.Success);
+            Assert.Equal("页面传参出错,请返回重试", missing.MessageInfo);
+            var r = Api.Call("business.weixin.unifiedorder.pay", "{\"total_amount\":\"100\",\"weixin_openid\":\"OID1\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal("", r.Data);
+        }
+
+        [Theory]
+        [InlineData("format001", true)]
+        [InlineData("format002", false)]
+        public void OnlyFormat001HasARetailSlipLayout(string format, bool fields)
+        {
+            var r = Api.Call("business.weixin.print.retail.fields.get", "{\"filter_format\":\"" + format + "\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal(fields, r.Data != "[]");
+        }
+
+        [Theory(Skip = NeedsDAIndent)]
+        [InlineData(30, 30)]
+        [InlineData(150, 100)]
+        public void AnOrdersCouponsArePaidAsCouponSkfsUpToTheOrdersSum(int ticket, int paid)
+        {
+            var r = Api.Call("business.weixin.wholesale.ticket.check.input", "{\"order_id\":\"O1\"}",
+                Api.Rows(new DbObject { { "ticket_value", (decimal)ticket }, { "dtype", 1 } }),
+                Api.Rows(new DbObject("spsums", 100m)));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal("O1", Api.Sql("delete from u_orderskfs").Single().Parameters["code"]);
+            var skfs = Api.Sql("INSERT INTO dbo.u_orderskfs").Single().Parameters;
+            Assert.Equal((decimal)paid, skfs["sums"]);
+            Assert.Equal("2007", skfs["skfs_id"]);
+            Assert.Equal("O1", skfs["order_id"]);
+            Assert.Contains("使用优惠券", skfs.Values);
+        }
+
+        [Fact(Skip = NeedsDAIndent)]
+        public void CouponsCheckOfAnOrderWithoutCouponsIsRefused()
+        {
+            var r = Api.Call("business.weixin.wholesale.ticket.check.input", "{\"order_id\":\"O1\"}");
+            Assert.False(r.Success);
+            Assert.Equal("未检索到选择的券！", r.MessageInfo);
+            Assert.Empty(Api.Sql("u_orderskfs"));
+        }
+    }
+}
