@@ -145,6 +145,21 @@ namespace Tests
             Assert.Equal("", r.Data);
         }
 
+        [Fact]
+        public void ACaptchaIsKeptInRedisAndNotSentAgainWhileValid()
+        {
+            // The SMS stand-in sends nothing (success -1); the code still stands for five minutes.
+            string json = "{\"PhoneNumbers\":\"139" + System.DateTime.Now.Ticks % 100000000 + "\"}";
+            var first = Api.Call("business.weixin.duanxin.send", json);
+            Assert.True(first.Success, first.MessageInfo);
+            var answer = JsonHelper.JsonToDbObject(first.Data);
+            Assert.Equal(-1, answer.GetInt32("success"));
+            Assert.Equal(6, answer.GetString("code").Length);
+            var again = Api.Call("business.weixin.duanxin.send", json);
+            Assert.False(again.Success);
+            Assert.Equal("验证码已发送，有效期5分钟内无法重复发送！", again.MessageInfo);
+        }
+
         [Theory]
         [InlineData("format001", true)]
         [InlineData("format002", false)]
