@@ -6,10 +6,6 @@ using Cloud.Public;
 
 namespace Cloud.Public.Domain.styleprice
 {
-    public partial class DepotStyleSellPrice
-    {
-        public bool exists { get; set; }
-    }
 }
 
 namespace Cloud.Public.Domain.business
