@@ -310,5 +310,19 @@ namespace Tests
             Assert.Equal(message, r.MessageInfo);
             Assert.Empty(Api.Sql("update u_pricechangestytj"));
         }
+
+        // Sales types of a price-follow bill and the mall bill refresh pass their values under the
+        // @names their SQL reads.
+        [Theory]
+        [InlineData("business.pricechangestytj.salestype.list.add", "{\"code\":\"P1\",\"id\":\"L7\"}", "FROM b_looksub", "look_id", "L7")]
+        [InlineData("business.pricechangestytj.salestype.merchant.add", "{\"code\":\"P1\",\"sales_type\":\"100\",\"sales_code\":\"S5\"}", "aa.tjsales_code=@tjsales_code", "tjsales_code", "S5")]
+        [InlineData("business.pricechangestytj.salestype.batchdis.edit", "{\"code\":\"P1\",\"sales_type\":\"1\",\"sales_discount\":\"0.8\",\"sales_id\":\"S5\"}", "tjsales_code=@tjsales_code;", "tjsales_code", "S5")]
+        [InlineData("business.pricechangestytj.salestype.batchdis.edit", "{\"code\":\"P1\",\"sales_type\":\"2\",\"sales_discount\":\"0.8\"}", "update u_pricechangestytjmch set discount = @discount", "discount", "0.8")]
+        [InlineData("business.mall.bill.refresh", "{\"id\":\"P1\"}", "when not matched by source and t.code=@code", "code", "P1")]
+        public void HandlersPassTheNamesTheirSqlReads(string api, string json, string sql, string name, string expected)
+        {
+            var bill = "[{\"id\":\"P1\",\"chk_sure\":0,\"depot_id\":\"D1\",\"begdate\":\"2026-01-01\",\"enddate\":\"2026-01-31\"}]";
+            Assert.Equal(expected, Bound.Text(Bound.Value(api, json, new[] { bill }, sql, name)));
+        }
     }
 }

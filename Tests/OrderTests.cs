@@ -219,5 +219,28 @@ namespace Tests
             Assert.Contains("bbjdwms.order.cancel", r.MessageInfo);
             Assert.Equal("OL1", Param(Api.Sql("b.by_shortcut").Single(), "id"));
         }
+
+        // Order handlers pass their values under the @names their SQL reads.
+        [Theory]
+        [InlineData("business.online.order.item.notice", "{\"id\":\"O1\"}", new string[0], "INSERT INTO dbo.u_orderlog_online", "op_people", "admin")]
+        [InlineData("business.online.order.item.ref.check", "{\"id\":\"O1\",\"tmid\":\"T1\",\"nums\":\"1\"}", new[] { "[{\"id\":\"N1\"}]" }, "tm_formlist where menuid = @menuid", "code", "N1")]
+        [InlineData("business.order.data.input.styledis.check", "{\"style_id\":\"S1\",\"color_id\":\"C1\",\"discount\":\"0.5\"}", new string[0], "AND discount > @discount", "style_id", "S1")]
+        [InlineData("business.order.data.input.styledis.check", "{\"style_id\":\"S1\",\"color_id\":\"C1\",\"discount\":\"0.5\"}", new string[0], "SELECT paramjson FROM b_depot WHERE id= @depot_id", "depot_id", "D01")]
+        [InlineData("business.exchange.order.add", "{\"code\":\"C1\",\"states\":\"1\",\"id\":\"L1\",\"clothing_id\":\"2\",\"change_nums\":\"1\"}", new[] { "[{\"id\":\"R1\",\"sure\":1}]" }, "SELECT @id,@tmcode,@style_code,@clothing_id,@clothingid,@states,@change_nums", "states", "1")]
+        [InlineData("business.order.outindent.item.chk", "{\"code\":\"C1\",\"dtype\":\"1\"}", new[] { "[{\"id\":\"R7\",\"d_type\":0}]" }, "FROM dbo.u_retail WHERE id=@id", "id", "R7")]
+        public void HandlersPassTheNamesTheirSqlReads(string api, string json, string[] answers, string sql, string name, string expected)
+        {
+            Assert.Equal(expected, Bound.Text(Bound.Value(api, json, answers, sql, name)));
+        }
+
+        // The ticket check reads the ticket's type as @d_type (a new ticket id each run: the handler
+        // keeps the entered tickets in Redis and refuses one entered before).
+        [Fact]
+        public void TicketInputReadsTheTicketTypeAsDType()
+        {
+            var ticket = "[{\"id\":\"" + System.Guid.NewGuid().ToString("N") + "\",\"ticket_id\":\"V1\",\"ticket_value\":10,\"states\":0,\"d_type\":3}]";
+            Assert.Equal("3", Bound.Text(Bound.Value("business.order.ticket.input.get",
+                "{\"ticket_code\":\"TC1\",\"order_id\":\"O1\",\"form_dtype\":\"2\"}", new[] { ticket }, "c.dtype <> @d_type", "d_type")));
+        }
     }
 }

@@ -172,6 +172,16 @@ namespace Tests
             Assert.Equal(7, sub.Parameters["nums"]);
         }
 
+        // The negative-stock callback reads the depot with negative stock as @depotid; the
+        // resolving of shops and receipts of the esPOS upload reads the receipt as @code.
+        [Theory]
+        [InlineData("queue.stock.skumin.move.callback", "{}", new[] { "[{\"x\":1}]", "[{\"getdepotid\":\"1001\",\"setdepotid\":\"2002\"}]" }, "INTO #Temp_SkuStock", "depotid", "1001")]
+        [InlineData("business.retail.espos.upload", "{}", new[] { "[{\"depotid\":\"D1\",\"apiurl\":\"http://127.0.0.1:9/x\",\"apiKey\":\"K\"}]", "[{\"docNo\":\"R1\"}]" }, "INNER JOIN dbo.u_retailsub AS B ON A.id = B.code", "code", "R1")]
+        public void HandlersPassTheNamesTheirSqlReads(string api, string json, string[] answers, string sql, string name, string expected)
+        {
+            Assert.Equal(expected, Bound.Text(Bound.Value(api, json, answers, sql, name)));
+        }
+
         static IModel Broker()
         {
             var connection = new ConnectionFactory { HostName = "127.0.0.1" }.CreateConnection();
@@ -186,6 +196,28 @@ namespace Tests
                 channel.QueuePurge(queue);
             }
         }
+    }
+
+    /// <summary>Calls for the tests that a handler passes its values under the @names its SQL reads.</summary>
+    static class Bound
+    {
+        /// <summary>Runs the call (the request adjusted first, when given) with the answers (JSON arrays)
+        /// and returns the value the first statement holding the SQL text got under the name.</summary>
+        public static object Value(string api, string json, string[] answers, string sql, string name, System.Action<CloudParamEntity> adjust = null)
+        {
+            SqlServerStandIn.Reset();
+            foreach (var rows in answers) SqlServerStandIn.QueueRows(JsonHelper.JsonToDbArray(rows));
+            var request = BackEnd.Program.Request(json);
+            if (adjust != null) adjust(request);
+            var r = BackEnd.Program.Invoke(api, request);
+            var s = Api.Sql(sql);
+            Assert.True(s.Count > 0, api + " did not reach the statement: " + r.MessageInfo);
+            object v;
+            Assert.True(s[0].Parameters.TryGetValue(name, out v), api + ": @" + name + " has no value");
+            return v;
+        }
+
+        public static string Text(object v) { return System.Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture); }
     }
 
     static class DictionaryExtensions

@@ -119,5 +119,29 @@ namespace Tests
             Assert.False(r.Success);
             Assert.Equal("盘点单号不能为空！", r.MessageInfo);
         }
+
+        // Quota and retail handlers (and the paged lists of 019) pass their values under the
+        // @names their SQL reads.
+        [Theory]
+        [InlineData("business.quotarz.indenttoquota.ref", "{\"id\":\"I1\"}", new[] { "[{\"id\":\"I1\",\"sure\":1,\"d_type\":0}]" }, "if not exists(select 1 from u_indent_cz", "code", "I1")]
+        [InlineData("business.retail.skfs.xjsums.calc", "{\"code\":\"R1\"}", new[] { "[{\"sums\":20}]", "[{\"spsums\":100}]" }, "set a.sums = isnull(@spsums,0) - isnull(@sums,0)", "spsums", "100")]
+        [InlineData("business.retail.sub.edit.del", "{\"code\":\"R1\",\"id\":\"L1\"}", new[] { "[{\"id\":\"R1\",\"sure\":0}]", "[{\"spsums\":100}]", "[{\"id\":\"X1\"}]" }, "MERGE INTO dbo.u_retailskfs", "cr_name", "admin")]
+        [InlineData("business.sell.page.get", "{\"filter_cr_user\":\"1\"}", new string[0], "and a.cr_name = @filter_username", "filter_username", "admin")]
+        public void HandlersPassTheNamesTheirSqlReads(string api, string json, string[] answers, string sql, string name, string expected)
+        {
+            Assert.Equal(expected, Bound.Text(Bound.Value(api, json, answers, sql, name)));
+        }
+
+        // A new box line made on receiving (P1002024 on) is written and read back by its box as @code;
+        // a supplier's quota list on menu 3001008 reads its parent as @parentid.
+        [Fact]
+        public void BoxLineOnReceivingAndSupplierQuotaListGetTheirNames()
+        {
+            Assert.Equal("B1", Bound.Value("business.sellboxget.sub.getnums.add", "{\"cz_id\":\"S1\",\"box_id\":\"B1\",\"clothing_id\":\"K1\",\"nums\":\"1\"}",
+                new[] { "[{\"sure\":1}]" }, "SELECT @id AS id,@code AS code", "code", p => p.SystemParams["P1002024"] = true));
+            Assert.Equal("B1", Api.Sql("insert into u_tmboxsub").Single().Parameters["code"]);
+            Assert.Equal("P9", Bound.Value("business.quota.page.get", "{}", new string[0], "and b.parentid = @parentid", "parentid",
+                p => { p.UserType = EnumUserType.Supplier; p.MenuId = 3001008; p.Parent_Id = "P9"; }));
+        }
     }
 }

@@ -197,5 +197,15 @@ namespace Tests
             Assert.StartsWith(message, r.MessageInfo);
             Assert.Empty(Api.Statements.Where(s => !s.Sql.TrimStart().StartsWith("IF OBJECT_ID") && !s.Sql.TrimStart().StartsWith("select")));
         }
+
+        // The plan's detail report reads the current user's q_depot_quota rows as @user_id.
+        [Fact]
+        public void DepotQuotaSubReadsThePlanOfTheUserAsUserId()
+        {
+            SqlServerStandIn.Reset();
+            var bl = new BRARINO.SmartShop.BusinessLogic.BLDepotQuota { Params = BackEnd.Program.Request("{\"filter_temptable\":\"#q1\"}") };
+            bl.GetQueryDepotQuotaSub();
+            Assert.Equal("U0001", Api.Sql("CREATE TABLE #billsub").Single().Parameters["user_id"]);
+        }
     }
 }

@@ -205,5 +205,14 @@ namespace Tests
             Assert.Equal(50m, main.Parameters["j_sums"]);
             Assert.Equal("F1", main.Parameters["w_id"]);
         }
+
+        // The pick list's box count is kept on u_sellpick by the sale id, which its SQL reads as @code.
+        [Theory]
+        [InlineData("business.tmbox.sub.diff.update", "{\"box_id\":\"B1\",\"boxsub_id\":\"S1\",\"tm_id\":\"T1\",\"sell_id\":\"X1\"}", new string[0], "update u_sellpick set box_nums", "X1")]
+        [InlineData("business.tmbox.sell.sub.edit", "{\"code\":\"B1\",\"cz_id\":\"B1\",\"clothing_id\":\"K1\",\"in_nums\":\"3\"}", new[] { "[{\"cz_id\":\"X1\",\"dtype\":1,\"sure\":0}]" }, "UPDATE u_sellpick SET box_nums = ISNULL(box_nums,0) + ISNULL(@nums,0)", "X1")]
+        public void BoxCountOfThePickListIsKeptByTheSaleAsCode(string api, string json, string[] answers, string sql, string sale)
+        {
+            Assert.Equal(sale, Bound.Value(api, json, answers, sql, "code"));
+        }
     }
 }

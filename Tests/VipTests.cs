@@ -121,5 +121,17 @@ namespace Tests
             Assert.Equal(new[] { "P1", "-1" }, rows.Select(o => o.GetString("id")).ToArray());
             Assert.Equal("T1", Api.Sql("FROM dbo.u_vipbalancepro a").Single().Parameters["viptype_id"]);
         }
+
+        // Member handlers pass their values under the @names their SQL reads.
+        [Theory]
+        [InlineData("business.viptype.area.item.save", "{\"code\":\"T1\",\"id\":\"A1\",\"by1\":\"1\",\"by2\":\"2\"}", new[] { "[{\"id\":\"T1\"}]", "[{\"id\":\"A1\"}]" }, "delete from vip_typearea", "typearea_id", "A1")]
+        [InlineData("business.vipcarddiscount.rule.brand.save", "{\"id\":\"R1\",\"new_id\":\"N1\",\"selection\":\"1\"}", new string[0], "MERGE INTO vip_typedis_rule_brand", "code", "R1")]
+        [InlineData("business.viptype.cash.item.add", "{\"code\":\"C1\",\"id\":\"I1\"}", new string[0], "from vip_typecash where code = @code and id <> @id", "code", "C1")]
+        [InlineData("business.viptype.cash.item.update", "{\"code\":\"C1\",\"id\":\"I1\"}", new string[0], "from vip_typecash where code = @code  and id <> @id", "id", "I1")]
+        [InlineData("business.customer.report.data.get", "{\"filter_djtype\":\"1\",\"filter_begdate\":\"2026-01-01\",\"filter_enddate\":\"2026-01-31\"}", new string[0], "a.set_date between @begdate and @enddate", "begdate", "2026-01-01")]
+        public void HandlersPassTheNamesTheirSqlReads(string api, string json, string[] answers, string sql, string name, string expected)
+        {
+            Assert.Equal(expected, Bound.Text(Bound.Value(api, json, answers, sql, name)));
+        }
     }
 }

@@ -226,8 +226,8 @@ WHERE a.sure>0");
 
             sqlb.Execute(new
             {
-                filter_begdate = p.Get("filter_begdate").Value,
-                filter_enddate = p.Get("filter_enddate").Value,
+                begdate = p.Get("filter_begdate").Value,
+                enddate = p.Get("filter_enddate").Value,
                 filter_search = filter_search,
             });
             return sqlb.TableName;

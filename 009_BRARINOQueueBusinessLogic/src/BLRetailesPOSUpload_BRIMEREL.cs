@@ -79,8 +79,8 @@ namespace BRARINO.Queue.BusinessLogic
                                         string _upMsg = "未能获取销售单明细信息，请检查单据!";
                                         try
                                         {
-                                            DbArray daSaleSub = _da.Sel_RetailSubList(_dbBase, new { docNo = docSal.GetString("docNo") });
-                                            DbArray daSaleTen = _da.Sel_RetailSkfsList(_dbBase, new { docNo = docSal.GetString("docNo") });
+                                            DbArray daSaleSub = _da.Sel_RetailSubList(_dbBase, new { code = docSal.GetString("docNo") });
+                                            DbArray daSaleTen = _da.Sel_RetailSkfsList(_dbBase, new { code = docSal.GetString("docNo") });
                                             // A receipt is sent only when it has at least one line
                                             // item and at least one payment row.
                                             if ((daSaleSub != null) && (daSaleSub.Count > 0) && (daSaleTen != null) && (daSaleTen.Count > 0))

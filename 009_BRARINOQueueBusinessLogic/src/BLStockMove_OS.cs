@@ -44,7 +44,7 @@ namespace BRARINO.Queue.BusinessLogic
                     string _newid = self.NewId;
                     foreach (DbObject d in dalist)
                     {
-                        System.Data.DataSet ds = das.Sel_MoveList(db,new { getdepotid = d.GetString("getdepotid"), setdepotid = d.GetString("setdepotid") });
+                        System.Data.DataSet ds = das.Sel_MoveList(db,new { depotid = d.GetString("getdepotid"), setdepotid = d.GetString("setdepotid") });
                         // Sel_MoveList must return exactly two tables, styles and then SKUs, both
                         // with rows; otherwise the pair is skipped with nothing written.
                         if (ds == null || ds.Tables.Count != 2)

@@ -250,7 +250,7 @@ namespace BRARINO.SmartShop.BusinessLogic
             using (DbReport db = self.GetDbReport())
             {
                 DADepotQuota df = new DADepotQuota();
-                result.Data = df.QueryDepotQuotaSub(db, new { operator_id = self.Params.User_Id }, temptable, self.Params);
+                result.Data = df.QueryDepotQuotaSub(db, new { user_id = self.Params.User_Id }, temptable, self.Params);
             }
             return result;
         }

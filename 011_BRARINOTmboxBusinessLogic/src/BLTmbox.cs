@@ -289,7 +289,7 @@ namespace BRARINO.Tmbox.BusinessLogic
                 BLThreadExecute bl = new BLThreadExecute("添加装箱明细后刷新合计",()=>{
                     da.editBoxNums(db, new
                     {
-                        id = obj2.GetString("cz_id"),
+                        code = obj2.GetString("cz_id"),
                         nums = data.nums
                     });
                     da.refreshSummarySub(db, obj.GetString("code"));
@@ -597,7 +597,7 @@ WHERE code = @cz_id AND tmid = @clothingid;";
                 da.refreshSummarySub(db, boxid);
                 da.editBoxNums(db, new
                 {
-                    id = sell_id,
+                    code = sell_id,
                     nums = -1
                 });
             }

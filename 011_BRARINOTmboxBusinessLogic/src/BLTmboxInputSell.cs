@@ -123,8 +123,8 @@ namespace BRARINO.Tmbox.BusinessLogic {
                 });
                 BLThreadExecute bl = new BLThreadExecute("编辑捡货装箱单明细刷新合计", () => {
                     da.editboxNums(db, new {
-                        otherm = nums,
-                        id = item.GetString("cz_id")
+                        nums = nums,
+                        code = item.GetString("cz_id")
                     });
                     da.UpdateBoxTakeInfo(db, new {
                         take_name = this.self.UserName,

@@ -958,7 +958,7 @@ where a.code = @code and isnull(a.x_price,0) = 0;";
                 var req = self.GetDbArray;
                 foreach (var row in req)
                 {
-                    dao.addSalesType(db, new { code = code, sales_id = row.GetString("id") });
+                    dao.addSalesType(db, new { code = code, look_id = row.GetString("id") });
                 }
                 
                 db.Commit();
@@ -983,7 +983,7 @@ where a.code = @code and isnull(a.x_price,0) = 0;";
                 string sales_code = self.Get("sales_code").AsString;
                 if (sales_type == 100)
                 {
-                    dao.AddSalesMerchant_1(db,new {code=code,sales_code=sales_code},self.Params);
+                    dao.AddSalesMerchant_1(db,new {code=code,tjsales_code=sales_code},self.Params);
                 }
                 if (sales_type == 101)
                 {
@@ -1035,16 +1035,16 @@ where a.code = @code and isnull(a.x_price,0) = 0;";
                 {
                     dao.batchSalesTypeDiscount_1(db, new
                     {
-                        sales_discount = self.Get("sales_discount").AsDecimal,
+                        discount = self.Get("sales_discount").AsDecimal,
                         code = code,
-                        sales_id = self.Get("sales_id").AsString
+                        tjsales_code = self.Get("sales_id").AsString
                     });
                 }
                 if (sales_type == 2)
                 {
                     dao.batchSalesTypeDiscount_2(db, new
                     {
-                        sales_discount = self.Get("sales_discount").AsDecimal,
+                        discount = self.Get("sales_discount").AsDecimal,
                         code = code
                     });
                 }

@@ -444,7 +444,7 @@ when matched then update set t.sys_xpsums=s.sys_xpsums,t.sys_discount=s.sys_disc
 when not matched by source and t.code=@code then delete;
 ");
 
-            db.Execute(sql, new { id = id, depot_id = depot_id, begdate = begdate, enddate = enddate, kdsub_id = kdsub_id });
+            db.Execute(sql, new { code = id, depot_id = depot_id, begdate = begdate, enddate = enddate, kdsub_id = kdsub_id });
         }
 
         public void AddMallItems(DbBase db, string id)

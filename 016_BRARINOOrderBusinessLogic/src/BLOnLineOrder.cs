@@ -373,8 +373,8 @@ FROM #temp_bill");
                 {
                     var param = new
                     {
-                        menu_id = self.MenuId,
-                        order_id = info.GetString("id"),
+                        menuid = self.MenuId,
+                        code = info.GetString("id"),
                         tmid = self.Get("tmid").Value,
                         nums = self.Get("nums").AsInt32,
                     };
@@ -986,10 +986,10 @@ WHERE a.nums != b.nums", new { id }))
                         get_province,
                         get_city,
                         get_district,
-                        get_street = get_district,
+                        get_region = get_district,
                         get_address,
-                        lng = (xy["lng"]).ToString(),
-                        lat = (xy["lat"]).ToString()
+                        st_longitude = (xy["lng"]).ToString(),
+                        st_latitude = (xy["lat"]).ToString()
                     };
 
                     da.SaveOnLineOrderLogisticsSub(db, param);
@@ -1238,9 +1238,9 @@ WHERE ISNULL(a.p_num, 0) > 0", new { id, clothingid }));
             {
                 id = self.NewId,
                 code = id,
-                op_user = self.UserName,
-                op_type = op_name,
-                op_time = self.GetDate,
+                op_people = self.UserName,
+                op_name = op_name,
+                op_date = self.GetDate,
                 comment
             });
         }

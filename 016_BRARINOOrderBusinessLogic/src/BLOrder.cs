@@ -3024,7 +3024,7 @@ AND (b.act_id = 10 OR b.act_id = 22)", new { id = code }))
                 }
 
                 //检查是不是有同类型的单据
-                if (oInst.existsOrderTickType(db, new { order_id = order_id, TicketType = valore.GetInt32("d_type") }))
+                if (oInst.existsOrderTickType(db, new { order_id = order_id, d_type = valore.GetInt32("d_type") }))
                 {
                     base.self.ShowRaiseMessage("不同类型的优惠券不允许同时使用！");
                 }

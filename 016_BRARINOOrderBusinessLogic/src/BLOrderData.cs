@@ -53,7 +53,7 @@ namespace BRARINO.Order.BusinessLogic
                 var mindiscount = self.SystemParams.GetString("P1009057");
                 if (mindiscount == "按结算价")
                 {
-                    DbObject spricectr = _da.checkInputStyleMinSprice(_db, new { dptid = self.Depot_Id, styleid = _styleid, colorid = _clothingid, s_price = _s_price });
+                    DbObject spricectr = _da.checkInputStyleMinSprice(_db, new { depot_id = self.Depot_Id, style_id = _styleid, color_id = _clothingid, s_price = _s_price });
                     if (spricectr.GetBoolean("flag"))
                     {
                         StringBuilder _msg1 = new StringBuilder();
@@ -65,7 +65,7 @@ namespace BRARINO.Order.BusinessLogic
                     }
                     if (deparams.GetBoolean("P1123"))
                     {
-                        bool ismindiscount2 = _da.checkInputStyleMinDiscount2(_db, new { dptid = self.Depot_Id, styleid = _styleid, colorid = _clothingid });
+                        bool ismindiscount2 = _da.checkInputStyleMinDiscount2(_db, new { depot_id = self.Depot_Id, style_id = _styleid, color_id = _clothingid });
                         if (ismindiscount2)
                         {
                             string msg = "【店铺参数】没有设置最低折扣的款式不允许修改！";
@@ -77,7 +77,7 @@ namespace BRARINO.Order.BusinessLogic
                 }
                 else
                 {
-                    decimal ismindiscount = _da.checkInputStyleMinDiscount(_db, new { dptid = self.Depot_Id, styleid = _styleid, colorid = _clothingid, discount = _discount });
+                    decimal ismindiscount = _da.checkInputStyleMinDiscount(_db, new { depot_id = self.Depot_Id, style_id = _styleid, color_id = _clothingid, discount = _discount });
                     if (ismindiscount != -99)
                     {
                         string msg = string.Format("不允许此操作，店铺设置了款式的最低折扣：{0}  ！", ismindiscount);
@@ -100,7 +100,7 @@ namespace BRARINO.Order.BusinessLogic
 
                     if (deparams.GetBoolean("P1123"))
                     {
-                        bool ismindiscount2 = _da.checkInputStyleMinDiscount2(_db, new { dptid = self.Depot_Id, styleid = _styleid, colorid = _clothingid });
+                        bool ismindiscount2 = _da.checkInputStyleMinDiscount2(_db, new { depot_id = self.Depot_Id, style_id = _styleid, color_id = _clothingid });
                         if (ismindiscount2)
                         {
                             string msg = "【店铺参数】没有设置最低折扣的款式不允许修改！";
@@ -111,7 +111,7 @@ namespace BRARINO.Order.BusinessLogic
                     }
                 }
 
-                DbObject _dtpDis = _da.checkdtpDiscount(_db, new { dptid = self.Depot_Id, styleid = _styleid, colorid = _clothingid, discount = _discount });
+                DbObject _dtpDis = _da.checkdtpDiscount(_db, new { depot_id = self.Depot_Id, style_id = _styleid, color_id = _clothingid, discount = _discount });
                 if (deparams.GetString("P1120") != null)
                 {
                     if (deparams.GetDecimal("P1120") > _discount)

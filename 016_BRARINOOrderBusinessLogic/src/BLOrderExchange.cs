@@ -346,8 +346,8 @@ SELECT TOP 1 1 WHERE @begdate > @sure_date", paramjson.GetInt32("P1131")));
                 //添加临时表数据
                 foreach (DbObject model1 in array)
                 {
-                    // states 1 and 2 are staged as type 1 and 2 respectively, with identical
-                    // fields; downstream queries in DAOrderExchange separate them by this type.
+                    // states 1 and 2 are staged as states 1 and 2 respectively, with identical
+                    // fields; downstream queries in DAOrderExchange separate them by states.
                     if (model1.GetInt32("states") == 1)
                     {
                         var dbModel = new
@@ -358,7 +358,7 @@ SELECT TOP 1 1 WHERE @begdate > @sure_date", paramjson.GetInt32("P1131")));
                             clothing_id = model1.GetString("clothing_id"),
                             clothingid = model1.GetString("clothingid"),
                             change_nums = model1.GetString("change_nums"),
-                            type = 1
+                            states = 1
                         };
                         dal.AddRetailSubTemp(db, tableName, dbModel);
                     }
@@ -373,7 +373,7 @@ SELECT TOP 1 1 WHERE @begdate > @sure_date", paramjson.GetInt32("P1131")));
                             clothing_id = model1.GetString("clothing_id"),
                             clothingid = model1.GetString("clothingid"),
                             change_nums = model1.GetString("change_nums"),
-                            type = 2
+                            states = 2
                         };
                         dal.AddRetailSubTemp(db, tableName, dbModel);
                     }

@@ -645,7 +645,7 @@ namespace BRARINO.Order.BusinessLogic
                 if (dtype == 1)
                 {
                     DbObject dr = SystemParamsHelper.GetDepotParams(self.Depot_Id);
-                    int outCount = da.checkDay(db, new { code = returncode });
+                    int outCount = da.checkDay(db, new { id = returncode });
                     // P1020 is a per-shop day limit, and a value of 0 or less disables it. For
                     // example, with a limit of 7, a count of 7 is already rejected.
                     if (outCount >= dr.GetInt32("P1020") && dr.GetInt32("P1020") > 0)
@@ -659,7 +659,7 @@ namespace BRARINO.Order.BusinessLogic
                 if (dtype == 0)
                 {
                     DbObject dr = SystemParamsHelper.GetDepotParams(self.Depot_Id);
-                    int outCount = da.checkDay(db, new { code = returncode });
+                    int outCount = da.checkDay(db, new { id = returncode });
                     if (outCount >= dr.GetInt32("P1020") && dr.GetInt32("P1020") > 0)
                     {
                         self.ShowRaiseMessage(string.Format("不允许此操作，店铺设置了超出【{0}】天不允许退货！", dr.GetInt32("P1020")));

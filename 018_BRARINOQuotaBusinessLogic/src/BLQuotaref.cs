@@ -240,7 +240,7 @@ namespace BRARINO.Quota.BusinessLogic
                         break;
                 }
 
-                var upIndentCz = new { cz_id = addQuota.cz_id, id = addQuota.id };
+                var upIndentCz = new { code = addQuota.cz_id, cz_id = addQuota.id };
 
                 da.addIndentcz(db, upIndentCz);
 

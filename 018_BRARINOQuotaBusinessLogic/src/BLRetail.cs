@@ -659,7 +659,7 @@ nums,j_cost,j_price,x_price,discount,s_price,comment,fcalcprice,fcalcsums,acc_pr
                 dr.CheckEditing(dbBase, code);
                 decimal sums = da.getNotXjSums(dbBase, code);
                 decimal spsums = da.getRetailSpsums(dbBase, code);
-                da.refreshXjSums(dbBase, new { code = code, @__sums = sums, __rpsums=spsums });
+                da.refreshXjSums(dbBase, new { code = code, sums = sums, spsums=spsums });
             }
         }
 
@@ -877,8 +877,8 @@ nums,j_cost,j_price,x_price,discount,s_price,comment,fcalcprice,fcalcsums,acc_pr
                 skfs_id = xj.GetString("id"),
                 sums = summ.GetDecimal("spsums") - sfso.GetDecimal("sums"),
                 byfcalc = xj.GetValue("byfcalc"),
-                mdy = this.self.UserName,
-                mdt = this.self.GetDate,
+                cr_name = this.self.UserName,
+                cr_date = this.self.GetDate,
                 comment = ""
             });
         }

@@ -168,7 +168,7 @@ namespace BRARINO.Quota.BusinessLogic
                     // a whole new line rather than a bare quantity.
                     if (box_sub.IsEmpty()) // 并且不存在，那么就增加装箱单明细
                     {
-                        var tuple_list = new { id = self.NewId, box_id = box_id, clothing_id = getobj.GetString("clothing_id"), nums = 0, get_nums = new_nums };
+                        var tuple_list = new { id = self.NewId, code = box_id, clothing_id = getobj.GetString("clothing_id"), nums = 0, get_nums = new_nums };
                         dbbase.BeginTransaction();
                         da.addSubClothing(dbbase, tuple_list);
 

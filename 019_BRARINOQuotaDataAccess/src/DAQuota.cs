@@ -170,7 +170,7 @@ OR a.selltype LIKE '%'+@filter_search_text+'%')");
             pt.PrimaryKey = "crdate desc,code";
             db.PageExecTempTable(pt, new
             {
-                filter_parentid = p.Parent_Id,
+                parentid = p.Parent_Id,
                 filter_d_type = p.Get("filter_d_type").ToInt32(),
                 filter_states = p.Get("filter_states").ToInt32(),
                 filter_begdate = p.Get("filter_begdate").Value,
@@ -660,7 +660,7 @@ OR a.selltype LIKE '%'+@filter_search_text+'%')");
             pt.PrimaryKey = "crdate desc,code";
             db.PageExecTempTable(pt, new
             {
-                filter_parentid = p.Parent_Id,
+                parentid = p.Parent_Id,
                 filter_d_type = p.Get("filter_d_type").ToInt32(),
                 filter_states = p.Get("filter_states").ToInt32(),
                 filter_begdate = p.Get("filter_begdate").Value,

@@ -142,7 +142,7 @@ AND EXISTS (
                                     filter_begdate = p.Get("filter_begdate").Value,
                                     filter_enddate = p.Get("filter_enddate").Value,
                                     filter_search_text = p.Get("filter_search_text").Value,
-                                    username = p.UserName,
+                                    filter_username = p.UserName,
                                     parentid = p.Parent_Id,
                                     user_id = p.User_Id
                                 });

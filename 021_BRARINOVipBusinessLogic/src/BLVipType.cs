@@ -327,14 +327,14 @@ namespace BRARINO.Vip.BusinessLogic
                     base.self.ShowRaiseMessage("区域档案不存在，不允许此操作！");
                 }
                 // The area is identified by the row that getAreaItem loaded, not by the raw
-                // request id. The request's by1 and by2 become byrate and bycentum.
+                // request id.
                 da.updateVipTypeArea(db, new
                 {
                     code = code,
-                    area_id=areaItem.GetString("id"),
-                    byrate = param.GetValue("by1"),
-                    bycentum = param.GetValue("by2"),
-                    optionid = base.self.UserName
+                    typearea_id=areaItem.GetString("id"),
+                    by1 = param.GetValue("by1"),
+                    by2 = param.GetValue("by2"),
+                    username = base.self.UserName
                 });
             }
             ProducterHelper.SendRabbitMQ(JsonHelper.JsonToModel<CloudParamEntity>(JsonHelper.ModelToJson<CloudParamEntity>(this.self.Params)), EnumProducterType.车仓_VIP卡类型, code);

@@ -475,7 +475,7 @@ WHERE NOT EXISTS(SELECT TOP 1 1 FROM vip_typejf_depot a WHERE a.code = @id AND t
                 }
                 else
                 {
-                    bll.saveRuleBrand(db, pmentity);
+                    bll.saveRuleBrand(db, new { pmentity.new_id, id = pmentity.brand_id, pmentity.selection, code = pmentity.rule_id });
                 }
 
             }

@@ -559,8 +559,8 @@ VALUES(dbo.func_id(),@id,B.id);");
             // same id can be told apart from a real duplicate.
             if (dbchk.existsInsertCode(db, new
             {
-                p_code = data.GetString("code"),
-                p_id = data.GetString("id")
+                code = data.GetString("code"),
+                id = data.GetString("id")
             }))
             { throw new ResultException("方案编号不能重复！"); }
             if (string.IsNullOrWhiteSpace(data.GetString("name")))
@@ -615,8 +615,8 @@ VALUES(dbo.func_id(),@id,B.id);");
             // with the same code and id pair.
             if (dbchk.existsEditVipcode(db, new
             {
-                p_code = data.GetString("code"),
-                p_id = data.GetString("id")
+                code = data.GetString("code"),
+                id = data.GetString("id")
             }))
             { throw new ResultException("卡编号不能重复！"); }
         }
