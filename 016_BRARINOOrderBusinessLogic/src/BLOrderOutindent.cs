@@ -84,7 +84,7 @@ namespace BRARINO.Order.BusinessLogic
                 //处理环迅支付
                 if (!string.IsNullOrEmpty(obj_order.GetString("pay_hx_number")))
                 {
-                    var outorderhx = da.Get_hx_micropay(db, id);
+                    var outorderhx = new BRARINO.WeiXin.DataAccess.DARetail().Get_hx_micropay(db, id);
                     if (outorderhx != null && outorderhx.Count > 0)
                     {
                         DbObject paramhx = new DbObject();

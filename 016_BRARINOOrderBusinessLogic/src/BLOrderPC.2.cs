@@ -620,7 +620,7 @@ AND (b.act_id = 10 OR b.act_id = 22)", new { id = id }))
                     if (obj_orderSub.GetString("cz_id") != "" && obj_orderSub.GetString("pay_hx_number") != "" && obj_orderSub.GetDecimal("pay_hx_sums") < 0)
                     {
                         DAOrderOutindent da = new DAOrderOutindent();
-                        DbObject dbObject = da.Get_hx_micropayBypay_hx_number(db, obj_orderSub.GetString("pay_hx_number"));
+                        DbObject dbObject = new BRARINO.WeiXin.DataAccess.DAOrder().Get_hx_micropayBypay_hx_number(db, obj_orderSub.GetString("pay_hx_number"));
                         if (dbObject != null && dbObject.Count > 0)
                         {
                             // The refund amount is sent in whole cents as a string. Example:
