@@ -2294,8 +2294,8 @@ AND a.id = @id",new { id });
                     throw new ResultException("请检查勾选单据！");
                 }
                 var str_ids = JsonHelper.JsonToDbArray(JsonHelper.ModelToJson(arr_ids.Select(data => new {
-                    id = data.GetString("order_id"),
-                    move_id = data.GetString("id"),
+                    order_id = data.GetString("order_id"),
+                    id = data.GetString("id"),
                     ck = data.GetInt32("check")
                 }).ToList()));
                 var bulkCopy = new BulkCopyHelper();

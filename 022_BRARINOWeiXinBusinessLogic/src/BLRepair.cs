@@ -257,7 +257,7 @@ namespace BRARINO.WeiXin.BusinessLogic {
                         // A return request already tied to this repair's by3 stops the chain. The
                         // method returns before Commit, inside the using block, so the repair row
                         // added above is not committed by this call.
-                        if (da.ExistsOutIndentSQ(sqlHelper, new { by3 = obg.GetString("by3") })) {
+                        if (da.ExistsOutIndentSQ(sqlHelper, new { code = obg.GetString("by3") })) {
                             e.MessageInfo = "已生成退货申请单!";
                             return e;
                         }
