@@ -183,6 +183,14 @@ namespace Tests
         [InlineData("business.weixin.wholesale.style.page.get", "{}", "登陆帐号不能为空！")]
         [InlineData("business.weixin.wholesale.sellpick.states.edit", "{\"states\":\"1\"}", "单据编号不能为空！")]
         [InlineData("business.weixin.purchplan.states.update", "{\"states\":\"1\"}", "单据编号不能为空！")]
+        [InlineData("business.weixin.cashier.inventory.item.add", "{}", "单据类型不允许为空！")]
+        [InlineData("business.weixin.movein.get.sure", "{}", "收货单号不能为空！")]
+        [InlineData("business.weixin.moveout.subs.get", "{\"id\":\"M1\",\"itemname\":\"x\"}", "单据类型错误！")]
+        [InlineData("business.weixin.cashier.selljhget.data.sub.get", "{}", "合单发货单号不能为空！")]
+        [InlineData("business.weixin.cashier.outindentset.item.add", "{\"setdepot_id\":\"D1\",\"depot_id\":\"D1\"}", "发货地与收货地不能一样！")]
+        [InlineData("business.weixin.wholesale.repair.item.add", "{}", "类型不能为空！")]
+        [InlineData("business.weixin.outindent.chk", "{\"id\":\"R1\"}", "销售单号不能为空！")]
+        [InlineData("business.weixin.cashier.sales.more.analysis.data.get", "{}", "日期不能为空！")]
         public void RequiredParametersAreChecked(string api, string json, string message)
         {
             var r = Api.Call(api, json);
@@ -229,6 +237,199 @@ namespace Tests
             Assert.False(r.Success);
             Assert.Equal(message, r.MessageInfo);
             Assert.Empty(Api.Sql("INSERT INTO dbo.b_style"));
+        }
+    
+
+        // ---- stock counts, moves, returns, repairs, sales and stock (the second nine classes) ----
+
+        static DbArray Bill(int chkSure, int sure, int getSure = 0)
+        {
+            return Api.Rows(new DbObject { { "id", "X1" }, { "code", "C1" }, { "chk_sure", chkSure }, { "sure", sure }, { "get_sure", getSure },
+                { "depot_id", "D02" }, { "setdepot_id", "D01" }, { "merchant_id", "M1" }, { "setmerchant_id", "M1" } });
+        }
+
+        static DbArray Sums() { return Api.Rows(new DbObject { { "znums", 3 }, { "spsums", 1 }, { "jcsums", 1 }, { "xpsums", 1 }, { "jpsums", 1 } }); }
+
+        [Fact]
+        public void InventoryLineDeleteBySizeRunsInOneTransaction()
+        {
+            var r = Api.Call("business.weixin.cashier.inventory.data.sub.del",
+                "{\"id\":\"X1\",\"filter_group\":\"款号\",\"style_id\":\"S1\",\"color_id\":\"2\",\"size_id\":\"3\"}", Bill(0, 0));
+            Assert.True(r.Success, r.MessageInfo);
+            var delete = Api.Sql("AND b.size_id = @size_id").Single();
+            Assert.Equal("S1", delete.Parameters["style_id"]);
+            Assert.Equal("3", delete.Parameters["size_id"]);
+            Assert.Equal("begin transaction", Api.Statements[1].Sql);
+            Assert.Equal("commit transaction", Api.Statements.Last().Sql);
+        }
+
+        [Fact]
+        public void MoveToSaleKeepsOrderAndMoveIdsApartAndLinksTheNewOrder()
+        {
+            var r = Api.Call("business.weixin.wholesale.movebysell.retail.add",
+                "{\"ids\":\"[{\\\"order_id\\\":\\\"O1\\\",\\\"id\\\":\\\"M1\\\",\\\"check\\\":1}]\",\"by_merge\":\"add\"}",
+                Api.Rows(), Api.Rows(new DbObject { { "order_id", "O1" }, { "customer_id", "C1" }, { "employe_id", "E1" } }),
+                Api.Rows(new DbObject { { "clothing_id", "CL1" }, { "nums", 2 }, { "s_price", 9m } }));
+            Assert.True(r.Success, r.MessageInfo);
+            var picked = Api.Sql("(order_id, id, ck)").Single();
+            Assert.Equal("O1", picked.Parameters["order_id"]);
+            Assert.Equal("M1", picked.Parameters["id"]);
+            Assert.Equal("O1", Param("INSERT INTO dbo.u_order_move", "order_id"));
+        }
+
+        [Fact]
+        public void MoveReceiptDifferenceSendsTheGoodsBackFromTheReceiver()
+        {
+            var r = Api.Call("business.weixin.cashier.moveget.cynums.add", "{\"id\":\"X1\"}",
+                Bill(1, 1, 1), Api.Rows(), Api.Rows(new DbObject("x", 1)), Api.Rows(), Sums());
+            Assert.True(r.Success, r.MessageInfo);
+            var bill = Api.Sql("insert into u_move").Single();
+            Assert.Equal("X1", bill.Parameters["cz_id"]);
+            Assert.Equal("D02", bill.Parameters["setdepot_id"]);
+            Assert.Equal("D01", bill.Parameters["depot_id"]);
+            Assert.Equal(3, Param("update u_move set znums", "znums"));
+        }
+
+        [Fact]
+        public void ReturnRequestApprovalDropsEmptyLines()
+        {
+            var r = Api.Call("business.weixin.cashier.outindentsq.states.edit", "{\"id\":\"Q1\",\"states\":\"1\",\"date\":\"2026-01-05\"}",
+                Bill(0, 0), Api.Rows(new DbObject("x", 1)));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal("Q1", Param("DELETE a FROM u_outindentsqsub a WHERE a.code = @id AND a.nums=0", "id"));
+            Assert.Equal("commit transaction", Api.Statements.Last().Sql);
+        }
+
+        [Fact]
+        public void ReturnOutAddWritesSenderAndReceiver()
+        {
+            var r = Api.Call("business.weixin.cashier.outindentset.item.add", "{\"setdepot_id\":\"D01\",\"depot_id\":\"D02\",\"set_date\":\"2026-01-05\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            var bill = Api.Sql("insert into u_outindentset").Single();
+            Assert.Equal("D01", bill.Parameters["setdepot_id"]);
+            Assert.Equal("D02", bill.Parameters["depot_id"]);
+            Assert.Contains((string)bill.Parameters["code"], r.Data);
+        }
+
+        static DbArray[] PreSaleRepair(bool requestExists)
+        {
+            return new[] { Api.Rows(), Api.Rows(), Api.Rows(new DbObject { { "id", "D09" }, { "merchant_id", "M1" } }),
+                Api.Rows(new DbObject { { "by3", "B3" }, { "style_id", "1" }, { "setdepot_id", "D01" }, { "setmerchant_id", "M1" } }),
+                requestExists ? Api.Rows(new DbObject("x", 1)) : Api.Rows(), Api.Rows(), Sums() };
+        }
+
+        [Fact]
+        public void HeadOfficeRepairOfUnsoldGoodsRaisesAReturnToTheWarehouse()
+        {
+            var r = Api.Call("business.weixin.wholesale.repair.item.add",
+                "{\"dtype_name\":\"总部维修\",\"newold\":\"售前\",\"outdepot_id\":\"D09\",\"styleid\":\"ST1\",\"depot_id\":\"D01\"}", PreSaleRepair(false));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal("B3", Param("FROM dbo.u_outindentsq WHERE code = @code", "code"));
+            var request = Api.Sql("insert into dbo.u_outindentsq ").Single();
+            Assert.Equal("D09", request.Parameters["depot_id"]);
+            Assert.Equal(request.Parameters["code"], Param("UPDATE c_productmaintain SET by3", "by3"));
+            Assert.Equal("commit transaction", Api.Statements.Last().Sql);
+        }
+
+        [Fact]
+        public void HeadOfficeRepairStopsWhenTheReturnRequestExists()
+        {
+            var r = Api.Call("business.weixin.wholesale.repair.item.add",
+                "{\"dtype_name\":\"总部维修\",\"newold\":\"售前\",\"outdepot_id\":\"D09\",\"styleid\":\"ST1\",\"depot_id\":\"D01\"}", PreSaleRepair(true));
+            Assert.Equal("已生成退货申请单!", r.MessageInfo);
+            Assert.Empty(Api.Sql("insert into dbo.u_outindentsq "));
+            Assert.Empty(Api.Sql("commit transaction"));
+        }
+
+        static DbArray Sale(int back, int znums) { return Api.Rows(new DbObject { { "id", "R1" }, { "back", back }, { "znums", znums } }); }
+
+        [Fact]
+        public void WholeSaleReturnCopiesTheSaleNegated()
+        {
+            var r = Api.Call("business.weixin.outindent.out", "{\"id\":\"R1\"}",
+                Api.Rows(new DbObject { { "code", "RC1" }, { "depot_id", "D01" }, { "znums", -2 } }),
+                Api.Rows(new DbObject("paramjson", "{\"P1114\":false}")), Sale(0, 2), Api.Rows(), Api.Rows(),
+                Api.Rows(new DbObject { { "id", "RS1" }, { "nums", 2 } }), Api.Rows(), Api.Rows(), Api.Rows(), Sums());
+            Assert.True(r.Success, r.MessageInfo);
+            var bill = Api.Sql("insert into u_retail ").Single();
+            Assert.Equal("R1", bill.Parameters["old_id"]);
+            Assert.Equal(-2, bill.Parameters["znums"]);
+            Assert.Equal(-2, Param("insert into u_retailstyle", "nums"));
+            Assert.Equal("commit transaction", Api.Statements.Last().Sql);
+        }
+
+        [Fact]
+        public void WholeSaleReturnIsRefusedUnlessTheShopAllowsIt()
+        {
+            var r = Api.Call("business.weixin.outindent.out", "{\"id\":\"R1\"}", Api.Rows(new DbObject("depot_id", "D01")));
+            Assert.Equal("店铺参数【P1114】控制，不允许整单退货！", r.MessageInfo);
+            Assert.Empty(Api.Sql("begin transaction"));
+        }
+
+        [Theory]
+        [InlineData(1, 1, "整单退货的单据，不允许此操作！")]
+        [InlineData(0, -1, "存在明细退货，不允许此操作！")]
+        public void ReturnCheckRefusesReturnedSales(int back, int znums, string message)
+        {
+            var r = Api.Call("business.weixin.outindent.chk", "{\"code\":\"RC1\"}", Api.Rows(new DbObject("id", "R1")), Sale(back, znums));
+            Assert.False(r.Success);
+            Assert.Equal(message, r.MessageInfo);
+        }
+
+        [Fact]
+        public void SellReceiptDifferenceBecomesAReturnBill()
+        {
+            var r = Api.Call("business.weixin.cashier.sellget.cynums.add", "{\"id\":\"X1\"}",
+                Bill(1, 1, 1), Api.Rows(new DbObject("x", 1)), Api.Rows(), Api.Rows(), Sums());
+            Assert.True(r.Success, r.MessageInfo);
+            var bill = Api.Sql("insert into u_outindentset").Single();
+            Assert.Equal("X1", bill.Parameters["cz_id"]);
+            Assert.Equal(r.Data, bill.Parameters["code"]);
+            Assert.Equal("commit transaction", Api.Statements.Last().Sql);
+        }
+
+        [Fact]
+        public void StyleInfoAnswersTheImageUnderTheFileServer()
+        {
+            var r = Api.Call("business.weixin.cashier.styleinfo.main.item.get", "{\"style_id\":\"S1\"}",
+                Api.Rows(), Api.Rows(new DbObject { { "id", "S1" }, { "image_url", "a.jpg" } }));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Contains("http://127.0.0.1:8080/UploadFiles/styleimage/a.jpg", r.Data);
+            Assert.Equal("U0001", Param("plat_user_powerext", "user_id"));
+        }
+
+        [Theory]
+        [InlineData("", "2", "同区发货", "u_move")]
+        [InlineData("M9", "2", "跨区发货", "u_msell")]
+        [InlineData("M9", "1", "退货发货", "u_outindentset")]
+        public void MoveOutBillTableFollowsTheReceivingShop(string merchant, string dtype, string itemname, string table)
+        {
+            var r = Api.Call("business.weixin.moveout.bill.save",
+                "{\"depot_id\":\"D02\",\"selltype\":\"1\",\"subs\":\"[{\\\"style_id\\\":1,\\\"color_id\\\":2,\\\"size_id\\\":3,\\\"nums\\\":4}]\"}",
+                Api.Rows(), Api.Rows(new DbObject { { "id", "D02" }, { "merchant_id", merchant }, { "d_type", dtype } }));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Contains(itemname, r.Data);
+            Assert.Equal("D02", Param("insert into " + table + " ", "depot_id"));
+        }
+
+        [Theory]
+        [InlineData(0, 0, "发货未确认，不允许此操作！")]
+        [InlineData(1, 0, "单据未收货，不允许此操作！")]
+        public void MoveReceiptDifferenceNeedsAShippedAndReceivedMove(int sure, int getSure, string message)
+        {
+            var r = Api.Call("business.weixin.cashier.moveget.cynums.add", "{\"id\":\"X1\"}", Bill(1, sure, getSure));
+            Assert.Equal(message, r.MessageInfo);
+            Assert.Empty(Api.Sql("begin transaction"));
+        }
+
+        [Theory]
+        [InlineData(1, 0, "单据已审核，不允许此操作！")]
+        [InlineData(0, 1, "单据已登帐，不允许此操作！")]
+        public void InventoryLinesOfAReviewedOrPostedCountStay(int chkSure, int sure, string message)
+        {
+            var r = Api.Call("business.weixin.cashier.inventory.item.del", "{\"id\":\"X1\"}", Bill(chkSure, sure));
+            Assert.Equal(message, r.MessageInfo);
+            Assert.Single(Api.Statements);
         }
     }
 }
