@@ -57,8 +57,8 @@ FROM u_picture_indent AS a
 INNER JOIN u_picture_indentsub AS b ON a.id = b.code
 INNER JOIN dbo.b_clothing AS c ON b.clothing_id = c.id
 INNER JOIN dbo.b_style AS d ON c.style_id = d.id
-WHERE 1 = 1 AND a.employe_id = @employe_id {whereSqlBuilder.ToString()}");
-                 sqlTemp.Execute(new { employe_id, filter_style_id = jo.GetString("style_id") });
+WHERE 1 = 1 AND a.employe_id = @employe_id {whereSqlBuilder.ToString()}")
+                 .Execute(new { employe_id, filter_style_id = jo.GetString("style_id") });
             string tableName = sqlTemp.TableName;
 
             var sqlBuilder = new StringBuilder();
@@ -190,8 +190,8 @@ FROM u_picture_indent AS a
 INNER JOIN u_picture_indentsub AS b ON a.id = b.code
 INNER JOIN dbo.b_clothing AS c ON b.clothing_id = c.id
 INNER JOIN dbo.b_style AS d ON c.style_id = d.id
-WHERE 1 = 1 AND a.employe_id = @employe_id {whereSqlBuilder.ToString()}");
-                 sqlTemp.Execute(new { employe_id, filter_style_id = jo.GetString("style_id") });
+WHERE 1 = 1 AND a.employe_id = @employe_id {whereSqlBuilder.ToString()}")
+                 .Execute(new { employe_id, filter_style_id = jo.GetString("style_id") });
             string tableName = sqlTemp.TableName;
 
             var sqlBuilder = new StringBuilder();
@@ -445,8 +445,8 @@ FROM #temp_data AS a
 
 SELECT a.*
 INTO @@temptable
-FROM #temp_data AS a");
-                 sqlTemp.Execute(new
+FROM #temp_data AS a")
+                 .Execute(new
                  {
                      filter_s_type = jo.GetString("filter_s_type"),
                      filter_province = jo.GetString("filter_province"),

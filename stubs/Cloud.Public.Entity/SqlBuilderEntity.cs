@@ -29,7 +29,7 @@ namespace Cloud.Public.Entity
         /// <summary>The temporary table that @@temptable stands for.</summary>
         public string TableName { get; set; }
 
-        public void AppendLine(string sql) { Sql.AppendLine(sql); }
+        public SqlBuilderEntity AppendLine(string sql) { Sql.AppendLine(sql); return this; }
         public void Append(string sql) { Sql.Append(sql); }
         public void AppendFormat(string format, params object[] args) { Sql.AppendFormat(format, args); }
         public void Clear() { Sql.Clear(); }
