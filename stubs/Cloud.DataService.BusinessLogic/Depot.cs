@@ -45,7 +45,5 @@ namespace Cloud.DataService.BusinessLogic
     public partial class DSFormPublic
     {
         public bool CheckDepotForStore(DbBase db, string depot_id) { return true; }
-        public bool CheckInventory(DbBase db, string depot_id, DateTime date) { return false; }
-        public bool CheckdepotLockDate(DbBase db, string depot_id, DateTime date) { return false; }
     }
 }

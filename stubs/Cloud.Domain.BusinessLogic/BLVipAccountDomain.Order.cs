@@ -6,7 +6,6 @@ namespace Cloud.Domain.BusinessLogic
 {
     public partial class BLVipAccountDomain
     {
-        public void RetailSure(DbBase db, string id) { }
         public void VipBalanceRecordSure(DbBase db, string id) { }
     }
 }

@@ -7,9 +7,7 @@ namespace Cloud.Public.BusinessLogic.domain
 {
     public partial class BLRefreshSummary
     {
-        public void RefreshOrderFooter(DbBase db, string id) { }
         public void RefreshOrderPC(DbBase db, string id) { }
-        public void RefreshInventory(DbBase db, string id) { }
         public void RefreshVipBalanceRecord(DbBase db, string id) { }
     }
 }

@@ -12,8 +12,6 @@ namespace Cloud.Public.BusinessLogic.tools
     public partial class VipSendMSMHelp
     {
         public DbArray GetSmsParamType() { return new DbArray(); }
-        public DbObject GetSmsPlatParam(DbBase db, string d_type) { return new DbObject(); }
-        public DbArray GetSmsPlatParamSub(DbBase db, string id) { return new DbArray(); }
     }
 
 }

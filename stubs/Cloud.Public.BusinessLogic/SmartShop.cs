@@ -25,7 +25,6 @@ namespace Cloud.Public.BusinessLogic.domain
     public partial class BLRefreshSummary
     {
         public void RefreshIndent(DbBase db, string id) { }
-        public void RefreshQuota(DbBase db, string id) { }
         public void RefreshMoveplan(DbBase db, string id) { }
     }
 

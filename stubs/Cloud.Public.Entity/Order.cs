@@ -18,10 +18,6 @@ namespace Cloud.Public.Entity
         public static DbObject GetDepotParams(string depot_id) { return new DbObject(); }
     }
 
-    public static partial class myHelper
-    {
-        public static DbObject GetDepotParams(DbBase db, string depot_id) { return new DbObject(); }
-    }
 
     public static partial class LogHelper2
     {

@@ -1,7 +1,5 @@
 // Stand-in for the outside framework's request parameters (Cloud.Public), more members: a
 // parameter by name that can be set in place (one not given is added).
-using System;
-using System.Linq;
 using Cloud.Public.Entity;
 
 namespace Cloud.Public
@@ -12,8 +10,8 @@ namespace Cloud.Public
         {
             get
             {
-                var item = Items.FirstOrDefault(t => string.Equals(t.Key, name, StringComparison.OrdinalIgnoreCase));
-                if (item == null) Items.Add(item = new CloudParameter(name, ""));
+                var item = Get(name);
+                if (!Items.Contains(item)) Items.Add(item);
                 return item;
             }
         }

@@ -1,5 +1,7 @@
 // Stand-in for the outside framework's DbArray (Cloud.Public): a list of rows (DbObject).
+using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Data;
 using System.Linq;
 
@@ -17,8 +19,11 @@ namespace Cloud.Public
         public string AsJson() { return JsonHelper.ModelToJson(this); }
         public string ToJson() { return JsonHelper.ModelToJson(this); }
 
-        /// <summary>The values of one column.</summary>
-        public List<string> AsArray(string key) { return this.Select(r => r.GetString(key)).ToList(); }
+        /// <summary>The values of one column, as T (a missing string value as "").</summary>
+        public T[] AsArray<T>(string key)
+        {
+            return this.Select(r => (T)Convert.ChangeType(r.GetValue(key) ?? (typeof(T) == typeof(string) ? (object)"" : default(T)), typeof(T), CultureInfo.InvariantCulture)).ToArray();
+        }
 
         /// <summary>A one-column table of the values of a key, for a table-valued parameter.</summary>
         public DataTable AsTableForKey(string key, string column)

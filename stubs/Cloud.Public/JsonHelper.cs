@@ -21,9 +21,9 @@ namespace Cloud.Public
             return JsonConvert.SerializeObject(model, Settings);
         }
 
-        public static string ModelTofastJSON(object model) { return ModelToJson(model); }
+        public static string ModelTofastJSON<T>(T model) { return ModelToJson(model); }
 
-        public static string AsJson(object model) { return ModelToJson(model); }
+        public static string AsJson<T>(T model) { return ModelToJson(model); }
 
         public static DbObject JsonToDbObject(string json)
         {
@@ -93,7 +93,7 @@ namespace Cloud.Public
     /// <summary>The framework's JSON extension methods on objects and strings.</summary>
     public static partial class JsonExtensions
     {
-        public static string ModelToJson(this object model) { return JsonHelper.ModelToJson(model); }
+        public static string ModelToJson<T>(this T model) { return JsonHelper.ModelToJson(model); }
         public static string ToJson<T>(this T model) { return JsonHelper.ModelToJson(model); }
         public static string AsJson(this object model) { return JsonHelper.ModelToJson(model); }
         public static DbObject JsonToDbObject(this string json) { return JsonHelper.JsonToDbObject(json); }
