@@ -27,6 +27,9 @@ namespace Tests
             return Statements.Where(s => s.Sql.Contains(text)).ToList();
         }
 
+        /// <summary>The value bound under the name on the one statement whose SQL holds the text.</summary>
+        public static object Param(string text, string name) { return Sql(text).Single().Parameters[name]; }
+
         public static DbArray Rows(params DbObject[] rows) { return new DbArray(rows); }
     }
 }

@@ -15,11 +15,6 @@ namespace Tests
             Assert.Equal(message, r.MessageInfo);
         }
 
-        static object Param(string sql, string name)
-        {
-            return Api.Sql(sql).Single().Parameters[name];
-        }
-
         // ---- one call of each handler class ----
 
         [Fact]
@@ -27,7 +22,7 @@ namespace Tests
         {
             var r = Api.Call("business.advance.retail.act.item.add", "{\"name\":\"A1\"}");
             Ok(r);
-            Assert.Equal("预售活动方案", Param("update sys_formbill_serial", "form_type"));
+            Assert.Equal("预售活动方案", Api.Param("update sys_formbill_serial", "form_type"));
             var insert = Api.Sql("insert into u_presell ").Single();
             Assert.Matches("^\\d{8}00001$", (string)insert.Parameters["code"]);
             Assert.Equal(insert.Parameters["code"], JsonHelper.JsonToDbObject(r.Data).GetString("code"));
@@ -47,8 +42,8 @@ namespace Tests
                 Api.Rows(new DbObject { { "id", "K1" }, { "code", "DK001" }, { "states", 0 } }));
             Fails(r, "当天已存在日结单！");
             Assert.Equal("DK001", JsonHelper.JsonToDbObject(r.Data).GetString("code"));
-            Assert.Equal("D01", Param("from u_depotknot a where a.depot_id=@depot_id", "depot_id"));
-            Assert.Equal("K1", Param("MERGE u_depotknot_skfs", "id"));
+            Assert.Equal("D01", Api.Param("from u_depotknot a where a.depot_id=@depot_id", "depot_id"));
+            Assert.Equal("K1", Api.Param("MERGE u_depotknot_skfs", "id"));
             Assert.Empty(Api.Sql("sys_formbill_serial"));
         }
 
@@ -56,8 +51,8 @@ namespace Tests
         public void DayEndMonitorSetsTheDepotsDate()
         {
             Ok(Api.Call("business.depot.dayend.monitor.date.set", "{\"depot_id\":\"D01\"}"));
-            Assert.Equal("D01", Param("MERGE dbo.u_depotdayend", "depot_id"));
-            Assert.Equal("admin", Param("MERGE dbo.u_depotdayend", "up_name"));
+            Assert.Equal("D01", Api.Param("MERGE dbo.u_depotdayend", "depot_id"));
+            Assert.Equal("admin", Api.Param("MERGE dbo.u_depotdayend", "up_name"));
             Fails(Api.Call("business.depot.dayend.monitor.date.set", "{}"), "店铺编号不能为空！");
             Assert.Empty(Api.Statements);
         }
@@ -68,7 +63,7 @@ namespace Tests
         public void DepotIndentPagesSetTheKindOfIndent(string api, string json, int kind)
         {
             Ok(Api.Call(api, json));
-            Assert.Equal(kind, Param("FROM dbo.u_indent a", "d_type"));
+            Assert.Equal(kind, Api.Param("FROM dbo.u_indent a", "d_type"));
         }
 
         [Fact]
@@ -123,7 +118,7 @@ namespace Tests
         {
             var r = Api.Call("business.depotsalesemp.item.add", "{\"id\":\"E1\",\"st_year\":\"2026\"}");
             Ok(r);
-            Assert.Equal("u_dpt_salesemp", Param("update sys_formbill_serial", "form_type"));
+            Assert.Equal("u_dpt_salesemp", Api.Param("update sys_formbill_serial", "form_type"));
             var insert = Api.Sql("insert into u_dpt_salesemp ").Single();
             Assert.Equal(r.Data, insert.Parameters["code"]);
             Assert.Equal("E1", insert.Parameters["id"]);
@@ -133,7 +128,7 @@ namespace Tests
         public void DepotSalesPlanEditOfAMissingBillIsRefused()
         {
             Fails(Api.Call("business.dptsalesplan.item.edit", "{\"id\":\"P1\"}"), "【系统】单据已删除，不允许此操作！");
-            Assert.Equal("P1", Param("select * from u_dpt_salesplan where id = @id", "id"));
+            Assert.Equal("P1", Api.Param("select * from u_dpt_salesplan where id = @id", "id"));
             Assert.Empty(Api.Sql("update "));
         }
 
@@ -188,7 +183,7 @@ namespace Tests
         {
             Ok(Api.Call("business.depot.retail.salespro.batchset", "{\"type\":\"2\",\"salespro_id\":\"S1\",\"retail_ids\":\"[{\\\"id\\\":\\\"R1\\\"}]\"}"));
             var table = Api.Sql("create table ").Single().Sql.Split(' ')[2];
-            Assert.Equal("R1", Param("insert into " + table, "id"));
+            Assert.Equal("R1", Api.Param("insert into " + table, "id"));
             Assert.Contains("delete from u_retailsalespro", Api.Sql("select aa.id from " + table + " aa)").Single().Sql);
         }
 
@@ -233,7 +228,7 @@ namespace Tests
         public void StockQueryLooksUpTheBarcode()
         {
             Ok(Api.Call("business.depot.stock.query.search", "{\"filter_search_text\":\"690001\"}"));
-            Assert.Equal("690001", Param("from b_clothingsub WHERE tmid = @code", "code"));
+            Assert.Equal("690001", Api.Param("from b_clothingsub WHERE tmid = @code", "code"));
         }
 
         [Fact]
@@ -268,8 +263,8 @@ namespace Tests
             var json = "{\"id\":\"O1\",\"states\":" + to + ",\"comment\":\"why\"}";
             var order = new DbObject { { "id", "O1" }, { "states", 1 }, { "chk_sure", 0 }, { "sure", 0 } };
             Ok(Api.Call("business.advance.retail.states.edit", json, Api.Rows(order)));
-            Assert.Equal("O1", Param(update, "id"));
-            Assert.Equal("why", Param(update, "comment"));
+            Assert.Equal("O1", Api.Param(update, "id"));
+            Assert.Equal("why", Api.Param(update, "comment"));
         }
 
         [Fact]

@@ -7,11 +7,6 @@ namespace Tests
     /// <summary>The WeiXin stock, goods-in, sales and customer handlers (022) of issue 13, through the start.</summary>
     public class WeiXinStockTests
     {
-        static object Param(string sqlText, string name)
-        {
-            return Api.Sql(sqlText).Single().Parameters[name];
-        }
-
         // ---- one call a handler class ----
 
         [Fact]
@@ -34,7 +29,7 @@ namespace Tests
             Assert.Equal("begin transaction", sql.First());
             Assert.Equal("commit transaction", sql.Last());
             Assert.True(sql.IndexOf("delete from u_indepotsub where code=@code") < sql.IndexOf("delete from u_indepot where id=@id"));
-            Assert.Equal("IN1", Param("s_print_task", "bill_id"));
+            Assert.Equal("IN1", Api.Param("s_print_task", "bill_id"));
         }
 
         [Fact]
@@ -85,7 +80,7 @@ namespace Tests
             Assert.True(r.Success, r.MessageInfo);
             Assert.Single(Api.Sql("MERGE INTO dbo.u_tmboxref"));
             Assert.Single(Api.Sql("insert into u_tmbox"));
-            Assert.Equal(3, Param("UPDATE u_sellpick SET states", "states"));
+            Assert.Equal(3, Api.Param("UPDATE u_sellpick SET states", "states"));
             Assert.Equal("commit transaction", Api.Statements.Last().Sql);
         }
 
@@ -159,7 +154,7 @@ namespace Tests
             var r = Api.Call("business.weixin.wholesale.indepotplan.states.edit", "{\"id\":\"P1\",\"states\":\"2\"}",
                 Api.Rows(new DbObject { { "id", "P1" }, { "chk_sure", 1 }, { "sure", 0 } }), Api.Rows(new DbObject("x", 1)));
             Assert.True(r.Success, r.MessageInfo);
-            Assert.Equal(2, Param("update u_indepotplan", "sure"));
+            Assert.Equal(2, Api.Param("update u_indepotplan", "sure"));
         }
 
         [Theory]
@@ -174,7 +169,7 @@ namespace Tests
                 Api.Rows(new DbObject { { "id", "O1" }, { "spsums", 10.25m }, { "cxsums", 0m }, { "yhsums", 0m } }),
                 Api.Rows(), Api.Rows(new DbObject("sums", 0m)));
             Assert.True(r.Success, r.MessageInfo);
-            Assert.Equal(expected, (decimal)Param("update dbo.u_order", "spsums"));
+            Assert.Equal(expected, (decimal)Api.Param("update dbo.u_order", "spsums"));
         }
 
         [Theory]
@@ -223,8 +218,8 @@ namespace Tests
             var r = Api.Call("business.weixin.wholesale.sell.item.del", "{\"id\":\"S1\"}",
                 Api.Rows(new DbObject { { "id", "S1" }, { "cz_id", "Q1" } }), Api.Rows(new DbObject("x", 1)));
             Assert.True(r.Success, r.MessageInfo);
-            Assert.Equal("Q1", Param("FROM dbo.u_quota a WHERE a.id=@cz_id", "cz_id"));
-            Assert.Equal("S1", Param("s_print_task", "form_id"));
+            Assert.Equal("Q1", Api.Param("FROM dbo.u_quota a WHERE a.id=@cz_id", "cz_id"));
+            Assert.Equal("S1", Api.Param("s_print_task", "form_id"));
         }
 
         [Theory]
@@ -274,7 +269,7 @@ namespace Tests
             var picked = Api.Sql("(order_id, id, ck)").Single();
             Assert.Equal("O1", picked.Parameters["order_id"]);
             Assert.Equal("M1", picked.Parameters["id"]);
-            Assert.Equal("O1", Param("INSERT INTO dbo.u_order_move", "order_id"));
+            Assert.Equal("O1", Api.Param("INSERT INTO dbo.u_order_move", "order_id"));
         }
 
         [Fact]
@@ -287,7 +282,7 @@ namespace Tests
             Assert.Equal("X1", bill.Parameters["cz_id"]);
             Assert.Equal("D02", bill.Parameters["setdepot_id"]);
             Assert.Equal("D01", bill.Parameters["depot_id"]);
-            Assert.Equal(3, Param("update u_move set znums", "znums"));
+            Assert.Equal(3, Api.Param("update u_move set znums", "znums"));
         }
 
         [Fact]
@@ -296,7 +291,7 @@ namespace Tests
             var r = Api.Call("business.weixin.cashier.outindentsq.states.edit", "{\"id\":\"Q1\",\"states\":\"1\",\"date\":\"2026-01-05\"}",
                 Bill(0, 0), Api.Rows(new DbObject("x", 1)));
             Assert.True(r.Success, r.MessageInfo);
-            Assert.Equal("Q1", Param("DELETE a FROM u_outindentsqsub a WHERE a.code = @id AND a.nums=0", "id"));
+            Assert.Equal("Q1", Api.Param("DELETE a FROM u_outindentsqsub a WHERE a.code = @id AND a.nums=0", "id"));
             Assert.Equal("commit transaction", Api.Statements.Last().Sql);
         }
 
@@ -324,10 +319,10 @@ namespace Tests
             var r = Api.Call("business.weixin.wholesale.repair.item.add",
                 "{\"dtype_name\":\"总部维修\",\"newold\":\"售前\",\"outdepot_id\":\"D09\",\"styleid\":\"ST1\",\"depot_id\":\"D01\"}", PreSaleRepair(false));
             Assert.True(r.Success, r.MessageInfo);
-            Assert.Equal("B3", Param("FROM dbo.u_outindentsq WHERE code = @code", "code"));
+            Assert.Equal("B3", Api.Param("FROM dbo.u_outindentsq WHERE code = @code", "code"));
             var request = Api.Sql("insert into dbo.u_outindentsq ").Single();
             Assert.Equal("D09", request.Parameters["depot_id"]);
-            Assert.Equal(request.Parameters["code"], Param("UPDATE c_productmaintain SET by3", "by3"));
+            Assert.Equal(request.Parameters["code"], Api.Param("UPDATE c_productmaintain SET by3", "by3"));
             Assert.Equal("commit transaction", Api.Statements.Last().Sql);
         }
 
@@ -354,7 +349,7 @@ namespace Tests
             var bill = Api.Sql("insert into u_retail ").Single();
             Assert.Equal("R1", bill.Parameters["old_id"]);
             Assert.Equal(-2, bill.Parameters["znums"]);
-            Assert.Equal(-2, Param("insert into u_retailstyle", "nums"));
+            Assert.Equal(-2, Api.Param("insert into u_retailstyle", "nums"));
             Assert.Equal("commit transaction", Api.Statements.Last().Sql);
         }
 
@@ -395,7 +390,7 @@ namespace Tests
                 Api.Rows(), Api.Rows(new DbObject { { "id", "S1" }, { "image_url", "a.jpg" } }));
             Assert.True(r.Success, r.MessageInfo);
             Assert.Contains("http://127.0.0.1:8080/UploadFiles/styleimage/a.jpg", r.Data);
-            Assert.Equal("U0001", Param("plat_user_powerext", "user_id"));
+            Assert.Equal("U0001", Api.Param("plat_user_powerext", "user_id"));
         }
 
         [Theory]
@@ -409,7 +404,7 @@ namespace Tests
                 Api.Rows(), Api.Rows(new DbObject { { "id", "D02" }, { "merchant_id", merchant }, { "d_type", dtype } }));
             Assert.True(r.Success, r.MessageInfo);
             Assert.Contains(itemname, r.Data);
-            Assert.Equal("D02", Param("insert into " + table + " ", "depot_id"));
+            Assert.Equal("D02", Api.Param("insert into " + table + " ", "depot_id"));
         }
 
         [Theory]

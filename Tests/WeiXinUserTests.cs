@@ -7,11 +7,6 @@ namespace Tests
     /// <summary>The WeiXin user, requisition and BI report handlers (022) of issue 12, through the start.</summary>
     public class WeiXinUserTests
     {
-        static object Param(string sqlText, string name)
-        {
-            return Api.Sql(sqlText).Single().Parameters[name];
-        }
-
         static DbArray Group(CloudDataEntity r, string key)
         {
             return JsonHelper.JsonToDbObject(r.Data).GetArray(key);
@@ -25,7 +20,7 @@ namespace Tests
             var r = Api.Call("business.weixin.cashier.filter.template.get", "{\"title\":\"畅销款排名\"}",
                 Api.Rows(new DbObject { { "id", "B1" }, { "name", "Brand One" } }));
             Assert.True(r.Success, r.MessageInfo);
-            Assert.Equal("U0001", Param("plat_user_brand", "user_id"));
+            Assert.Equal("U0001", Api.Param("plat_user_brand", "user_id"));
             var brand = (DbObject)Group(r, "0").Single();
             Assert.Equal("filter_sty_brand", brand.GetString("group_filter"));
             Assert.Equal("B1", brand.GetString("group_id"));
@@ -40,7 +35,7 @@ namespace Tests
         {
             var r = Api.Call("business.weixin.wholesale.indent.scheduling.sub.get", "{\"id\":\"I1\",\"pagenumber\":\"20\",\"pageindex\":\"1\"}");
             Assert.True(r.Success, r.MessageInfo);
-            Assert.Equal("I1", Param("SELECT a.setdepot_id FROM dbo.u_indent", "indent_id"));
+            Assert.Equal("I1", Api.Param("SELECT a.setdepot_id FROM dbo.u_indent", "indent_id"));
             Assert.Contains(Api.Statements, s => s.Sql.Contains("#temp_scheduling_data") && "I1".Equals(s.Parameters["indent_id"]));
         }
 
@@ -88,8 +83,8 @@ namespace Tests
         {
             var r = Api.Call("business.weixin.bi.styleinfo.main.item.get", "{\"style_id\":\"S1\"}");
             Assert.True(r.Success, r.MessageInfo);
-            Assert.Equal("U0001", Param("power_id = '100034'", "user_id"));
-            Assert.Equal("U0001", Param("power_id = '100043'", "user_id"));
+            Assert.Equal("U0001", Api.Param("power_id = '100034'", "user_id"));
+            Assert.Equal("U0001", Api.Param("power_id = '100043'", "user_id"));
         }
 
         [Fact]
@@ -98,7 +93,7 @@ namespace Tests
             var r = Api.Call("business.weixin.wholesale.indentbygroup.page.get", "{\"group_type\":\"1\",\"pageindex\":\"1\"}",
                 Api.Rows(new DbObject { { "by_editdis", 1 } }));
             Assert.True(r.Success, r.MessageInfo);
-            Assert.Equal("U0001", Param("from b_employe where code = @code", "code"));
+            Assert.Equal("U0001", Api.Param("from b_employe where code = @code", "code"));
             Assert.Equal(0, r.RecordCount);
         }
 
@@ -107,7 +102,7 @@ namespace Tests
         {
             var r = Api.Call("business.weixin.lookfilter.get", "{\"code\":\"1029\"}");
             Assert.True(r.Success, r.MessageInfo);
-            Assert.Equal("1029", Param("AND code = @code", "code"));
+            Assert.Equal("1029", Api.Param("AND code = @code", "code"));
         }
 
         [Theory]
