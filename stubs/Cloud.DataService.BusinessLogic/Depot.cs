@@ -42,8 +42,10 @@ namespace Cloud.DataService.BusinessLogic
         public void CheckVipCode(DbBase db, string vipcode) { }
     }
 
-    public partial class DSFormPublic
+    public class DSFormPublic
     {
         public bool CheckDepotForStore(DbBase db, string depot_id) { return true; }
+        public bool CheckInventory(DbFactory db, string depot_id, DateTime date) { return false; }
+        public bool CheckdepotLockDate(DbFactory db, string depot_id, DateTime date) { return false; }
     }
 }

@@ -9,5 +9,9 @@ namespace Cloud.Public.BusinessLogic.domain
     {
         public void RefreshOrderPC(DbBase db, string id) { }
         public void RefreshVipBalanceRecord(DbBase db, string id) { }
+        public void RefreshOrderFooter(DbFactory db, string id) { }
+        public void RefreshIndepotplan(DbBase db, string id) { }
+        public void RefreshMove(DbBase db, string id) { }
+        public void RefreshMsell(DbBase db, string id) { }
     }
 }

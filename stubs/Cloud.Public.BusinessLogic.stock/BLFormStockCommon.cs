@@ -1,6 +1,6 @@
 // Plain stand-in for the outside framework's closing of stock bills (Cloud.Public.BusinessLogic.stock):
-// the WeiXin order handlers (issue 11) close an allocation, a transfer plan or a sale plan when the
-// order is done. The framework's bookkeeping: changes nothing.
+// the WeiXin order handlers close an allocation, a transfer plan or a sale plan when the order is
+// done. The framework's bookkeeping: changes nothing.
 using Cloud.Public;
 
 namespace Cloud.Public.BusinessLogic.stock

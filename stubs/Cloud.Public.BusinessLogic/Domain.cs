@@ -1,8 +1,10 @@
 // Plain stand-ins for the outside framework's business domain (approval and posting of bills,
-// vip accounts, price refresh). That logic belongs to the framework and would outgrow all its
-// callers here: these calls let the project's code run and change nothing.
+// return applications, received sales, vip accounts, price refresh by menu or by sales kind). That
+// logic belongs to the framework and would outgrow all its callers here: these calls let the
+// project's code run and change nothing.
 using System;
 using Cloud.Public;
+using Cloud.Public.BusinessLogic.refbill;
 using Cloud.Public.Entity;
 
 namespace Cloud.Public.BusinessLogic.enums
@@ -20,10 +22,11 @@ namespace Cloud.Public.BusinessLogic.commodity.stylebarcode.batch.MessageQuict
 
 namespace Cloud.Public.BusinessLogic.system
 {
-    public partial class BLStylePriceRefreshPublic
+    public class BLStylePriceRefreshPublic
     {
         public BLStylePriceRefreshPublic(CloudParamEntity p) { }
         public void RefreshPricePublic(DbBase db, string id, int menuId) { }
+        public void RefreshPricePublic(DbBase db, string id, EnumStyleSalesCenreType type) { }
     }
 }
 
@@ -35,6 +38,8 @@ namespace Cloud.Domain.BusinessLogic
         public void ChkSureQuota(EnumFormSureType type, string id, DateTime date, string comment) { }
         public void ChkSureMove(EnumFormSureType type, string id, DateTime date, string comment) { }
         public void ChkSureMoveGet(EnumFormSureType type, string id, DateTime date, string comment) { }
+        public void ChkSureOutIndentSQ(EnumFormSureType type, string id, DateTime date, string comment) { }
+        public void ChkSureSellGet(EnumFormSureType type, string id, DateTime date, string comment) { }
     }
 
     public partial class BLVipAccountDomain

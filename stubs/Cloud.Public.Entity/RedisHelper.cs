@@ -26,6 +26,8 @@ namespace Cloud.Public.Entity
             return Db.StringSet(key, text, seconds > 0 ? TimeSpan.FromSeconds(seconds) : (TimeSpan?)null);
         }
 
+        public bool SetObject(string key, Cloud.Public.DbObject value, int seconds) { return Set<Cloud.Public.DbObject>(key, value, seconds); }
+
         public void Dispose() { }
     }
 }

@@ -41,6 +41,12 @@ namespace Cloud.Public.Entity
         public static DbObject GetDepotParams(DbFactory db, string depotId) { return new DbObject(); }
     }
 
+    /// <summary>A depot's own parameters as the framework keeps them (cached in Redis there); empty here.</summary>
+    public static partial class SystemParamsHelper
+    {
+        public static DbObject GetRdsDepotParams(DbBase db, string depot_id) { return new DbObject(); }
+    }
+
     public static partial class enum_u_retail_d_type
     {
         public const int 单品 = 0;

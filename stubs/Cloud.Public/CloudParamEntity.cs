@@ -1,8 +1,8 @@
 // Stand-in for the outside framework's request parameters (Cloud.Public): the named values of one
 // API call, the signed-in user's fields, and the data-permission helpers that restrict a query to
 // the depots, styles, suppliers and merchants in the user's permission tables
-// ({power db}.dbo.power_*temp_{user id}, rows with access = 1; flag 1 keeps only the rows the
-// user selected, selection = 1).
+// ({power db}.dbo.power_*temp_{user id}, rows with access = 1; flag 1 or EnumSearch.Search keeps
+// only the rows the user selected, selection = 1).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -79,6 +79,12 @@ namespace Cloud.Public
         public string GetStyle(int flag, string column) { return PowerExists("styemp", flag, column); }
         public string GetSupplier(int flag, string column) { return PowerExists("supptemp", flag, column); }
         public string GetMerchant(int flag, string column) { return PowerExists("mertemp", flag, column); }
+
+        public string GetDepot(EnumSearch flag, string column) { return GetDepot((int)flag, column); }
+        public string GetGetdpt(EnumSearch flag, string column) { return GetGetdpt((int)flag, column); }
+        public string GetSetdpt(EnumSearch flag, string column) { return GetSetdpt((int)flag, column); }
+        public string GetStyle(EnumSearch flag, string column) { return GetStyle((int)flag, column); }
+        public string GetMerchant(EnumSearch flag, string column) { return GetMerchant((int)flag, column); }
 
         string PowerTable(string kind) { return PowerDb_name + ".dbo.power_" + kind + "_" + UserId; }
 

@@ -13,11 +13,12 @@ using System.Data.SqlClient;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using Cloud.Public.BusinessLogic.domain;
 using Cloud.Public.Entity;
 
 namespace Cloud.Public
 {
-    public partial class DbFactory : IDisposable
+    public class DbFactory : IDisposable
     {
         readonly string connectionString;
         SqlConnection connection;
@@ -143,6 +144,15 @@ namespace Cloud.Public
         {
             var w = Parameters(where);
             return ExistsSql("select 1 from " + table + Where(w, ""), w);
+        }
+
+        public DbObject Single(string sql) { return Single(sql, null); }
+
+        public bool ExistsSql(string sql, params DbPara[] paras) { return ExistsSql(sql, (object)paras); }
+
+        public int ExecuteProc(string procedure, IEnumerable<SqlParameter> parameters)
+        {
+            return ExecuteProc(procedure, parameters.ToDictionary(p => p.ParameterName.TrimStart('@'), p => p.Value));
         }
 
         // ---- table statements ----

@@ -6,7 +6,7 @@ using System.Globalization;
 
 namespace Cloud.Public
 {
-    public partial class DbObject : Dictionary<string, object>
+    public class DbObject : Dictionary<string, object>
     {
         public DbObject() : base(StringComparer.OrdinalIgnoreCase) { }
 
@@ -23,6 +23,7 @@ namespace Cloud.Public
 
         /// <summary>Adds or replaces a value (the framework's Add never fails on a repeated key).</summary>
         public new void Add(string key, object value) { this[key] = value; }
+        public void Add(Cloud.Domain.BusinessLogic.business.KeyValue value) { this[value.Key] = value.Value; }
 
         public void Set(string key, object value) { this[key] = value; }
 

@@ -1,5 +1,7 @@
 // Stand-ins for small value types of the outside framework (Cloud.Public): data-type names,
-// user kinds, settings and database names.
+// user kinds, settings and database names; and small parameter holders: a statement's parameters
+// made from one text value (Q), from a single value (f, Cloud.Public.Entity) or from none (k,
+// Cloud.NetPay.Entity), and the four named values of a filter group (it, Cloud.Public.Domain).
 using System;
 using System.Configuration;
 
@@ -65,4 +67,40 @@ namespace Cloud.Public
         public string id { get { return API; } set { API = value; } }
         public string name { get { return Title; } set { Title = value; } }
     }
+
+    public static partial class ParameterExtensions
+    {
+        /// <summary>The parameters of a statement that takes this one value, bound to each @name it uses.</summary>
+        public static h<string> Q(this string value) { return new h<string>(value); }
+    }
+}
+
+namespace Cloud.Public.Domain
+{
+    /// <summary>One group of a filter template: the filter's name, its title, the id and the value.</summary>
+    public partial class it<T1, T2, T3, T4>
+    {
+        public it(T1 filter, T2 name, T3 id, T4 value) { group_filter = filter; group_name = name; group_id = id; group_value = value; }
+        public T1 group_filter { get; set; }
+        public T2 group_name { get; set; }
+        public T3 group_id { get; set; }
+        public T4 group_value { get; set; }
+    }
+}
+
+namespace Cloud.Public.Entity
+{
+    /// <summary>The parameters of a statement that takes a single value, bound to each @name it uses.</summary>
+    public partial class f<T1> : ISingleValue
+    {
+        public f(T1 value) { Value = value; }
+        public T1 Value { get; private set; }
+        object ISingleValue.Value { get { return Value; } }
+    }
+}
+
+namespace Cloud.NetPay.Entity
+{
+    /// <summary>The parameters of a statement that takes none.</summary>
+    public partial class k { }
 }

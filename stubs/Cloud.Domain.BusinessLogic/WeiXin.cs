@@ -1,7 +1,7 @@
 // Plain stand-ins for the outside framework's business domain (Cloud.Domain.BusinessLogic) called by
-// the WeiXin order handlers (issue 11) beyond the other files here: approval of a stock count,
-// undoing a retail sale's member account posting, posting a wholesale order to the customer's
-// account, and the calls that hand the connection over as DbFactory. They change nothing.
+// the WeiXin order handlers beyond the other files here: approval of a stock count, undoing a
+// retail sale's member account posting, posting a wholesale order to the customer's account, and
+// the calls that hand the connection over as DbFactory. They change nothing.
 using System;
 using Cloud.Public;
 using Cloud.Public.Entity;

@@ -1,11 +1,15 @@
 // Plain stand-ins for the outside framework's domain values and checks (Cloud.Public.Domain.*)
-// that the WeiXin user handlers call: whether a style has a depot price setting (no), the checks
-// of a bill before it is saved (they pass: tag 0), and the style price history by depot or
-// merchant (empty rows).
+// that the WeiXin user and order handlers call: whether a style has a depot price setting (no),
+// the checks of a bill before it is saved (they pass: tag 0), and the style price history by depot
+// or merchant (empty rows).
 using Cloud.Public;
 
 namespace Cloud.Public.Domain.styleprice
 {
+    public partial class DepotStyleSellPrice
+    {
+        public bool exists { get; set; }
+    }
 }
 
 namespace Cloud.Public.Domain.business

@@ -1,8 +1,7 @@
 // Stand-ins for outside framework types (Cloud.Public.BusinessLogic.domain) that the WeiXin order
-// handlers (issue 11) use beyond the other files here: the parameter of a statement with one named
-// value (bound like any dictionary of values), a kind of balance movement (a plain constant), the
-// row of a style's price (an empty row: no price set) and the refresh of an order's footer called
-// with the connection as DbFactory (the framework's summaries: changes nothing).
+// handlers use beyond the other files here: the parameter of a statement with one named value
+// (bound like any dictionary of values), a kind of balance movement (a plain constant) and the row
+// of a style's price (an empty row: no price set).
 using Cloud.Public;
 
 namespace Cloud.Public.BusinessLogic.domain
@@ -21,10 +20,5 @@ namespace Cloud.Public.BusinessLogic.domain
     public partial class BLStyleSellPriceDomain
     {
         public DbObject GetData() { return new DbObject(); }
-    }
-
-    public partial class BLRefreshSummary
-    {
-        public void RefreshOrderFooter(DbFactory db, string id) { }
     }
 }

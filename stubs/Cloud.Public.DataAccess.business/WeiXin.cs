@@ -1,5 +1,5 @@
 // Stand-in for a constant of the outside framework (Cloud.Public.DataAccess.business): the kind of
-// a member who is a person, used by the WeiXin order handlers (issue 11). A plain declaration.
+// a member who is a person, used by the WeiXin order handlers. A plain declaration.
 namespace Cloud.Public.DataAccess.business
 {
     public static partial class enum_vip_user_d_type

@@ -1,7 +1,8 @@
-// More of the stand-in for the outside framework's CloudParameter (see Entities.cs, which names this converter): its JSON form
-// is the parameter itself (Key, Value, Type), so that the request parameters, copied through JSON
-// before a message is sent (JsonHelper.ModelToJson<CloudParamEntity>), do not read the computed
-// views (AsDbArray, AsDbObject, ...) that fail on a value that is not of that kind.
+// Part of the stand-in for the outside framework's CloudParameter (Cloud.Public.Entity; Entities.cs
+// names this converter): its JSON form is the parameter itself (Key, Value, Type), so that the
+// request parameters, copied through JSON before a message is sent
+// (JsonHelper.ModelToJson<CloudParamEntity>), do not read the computed views (AsDbArray,
+// AsDbObject, ...) that fail on a value that is not of that kind.
 using System;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

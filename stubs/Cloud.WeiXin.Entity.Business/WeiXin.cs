@@ -1,8 +1,8 @@
 // Plain stand-ins for the outside framework's WeChat and SMS helpers (Cloud.WeiXin.Entity.Business)
-// called by BLOpenId and BLVipUser (issue 11). WeChat's and the SMS providers' servers are not
-// reached: the settings of a WeChat Pay account are plain properties; a JSAPI payment order gets an
-// empty answer (nothing is ordered, so nothing gets paid); an SMS is not sent (the Aliyun helper
-// answers "" rather than "OK", the YueXin request an empty row).
+// called by BLOpenId and BLVipUser. WeChat's and the SMS providers' servers are not reached: the
+// settings of a WeChat Pay account are plain properties; a JSAPI payment order gets an empty answer
+// (nothing is ordered, so nothing gets paid); an SMS is not sent (the Aliyun helper answers ""
+// rather than "OK", the YueXin request an empty row).
 using Cloud.Public;
 
 namespace Cloud.WeiXin.Entity.Business
