@@ -86,9 +86,23 @@ namespace Tests
         public void MissingIdIsRefused(string api, string message)
         {
             var r = Api.Call(api, "{}");
+            new Cloud.Public.Entity.RedisHelper().Remove("quota_to_sell"); // quota-to-sell locks the (empty) id before it checks it
             Assert.False(r.Success);
             Assert.Equal(message, r.MessageInfo);
             Assert.Empty(Api.Sql("transaction"));
+        }
+
+        // The first call holds the allocation order's lock, so a second for the same order is
+        // turned away before any statement.
+        [Fact]
+        public void SecondRefOfAQuotaWhileItIsLockedIsTurnedAway()
+        {
+            Api.Call("business.quotarz.quotatosell.ref", "{\"id\":\"QLOCK1\"}");
+            var r = Api.Call("business.quotarz.quotatosell.ref", "{\"id\":\"QLOCK1\"}");
+            new Cloud.Public.Entity.RedisHelper().Remove("quota_to_sellQLOCK1");
+            Assert.False(r.Success);
+            Assert.Equal("配货单已经在处理，10秒后重试！", r.MessageInfo);
+            Assert.Empty(Api.Statements);
         }
 
         [Fact]

@@ -109,6 +109,23 @@ namespace Tests
             Assert.Empty(Api.Statements);
         }
 
+        // The customer's statement is written as a PDF in its font into pdf_files, under the header
+        // of P1001326, and answered with its link.
+        [Fact]
+        public void StatementPdfIsWrittenIntoPdfFilesAndAnswersItsLink()
+        {
+            SqlServerStandIn.Reset();
+            SqlServerStandIn.QueueRows(Api.Rows());
+            SqlServerStandIn.QueueRows(Api.Rows(new DbObject { { "customername", "客户七" }, { "depotname", "店一" } }));
+            var request = BackEnd.Program.Request("{\"depot_id\":\"D1\",\"customer_id\":\"C7\",\"begdate\":\"2024-01-01\",\"enddate\":\"2024-01-31\"}");
+            request.SystemParams["P1001326"] = "七号商行";
+            var r = BackEnd.Program.Invoke("business.weixin.statesment.pdf", request);
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.StartsWith("对账客户七", r.MessageInfo);
+            Assert.Equal("http://127.0.0.1:8080/pdf/" + r.MessageInfo, r.Data);
+            Assert.StartsWith("%PDF", System.IO.File.ReadAllText(System.IO.Path.Combine("pdf_files", r.MessageInfo)));
+        }
+
         [Theory]
         [InlineData(1, 0, 0, "单据已结案，不允许此操作！")]
         [InlineData(0, 1, 0, "单据已审核，不允许此操作！")]
