@@ -195,5 +195,44 @@ namespace Tests
             Assert.Equal("未检索到选择的券！", r.MessageInfo);
             Assert.Empty(Api.Sql("u_orderskfs"));
         }
+
+        // ---- values bound under the names their SQL reads ----
+
+        [Fact]
+        public void RetailByGroupBindsTheFiltersUnderTheNamesItsSqlReads()
+        {
+            var r = Api.Call("business.weixin.wholesale.retailbygroup.page.get", JsonHelper.ModelToJson(new DbObject { { "group_type", "1" }, { "filterData",
+                JsonHelper.ModelToJson(new DbObject { { "customer_id", "C1" }, { "style_id", "S1" }, { "emp_id", "E1" }, { "filter_keywords", "kw" } }) } }));
+            Assert.True(r.Success, r.MessageInfo);
+            var bound = Api.Sql("INTO #temp_summery").Single().Parameters;
+            Assert.Equal(new object[] { "D01", "C1", "S1", "E1", "kw" },
+                new[] { "filter_sys_depot_id", "filter_customer_id", "filter_style_id", "filter_emp_id", "filter_search_text" }.Select(n => bound[n]));
+        }
+
+        [Theory]
+        [InlineData("business.weixin.wholesale.indepotplan.page.get", "FROM dbo.u_indepotplan AS a (NOLOCK)", "K1")]
+        [InlineData("business.weixin.wholesale.indentplan.makedata.ref", "FROM dbo.u_make AS a", "K2")]
+        public void IndepotPlanListsBindTheFiltersUnderTheNamesTheirSqlReads(string api, string sql, string keyword)
+        {
+            // The notices take the keyword from filterData, the production orders from its own parameter.
+            var r = Api.Call(api, JsonHelper.ModelToJson(new DbObject { { "filter_search_text", "K2" }, { "filterData", JsonHelper.ModelToJson(new DbObject {
+                { "supplier_id", "SU1" }, { "depot_id", "D1" }, { "style_id", "S1" }, { "filter_keywords", "K1" },
+                { "filter_cr_date", "1" }, { "filter_begdate", "2026-01-01" }, { "filter_enddate", "2026-01-31" } }) } }));
+            Assert.True(r.Success, r.MessageInfo);
+            var bound = Api.Sql(sql).Single().Parameters;
+            Assert.Equal(new object[] { "SU1", "D1", "S1", "2026-01-01", "2026-01-31", keyword },
+                new[] { "filter_supplier_id", "filter_depot_id", "filter_style_id", "filter_begdate", "filter_enddate", "filter_search_text" }.Select(n => bound[n]));
+        }
+
+        [Theory]
+        [InlineData("business.weixin.wholesale.style.color.item.edit", "\"color_id\":\"C1\"", "1010", 2)]
+        [InlineData("business.weixin.wholesale.style.size.item.edit", "\"size_id\":\"Z1\",\"rptsizegrp_id\":\"G1\"", "10010", 3)]
+        public void DisablingAStylesColourOrSizeChecksTheStatesOfThatKind(string api, string json, string found, int kind)
+        {
+            var r = Api.Call(api, "{\"employe_id\":\"E1\",\"style_id\":\"ST1\",\"d_type_name\":\"停用\"," + json + "}",
+                found.Select(c => c == '1' ? Api.Rows(new DbObject("id", 1)) : Api.Rows()).ToArray());
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal(kind, Api.Param("exec proc_check_stylestates", "is_style"));
+        }
     }
 }

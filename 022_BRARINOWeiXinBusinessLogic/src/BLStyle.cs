@@ -549,7 +549,7 @@ namespace BRARINO.WeiXin.BusinessLogic
 
                     // style_id and color_id are read again from the request. They are the same
                     // values that were validated above.
-                    tDAStyle.CheckStyleColorStates(db, new { style_id = self.Get("style_id"), color_id = self.Get("color_id"), size_id = "", style_or_size = 2 });
+                    tDAStyle.CheckStyleColorStates(db, new { style_id = self.Get("style_id"), color_id = self.Get("color_id"), size_id = "", is_style = 2 });
                     tDAStyle.EditStyleColor(db, new { states = -1, lastupdate = self.GetDate }, new { style_id = style_id, color_id = color_id });
                 }
                 else
@@ -657,7 +657,7 @@ namespace BRARINO.WeiXin.BusinessLogic
                     if (db.ExistsSql(@"SELECT TOP 1 1 FROM dbo.b_stylesubs AS a WHERE a.style_id = @style_id AND a.size_id = @size_id AND a.states = -1", new { style_id = style_id, size_id = size_id }))
                         self.ShowRaiseMessage("款式颜色已停用，无法再停用！");
 
-                    tDAStyle.CheckStyleSizeStates(db, new { style_id = self.Get("style_id"), color_id = "", size_id = self.Get("size_id"), style_or_size = 3 });
+                    tDAStyle.CheckStyleSizeStates(db, new { style_id = self.Get("style_id"), color_id = "", size_id = self.Get("size_id"), is_style = 3 });
                     tDAStyle.EditStyleSize(db, new { states = -1, lastupdate = self.GetDate }, new { style_id = style_id, size_id = size_id });
                 }
                 else
@@ -948,7 +948,7 @@ namespace BRARINO.WeiXin.BusinessLogic
                         else
                         {
                             int showno = arr_image.IndexOf(obj);
-                            tDAStyle.EditImageIndex(db, new { showno = showno, styleid = styleid, image_url = file_str, op_man = self.UserName });
+                            tDAStyle.EditImageIndex(db, new { imageindex = showno, styleid = styleid, image_url = file_str, username = self.UserName });
                         }
                         // The cache key contains the database name so styles with the same code in
                         // different databases do not overwrite each other's cached image.

@@ -301,13 +301,13 @@ WHERE 1 = 1");
             db.Execute(cmd.ToString(), new
             {
                 depot_start_id = p.Depot_Id,
-                supplier_id = options.GetString("supplier_id"),
-                depot_id = options.GetString("depot_id"),
+                filter_supplier_id = options.GetString("supplier_id"),
+                filter_depot_id = options.GetString("depot_id"),
                 customer_id = options.GetString("customer_id"),
-                style_id = options.GetString("style_id"),
+                filter_style_id = options.GetString("style_id"),
                 filter_states = options.GetString("filter_states"),
-                begdate = options.GetString("filter_begdate"),
-                enddate = options.GetString("filter_enddate"),
+                filter_begdate = options.GetString("filter_begdate"),
+                filter_enddate = options.GetString("filter_enddate"),
                 filter_search_text = options.GetString("filter_keywords"),
                 filter_billtype = options.GetString("filter_billtype"),
             });
@@ -798,14 +798,14 @@ ORDER BY a.crdate desc,a.code");
             db.Execute(cmd.ToString(), new
             {
                 depot_start_id = p.Depot_Id,
-                supplier_id = options.GetString("supplier_id"),
-                depot_id = options.GetString("depot_id"),
+                filter_supplier_id = options.GetString("supplier_id"),
+                filter_depot_id = options.GetString("depot_id"),
                 customer_id = options.GetString("customer_id"),
-                style_id = options.GetString("style_id"),
+                filter_style_id = options.GetString("style_id"),
                 filter_states = options.GetString("filter_states"),
-                begdate = options.GetString("filter_begdate"),
-                enddate = options.GetString("filter_enddate"),
-                filter_search_text = options.GetString("filter_keywords"),
+                filter_begdate = options.GetString("filter_begdate"),
+                filter_enddate = options.GetString("filter_enddate"),
+                filter_search_text = p.Get("filter_search_text").Value,
                 filter_billtype = options.GetString("filter_billtype"),
                 system_user_id = p.UserInfo.GetString("system_user_id"),
             });

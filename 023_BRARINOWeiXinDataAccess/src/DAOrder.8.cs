@@ -182,7 +182,7 @@ WHERE 1 = 1");
             }
             // A missing begin date defaults to 1900-01-01 and a missing end date to today, as
             // yyyy-MM-dd, so the BETWEEN bounds are never null.
-            db.Query(s1.ToString(), new { d_type, depot_id = p.Depot_Id, customer_id = filterData.GetString("customer_id"), style_id = filterData.GetString("style_id"), emp_id = filterData.GetString("emp_id"), filter_states = filterData.GetString("filter_states"), filter_begdate = string.IsNullOrWhiteSpace(filterData.GetString("filter_begdate")) ? "1900-01-01" : filterData.GetString("filter_begdate"), filter_enddate = string.IsNullOrWhiteSpace(filterData.GetString("filter_enddate")) ? DateTime.Now.ToString("yyyy-MM-dd") : filterData.GetString("filter_enddate"), filter_keywords = filterData.GetString("filter_keywords"), image_url });
+            db.Query(s1.ToString(), new { d_type, filter_sys_depot_id = p.Depot_Id, filter_customer_id = filterData.GetString("customer_id"), filter_style_id = filterData.GetString("style_id"), filter_emp_id = filterData.GetString("emp_id"), filter_states = filterData.GetString("filter_states"), filter_begdate = string.IsNullOrWhiteSpace(filterData.GetString("filter_begdate")) ? "1900-01-01" : filterData.GetString("filter_begdate"), filter_enddate = string.IsNullOrWhiteSpace(filterData.GetString("filter_enddate")) ? DateTime.Now.ToString("yyyy-MM-dd") : filterData.GetString("filter_enddate"), filter_search_text = filterData.GetString("filter_keywords"), image_url });
             StringBuilder s2 = new StringBuilder();
             s2.AppendLine("SELECT * FROM " + temp_main + "");
             pt.Sql = s2.ToString();
