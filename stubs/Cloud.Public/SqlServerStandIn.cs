@@ -87,9 +87,7 @@ namespace Cloud.Public
                     i = NextInList(code, i + name.Length);
                     if (i < 0) break;
                 }
-            foreach (Match exec in Regex.Matches(code, @"\bexec(?:ute)?\s+[\w.\[\]]+([^;]*)", RegexOptions.IgnoreCase))
-                foreach (Match p in Regex.Matches(exec.Groups[1].Value, @"(?<![@\w])@(\w+)\s*=(?!=)"))
-                    known.Add(p.Groups[1].Value);
+            code = Regex.Replace(code, @"\bexec(?:ute)?\s+[\w.\[\]]+[^;]*", e => Regex.Replace(e.Value, @"(?<![@\w])@\w+\s*=(?!=)", " "), RegexOptions.IgnoreCase);
             return Regex.Matches(code, @"(?<![@\w])@(\w+)").Cast<Match>().Select(m => m.Groups[1].Value).Where(n => !known.Contains(n)).Distinct();
         }
 
