@@ -81,6 +81,7 @@ namespace Tests
             Assert.Single(Api.Sql("MERGE INTO dbo.u_tmboxref"));
             Assert.Single(Api.Sql("insert into u_tmbox"));
             Assert.Equal(3, Api.Param("UPDATE u_sellpick SET states", "states"));
+            Assert.Equal("S1", Api.Param("INSERT INTO u_sellpick", "id"));
             Assert.Equal("commit transaction", Api.Statements.Last().Sql);
         }
 

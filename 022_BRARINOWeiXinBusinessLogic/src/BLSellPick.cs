@@ -483,7 +483,7 @@ GROUP BY sub.clothing_id;");
             // Box totals are recomputed only after all lines are inserted. Called earlier, they
             // would miss lines.
             da.updateBoxSummary(db, obj.id);
-            da.EditSellPick(db, new { code = sell_id, chk_name = self.UserName, chk_date = self.GetDate });
+            da.EditSellPick(db, new { id = sell_id, name = self.UserName, date = self.GetDate });
 
             #endregion
         }
