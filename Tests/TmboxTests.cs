@@ -210,9 +210,21 @@ namespace Tests
         [Theory]
         [InlineData("business.tmbox.sub.diff.update", "{\"box_id\":\"B1\",\"boxsub_id\":\"S1\",\"tm_id\":\"T1\",\"sell_id\":\"X1\"}", new string[0], "update u_sellpick set box_nums", "X1")]
         [InlineData("business.tmbox.sell.sub.edit", "{\"code\":\"B1\",\"cz_id\":\"B1\",\"clothing_id\":\"K1\",\"in_nums\":\"3\"}", new[] { "[{\"cz_id\":\"X1\",\"dtype\":1,\"sure\":0}]" }, "UPDATE u_sellpick SET box_nums = ISNULL(box_nums,0) + ISNULL(@nums,0)", "X1")]
+        [InlineData("business.tmbox.item.del", "{\"id\":\"B1\"}", new[] { "[{\"id\":\"B1\",\"cz_id\":\"X1\",\"dtype\":1}]", "[]" }, "MERGE INTO dbo.u_sellpick", "X1")]
+        [InlineData("business.tmbox.czbox.get", "{\"id\":\"B1\",\"boxid\":\"K9\",\"code\":\"X1\"}", new[] { "[{\"id\":\"S1\"}]", "[]", "[]", "[{\"id\":\"S1\"}]" }, "take_name=@take_name", "X1")]
         public void BoxCountOfThePickListIsKeptByTheSaleAsCode(string api, string json, string[] answers, string sql, string sale)
         {
             Assert.Equal(sale, Bound.Value(api, json, answers, sql, "code"));
+        }
+
+        [Fact]
+        public void ANewBoxCountsOneBoxOnThePickListOfTheSale()
+        {
+            var r = Api.Call("business.tmbox.item.add", "{\"id\":\"X1\",\"code\":\"3\",\"dtype\":\"1\"}",
+                Api.Rows(), Api.Rows(new DbObject { { "sellbox", 2 } }), Api.Rows());
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal("X1", Api.Param("MERGE INTO dbo.u_sellpick", "code"));
+            Assert.Equal(1, Api.Param("MERGE INTO dbo.u_sellpick", "box_count"));
         }
     }
 }

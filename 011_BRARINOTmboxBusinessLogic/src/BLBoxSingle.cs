@@ -50,9 +50,9 @@ namespace BRARINO.Tmbox.BusinessLogic
                 db.BeginTransaction();
                 DA.del(db, id);
                 DA.delformlist(db, id);
-                // a1 = -1 is passed with the reference document id, and the isboxdrews, istag and
-                // isoederset flags are all passed as 0.
-                DA.addBoxCount(db, new { cz_id = headerObject.GetString("cz_id"), isboxdrews = 0, istag = 0, isoederset = 0, upd = self.UserName, upddate = self.GetDate, a1 = -1 });
+                // box_count = -1 is passed with the reference document id as code, and states,
+                // prn_count and box_nums are all passed as 0.
+                DA.addBoxCount(db, new { code = headerObject.GetString("cz_id"), states = 0, prn_count = 0, box_nums = 0, tz_name = self.UserName, tz_date = self.GetDate, box_count = -1 });
                 db.Commit();
             }
         }

@@ -121,13 +121,13 @@ namespace BRARINO.Tmbox.BusinessLogic
 
                     da.addBoxCount(db, new
                     {
-                        sell_id = dbObject.GetString("id"),
-                        boxs = 0,
+                        code = dbObject.GetString("id"),
+                        states = 0,
                         box_nums = 0,
-                        box_nums2 = 0,
-                        mdy_user = self.UserName,
-                        mdy_date = self.GetDate,
-                        modi = 1
+                        prn_count = 0,
+                        tz_name = self.UserName,
+                        tz_date = self.GetDate,
+                        box_count = 1
                     });
 
                     db.Commit();
@@ -214,13 +214,13 @@ namespace BRARINO.Tmbox.BusinessLogic
 
                     da.addBoxCount(db, new
                     {
-                        sell_id = box.GetString("cz_id"),
-                        boxs = 0,
+                        code = box.GetString("cz_id"),
+                        states = 0,
                         box_nums = 0,
-                        box_nums2 = 0,
-                        mdy_user = self.UserName,
-                        mdy_date = self.GetDate,
-                        modi = -1
+                        prn_count = 0,
+                        tz_name = self.UserName,
+                        tz_date = self.GetDate,
+                        box_count = -1
                     });
 
                     db.Commit();
@@ -380,9 +380,9 @@ namespace BRARINO.Tmbox.BusinessLogic
 
                 da2.UpdateBoxTakeInfo(db, new
                 {
-                    mdy_user = self.UserName,
-                    mdy_date = self.GetDate,
-                    czbox_id = czbox_code
+                    take_name = self.UserName,
+                    take_date = self.GetDate,
+                    code = czbox_code
                 });
 
                 var total = da.refreshSummarySub(db, id);
