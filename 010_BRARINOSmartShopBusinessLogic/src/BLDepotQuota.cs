@@ -72,8 +72,8 @@ namespace BRARINO.SmartShop.BusinessLogic
                 }
                 sqlBuilder.Execute(new
                 {
-                    try_setdptid = self.Get("filter_setdptid").Value,
-                    try_operator = self.Params.User_Id,
+                    depot_id = self.Get("filter_setdptid").Value,
+                    user_id = self.Params.User_Id,
                 });
                 result.Data = temptable;
             }
