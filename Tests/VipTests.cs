@@ -207,5 +207,28 @@ namespace Tests
         {
             Assert.Equal(expected, Bound.Text(Bound.Value(api, json, answers, sql, name)));
         }
+
+        // A U3 user's member list is limited to the user's own depot, read as @filter_user_depot.
+        [Fact]
+        public void MemberListOfAU3UserReadsTheUsersDepot()
+        {
+            SqlServerStandIn.Reset();
+            var request = BackEnd.Program.Request("{}");
+            request.UserType = EnumUserType.U3;
+            var r = BackEnd.Program.Invoke("business.vipuser.item.get", request);
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal("D01", Api.Param("and a.depot_id = @filter_user_depot", "filter_user_depot"));
+        }
+
+        // A member report answers its summary (the columns) in MessageInfo and its detail rows in Data.
+        [Fact]
+        public void LevelChangeReportAnswersTheSummaryAndTheDetailRows()
+        {
+            var r = Api.Call("report.define.viplevelupdownlog.query", "{\"d_type\":\"0\",\"begdate\":\"2026-01-01\",\"enddate\":\"2026-01-31\"}",
+                Api.Rows(new DbObject { { "ColumnName", "code" } }), Api.Rows(new DbObject { { "code", "V1" } }));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Contains("\"ColumnName\":\"code\"", r.MessageInfo);
+            Assert.Equal("V1", JsonHelper.JsonToDbArray(r.Data).Single().GetString("code"));
+        }
     }
 }

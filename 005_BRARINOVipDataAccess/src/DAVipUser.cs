@@ -292,7 +292,7 @@ or isnull(a.sms_phone,'') like '%'+@filter_search+'%'
             pt.PrimaryKey = "depotid,vipcode";
             return db.PageQuery(pt, new
             {
-                depot_id=p.Depot_Id,
+                filter_user_depot=p.Depot_Id,
                 filter_viptype = p.Get("filter_viptype").Value,
                 filter_states = p.Get("filter_states").Value,
                 filter_search = p.Get("filter_search").Value,
