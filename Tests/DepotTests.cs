@@ -50,8 +50,9 @@ namespace Tests
         [Fact]
         public void DayEndMonitorSetsTheDepotsDate()
         {
-            Ok(Api.Call("business.depot.dayend.monitor.date.set", "{\"depot_id\":\"D01\"}"));
-            Assert.Equal("D01", Api.Param("MERGE dbo.u_depotdayend", "depot_id"));
+            Ok(Api.Call("business.depot.dayend.monitor.date.set", "{\"depot_id\":\"D02\"}"));
+            Assert.Equal("D02", Api.Param("FROM dbo.u_depotdayend WHERE depot_id", "depot_id"));
+            Assert.Equal("D02", Api.Param("MERGE dbo.u_depotdayend", "depot_id"));
             Assert.Equal("admin", Api.Param("MERGE dbo.u_depotdayend", "up_name"));
             Fails(Api.Call("business.depot.dayend.monitor.date.set", "{}"), "店铺编号不能为空！");
             Assert.Empty(Api.Statements);
@@ -169,6 +170,10 @@ namespace Tests
         [Theory]
         [InlineData("business.depot.formfields.retailquery.get")]
         [InlineData("business.depot.moveplan.query.fields.get")]
+        [InlineData("business.depotindentdh.qfields.get")]
+        [InlineData("business.depotindentbh.qfields.get")]
+        [InlineData("business.depotoutindentsq.qfields.get")]
+        [InlineData("business.depotoutindentset.qfields.get")]
         public void FieldListsStartWithTheBillCode(string api)
         {
             var r = Api.Call(api);

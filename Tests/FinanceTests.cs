@@ -209,6 +209,19 @@ namespace Tests
         }
 
         [Fact]
+        public void ReceiptVoucherMerchantsAddsOnlyThoseNotYetLines()
+        {
+            var r = Api.Call("business.certlistsub.Merchant.get", @"{""id"":""L1""}",
+                Api.Rows(new DbObject { { "id", "M1" } }, new DbObject { { "id", "M2" } }),
+                Api.Rows(new DbObject { { "mch_sup_dpt_id", "M1" } }),
+                Api.Rows(new DbObject { { "boxid", 3 } }));
+            Assert.True(r.Success, r.MessageInfo);
+            var insert = One("insert into u_certlistsub").Sql;
+            Assert.Contains("'L1','M2','4'", insert);
+            Assert.DoesNotContain("'M1'", insert);
+        }
+
+        [Fact]
         public void ScjsListsTheUsersSelectedDepotsOfAYear()
         {
             var r = Api.Call("business.scjs.dpts.query", @"{""set_year"":2026}",

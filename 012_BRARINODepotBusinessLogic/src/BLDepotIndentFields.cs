@@ -1,5 +1,6 @@
 using Cloud.Public;
 using Cloud.Public.DataAccess.fields;
+using Cloud.Public.Entity;
 
 namespace BRARINO.Depot.BusinessLogic
 {
@@ -8,7 +9,7 @@ namespace BRARINO.Depot.BusinessLogic
     /// serialized to JSON without further filtering.
     /// </summary>
     [ApiAttr("店铺需求界面字段业务管理")]
-    public class BLDepotIndentFields
+    public class BLDepotIndentFields : BaseBusiness
     {
         /// <summary>
         /// Order-bill query fields; each call builds a new data-access object.

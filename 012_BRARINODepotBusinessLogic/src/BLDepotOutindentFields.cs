@@ -11,7 +11,7 @@ namespace BRARINO.Depot.BusinessLogic
     /// 店铺退货界面字段管理
     /// </summary>
     [ApiAttr("店铺退货界面字段业务管理")]
-    public class BLDepotOutindentFields
+    public class BLDepotOutindentFields : BaseBusiness
     {
         #region 查询界面字段
 

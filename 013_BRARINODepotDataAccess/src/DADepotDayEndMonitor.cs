@@ -109,7 +109,7 @@ VALUES(bb.depot_id,@dayend_date,@up_date,@up_name,@up_date,@up_name);");
             sb.AppendLine(@"SELECT TOP 1 * FROM dbo.u_depotdayend WHERE depot_id = @depot_id");
             return db.QueryItem(sb.ToString(), new
             {
-                depot_id = p.Depot_Id
+                depot_id = p.Get("depot_id").Value
             });
         }
         /// <summary>

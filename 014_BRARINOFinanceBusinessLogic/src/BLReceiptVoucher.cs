@@ -111,11 +111,7 @@ namespace BRARINO.Finance.BusinessLogic {
                 // Merchants that are already lines of this document are dropped first, so one
                 // settlement party is never added twice to the same batch.
                 foreach (DbObject dbo in Certlistsub) {
-                    Merchant.ForEach((j) => {
-                        if (j.GetString("id") == dbo.GetString("mch_sup_dpt_id")) {
-                            Merchant.Remove(j);
-                        }
-                    });
+                    Merchant.RemoveAll((j) => j.GetString("id") == dbo.GetString("mch_sup_dpt_id"));
                 }
 
                 // Each new line takes the next box number after the current count. For example, 3
