@@ -1,5 +1,6 @@
 // Helpers of the tests: one API call through the start's own entry, with the SQL Server
 // stand-in behind it.
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Cloud.Public;
@@ -14,9 +15,17 @@ namespace Tests
         /// <summary>Clears the stand-in, queues the given answers, and runs the call.</summary>
         public static CloudDataEntity Call(string api, string json = null, params DbArray[] answers)
         {
+            return Call(api, json, null, answers);
+        }
+
+        /// <summary>The same, with the request adjusted first (the user, the system parameters).</summary>
+        public static CloudDataEntity Call(string api, string json, Action<CloudParamEntity> adjust, params DbArray[] answers)
+        {
             SqlServerStandIn.Reset();
             foreach (var rows in answers) SqlServerStandIn.QueueRows(rows);
-            return BackEnd.Program.Run(api, json);
+            var request = BackEnd.Program.Request(json);
+            if (adjust != null) adjust(request);
+            return BackEnd.Program.Invoke(api, request);
         }
 
         public static List<SqlServerStandIn.Statement> Statements { get { return SqlServerStandIn.Statements; } }

@@ -11,11 +11,7 @@ namespace Tests
         /// <summary>A call with system parameters (P... switches) set for this call only.</summary>
         static CloudDataEntity CallWith(string api, string json, DbObject systemParams, params DbArray[] answers)
         {
-            SqlServerStandIn.Reset();
-            foreach (var rows in answers) SqlServerStandIn.QueueRows(rows);
-            var request = BackEnd.Program.Request(json);
-            foreach (var kv in systemParams) request.SystemParams[kv.Key] = kv.Value;
-            return BackEnd.Program.Invoke(api, request);
+            return Api.Call(api, json, request => { foreach (var kv in systemParams) request.SystemParams[kv.Key] = kv.Value; }, answers);
         }
 
         static object Param(SqlServerStandIn.Statement s, string name) { return s.Parameters[name]; }

@@ -203,11 +203,7 @@ namespace Tests
         /// and returns the value the first statement holding the SQL text got under the name.</summary>
         public static object Value(string api, string json, string[] answers, string sql, string name, System.Action<CloudParamEntity> adjust = null)
         {
-            SqlServerStandIn.Reset();
-            foreach (var rows in answers) SqlServerStandIn.QueueRows(JsonHelper.JsonToDbArray(rows));
-            var request = BackEnd.Program.Request(json);
-            if (adjust != null) adjust(request);
-            var r = BackEnd.Program.Invoke(api, request);
+            var r = Api.Call(api, json, adjust, answers.Select(JsonHelper.JsonToDbArray).ToArray());
             var s = Api.Sql(sql);
             Assert.True(s.Count > 0, api + " did not reach the statement: " + r.MessageInfo);
             object v;

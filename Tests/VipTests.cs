@@ -212,10 +212,7 @@ namespace Tests
         [Fact]
         public void MemberListOfAU3UserReadsTheUsersDepot()
         {
-            SqlServerStandIn.Reset();
-            var request = BackEnd.Program.Request("{}");
-            request.UserType = EnumUserType.U3;
-            var r = BackEnd.Program.Invoke("business.vipuser.item.get", request);
+            var r = Api.Call("business.vipuser.item.get", "{}", request => request.UserType = EnumUserType.U3);
             Assert.True(r.Success, r.MessageInfo);
             Assert.Equal("D01", Api.Param("and a.depot_id = @filter_user_depot", "filter_user_depot"));
         }

@@ -115,12 +115,8 @@ namespace Tests
         [Fact]
         public void StatementPdfIsWrittenIntoPdfFilesAndAnswersItsLink()
         {
-            SqlServerStandIn.Reset();
-            SqlServerStandIn.QueueRows(Api.Rows());
-            SqlServerStandIn.QueueRows(Api.Rows(new DbObject { { "customername", "客户七" }, { "depotname", "店一" } }));
-            var request = BackEnd.Program.Request("{\"depot_id\":\"D1\",\"customer_id\":\"C7\",\"begdate\":\"2024-01-01\",\"enddate\":\"2024-01-31\"}");
-            request.SystemParams["P1001326"] = "七号商行";
-            var r = BackEnd.Program.Invoke("business.weixin.statesment.pdf", request);
+            var r = Api.Call("business.weixin.statesment.pdf", "{\"depot_id\":\"D1\",\"customer_id\":\"C7\",\"begdate\":\"2024-01-01\",\"enddate\":\"2024-01-31\"}",
+                request => request.SystemParams["P1001326"] = "七号商行", Api.Rows(), Api.Rows(new DbObject { { "customername", "客户七" }, { "depotname", "店一" } }));
             Assert.True(r.Success, r.MessageInfo);
             Assert.StartsWith("对账客户七", r.MessageInfo);
             Assert.Equal("http://127.0.0.1:8080/pdf/" + r.MessageInfo, r.Data);
