@@ -51,9 +51,10 @@ namespace Cloud.Public
         {
             lock (Gate)
             {
-                statements.Add(new Statement { Sql = sql, Parameters = parameters ?? new Dictionary<string, object>() });
+                var statement = new Statement { Sql = sql, Parameters = parameters ?? new Dictionary<string, object>() };
+                statements.Add(statement);
                 var code = Code(sql);
-                var unbound = Unbound(code, parameters ?? new Dictionary<string, object>()).FirstOrDefault();
+                var unbound = Unbound(code, statement.Parameters).FirstOrDefault();
                 if (unbound != null) throw new DataException("Must declare the scalar variable \"@" + unbound + "\".");
                 if (!query) return Tuple.Create((DataSet)null, 0);
                 var set = new DataSet();
@@ -66,6 +67,8 @@ namespace Cloud.Public
         static readonly string[] StatementWords = { "select", "insert", "update", "delete", "merge", "set", "declare", "if", "else", "while",
             "begin", "end", "exec", "execute", "create", "drop", "alter", "truncate", "return", "print", "with", "open", "fetch", "close",
             "deallocate", "commit", "rollback", "raiserror", "throw", "goto", "break", "continue" };
+
+        static readonly Regex DeclaredName = new Regex(@"\G\s*@(\w+)"), Word = new Regex(@"\G\w+");
 
         /// <summary>The batch with its string literals and comments blanked out.</summary>
         static string Code(string sql)
@@ -81,7 +84,7 @@ namespace Cloud.Public
             foreach (Match d in Regex.Matches(code, @"\bdeclare\s+", RegexOptions.IgnoreCase))
                 for (int i = d.Index + d.Length; ;)
                 {
-                    var name = Regex.Match(code.Substring(i), @"^\s*@(\w+)");
+                    var name = DeclaredName.Match(code, i);
                     if (!name.Success) break;
                     known.Add(name.Groups[1].Value);
                     i = NextInList(code, i + name.Length);
@@ -102,9 +105,9 @@ namespace Cloud.Public
                 else if (c == ')') depth--;
                 else if (depth == 0 && c == ',') return i + 1;
                 else if (depth == 0 && c == ';') return -1;
-                else if (depth == 0 && char.IsLetter(c) && (i == 0 || !Regex.IsMatch(code[i - 1].ToString(), @"[\w@#]")))
+                else if (depth == 0 && char.IsLetter(c) && (i == 0 || !char.IsLetterOrDigit(code[i - 1]) && "_@#".IndexOf(code[i - 1]) < 0))
                 {
-                    var word = Regex.Match(code.Substring(i), @"^\w+").Value;
+                    var word = Word.Match(code, i).Value;
                     if (StatementWords.Contains(word.ToLowerInvariant())) return -1;
                     i += word.Length - 1;
                 }
