@@ -21,6 +21,7 @@ DELETE FROM s_fh_nums_xq;
 MERGE INTO s_fh_nums_xq AS t
 USING
 (
+	SELECT u.setdepot_id,u.depot_id,u.style_id,u.clothing_id,SUM(u.nums) AS nums FROM(
 	--1.店铺向区域仓做的【订、补、铺、买断、代销】需求数量汇总
 	--setdepot_id:区域仓  depot_id区域仓下的店铺
 	SELECT a.setdepot_id,a.depot_id,d.style_id,c.clothing_id,c.nums
@@ -59,6 +60,8 @@ USING
 		SELECT 1 FROM u_fh_regiondpt aa
 		WHERE aa.states=1 AND a.depot_id=aa.depot_id 
 	)
+	) u
+	GROUP BY u.setdepot_id,u.depot_id,u.style_id,u.clothing_id
 ) as s on(s.setdepot_id=t.setdepot_id and s.depot_id=t.depot_id and s.style_id=t.style_id and s.clothing_id=t.clothing_id)
 WHEN NOT MATCHED BY TARGET THEN INSERT(id,setdepot_id,depot_id,style_id,clothing_id,nums,cr_date)VALUES(dbo.func_newid(),s.setdepot_id,s.depot_id,s.style_id,s.clothing_id,s.nums,GETDATE())
 WHEN MATCHED THEN UPDATE SET t.nums=s.nums,t.cr_date=GETDATE();
