@@ -157,9 +157,9 @@ WHERE cc.p_num > 0 and CASE WHEN ISNULL(aa.nums,0)-ISNULL(bb.nums,0) > cc.p_num
                     sql.AppendFormat(" AND EXISTS({0})", UserPowerData.GetStyle(p.UserId, 1, "aa.style_id"));
                 }
             }
-            // Same as above but capped by k_num. If both filters are set, two WITH statements are
-            // appended one after the other into a single command.
-            if (p.CheckParameter("filter_ref_knum"))
+            // Same as above but capped by k_num. If both filters are set, only the p_num query
+            // above is used.
+            else if (p.CheckParameter("filter_ref_knum"))
             {
                 sql.AppendLine(@"WITH sub AS 
 (	
