@@ -170,7 +170,8 @@ FROM #vip_userlist A
 WHERE 1=1
 	AND B.[d_type]=0
 	--AND ISNULL(A.[lastbuydate],'')!=''
-	AND DATEDIFF(DAY,A.[lastbuydate],GETDATE())<=B.retaildays;
+	AND DATEDIFF(DAY,A.[lastbuydate],GETDATE())<=B.retaildays
+	AND B.vip_upsetid = (SELECT TOP 1 C.vip_upsetid FROM #vip_upsetlist C WHERE C.[viptype_id] = B.[viptype_id] AND C.[d_type]=0 AND DATEDIFF(DAY,A.[lastbuydate],GETDATE())<=C.retaildays ORDER BY C.[ShowOrder], C.vip_upsetid); --满足多个规则，取序号在前的(序号小的)
 
 --SELECT * FROM #vip_userlist A WHERE A.[d_type]=0;
 
@@ -221,7 +222,7 @@ WHERE 1=1
 	AND B.[d_type]=2
 	AND b.[s_type]=1
 	--AND ISNULL(A.[lastbuydate],'')!=''
-	AND A.ShowOrder > B.ShowOrder --满足多个规则，取序号在前的(序号小的)
+	AND (A.[d_type] < 0 OR A.ShowOrder > B.ShowOrder) --满足多个规则，取序号在前的(序号小的)
 	AND DATEDIFF(DAY,A.[lastbuydate],GETDATE())>B.retaildays;
 
 --指定天数未达到金额
