@@ -145,7 +145,8 @@ SET A.d_type=B.d_type,
 FROM #vip_userlist_hs A 
 	INNER JOIN #vip_upsetlist_hs B ON A.[viptype_id] = B.[viptype_id]
 WHERE 1=1
-	AND B.[d_type]=0;
+	AND B.[d_type]=0
+	AND B.vip_upsetid = (SELECT TOP 1 C.vip_upsetid FROM #vip_upsetlist_hs C WHERE C.[viptype_id]=B.[viptype_id] AND C.[d_type]=0 ORDER BY C.[ShowOrder], C.vip_upsetid);
 
 --SELECT * FROM #vip_userlist_hs A WHERE A.[d_type]=0;
 
@@ -176,7 +177,7 @@ WHERE 1=1
 	AND b.[s_type]=2
 	--AND ISNULL(A.[lastbuydate],'')!=''
 	--AND DATEDIFF(DAY,A.[lastbuydate],GETDATE())>B.retaildays
-	AND A.ShowOrder > B.ShowOrder; --满足多个规则，取序号在前的(序号小的)
+	AND (A.[d_type]<0 OR A.ShowOrder > B.ShowOrder); --满足多个规则，取序号在前的(序号小的)
 
 --清除无效数据
 DELETE FROM #vip_userlist_hs WHERE [d_type]<0;
@@ -265,8 +266,9 @@ ORDER BY
 ";
 
             // Runs one batch: upgrade rules (d_type 0) and amount-based downgrade rules (d_type 2,
-            // s_type 2) only. A member gets the d_type 2 row only when their ShowOrder, set by the
-            // upgrade update, exceeds the rule's, so an upgrade rule can be displaced by a
+            // s_type 2) only. A member with no upgrade row gets the d_type 2 row; otherwise only
+            // when their ShowOrder, set by the upgrade update, exceeds the rule's, so an upgrade
+            // rule can be displaced by a
             // downgrade rule with a lower ShowOrder. Rows left at d_type -1 or s_type 0 are
             // dropped before totals are computed.
             return (DbArray)db.Query(fromsql);
