@@ -167,7 +167,8 @@ FROM #vip_userlist A
 WHERE 1=1
 	AND B.[d_type]=0
 	--AND ISNULL(A.[lastbuydate],'')!=''
-	AND DATEDIFF(DAY,A.[lastbuydate],GETDATE())<=B.retaildays;
+	AND DATEDIFF(DAY,A.[lastbuydate],GETDATE())<=B.retaildays
+	AND B.vip_upsetid = (SELECT TOP 1 C.vip_upsetid FROM #vip_upsetlist C WHERE C.[viptype_id] = B.[viptype_id] AND C.[d_type]=0 AND DATEDIFF(DAY,A.[lastbuydate],GETDATE())<=C.retaildays ORDER BY C.[ShowOrder], C.vip_upsetid); --满足多个规则，取序号在前的(序号小的)
 
 --升级导致积分为负的情况不升级
 delete FROM #vip_userlist WHERE CheckSock=-1;
@@ -220,7 +221,7 @@ WHERE 1=1
 	AND B.[d_type]=2
 	AND b.[s_type]=1
 	--AND ISNULL(A.[lastbuydate],'')!=''
-	AND A.ShowOrder > B.ShowOrder --满足多个规则，取序号在前的(序号小的)
+	AND (A.d_type<0 OR A.ShowOrder > B.ShowOrder) --满足多个规则，取序号在前的(序号小的)
 	AND DATEDIFF(DAY,A.[lastbuydate],GETDATE())>B.retaildays;
 
 --指定天数未达到金额
@@ -245,7 +246,7 @@ WHERE 1=1
 	AND b.[s_type]=2
 	--AND ISNULL(A.[lastbuydate],'')!=''
 	--AND DATEDIFF(DAY,A.[lastbuydate],GETDATE())>B.retaildays
-	AND A.ShowOrder > B.ShowOrder; --满足多个规则，取序号在前的(序号小的)
+	AND (A.d_type<0 OR A.ShowOrder > B.ShowOrder); --满足多个规则，取序号在前的(序号小的)
 
 --清除无效数据
 DELETE FROM #vip_userlist WHERE [d_type]<0;
