@@ -445,9 +445,9 @@ WHERE cz_id = @cz_id ;";
         //batch delete
         public void batchdel(DbBase db, string id, int reftype)
         {
-            db.Execute("delete from u_moveplanstyle where code in(@id)", new { id = id });
-            db.Execute("delete from u_moveplansub where code in(@id)", new { id = id });
-            db.Execute("delete from u_moveplan where id in(@id)", new { id = id });
+            db.Execute("delete from u_moveplanstyle where CHARINDEX(',' + CONVERT(NVARCHAR(MAX), code) + ',', ',' + REPLACE(REPLACE(@id, '''', ''), ' ', '') + ',') > 0", new { id = id });
+            db.Execute("delete from u_moveplansub where CHARINDEX(',' + CONVERT(NVARCHAR(MAX), code) + ',', ',' + REPLACE(REPLACE(@id, '''', ''), ' ', '') + ',') > 0", new { id = id });
+            db.Execute("delete from u_moveplan where CHARINDEX(',' + CONVERT(NVARCHAR(MAX), id) + ',', ',' + REPLACE(REPLACE(@id, '''', ''), ' ', '') + ',') > 0", new { id = id });
         }
 
         //get summany
@@ -552,9 +552,8 @@ ORDER BY b.styleid;";
         public void updateGetPrice(DbBase db, object p1, string style_code, string id)
         {
             db.Update("u_moveplanstyle", p1, new { id = style_code });
-            // Size lines are matched by both code and id, so only the one line with that id is
-            // updated, and only if its code equals style_code.
-            db.Update("u_moveplansub", p1, new { code = style_code, id = id });
+            // Size lines are matched by style_code, so all lines of that style row are updated.
+            db.Update("u_moveplansub", p1, new { style_code = style_code });
         }
 
         /// <summary>
