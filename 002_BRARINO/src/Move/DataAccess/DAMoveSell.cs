@@ -471,13 +471,12 @@ END", new { id, reftype });
         public void batchdel(DbBase db, string id, Int32 reftype)
         {
             #region 计划单引用归零
-            // The subquery that finds cz_id is compared with "=", so SQL Server raises an error if
-            // it returns more than one row. That happens when several of the matched orders carry
-            // a cz_id.
-            db.Execute("UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-1 WHERE code=(SELECT cz_id FROM dbo.u_msell WHERE id in (@id))", new { id });
-            db.Execute(@"IF(SELECT refcount FROM u_form_ref WHERE code=(SELECT cz_id FROM dbo.u_msell WHERE id in (@id)) and reftype=@reftype)<=0
+            // The subquery that finds cz_id is matched with IN, so several matched orders may
+            // carry a cz_id. Each plan's count drops by the number of matched orders using it.
+            db.Execute("UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-(SELECT COUNT(1) FROM dbo.u_msell WHERE id in (@id) AND cz_id=u_form_ref.code) WHERE code IN (SELECT cz_id FROM dbo.u_msell WHERE id in (@id))", new { id });
+            db.Execute(@"IF EXISTS(SELECT 1 FROM u_form_ref WHERE code IN (SELECT cz_id FROM dbo.u_msell WHERE id in (@id)) and reftype=@reftype and refcount<=0)
 BEGIN
-	DELETE FROM u_form_ref WHERE code=(SELECT cz_id FROM dbo.u_msell WHERE id in (@id)) and reftype=@reftype
+	DELETE FROM u_form_ref WHERE code IN (SELECT cz_id FROM dbo.u_msell WHERE id in (@id)) and reftype=@reftype and refcount<=0
 END", new { id, reftype });
             #endregion
 
