@@ -229,11 +229,10 @@ AND EXISTS (
                     oSql.AppendFormat(" AND EXISTS({0})", UserPowerData.GetStyle(p.UserId, 1, "aa.style_id"));
                 }
             }
-            if (p.CheckParameter("filter_ref_knum"))
+            else if (p.CheckParameter("filter_ref_knum"))
             {
                 // This is the same query as the p_num branch, but it caps by k_num. If both
-                // filter_ref_pnum and filter_ref_knum are set, both WITH statements are appended
-                // one after the other into the same command text.
+                // filter_ref_pnum and filter_ref_knum are set, only the p_num query is used.
                 oSql.AppendLine("WITH sub AS \r\n                (\t\r\nSELECT a.clothing_id,b.style_id,b.color_id,b.size_id,SUM(a.nums) AS nums,MAX(a.j_cost) AS j_cost,\r\n\t\tMAX(a.x_price) AS x_price,MAX(a.j_price) AS j_price,MAX(a.discount) AS discount,\r\n\t\tMAX(a.s_price) AS s_price,MAX(a.comment) AS comment,\r\n        MAX(a.get_x_price) as get_x_price,\r\n        MAX(a.get_s_price) as get_s_price,\r\n        MAX(a.get_discount) as get_discount\r\nFROM u_moveplansub a \r\nINNER JOIN dbo.b_clothing b ON a.clothing_id=b.id\r\nWHERE a.code=@moveplan_id\r\nGROUP BY a.clothing_id,b.style_id,b.color_id,b.size_id\r\n\t                ),\r\n                cysub AS\r\n                (\r\nSELECT b.clothing_id,c.style_id,c.color_id,c.size_id,SUM(b.nums) AS nums\r\nFROM dbo.u_msell a\r\nINNER JOIN dbo.u_msellsub b ON a.id=b.code\r\nINNER JOIN dbo.b_clothing c ON b.clothing_id=c.id\r\nWHERE a.byref=1 AND a.sure>0 AND a.cz_id=@moveplan_id\r\nGROUP BY b.clothing_id,c.style_id,c.color_id,c.size_id\r\n\t                ),\r\n                stock AS \r\n                (\r\nSELECT a.clothing_id,b.style_id,b.color_id,b.size_id,a.k_num\r\nFROM b_stock a(nolock)\r\nINNER JOIN dbo.b_clothing b ON a.clothing_id=b.id\r\nWHERE depot_id=@setdepot_id\r\n\t                )\r\nSELECT aa.clothing_id,aa.style_id,aa.color_id,aa.size_id,\r\n\tCASE WHEN ISNULL(aa.nums,0)-ISNULL(bb.nums,0) > cc.k_num \r\n\t\tTHEN cc.k_num ELSE ISNULL(aa.nums,0)-ISNULL(bb.nums,0) END AS nums,\r\n\taa.j_cost,aa.x_price,aa.j_price,aa.discount,aa.s_price,aa.comment,\r\n    aa.get_x_price,aa.get_s_price,aa.get_discount\r\nFROM sub aa\r\nLEFT JOIN cysub bb ON aa.clothing_id=bb.clothing_id\r\nLEFT JOIN stock cc ON aa.clothing_id=cc.clothing_id\r\nWHERE cc.k_num >0 and CASE WHEN ISNULL(aa.nums,0)-ISNULL(bb.nums,0) > cc.k_num \r\n\t\tTHEN cc.k_num ELSE ISNULL(aa.nums,0)-ISNULL(bb.nums,0) END>0");
                 if (p.CheckParameter("filter_ref_style"))
                 {
