@@ -292,7 +292,7 @@ GROUP BY b.clothing_id,c.style_id,c.color_id,c.size_id
 	),
 stock AS 
 (
-SELECT a.clothing_id,b.style_id,b.color_id,b.size_id,a.p_num
+SELECT a.clothing_id,b.style_id,b.color_id,b.size_id,a.p_num,a.k_num
 FROM b_stock a(nolock)
 INNER JOIN dbo.b_clothing b ON a.clothing_id=b.id
 WHERE depot_id=@setdepot_id
