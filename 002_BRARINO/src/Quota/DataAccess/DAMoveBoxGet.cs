@@ -284,7 +284,7 @@ HAVING SUM(nums)<>0;");
 			var cmdText = string.Format(
 @"INSERT INTO u_outindentsetstyle(id,code,boxid,style_id,nums,j_cost,j_price,x_price,discount,s_price)
 SELECT dbo.func_newid(),@code,'L00001',b.style_id,SUM(a.cynums),MAX(a.j_cost),
-	MAX(a.x_price),MAX(a.x_price),MAX(a.discount),MAX(a.s_price)
+	MAX(a.j_price),MAX(a.x_price),MAX(a.discount),MAX(a.s_price)
 FROM {0} a,dbo.b_clothing b
 WHERE a.clothing_id=b.id
 GROUP BY b.style_id;", table);
@@ -312,7 +312,7 @@ INTO #sell_box
 FROM dbo.u_tmbox a,u_tmboxsub b 
 WHERE a.id = b.code and a.cz_id = @id
 GROUP BY a.id
-HAVING SUM(b.get_nums) <> SUM(b.nums);
+HAVING ISNULL(SUM(b.get_nums),0) <> ISNULL(SUM(b.nums),0);
 
 SELECT a.*,b.cy_znums
 FROM dbo.u_tmbox a,#sell_box b
