@@ -532,7 +532,7 @@ WHERE EXISTS(SELECT 1 FROM #temp_depotclothing t3 WHERE a.depot_id = t3.depot_id
 GROUP BY a.depot_id,b.clothing_id
 
 INSERT INTO #billsub(d_type,type_sort,depot_id,clothing_id,bc_quota,indent,quota,no_quota,sell,no_sell,dayretail,stock,aim_stock,aim_stock_cy,nums)
-SELECT '未配' as d_type,4 as type_sort,a.depot_id,b.clothing_id,null AS bc_quota,null AS indent,null as quota,SUM(ISNULL(c.indent,null)-ISNULL(b.nums,null)) AS no_quota,null AS sell,null AS no_sell,null AS dayretail,null AS stock,null AS aim_stock,null AS aim_stock_cy,SUM(ISNULL(c.indent,null)-ISNULL(b.nums,null)) as nums
+SELECT '未配' as d_type,4 as type_sort,a.depot_id,b.clothing_id,null AS bc_quota,null AS indent,null as quota,MAX(ISNULL(c.indent,null))-SUM(ISNULL(b.nums,null)) AS no_quota,null AS sell,null AS no_sell,null AS dayretail,null AS stock,null AS aim_stock,null AS aim_stock_cy,MAX(ISNULL(c.indent,null))-SUM(ISNULL(b.nums,null)) as nums
 FROM dbo.u_quota a 
 INNER JOIN dbo.u_quotasub b ON a.id=b.code
 INNER JOIN #temp_quota c ON a.depot_id=c.depot_id AND b.clothing_id=c.clothing_id
@@ -548,7 +548,7 @@ WHERE EXISTS(SELECT 1 FROM #temp_depotclothing t3 WHERE a.depot_id = t3.depot_id
 GROUP BY a.depot_id,b.clothing_id
 
 INSERT INTO #billsub(d_type,type_sort,depot_id,clothing_id,bc_quota,indent,quota,no_quota,sell,no_sell,dayretail,stock,aim_stock,aim_stock_cy,nums)
-SELECT '未发' as d_type,6 as type_sort,a.depot_id,b.clothing_id,null AS bc_quota,null AS indent,null AS quota,null AS no_quota,null AS sell,SUM(ISNULL(c.indent,null)-ISNULL(b.nums,null)) AS no_sell,null AS dayretail,null AS stock,null AS aim_stock,null AS aim_stock_cy,SUM(ISNULL(c.indent,null)-ISNULL(b.nums,null)) as nums
+SELECT '未发' as d_type,6 as type_sort,a.depot_id,b.clothing_id,null AS bc_quota,null AS indent,null AS quota,null AS no_quota,null AS sell,MAX(ISNULL(c.indent,null))-SUM(ISNULL(b.nums,null)) AS no_sell,null AS dayretail,null AS stock,null AS aim_stock,null AS aim_stock_cy,MAX(ISNULL(c.indent,null))-SUM(ISNULL(b.nums,null)) as nums
 FROM dbo.u_sell a
 INNER JOIN dbo.u_sellsub b ON a.id=b.code
 INNER JOIN #temp_quota c ON a.depot_id=c.depot_id AND b.clothing_id=c.clothing_id
