@@ -491,7 +491,7 @@ INNER JOIN sub1 b ON a.merchant_id=b.merchant_id
 INNER JOIN dbo.b_merchant c ON a.merchant_id=c.id
 LEFT JOIN dbo.s_merchant_account d on a.merchant_id = d.merchant_id
 INNER JOIN #temp_merchant e ON e.merchantid = c.merchantid";
-            return ((DbFactory)db).Query(sql, new { userId = p.User_Id });
+            return ((DbFactory)db).Query(sql, new { user_id = p.User_Id });
         }
 
         /// <summary>
@@ -594,7 +594,7 @@ FROM sub a
 WHERE a.quota_sku!=0
 order by a.depot_id,a.style_id
 ");
-            ((DbFactory)db).Execute(er.Sql.ToString(), new { userId = p.User_Id });
+            ((DbFactory)db).Execute(er.Sql.ToString(), new { user_id = p.User_Id });
         }
 
         /// <summary>
