@@ -111,7 +111,7 @@ SELECT * INTO @@temptable FROM sub;");
 WITH sub AS 
 (
 	SELECT ROW_NUMBER() OVER(ORDER BY a.sure_date DESC) AS system_xuhao,a.*,b.formname AS formtype_name,
-	    isnull(case c.get_sure when 0 then 0 else 1 end,0) AS exp_states,
+	    (case isnull(c.get_sure,0) when 0 then 0 else 1 end) AS exp_states,
         c.set_name as exp_set_name,c.set_date as exp_set_date,
         c.get_name as exp_get_name,c.get_date as exp_get_date
     FROM b_stock_business a
