@@ -92,6 +92,7 @@ GROUP BY a.styleid
 SELECT b.boxid,a.styleid,a.id as clothing_id,bh_nums as nums 
 FROM {0} a
 INNER JOIN #temp b ON a.styleid=b.styleid
+WHERE isnull(a.bh_nums,0)>0
 ORDER BY b.boxid", temptable);
             return db.Query(dtsql);
         }
