@@ -1937,8 +1937,8 @@ and k.depot_id <>@setdepot_id
         public DbObject GetStylecDateInfo(DbBase db, string style_id,string color_id,string depot_id,DateTime begdate,DateTime enddate)
         {
             // One row of dates and quantities for a style, colour and store. The dN columns are ''
-            // when there is nothing, while the nN columns stay null. The first-arrival and
-            // last-arrival subqueries both sort ascending, so d0 and d1 are the same.
+            // when there is nothing, while the nN columns stay null. The last-arrival subquery
+            // sorts descending, so d1 is the most recent arrival.
             string sql = @"
 --DECLARE @depot_id VARCHAR(50)='4974379580353867708';
 --DECLARE @style_id VARCHAR(50)='5173139237283139069';
@@ -1968,7 +1968,7 @@ from
     --最后到货
     SELECT TOP 1 CAST(a.getsure_date2 AS VARCHAR(50)) as d1 FROM dbo.view_b_clothing b LEFT JOIN dbo.view_stock_transport a ON (a.clothing_id=b.id AND ISNULL(a.get_sure,0)>0 AND a.formtype IN(4,15) AND a.depot_id=@depot_id)
     WHERE  b.style_id=@style_id AND b.color_id=@color_id
-    ORDER BY a.getsure_date ASC
+    ORDER BY a.getsure_date DESC
 )bb,
 (
     --最早销售
@@ -1976,7 +1976,7 @@ from
     LEFT JOIN view_u_retailsub a ON a.clothing_id=b.id 
     LEFT JOIN view_u_retail c ON (a.code=c.id AND (c.sure_date between @begdate and @enddate) and ISNULL(c.sure,0)>0  AND c.depot_id=@depot_id)
     WHERE b.style_id=@style_id AND b.color_id=@color_id
-    ORDER BY c.sure_date ASC
+    ORDER BY CASE WHEN c.sure_date IS NULL THEN 1 ELSE 0 END, c.sure_date ASC
 )cc,
 (
     --最晚销售
