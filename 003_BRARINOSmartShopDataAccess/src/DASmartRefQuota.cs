@@ -367,9 +367,10 @@ from view_b_stock aa
 left join b_clothing bb on aa.clothing_id=bb.id
 left join
 (
-    select ss.clothing_id,ss.nums
+    select ss.clothing_id,sum(ss.nums) as nums
     from u_smart_ref_quotasub ss
     where ss.code=@id
+    group by ss.clothing_id
 ) cc on cc.clothing_id=aa.clothing_id
 where 
 aa.depot_id=@setdepot_id
@@ -1381,7 +1382,7 @@ f.showorder,
 b.size_id,
 a.nums
 into #tmp
-from u_smart_movesub a 
+from u_smart_ref_quotasub a 
 left join b_clothing b on a.clothing_id=b.id
 left join b_depot c on a.setdepot_id=c.id
 left join b_depot d on a.getdepot_id=d.id
@@ -1464,7 +1465,7 @@ FROM (
                LEFT JOIN dbo.b_clothing AS bb ON aa.clothing_id = bb.id
                WHERE ISNULL(cc.sure, 0) > 0
                AND cc.id = a.cz_id
-               AND EXISTS (SELECT TOP 1 1 FROM dbo.u_smart_ref_quotastylec AS cc WHERE cc.style_id = bb.style_id AND cc.color_id = bb.color_id)
+               AND EXISTS (SELECT TOP 1 1 FROM dbo.u_smart_ref_quotastylec AS cc WHERE cc.code = @id AND cc.style_id = bb.style_id AND cc.color_id = bb.color_id)
            ) AS xq_nums,
 	 	   --已配货数
 	 	   (      
@@ -1472,7 +1473,7 @@ FROM (
                FROM dbo.view_quotaref_ovnums AS aa
                INNER JOIN dbo.b_clothing AS bb ON aa.clothing_id = bb.id
                WHERE aa.indent_id = a.cz_id
-               AND EXISTS (SELECT TOP 1 1 FROM dbo.u_smart_ref_quotastylec AS cc WHERE cc.style_id = bb.style_id AND cc.color_id = bb.color_id)
+               AND EXISTS (SELECT TOP 1 1 FROM dbo.u_smart_ref_quotastylec AS cc WHERE cc.code = @id AND cc.style_id = bb.style_id AND cc.color_id = bb.color_id)
            ) AS yp_nums
       FROM (
 		  SELECT a.id AS cz_id 
