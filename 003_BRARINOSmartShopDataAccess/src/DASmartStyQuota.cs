@@ -795,7 +795,7 @@ left join
     select aa.depot_id,max(aa.sure_date) as last_date,sum(cc.nums) as retail_nums
     from u_retailsub cc (NOLOCK) left join u_retail aa (NOLOCK) on cc.code=aa.id
     left join b_clothing bb on cc.clothing_id=bb.id
-    where  (aa.sure_date between @retail_begdate and @retail_enddate) and bb.style_id=@style_id and bb.color_id=@color_id
+    where  isnull(aa.sure,0)>0 and (aa.sure_date between @retail_begdate and @retail_enddate) and bb.style_id=@style_id and bb.color_id=@color_id
     group by aa.depot_id
 )d on b.id=d.depot_id
 where 
