@@ -739,7 +739,7 @@ WHERE a.id = b.id
 @"
 INSERT INTO u_sellstyle(id,code,boxid,style_id,nums,j_cost,j_price,x_price,discount,s_price,comment)
 SELECT dbo.func_newid(),@code,'L00001',b.style_id,SUM(a.cynums),MAX(a.j_cost),
-	MAX(a.x_price),MAX(a.x_price),MAX(a.discount),MAX(a.s_price),MAX(a.comment) AS comment
+	MAX(a.j_price),MAX(a.x_price),MAX(a.discount),MAX(a.s_price),MAX(a.comment) AS comment
 FROM {0} a,dbo.b_clothing b
 WHERE a.clothing_id=b.id
 GROUP BY b.style_id;", table);
