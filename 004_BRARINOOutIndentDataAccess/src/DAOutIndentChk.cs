@@ -315,7 +315,7 @@ AND EXISTS (
             // The reference count of the source bill is lowered before the check below, so a count
             // that reaches zero or less removes the reference row. The order row is deleted last
             // because both statements find the source through its cz_id.
-            db.Execute("UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-1 WHERE code=(SELECT cz_id FROM dbo.u_outindentchk WHERE id=@id)", new { id = id });
+            db.Execute("UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-1 WHERE code=(SELECT cz_id FROM dbo.u_outindentchk WHERE id=@id) and reftype=@reftype", new { id = id, reftype = reftype });
             db.Execute(@"IF(SELECT refcount FROM u_form_ref WHERE code=(SELECT cz_id FROM dbo.u_outindentchk WHERE id=@id) and reftype=@reftype)<=0
 BEGIN
 	DELETE FROM u_form_ref WHERE code=(SELECT cz_id FROM dbo.u_outindentchk WHERE id=@id) and reftype=@reftype
@@ -334,16 +334,17 @@ END", new { id = id, reftype = reftype });
         /// <param name="id"></param>
         public void batchdel(DbBase db, string id, int reftype)
         {
-            // All ids are bound as one parameter inside in (@id), so it is compared as a single
-            // value.
-            db.Execute("UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-1 WHERE code=(SELECT cz_id FROM dbo.u_outindentchk WHERE id in (@id))", new { id = id });
-            db.Execute(@"IF(SELECT refcount FROM u_form_ref WHERE code=(SELECT cz_id FROM dbo.u_outindentchk WHERE id in (@id)) and reftype=@reftype)<=0
+            // All ids are bound as one comma-separated parameter and each id is matched as a whole
+            // entry of that list.
+            id = JoinIdList(id);
+            db.Execute("UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-(SELECT COUNT(*) FROM dbo.u_outindentchk t WHERE t.cz_id=u_form_ref.code AND CHARINDEX(',' + CAST(t.id AS NVARCHAR(50)) + ',', ',' + @id + ',') > 0) WHERE reftype=@reftype AND code IN (SELECT cz_id FROM dbo.u_outindentchk WHERE CHARINDEX(',' + CAST(id AS NVARCHAR(50)) + ',', ',' + @id + ',') > 0)", new { id = id, reftype = reftype });
+            db.Execute(@"IF EXISTS(SELECT 1 FROM u_form_ref WHERE code IN (SELECT cz_id FROM dbo.u_outindentchk WHERE CHARINDEX(',' + CAST(id AS NVARCHAR(50)) + ',', ',' + @id + ',') > 0) and reftype=@reftype and refcount<=0)
 BEGIN
-	DELETE FROM u_form_ref WHERE code=(SELECT cz_id FROM dbo.u_outindentchk WHERE id in (@id)) and reftype=@reftype
+	DELETE FROM u_form_ref WHERE code IN (SELECT cz_id FROM dbo.u_outindentchk WHERE CHARINDEX(',' + CAST(id AS NVARCHAR(50)) + ',', ',' + @id + ',') > 0) and reftype=@reftype and refcount<=0
 END", new { id = id, reftype = reftype });
-            db.Execute("delete from u_outindentchkstyle where code in (@id)", new { id = id });
-            db.Execute("delete from u_outindentchksub where code in (@id)", new { id = id });
-            db.Execute("delete from u_outindentchk where id in (@id)", new { id = id });
+            db.Execute("delete from u_outindentchkstyle where CHARINDEX(',' + CAST(code AS NVARCHAR(50)) + ',', ',' + @id + ',') > 0", new { id = id });
+            db.Execute("delete from u_outindentchksub where CHARINDEX(',' + CAST(code AS NVARCHAR(50)) + ',', ',' + @id + ',') > 0", new { id = id });
+            db.Execute("delete from u_outindentchk where CHARINDEX(',' + CAST(id AS NVARCHAR(50)) + ',', ',' + @id + ',') > 0", new { id = id });
         }
 
         /// <summary>
