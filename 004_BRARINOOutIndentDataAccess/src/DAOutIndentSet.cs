@@ -615,7 +615,7 @@ AND EXISTS (
         public void del(DbBase db, string id, int reftype)
         {
             //关联次数更改
-            db.Execute("UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-1 WHERE code=(SELECT cz_id FROM dbo.u_outindentset WHERE id=@id)", new { id = id });
+            db.Execute("UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-1 WHERE code=(SELECT cz_id FROM dbo.u_outindentset WHERE id=@id) and reftype=@reftype", new { id = id, reftype = reftype });
             // This must run after the decrement and before the header is deleted. Both statements
             // find the reference row through the header's cz_id, so once the header is gone they
             // match nothing. The reference row is removed only when its count has dropped to zero
@@ -947,7 +947,7 @@ update b
 SET b.x_price = c.x_price,
 	b.s_price = c.s_price,
 	b.discount = c.discount
-from u_outindent a,u_outindentstyle b,u_outindentstyle c
+from u_outindent a,u_outindentstyle b,u_outindentsetstyle c
 where a.id = b.code and a.cz_id = @code and c.code = @code and b.style_id = c.style_id;
 ";
             // cz_id selects which u_finan_price batch is applied. id is the order-meeting bill
