@@ -288,7 +288,7 @@ AND EXISTS (
             // Three variants share the same sub and cysub CTEs. sub sums the ordered quantity per
             // SKU. cysub sums what confirmed (sure>0) shipments created by reference (byref=1) for
             // this order have already taken. The remainder is sub minus cysub. If both pnum and
-            // knum are set, both blocks are appended and the text holds two WITH statements.
+            // knum are set, only the pnum variant is used.
             if (p.CheckParameter("filter_ref_pnum"))
             {
                 // Using p_num stock, the line quantity is the remainder capped at stock. For
@@ -336,7 +336,7 @@ WHERE cc.p_num >0 and CASE WHEN ISNULL(aa.nums,0)-ISNULL(bb.nums,0) > cc.p_num
                 }
             }
 
-            if (p.CheckParameter("filter_ref_knum"))
+            else if (p.CheckParameter("filter_ref_knum"))
             {
                 // This is the same as the p_num variant but caps by k_num instead.
                 SQL.AppendLine(@"WITH sub AS 
