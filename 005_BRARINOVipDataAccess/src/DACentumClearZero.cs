@@ -82,6 +82,7 @@ INNER JOIN (
 	FROM #temp AS t1 
 	GROUP BY t1.vipuser_id
 ) AS b ON a.vipuser_id = b.vipuser_id
+WHERE a.userid = @userid
 
 DELETE s_vipclearcentum WHERE userid = @userid AND ISNULL(qc_centum,0) = 0");
             db.Execute(sql.ToString(), new { userid = p.UserId, filter_date = p.Get("filter_date").Value, filter_viptype = p.Get("filter_viptype").Value });
