@@ -232,7 +232,7 @@ WHERE a.code=@id
 )
 UPDATE vip_balancesub SET balance=-sub.balance_account,waysums=-sub.waysums_account,update_date=@getDate,update_name=@userName
 FROM sub 
-WHERE vip_balancesub.code=@id
+WHERE vip_balancesub.id=sub.id AND vip_balancesub.code=@id
 ", new { getDate = getDate, userName = userName, id = id });
         }
 
