@@ -153,7 +153,7 @@ AND a.id = @vipuser_id;");
         {
             // Both updates run in one batch with the same id value.
             db.Execute(@"update vip_cardvip set states=1 where id=@id 
-                         update vip_user set states=1 where vipuser_id=@id", new { id = id });
+                         update vip_user set states=1 where vipcard_id=@id", new { id = id });
         }
         /// <summary>
         /// 编辑会员信息
@@ -710,15 +710,15 @@ WHERE a.states = 1 AND t2.states = 1
         public bool CheckVipTicketNums(DbBase db ,string ticket_id)
         {
             // A ticket_nums of 0 means no limit and is swapped for a very large number. Otherwise
-            // the ticket can still be issued only while ticket_nums exceeds the row count from the
-            // left join. For example, with 3 allowed and 2 vip_ticketsub rows, 3 > 2 returns true;
+            // the ticket can still be issued only while ticket_nums exceeds the count of matching
+            // vip_ticketsub rows. For example, with 3 allowed and 2 vip_ticketsub rows, 3 > 2 returns true;
             // with 3 rows it returns false.
             return db.ExistsSql(@"
 SELECT TOP 1 1
 FROM dbo.vip_ticket AS a
 LEFT JOIN dbo.vip_ticketsub AS b ON a.id = b.code
 WHERE a.id = @ticket_id
-HAVING CASE WHEN MAX(ticket_nums) = 0 THEN 9999999999 ELSE MAX(ticket_nums) END > COUNT(1)", new { ticket_id = ticket_id });
+HAVING CASE WHEN MAX(ticket_nums) = 0 THEN 9999999999 ELSE MAX(ticket_nums) END > COUNT(b.code)", new { ticket_id = ticket_id });
         }
 
         /// <summary>
