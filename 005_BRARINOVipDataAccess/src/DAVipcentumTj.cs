@@ -383,7 +383,7 @@ WHERE a.id = b.code AND a.id = c.code
 	AND a.id = @id;
 
 
-DELETE a FROM s_followcentum_viptype a WHERE EXISTS(SELECT 1 
+DELETE a FROM s_followcentum_viptype a WHERE a.code = @id OR EXISTS(SELECT 1 
 FROM #table1 t1 WHERE a.viptype_id = t1.viptype_id AND a.depot_id = t1.depot_id);
 
 DELETE a FROM s_followcentum_style a 
