@@ -236,10 +236,10 @@ WHERE a.id = b.code AND a.cz_id = c.cz_id AND c.id = @code
             }
             else
             {
-                // In removal mode the carton must already be bound to some box of this order.
+                // In removal mode the carton must already be bound to this box.
                 sqlCmd = @"SELECT TOP 1 1
-FROM dbo.u_tmbox a,u_tmbox_czbox b,dbo.u_tmbox c
-WHERE a.id = b.code AND a.cz_id = c.cz_id AND c.id = @code
+FROM u_tmbox_czbox b
+WHERE b.code = @code
 	AND b.czbox_id = @box_id";
 
                 if (!db.ExistsSql(sqlCmd, new { code = id, box_id = box_id }))
