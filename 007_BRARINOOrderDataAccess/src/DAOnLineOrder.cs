@@ -395,7 +395,7 @@ AND (
 AND NOT EXISTS (
     SELECT TOP 1 1
     FROM dbo.u_order_online AS t1 
-    WHERE ISNULL(t1.states ,0) = -1 OR ISNULL(t1.sure ,0) = 0
+    WHERE (ISNULL(t1.states ,0) = -1 OR ISNULL(t1.sure ,0) = 0)
     AND a.id = t1.outstockorder_id
 )");
                                 }
@@ -453,7 +453,7 @@ AND NOT EXISTS (
 AND NOT EXISTS (
     SELECT TOP 1 1
     FROM dbo.u_order_online AS t1 
-    WHERE ISNULL(t1.states ,0) = -1 OR ISNULL(t1.sure ,0) = 0
+    WHERE (ISNULL(t1.states ,0) = -1 OR ISNULL(t1.sure ,0) = 0)
     AND a.id = t1.outstockorder_id
 )");
                                 }
@@ -1746,7 +1746,7 @@ WHERE a.id = 2001";
         {
             StringBuilder s = new StringBuilder();
             // This returns true if any SKU needs more than the depot holds. A SKU with no stock
-            // row is not joined, so it is not reported.
+            // row counts as zero stock.
             s.AppendLine(@"IF OBJECT_ID('tempdb..#temp') <> 0 DROP TABLE #temp
 SELECT a.depot_id,b.clothing_id,SUM(b.nums) AS nums 
 INTO #temp
@@ -1757,7 +1757,7 @@ GROUP BY a.depot_id,b.clothing_id
 
 SELECT TOP 1 1
 FROM #temp AS a
-INNER JOIN b_stock AS b(nolock) ON b.depot_id = a.depot_id AND b.clothing_id = a.clothing_id
+LEFT JOIN b_stock AS b(nolock) ON b.depot_id = a.depot_id AND b.clothing_id = a.clothing_id
 WHERE ISNULL(a.nums,0) - ISNULL(b.k_num,0) > 0");
             return db.ExistsSql(s.ToString(), new
             {
