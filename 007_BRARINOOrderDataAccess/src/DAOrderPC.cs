@@ -549,10 +549,10 @@ GROUP BY emp_id;", new { code = code });
             StringBuilder sql = new StringBuilder();
             // Works out each big-order prepayment the member holds. Remaining = sums - returned -
             // used - closed amount. For example sums 1000, returned 100, used 300 and not closed
-            // gives 600. A closed record (ov_sure 1) has sums minus returned recorded as its
-            // closed amount, so it leaves 0 remaining once usage is also taken off. The final TOP
+            // gives 600. The final TOP
             // 1 returns one member row with the remaining amounts summed across that card's
-            // records.
+            // records. A closed record has sums minus returned minus used recorded as its closed
+            // amount, so it leaves 0 remaining.
             sql.AppendLine(@"
 IF OBJECT_ID('tempdb..#temp') <> 0 DROP TABLE #temp
 SELECT a.id,ISNULL(ov_sure, 0) AS ov_sure,a.vipcode,sums,yt_sums,su_sums,cast(NULL as numeric(18,2)) as ys_sums,cast(NULL as numeric(18,2)) as over_sums
@@ -574,7 +574,7 @@ INNER JOIN (
 UPDATE a SET a.over_sums = ISNULL(b.over_sums, 0)
 FROM #temp AS a
 INNER JOIN (
-	SELECT t1.id,SUM(sums) - SUM(t2.yt_sums) AS over_sums
+	SELECT t1.id,ISNULL(MAX(t1.sums), 0) - ISNULL(SUM(t2.yt_sums), 0) - ISNULL(SUM(t2.su_sums), 0) AS over_sums
     FROM #temp AS t1
     INNER JOIN dbo.u_retaildjsub AS t2 ON t1.id = t2.code
 	WHERE t1.ov_sure = 1
@@ -1939,7 +1939,7 @@ declare @tmid varchar(100)
                 // xuhao gives each block its own temp table name. The cz_id and clothing_id values
                 // are formatted straight into the SQL text.
                 _db.AppendLine(string.Format(@" 
-if object_id('tempdb..#{0}')<>0 drop table #{1};
+if object_id('tempdb..#{0}')<>0 drop table #{0};
 select top 1 * into #{2} from #tm_list where code='{3}' and clothing_id='{4}'
 select  @tmid=tmid from #{5} where code='{6}' and clothing_id='{7}'
 delete from #tm_list where tmid= @tmid
