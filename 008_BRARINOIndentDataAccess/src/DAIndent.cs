@@ -112,10 +112,10 @@ delete from u_indentsub where style_code=@id;";
         public void batchdel(DbBase db, string id)
         {
 
-            db.Execute("delete from u_indentstyle where code in (@id)", new { id = id });
-            db.Execute("delete from u_indentsub where code in (@id)", new { id = id });
-            db.Execute("delete from u_indent where id in (@id)", new { id = id });
-            db.Execute("delete from u_form_ref where code in (@id)", new { id = id });
+            db.Execute("delete from u_indentstyle where charindex(','+code+',', ','+@id+',') > 0", new { id = id });
+            db.Execute("delete from u_indentsub where charindex(','+code+',', ','+@id+',') > 0", new { id = id });
+            db.Execute("delete from u_indent where charindex(','+id+',', ','+@id+',') > 0", new { id = id });
+            db.Execute("delete from u_form_ref where charindex(','+code+',', ','+@id+',') > 0", new { id = id });
         }
 
         //查询总数
