@@ -35,7 +35,7 @@ namespace BRARINO.Indent.DataAccess
             DbObject searchJson = Cloud.Public.JsonHelper.JsonToDbObject(p.Data);
             //添加查询语句
             builder.Append(@"
-SELECT c.styleid,c.s_name AS style_name,a.code,b.x_price as dj_price,c.j_price,c.id AS style_id,a.id 
+SELECT c.styleid,c.s_name AS style_name,a.code,b.j_price as dj_price,c.j_price,c.id AS style_id,a.id 
 FROM u_indent a
 LEFT JOIN u_indentstyle b ON a.id=b.code
 LEFT JOIN dbo.b_style c ON b.style_id=c.id
