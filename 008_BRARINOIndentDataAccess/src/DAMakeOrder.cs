@@ -1551,7 +1551,7 @@ WHERE {where1};
 
 --检查还存在的款式明细的单据
 IF OBJECT_ID('tempdb..#temp_other')<>0 DROP TABLE #temp_other
-SELECT a.code,a.style_code
+SELECT a.code,b.style_id,MAX(a.style_code) AS style_code
 INTO #temp_other
 FROM dbo.u_indentsub AS a
 INNER JOIN dbo.b_clothing AS b ON a.clothing_id = b.id 
@@ -1560,7 +1560,7 @@ INNER JOIN (
     FROM " + tempsub + @" AS k1 
     GROUP BY k1.id,k1.style_id
 ) AS c ON a.code = c.id AND b.style_id = c.style_id
-GROUP BY a.code,a.style_code
+GROUP BY a.code,b.style_id
 
 --插入新的明细数据
 INSERT INTO dbo.u_indentsub(id,code,style_code,clothing_id,nums,j_cost,j_price,x_price,discount,s_price)
@@ -1583,7 +1583,7 @@ LEFT JOIN (
 	WHERE dtype = " + usetype + @"
 	GROUP BY id,style_id,j_cost,j_price,x_price,discount,s_price
 ) AS d ON a.id = d.id AND a.style_id = d.style_id
-LEFT JOIN #temp_other AS e ON a.id = e.code
+LEFT JOIN #temp_other AS e ON a.id = e.code AND a.style_id = e.style_id
 GROUP BY a.id,b.id,c.style_code,e.style_code");
 
             db.Execute(builder.ToString(), new { old_style_id = obj_old.GetString("old_style_id"), old_color_id = obj_old.GetString("old_color_id"), old_size_id = obj_old.GetString("old_size_id"), new_style_id = obj_new.GetString("new_style_id"), new_color_id = obj_new.GetString("new_color_id"), new_size_id = obj_new.GetString("new_size_id") });
