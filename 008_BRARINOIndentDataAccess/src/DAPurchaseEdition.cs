@@ -510,7 +510,7 @@ WHERE a.supplierid = @supplierid AND ISNULL(a.states,0) > 0 ");
             sql.AppendLine(@"
 SELECT TOP 1 1 
 FROM b_supplier AS a 
-WHERE a.st_phone = @mobile AND st_tel = @mobile AND ISNULL(a.states,0) > 0 ");
+WHERE (a.st_phone = @mobile OR a.st_tel = @mobile) AND ISNULL(a.states,0) > 0 ");
 
             return db.ExistsSql(sql.ToString(), new { mobile = mobile });
         }
