@@ -84,9 +84,12 @@ namespace BRARINO.Queue.BusinessLogic
                        AddLog(self, log);
                        continue;
                    }
-                   // The transaction opens here, yet the stocktake and lock-date skips below
-                   // continue without Rollback or Commit.
+                   // The transaction opens here, and the stocktake and lock-date skips below
+                   // roll it back before they continue.
                    db.BeginTransaction();
+                   string newid, sellcode;
+                   try
+                   {
                    if (dasell.checkInventory(db, item.GetString("setdepot_id"), self.GetDate))
                    {
                        log.typename = "F100配货单自动审核登帐生成发货单";
@@ -94,6 +97,7 @@ namespace BRARINO.Queue.BusinessLogic
                        log.ApiCode = item.GetString("code");
                        log.status = -1;
                        log.ApiResult = "审核日期之后发货地有盘点单审核，不允许此操作！";
+                       db.Rollback();
                        AddLog(self, log);
                        continue;
                    }
@@ -106,6 +110,7 @@ namespace BRARINO.Queue.BusinessLogic
                        log.ApiCode = item.GetString("code");
                        log.status = -1;
                        log.ApiResult = "发货地已锁帐，不允许此操作！";
+                       db.Rollback();
                        AddLog(self, log);
                        continue;
                    }
@@ -147,12 +152,12 @@ namespace BRARINO.Queue.BusinessLogic
                    DASystemFormBill dasysfrmbill = new DASystemFormBill();
                    // newid is taken first because the bill number generator receives it along with
                    // the form type and user.
-                   string newid = self.NewId;
+                   newid = self.NewId;
                    var sell = new
                    {
                        id = newid,
                        sure = 0,
-                       code = dasysfrmbill.GetID(db, EnumFormType.POS, uid, newid),
+                       code = sellcode = dasysfrmbill.GetID(db, EnumFormType.POS, uid, newid),
                        source_id = item.GetValue("id"),
                        source_code = item.GetValue("code"),
                        d_type = typenum,
@@ -318,6 +323,18 @@ namespace BRARINO.Queue.BusinessLogic
                        };
                        dasell.AddLogisticeItem(db, l);
                    }
+                   }
+                   catch (Exception ex)
+                   {
+                       db.Rollback();
+                       log.typename = "F100配货单自动审核登帐生成发货单";
+                       log.ApiID = id;
+                       log.ApiCode = item.GetString("code");
+                       log.status = -1;
+                       log.ApiResult = ex.Message;
+                       AddLog(self, log);
+                       continue;
+                   }
                    // Logging comes after Commit, and the log uses its own connection, so a log
                    // write can never undo the order.
                    db.Commit();
@@ -333,9 +350,9 @@ namespace BRARINO.Queue.BusinessLogic
                    {
                        PostHelper post = new PostHelper();
                        post.Params.AsyncEnabled = true;
-                       post.AddItem("id", sell.id);
-                       post.AddItem("code", sell.code);
-                       post.AddItem("setdepot_id", sell.setdepot_id);
+                       post.AddItem("id", newid);
+                       post.AddItem("code", sellcode);
+                       post.AddItem("setdepot_id", item.GetString("setdepot_id"));
                        post.Invoke(self, "business.sell.datasync.outboundorder");
                    }
                }
