@@ -262,20 +262,18 @@ namespace BRARINO.Queue.BusinessLogic
                         }
 
                         db.Commit();
+
+                        foreach (var item in currPageSource)
+                        {
+                            // Messages for this page are sent once its upgrades have committed.
+                            ProducterHelper.SendRabbitMQ(self.Params.ToModel<CloudParamEntity>(), EnumProducterType.BS_VipRetailSingleUp, item.GetString("vipuser_id"), null);
+                        }
                     }
 
                     entity.Success = true;
                     entity.MessageInfo = "升级完成,本次共升级会员个数为" + dbaTable.Count().ToString();
 
                     //返正API数据方便程序调用
-
-                    foreach (var item in dbaTable)
-                    {
-                        // Messages are sent for every upgraded member only after all pages have
-                        // committed. If an exception occurs here, it goes to the catch block,
-                        // which calls Rollback although every page has already committed.
-                        ProducterHelper.SendRabbitMQ(self.Params.ToModel<CloudParamEntity>(), EnumProducterType.BS_VipRetailSingleUp, item.GetString("vipuser_id"), null);
-                    }
 
                     return entity;
                 }
