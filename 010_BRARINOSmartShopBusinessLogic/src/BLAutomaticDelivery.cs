@@ -118,6 +118,7 @@ namespace BRARINO.SmartShop.BusinessLogic
                 foreach (DbObject dbData in resultShOrderSelljh)
                 {
                     string id = dbData.GetString("id");
+                    bool inTran = false;
                     try
                     {
                         // The bill list is read before the transaction opens, so it reflects the
@@ -125,6 +126,7 @@ namespace BRARINO.SmartShop.BusinessLogic
                         DbArray bilList=dAutomaticDelivery.getSellJhList(dbBase,id);
                         bill_id = string.Empty;
                         dbBase.BeginTransaction();
+                        inTran = true;
                         dssellJh.GetSure(dbBase, id, DateTime.Now, "自动收货");
                         foreach (DbObject dbBill in bilList)
                         {
@@ -134,11 +136,13 @@ namespace BRARINO.SmartShop.BusinessLogic
                             dsShOrder.GetSure(dbBase, bilId, DateTime.Now, "自动收货", false);
                         }
                         dbBase.Commit();
+                        inTran = false;
                         LogAdd("正在自动收货，店铺合单收货 " + id + " ", 1, "成功！");
 
                     }
                     catch (Exception e)
                     {
+                        if (inTran) dbBase.Rollback();
                         LogAdd("正在自动收货，店铺合单收货 " + id + " ", 0, e.ToString());
                     }
                 }
@@ -157,6 +161,7 @@ namespace BRARINO.SmartShop.BusinessLogic
                     }
                     catch (Exception e)
                     {
+                        dbBase.Rollback();
                         LogAdd("正在自动收货，店铺收货 " + id + " ", 0, e.ToString());
                     }
                 }
