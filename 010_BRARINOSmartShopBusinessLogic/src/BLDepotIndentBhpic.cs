@@ -44,11 +44,11 @@ namespace BRARINO.SmartShop.BusinessLogic
             {
                 var dac = new DADepotIndentBhpic();
                 var inputParam = self.GetDbObject;
-                // The store comes from the request parameter depot_id; item, quantity and remark
+                // The store is the caller's own store; item, quantity and remark
                 // come from the posted body.
                 var editModel = new
                 {
-                     depot_id=self.Get("depot_id").Value,
+                     depot_id=self.Depot_Id,
                      clothing_id=inputParam.GetString("clothing_id"),
                      nums=inputParam.GetInt32("nums"),
                      comment=inputParam.GetString("comment")
