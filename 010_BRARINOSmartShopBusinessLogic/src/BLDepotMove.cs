@@ -245,9 +245,8 @@ namespace BRARINO.SmartShop.BusinessLogic
                     if (paramObj.GetBoolean("filter_chksure"))
                     {
                         BLFormStatesCheckCommon BLFormState = new BLFormStatesCheckCommon(self.Params);
-                        // The form check always uses the same-region form type, even for
-                        // cross-region plans.
-                        BLFormState.CheckForm(dbBase, EnumFormType.单据_调拨计划单同区, dbData);
+                        // The form check uses the form type matching the plan's region.
+                        BLFormState.CheckForm(dbBase, dbData.GetString("setmerchant_id") == dbData.GetString("merchant_id") ? EnumFormType.单据_调拨计划单同区 : EnumFormType.单据_调拨计划单跨区, dbData);
 
                         DateTime curTime = self.GetDate;
                         DbObject recordInfo = null;
