@@ -485,6 +485,7 @@ namespace BRARINO.SmartShop.BusinessLogic
                             // 1021001 is the price template for quota orders. Prices are refreshed
                             // just before auditing, so audited values include them.
                             sprp.RefreshPricePublic(db, issueId, 1021001);
+                            bbll.RefreshQuota(db, issueId);
                             // Id reserved for the sales follow-up document created by
                             // SellRefQuota.
                             var stockidnew = self.NewId;
