@@ -2432,7 +2432,7 @@ when matched then update set t.nums=isnull(t.nums,0)+isnull(s.nums,0);
                     {
                         id = id,
                         d_type = 0,
-                        states = 1,
+                        states = 0,
                         code = code,
                         setdistype = setdistype,
                         getdistype = getdistype,
