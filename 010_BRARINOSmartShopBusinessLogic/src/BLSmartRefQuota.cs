@@ -926,7 +926,7 @@ select '{0}','{1}','{2}','{3}',{4},a.j_cost,a.j_price,a.x_price,a.x_price,1 from
                             //配货给收货店铺
                             sbSql.Append(string.Format(@"
 insert into u_smart_ref_quotasub(id,code,style_code,cz_id,setdepot_id,getdepot_id,clothing_id,nums)
-values(dbo.func_newid(),@id,{0},{1},@setdepot_id,{2},{3},{4});
+values(dbo.func_newid(),@id,'{0}','{1}',@setdepot_id,'{2}','{3}',{4});
 ", style_code, czid, depot_id, cloting_id, sumnums));
                             kpobj.Set("p_num", kpnums - sumnums);//剩余可配量
                         }
