@@ -385,7 +385,7 @@ namespace BRARINO.SmartShop.BusinessLogic
                 DASmartStyQuota da = new DASmartStyQuota();
                 string id = self.GetDbObject.GetString("id");//单号
                 string stylecid = self.GetDbObject.GetString("stylec_id");//款色编号
-                if (getstates("u_smart_refquota", id) > 0)
+                if (getstates("u_smart_sty_quota", id) > 0)
                     throw new Exception("非草稿状态的单不允许删除！");
 
                 db.BeginTransaction();
@@ -874,7 +874,7 @@ select '{0}','{1}','{2}','{3}',{4},a.j_cost,a.j_price,a.x_price,a.x_price,1 from
                         {
                             sbNew.Append($@"
 insert into u_smart_sty_quotasub(id,code,style_code,setdepot_id,getdepot_id,clothing_id,nums)
-values(dbo.func_newid(),@id,{style_code},@setdepot_id,{depot_id},{clothing_id},{tjnums});
+values(dbo.func_newid(),@id,'{style_code.Replace("'", "''")}',@setdepot_id,'{depot_id.Replace("'", "''")}','{clothing_id.Replace("'", "''")}',{tjnums});
 ");
                             rows1.Set("p_num", yp_nums2 - tjnums);
                         }
