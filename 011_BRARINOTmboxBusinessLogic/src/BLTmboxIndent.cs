@@ -101,10 +101,10 @@ namespace BRARINO.Tmbox.BusinessLogic
                             s_price = obj.GetDecimal("s_price")
                         });
                         main_nums += obj.GetInt32("nums");
-                        main_j_sums += obj.GetDecimal("spsums");
+                        main_j_sums += obj.GetDecimal("jpsums");
                         main_j_sums2 += obj.GetDecimal("jcsums");
                         main_x_sums += obj.GetDecimal("xpsums");
-                        main_s_sums += obj.GetDecimal("jpsums");
+                        main_s_sums += obj.GetDecimal("spsums");
 
                         DbArray subresult = da.GetInsertIndentSub(db, id, obj.GetString("style_id"));
                         if (subresult != null && subresult.Count > 0)
