@@ -47,9 +47,8 @@ namespace BRARINO.Depot.BusinessLogic
                 DASystemFormBill systemFormBill = new DASystemFormBill();
 
                 var id = self.NewId;
-                // i_id, s_style_type, states and states_user always start at 0 for a new plan,
-                // whatever the request sends. The requested style type goes into s_style_types
-                // instead.
+                // i_id, states and states_user always start at 0 for a new plan,
+                // whatever the request sends. The requested style type goes into s_style_type.
                 var m = new
                 {
                     id = id,
@@ -57,12 +56,11 @@ namespace BRARINO.Depot.BusinessLogic
                     code = systemFormBill.GetID(db, EnumFormType.预售活动方案, self.UserId, id),
                     bill = dbObject.GetValue("bill"),
                     selltype = dbObject.GetValue("selltype"),
-                    s_style_type = 0,
+                    s_style_type = dbObject.GetInt32("s_style_type"),
                     begdate = dbObject.GetString("begdate"),
                     enddate = dbObject.GetValue("enddate"),
                     set_text = dbObject.GetValue("set_text"),
                     comment = dbObject.GetValue("comment"),
-                    s_style_types = dbObject.GetInt32("s_style_type"),
                     nums = dbObject.GetInt32("nums"),
                     pay_scale = dbObject.GetDecimal("pay_scale"),
                     states = 0,
