@@ -223,7 +223,7 @@ namespace BRARINO.Depot.BusinessLogic
                         depot_id = item.GetString("depot_id"),
                         setdepot_id = item.GetString("setdepot_id"),
                         setmerchant_id = item.GetString("setmerchant_id"),
-                        merchant_id = this.self.GetDate,
+                        merchant_id = item.GetString("merchant_id"),
                         getsure_date = item.GetValue("getsure_date"),
                         sell_date = this.self.GetDate, //发货日期为填写日期，确定日期调整为必须入库明细时编辑提交入库
                         comment = "调拨发货单[" + item.GetString("code") + "]收货差异处理",
@@ -462,7 +462,7 @@ namespace BRARINO.Depot.BusinessLogic
                     depot_id = item.GetString("depot_id"),
                     setdepot_id = item.GetString("setdepot_id"),
                     setmerchant_id = item.GetString("setmerchant_id"),
-                    merchant_id = this.self.GetDate,
+                    merchant_id = item.GetString("merchant_id"),
                     getsure_date = item.GetValue("getsure_date"),
                     sell_date = this.self.GetDate, //发货日期为填写日期，确定日期调整为必须入库明细时编辑提交入库
                     comment = "跨区调拨发货单[" + item.GetString("code") + "]收货差异处理",
