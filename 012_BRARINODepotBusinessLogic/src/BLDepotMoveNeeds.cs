@@ -450,8 +450,9 @@ nums,j_cost,j_price,x_price,discount,s_price)values(
                 this.self.CheckStringParams("id", fid, true, 301);
                 dbbase.BeginTransaction();
                 StringBuilder sql = new StringBuilder();
-                // The delete removes the very SKU line that the UPDATE then targets.
-                sql.AppendLine(@"delete from u_moveplansub where code = @code and style_code=@style_code and clothing_id in (
+                // The delete clears other lines for this style, colour and size, keeping the line
+                // that the UPDATE then targets.
+                sql.AppendLine(@"delete from u_moveplansub where code = @code and style_code=@style_code and clothing_id <> @clothing_id and clothing_id in (
 SELECT id FROM dbo.b_clothing WHERE style_id=@style_id AND color_id=@color_id AND sizeid=@sizeid)");
                 sql.AppendLine(@"UPDATE u_moveplansub SET nums=@nums where code=@code AND style_code=@style_code AND clothing_id=@clothing_id;");
                 dbbase.Execute(sql.ToString(), new object[] { new { code = fid, style_code = fstylecode, style_id = fstyleid, color_id = fcoloridid, sizeid = fsizeid, clothing_id = obji.GetString("clothing_id"), nums = fnums } });
