@@ -413,7 +413,7 @@ namespace BRARINO.Depot.BusinessLogic
                         // Reversing a post removes the copied depot plan data and resets the
                         // header flags in one transaction, so a partial revoke is never committed.
                         busObj.delDptSalesPlan(sdb, code);
-                        var paras4 = new { sure = 1 ,states=0};
+                        var paras4 = new { sure = 0 ,states=1};
                         busObj.edit(sdb, paras4, code);
                         sdb.Commit();
                         break;
