@@ -299,6 +299,7 @@ namespace BRARINO.Depot.BusinessLogic
                 if (!fl)
                 {
                     db.Rollback();
+                    throw new ResultException("优惠券赠与失败，充值未完成！");
                 }
             }
 
@@ -456,6 +457,7 @@ namespace BRARINO.Depot.BusinessLogic
                 if (!fl)
                 {
                     db.Rollback();
+                    throw new ResultException("优惠券赠与失败，充值未完成！");
                 }
             }
 
