@@ -406,7 +406,7 @@ SELECT SUM(a.re_spsums) AS re_spsums, --结算金额
 	   --件单价
        CONVERT(NUMERIC(18,2),CASE WHEN ISNULL(SUM(a.re_nums),0) = 0 THEN 0 ELSE SUM(a.re_spsums) / SUM(a.re_nums) END) AS j_price, 
 	   --成交率
-       CONVERT(NUMERIC(18,2),CASE WHEN ISNULL(SUM(a.stroke_number),0) = 0 THEN 0 ELSE SUM(a.st_customer_count) / SUM(a.stroke_number) END) AS volume_rate, 
+       CONVERT(NUMERIC(18,2),CASE WHEN ISNULL(SUM(a.st_customer_count),0) = 0 THEN 0 ELSE CONVERT(NUMERIC(18,2),SUM(a.stroke_number)) / SUM(a.st_customer_count) END) AS volume_rate, 
 	   --连带率
        CONVERT(NUMERIC(18,2),CASE WHEN ISNULL(SUM(a.stroke_number),0) = 0 THEN 0 ELSE CONVERT(NUMERIC(18,2),SUM(a.re_nums)) / SUM(a.stroke_number) END) AS link_rate, 
 	   --会员销售占比 = 当天新增会员销售金额 / 总销售金额
@@ -695,7 +695,7 @@ AND a.sure>0
 GROUP BY a.depot_id
 
 select a.depot_id,sum(a.re_nums) as re_nums,sum(a.re_sums) as re_sums,sum(a.out_nums) as out_nums,sum(a.out_sums) as out_sums,sum(a.re_sums-a.out_sums) AS pin_sums,
-AVG(CASE ISNULL(a.re_sums,0) WHEN 0 THEN CASE ISNULL(a.re_sums,0) WHEN 0 THEN 0 ELSE CONVERT(NUMERIC(18,4),ROUND(a.out_sums/a.re_sums,4)) END ELSE CONVERT(NUMERIC(18,4),ROUND(a.out_sums/a.re_sums,4)) END) AS re_out_rate
+CASE ISNULL(SUM(a.re_sums),0) WHEN 0 THEN 0 ELSE CONVERT(NUMERIC(18,4),ROUND(SUM(a.out_sums)/SUM(a.re_sums),4)) END AS re_out_rate
 from #temp_retail a
 group by a.depot_id";
             return db.QueryItem(strSql, new { depot_id = depot_id, cr_date = cr_date });
