@@ -157,7 +157,7 @@ GROUP BY b.clothing_id;
 
 UPDATE a
 SET a.nums = b.nums
-FROM u_tmtake a,u_movesub b 
+FROM u_tmtake a,(SELECT code,clothing_id,SUM(nums) AS nums FROM u_movesub WHERE code = @code GROUP BY code,clothing_id) b 
 WHERE a.code = b.code AND a.clothing_id=b.clothing_id
 	AND a.code = @code;
 ";
