@@ -145,7 +145,7 @@ WHERE 1=1 ");
             }
             if (filter_setdpt)
             {
-                s.AppendFormat(" and exists({0})", p.GetSetdpt(1, "a.depot_id"));
+                s.AppendFormat(" and exists({0})", p.GetSetdpt(1, "a.setdepot_id"));
             }
             s.AppendFormat(" ORDER BY a.crdate desc,a.code");
             return db.Query(s.ToString(), new { filter_begdate, filter_enddate, depot_id = p.Depot_Id });
@@ -305,8 +305,8 @@ AND a.clothing_id=c.id AND c.size_id=d.id  AND c.color_id=e.id";
             db.Execute(s.ToString(), new {style_code});
         }
         /// <summary>
-        /// Adds a style row only if the given style id resolves to a style on this plan; the MERGE
-        /// source already joins to existing plan rows, so a source row always matches.
+        /// Adds a style row for the given style id unless that style is already on this plan; an
+        /// unknown style id adds nothing.
         /// </summary>
         public void InsetMovePlanStyle(DbBase db, string code,string styleid)
         {
@@ -314,10 +314,10 @@ AND a.clothing_id=c.id AND c.size_id=d.id  AND c.color_id=e.id";
             s.AppendFormat(@"MERGE dbo.u_moveplanstyle AS T
 USING
 (
-	SELECT t1.id,t2.id AS style_id,t2.j_cost,t2.j_price,t2.x_price FROM dbo.u_moveplanstyle t1,dbo.b_style t2 where t1.style_id=t2.id AND t1.code=@code AND t2.styleid=@styleid
-) S ON T.id=S.id
+	SELECT t2.id AS style_id,t2.j_cost,t2.j_price,t2.x_price FROM dbo.b_style t2 where t2.styleid=@styleid
+) S ON T.style_id=S.style_id AND T.code=@code
 WHEN NOT MATCHED THEN 
-INSERT INTO u_moveplanstyle(id,code,boxid,style_id,nums,j_cost,j_price,x_price,discount,s_price,comment)
+INSERT(id,code,boxid,style_id,nums,j_cost,j_price,x_price,discount,s_price,comment)
 VALUES(dbo.func_newid(),@code,1,S.style_id,0,S.j_cost,S.j_price,S.x_price,1,S.x_price,'');");
             db.Execute(s.ToString(), new { code,styleid });
         }
