@@ -126,9 +126,9 @@ WHERE a.id = @id";
         /// <returns></returns>
         public bool existsVipMobtel(DbBase db, string id, string mobtel)
         {
-            // Both conditions must hold, so a row only conflicts when its card code and mobile
-            // both equal the given value; the id<>@id test excludes the member being edited.
-            string sql = "select id from vip_user where id<>@id and (vipcode =@mobtel AND mobtel=@mobtel)";
+            // Either condition suffices, so a row conflicts when its card code or mobile
+            // equals the given value; the id<>@id test excludes the member being edited.
+            string sql = "select id from vip_user where id<>@id and (vipcode =@mobtel OR mobtel=@mobtel)";
             return ((DbFactory)db).ExistsSql(sql, new { id, mobtel });
         }
 
