@@ -114,7 +114,7 @@ namespace BRARINO.Depot.DataAccess
        SELECT row_number() over (order by CONVERT(CHAR(10), a.getchk_date, 126) DESC) as xuhao,
        a.id,
        a.productid,
-	   (select name from b_looksub where code=''3014'' and a.selltype=lookid) as selltype,
+	   (select name from b_looksub where code='3014' and a.selltype=lookid) as selltype,
        a.image_url,
        a.st_area,
        a.bill,
