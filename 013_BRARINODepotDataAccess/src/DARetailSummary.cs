@@ -17,7 +17,7 @@ namespace BRARINO.Depot.DataAccess
 		public object GetListRetailCount(DbBase db, CloudParamEntity p, string combox, string begdate, string enddate, int type)
 		{
             System.Text.StringBuilder sql = new System.Text.StringBuilder(); 
-            sql.AppendFormat(@"SELECT COUNT(*) AS cnt
+            sql.AppendFormat(@"SELECT COUNT(DISTINCT a.id) AS cnt
 FROM dbo.u_retail a (NOLOCK)
 LEFT JOIN dbo.b_depot b ON a.depot_id = b.id
 LEFT JOIN vip_user c ON c.id=a.vipuser_id
@@ -27,16 +27,16 @@ from u_retailsub t1 (NOLOCK)
 group by t1.code
 ) AS e on e.code = a.id
 ");   
-            // Any combox text other than "所有单据" turns on the depot, style and date filters; an
-            // unknown text gets the permission filters but no date filter.
+            // The depot and style filters always apply; any combox text other than "所有单据" also
+            // turns on the card and date filters; an unknown text gets no date filter.
             if (combox != "所有单据")  
             {
                 // Payment kinds with lookid between '2006' and '2013' count as card payments. The
                 // comparison is on strings, not numbers.
                 if (type == 1) //已刷卡
                 {
-                    // One sale with several card payment rows is counted more than once, because
-                    // the join makes one row per payment.
+                    // One sale with several card payment rows is still counted once, because
+                    // the count is over distinct sale ids.
                     sql.AppendLine(@" LEFT JOIN u_retailskfs retailskfs ON a.id=retailskfs.code
 LEFT JOIN view_skfs skfs ON retailskfs.skfs_id=skfs.id
 WHERE skfs.lookid BETWEEN '2006' AND '2013' AND ISNULL(retailskfs.sums,0) > 0");
@@ -80,6 +80,11 @@ WHERE (retailskfs.skfs_id is null OR skfs.lookid NOT BETWEEN '2006' AND '2013')"
                 {
                     sql.AppendLine("and a.chk_sure='1' and a.sure='0' and a.cr_date between @begdate and @enddate");
                 }
+            }
+            else
+            {
+                sql.AppendLine(String.Format(@" WHERE a.depot_id in(select id from {0} t2 where t2.selection=1 and t2.access=1)",p.PowerDepotTable));
+                sql.AppendLine(String.Format(@" and a.id in(select code from dbo.u_retailstyle t1,{0} t2 where t1.style_id=t2.id and t2.selection=1 and t2.access=1)",p.PowerStyleTable));
             }
 			return db.Query(sql.ToString(), new
                         {
@@ -133,6 +138,11 @@ WHERE (retailskfs.skfs_id is null OR skfs.lookid NOT BETWEEN '2006' AND '2013')"
                     sql.AppendLine("and a.chk_sure='1' and a.sure='0' and a.cr_date between @begdate and @enddate");
                 }
             }
+            else
+            {
+                sql.AppendLine(String.Format(@" and a.depot_id in(select id from {0} t2 where t2.selection=1 and t2.access=1)",p.PowerDepotTable));
+                sql.AppendLine(String.Format(@" and a.id in(select code from dbo.u_retailstyle t1,{0} t2 where t1.style_id=t2.id and t2.selection=1 and t2.access=1)",p.PowerStyleTable));
+            }
             sql.AppendLine(@"
 if OBJECT_ID('tempdb..#centum')<>0 drop table #centum;
  select t1.code,sum(t1.vipcentum) as bd_centum
@@ -140,7 +150,7 @@ into #centum from u_retailsub t1 (NOLOCK) inner join #retail a on t1.code=a.id
 group by t1.code
 ");
             sql.AppendLine(@"
- select a.states,
+ select distinct a.states,
  a.code,a.selltype,a.set_date,a.znums,a.spsums,a.fcalcsums,a.xpsums,dk_centum,salestype,a.cr_date,a.cr_name,a.chk_name,a.chk_date,a.sure_name,a.sure_date
  ,bill,ec_order_code,ec_sell_code,a.comment
 ,CASE WHEN a.states=0 THEN '草稿' WHEN a.states=1 THEN '已审核' WHEN a.states=2 THEN '已登账' ELSE '未知'END AS states_test,b.depotid,
@@ -248,6 +258,11 @@ WHERE (retailskfs.skfs_id is null OR skfs.lookid NOT BETWEEN '2006' AND '2013')"
                 {
                     sql.AppendLine("and a.chk_sure='1' and a.sure='0' and a.cr_date between @begdate and @enddate");
                 }
+            }
+            else
+            {
+                sql.AppendLine(String.Format(@" WHERE a.depot_id in(select id from {0} t2 where t2.selection=1 and t2.access=1)",p.PowerDepotTable));
+                sql.AppendLine(String.Format(@" and a.id in(select code from dbo.u_retailstyle t1,{0} t2 where t1.style_id=t2.id and t2.selection=1 and t2.access=1)",p.PowerStyleTable));
             }
             pt.Sql = sql.ToString();
             // PrimaryKey holds the sort clause that PageQuery uses when it pages the result.
