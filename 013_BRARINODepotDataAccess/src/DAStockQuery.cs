@@ -214,7 +214,7 @@ AND (a.clothingid LIKE '%'+@filter_search_text+'%'
   OR b.helpid LIKE '%'+@filter_search_text+'%'
   OR b.styleid = @style_key
   --增加可按条码表搜索
-  OR b.id = @clothing_id
+  OR a.id = @clothing_id
 )");
                         }
                         else
@@ -224,7 +224,7 @@ AND (a.clothingid LIKE '%'+@filter_search_text+'%'
   OR b.s_name LIKE '%'+@filter_search_text+'%'
   OR b.helpid LIKE '%'+@filter_search_text+'%'
   --增加可按条码表搜索
-  OR b.id = @clothing_id
+  OR a.id = @clothing_id
 )");
                         }
                     }
