@@ -127,6 +127,7 @@ namespace BRARINO.Finance.BusinessLogic
                 // When the settlement party changes, the voucher's sub-depot data is cleared
                 // before the head is saved, so entries tied to the old party do not stay on the
                 // voucher.
+                db.BeginTransaction();
                 if (param.merchant_id != item.GetString("merchant_id"))
                 {
                     mercert.clearSubDepot(db, objHead.GetString("id"));
@@ -144,6 +145,7 @@ namespace BRARINO.Finance.BusinessLogic
                 self.CheckObjectParams("结算方id", param.merchant_id, true, 301);
 
                 mercert.edit(db, param, objHead.GetString("id"));
+                db.Commit();
                 
                 
            
@@ -638,7 +640,8 @@ namespace BRARINO.Finance.BusinessLogic
                         states = 0,
                         code = code,
                         bill = bill,
-                        date = set_date,
+                        date = self.GetDate,
+                        set_date = set_date,
                         merchant_id = merchant_id,
                         set_fktype = set_fktype,
                         account_name = account_name,
@@ -747,9 +750,10 @@ namespace BRARINO.Finance.BusinessLogic
 
                 var id = self.Get("id").Value;
                 self.CheckStringParams("明细id", id, true, 301);
-                // The id sent here is passed to getstates as a bill id in u_certmchext, and then
-                // to DelSub.
-                if (getstates("u_certmchext", id) > 0)
+                // The parent bill of the line sent here is checked with getstates, and the line id
+                // is then passed to DelSub.
+                string subpid = db.QueryItem("select pid from u_certsubext WHERE id=@id", new { id = id }).GetString("pid");
+                if (getstates("u_certmchext", subpid) > 0)
                 {
                     throw new Exception("非草稿状态的单不允许操作！");
                 }
