@@ -118,11 +118,15 @@ namespace BRARINO.Finance.BusinessLogic
                 DbObject db = self.GetDbObject;
                 string id = db.GetString("id");
                 self.CheckStringParams("单据编号", id);
-                // This edit copies states straight from the request and does no check of the audit
-                // or posting flags, so the status rules in EditStates do not apply to this path.
+                // This edit keeps the stored states and is refused once the bill is audited or
+                // posted, so status changes go through EditStates.
+                DbObject cblbill = new DACoefficientYear().getBill(dbBase, id);
+                if (cblbill == null)
+                    throw new ResultException("单据不存在，不允许此操作！");
+                if (cblbill.GetInt32("chk_sure") > 0 || cblbill.GetInt32("sure") > 0)
+                    throw new ResultException("单据已审核，不允许此操作！");
                 var item = new
                 {
-                    states = db.GetValue("states"),
                     set_date = db.GetValue("set_date"),
                     begdate = db.GetValue("begdate"),
                     enddate = db.GetValue("enddate"),
