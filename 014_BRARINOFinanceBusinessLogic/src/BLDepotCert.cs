@@ -122,7 +122,8 @@ namespace BRARINO.Finance.BusinessLogic
                     set_date = vo.GetValue("set_date"),
                     account_name = vo.GetValue("account_name"),
                     comment = vo.GetValue("comment"),
-                    maker = self.UserName,
+                    maker = self.UserId,
+                    makername = self.UserName,
                     makedate = self.GetDate
                 };
                 self.CheckStringParams("单据id", vo.GetString("id"), true, 301);
@@ -533,8 +534,8 @@ namespace BRARINO.Finance.BusinessLogic
                         userid = 0,
                         bill = dbi.GetID(db, EnumFormType.MerchantCert, self.UserId, guid),
                         orderid = dbo.GetValue("id"),//订单id
-                        selltype = dbo.GetValue("bill"),//销售类型
-                        salestype = dbo.GetValue("selltype"),
+                        selltype = dbo.GetValue("selltype"),//销售类型
+                        salestype = dbo.GetValue("salestype"),
                         states = 0,//单据状态1临时 2审核 3登账
                         merchant_id = dbo.GetString("merchant_id"),//结算方
                         set_fktype = dbo.GetValue("set_fktype"),//结算方式
