@@ -455,7 +455,7 @@ namespace BRARINO.Finance.BusinessLogic
                             // Posting requires an existing row that has been audited; the
                             // "chk_sure" flag must already be non-zero.
                             if (dt == null) { throw new ResultException("此单不存在，不允许登帐！"); }
-                            if (dt.GetInt32("sure") == 1) { throw new ResultException("此单据已登账，不允许再次登账！"); }
+                            if (dt.GetInt32("sure") != 0) { throw new ResultException("此单据已登账，不允许再次登账！"); }
                             if (dt.GetInt32("chk_sure") == 0) { throw new ResultException("此单据没有审核，不允许登账！"); }
 
                             // Posting does not touch the audit fields, so the auditor and audit
@@ -492,7 +492,7 @@ namespace BRARINO.Finance.BusinessLogic
                             // a posted order must have its posting reversed first.
                             if (dt == null) { throw new ResultException("此单不存在，不允许审核！"); }
                             if (dt.GetInt32("chk_sure") == 0) { throw new ResultException("此单据没有审核，不允许反审核！"); }
-                            if (dt.GetInt32("sure") == 1) { throw new ResultException("此单据已登帐，不允许反审核！"); }
+                            if (dt.GetInt32("sure") != 0) { throw new ResultException("此单据已登帐，不允许反审核！"); }
 
                             // The audit flag and the states value go back to 0, so the order can
                             // be audited again. chker and chk_date now hold the user and time of
