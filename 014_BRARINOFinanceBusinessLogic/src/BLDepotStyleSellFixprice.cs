@@ -381,6 +381,7 @@ namespace BRARINO.Finance.BusinessLogic
                             {
                                 throw new ResultException("此单据没有审核，不允许登账！");
                             }
+                            db.BeginTransaction();
                             dahsf.edit_status(db,
                                 new { status = 2, sure = 1, sure_id = self.UserId, sure_name = self.UserName, sure_date = date, sure_comment = comment, cr_date = self.GetDate, cr_name = self.UserName },
                                 new { id = id });
@@ -389,6 +390,7 @@ namespace BRARINO.Finance.BusinessLogic
                             // again, and the two must stay paired.
                             var blsp = new BLSellstyPricetj(self.Params);
                             blsp.AddSellPricefixSty(db, id);
+                            db.Commit();
                         }
                         break;
                     case 3:
@@ -424,6 +426,7 @@ namespace BRARINO.Finance.BusinessLogic
                             }
                             // Reverse posting returns status to 1 (audited), not 0. The audit must
                             // still be reversed separately.
+                            db.BeginTransaction();
                             dahsf.edit_status(db,
                                 new { status = 1, sure = 0, sure_id = self.UserId, sure_name = self.UserName, sure_date = self.GetDate, cr_date = self.GetDate, cr_name = self.UserName },
                                 new { id = id });
@@ -431,6 +434,7 @@ namespace BRARINO.Finance.BusinessLogic
                             // This removes the style price rows that case 2 added for this
                             // document.
                             dapsp.delSellPricefixSty(db, id);
+                            db.Commit();
                         }
                         break;
 
