@@ -239,7 +239,7 @@ namespace BRARINO.Finance.BusinessLogic
                         var param = new
                         {
                             chk_sure = 1,
-                            sure = 1,
+                            sure = 0,
                             chkid = self.UserId,
                             chkname = self.UserName,
                             remark = comment,
