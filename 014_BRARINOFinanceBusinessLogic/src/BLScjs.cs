@@ -640,6 +640,10 @@ values(dbo.func_newid(),{SqlText(p_id)},{SqlText(depot_id)},{SqlText(dbosckm.Get
 
                 if (!string.IsNullOrEmpty(id))
                 {
+                    if (getstates("u_certedit", id) > 0)
+                    {
+                        throw new Exception("非草稿状态的单不允许编辑！");
+                    }
                     dao.UpdateCertBill(db, new { set_year = set_year, set_month = set_month,
                         comment = comment }
                         , id);
