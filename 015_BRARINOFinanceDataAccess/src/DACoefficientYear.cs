@@ -27,7 +27,7 @@ namespace BRARINO.Finance.DataAccess
                 // confirmation. Any other value adds no date filter.
                 if (p.Get("filter_date").Value == "0")
                 {
-                    sb.AppendLine(" and a.crdate between @filter_begdate and @filter_enddate");
+                    sb.AppendLine(" and a.cr_date between @filter_begdate and @filter_enddate");
                 }
                 if (p.Get("filter_date").Value == "1")
                 {
