@@ -100,11 +100,11 @@ WHERE d_type=@d_type ");
         {
             StringBuilder builder = new StringBuilder();
             builder.AppendLine(
-@"INSERT INTO dbo.u_retailpricefollowsub(id,code,style_id,j_price,x_price,discount,s_price)
-SELECT dbo.func_newid(),@id,id,a.pj_price,a.px_price,1,a.px_price FROM b_style a WHERE 1=1");
+@"INSERT INTO dbo.u_retailpricefollowsub(id,code,style_id,color_id,j_price,x_price,discount,s_price)
+SELECT dbo.func_newid(),@id,a.id,b.color_id,a.pj_price,a.px_price,1,a.px_price FROM b_style a INNER JOIN dbo.b_stylesubc b ON a.id=b.style_id WHERE 1=1");
 
             builder.AppendFormat(" AND EXISTS({0})", p.GetStyle(1, "a.id"));
-            builder.AppendLine(" AND NOT EXISTS(SELECT 1 from u_retailpricefollowsub sub WHERE sub.code=@id AND a.id=sub.style_id)");
+            builder.AppendLine(" AND NOT EXISTS(SELECT 1 from u_retailpricefollowsub sub WHERE sub.code=@id AND a.id=sub.style_id AND sub.color_id=b.color_id)");
 
             db.Execute(builder.ToString(), new { id = id });
         }
@@ -306,11 +306,11 @@ VALUES(dbo.func_newid(),@code,bb.style_id,bb.color_id,bb.j_price,bb.x_price,bb.s
         {
             StringBuilder builder = new StringBuilder();
             builder.AppendLine(
-@"INSERT INTO dbo.u_retailpricefollowsub(id,code,style_id,j_price,x_price,discount,s_price)
-SELECT dbo.func_newid(),@id,id,a.j_price,a.x_price,1,a.x_price FROM b_style a WHERE 1=1");
+@"INSERT INTO dbo.u_retailpricefollowsub(id,code,style_id,color_id,j_price,x_price,discount,s_price)
+SELECT dbo.func_newid(),@id,a.id,b.color_id,a.j_price,a.x_price,1,a.x_price FROM b_style a INNER JOIN dbo.b_stylesubc b ON a.id=b.style_id WHERE 1=1");
 
             builder.AppendFormat(" AND EXISTS({0})", p.GetStyle(1, "a.id"));
-            builder.AppendLine(" AND NOT EXISTS(SELECT 1 from u_retailpricefollowsub sub WHERE sub.code=@id AND a.id=sub.style_id)");
+            builder.AppendLine(" AND NOT EXISTS(SELECT 1 from u_retailpricefollowsub sub WHERE sub.code=@id AND a.id=sub.style_id AND sub.color_id=b.color_id)");
 
             db.Execute(builder.ToString(), new { id = id });
         }
