@@ -75,7 +75,7 @@ SELECT b.id as merchant_id,b.merchantid,b.s_name,MAX(b.helpid) AS helpid,
 	SUM(CASE WHEN a.sure_date BETWEEN @filter_begdate AND @filter_enddate AND a.formtype IN(4) THEN ISNULL(a.yssums,0) END) AS yssums,
 	MAX(c.djys) AS djys,
     --对帐单增加订金支付（与22一致）
-    -1 * SUM(CASE WHEN a.cr_name = '定金支付' THEN a.yfsums ELSE NULL END) as djzf_sums,
+    -1 * SUM(CASE WHEN a.sure_date BETWEEN @filter_begdate AND @filter_enddate AND a.cr_name = '定金支付' THEN a.yfsums ELSE NULL END) as djzf_sums,
 	--期末
 	SUM(ISNULL(a.yfsums,0) - ISNULL(a.yssums,0)) AS qmsums,
 	MAX(c.qmdj) AS qmdj,
