@@ -372,7 +372,7 @@ WHERE code=@code";
         public DbArray GetDepotProfitData(DbStock db, string dbpowername, string dbbasename, int year, int month, string userid)
         {
             int prevYear = year;
-            int prevMonth = month;
+            int prevMonth = month - 1;
             // January takes December of the previous year as the previous month. Month 1 of year N
             // gives year N-1, month 12.
             if (month == 1)
@@ -707,7 +707,7 @@ and a.set_year={1} and a.set_month={2}
 ) a
 GROUP BY a.depot_id,a.set_year,a.set_month)a 
 LEFT JOIN {6}.dbo.s_depot_percentage b ON(a.depot_id=b.depot_id AND a.set_month=b.set_month)
-LEFT JOIN {6}.dbo.s_depot_profit d ON(a.depot_id=b.depot_id AND d.set_month={4} and d.set_month={5})
+LEFT JOIN {6}.dbo.s_depot_profit d ON(a.depot_id=d.depot_id AND d.set_year={4} and d.set_month={5})
 LEFT JOIN {6}.dbo.b_depot c ON a.depot_id=c.id
 ", QuoteObjectName(dbpowername), year, month, QuoteName("power_dpt" + userid), prevYear, prevMonth, QuoteObjectName(dbbasename));
 
