@@ -1421,7 +1421,10 @@ WHERE a.depot_id = (SELECT TOP 1 t1.depot_id FROM dbo.u_order AS t1 WHERE t1.id 
                                             using (DbBase db = self.GetDbBase())
                                             {
                                                 //修改销售单营业员为取货单营业员
-                                                db.Update("u_retail", new { emp_id = item.GetString("cr_name"), ss_empid = item.GetString("cr_name") }, new { id = JsonHelper.JsonToDbObject(order_to_retail_add.Data).GetString("id") });
+                                                if (dboj.Count > 0)
+                                                {
+                                                    db.Update("u_retail", new { emp_id = dboj[0].GetString("id"), ss_empid = dboj[0].GetString("id") }, new { id = JsonHelper.JsonToDbObject(order_to_retail_add.Data).GetString("id") });
+                                                }
                                             }
                                             phry_add = new PostHelper();
                                             phry_add.AddItem("id", new_id);
@@ -3901,7 +3904,7 @@ WHEN MATCHED THEN UPDATE SET aa.znums=bb.znums;
                 comment = t1.GetValue("comment")
             }).ToList();
 
-            var subs = styles.Join(orderSubs, t1 => new { boxid = t1.boxid }, t2 => new { boxid = t2.GetValue("boxid") }, (t1, t2) => new
+            var subs = styles.Zip(orderSubs.OrderBy(t1 => t1.GetString("styleid")), (t1, t2) => new
             {
                 id = self.NewId,
                 states = t1.states,
