@@ -41,10 +41,10 @@ namespace BRARINO.Order.BusinessLogic
                     string _barcodekey = _barcode.Substring(0, 2); //微信：10到15开头  支付宝：25到30开 负对应的二维码支付系统
                     switch (_barcodekey)
                     {
-                        case "28":
+                        case "25": case "26": case "27": case "28": case "29": case "30":
                             _netpaystates = _remote.SubmitBarCodePay(_orderid, _paykey.GetString("lf_Key"), _paykey.GetString("scr_Key"), _paymoney, _barcode, PayTypeEnum.支付宝, self);
                             break;
-                        case "13":
+                        case "10": case "11": case "12": case "13": case "14": case "15":
                             _netpaystates = _remote.SubmitBarCodePay(_orderid, _paykey.GetString("lf_Key"), _paykey.GetString("scr_Key"), _paymoney, _barcode, PayTypeEnum.微信, self);
                             break;
                         case "31":
