@@ -517,12 +517,13 @@ namespace BRARINO.Order.BusinessLogic
                     try
                     {
                         // 更新退货成本
+                        using (var threadDb = self.GetDbBase())
                         if (self.SystemParams.GetBoolean("P1022011"))
                         {
-                            DbArray retaildata = da.GetRetailSub(db, data.id);
+                            DbArray retaildata = da.GetRetailSub(threadDb, data.id);
                             foreach (DbObject dr in retaildata)
                             {
-                                DbObject costxs = da.QueryXs(db, dr.GetString("style_id"));
+                                DbObject costxs = da.QueryXs(threadDb, dr.GetString("style_id"));
                                 // When the style has no coefficient row, xs stays "0", which makes
                                 // the computed price 0.
                                 string xs = "0";
@@ -533,7 +534,7 @@ namespace BRARINO.Order.BusinessLogic
                                 // The price is cost times coefficient. For example, a j_cost of 80
                                 // and a costxs of 0.6 give 48.
                                 decimal s_price = decimal.Parse(dr.GetString("j_cost")) * decimal.Parse(xs); //成本*折扣
-                                DbObject drtemp = da.getStylecolorTjPricejg(db, self.Depot_Id, dr.GetString("style_id"), dr.GetString("color_id"));
+                                DbObject drtemp = da.getStylecolorTjPricejg(threadDb, self.Depot_Id, dr.GetString("style_id"), dr.GetString("color_id"));
                                 // A line changes only when a price row exists for this shop, style
                                 // and colour. Lines without one keep their copied values.
                                 if (drtemp.Count > 0)
@@ -541,7 +542,7 @@ namespace BRARINO.Order.BusinessLogic
                                     decimal j_cost = drtemp.GetDecimal("s_price");
                                     // The computed price is written to j_price, and the looked-up
                                     // s_price is written to s_price.
-                                    da.EditRetailSub(db, new
+                                    da.EditRetailSub(threadDb, new
                                     {
                                         j_price = s_price, //折前价
                                         s_price = j_cost //成本
