@@ -319,6 +319,7 @@ AND (b.act_id = 10 OR b.act_id = 22)", new { id = id }))
                     }
                 }
 
+                DbObject objdepot = null;
                 if (dy_use)
                 {
                     DbObject dy_obj = db.QueryItem(@"SELECT SUM(A.original_amount) as original_amount FROM dy_ticket_prepare A WHERE A.code= @code and isnull(a.states,0)=1 ", new { code = id });
@@ -326,10 +327,9 @@ AND (b.act_id = 10 OR b.act_id = 22)", new { id = id }))
                     // vouchers in state 1. Only then are the vouchers verified.
                     if(dy_obj.GetDecimal("original_amount")== dy_ticket_sums)
                     {
-                        DbObject objdepot = db.QueryItem(@"SELECT depot_id FROM u_orderpc AS a WHERE a.id = @id", new { id = id });
-                        // The vouchers are verified here, before the transaction begins, so a
-                        // later rollback does not undo the verification.
-                        VerifyDyTicket(id, self.UserId, self.UserName, objdepot);
+                        objdepot = db.QueryItem(@"SELECT depot_id FROM u_orderpc AS a WHERE a.id = @id", new { id = id });
+                        // The vouchers are verified just before commit, once every other step
+                        // has succeeded.
                     }
                     else
                     {
@@ -792,6 +792,11 @@ WHERE a.id = @id", new { id = id });
                             }
                         }
                     }
+                }
+
+                if (dy_use)
+                {
+                    VerifyDyTicket(id, self.UserId, self.UserName, objdepot);
                 }
 
                 db.Commit();
