@@ -271,10 +271,10 @@ AND a.skfs_id IN ('2010','2007')", new { id });
                         }
                         else
                         {
-                            // Shares are cut to whole units and the last staff member takes the
-                            // rest. For spsums 100 at 33/33/34, the shares are 33, 33 and 34. For
-                            // 99.99 they are 32, 32 and 35.99.
-                            calc_nums = Math.Truncate(spsums * item.GetDecimal("rate") / 100);
+                            // Shares are cut to 2 decimal places and the last staff member takes
+                            // the rest. For spsums 100 at 33/33/34, the shares are 33, 33 and 34.
+                            // For 99.99 they are 32.99, 32.99 and 34.01.
+                            calc_nums = Math.Truncate(spsums * item.GetDecimal("rate")) / 100;
                             sum += calc_nums;
                         }
 
