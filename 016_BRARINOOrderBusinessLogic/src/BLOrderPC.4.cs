@@ -188,7 +188,7 @@ FROM " + tempName + " AS a " +
                                     // Styles without brand rights are removed from both qualifying
                                     // lists. The same styles are then reported separately.
                                     strArray1 = strArray1.Except(strArray5).ToArray();
-                                    strArray2 = strArray2.Except(strArray5).ToArray();
+                                    strArray2 = lstDbArray.Where(x => x.GetString("type") == "部分可优惠" && !strArray5.Contains(x.GetString("styleid"))).Select(a => a.GetString("tips")).ToArray();
                                     strArray6 = strArray5;
                                 }
                             }
