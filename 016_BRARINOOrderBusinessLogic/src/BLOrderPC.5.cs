@@ -43,22 +43,26 @@ WHERE a.id = @vipuser_id", new { vipuser_id = obj_data.GetString("vipuser_id") }
                     dao.UpdateBirthDisParam(db, id, self.Params);
                 }
 
-                //生日日期
-                st_birthday = db.QueryItem(@"SELECT dbo.func_IsLeapYear(CONVERT(VARCHAR(4), DATENAME(YEAR, GETDATE())) + '-' + CONVERT(VARCHAR(2), DATENAME(MONTH, @st_birthday)) + '-' + CONVERT(VARCHAR(2), DATENAME(DAY, @st_birthday))) AS st_birthday", new { st_birthday = st_birthday }).GetString("st_birthday");
-                //生日国阳历
-                string birthday_date = Convert.ToDateTime(st_birthday).ToString("yyyy-MM-dd");
-
-                //农历转国阳历
-                if(by_birth_lunar && self.SystemParams.GetBoolean("P1009074"))
+                string birthday_date = "";
+                if (!string.IsNullOrWhiteSpace(st_birthday))
                 {
-                    // The lunar conversion runs only when the member's birthday is lunar and
-                    // system parameter P1009074 is on.
-                    birthday_date = LunarToSolar(birthday_date);
+                    //生日日期
+                    st_birthday = db.QueryItem(@"SELECT dbo.func_IsLeapYear(CONVERT(VARCHAR(4), DATENAME(YEAR, GETDATE())) + '-' + CONVERT(VARCHAR(2), DATENAME(MONTH, @st_birthday)) + '-' + CONVERT(VARCHAR(2), DATENAME(DAY, @st_birthday))) AS st_birthday", new { st_birthday = st_birthday }).GetString("st_birthday");
+                    //生日国阳历
+                    birthday_date = Convert.ToDateTime(st_birthday).ToString("yyyy-MM-dd");
+
+                    //农历转国阳历
+                    if(by_birth_lunar && self.SystemParams.GetBoolean("P1009074"))
+                    {
+                        // The lunar conversion runs only when the member's birthday is lunar and
+                        // system parameter P1009074 is on.
+                        birthday_date = LunarToSolar(birthday_date);
+                    }
+
+                    // The birthday date used here is the current year's date, after any lunar
+                    // conversion. GetBirthdayDiscount matches rules against it.
+                    BirthdayDiscount = GetBirthdayDiscount(db, id, obj_data, birthday_date);
                 }
-                
-                // The birthday date used here is the current year's date, after any lunar
-                // conversion. GetBirthdayDiscount matches rules against it.
-                BirthdayDiscount = GetBirthdayDiscount(db, id, obj_data, birthday_date);
 
                 //生日是VIP3
                 if(self.SystemParams.GetBoolean("P1009016"))
