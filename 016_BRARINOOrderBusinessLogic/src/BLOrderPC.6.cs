@@ -24,7 +24,7 @@ namespace BRARINO.Order.BusinessLogic
             //_______判断当前年是否存在闰月　　
             int li_leapM = calendar.GetLeapMonth(li_Year);
             //_______农历月份　　　
-            int li_Month = (li_leapM > 0 ? calendar.GetMonth(birthTime) - 1 : calendar.GetMonth(birthTime));
+            int li_Month = (li_leapM > 0 && calendar.GetMonth(birthTime) >= li_leapM ? calendar.GetMonth(birthTime) - 1 : calendar.GetMonth(birthTime));
             //_______农历天　　
             int li_Day = calendar.GetDayOfMonth(birthTime);
             // Month and day are padded to two digits, for example 2024-03-05.
@@ -48,9 +48,9 @@ namespace BRARINO.Order.BusinessLogic
                 li_Day = maxDay;
             }
             DateTime datetime = calendar.ToDateTime(li_Year, li_Month, li_Day, 0, 0, 0, 0);
-            // In a year with a leap month, the result moves one month later. This mirrors the
-            // minus one applied in SolarToLunar.
-            datetime = is_leap > 0 ? datetime.AddMonths(1) : datetime;
+            // In a year with a leap month, a month at or after the leap month moves one month
+            // later. This mirrors the minus one applied in SolarToLunar.
+            datetime = is_leap > 0 && li_Month >= is_leap ? datetime.AddMonths(1) : datetime;
             return datetime.ToString("yyyy-MM-dd");
         }
         #endregion
