@@ -155,7 +155,7 @@ namespace BRARINO.Order.BusinessLogic
                 // 无价款式
                 if (s_price == 0) {
                     if (ratailsubs.IndexOf(sub) == ratailsubs.Count - 1) {
-                        h_price = Math.Abs(spsums - sums - have_discount_sums);
+                        h_price = Math.Abs(spsums - sums - have_discount_sums) / (nums == 0 ? 1 : nums);
                         discount = 1;
                     } else {
                         have_discount_sums = have_discount_sums + h_price * nums;
@@ -166,7 +166,7 @@ namespace BRARINO.Order.BusinessLogic
                     continue;
                 }
                 if (ratailsubs.IndexOf(sub) == ratailsubs.Count - 1) {
-                    h_price = Math.Abs(spsums - sums - have_discount_sums);
+                    h_price = Math.Abs(spsums - sums - have_discount_sums) / (nums == 0 ? 1 : nums);
                     discount = h_price / s_price;
                 } else {
                     have_discount_sums = have_discount_sums + h_price * nums;
@@ -263,7 +263,7 @@ select SUM(CASE WHEN ISNULL(b.by_set5,0)=0 THEN 0 ELSE a.sums END) as sums
                                 } else {
                                     sc_discount = sc_price / x_price;
                                 }
-                                sb.Append(string.Format(@"update a set a.sc_price={0},a.sc_discount={1},a.sc_sums={0}*a.nums from u_retailsub a where a.code=@id AND a.id={2};", sc_price, sc_discount, retailsub[i].GetString("id")));
+                                sb.Append(string.Format(@"update a set a.sc_price={0},a.sc_discount={1},a.sc_sums={0}*a.nums from u_retailsub a where a.code=@id AND a.id='{2}';", sc_price, sc_discount, retailsub[i].GetString("id").Replace("'", "''")));
                                 x_sums2 += sc_price * nums;
                             } else {
                                 if (sums == 0) {
@@ -277,7 +277,7 @@ select SUM(CASE WHEN ISNULL(b.by_set5,0)=0 THEN 0 ELSE a.sums END) as sums
                                 } else {
                                     sc_discount = sc_price / x_price;
                                 }
-                                sb.Append(string.Format(@"update a set a.sc_price={0},a.sc_discount={1},a.sc_sums={0}*a.nums from u_retailsub a where code=@id AND a.id={2};", sc_price, sc_discount, retailsub[i].GetString("id")));
+                                sb.Append(string.Format(@"update a set a.sc_price={0},a.sc_discount={1},a.sc_sums={0}*a.nums from u_retailsub a where code=@id AND a.id='{2}';", sc_price, sc_discount, retailsub[i].GetString("id").Replace("'", "''")));
                             }
 
 
