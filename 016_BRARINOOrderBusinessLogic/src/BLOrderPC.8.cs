@@ -679,9 +679,9 @@ WHERE code = @order_id;", new { order_id = OrderCode });
                 ManDaoSmsSend mdsms = new ManDaoSmsSend(self.Params);
                 ManDaoEntity md = new ManDaoEntity();
                 md.mobile = obj_plat.GetString("mobtel"); //手机号
-                // This provider sends _v_message even when the placeholder swap was abandoned or
-                // content was empty, not Fmt_Message.
-                md.content = _v_message;
+                // This provider sends Fmt_Message, which holds the template text only when the
+                // placeholder swap succeeded.
+                md.content = Fmt_Message;
                 CloudDataEntity rs = mdsms.SendSms(db, md);
                 _rq = rs.MessageInfo;
             }
