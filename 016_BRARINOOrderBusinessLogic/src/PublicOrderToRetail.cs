@@ -896,7 +896,7 @@ namespace BRARINO.Order.BusinessLogic
             // Reads a negative points-deduction figure from the sale's lines, which marks a
             // partial return. Negating it gives back points: -30 becomes +30. If no such line
             // exists, the value read is 0 and nothing is done.
-            decimal sub_dk_centum = db.QueryItem("SELECT dk_centum FROM dbo.u_retailsub AS a WHERE a.code = @id AND a.dk_centum < 0",new { id = formData.id }).GetDecimal("dk_centum");
+            decimal sub_dk_centum = db.QueryItem("SELECT ISNULL(SUM(a.dk_centum), 0) AS dk_centum FROM dbo.u_retailsub AS a WHERE a.code = @id AND a.dk_centum < 0",new { id = formData.id }).GetDecimal("dk_centum");
             if (sub_dk_centum < 0) {
                 ds = new DSVipUser(p);
                 ds.SetCentum_Dk(db, formData.vipuser_id, -1 * sub_dk_centum, "（部分退）积分抵扣", "积分抵扣", formData.id, formData.code);
