@@ -161,15 +161,11 @@ END", new { id = id, reftype = reftype });
         /// <param name="reftype"></param>
         public void batchdel(DbBase db, string id, int reftype)
         {
-            // Same order as del: counts are adjusted while the plan rows can still resolve cz_id.
-            db.Execute("UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-1 WHERE code=(SELECT cz_id FROM dbo.u_indepotplan WHERE id in (@id)) and reftype=@reftype", new { id = id, reftype = reftype });
-            db.Execute(@"IF(SELECT refcount FROM u_form_ref WHERE code=(SELECT cz_id FROM dbo.u_indepotplan WHERE id in (@id)) and reftype=@reftype)<=0
-BEGIN
-	DELETE FROM u_form_ref WHERE code=(SELECT cz_id FROM dbo.u_indepotplan WHERE id in (@id)) and reftype=@reftype
-END", new { id = id, reftype = reftype });
-            db.Execute("delete from u_indepotplanstyle where code in (@id)", new { id = id });
-            db.Execute("delete from u_indepotplansub where code in (@id)", new { id = id });
-            db.Execute("delete from u_indepotplan where id in (@id)", new { id = id });
+            // Each id goes through del, so counts are adjusted while the plan rows can still resolve cz_id.
+            foreach (string one in id.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                del(db, one.Trim(), reftype);
+            }
         }
         /// <summary>
         /// 合计表
