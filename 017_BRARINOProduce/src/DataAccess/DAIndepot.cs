@@ -733,7 +733,7 @@ using (select '{0}' as id) as s
 on (t.id=s.id)
 when not matched then
 insert(id,states,code,d_type,merchant_id,depot_id,supplier_id,set_date,get_date,znums,spsums,xpsums,jcsums,jpsums,chk_sure,sure,cr_name,cr_date,crdate,comment,chk_date,chk_name,sure_date,sure_name)
-values('{0}',2,'{1}',0,'{3}','{2}','{7}',getdate(),getdate(),{9},{9}*{10},{9}*{10},{9}*{10},{9}*{10},1,1,'{11}',getdate(),getdate(),'{11}',getdate(),'{11}',getdate(),'{11}');
+values('{0}',2,'{1}',0,'{3}','{2}','{7}',getdate(),getdate(),{9},{9}*{10},{9}*{10},{9}*{10},{9}*{10},1,1,'{8}',getdate(),getdate(),'{11}',getdate(),'{8}',getdate(),'{8}');
 
 --生成总公司入库单明细style表
 declare @id2 varchar(50);
@@ -774,7 +774,7 @@ merge into u_sell as t
 using(select '{4}' as id) as s
 on(t.id=s.id)
 when not matched then insert(id,states,code,d_type,setmerchant_id,setdepot_id,depot_id,merchant_id,set_date,get_date,znums,spsums,xpsums,jcsums,jpsums,chk_sure,sure,cr_name,cr_date,crdate,comment,chk_date,chk_name,sure_date,sure_name,getcr_date,getcr_name,getchk_sure,getchk_date,getchk_name,get_sure,getsure_date,getsure_name)
-values('{4}',2,'{5}',0,'{3}','{2}','{6}',@merchant_id, getdate(),getdate(),{9},{9}*{10},{9}*{10},{9}*{10},{9}*{10},1,1,'{11}',getdate(),getdate(),'{11}',getdate(),'{11}',getdate(),'{11}',getdate(),'{8}',1,getdate(),'{8}',1,getdate(),'{8}');
+values('{4}',2,'{5}',0,'{3}','{2}','{6}',@merchant_id, getdate(),getdate(),{9},{9}*{10},{9}*{10},{9}*{10},{9}*{10},1,1,'{8}',getdate(),getdate(),'{11}',getdate(),'{8}',getdate(),'{8}',getdate(),'{8}',1,getdate(),'{8}',1,getdate(),'{8}');
 
 --生成总公司发分公司仓的发货单style明细表
 declare @id3 varchar(50);
