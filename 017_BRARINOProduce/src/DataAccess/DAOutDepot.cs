@@ -177,7 +177,7 @@ ORDER BY c.styleid";
         {
             string sqld = @"update u_outdepotsub set discount=@discount,s_price = @s_price where id = @id;
 update a set a.discount=@discount,a.s_price = @s_price 
-from u_outdepotstyle a,u_indepotsub b
+from u_outdepotstyle a,u_outdepotsub b
 where a.id = b.style_code and b.id = @id;";
             db.Execute(sqld, where);
         }
