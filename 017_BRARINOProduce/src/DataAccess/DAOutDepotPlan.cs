@@ -159,22 +159,26 @@ END";
         /// <param name="reftype">引用类型</param>
 		public void batchdel(DbBase db, string id, int reftype)
 		{
+            foreach (string part in id.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+            string one = part.Trim();
             //更新引用表
             string sql = @"UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-1 WHERE code=(SELECT cz_id FROM dbo.u_outdepotplan WHERE id in (@id)) and reftype=@reftype";
-            db.Execute(sql, new { id = id, reftype = reftype });
+            db.Execute(sql, new { id = one, reftype = reftype });
 
             sql = @"IF(SELECT refcount FROM u_form_ref WHERE code=(SELECT cz_id FROM dbo.u_outdepotplan WHERE id in (@id)) and reftype=@reftype)<=0
 BEGIN
 	DELETE FROM u_form_ref WHERE code=(SELECT cz_id FROM dbo.u_outdepotplan WHERE id in (@id)) and reftype=@reftype
 END";
-            db.Execute(sql, new { id = id, reftype = reftype });
+            db.Execute(sql, new { id = one, reftype = reftype });
 
 			sql = "delete from u_outdepotplanstyle where code in (@id)";
-			db.Execute(sql, new { id = id });
+			db.Execute(sql, new { id = one });
 			sql = "delete from u_outdepotplansub where code in (@id)";
-			db.Execute(sql, new { id = id });
+			db.Execute(sql, new { id = one });
 			sql = "delete from u_outdepotplan where id in (@id)";
-			db.Execute(sql, new { id = id });
+			db.Execute(sql, new { id = one });
+            }
 		}
 
 		/// <summary>
