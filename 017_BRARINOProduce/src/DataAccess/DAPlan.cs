@@ -99,9 +99,9 @@ delete from u_plansub where style_code=@id";
 
         public void batchdel(DbBase db, string id)
         {
-            db.Execute("delete from u_planstyle where code in (@id)", new { id = id });
-            db.Execute("delete from u_plansub where code in (@id)", new { id = id });
-            db.Execute("delete from u_plan where id in (@id)", new { id = id });
+            db.Execute("delete from u_planstyle where charindex(','+code+',', ','+@id+',') > 0", new { id = id });
+            db.Execute("delete from u_plansub where charindex(','+code+',', ','+@id+',') > 0", new { id = id });
+            db.Execute("delete from u_plan where charindex(','+id+',', ','+@id+',') > 0", new { id = id });
         }
 
         public DataTable GetSummany(DbBase db, string code)
