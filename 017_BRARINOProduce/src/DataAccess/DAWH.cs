@@ -463,7 +463,7 @@ ORDER BY a.clothingid
       ,[comment]
       ,[dj_states]
       ,[cz_color_id])
-  SELECT dbo.func_newid(),1,@style_id,MAX(S.color_id),MAX(s.styleid+s.colorid),NULL,@username,GETDATE(),GETDATE(),@username,'拆色',1,MAX(S.subc_id) FROM #sub S;
+  SELECT dbo.func_newid(),1,@style_id,MAX(S.color_id),MAX(s.styleid+s.colorid),NULL,@username,GETDATE(),GETDATE(),@username,'拆色',1,MAX(S.subc_id) FROM #sub S HAVING COUNT(1)>0;
   
   --插入b_clothing表数据
   MERGE INTO dbo.b_clothing AS t
