@@ -453,7 +453,7 @@ namespace BRARINO.Quota.BusinessLogic
                 DbObject infomaster = da.GetOutIndentGet(dbase, Id);
 
                 string outSetId = self.NewId;
-                string code = dasys.GetID(dbase, EnumFormType.ftOutIndentGet, self.UserId, outSetId);
+                string code = dasys.GetID(dbase, EnumFormType.ftOutIndentSet, self.UserId, outSetId);
 
                 var master = new
                 {
@@ -477,7 +477,7 @@ namespace BRARINO.Quota.BusinessLogic
                     backdate = infomaster.GetValue("backdate"),
                     znums = 0,
                     zrpsums = 0,
-                    ftype = (int)EnumFormType.ftOutIndentGet,
+                    ftype = 1013,
                     accept_date = self.GetDate,
                     sub_id = self.UserId,
                     sub_man = self.UserName
