@@ -668,14 +668,16 @@ namespace BRARINO.Quota.BusinessLogic
                     // calls editStates.
                     if (!result2.Success)
                     {
-                        da.updatewmsstates(db, 3, v["id"].ToString(), bill_type);
+                        da.updatewmsstates(db, 3, v.GetString("cz_id"), bill_type);
                     }
                     else
                     {
 
-                        da.updatewmsstates(db, 2, v["id"].ToString(), bill_type);
+                        da.updatewmsstates(db, 2, v.GetString("cz_id"), bill_type);
 
-                        da.editStates(db, 1, v["id"].ToString());
+                        da.editStates(db, 1, v.GetString("cz_id"));
+
+                        updatalogsell(this.self, v.GetString("id"), v.GetString("cz_id"));
                     }
                 }
             }
