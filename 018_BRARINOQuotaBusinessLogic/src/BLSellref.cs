@@ -15,6 +15,8 @@ namespace BRARINO.Quota.BusinessLogic
     [ApiAttr("发货单参照业务处理")]
     public class BLSellref : BaseBusiness
     {
+        private static readonly object quotaLockSync = new object();
+
         #region 发货单参照 
         [ApiAttr("business.quotarz.quotafields.ref", "参照界面查询配货单字段")]
         public CloudDataEntity GetSellFields()
@@ -56,9 +58,12 @@ namespace BRARINO.Quota.BusinessLogic
                 // The lock key is per allocation order id, so concurrent runs for the same order
                 // are turned away while another request holds it; different orders never block
                 // each other.
-                if (RdsCheckHelper.ExistsLockValue("quota_to_sell" + id))
-                { self.ShowRaiseMessage("配货单已经在处理，10秒后重试！"); }
-                RdsCheckHelper.LockValue("quota_to_sell" + id, JsonHelper.AsJson(self.UserParams));
+                lock (quotaLockSync)
+                {
+                    if (RdsCheckHelper.ExistsLockValue("quota_to_sell" + id))
+                    { self.ShowRaiseMessage("配货单已经在处理，10秒后重试！"); }
+                    RdsCheckHelper.LockValue("quota_to_sell" + id, JsonHelper.AsJson(self.UserParams));
+                }
 
                 self.CheckStringParams("单据编号", id, true, 301);//检查单据编号
 
