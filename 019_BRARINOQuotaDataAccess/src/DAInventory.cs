@@ -709,11 +709,10 @@ AND EXISTS (
         // 批量删除
         public void batchdel(DbBase db, string id)
         {
-            // id is passed as a single parameter, so the IN list holds one value. A
-            // comma-separated string matches only a code equal to the whole string.
-            db.Execute("delete from u_inventorystyle where code in (@id)", new { id = id });
-            db.Execute("delete from u_inventorysub where code in (@id)", new { id = id });
-            db.Execute("delete from u_inventory where id in (@id)", new { id = id });
+            // id is a comma-separated list, and each item in it is matched on its own.
+            db.Execute("delete from u_inventorystyle where code in (" + IdListSql("@id") + ")", new { id = id });
+            db.Execute("delete from u_inventorysub where code in (" + IdListSql("@id") + ")", new { id = id });
+            db.Execute("delete from u_inventory where id in (" + IdListSql("@id") + ")", new { id = id });
         }
 
         // 点击确定或者保存时统计主表数量
@@ -989,6 +988,7 @@ FROM b_stock_records a
 INNER JOIN dbo.b_depot b ON a.depot_id = b.id
 INNER JOIN dbo.b_clothing c ON a.clothing_id = c.id
 WHERE a.formtype NOT IN(3, 14) AND a.sure_date <= @filter_begdate
+    AND a.depot_id IN (SELECT depot_id FROM dbo.u_inventory WHERE id = @main_id)
 GROUP BY a.clothing_id,c.style_id
 
 INSERT INTO " + temp + @"(clothing_id,style_id, inv_nums)
@@ -1017,9 +1017,9 @@ WHERE a.id = @main_id");
         public void UpdateSub(DbBase db, string main_id, string temp)
         {
             StringBuilder sql = new StringBuilder();
-            // Only non-zero differences enter the MERGE. The match is on clothing_id alone, not on
-            // code, so a row of another sheet with the same item is updated instead of a new row
-            // being added. New rows get a fresh style_code that matches no style row.
+            // Only non-zero differences enter the MERGE. The match is on code and clothing_id, so
+            // only this sheet's rows are updated and a missing item gets a new row. New rows get a
+            // fresh style_code, which UpdateStyle then points at the sheet's style row.
             sql.AppendLine(@"MERGE dbo.u_inventorysub AS a
 USING
 (
@@ -1030,7 +1030,7 @@ INNER JOIN dbo.b_style c ON c.id = a.style_id
 WHERE b.tmid=b.clothingid
 GROUP BY a.clothing_id, a.style_id, j_cost, j_price, x_price) a
 WHERE a.dnums != 0
-) AS b ON a.clothing_id = b.clothing_id
+) AS b ON a.code = @main_id AND a.clothing_id = b.clothing_id
 WHEN NOT MATCHED THEN INSERT(id, code, style_code, clothing_id, nums, dnums, j_cost, j_price, x_price, discount, s_price)
     VALUES(dbo.func_newid(), @main_id, dbo.func_newid(), b.clothing_id, '0', b.dnums, b.j_cost, b.j_price, b.x_price, 1, b.x_price)
 WHEN MATCHED THEN UPDATE SET a.dnums = b.dnums;");
@@ -1041,8 +1041,8 @@ WHEN MATCHED THEN UPDATE SET a.dnums = b.dnums;");
         public DbArray UpdateStyle(DbBase db, string main_id)
         {
             StringBuilder sql = new StringBuilder();
-            // boxid numbers the styles in styleid order. This MERGE also matches on style_id
-            // alone, with no code condition.
+            // boxid numbers the styles in styleid order. This MERGE matches on code and
+            // style_id.
             sql.AppendLine(@"MERGE dbo.u_inventorystyle AS a
 USING
 (
@@ -1055,11 +1055,18 @@ INNER JOIN dbo.b_clothing b ON b.id=a.clothing_id
 INNER JOIN dbo.b_style c ON b.style_id=c.id
 WHERE a.clothing_id=b.id AND a.code=@main_id
 GROUP BY b.style_id,c.styleid
-) AS b ON a.style_id = b.style_id
+) AS b ON a.code = @main_id AND a.style_id = b.style_id
 WHEN NOT MATCHED THEN 
 INSERT(id, code, boxid, style_id, nums, dnums, j_cost, j_price, x_price, discount, s_price)
     VALUES(dbo.func_newid(), @main_id, b.boxid , b.style_id,b.nums, b.dnums, b.j_cost, b.j_price, b.x_price, 1, b.x_price)
-WHEN MATCHED THEN UPDATE SET a.dnums = b.dnums;");
+WHEN MATCHED THEN UPDATE SET a.dnums = b.dnums;
+
+UPDATE aa
+SET aa.style_code=cc.id
+FROM dbo.u_inventorysub aa,dbo.b_clothing bb,dbo.u_inventorystyle cc
+WHERE aa.clothing_id=bb.id AND aa.code=cc.code
+	AND bb.style_id=cc.style_id
+	AND aa.code=@main_id;");
             return db.Query(sql.ToString(), new { main_id = main_id });
         }
         // 盘点录入汇总
