@@ -215,7 +215,7 @@ WHERE a.d_type in(0,1)");
                 // filter.
                 if (p.Get("filter_date").Value == "0")
                 {
-                    strSql.AppendLine(" and a.crdate between @filter_begdate and @filter_enddate");
+                    strSql.AppendLine(" and a.cr_date between @filter_begdate and @filter_enddate");
                 }
                 if (p.Get("filter_date").Value == "1")
                 {
@@ -565,7 +565,7 @@ SELECT a.clothing_id,c.style_id,SUM(a.io_type * a.nums) AS stock_nums
 FROM b_stock_records a
 INNER JOIN dbo.b_depot b ON a.depot_id = b.id
 INNER JOIN dbo.b_clothing c ON a.clothing_id = c.id
-WHERE a.formtype NOT IN(3, 14) AND a.sure_date <= @filter_begdate
+WHERE a.formtype NOT IN(3, 14) AND a.sure_date <= @filter_begdate AND b.id = (SELECT depot_id FROM dbo.u_inventory WHERE id = @main_id)
 GROUP BY a.clothing_id,c.style_id
 
 INSERT INTO " + temp + @"(clothing_id,style_id, inv_nums)
@@ -594,7 +594,7 @@ GROUP BY b.clothingid");
         }
         /// <summary>
         /// Only items with a non-zero difference are merged. New rows get a counted quantity of 0,
-        /// discount 1 and s_price equal to x_price. The match is on clothing_id alone, not on code.
+        /// discount 1 and s_price equal to x_price. The match is on clothing_id within document main_id.
         /// </summary>
         public void UpdateSub(DbBase db, string main_id, string temp)
         {
@@ -609,14 +609,14 @@ INNER JOIN dbo.b_style c ON c.id = a.style_id
 WHERE b.tmid=b.clothingid
 GROUP BY a.clothing_id, a.style_id, j_cost, j_price, x_price) a
 WHERE a.dnums != 0
-) AS b ON a.clothing_id = b.clothing_id
+) AS b ON a.clothing_id = b.clothing_id AND a.code = @main_id
 WHEN NOT MATCHED THEN INSERT(id, code, style_code, clothing_id, nums, dnums, j_cost, j_price, x_price, discount, s_price)
     VALUES(dbo.func_newid(), @main_id, dbo.func_newid(), b.clothing_id, '0', b.dnums, b.j_cost, b.j_price, b.x_price, 1, b.x_price)
 WHEN MATCHED THEN UPDATE SET a.dnums = b.dnums;");
             db.Execute(strSql.ToString(), new { main_id = main_id });
         }
         /// <summary>
-        /// boxid numbers styles by styleid order. The match is on style_id alone, and existing rows
+        /// boxid numbers styles by styleid order. The match is on style_id within document main_id, and existing rows
         /// get only their dnums updated.
         /// </summary>
         public DbArray UpdateStyle(DbBase db, string main_id)
@@ -634,7 +634,7 @@ INNER JOIN dbo.b_clothing b ON b.id=a.clothing_id
 INNER JOIN dbo.b_style c ON b.style_id=c.id
 WHERE a.clothing_id=b.id AND a.code=@main_id
 GROUP BY b.style_id,c.styleid
-) AS b ON a.style_id = b.style_id
+) AS b ON a.style_id = b.style_id AND a.code = @main_id
 WHEN NOT MATCHED THEN 
 INSERT(id, code, boxid, style_id, nums, dnums, j_cost, j_price, x_price, discount, s_price)
     VALUES(dbo.func_newid(), @main_id, b.boxid , b.style_id,b.nums, b.dnums, b.j_cost, b.j_price, b.x_price, 1, b.x_price)
