@@ -69,7 +69,7 @@ WHERE a.sure=1");
             {
                 if (p.Get("filter_date").Value == "0")
                 {
-                    s.AppendLine(" and a.crdate between @filter_begdate and @filter_enddate");
+                    s.AppendLine(" and a.cr_date between @filter_begdate and @filter_enddate");
                 }
                 if (p.Get("filter_date").Value == "1")
                 {
