@@ -223,7 +223,7 @@ or d.s_name like '%'+@filter_search_text+'%' or d.s_name like '%'+@filter_search
         public DbPageTable queryIndent(DbFactory db, DbPageTable pg, CloudParamEntity p)
         {
             StringBuilder s = new StringBuilder();
-            // Both the d and e depot joins are keyed on a.depot_id. A document is hidden while an
+            // The d depot join is keyed on a.setdepot_id and e on a.depot_id. A document is hidden while an
             // unconfirmed u_quota row refers to it, and the referenced quantity comes from
             // xqph_nums. Unlike the other queries, ov_sure is selected without ISNULL, so
             // ov_sure_states can be null here.
@@ -233,7 +233,7 @@ e.depotid AS depotid,e.s_name AS depot_name,a.*
 FROM dbo.u_indent a
 LEFT JOIN dbo.u_form_refsub AS b ON b.code=a.id
 LEFT JOIN dbo.u_form_ref c ON a.id = c.code AND c.reftype='1012'
-INNER JOIN dbo.b_depot d ON d.id=a.depot_id
+INNER JOIN dbo.b_depot d ON d.id=a.setdepot_id
 INNER JOIN dbo.b_depot e ON e.id=a.depot_id
 WHERE NOT EXISTS(SELECT 1 FROM dbo.u_quota t1 WHERE t1.cz_id=a.id AND t1.sure=0) AND a.sure>0");
             // The state meanings match queryPlan, with xqph_nums as the referenced quantity.
