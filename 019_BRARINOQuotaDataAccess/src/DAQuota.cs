@@ -789,17 +789,18 @@ END", new { id, reftype });
         /// <param name="reftype"></param>
         public void batchdel(DbBase db, string id, int reftype)
         {
+            // id holds the ids joined with ',' (quote, comma, quote), as BLQuota.BatchDel builds it.
             //引用计数更新
-            db.Execute("UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-1 WHERE code=(SELECT cz_id FROM dbo.u_quota WHERE id in(@id))", new { id });
+            db.Execute("UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-(SELECT COUNT(1) FROM dbo.u_quota q WHERE q.cz_id=u_form_ref.code AND CHARINDEX(''','''+CAST(q.id AS VARCHAR(100))+''',''',''','''+@id+''',''')>0) WHERE code IN(SELECT cz_id FROM dbo.u_quota WHERE CHARINDEX(''','''+CAST(id AS VARCHAR(100))+''',''',''','''+@id+''',''')>0)", new { id });
             //引用计数更新为零或空则删除引用表
-            db.Execute(@"IF(SELECT refcount FROM u_form_ref WHERE code=(SELECT cz_id FROM dbo.u_quota WHERE id in(@id)) and reftype=@reftype)<=0
+            db.Execute(@"IF EXISTS(SELECT 1 FROM u_form_ref WHERE code IN(SELECT cz_id FROM dbo.u_quota WHERE CHARINDEX(''','''+CAST(id AS VARCHAR(100))+''',''',''','''+@id+''',''')>0) and reftype=@reftype and refcount<=0)
 BEGIN
-	DELETE FROM u_form_ref WHERE code=(SELECT cz_id FROM dbo.u_quota WHERE id in(@id)) and reftype=@reftype
+	DELETE FROM u_form_ref WHERE code IN(SELECT cz_id FROM dbo.u_quota WHERE CHARINDEX(''','''+CAST(id AS VARCHAR(100))+''',''',''','''+@id+''',''')>0) and reftype=@reftype and refcount<=0
 END", new { id, reftype });
-            db.Execute("delete from u_quotastyle where code in(@id)", new { id });
-            db.Execute("delete from u_quotasub where code in(@id)", new { id });
-            db.Execute("delete from u_quota where id in(@id)", new { id });
-            db.Execute("delete from u_logistics where code in(@id)", new { id });
+            db.Execute("delete from u_quotastyle where CHARINDEX(''','''+CAST(code AS VARCHAR(100))+''',''',''','''+@id+''',''')>0", new { id });
+            db.Execute("delete from u_quotasub where CHARINDEX(''','''+CAST(code AS VARCHAR(100))+''',''',''','''+@id+''',''')>0", new { id });
+            db.Execute("delete from u_quota where CHARINDEX(''','''+CAST(id AS VARCHAR(100))+''',''',''','''+@id+''',''')>0", new { id });
+            db.Execute("delete from u_logistics where CHARINDEX(''','''+CAST(code AS VARCHAR(100))+''',''',''','''+@id+''',''')>0", new { id });
         }
         /// <summary>
         /// 计算汇总
