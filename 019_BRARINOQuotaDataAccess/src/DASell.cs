@@ -405,7 +405,7 @@ WHERE a.style_id=b.id AND a.color_id=c.id AND a.size_id=d.id and b.brand_id=e.id
         {
             // refcount is decremented before the threshold check. Both statements find the form
             // through the order's cz_id, so they must run while the u_sell row still exists.
-            db.Execute("UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-1 WHERE code=(SELECT cz_id FROM dbo.u_sell WHERE id=@id)", new { id = id });
+            db.Execute("UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-1 WHERE code=(SELECT cz_id FROM dbo.u_sell WHERE id=@id) and reftype=@reftype", new { id = id, reftype = reftype });
             // The reference row is removed only once its count for this reftype has dropped to
             // zero or below.
             db.Execute(@"IF(SELECT refcount FROM u_form_ref WHERE code=(SELECT cz_id FROM dbo.u_sell WHERE id=@id) and reftype=@reftype)<=0
