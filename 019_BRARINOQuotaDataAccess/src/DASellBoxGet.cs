@@ -402,14 +402,14 @@ WHERE a.clothing_id=b.id AND b.style_id=c.style_id
         public DbArray getcyboxList(DbBase db, string id)
         {
             // Only cartons with a nonzero outstanding total are listed; cy_znums is nums minus
-            // get_nums for each carton. Example: a carton of 20 with 15 received lists 5. A carton
-            // whose sums involve NULL drops out because the HAVING comparison is not true.
+            // get_nums for each carton. Example: a carton of 20 with 15 received lists 5. NULL
+            // sums count as zero in the HAVING comparison.
             var sql = @"SELECT a.id,ISNULL(SUM(b.nums),0) - ISNULL(SUM(b.get_nums),0) AS cy_znums
 INTO #sell_box
 FROM dbo.u_tmbox a,u_tmboxsub b 
 WHERE a.id = b.code and a.cz_id = @id
 GROUP BY a.id
-HAVING SUM(b.get_nums) <> SUM(b.nums);
+HAVING ISNULL(SUM(b.get_nums),0) <> ISNULL(SUM(b.nums),0);
 
 SELECT a.*,b.cy_znums
 FROM dbo.u_tmbox a,#sell_box b
