@@ -179,7 +179,7 @@ WHERE 1=1");
             {
                 if (p.Get("filter_date").Value == "0")
                 {
-                    sqlBuilder.AppendLine(@" and a.crdate between @filter_begdate and @filter_enddate");
+                    sqlBuilder.AppendLine(@" and a.cr_date between @filter_begdate and @filter_enddate");
                 }
                 if (p.Get("filter_date").Value == "1")
                 {
@@ -489,7 +489,7 @@ WHERE code = @id and nums  > 0");
 	UNION ALL
 	SELECT t1.clothing_id,CAST(0 AS INT) AS nums,
 		t1.nums AS s_nums FROM dbo.u_sellsub t1,dbo.u_selljhcode t2
-	WHERE t1.id = t2.cz_id and t2.code = @id
+	WHERE t1.code = t2.cz_id and t2.code = @id
 	)
 SELECT clothing_id,SUM(nums) AS nums,SUM(sub.s_nums) AS s_nums
 FROM sub
@@ -815,12 +815,12 @@ WHERE a.id=@id", main_table, tabname);
 '' AS 快递公司,
 '' AS 快递单号,
 '' AS 快递备注,
-CASE WHEN ISNULL(d.f_name,'')!='' THEN d.s_name ELSE d.f_name END AS 寄件公司,
+CASE WHEN ISNULL(d.f_name,'')!='' THEN d.f_name ELSE d.s_name END AS 寄件公司,
 d.st_lx_name AS 寄件人,
 d.st_province AS 寄件省份,
 d.st_phone AS 寄件电话,
 d.st_add AS 寄件地址,
-CASE WHEN ISNULL(c.f_name,'')!='' THEN c.s_name ELSE c.f_name END AS 收件公司,
+CASE WHEN ISNULL(c.f_name,'')!='' THEN c.f_name ELSE c.s_name END AS 收件公司,
 c.st_lx_name AS 收件人,
 c.st_province AS 收件省份,
 c.st_phone AS 收件电话,
@@ -938,11 +938,11 @@ order by a.styleid,a.colorid
 
 create clustered index idx_xuhao on {2}(system_xuhao)", tabname, sub_table, sub_table);
             db.Execute(string.Format(sql), new { id = id });
-            // When prices are hidden, j_price and s_price are set to 0 in the print table. This
+            // When prices are hidden, j_price and 结算价 are set to 0 in the print table. This
             // happens after the table is built.
             if (!byviewpirce)
             {
-                db.Update(sub_table, new { j_price = 0, s_price = 0 }, null);
+                db.Update(sub_table, new { j_price = 0, 结算价 = 0 }, null);
             }
         }
 
