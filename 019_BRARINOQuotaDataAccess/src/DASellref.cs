@@ -279,12 +279,12 @@ WHERE cc.p_num > 0 and CASE WHEN ISNULL(aa.nums,0)-ISNULL(bb.nums,0) > cc.p_num
                 }
             }
 
-            // Same as the p_num branch but capped by k_num. If both stock filters are set, two
-            // WITH statements are appended into one batch.
+            // Same as the p_num branch but capped by k_num. If both stock filters are set, both
+            // statements run in one batch and the caller reads the first (p_num) result.
             if (p.CheckParameter("filter_ref_knum")) // 发货仓正数
             {
                 sb.AppendLine(
-@"WITH sub AS 
+@";WITH sub AS 
 (	
 SELECT a.clothing_id,b.style_id,b.color_id,b.size_id,SUM(a.nums) AS nums,MAX(a.j_cost) AS j_cost,
 		MAX(a.x_price) AS x_price,MAX(a.j_price) AS j_price,MAX(a.discount) AS discount,
