@@ -51,7 +51,7 @@ DECLARE @sql nvarchar(2000)
 DECLARE @max_index VARCHAR(20)
 DECLARE @max_code VARCHAR(20)
 SET @sql = N'
-SELECT @max_index=CAST(REVERSE(SUBSTRING(REVERSE(a.code),1,CHARINDEX(''-'',REVERSE(a.code))-1)) AS INT)
+SELECT @max_index=MAX(CAST(REVERSE(SUBSTRING(REVERSE(a.code),1,CHARINDEX(''-'',REVERSE(a.code))-1)) AS INT))
 FROM u_tmbox a 
 WHERE a.code LIKE ''%'+REPLACE(@lastcode,'''','''''')+'%'''
 exec sp_executesql @sql,N'@max_index VARCHAR(20) output',@max_index output
@@ -93,8 +93,9 @@ EXEC(@sql_main);");
 MERGE INTO dbo.u_tmtake AS aa 
 USING
 (
-	SELECT dbo.func_id() AS id,clothing_id,nums,@cr_date AS update_date,@cr_name AS update_name
+	SELECT dbo.func_id() AS id,clothing_id,SUM(nums) AS nums,@cr_date AS update_date,@cr_name AS update_name
 	FROM " + temp_data + @"
+	GROUP BY clothing_id
 ) AS bb ON aa.code = @id AND aa.clothing_id = bb.clothing_id
 WHEN MATCHED THEN UPDATE SET aa.d_nums = ISNULL(aa.d_nums,0)+ISNULL(bb.nums,0),aa.update_date = bb.update_date
 WHEN NOT MATCHED THEN INSERT(id,code,clothing_id,nums,d_nums,update_date,update_name)
@@ -171,7 +172,7 @@ WHERE a.cz_id = @id", new { id = id });
 MERGE INTO dbo.u_sellpick AS aa
 USING
 (
-	SELECT @id AS code,COUNT(t1.sellbox) AS box_count,SUM(t2.nums) AS box_nums
+	SELECT @id AS code,COUNT(DISTINCT t1.id) AS box_count,SUM(t2.nums) AS box_nums
 	FROM dbo.u_tmbox AS t1
 	LEFT JOIN dbo.u_tmboxsub AS t2 ON t1.id= t2.code
 	WHERE t1.cz_id = @id
@@ -179,8 +180,8 @@ USING
 WHEN NOT MATCHED THEN INSERT(code,states,box_nums,tz_name,tz_date,box_count,take_name,take_date)
 VALUES(bb.code,0,bb.box_nums,@cr_name,@cr_date,bb.box_count,@cr_name,@cr_date)
 WHEN MATCHED THEN UPDATE SET 
-    aa.box_count = ISNULL(aa.box_count,0) + ISNULL(bb.box_count, 0),
-    aa.box_nums = ISNULL(aa.box_nums,0) + ISNULL(bb.box_nums, 0);";
+    aa.box_count = ISNULL(bb.box_count, 0),
+    aa.box_nums = ISNULL(bb.box_nums, 0);";
             db.Execute(sql, new { id = id, cr_name = cr_name, cr_date = cr_date });
         }
 
