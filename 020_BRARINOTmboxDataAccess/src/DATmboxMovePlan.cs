@@ -911,7 +911,7 @@ namespace BRARINO.Tmbox.DataAccess
             // minus ysh_nums, the style quantity already on bills with states = 1 that share this
             // bill's cz_id. Example: plan 10, ysh 4, wsh 8 gives 8 - (10 - 4) = 2 > 0, so nums =
             // 6. With wsh 5 the test gives -1, so nums stays 5. If ysh exceeds the plan (plan 10,
-            // ysh 12, wsh 3), the test is 3 - (-2) = 5 > 0 and nums comes out as -2. The four
+            // ysh 12, wsh 3), the test is 3 - (-2) = 5 > 0 and nums comes out as 0. The four
             // amount columns repeat the same CASE and multiply it by each price, so nums 6 at
             // s_price 120 gives spsums 720. A change to the cap must be made in all five CASE
             // copies or the amounts stop matching nums.
@@ -923,23 +923,23 @@ namespace BRARINO.Tmbox.DataAccess
                                     reft.s_price ,
                                     reft.comment ,
                                     ( CASE WHEN reft.wsh_nums - ( ISNULL(breft.nums, 0) - reft.ysh_nums ) > 0
-                                           THEN ( ISNULL(breft.nums, 0) - reft.ysh_nums )
+                                           THEN ( CASE WHEN ISNULL(breft.nums, 0) - reft.ysh_nums > 0 THEN ISNULL(breft.nums, 0) - reft.ysh_nums ELSE 0 END )
                                            ELSE reft.wsh_nums
                                       END ) nums ,
                                     ( ( CASE WHEN reft.wsh_nums - ( ISNULL(breft.nums, 0) - reft.ysh_nums ) > 0
-                                             THEN ( ISNULL(breft.nums, 0) - reft.ysh_nums )
+                                             THEN ( CASE WHEN ISNULL(breft.nums, 0) - reft.ysh_nums > 0 THEN ISNULL(breft.nums, 0) - reft.ysh_nums ELSE 0 END )
                                              ELSE reft.wsh_nums
                                         END ) * s_price ) spsums ,
                                     ( ( CASE WHEN reft.wsh_nums - ( ISNULL(breft.nums, 0) - reft.ysh_nums ) > 0
-                                             THEN ( ISNULL(breft.nums, 0) - reft.ysh_nums )
+                                             THEN ( CASE WHEN ISNULL(breft.nums, 0) - reft.ysh_nums > 0 THEN ISNULL(breft.nums, 0) - reft.ysh_nums ELSE 0 END )
                                              ELSE reft.wsh_nums
                                         END ) * j_cost ) jcsums ,
                                     ( ( CASE WHEN reft.wsh_nums - ( ISNULL(breft.nums, 0) - reft.ysh_nums ) > 0
-                                             THEN ( ISNULL(breft.nums, 0) - reft.ysh_nums )
+                                             THEN ( CASE WHEN ISNULL(breft.nums, 0) - reft.ysh_nums > 0 THEN ISNULL(breft.nums, 0) - reft.ysh_nums ELSE 0 END )
                                              ELSE reft.wsh_nums
                                         END ) * x_price ) xpsums ,
                                     ( ( CASE WHEN reft.wsh_nums - ( ISNULL(breft.nums, 0) - reft.ysh_nums ) > 0
-                                             THEN ( ISNULL(breft.nums, 0) - reft.ysh_nums )
+                                             THEN ( CASE WHEN ISNULL(breft.nums, 0) - reft.ysh_nums > 0 THEN ISNULL(breft.nums, 0) - reft.ysh_nums ELSE 0 END )
                                              ELSE reft.wsh_nums
                                         END ) * j_price ) jpsums
                             FROM    ( SELECT  mp.id ,
