@@ -35,8 +35,8 @@ GROUP BY a.code,a.clothing_id";
         /// <param name="code"></param>
         public void AddGetRefSub(DbBase db, string code)
         {
-            // Collects the lines of every move whose getbox_id equals the code. Because the
-            // grouping includes the move code, an item on two moves yields two reference rows.
+            // Collects the lines of every move whose getbox_id equals the code. Quantities of the
+            // same item on several moves are summed into one reference row.
             string s = @"DELETE FROM u_tmboxref WHERE code=@code;
 INSERT INTO u_tmboxref(id,code,clothing_id,nums,j_cost,j_price,x_price,s_price,discount)
 SELECT dbo.func_newid() AS id,
@@ -46,7 +46,7 @@ SELECT dbo.func_newid() AS id,
 	MAX(a.s_price) AS s_price,MAX(a.discount) AS discount
 FROM dbo.u_movesub a,u_move b 
 WHERE b.id = a.code AND b.getbox_id = @code
-GROUP BY a.code,a.clothing_id";
+GROUP BY a.clothing_id";
 
             db.Execute(s, new object[] { new { code } });
 
