@@ -1577,7 +1577,7 @@ WHERE ci.style_id=@style_id ";
                                     reft.wsh_nums+reft.ysh_nums-ISNULL(breft.nums,0) AS cy_nums FROM (
             SELECT m.id,msub.clothing_id,msub.nums FROM dbo.u_make m INNER JOIN dbo.u_makesub msub ON m.id=msub.code 
             INNER JOIN dbo.u_indepotplan ipp ON ipp.cz_id=m.id
-                WHERE m.id=@bill_id  )breft FULL JOIN(
+                WHERE ipp.id=@bill_id  )breft FULL JOIN(
 SELECT qwsh.cz_id,qwsh.clothing_id,qwsh.nums AS wsh_nums,ISNULL(qysh.nums,0) AS ysh_nums FROM (
     SELECT ipp.cz_id,ippsub.clothing_id,SUM(ISNULL(ippsub.nums,0)) AS nums FROM dbo.u_indepotplan ipp INNER JOIN dbo.u_indepotplansub ippsub ON ipp.id=ippsub.code 
     WHERE ipp.id=@bill_id AND ipp.byref=1  
@@ -1746,7 +1746,7 @@ SELECT qwsh.cz_id,qwsh.clothing_id,qwsh.nums AS wsh_nums,ISNULL(qysh.nums,0) AS 
     GROUP BY ip.cz_id,ipsub.clothing_id) qwsh LEFT JOIN
     (
     SELECT ip.cz_id,ipsub.clothing_id,SUM(ISNULL(ipsub.nums,0)) AS nums FROM dbo.u_indepot ip INNER JOIN dbo.u_indepotsub ipsub ON ip.id=ipsub.code 
-    INNER JOIN (SELECT * FROM dbo.u_quota q WHERE q.id=@bill_id) qr ON ip.cz_id=qr.cz_id 
+    INNER JOIN (SELECT * FROM dbo.u_indepot ip WHERE ip.id=@bill_id) qr ON ip.cz_id=qr.cz_id 
     WHERE ip.states=1 GROUP BY ip.cz_id,ipsub.clothing_id) qysh ON qwsh.cz_id=qysh.cz_id AND qysh.clothing_id=qwsh.clothing_id) reft 
     ON reft.cz_id=breft.id AND reft.clothing_id=breft.clothing_id LEFT JOIN dbo.b_clothing ci ON ISNULL(reft.clothing_id,breft.clothing_id)=ci.id
     LEFT JOIN dbo.b_style s ON ci.style_id=s.id LEFT JOIN dbo.b_color c ON ci.color_id=c.id LEFT JOIN dbo.b_size si ON ci.size_id=si.id 
