@@ -337,10 +337,14 @@ namespace BRARINO.Tmbox.DataAccess
                                                 MAX(tbref.x_price) x_price ,
                                                 MAX(tbref.discount) discount ,
                                                 MAX(tbref.s_price) s_price
-                                      FROM      dbo.u_tmbox tb
-                                                INNER JOIN dbo.u_tmboxsub tbs ON tb.id = tbs.code
-                                                LEFT OUTER JOIN dbo.b_clothing ci ON tbs.clothing_id = ci.id
-                                                LEFT OUTER JOIN dbo.u_tmboxref tbref ON tb.cz_id = tbref.code AND tbs.clothing_id = tbref.clothing_id
+                                      FROM      ( SELECT DISTINCT tb.cz_id ,
+                                                        tbs.clothing_id
+                                                  FROM  dbo.u_tmbox tb
+                                                        INNER JOIN dbo.u_tmboxsub tbs ON tb.id = tbs.code
+                                                  WHERE tb.cz_id = @bill_id
+                                                ) tb
+                                                LEFT OUTER JOIN dbo.b_clothing ci ON tb.clothing_id = ci.id
+                                                LEFT OUTER JOIN dbo.u_tmboxref tbref ON tb.cz_id = tbref.code AND tb.clothing_id = tbref.clothing_id
                                       WHERE     tb.cz_id = @bill_id
                                       GROUP BY  tb.cz_id ,
                                                 ci.style_id
@@ -371,19 +375,23 @@ namespace BRARINO.Tmbox.DataAccess
                                     box.discount ,
                                     box.s_price
                             FROM    ( SELECT    tb.cz_id ,
-                                                tbs.clothing_id ,
+                                                tb.clothing_id ,
                                                 SUM(tbref.nums) nums ,
                                                 MAX(tbref.j_cost) j_cost ,
                                                 MAX(tbref.j_price) j_price ,
                                                 MAX(tbref.x_price) x_price ,
                                                 MAX(tbref.discount) discount ,
                                                 MAX(tbref.s_price) s_price
-                                      FROM      dbo.u_tmbox tb
-                                                INNER JOIN dbo.u_tmboxsub tbs ON tb.id = tbs.code
-                                                LEFT OUTER JOIN dbo.u_tmboxref tbref ON tb.cz_id = tbref.code AND tbs.clothing_id = tbref.clothing_id
+                                      FROM      ( SELECT DISTINCT tb.cz_id ,
+                                                        tbs.clothing_id
+                                                  FROM  dbo.u_tmbox tb
+                                                        INNER JOIN dbo.u_tmboxsub tbs ON tb.id = tbs.code
+                                                  WHERE tb.cz_id = @bill_id
+                                                ) tb
+                                                LEFT OUTER JOIN dbo.u_tmboxref tbref ON tb.cz_id = tbref.code AND tb.clothing_id = tbref.clothing_id
                                       WHERE     tb.cz_id = @bill_id
                                       GROUP BY  tb.cz_id ,
-                                                tbs.clothing_id
+                                                tb.clothing_id
                                     ) box
                                     LEFT OUTER JOIN dbo.b_clothing ci ON box.clothing_id = ci.id
                             WHERE   ci.style_id = @style_id ";
