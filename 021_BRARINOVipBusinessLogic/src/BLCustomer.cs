@@ -435,7 +435,7 @@ ORDER BY a.cr_date DESC";
                         else
                         {
                             vipCode = vipUserData.GetString("code");
-                            vipCardId = vipUserData.GetString("id");
+                            vipCardId = db.QueryItem("select vipuser_id from h_customer where id = @id", new { id = p.GetString("id") }).GetString("vipuser_id");
                         }
                     }
                     else
@@ -521,6 +521,7 @@ INSERT INTO h_customer_brand(customer_id,brand_id,selection)
 SELECT t1.id AS customer_id,t2.brand_id,1
 FROM #cstmer t1,dbo.h_customer_brand t2
 WHERE t2.selection = 1
+	AND t2.customer_id = @id
 	AND t1.id <> @id;");
                 ss.Execute(new { id = cid });
             }
@@ -709,7 +710,7 @@ WHERE 1 = 1 AND {( djtype == "1" ? "b.d_type = 17" : "b.d_type = 16")}" );
         void check_st_phone(Cloud.Public.DbFactory db, string id, string st_phone, string s_merchant, bool P1001324)
         {
             DbObject c = db.QueryItem(@"SELECT id FROM dbo.h_customer WHERE id <> @id AND ISNULL(st_phone,'') = @st_phone " + 
-                (P1001324 ? "AND s_merchant <> @s_merchant" : ""), new { id = id, st_phone = st_phone, s_merchant = s_merchant });
+                (P1001324 ? "AND s_merchant = @s_merchant" : ""), new { id = id, st_phone = st_phone, s_merchant = s_merchant });
 
             if (!c.IsEmpty()) self.ShowRaiseMessage("客户联系电话重复，不允许此操作！");
         }
