@@ -117,10 +117,8 @@ namespace BRARINO.Vip.BusinessLogic
                     begdate = Params.GetValue("begdate"),
                     enddate = Params.GetValue("enddate"),
                     comment = Params.GetValue("comment"),
-                    credittotal = 0,
-                    usedscore = 0,
-                    creatorid = self.UserName,
-                    createdate = self.GetDate,
+                    editorid = self.UserName,
+                    editdate = self.GetDate,
                     by_fold = Params.GetBoolean("by_fold"),
                     fold_value = Params.GetValue("fold_value"),
                 };
@@ -136,8 +134,8 @@ namespace BRARINO.Vip.BusinessLogic
                 }
 
                 db.BeginTransaction();
-                // Edit also resets credittotal and usedscore to zero and overwrites creatorid and
-                // createdate with the current user and time.
+                // Edit keeps credittotal, usedscore, creatorid and createdate, and records the
+                // current user and time as editorid and editdate.
                 opr.edit(db, model, new { id = Params.GetString("id") });
                 // The links are keyed by the plan id in member_id, so clearing by the plan id
                 // drops all its old member types before the new list is added.
