@@ -71,8 +71,8 @@ namespace BRARINO.Vip.BusinessLogic
                     parent_id = this.self.Parent_Id;
                     d_type = 1;
                 }
-                // In this object card_text is filled from the "selltype" parameter and selltype
-                // from "card_text", while Edit and CopyBalanceform read each column from the
+                // In this object card_text and selltype are each filled from the parameter of the
+                // same name, as Edit and CopyBalanceform read each column from the
                 // parameter of the same name.
                 var p1 = new
                 {
@@ -80,8 +80,8 @@ namespace BRARINO.Vip.BusinessLogic
                     states = 0,
                     d_type = d_type,
                     code = x.GetID(db, Cloud.Public.Entity.EnumFormType.balanceform, this.self.UserId, param.GetString("id")),
-                    card_text = param.GetValue("selltype"),
-                    selltype = param.GetValue("card_text"),
+                    card_text = param.GetValue("card_text"),
+                    selltype = param.GetValue("selltype"),
                     begdate = param.GetValue("begdate"),
                     enddate = param.GetValue("enddate"),
                     comment = param.GetValue("comment"),
