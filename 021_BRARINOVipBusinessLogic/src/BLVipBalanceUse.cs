@@ -51,6 +51,14 @@ namespace BRARINO.Vip.BusinessLogic
                 string vipcode = self.Get("vipcode").Value;//VIP顾客
                 DbObject obj = da.GetVipPhone(db, vipcode);
                 mobtel = obj.GetString("mobtel");
+                if(self.SystemParams.GetBoolean("P1012004"))
+                {
+                    DbObject vip = db.QueryItem("SELECT sms_phone FROM dbo.vip_user WHERE id = @vipuser_id", new { vipuser_id = obj.GetString("id") });
+                    if (!string.IsNullOrWhiteSpace(vip.GetString("sms_phone")))
+                    {
+                        mobtel = vip.GetString("sms_phone");
+                    }
+                }
             }
             using (RedisHelper redis = new RedisHelper())
             {
