@@ -88,6 +88,7 @@ namespace BRARINO.Vip.BusinessLogic
             self.CheckStringParams("单据编号", id, true, 301);
             using (var db = self.GetDbBase())
             {
+                proc_check_edit(db, id);
                 var table = new {
                     begdate = request.GetValue("begdate"),
                     enddate = request.GetValue("enddate"),
@@ -416,6 +417,10 @@ namespace BRARINO.Vip.BusinessLogic
                         break;
                     case 4:
                         //弃审登账
+                        if (obj.GetInt32("chk_sure") != 2)
+                        {
+                            self.ShowRaiseMessage("单据没有登帐，不允许此操作！");
+                        }
                         var table4 = new
                         {
                             chk_sure = 1,
