@@ -124,13 +124,11 @@ namespace BRARINO.Vip.BusinessLogic
                         if (vipcentum_offset != 0)
                         {
                             DbObject setting = da.QueryMsgSettingsByCode(db, "2001");
-                            // This return also skips the balance and coupon messages that follow.
+                            // A missing points setting skips only the points message.
                             // The order points, then balance, then coupons decides which ones are
                             // lost when a setting is missing.
-                            if (setting.IsEmpty() || string.IsNullOrEmpty(setting.GetString("tm_id")))
-                                return result;
-
-                            DoSend(accesstoken, GetJFData(setting, user.GetString("vip_openid"), vipcentum_offset.ToString(), vipcentum.ToString()));
+                            if (!setting.IsEmpty() && !string.IsNullOrEmpty(setting.GetString("tm_id")))
+                                DoSend(accesstoken, GetJFData(setting, user.GetString("vip_openid"), vipcentum_offset.ToString(), vipcentum.ToString()));
 
                         }
                         if (vipbalance_offset != 0)
