@@ -87,7 +87,8 @@ namespace BRARINO.Vip.BusinessLogic
                     by38 = param.GetValue("p1038"),
                     ticket_amt = param.GetValue("ticket_id"),
                     ticket_nums = param.GetValue("ticket_nums"),
-                    p1041 = param.GetValue("byarea")
+                    p1041 = param.GetValue("param_way_scale"),
+                    p1042 = param.GetValue("byarea")
 
                 });
             }
@@ -110,8 +111,7 @@ namespace BRARINO.Vip.BusinessLogic
 
                 DAVipType da = new DAVipType();
                 // Edit sends the request's byarea to column p1042 and its param_way_scale to
-                // p1041, while Add sends byarea to p1041; a form shared by both operations must
-                // allow for this.
+                // p1041, the same columns that Add uses.
                 da.edit(db, new
                 {
                     code = param.GetValue("code"),
