@@ -1264,7 +1264,7 @@ WHERE (s1.viptype_id IS NOT NULL OR a.depot_id = @depot_id)
                                         return cloudDataEntity;
                                     }
                                 }
-                                else
+                                else if (dArray.Count == 0)
                                 {
                                     cloudDataEntity.Success = true;
                                     cloudDataEntity.MessageInfo = "会员不存在！";
@@ -1744,7 +1744,7 @@ DROP TABLE " + sql + @";");
                 {
                     throw new ResultException("会员积分小于兑换积分！");
                 }
-                if (by_fold && ticket_count > int.Parse(dbobj.GetDecimal("fold_value").ToString()))
+                if (by_fold && ticket_count > dbobj.GetDecimal("fold_value"))
                 {
                     throw new ResultException("兑换倍数不能大于最大倍数！");
                 }
@@ -1886,7 +1886,7 @@ WHERE a.id = @ticket_id", new { ticket_id = ticket_id });
                         throw new ResultException("会员积分小于兑换积分！");
                     }
 
-                    if (by_fold && ticket_counts > int.Parse(dbobj.GetDecimal("fold_value").ToString()))
+                    if (by_fold && ticket_counts > dbobj.GetDecimal("fold_value"))
                     {
                         throw new ResultException("兑换倍数不能大于最大倍数！");
                     }
@@ -1894,6 +1894,19 @@ WHERE a.id = @ticket_id", new { ticket_id = ticket_id });
                     if (by_fold) {
                         comment = "积分换券-按倍";
                         DbObject resultObj = dSVipUser.SetTicketbyfold(db, vipuser_ids, ticket_id, ticket_counts);
+                        resultObj.Add("ticket_count", ticket_counts);
+                        resultObj.Add("use_centum", -1 * dbobj.GetDecimal("centum") * ticket_counts);
+                        temparray.Add(resultObj);
+                    }
+                    else
+                    {
+                        comment = "积分换券";
+                        DbObject resultObj = new DbObject();
+                        for (int j = 0; j < ticket_counts; j++)
+                        {
+                            resultObj = dSVipUser.SetTicket(db, vipuser_ids, ticket_id);
+                        }
+                        resultObj.Set("vipuser_id", vipuser_ids);
                         resultObj.Add("ticket_count", ticket_counts);
                         resultObj.Add("use_centum", -1 * dbobj.GetDecimal("centum") * ticket_counts);
                         temparray.Add(resultObj);
