@@ -92,6 +92,7 @@ namespace BRARINO.Vip.BusinessLogic
             DbObject dbObj = self.GetDbObject;
             using(DbBase db= self.GetDbBase())
             {
+                proc_check_edit(db,dbObj.GetString("id"));
                 // Only the editable fields are listed. The status flags and creator fields are not
                 // part of the update.
                 var dbp = new
