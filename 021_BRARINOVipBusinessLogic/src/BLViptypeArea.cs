@@ -28,7 +28,7 @@ namespace BRARINO.Vip.BusinessLogic
                 da.add(db, new
                 {
                     id = pobj.GetValue("id"),
-                    state = pobj.GetValue("states"),
+                    states = pobj.GetValue("states"),
                     code = pobj.GetValue("code"),
                     name = pobj.GetValue("name"),
                     comment = pobj.GetValue("comment"),
