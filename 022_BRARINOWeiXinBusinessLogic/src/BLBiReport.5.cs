@@ -270,7 +270,7 @@ namespace BRARINO.WeiXin.BusinessLogic
             using (DbBase dbBase = self.GetDbBase())
             {
                 //本周特殊处理
-                if (self.Get("filter_date_type").Value == "本周" || (self.Get("filter_begdate").Value.ToString().Substring(0, 10) == "2025-09-15" && self.Get("filter_enddate").Value.ToString().Substring(0, 10) == "2025-09-14"))
+                if (self.Get("filter_date_type").Value == "本周" || ((self.Get("filter_begdate").Value ?? "").StartsWith("2025-09-15", StringComparison.Ordinal) && (self.Get("filter_enddate").Value ?? "").StartsWith("2025-09-14", StringComparison.Ordinal)))
                 {
                     DayOfWeek weeknow = DateTime.Now.DayOfWeek; //返回DateTime变量的星期(weeknow)
                     // This uses the same Monday-based offset as the rank query: Sunday (0) becomes
