@@ -231,7 +231,7 @@ namespace BRARINO.WeiXin.BusinessLogic
                 {
                     editcuspower = true;
                 }
-                DbObject emp_info = db.QueryItem("select isnull(byallcustomer,0) as byallcustomer,isnull(by_editdis,0) as by_editdis from b_employe where id=@id", new { id = employe_id });
+                DbObject emp_info = db.QueryItem("select isnull(byallcustomer,0) as byallcustomer,isnull(by_editdis,0) as by_editdis from b_employe where id=@id", new { id = self.UserInfo.GetString("id") });
                 if (emp_info.GetInt32("by_editdis") == 0)
                 {
                     if (editcuspower)
