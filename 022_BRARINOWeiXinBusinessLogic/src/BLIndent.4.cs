@@ -234,7 +234,12 @@ WHERE a.id = @customer_id", new { customer_id = customer_id });
                         size_id = y.Key.size_id,
 
                         nums = y.Sum(x => x.GetInt32("nums")),
-                        x_price = y.Sum(x => x.GetDecimal("x_price"))
+                        x_price = y.Sum(x => x.GetDecimal("x_price")),
+                        j_cost = y.First().GetValue("j_cost"),
+                        j_price = y.First().GetValue("j_price"),
+                        discount = y.First().GetValue("discount"),
+                        s_price = y.First().GetValue("s_price"),
+                        comment = y.First().GetValue("comment")
                     }).ToArray())); 
                 #endregion
 
@@ -745,7 +750,7 @@ WHERE a.id = @customer_id", new { customer_id = customer_id });
                     if (!string.IsNullOrWhiteSpace(customer_id))
                     {
                         DbObject customerInfo = dbbase.QueryItem("SELECT a.st_province,a.st_city\r\nFROM dbo.h_customer AS a \r\nWHERE a.id = @customer_id", new { customer_id = customer_id });
-                        DbObject orderInfo = dbbase.QueryItem("SELECT a.get_province AS st_province,a.get_city AS st_city FROM u_logistics AS a WHERE a.code = @id", new { id = id });
+                        DbObject orderInfo = dbbase.QueryItem("SELECT a.get_province AS st_province,a.get_city AS st_city FROM u_logistics AS a WHERE a.form_id = @id", new { id = id });
 
                         if (customerInfo.GetString("st_province") != orderInfo.GetString("st_province") || customerInfo.GetString("st_city") != orderInfo.GetString("st_city"))
                         {
