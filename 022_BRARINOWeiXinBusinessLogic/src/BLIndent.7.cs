@@ -456,7 +456,7 @@ WHEN MATCHED THEN UPDATE SET aa.depot_id = bb.depot_id;", new { employe_id, depo
 
                 string tempTable = self.GetTempTable;
 
-                db.Execute(@"CREATE TABLE " + tempTable + @"(style_id BIGINT,color_id BIGINT,size_id BIGINT,nums INT,s_price INT,comment VARCHAR(500))");
+                db.Execute(@"CREATE TABLE " + tempTable + @"(style_id BIGINT,color_id BIGINT,size_id BIGINT,nums INT,s_price MONEY,comment VARCHAR(500))");
                 db.InsertDbArry(tempTable, data_subDt);
 
                 string sql = @"
