@@ -312,6 +312,20 @@ ORDER BY aa.order_no");
 
 
 				string llStStringName = "st_type";
+				string llVerticalStName = "st_type";
+				switch (self.SystemParams.GetString("P1001346"))
+				{
+					case "款式大类":
+						llVerticalStName = "st_dl";
+						break;
+					case "款式小类":
+						llVerticalStName = "st_xl";
+						break;
+					case "款式科目":
+						llVerticalStName = "st_xz";
+						break;
+				}
+
 				string llEnumValue = self.SystemParams.GetString("P1001347");
 				switch (llEnumValue)
 				{
@@ -341,14 +355,14 @@ FROM (
 	FROM dbo.b_style AS a
 	WHERE a.states = 1
 	AND ISNULL(a." + llStStringName + @", '') != ''
-	AND a.st_type = @filter_vertical_name
+	AND a." + llVerticalStName + @" = @filter_vertical_name
 	GROUP BY CASE WHEN ISNULL(a." + llStStringName + @", '') = '' THEN '未分类' ELSE a." + llStStringName + @" END
 	UNION ALL
 	SELECT TOP 1 '未分类' AS name,3 AS order_no
 	FROM dbo.b_style AS a
 	WHERE a.states = 1
 	AND ISNULL(a." + llStStringName + @", '') = ''
-	AND a.st_type = @filter_vertical_name
+	AND a." + llVerticalStName + @" = @filter_vertical_name
 ) AS aa
 ORDER BY aa.order_no");
 
