@@ -456,6 +456,9 @@ GROUP BY b.color_id,b.size_id", new
                 //录入数据
                 db.InsertDbArry(tempTable, dbArray);
 
+                //事务开始
+                db.BeginTransaction();
+
                 // Rebuilds one style of the order from the posted grid. The posted rows are first
                 // collapsed into #temp, one row per colour and size, so duplicate cells are
                 // summed. Then the style's old u_indentstyle row and all its u_indentsub lines are
@@ -535,6 +538,9 @@ WHERE a.id = @id", new
                 {
                     refreshPrice.RefreshPricePublic(db, id, 2001005); //刷新批发价
                 }
+
+                //事务提交
+                db.Commit();
             }
 
             return dataEntity;
