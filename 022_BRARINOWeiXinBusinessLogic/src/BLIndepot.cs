@@ -396,7 +396,7 @@ namespace BRARINO.WeiXin.BusinessLogic
                         selltype = selltype,
                         set_date = self.Get("set_date").Value,
                         comment = self.Get("comment").Value,
-                        cm_id = self.UserInfo.GetString("username"),
+                        cm_id = self.UserInfo.GetString("userid_auto"),
                         cm_date = self.GetDate
                     },
                      new
