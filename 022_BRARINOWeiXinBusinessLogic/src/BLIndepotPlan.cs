@@ -393,9 +393,9 @@ namespace BRARINO.WeiXin.BusinessLogic
                 //登账
                 if (states == 2)
                 {
-                    // Posting is refused when sure is 1 or when the notice has not been reviewed,
-                    // but the update writes sure = 2, so a posted notice holds 2 here.
-                    if (dataObject.GetInt32("sure") == 1)
+                    // Posting is refused when sure is non-zero or when the notice has not been
+                    // reviewed, and the update writes sure = 2, so a posted notice holds 2 here.
+                    if (dataObject.GetInt32("sure") != 0)
                     {
                         throw new ResultException("此单据已登账，不允许再次登账！");
                     }
@@ -421,7 +421,7 @@ namespace BRARINO.WeiXin.BusinessLogic
                 if (states == 3)
                 {
                     // Unreviewing is refused for a missing notice, an unreviewed notice, a notice
-                    // with sure = 1, or one that any u_indepot row points to through cz_id.
+                    // with non-zero sure, or one that any u_indepot row points to through cz_id.
                     if (dataObject.IsEmpty())
                     {
                         throw new ResultException("单据已删除，不允许此操作！");
@@ -430,7 +430,7 @@ namespace BRARINO.WeiXin.BusinessLogic
                     {
                         throw new ResultException("此单据没有审核，不允许反审核！");
                     }
-                    else if (dataObject.GetInt32("sure") == 1)
+                    else if (dataObject.GetInt32("sure") != 0)
                     {
                         throw new ResultException("此单据已登帐，不允许反审核！");
                     }
@@ -465,7 +465,7 @@ namespace BRARINO.WeiXin.BusinessLogic
                     else
                     {
                         self.TableUpdate(db, "u_indepotplan",
-                           new { sure = 1, chk_sure = 1, up_sure = 0, up_user = self.UserInfo.GetString("userid_auto"), up_username = self.UserInfo.GetString("username") },
+                           new { sure = 0, chk_sure = 1, up_sure = 0, up_user = self.UserInfo.GetString("userid_auto"), up_username = self.UserInfo.GetString("username") },
                            new { id });
                     }
                 }
