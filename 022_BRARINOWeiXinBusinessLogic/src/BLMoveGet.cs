@@ -356,8 +356,8 @@ GROUP BY a.id"
                 DS.GetSure(dbBase, moveID, self.GetDate, "");
                 dbBase.Commit();
 
-                // Runs after the receipt commit, so any failure below cannot undo the receipt; the
-                // empty catch also swallows errors from the sales order step.
+                // Runs after the receipt commit, so any failure below cannot undo the receipt; errors
+                // from the sales order step are passed on to the caller.
                 if (self.SystemParams.GetBoolean("P1009071"))//设置的是否生成配送单或借货的还货信息
                 {
                     // Finds the borrow record and online order behind this transfer: the
@@ -404,7 +404,7 @@ WHERE c.code = (SELECT TOP 1 t1.cz_id FROM dbo.u_move AS t1 where t1.id = @id)",
                     }
                     catch
                     {
-
+                        throw;
                     }
 
                 }
