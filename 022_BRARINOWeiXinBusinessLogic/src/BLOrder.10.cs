@@ -118,6 +118,19 @@ namespace BRARINO.WeiXin.BusinessLogic
                         string tempbarid = base.self.GetTempTable; 
                         od.InsertPDFOrderSize(db,tempid, sizesub.GetString("style_id"), tempbarid);
                         pdfY = pdfY - 20;
+                        //开始新页
+                        if (pdfY - 80 < 30f)
+                        {
+                            document.ResetPageCount();
+                            document.NewPage();
+                            page++;
+                            page_total++;
+                            pdfY = 800f;
+
+                            //每页显示页码
+                            phrase_page = new Phrase(string.Format("{0}", page, page_total), FontChinese);
+                            ColumnText.ShowTextAligned(content, Element.ALIGN_CENTER, phrase_page, pdfX, 10, 0);
+                        }
                         Image image;
                         if (!string.IsNullOrEmpty(sizesub.GetString("图片")))
                         {
