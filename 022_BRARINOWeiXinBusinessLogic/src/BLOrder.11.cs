@@ -44,7 +44,7 @@ namespace BRARINO.WeiXin.BusinessLogic
                 if (numDay != -1)
                 {
                     DateTime nowTime = DateTime.Now;
-                    DateTime orderDate = System.Convert.ToDateTime(this.self.GetDate);
+                    DateTime orderDate = System.Convert.ToDateTime(item.GetDateTime("sure_date"));
                     DateTime checkTimeBegin = System.Convert.ToDateTime(nowTime.AddDays(-1 * numDay + 1).ToString("yyyy-MM-dd"));
                     if (orderDate <= checkTimeBegin)
                     {
