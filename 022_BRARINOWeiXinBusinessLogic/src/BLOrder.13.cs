@@ -66,7 +66,7 @@ SELECT a.id,a.code FROM dbo.u_msell AS a WHERE a.id = @id"
                         , new { id = id });
 
                     // A shipping record with a non-empty exp_number means the waybill has already
-                    // been printed. Execution then continues to the edit below.
+                    // been printed. The edit is then refused.
                     if (
                             db.ExistsSql(@"
 SELECT TOP 1 1
@@ -74,6 +74,7 @@ FROM dbo.u_logistics AS a
 WHERE a.code = @code AND ISNULL(exp_number, '') != ''", new { code = _matchObj.GetString("id") }))
                     {
                         this.self.ShowRaiseMessage("电子面单已打印，不允许此操作！");
+                        return _entity;
                     }
 
                     // The request body is parsed only after the document checks pass, so a refused
@@ -196,6 +197,10 @@ WHERE a.id = @id", new { id = id });
                             exp_emp_name = _vip.GetString("emp_name")
                          ,
                             exp_emp_tel = _vip.GetString("st_phone")
+                         ,
+                            exp_weight_sure = exp_weight_sure
+                         ,
+                            exp_extra = exp_extra
                          ,
                             mtime = self.GetDate
                          ,
@@ -374,6 +379,10 @@ WHERE a.id = @id", new { id = id });
                             exp_emp_name = _vip.GetString("emp_name")
                          ,
                             exp_emp_tel = _vip.GetString("st_phone")
+                         ,
+                            exp_weight_sure = exp_weight_sure
+                         ,
+                            exp_extra = exp_extra
                          ,
                             mtime = this.self.GetDate
                          ,
