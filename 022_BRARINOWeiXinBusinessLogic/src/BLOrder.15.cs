@@ -577,21 +577,28 @@ AND b.cz_id = @id", new { id = id });
                     //批发订单结案
                     db.Execute("UPDATE a SET a.ov_sure = 1,a.ov_name = @username,a.ov_date = @date FROM u_indent AS a WHERE a.cz_id = @id", new { id = id, username = this.self.UserInfo.GetString("username"), date = this.self.GetDate });
                     db.Execute("UPDATE a SET a.ov_sure = 1,a.ov_name = @username,a.ov_date = @date FROM u_quota AS a INNER JOIN u_indent AS b ON a.cz_id = b.id WHERE b.cz_id = @id", new { id = id, username = this.self.UserInfo.GetString("username"), date = this.self.GetDate });
-                    // The stock hook runs only when this id is also a u_moveplan id, and it runs
-                    // before the plan's ov_sure flag is set on the next update.
-                    if (db.ExistsSql("SELECT top 1 1 FROM u_moveplan AS a WHERE a.id = @id", new { id = id }))
+                    // The stock hook runs for each u_moveplan linked to this order through cz_id,
+                    // and it runs before the plan's ov_sure flag is set on the next update.
+                    DbArray plan_list = db.Query("SELECT a.id FROM u_moveplan AS a WHERE a.cz_id = @id", new { id = id });
+                    if (plan_list.Count() > 0)
                     {
                         BLFormStockCommon bl = new BLFormStockCommon(self.Params);
-                        bl.FormQuotaOvSure(db, id);
+                        foreach (DbObject plan in plan_list)
+                        {
+                            bl.FormQuotaOvSure(db, plan.GetString("id"));
+                        }
                     }
                     //调出计划结案
-                    db.Execute("UPDATE a SET a.ov_sure = 1,a.ov_name = @username,a.ov_date = @date FROM u_moveplan AS a WHERE a.id = @id", new { id = id, username = this.self.UserInfo.GetString("username"), date = this.self.GetDate });
+                    db.Execute("UPDATE a SET a.ov_sure = 1,a.ov_name = @username,a.ov_date = @date FROM u_moveplan AS a WHERE a.cz_id = @id", new { id = id, username = this.self.UserInfo.GetString("username"), date = this.self.GetDate });
                     // Checked again after the update above; the second hook therefore sees the
                     // plan already marked as closed.
-                    if (db.ExistsSql("SELECT top 1 1 FROM u_moveplan AS a WHERE a.id = @id", new { id = id }))
+                    if (plan_list.Count() > 0)
                     {
                         BLFormStockCommon bl = new BLFormStockCommon(self.Params);
-                        bl.FormMovePlanOvSure(db, id);
+                        foreach (DbObject plan in plan_list)
+                        {
+                            bl.FormMovePlanOvSure(db, plan.GetString("id"));
+                        }
                     }
 
                     bool p1022025 = this.self.SystemParams.GetBoolean("P1022025");
