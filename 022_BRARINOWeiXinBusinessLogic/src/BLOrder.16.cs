@@ -85,7 +85,7 @@ namespace BRARINO.WeiXin.BusinessLogic
                     s_price = data.GetDecimal("s_price"),
                     discount = data.GetDecimal("discount"),
                     comment = data.GetString("comment"),
-                    check = data.GetInt32("check"),
+                    ck = data.GetInt32("check"),
                 }).ToList()));
 
                 //生成N个临时表
@@ -422,7 +422,7 @@ WHERE ISNULL(a.ck,0)=1
                     // NullZero is set on the quantity columns. The difference columns (需配差, 需发差,
                     // 配发差) are summed like the other quantities.
                     fields.Add(new FieldsEntity() { Name = "订单数", Width = 55, Field = "order_znums", Fixed = true, SumType = "sum", NullZero = true });
-                    fields.Add(new FieldsEntity() { Name = "需求数", Width = 55, Field = "indent_znums", Fixed = true, Group = "sum", NullZero = true });
+                    fields.Add(new FieldsEntity() { Name = "需求数", Width = 55, Field = "indent_znums", Fixed = true, SumType = "sum", NullZero = true });
                     fields.Add(new FieldsEntity() { Name = "调货数", Width = 55, Field = "mh_znums", Fixed = false, SumType = "sum", NullZero = true });
                     fields.Add(new FieldsEntity() { Name = "配货数", Width = 55, Field = "ph_znums", Fixed = false, SumType = "sum", NullZero = true });
                     fields.Add(new FieldsEntity() { Name = "发货数", Width = 55, Field = "fh_znums", Fixed = false, SumType = "sum", NullZero = true });
