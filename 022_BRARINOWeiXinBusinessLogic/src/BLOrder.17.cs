@@ -154,8 +154,10 @@ namespace BRARINO.WeiXin.BusinessLogic
                 request.Method = "HEAD";
                 //设置超时时间
                 request.Timeout = 1000;
-                System.Net.HttpWebResponse response = (System.Net.HttpWebResponse)request.GetResponse();
-                return response.StatusCode == System.Net.HttpStatusCode.OK;
+                using (System.Net.HttpWebResponse response = (System.Net.HttpWebResponse)request.GetResponse())
+                {
+                    return response.StatusCode == System.Net.HttpStatusCode.OK;
+                }
             }
             catch
             {
