@@ -221,7 +221,7 @@ UNION ALL");
                         DbObject item_pay_old = dao.Get_hx_micropayBypay_hx_number(dbBase, orde.GetString("pay_hx_number"));
                         if (item_pay_old != null && item_pay_old.Count > 0)
                         {
-                            string pay_sums = Convert.ToInt32(Math.Abs((-1) * orde.GetDecimal("pay_hx_sums") * 100)).ToString();
+                            string pay_sums = Convert.ToInt32(Math.Abs(DbObject.GetDecimal("spsums") * 100)).ToString();
                             DbObject a = new DbObject();
                             a.Set("zhx_retid", id);
                             a.Set("zhx_ret_sjid", self.NewId);
