@@ -312,7 +312,7 @@ namespace BRARINO.WeiXin.BusinessLogic
                 }
             }
             //积分抵扣
-            if ((order.GetBoolean("dk_centum") && order.GetDecimal("dk_centum") != 0))
+            if ((order.GetBoolean("dk_use") && order.GetDecimal("dk_centum") != 0))
             {
                 // Params is the shared instance, so setting the user here also changes it for the
                 // rest of this request.
