@@ -356,7 +356,7 @@ namespace BRARINO.WeiXin.BusinessLogic
                 }
 
 
-                form.Set("image_url", ConfigHelper.GetValue("UpdateUrl") + "/UploadFiles/styleimage/" + form.GetString("image_url"));
+                form.Set("image_url", ConfigHelper.GetValue("UpdateUrl") + "/UploadFiles/styleimage/" + formStyle.GetString("image_url"));
 
 
                 //取颜色库存
