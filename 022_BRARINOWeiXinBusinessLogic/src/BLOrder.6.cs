@@ -54,6 +54,8 @@ namespace BRARINO.WeiXin.BusinessLogic
 
                 var customerInfo = dal.GetCustomerInfo(db, customer_id);
 
+                db.BeginTransaction();
+
                 #region -- 线上订单收货地址编辑
 
                 if (by_indent == "1")
@@ -88,6 +90,7 @@ namespace BRARINO.WeiXin.BusinessLogic
                         WHERE a.id = @id", new DbParam("id", id));
 
 
+                        if (!logisticsInfo.IsEmpty())
                         db.Update("u_logistics", new
                         {
                             exp_fkfs = logisticsInfo.GetValue("exp_fkfs"),
@@ -113,7 +116,7 @@ namespace BRARINO.WeiXin.BusinessLogic
                             send_phone = employeInfo.GetString("st_phone"),
                             update_date = self.GetDate,
                             update_username = self.UserName
-                        }, new DbParam("id", id));
+                        }, new DbParam("code", id));
 
                     }
                 }
@@ -134,8 +137,6 @@ WHERE a.id = @customer_id", new DbParam("customer_id", customer_id));
                             throw new ResultException("系统参数控制【P1001309】，客户专属导购与登陆账号不一致！");
                     }
                 }
-
-                db.BeginTransaction();
 
                 #region -- 订单修改
 
