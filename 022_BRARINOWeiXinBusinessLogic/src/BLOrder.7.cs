@@ -94,7 +94,7 @@ FROM dbo.u_order AS a
 INNER JOIN dbo.u_ordersub AS b ON a.id = b.code
 INNER JOIN dbo.b_clothing AS c ON b.clothing_id = c.id
 WHERE a.d_type = 16
-AND a.sure = 1
+AND a.sure > 0
 AND a.id != @id
 AND a.customer_id = @customer_id
 AND EXISTS(SELECT TOP 1 1 FROM #temp_data_outretail AS t1 WHERE t1.style_id = b.style_id)
