@@ -77,7 +77,7 @@ namespace BRARINO.WeiXin.BusinessLogic
                             fcalcsums = data.GetDecimal("fcalcsums"),
                             discount = data.GetDecimal("discount"),
                             comment = data.GetString("comment"),
-                            check = data.GetInt32("check")
+                            ck = data.GetInt32("check")
                         }).ToList()));
 
             BulkCopyHelper tool = new BulkCopyHelper();
@@ -223,7 +223,7 @@ SELECT a.clothing_id,a.style_id,a.color_id,a.size_id,
       a.x_price,a.j_cost,a.j_price,a.s_price,a.discount,
       CAST(ISNULL(a.s_price, 0) AS DECIMAL(18, 6)) * CAST(ISNULL(a.sf_nums, 0) AS INT) AS spsums,
       a.fcalcprice,
-      CAST(ISNULL(a.fcalcprice, 0) AS DECIMAL(18, 6)) * CAST(ISNULL(a.sf_nums, 0) AS INT) AS spsums,a.comment
+      CAST(ISNULL(a.fcalcprice, 0) AS DECIMAL(18, 6)) * CAST(ISNULL(a.sf_nums, 0) AS INT) AS fcalcsums,a.comment
 FROM " + tmp_detail_out_table_name + @" AS a
 WHERE ISNULL(a.ck, 0) = 1
 " + (dtype == "out" ? "AND CAST(ISNULL(a.sf_nums, 0) AS INT) < 0" : "AND CAST(ISNULL(a.sf_nums, 0) AS INT) != 0"));
@@ -284,7 +284,7 @@ AND ISNULL(t1.by_occupy, 0) = 1", new{id=chk_id});
             {
                 var by_indent_occupy = db.QueryItem(@"SELECT SUM(t1.use_occupy_sums) AS use_occupy_sums
 FROM dbo.u_order AS t1
-WHERE t1.cz_id = @id", new {id=id});
+WHERE t1.cz_id = @id", new {id=chk_id});
                 decimal by_indent_occupy_sums = by_indent_occupy.GetDecimal("use_occupy_sums");
                 // spsums is the selling price times the signed quantity, so return lines lower the
                 // amount checked against the reserve.
