@@ -273,6 +273,7 @@ GROUP BY b.color_id,b.size_id", new { id = id, style_id = style_id }));
                 var tempTable = this.self.GetTempTable;
                 db.Execute("CREATE TABLE " + tempTable + "(color_id BIGINT,size_id BIGINT,nums INT)");
                 db.InsertDbArry(tempTable, ldata);
+                db.BeginTransaction();
                 db.Execute(@"
 IF OBJECT_ID('tempdb..#temp') <> 0 DROP TABLE #temp
 SELECT @style_id AS style_id,a.color_id,a.size_id,SUM(a.nums) AS nums
@@ -316,6 +317,7 @@ LEFT JOIN (
 WHERE a.id = @id", new { id = id });
                 var oRefreshPrice = new BLStylePriceRefreshPublic(self.Params);
                 oRefreshPrice.RefreshPricePublic(db, id, 2001012);
+                db.Commit();
             }
             return result;
         }
