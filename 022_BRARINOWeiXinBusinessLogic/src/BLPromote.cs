@@ -131,6 +131,7 @@ namespace BRARINO.WeiXin.BusinessLogic
             //取出结算规则 
             string P1102 = JsonHelper.JsonToDbObject(deData.GetString("paramjson")).GetString("P1102");
             int P1103 = JsonHelper.JsonToDbObject(deData.GetString("paramjson")).GetInt32("P1103");
+            decimal scale = (decimal)Math.Pow(10, P1103);
             //取各项sums
             decimal spsums = orderData.GetDecimal("spsums");
             decimal cxsums = orderData.GetDecimal("cxsums");
@@ -147,15 +148,15 @@ namespace BRARINO.WeiXin.BusinessLogic
             }
             else if (P1102 == "只入不舍")
             {
-                spsums = Math.Ceiling(spsums);
-                cxsums = Math.Ceiling(cxsums);
-                yhsums = Math.Ceiling(yhsums);
+                spsums = Math.Ceiling(spsums * scale) / scale;
+                cxsums = Math.Ceiling(cxsums * scale) / scale;
+                yhsums = Math.Ceiling(yhsums * scale) / scale;
             }
             else if (P1102 == "只舍不入")
             {
-                spsums = Math.Floor(spsums);
-                cxsums = Math.Floor(cxsums);
-                yhsums = Math.Floor(yhsums);
+                spsums = Math.Floor(spsums * scale) / scale;
+                cxsums = Math.Floor(cxsums * scale) / scale;
+                yhsums = Math.Floor(yhsums * scale) / scale;
             }
             //更新订单表
             da.EditOrder(db, new { spsums, cxsums, yhsums }, new { id = order_id });
@@ -184,20 +185,20 @@ namespace BRARINO.WeiXin.BusinessLogic
                 }
                 else if (P1102 == "只入不舍")
                 {
-                    discount = Math.Ceiling(s_price) / x_price;
-                    s_price = Math.Ceiling(s_price);
+                    discount = (Math.Ceiling(s_price * scale) / scale) / x_price;
+                    s_price = Math.Ceiling(s_price * scale) / scale;
                 }
                 else if (P1102 == "只舍不入")
                 {
-                    discount = Math.Floor(s_price) / x_price;
-                    s_price = Math.Floor(s_price);
+                    discount = (Math.Floor(s_price * scale) / scale) / x_price;
+                    s_price = Math.Floor(s_price * scale) / scale;
                 }
                 //对最后一行的结算价格取一下差值
                 //最后一行减去前面n行的差
                 if (ordersubData.IndexOf(item) == ordersubData.Count - 1)
                 {
                     //最后一行
-                    s_price = Math.Abs(spsums - sums - sffsums);
+                    s_price = Math.Abs(spsums - sums - sffsums) / (nums == 0 ? 1 : Math.Abs(nums));
                     discount = s_price / x_price;
                 }
                 else
