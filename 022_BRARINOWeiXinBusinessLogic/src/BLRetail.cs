@@ -499,7 +499,7 @@ GROUP BY b.color_id,b.size_id", new { id, style_id = styleId }));
                 // days ago at 00:00 up to today at 23:59 counts as returnable. That is seven
                 // calendar days including today.
                 int days_len = 0; //根据销售审核日期计算可退货天数：参数 P1020 > 0 表示审核日起 XX 天内允许退货
-                if (!string.IsNullOrWhiteSpace(depot_param_json.GetString("P1020")) || depot_param_json.GetString("P1020") == "-1")
+                if (!string.IsNullOrWhiteSpace(depot_param_json.GetString("P1020")) && depot_param_json.GetString("P1020") != "-1")
                 {
                     int day_param_value = depot_param_json.GetInt32("P1020");
                     days_len = -1 * (day_param_value - 1);
