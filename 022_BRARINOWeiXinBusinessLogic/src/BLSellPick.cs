@@ -302,7 +302,7 @@ GROUP BY sub.clothing_id;");
                 // list quantity is above what is still open, the message is raised before any
                 // transaction starts, so nothing has been written yet. With 4 open and 5 on the
                 // list, the check fails.
-                if (main.GetBoolean("byref"))
+                if (main.GetBoolean("byref") && states != 4)
                 {
                     if (db.ExistsSql("select TOP 1 1 from " + builder.TableName + " a " +
                         "where isnull(nums,0)>isnull(ref_nums,0)"))
