@@ -206,7 +206,7 @@ namespace BRARINO.WeiXin.BusinessLogic
                     // In barcode mode the value is a barcode (tmid) in b_clothingsub. TOP 1 means
                     // only the first matching item is returned even if a barcode occurs more than
                     // once. The ids are cast to text for the JSON.
-                    if (input_type == "按款号")
+                    if (input_type != "按款号")
                     {
                         DbObject styleInfo = db.QueryItem(@"
 SELECT TOP 1 
