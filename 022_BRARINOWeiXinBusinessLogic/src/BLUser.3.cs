@@ -468,8 +468,8 @@ namespace BRARINO.WeiXin.BusinessLogic
                         // The discount is recomputed from the rounded price so discount times
                         // x_price matches the stored s_price; for example s_price 99.456 at 2
                         // places rounds to 99.46 and, with x_price 199, gives a discount of about
-                        // 0.499799. A zero x_price in the return model throws here.
-                        P_discount = Math.Round(P_s_price, sell_price_decimal_places, MidpointRounding.AwayFromZero) / P_x_price;
+                        // 0.499799. A zero x_price in the return model gives a discount of 1.
+                        P_discount = P_x_price == 0 ? 1 : Math.Round(P_s_price, sell_price_decimal_places, MidpointRounding.AwayFromZero) / P_x_price;
                         P_s_price = Math.Round(P_s_price, sell_price_decimal_places, MidpointRounding.AwayFromZero);
                     }
                     else if (sell_price_radio == "只入不舍")
@@ -477,12 +477,12 @@ namespace BRARINO.WeiXin.BusinessLogic
                         // Ceiling and Floor ignore the configured decimal places and always round
                         // to a whole unit; for example 99.01 becomes 100 under this rule and 99
                         // under the next.
-                        P_discount = Math.Ceiling(P_s_price) / P_x_price;
+                        P_discount = P_x_price == 0 ? 1 : Math.Ceiling(P_s_price) / P_x_price;
                         P_s_price = Math.Ceiling(P_s_price);
                     }
                     else if (sell_price_radio == "只舍不入")
                     {
-                        P_discount = Math.Floor(P_s_price) / P_x_price;
+                        P_discount = P_x_price == 0 ? 1 : Math.Floor(P_s_price) / P_x_price;
                         P_s_price = Math.Floor(P_s_price);
                     }
 
