@@ -580,7 +580,7 @@ GROUP BY sub.clothing_id;");
                     module.RefreshMove(db, id);
                 }
 
-                temp = db.QueryItem("SELECT depot_id FROM dbo.u_msell AS a WHERE a.id = @id", new { id });
+                temp = db.QueryItem("SELECT depot_id,chk_sure FROM dbo.u_msell AS a WHERE a.id = @id", new { id });
                 if (!temp.IsEmpty())
                 {
                     isexists = true;
@@ -600,7 +600,7 @@ GROUP BY sub.clothing_id;");
                     module.RefreshMsell(db, id);
                 }
 
-                temp = db.QueryItem("SELECT setdepot_id FROM dbo.u_outindentset AS a WHERE a.id = @id", new { id });
+                temp = db.QueryItem("SELECT setdepot_id,chk_sure FROM dbo.u_outindentset AS a WHERE a.id = @id", new { id });
                 if (!temp.IsEmpty())
                 {
                     isexists = true;
