@@ -248,7 +248,7 @@ WHERE 1=1
 	--AND ISNULL(A.[lastbuydate],'')!=''
 	--AND DATEDIFF(DAY,A.[lastbuydate],GETDATE())>B.retaildays
     AND (GETDATE()-ISNULL(B.retaildays,0)) > A.up_date --当前时间往前推指定天数内有过升降级的记录排除掉
-	AND A.ShowOrder > B.ShowOrder; --满足多个规则，取序号在前的(序号小的)
+	AND (A.[d_type] < 0 OR A.ShowOrder > B.ShowOrder); --满足多个规则，取序号在前的(序号小的)
 
 --清除无效数据
 DELETE FROM #vip_userlist WHERE [d_type]<0;
