@@ -473,16 +473,16 @@ END", new { id, reftype });
             #region 计划单引用归零
             // The subquery that finds cz_id is matched with IN, so several matched orders may
             // carry a cz_id. Each plan's count drops by the number of matched orders using it.
-            db.Execute("UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-(SELECT COUNT(1) FROM dbo.u_msell WHERE id in (@id) AND cz_id=u_form_ref.code) WHERE code IN (SELECT cz_id FROM dbo.u_msell WHERE id in (@id))", new { id });
-            db.Execute(@"IF EXISTS(SELECT 1 FROM u_form_ref WHERE code IN (SELECT cz_id FROM dbo.u_msell WHERE id in (@id)) and reftype=@reftype and refcount<=0)
+            db.Execute("UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-(SELECT COUNT(1) FROM dbo.u_msell WHERE CHARINDEX(',' + CONVERT(NVARCHAR(MAX), id) + ',', ',' + REPLACE(REPLACE(@id, '''', ''), ' ', '') + ',') > 0 AND cz_id=u_form_ref.code) WHERE code IN (SELECT cz_id FROM dbo.u_msell WHERE CHARINDEX(',' + CONVERT(NVARCHAR(MAX), id) + ',', ',' + REPLACE(REPLACE(@id, '''', ''), ' ', '') + ',') > 0)", new { id });
+            db.Execute(@"IF EXISTS(SELECT 1 FROM u_form_ref WHERE code IN (SELECT cz_id FROM dbo.u_msell WHERE CHARINDEX(',' + CONVERT(NVARCHAR(MAX), id) + ',', ',' + REPLACE(REPLACE(@id, '''', ''), ' ', '') + ',') > 0) and reftype=@reftype and refcount<=0)
 BEGIN
-	DELETE FROM u_form_ref WHERE code IN (SELECT cz_id FROM dbo.u_msell WHERE id in (@id)) and reftype=@reftype and refcount<=0
+	DELETE FROM u_form_ref WHERE code IN (SELECT cz_id FROM dbo.u_msell WHERE CHARINDEX(',' + CONVERT(NVARCHAR(MAX), id) + ',', ',' + REPLACE(REPLACE(@id, '''', ''), ' ', '') + ',') > 0) and reftype=@reftype and refcount<=0
 END", new { id, reftype });
             #endregion
 
-            db.Execute("delete from u_msellstyle where code in (@id)", new { id });
-            db.Execute("delete from u_msellsub where code in (@id)", new { id });
-            db.Execute("delete from u_msell where id in (@id)", new { id });
+            db.Execute("delete from u_msellstyle where CHARINDEX(',' + CONVERT(NVARCHAR(MAX), code) + ',', ',' + REPLACE(REPLACE(@id, '''', ''), ' ', '') + ',') > 0", new { id });
+            db.Execute("delete from u_msellsub where CHARINDEX(',' + CONVERT(NVARCHAR(MAX), code) + ',', ',' + REPLACE(REPLACE(@id, '''', ''), ' ', '') + ',') > 0", new { id });
+            db.Execute("delete from u_msell where CHARINDEX(',' + CONVERT(NVARCHAR(MAX), id) + ',', ',' + REPLACE(REPLACE(@id, '''', ''), ' ', '') + ',') > 0", new { id });
         }
 
         public DataTable GetSummany(DbBase db, string code)
