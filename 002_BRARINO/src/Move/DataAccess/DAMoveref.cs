@@ -267,7 +267,7 @@ WHERE cc.p_num >0 and CASE WHEN ISNULL(aa.nums,0)-ISNULL(bb.nums,0) > cc.p_num
                     a.AppendFormat(" AND EXISTS({0})", UserPowerData.GetStyle(p.UserId, 1, "aa.style_id"));
                 }
             }
-            if (p.CheckParameter("filter_ref_knum"))
+            else if (p.CheckParameter("filter_ref_knum"))
             {
                 #region sql
                 // This is the same calculation as above, capped by k_num instead of p_num.
