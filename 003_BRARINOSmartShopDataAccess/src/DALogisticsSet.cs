@@ -88,7 +88,7 @@ t2.sure_date,t2.cz_code,t2.bill,t2.comment,t2.wms_states";
 WITH sub AS 
 (
 	SELECT ROW_NUMBER() OVER(ORDER BY a.sure_date DESC) AS system_xuhao,a.*,b.formname AS formtype_name,
-	    isnull(case c.get_sure when 0 then 0 else 1 end,0) AS exp_states,
+	    (case isnull(c.get_sure,0) when 0 then 0 else 1 end) AS exp_states,
         c.set_name as exp_set_name,c.set_date as exp_set_date,
         c.get_name as exp_get_name,c.get_date as exp_get_date
     FROM b_stock_business a
@@ -131,7 +131,7 @@ SELECT * INTO @@temptable FROM sub;");
 WITH sub AS 
 (
 	SELECT ROW_NUMBER() OVER(ORDER BY a.sure_date DESC) AS system_xuhao,a.*,b.formname  as formtype_name,
-	    isnull(case c.get_sure when 0 then 0 else 1 end,0) AS exp_states,
+	    (case isnull(c.get_sure,0) when 0 then 0 else 1 end) AS exp_states,
         c.set_name as exp_set_name,c.set_date as exp_set_date,
         c.get_name as exp_get_name,c.get_date as exp_get_date
     FROM b_stock_business a
@@ -465,7 +465,7 @@ WHERE 1=1");
                 sql.AppendLine(@"WITH sub AS 
 (
 	SELECT ROW_NUMBER() OVER(ORDER BY a.sure_date DESC) AS system_xuhao,a.*,b.formname AS formtype_name,
-	    isnull(case c.get_sure when 0 then 0 else 1 end,0) AS exp_states,
+	    (case isnull(c.get_sure,0) when 0 then 0 else 1 end) AS exp_states,
         c.set_name as exp_set_name,c.set_date as exp_set_date,
         c.get_name as exp_get_name,c.get_date as exp_get_date
     FROM view_stock_business a
@@ -487,7 +487,7 @@ SELECT * INTO @@temptable FROM sub;");
                     sql.AppendLine(@"WITH sub AS 
 (
 	SELECT ROW_NUMBER() OVER(ORDER BY a.sure_date DESC) AS system_xuhao,a.*,b.formname  as formtype_name,
-	    isnull(case c.get_sure when 0 then 0 else 1 end,0) AS exp_states,
+	    (case isnull(c.get_sure,0) when 0 then 0 else 1 end) AS exp_states,
         c.set_name as exp_set_name,c.set_date as exp_set_date,
         c.get_name as exp_get_name,c.get_date as exp_get_date
     FROM view_stock_business a
@@ -508,7 +508,7 @@ SELECT * INTO @@temptable FROM sub;");
 WITH sub AS 
 (
 	SELECT ROW_NUMBER() OVER(ORDER BY a.sure_date DESC) AS system_xuhao,a.*,b.formname  as formtype_name,
-	    isnull(case c.get_sure when 0 then 0 else 1 end,0) AS exp_states,
+	    (case isnull(c.get_sure,0) when 0 then 0 else 1 end) AS exp_states,
         c.set_name as exp_set_name,c.set_date as exp_set_date,
         c.get_name as exp_get_name,c.get_date as exp_get_date
     FROM view_stock_business a
