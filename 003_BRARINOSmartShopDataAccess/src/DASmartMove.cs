@@ -1962,7 +1962,7 @@ from
     --首次到货
     SELECT TOP 1 CAST(a.getsure_date2 AS VARCHAR(50)) as d0 FROM  dbo.view_b_clothing b left JOIN dbo.view_stock_transport a ON (a.clothing_id=b.id AND ISNULL(a.get_sure,0)>0 AND a.formtype IN(4,15) AND a.depot_id=@depot_id )
     WHERE  b.style_id=@style_id AND b.color_id=@color_id
-    ORDER BY a.getsure_date ASC
+    ORDER BY CASE WHEN a.getsure_date IS NULL THEN 1 ELSE 0 END, a.getsure_date ASC
 )aa,
 (
     --最后到货
