@@ -80,6 +80,19 @@ namespace Tests
         }
 
         [Fact]
+        public void SellFromQuotaWithBothStockFiltersReadsTheLinesInOneStatement()
+        {
+            var r = Api.Call("queue.quotarz.sell.add", "{\"filter_ref_pnum\":\"1\",\"filter_ref_knum\":\"1\"}",
+                Api.Rows(new DbObject("api_params", 10)),
+                Api.Rows(new DbObject { { "id", "Q1" }, { "setdepot_id", "D1" }, { "depot_id", "D2" }, { "ov_sure", 0 }, { "d_type", 1 } }),
+                Api.Rows(), Api.Rows(new DbObject("x", 1)));
+            Assert.True(r.Success, r.MessageInfo);
+            var sub = Assert.Single(Api.Sql("FROM u_quotasub a"));
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(sub.Sql, "WITH sub AS"));
+            Assert.Contains("cc.p_num", sub.Sql);
+        }
+
+        [Fact]
         public void StockMoveCallbackEndsWhenNoStockIsNegative()
         {
             var r = Api.Call("queue.stock.skumin.move.callback");
