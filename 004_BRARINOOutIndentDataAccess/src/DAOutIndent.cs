@@ -385,9 +385,9 @@ AND EXISTS (
         /// <param name="id"></param>
         public void batchdel(DbBase db, string id)
         {
-            db.Execute("delete from u_outindentstyle where code in (@id)", new { id });
-            db.Execute("delete from u_outindentsub where code in (@id)", new { id });
-            db.Execute("delete from u_outindent where id in (@id)", new { id });
+            db.Execute("delete from u_outindentstyle where CHARINDEX(',' + CAST(code AS NVARCHAR(50)) + ',', ',' + @id + ',') > 0", new { id });
+            db.Execute("delete from u_outindentsub where CHARINDEX(',' + CAST(code AS NVARCHAR(50)) + ',', ',' + @id + ',') > 0", new { id });
+            db.Execute("delete from u_outindent where CHARINDEX(',' + CAST(id AS NVARCHAR(50)) + ',', ',' + @id + ',') > 0", new { id });
         }
 
         /// <summary>
