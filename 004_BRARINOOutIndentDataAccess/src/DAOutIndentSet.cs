@@ -719,23 +719,23 @@ ORDER BY c.styleid";
         public void batchdel(DbBase db, string id, int reftype)
         {
             //关联次数更改
-            db.Execute("UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-1 WHERE code=(SELECT cz_id FROM dbo.u_outindentset WHERE id in (@id))", new { id = id });
+            db.Execute("UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-(SELECT COUNT(*) FROM dbo.u_outindentset t WHERE t.cz_id=u_form_ref.code AND CHARINDEX(',' + CAST(t.id AS NVARCHAR(50)) + ',', ',' + @id + ',') > 0) WHERE reftype=@reftype AND code IN (SELECT cz_id FROM dbo.u_outindentset WHERE CHARINDEX(',' + CAST(id AS NVARCHAR(50)) + ',', ',' + @id + ',') > 0)", new { id = id, reftype = reftype });
             // As in del, this reads cz_id from headers that still exist, so it must come before
             // the header delete below.
-            db.Execute(@"IF(SELECT refcount FROM u_form_ref WHERE code=(SELECT cz_id FROM dbo.u_outindentset WHERE id in (@id)) and reftype=@reftype)<=0
+            db.Execute(@"IF EXISTS(SELECT 1 FROM u_form_ref WHERE code IN (SELECT cz_id FROM dbo.u_outindentset WHERE CHARINDEX(',' + CAST(id AS NVARCHAR(50)) + ',', ',' + @id + ',') > 0) and reftype=@reftype and refcount<=0)
 BEGIN
-	DELETE FROM u_form_ref WHERE code=(SELECT cz_id FROM dbo.u_outindentset WHERE id in (@id)) and reftype=@reftype
+	DELETE FROM u_form_ref WHERE code IN (SELECT cz_id FROM dbo.u_outindentset WHERE CHARINDEX(',' + CAST(id AS NVARCHAR(50)) + ',', ',' + @id + ',') > 0) and reftype=@reftype and refcount<=0
 END", new { id = id, reftype = reftype });
 
-            db.Execute("delete from u_outindentsetstyle where code in (@id)", new
+            db.Execute("delete from u_outindentsetstyle where CHARINDEX(',' + CAST(code AS NVARCHAR(50)) + ',', ',' + @id + ',') > 0", new
             {
                 id = id
             });
-            db.Execute("delete from u_outindentsetsub where code in (@id)", new
+            db.Execute("delete from u_outindentsetsub where CHARINDEX(',' + CAST(code AS NVARCHAR(50)) + ',', ',' + @id + ',') > 0", new
             {
                 id = id
             });
-            db.Execute("delete from u_outindentset where id in (@id)", new
+            db.Execute("delete from u_outindentset where CHARINDEX(',' + CAST(id AS NVARCHAR(50)) + ',', ',' + @id + ',') > 0", new
             {
                 id = id
             });
