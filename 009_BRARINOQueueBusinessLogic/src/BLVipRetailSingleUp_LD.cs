@@ -212,19 +212,17 @@ namespace BRARINO.Queue.BusinessLogic
                             // This commit closes only the current batch. The next loop pass opens
                             // a fresh transaction.
                             da.Commit();
+                            // Notices for this batch are sent once it has committed.
+                            foreach (DbObject _d in Units)
+                            {
+                                // The params are serialized and then deserialized, so each message
+                                // receives its own new CloudParamEntity instead of the shared
+                                // self.Params object.
+                                ProducterHelper.SendRabbitMQ(JsonHelper.JsonToModel<CloudParamEntity>(JsonHelper.ModelToJson(this.self.Params)), EnumProducterType.VipApi, _d.GetString("vipuser_id"), null, "id");
+                            }
                         }
                         result.Success = true;
                         result.MessageInfo = "升级完成,本次共升级会员个数为" + ary.Count;
-
-                        // Notices are sent only after every batch has committed. If any batch
-                        // throws, the catch is reached first and no notice is sent for any member.
-                        foreach (DbObject _d in ary)
-                        {
-                            // The params are serialized and then deserialized, so each message
-                            // receives its own new CloudParamEntity instead of the shared
-                            // self.Params object.
-                            ProducterHelper.SendRabbitMQ(JsonHelper.JsonToModel<CloudParamEntity>(JsonHelper.ModelToJson(this.self.Params)), EnumProducterType.VipApi, _d.GetString("vipuser_id"), null, "id");
-                        }
 
                     }
                     catch (Exception err)
