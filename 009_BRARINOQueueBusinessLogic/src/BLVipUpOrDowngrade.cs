@@ -192,18 +192,16 @@ namespace BRARINO.Queue.BusinessLogic
                             }
 
                             da.Commit();
+                            // Notices for this batch are sent once it has committed.
+                            foreach (DbObject _d in Units)
+                            {
+                                // The JSON round trip gives each message its own new CloudParamEntity
+                                // built from self.Params.
+                                ProducterHelper.SendRabbitMQ(JsonHelper.JsonToModel<CloudParamEntity>(JsonHelper.ModelToJson(this.self.Params)), EnumProducterType.VipApi, _d.GetString("vipuser_id"), null, "id");
+                            }
                         }
                         result.Success = true;
                         result.MessageInfo = "升降级完成,本次共处理会员个数为" + ary.Count;
-
-                        // Notices are sent only after all batches have committed. An exception in
-                        // any batch skips every notice.
-                        foreach (DbObject _d in ary)
-                        {
-                            // The JSON round trip gives each message its own new CloudParamEntity
-                            // built from self.Params.
-                            ProducterHelper.SendRabbitMQ(JsonHelper.JsonToModel<CloudParamEntity>(JsonHelper.ModelToJson(this.self.Params)), EnumProducterType.VipApi, _d.GetString("vipuser_id"), null, "id");
-                        }
 
                     }
                     catch (Exception err)
