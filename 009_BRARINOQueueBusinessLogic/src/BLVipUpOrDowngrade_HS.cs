@@ -188,18 +188,16 @@ namespace BRARINO.Queue.BusinessLogic
                             }
 
                             da.Commit();
+                            // Notices for this batch are sent once it has committed.
+                            foreach (DbObject _d in Units)
+                            {
+                                // Each message gets a new CloudParamEntity copied from self.Params
+                                // through the JSON round trip.
+                                ProducterHelper.SendRabbitMQ(JsonHelper.JsonToModel<CloudParamEntity>(JsonHelper.ModelToJson(this.self.Params)), EnumProducterType.VipApi, _d.GetString("vipuser_id"), null, "id");
+                            }
                         }
                         result.Success = true;
                         result.MessageInfo = "升降级完成,本次共处理会员个数为" + ary.Count;
-
-                        // Notices follow only after every batch has committed. Any exception means
-                        // no notice is sent.
-                        foreach (DbObject _d in ary)
-                        {
-                            // Each message gets a new CloudParamEntity copied from self.Params
-                            // through the JSON round trip.
-                            ProducterHelper.SendRabbitMQ(JsonHelper.JsonToModel<CloudParamEntity>(JsonHelper.ModelToJson(this.self.Params)), EnumProducterType.VipApi, _d.GetString("vipuser_id"), null, "id");
-                        }
 
                     }
                     catch (Exception err)
