@@ -273,22 +273,20 @@ namespace BRARINO.Queue.BusinessLogic
                         }
                         //批量处理结束
                         db.Commit();
+                        //发送升降级消息
+                        foreach (DbObject obj in entities)
+                        {
+                            //发送自定义事物消息                       
+                            ProducterHelper.SendRabbitMQ(JsonHelper.JsonToModel<CloudParamEntity>(JsonHelper.ModelToJson(base.self.Params)), EnumProducterType.升降级事物, obj.GetString("vipuser_id"), null, "id");
+                        }
                     }
-                    // Messages are sent only after every batch has committed, one per member in
-                    // the full list.
                     re.Success = true;
                     re.MessageInfo = "升降级完成,本次共处理会员个数为" + array.Count;
-                    //发送升降级消息
-                    foreach (DbObject obj in array)
-                    {
-                        //发送自定义事物消息                       
-                        ProducterHelper.SendRabbitMQ(JsonHelper.JsonToModel<CloudParamEntity>(JsonHelper.ModelToJson(base.self.Params)), EnumProducterType.升降级事物, obj.GetString("vipuser_id"), null, "id");
-                    }
                 }
                 catch (Exception ex)
                 {
                     // Any exception ends the whole run at that point. Later batches are not
-                    // attempted and no messages are sent.
+                    // attempted and their messages are not sent.
                     db.Rollback();
                     re.Success = false;
                     re.MessageInfo = "累计升级出错：" + ex.Message;
