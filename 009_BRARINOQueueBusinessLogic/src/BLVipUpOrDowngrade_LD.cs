@@ -267,23 +267,20 @@ namespace BRARINO.Queue.BusinessLogic
                         }
                         //批量处理结束
                         db.Commit();
+                        //发送升降级消息
+                        foreach (DbObject obj in entities)
+                        {
+                            //发送自定义事物消息                       
+                            ProducterHelper.SendRabbitMQ(JsonHelper.JsonToModel<CloudParamEntity>(JsonHelper.ModelToJson(base.self.Params)), EnumProducterType.升降级事物, obj.GetString("vipuser_id"), null, "id");
+                        }
                     }
-                    // Sending waits until all batches have committed. Each member in the whole
-                    // list gets one message carrying its own copy of the params, made by a JSON
-                    // round trip.
                     re.Success = true;
                     re.MessageInfo = "升降级完成,本次共处理会员个数为" + array.Count;
-                    //发送升降级消息
-                    foreach (DbObject obj in array)
-                    {
-                        //发送自定义事物消息                       
-                        ProducterHelper.SendRabbitMQ(JsonHelper.JsonToModel<CloudParamEntity>(JsonHelper.ModelToJson(base.self.Params)), EnumProducterType.升降级事物, obj.GetString("vipuser_id"), null, "id");
-                    }
                 }
                 catch (Exception ex)
                 {
-                    // The first exception stops processing. Remaining batches and all messages are
-                    // skipped.
+                    // The first exception stops processing. Remaining batches and their messages
+                    // are skipped.
                     db.Rollback();
                     re.Success = false;
                     re.MessageInfo = "累计升级出错：" + ex.Message;
