@@ -79,6 +79,27 @@ namespace Tests
             Assert.Single(Api.Sql("from dbo.u_quota where salestype=@type"));
         }
 
+        // An order stopped by a stocktake, or failing on a step, is rolled back and logged, and the
+        // next order is still handled.
+        [Fact]
+        public void SellFromQuotaRollsBackAStoppedOrderAndGoesOn()
+        {
+            var orders = Api.Rows(new DbObject { { "id", "Q1" }, { "code", "P1" }, { "setdepot_id", "S1" } }, new DbObject { { "id", "Q2" }, { "code", "P2" }, { "setdepot_id", "S1" } });
+            var wms = Api.Rows(new DbObject("x", 1));
+            // Q1: its depot has a later stocktake.
+            var r = Api.Call("queue.quotarz.sell.add", null, Api.Rows(), orders, Api.Rows(), wms, Api.Rows(new DbObject("x", 1)));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Single(Api.Sql("rollback transaction"));
+            Assert.Contains(Api.Sql("insert into API_LogMsg"), s => Equals(s.Parameters["ApiID"], "Q2"));
+            // Q1: its line is added, then its totals come back empty.
+            r = Api.Call("queue.quotarz.sell.add", null, Api.Rows(), orders, Api.Rows(), wms, Api.Rows(), Api.Rows(), Api.Rows(), Api.Rows(),
+                Api.Rows(new DbObject { { "style_id", "ST1" }, { "clothing_id", "K1" }, { "nums", 1 } }), Api.Rows(), Api.Rows());
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Single(Api.Sql("rollback transaction"));
+            Assert.Empty(Api.Sql("commit transaction"));
+            Assert.Contains(Api.Sql("insert into API_LogMsg"), s => Equals(s.Parameters["ApiID"], "Q2"));
+        }
+
         [Fact]
         public void SellFromQuotaWithBothStockFiltersReadsTheLinesInOneStatement()
         {
