@@ -179,6 +179,7 @@ namespace BRARINO.SmartShop.BusinessLogic
                     }
                     catch (Exception e)
                     {
+                        dbBase.Rollback();
                         LogAdd("正在自动收货，同区调拨收货 " + id + " ", 0, e.ToString());
                     }
                 }
@@ -196,6 +197,7 @@ namespace BRARINO.SmartShop.BusinessLogic
                     }
                     catch (Exception e)
                     {
+                        dbBase.Rollback();
                         LogAdd("正在自动收货，跨区调拨收货 " + id + " ", 0, e.ToString());
                     }
                 }
