@@ -427,7 +427,7 @@ namespace BRARINO.SmartShop.BusinessLogic
                         catch { }
                     }
                     string needChildTaskIdsStr = resultVal.GetString("needChildTaskIds"); //子引用的Ids
-                    List<string> needChildTaskIds = needChildTaskIdsStr == null ? new List<string>() : needChildTaskIdsStr.Replace("[", "").Replace("]", "").Split(',').ToList();
+                    List<string> needChildTaskIds = needChildTaskIdsStr == null ? new List<string>() : needChildTaskIdsStr.Replace("[", "").Replace("]", "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
                     //保存单据
                     string doccode = self.NewId;
                     var sub = new
