@@ -277,5 +277,45 @@ namespace Tests
         {
             Fails(Api.Call("business.advance.retail.states.edit", "{\"id\":\"O1\",\"states\":1}"), "单据不存在，不允许此操作！");
         }
+
+        [Fact]
+        public void AdvanceRetailActivityAddStoresTheRequestedStyleType()
+        {
+            Ok(Api.Call("business.advance.retail.act.item.add", "{\"s_style_type\":2}"));
+            var insert = Api.Sql("insert into u_presell ").Single();
+            Assert.Equal(2, insert.Parameters["s_style_type"]);
+            Assert.False(insert.Parameters.ContainsKey("s_style_types"));
+        }
+
+        [Theory]
+        [InlineData("business.depotmoveget.cynums.add", "insert into u_move ")]
+        [InlineData("business.dptmsellset.cynums.add", "insert into u_msell ")]
+        public void ADiscrepancyBillKeepsTheMerchantOfItsTransfer(string api, string insert)
+        {
+            var bill = new DbObject { { "id", "V1" }, { "code", "DB1" }, { "sure", 1 }, { "get_sure", 1 }, { "merchant_id", "M2" }, { "setmerchant_id", "M1" } };
+            var totals = new DbObject { { "znums", 1 }, { "spsums", 1m }, { "jcsums", 1m }, { "xpsums", 1m }, { "jpsums", 1m }, { "getxpsums", 1m }, { "getspsums", 1m } };
+            Ok(Api.Call(api, "{\"id\":\"V1\"}", Api.Rows(bill), Api.Rows(), Api.Rows(new DbObject { { "x", 1 } }), Api.Rows(), Api.Rows(totals)));
+            Assert.Equal("M2", Api.Param(insert, "merchant_id"));
+        }
+
+        [Fact]
+        public void RevokingThePostOfASalesEmpPlanLeavesItAudited()
+        {
+            var plan = new DbObject { { "id", "E1" }, { "chk_sure", 1 }, { "sure", 2 } };
+            Ok(Api.Call("business.depotsalesemp.plan.chksure.set", "{\"id\":\"E1\",\"states\":4}", Api.Rows(plan)));
+            Assert.Equal(0, Api.Param("update u_dpt_salesemp set", "sure"));
+            Assert.Equal(1, Api.Param("update u_dpt_salesemp set", "states"));
+        }
+
+        [Fact]
+        public void ARechargeWhoseCouponIsNotGivenIsRefused()
+        {
+            var json = "{\"data\":\"{\\\"d_type\\\":0,\\\"id\\\":\\\"B1\\\",\\\"vipuser_id\\\":\\\"V1\\\",\\\"balance\\\":100}\",\"skfs\":\"[]\",\"balancepro_id\":\"P1\"}";
+            var r = Api.Call("business.depotvipuser.balance.list.add", json,
+                Api.Rows(new DbObject { { "ticket_id", "T1" }, { "ticket_nums", 0 } }), Api.Rows(new DbObject { { "vipcode", "C1" } }), Api.Rows(),
+                Api.Rows(new DbObject { { "id", "K1" }, { "s_begdate", "2026-01-01" }, { "s_enddate", "2099-12-31" } }));
+            Fails(r, "优惠券赠与失败，充值未完成！");
+            Assert.Empty(Api.Sql("commit transaction"));
+        }
     }
 }

@@ -26,7 +26,7 @@ namespace Tests
                 "{\"depot_id\":\"D1\",\"clothing_id\":\"C9\",\"nums\":4,\"comment\":\"x\"}");
             Assert.True(r.Success, r.MessageInfo);
             var s = Assert.Single(Api.Sql("MERGE INTO dbo.q_depot_indentbh_pic"));
-            Assert.Equal("D1", s.Parameters["depot_id"]);
+            Assert.Equal("D01", s.Parameters["depot_id"]);   // the caller's own store, not the request's depot_id
             Assert.Equal("C9", s.Parameters["clothing_id"]);
             Assert.Equal(4, s.Parameters["nums"]);
         }
@@ -178,6 +178,22 @@ namespace Tests
             var draft = Api.Call(api, "{\"id\":\"M1\"}", Api.Rows(new DbObject { { "states", 0 } }));
             Assert.True(draft.Success, draft.MessageInfo);
             Assert.Equal("M1", Assert.Single(Api.Sql("delete from " + table + " where id=@id")).Parameters["id"]);
+        }
+
+        [Fact]
+        public void AStyleColourLineOfASmartStyQuotaIsDeletedOnlyFromADraft()
+        {
+            var r = Api.Call("business.smartstyquota.stylec.del", "{\"id\":\"Q1\",\"stylec_id\":\"S1\"}", Api.Rows(new DbObject { { "states", 1 } }));
+            Assert.Equal("Exception: 非草稿状态的单不允许删除！", r.MessageInfo);
+            Assert.Equal("Q1", Api.Param("select [states] from u_smart_sty_quota where id=@id", "id"));
+        }
+
+        [Fact]
+        public void ANewPreMoveBillIsSavedAsADraft()
+        {
+            var r = Api.Call("business.smartpremove.bill.save", "{\"depot_id\":\"D2\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal(0, Api.Param("insert into u_smart_move ", "states"));
         }
 
         [Theory]

@@ -202,7 +202,7 @@ namespace Tests
             Assert.Equal(new object[] { "L00001", "L00002" }, inserted);
             var main = Api.Sql("update dbo.u_indent set").Single();
             Assert.Equal(5, main.Parameters["nums"]);
-            Assert.Equal(50m, main.Parameters["j_sums"]);
+            Assert.Equal(50m, main.Parameters["s_sums"]);
             Assert.Equal("F1", main.Parameters["w_id"]);
         }
 
