@@ -967,6 +967,7 @@ namespace BRARINO.Depot.BusinessLogic
             string strJson = JsonHelper.ModelToJson(depotJudge.GetString("paramjson"));
             string P1102 = JsonHelper.JsonToDbObject(depotJudge.GetString("paramjson")).GetString("P1102");//开票价不含小数点之后的保留数字
             int P1103 = JsonHelper.JsonToDbObject(depotJudge.GetString("paramjson")).GetInt32("P1103");//改变开票价为多少位小数
+            decimal scale = (decimal)Math.Pow(10, P1103);
 
             decimal spsums = order.GetDecimal("spsums");
             decimal cxsums = order.GetDecimal("cxsums");
@@ -986,17 +987,17 @@ namespace BRARINO.Depot.BusinessLogic
             }
             else if (P1102 == "只入不舍")
             {
-                spsums = Math.Ceiling(spsums);
-                cxsums = Math.Ceiling(cxsums);
-                yhsums = Math.Ceiling(yhsums);
+                spsums = Math.Ceiling(spsums * scale) / scale;
+                cxsums = Math.Ceiling(cxsums * scale) / scale;
+                yhsums = Math.Ceiling(yhsums * scale) / scale;
 
             }
             else if (P1102 == "只舍不入")
             {
 
-                spsums = Math.Floor(spsums);
-                cxsums = Math.Floor(cxsums);
-                yhsums = Math.Floor(yhsums);
+                spsums = Math.Floor(spsums * scale) / scale;
+                cxsums = Math.Floor(cxsums * scale) / scale;
+                yhsums = Math.Floor(yhsums * scale) / scale;
             }
             // The rounded totals are saved in the u_old* columns. The line prices below are
             // rebalanced against spsums.
@@ -1031,24 +1032,24 @@ namespace BRARINO.Depot.BusinessLogic
                 }
                 else if (P1102 == "只入不舍")
                 {
-                    discount = Math.Ceiling(s_price) / x_price;
-                    s_price = Math.Ceiling(s_price);
+                    discount = (Math.Ceiling(s_price * scale) / scale) / x_price;
+                    s_price = Math.Ceiling(s_price * scale) / scale;
 
                 }
                 else if (P1102 == "只舍不入")
                 {
 
-                    discount = Math.Floor(s_price) / x_price;
-                    s_price = Math.Floor(s_price);
+                    discount = (Math.Floor(s_price * scale) / scale) / x_price;
+                    s_price = Math.Floor(s_price * scale) / scale;
                 }
-                // The last line's price is set to whatever is left of the rounded spsums after
-                // backSums and the rounded earlier lines. That keeps the line total in line with
-                // the order total. IndexOf finds the position by comparing to each entry in the
-                // list.
+                // The last line's price is whatever is left of the rounded spsums after backSums
+                // and the rounded earlier lines, split over its quantity. That keeps the line
+                // total in line with the order total. IndexOf finds the position by comparing to
+                // each entry in the list.
                 if (subs.IndexOf(s) == subs.Count - 1)
                 {
                     //如果循环到最后一个
-                    s_price = Math.Abs(spsums - backSums - totalSums);//主单的减去实际订单保留几位小数之后的减得到剩余的商品成交价
+                    s_price = Math.Abs(spsums - backSums - totalSums) / (nums == 0 ? 1 : nums);//主单的减去实际订单保留几位小数之后的减得到剩余的商品成交价
                     discount = s_price / x_price;
                 }
                 else
@@ -1074,6 +1075,7 @@ namespace BRARINO.Depot.BusinessLogic
             string strJson = JsonHelper.ModelToJson(depotJudge.GetString("paramjson"));
             string P1102 = JsonHelper.JsonToDbObject(depotJudge.GetString("paramjson")).GetString("P1102");//开票价不含小数点之后的保留数字
             int P1103 = JsonHelper.JsonToDbObject(depotJudge.GetString("paramjson")).GetInt32("P1103");//改变开票价为多少位小数
+            decimal scale = (decimal)Math.Pow(10, P1103);
 
             if (P1102 == "正常收银")
             {
@@ -1086,11 +1088,11 @@ namespace BRARINO.Depot.BusinessLogic
             }
             else if (P1102 == "只入不舍")
             {
-                d = Math.Ceiling(d);
+                d = Math.Ceiling(d * scale) / scale;
             }
             else if (P1102 == "只舍不入")
             {
-                d = Math.Floor(d);
+                d = Math.Floor(d * scale) / scale;
             }
             return d;
         }
