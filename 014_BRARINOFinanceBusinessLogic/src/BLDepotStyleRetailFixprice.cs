@@ -477,7 +477,8 @@ namespace BRARINO.Finance.BusinessLogic
                                 id = id
                             };
                             // The status is written before the statistics rows are added, and both
-                            // calls share the same connection.
+                            // calls share one transaction.
+                            dba.BeginTransaction();
                             da.edit_status(dba, sm, sm1);
 
                             // The statistics helper is built from the current request parameters,
@@ -485,6 +486,7 @@ namespace BRARINO.Finance.BusinessLogic
                             // statistics.
                             var sellstyPricetj = new BLSellstyPricetj(this.self.Params);
                             sellstyPricetj.AddRetailPricefixSty(dba, id);//定价单登账写入表core_pricing_tj。
+                            dba.Commit();
                         } break;
                     case 3: //反审核
                         {
@@ -536,12 +538,13 @@ namespace BRARINO.Finance.BusinessLogic
                                 id = id
                             };
                             // The status change is written first, then the statistics rows added
-                            // at posting are removed for this order id. Neither call is inside a
-                            // transaction here.
+                            // at posting are removed for this order id, in one transaction.
+                            dba.BeginTransaction();
                             da.edit_status(dba, sm, sm1);
 
                             var stytj = new DASellstyPricetj();
                             stytj.delRetailPricefixSty(dba, id);//定价单反登账处理*core_pricing_tj。
+                            dba.Commit();
                         } break;
                     default: break;
                 }
