@@ -214,7 +214,19 @@ namespace Tests
         public void RetailSummaryCountsTheRetails()
         {
             Ok(Api.Call("business.retailsummary.retail.count", "{}"));
-            Assert.Contains("FROM dbo.u_retail a", Api.Sql("SELECT COUNT(*) AS cnt").Single().Sql);
+            Assert.Contains("FROM dbo.u_retail a", Api.Sql("SELECT COUNT(DISTINCT a.id) AS cnt").Single().Sql);
+        }
+
+        // "所有单据" only drops the date filter; the user's depot and style permissions still apply.
+        [Theory]
+        [InlineData("business.retailsummary.retail.count", "AS cnt")]
+        [InlineData("business.retailsummary.retail.get", "select a.id into #retail")]
+        public void RetailSummaryOfAllBillsKeepsTheUsersDepotsAndStyles(string api, string sql)
+        {
+            Ok(Api.Call(api, "{\"combox\":\"所有单据\",\"text\":\"\"}"));
+            var s = Api.Sql(sql).Single().Sql;
+            Assert.Contains("a.depot_id in(select id from dbpower.dbo.power_dptemp_U0001", s);
+            Assert.Contains("dbpower.dbo.power_styemp_U0001 t2 where t1.style_id=t2.id", s);
         }
 
         [Theory]
