@@ -324,6 +324,61 @@ namespace Tests
             Assert.Empty(Api.Sql("update u_pricechangestytj"));
         }
 
+        [Theory]
+        [InlineData(1, 0, "单据已审核，不允许此操作！")]
+        [InlineData(0, 1, "单据已审核，不允许此操作！")]
+        [InlineData(0, 0, null)]
+        public void CoefficientYearEditOnlyChangesADraftAndKeepsItsStates(int chkSure, int sure, string message)
+        {
+            var r = Api.Call("business.cert.coefficient.year.item.edit", @"{""id"":""C1"",""states"":2,""comment"":""x""}",
+                Api.Rows(new DbObject { { "id", "C1" }, { "chk_sure", chkSure }, { "sure", sure } }));
+            Assert.Equal(message == null, r.Success);
+            if (message != null)
+            {
+                Assert.Equal(message, r.MessageInfo);
+                Assert.Empty(Api.Sql("update u_oefficientyear"));
+                return;
+            }
+            var s = One("update u_oefficientyear");
+            Assert.Equal("x", P(s, "comment"));
+            Assert.DoesNotContain("states", s.Sql);
+        }
+
+        [Fact]
+        public void MerchantCertExtLineIsDeletedWhenItsBillIsADraft()
+        {
+            var r = Api.Call("business.mchcert.extsub.del", @"{""id"":""S1""}",
+                Api.Rows(new DbObject { { "pid", "B1" } }),
+                Api.Rows(new DbObject { { "states", 0 } }));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal("B1", P(One("from [u_certmchext]"), "id"));
+            Assert.Equal("S1", P(One("delete from u_certsubext"), "id"));
+        }
+
+        [Fact]
+        public void PricechangestytjcolorAuditLeavesTheBillToBePosted()
+        {
+            var r = Api.Call("business.pricechange.stylecolor.states.edit", @"{""id"":""PC1"",""states"":1,""date"":""2026-03-01""}",
+                Api.Rows(new DbObject { { "id", "PC1" }, { "chk_sure", 0 }, { "sure", 0 } }));
+            Assert.True(r.Success, r.MessageInfo);
+            var s = One("update u_pricechangestytj");
+            Assert.Equal(1, Convert.ToInt32(P(s, "chk_sure")));
+            Assert.Equal(0, Convert.ToInt32(P(s, "sure")));
+        }
+
+        // Posting a retail price bill stores sure = 2.
+        [Theory]
+        [InlineData(2, "此单据已登账，不允许再次登账！")]
+        [InlineData(3, "此单据已登帐，不允许反审核！")]
+        public void DepotStyleRetailFixpricePostedBillIsNotPostedAgainNorUnaudited(int states, string message)
+        {
+            var r = Api.Call("business.finace.retailpricefix.states.edit", @"{""id"":""F1"",""states"":" + states + @",""date"":""2026-03-01""}",
+                Api.Rows(new DbObject { { "id", "F1" }, { "chk_sure", 1 }, { "sure", 2 } }));
+            Assert.False(r.Success);
+            Assert.Equal(message, r.MessageInfo);
+            Assert.Empty(Api.Sql("update u_retailpricefollow"));
+        }
+
         // Sales types of a price-follow bill and the mall bill refresh pass their values under the
         // @names their SQL reads.
         [Theory]
