@@ -379,6 +379,17 @@ namespace Tests
             Assert.Empty(Api.Sql("update u_retailpricefollow"));
         }
 
+        // The depot profit report carries in the profit of the month before.
+        [Theory]
+        [InlineData("2026-03-01", "d.set_year=2026 and d.set_month=2")]
+        [InlineData("2026-01-01", "d.set_year=2025 and d.set_month=12")]
+        public void MerchantProfitReportJoinsThePreviousMonthsProfit(string yearMonth, string join)
+        {
+            var r = Api.Call("business.merchant.profit.query", @"{""year_month"":""" + yearMonth + @"""}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Contains("s_depot_profit d ON(a.depot_id=d.depot_id AND " + join + ")", One("s_depot_profit").Sql);
+        }
+
         // Sales types of a price-follow bill and the mall bill refresh pass their values under the
         // @names their SQL reads.
         [Theory]
