@@ -579,7 +579,7 @@ ORDER BY a.clothingid
       ,[s_price]
       ,[update_name]
       ,[update_date])
-  SELECT dbo.func_newid(),@id1,@style_id,MAX(s.color_id),MAX(s.j_price),MAX(s.price),1,MAX(s.price),@username,GETDATE() FROM (SELECT t1.*,t2.j_price,t2.x_price,t2.pj_price,t2.px_price,t2.j_cost,t2.h_cost FROM #sub t1 LEFT JOIN b_style t2 ON t1.styleid=t2.styleid) s;
+  SELECT dbo.func_newid(),@id1,@style_id,MAX(s.color_id),MAX(s.j_price),MAX(s.price),1,MAX(s.price),@username,GETDATE() FROM (SELECT t1.*,t2.j_price,t2.x_price,t2.pj_price,t2.px_price,t2.j_cost,t2.h_cost FROM #sub t1 LEFT JOIN b_style t2 ON t1.styleid=t2.styleid) s HAVING COUNT(1)>0;
   END
   
   IF @addSell='1'
@@ -657,7 +657,7 @@ ORDER BY a.clothingid
       ,[s_price]
       ,[update_name]
       ,[update_date])
-  SELECT dbo.func_newid(),@id2,@style_id,MAX(s.j_price),MAX(s.price),1,MAX(s.price),@username,GETDATE() FROM (SELECT t1.*,t2.j_price,t2.x_price,t2.pj_price,t2.px_price,t2.j_cost,t2.h_cost FROM #sub t1 LEFT JOIN b_style t2 ON t1.styleid=t2.styleid) s;
+  SELECT dbo.func_newid(),@id2,@style_id,MAX(s.j_price),MAX(s.price),1,MAX(s.price),@username,GETDATE() FROM (SELECT t1.*,t2.j_price,t2.x_price,t2.pj_price,t2.px_price,t2.j_cost,t2.h_cost FROM #sub t1 LEFT JOIN b_style t2 ON t1.styleid=t2.styleid) s HAVING COUNT(1)>0;
   END  
 END
 ");
@@ -893,7 +893,7 @@ END
       ,[s_price]
       ,[update_name]
       ,[update_date])
-  SELECT dbo.func_newid(),@id1,@style_id,MAX(s.color_id),MAX(s.j_price),MAX(s.price),1,MAX(s.price),@username,GETDATE() FROM (SELECT t1.*,t2.j_price,t2.x_price,t2.pj_price,t2.px_price,t2.j_cost,t2.h_cost FROM #sub t1 LEFT JOIN b_style t2 ON t1.styleid=t2.styleid) s;
+  SELECT dbo.func_newid(),@id1,@style_id,MAX(s.color_id),MAX(s.j_price),MAX(s.price),1,MAX(s.price),@username,GETDATE() FROM (SELECT t1.*,t2.j_price,t2.x_price,t2.pj_price,t2.px_price,t2.j_cost,t2.h_cost FROM #sub t1 LEFT JOIN b_style t2 ON t1.styleid=t2.styleid) s HAVING COUNT(1)>0;
   END
   
   IF @addSell='1'
@@ -971,7 +971,7 @@ END
       ,[s_price]
       ,[update_name]
       ,[update_date])
-  SELECT dbo.func_newid(),@id2,@style_id,MAX(s.j_price),MAX(s.price),1,MAX(s.price),@username,GETDATE() FROM (SELECT t1.*,t2.j_price,t2.x_price,t2.pj_price,t2.px_price,t2.j_cost,t2.h_cost FROM #sub t1 LEFT JOIN b_style t2 ON t1.styleid=t2.styleid) s;
+  SELECT dbo.func_newid(),@id2,@style_id,MAX(s.j_price),MAX(s.price),1,MAX(s.price),@username,GETDATE() FROM (SELECT t1.*,t2.j_price,t2.x_price,t2.pj_price,t2.px_price,t2.j_cost,t2.h_cost FROM #sub t1 LEFT JOIN b_style t2 ON t1.styleid=t2.styleid) s HAVING COUNT(1)>0;
   END  
 END
 ");
