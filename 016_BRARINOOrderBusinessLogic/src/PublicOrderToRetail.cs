@@ -160,15 +160,9 @@ namespace BRARINO.Order.BusinessLogic
                 comment = t1.GetValue("comment")
             }).ToList();
 
-            // Pairs each style row with every order line that has the same boxid. One retail sub
-            // row is written per matching pair, so the number of sub rows depends on how many
-            // order lines share a boxid.
-            var retailSubData = from t1 in orderStyleData
-                            join t2 in orderSubData on new { t1.boxid } equals new
-                            {
-                                boxid = t2.GetValue("boxid")
-                            }
-                            select new
+            // Pairs each style row with the order line it was made from (both in styleid order),
+            // so each order line gives one retail sub row.
+            var retailSubData = orderStyleData.Zip(orderSubData.OrderBy(t1 => t1.GetString("styleid")), (t1, t2) => new
                             {
                                // A new id is generated for each pair. The query is enumerated only
                                // once, by the loop below, so each id is created once.
@@ -210,7 +204,7 @@ namespace BRARINO.Order.BusinessLogic
                                acc_sums = t2.GetValue("acc_sums"),
                                by_novip_birthdis = t2.GetValue("by_novip_birthdis"),
                                by_stock_out = t2.GetValue("by_stock_out")
-                            };
+                            });
             foreach (var item in retailSubData)
             {
                 daOrder.AddRetailSub(db, new {
@@ -603,12 +597,7 @@ namespace BRARINO.Order.BusinessLogic
                 comment = t1.GetValue("comment")
             }).ToList();
 
-            var retailSubData = from t1 in orderStyleData
-                            join t2 in orderSubData on new { t1.boxid } equals new
-                            {
-                                boxid = t2.GetValue("boxid")
-                            }
-                            select new
+            var retailSubData = orderStyleData.Zip(orderSubData.OrderBy(t1 => t1.GetString("styleid")), (t1, t2) => new
                             {
                                id= self.NewId,
                                states=t1.states,
@@ -660,7 +649,7 @@ namespace BRARINO.Order.BusinessLogic
                                fac_spsums = t2.GetValue("fac_spsums"),
                                fac_calcsums = t2.GetValue("fac_calcsums"),
                                pay_hx_price = t2.GetValue("pay_hx_price")
-                            };
+                            });
             foreach (var item in retailSubData)
             {
                 daOrder.AddRetailSub(db, new {
