@@ -428,7 +428,7 @@ namespace BRARINO.Order.BusinessLogic
             DSVipUser ds;
             // Loyalty points used as payment are deducted only when a non-zero amount was used.
             // The amount is negated, so 50 used points are passed as -50.
-            if(orderObj.GetBoolean("dk_centum")&&orderObj.GetDecimal("dk_centum")!=0)
+            if(orderObj.GetBoolean("dk_use")&&orderObj.GetDecimal("dk_centum")!=0)
             {
                 ds = new DSVipUser(p);
                 ds.SetCentum_Dk(db, formData.vipuser_id,-1*orderObj.GetDecimal("dk_centum"),"积分抵扣","积分抵扣",formData.id,formData.code);
@@ -876,7 +876,7 @@ namespace BRARINO.Order.BusinessLogic
             }
 
             DSVipUser ds;
-            if(orderObj.GetBoolean("dk_centum")&&orderObj.GetDecimal("dk_centum")!=0)
+            if(orderObj.GetBoolean("dk_use")&&orderObj.GetDecimal("dk_centum")!=0)
             {
                 ds = new DSVipUser(p);
                 ds.SetCentum_Dk(db, formData.vipuser_id,-1*orderObj.GetDecimal("dk_centum"),"积分抵扣","积分抵扣",formData.id,formData.code);
