@@ -409,7 +409,7 @@ namespace BRARINO.Order.BusinessLogic
                 bl_auditRules.ChkSureRetail(EnumFormSureType.销售退货, data.id, outdate);
 
                 //更新积分抵扣信息
-                if (obj_order.GetBoolean("dk_centum") && obj_order.GetDecimal("dk_centum") != 0)
+                if (obj_order.GetBoolean("dk_use") && obj_order.GetDecimal("dk_centum") != 0)
                 {
                     var package_vipuser = new DSVipUser(self.Params);
                     package_vipuser.SetCentum(db, data.vipuser_id, -1 * obj_order.GetDecimal("dk_centum"), "积分抵扣", "积分抵扣", newid);
@@ -1234,7 +1234,7 @@ namespace BRARINO.Order.BusinessLogic
                 bl_auditRules.ChkSureRetail(EnumFormSureType.销售退货, data.id, outdate);
 
                 //更新积分抵扣信息
-                if (dt.GetBoolean("dk_centum") && dt.GetDecimal("dk_centum") != 0)
+                if (dt.GetBoolean("dk_use") && dt.GetDecimal("dk_centum") != 0)
                 {
                     var package_vipuser = new DSVipUser(self.Params);
                     package_vipuser.SetCentum(db, data.vipuser_id, -1 * dt.GetDecimal("dk_centum"), "积分抵扣", "积分抵扣", newid);
