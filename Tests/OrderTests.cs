@@ -238,5 +238,107 @@ namespace Tests
             Assert.Equal("3", Bound.Text(Bound.Value("business.order.ticket.input.get",
                 "{\"ticket_code\":\"TC1\",\"order_id\":\"O1\",\"form_dtype\":\"2\"}", new[] { ticket }, "c.dtype <> @d_type", "d_type")));
         }
+
+        // ---- order lines, shares, birthdays and wallet codes ----
+
+        static DbArray TwoLinesWithoutABox()
+        {
+            return Api.Rows(new DbObject { { "clothing_id", "C1" }, { "styleid", "A" }, { "nums", 1 } },
+                new DbObject { { "clothing_id", "C2" }, { "styleid", "A" }, { "nums", 1 } });
+        }
+
+        [Fact]
+        public void OfflinePosSaleGetsOneRetailLinePerOrderLine()
+        {
+            // seven queries that find nothing, the order's lines, five more, then the sale's totals
+            var answers = Enumerable.Repeat(Api.Rows(), 7).Concat(new[] { TwoLinesWithoutABox() })
+                .Concat(Enumerable.Repeat(Api.Rows(), 5)).Concat(new[] { Api.Rows(new DbObject("znums", 0)) }).ToArray();
+            var r = Api.Call("business.order.item.add.pos", "{\"id\":\"P1\",\"ordersubData\":\"[]\",\"orderempData\":\"[]\",\"order_sums\":\"{}\",\"skfs_data\":\"[]\"}", answers);
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal(new[] { "C1", "C2" }, Api.Sql("insert into u_retailsub").Select(s => (string)Param(s, "clothing_id")));
+        }
+
+        [Fact]
+        public void PublicOrderToRetailGivesOneRetailLinePerOrderLine()
+        {
+            // the order, the bill number, the order's lines, nine queries that find nothing, then the sale's totals
+            var answers = new[] { Api.Rows(new DbObject { { "id", "R9" }, { "depot_id", "D01" } }), Api.Rows(), TwoLinesWithoutABox() }
+                .Concat(Enumerable.Repeat(Api.Rows(), 9)).Concat(new[] { Api.Rows(new DbObject("znums", 0)) }).ToArray();
+            var r = Api.Call("business.order.netpay.mispos.do", "{\"order_id\":\"O1\",\"io_type\":\"1\"}", answers);
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal(new[] { "C1", "C2" }, Api.Sql("insert into u_retailsub").Select(s => (string)Param(s, "clothing_id")));
+        }
+
+        // The last line takes what is left of the order's total: 100 over its 2 pieces is 50 each.
+        [Fact]
+        public void PromotionGivesTheLastLineAUnitPrice()
+        {
+            var r = Api.Call("business.depot.promote.pro.run.pc", "{\"order_id\":\"O1\",\"sales_id\":\"S1\"}",
+                Api.Rows(new DbObject { { "id", "O1" }, { "spsums", 100m } }),
+                Api.Rows(new DbObject { { "id", "L1" }, { "x_price", 50m }, { "s_price", 50m }, { "nums", 2 } }),
+                Api.Rows(new DbObject("sums", 0m)));
+            Assert.True(r.Success, r.MessageInfo);
+            var line = Api.Sql("update dbo.u_orderpcsub set").Single();
+            Assert.Equal(50m, Param(line, "s_sums"));
+            Assert.Equal(1m, Param(line, "discount"));
+            Assert.Equal(100m, Param(Api.Sql("update dbo.u_orderpc set spsums").Single(), "spsums"));
+        }
+
+        [Fact]
+        public void StaffSharesByRateKeepTheCents()
+        {
+            var r = Api.Call("business.order.employee.add.pc", "{\"code\":\"O1\",\"spsums\":\"99.99\"}", request => request.Data =
+                "[{\"id\":\"E1\",\"rate\":33,\"value\":\"A\"},{\"id\":\"E2\",\"rate\":33,\"value\":\"B\"},{\"id\":\"E3\",\"rate\":34,\"value\":\"C\"}]");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal(new[] { 32.99m, 32.99m, 34.01m }, Api.Sql("insert into u_orderpcemp").Select(s => (decimal)Param(s, "sums")));
+        }
+
+        [Fact]
+        public void VipDiscountOfAMemberWithoutBirthdayLooksForNoBirthday()
+        {
+            var r = Api.Call("business.system.order.vipdiscount.pc", "{\"id\":\"O1\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Empty(Api.Sql("func_IsLeapYear"));
+        }
+
+        // Lunar 2023 has its leap month after the second: the first month's 15th is 5 February.
+        [Fact]
+        public void LunarBirthdayBeforeTheLeapMonthKeepsItsMonth()
+        {
+            var r = CallWith("business.system.order.vipdiscount.check.pc", "{\"id\":\"O1\",\"vipuser_id\":\"V1\"}", new DbObject { { "P1009074", true } },
+                Api.Rows(new DbObject { { "vipuser_id", "V1" }, { "by_birth_lunar", 1 }, { "st_birthday", "2000-01-15" } }),
+                Api.Rows(new DbObject("st_birthday", "2023-01-15")));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal("2023-02-05", Param(Api.Sql("SET @CurrentTime = dbo.func_IsLeapYear(@birthday_date)").Single(), "birthday_date"));
+        }
+
+        // S1 qualifies in full, S2 in part but has no brand rights: S2 is listed as without rights only.
+        [Fact]
+        public void BirthdayDiscountLeavesOutPartlyQualifyingStylesWithoutBrandRights()
+        {
+            var r = CallWith("business.system.order.vipdiscount.check.pc", "{\"id\":\"O1\",\"vipuser_id\":\"V1\"}", new DbObject { { "P1009066", true } },
+                Api.Rows(new DbObject { { "vipuser_id", "V1" }, { "st_birthday", "2000-03-15" } }),
+                Api.Rows(new DbObject("st_birthday", "2026-03-15")),
+                Api.Rows(new DbObject("x", 1)),   // a birthday month of the member
+                Api.Rows(new DbObject("x", 1)),   // the order has lines
+                Api.Rows(new DbObject { { "type", "可优惠" }, { "styleid", "S1" } }, new DbObject { { "type", "部分可优惠" }, { "styleid", "S2" }, { "tips", "S2 two over" } }),
+                Api.Rows(new DbObject("x", 1)),   // a line of a brand without rights
+                Api.Rows(new DbObject { { "styleid", "S1" }, { "dtype", "有权限" } }, new DbObject { { "styleid", "S2" }, { "dtype", "没权限" } }));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Contains("可优惠：【S1】", r.MessageInfo);
+            Assert.Contains("无品牌权限：【S2】", r.MessageInfo);
+            Assert.DoesNotContain("部分优惠", r.MessageInfo);
+        }
+
+        [Theory]
+        [InlineData("101234567890")]
+        [InlineData("301234567890")]
+        public void NetPayTakesEveryWalletCodeRange(string barcode)
+        {
+            var r = Api.Call("business.order.netpay.do", "{\"id\":\"O1\",\"money\":\"10\",\"barcode\":\"" + barcode + "\"}",
+                Api.Rows(new DbObject { { "lf_Key", "k" }, { "scr_Key", "s" } }));
+            Assert.False(r.Success);   // the payment stand-in answers unpaid
+            Assert.DoesNotContain("无效的付款码", r.MessageInfo);
+        }
     }
 }
