@@ -128,6 +128,14 @@ END", new { id = id, reftype = reftype });
         /// </summary>
         public void batchdel(DbBase db, string id, int reftype)
         {
+            if (id.Contains(","))
+            {
+                foreach (string one in id.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    batchdel(db, one.Trim(), reftype);
+                }
+                return;
+            }
             db.Execute("UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-1 WHERE code=(SELECT cz_id FROM dbo.u_indepot WHERE id in (@id)) and reftype=@reftype", new { id = id, reftype = reftype });
             db.Execute(@"IF(SELECT refcount FROM u_form_ref WHERE code=(SELECT cz_id FROM dbo.u_indepot WHERE id in (@id)) and reftype=@reftype)<=0
 BEGIN
