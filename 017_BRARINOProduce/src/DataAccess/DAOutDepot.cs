@@ -212,6 +212,14 @@ where a.code = b.code and a.style_id = b.style_id
 
         public void batchdel(DbBase db, string id, int reftype)
         {
+            if (id.Contains(","))
+            {
+                foreach (string one in id.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    batchdel(db, one.Trim(), reftype);
+                }
+                return;
+            }
             // Same decrement-then-remove order as del. The label rows are not cleared here.
             db.Execute("UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-1 WHERE code=(SELECT cz_id FROM dbo.u_outdepot WHERE id in (@id)) and reftype=@reftype", new { id = id, reftype = reftype });
             db.Execute(@"IF(SELECT refcount FROM u_form_ref WHERE code=(SELECT cz_id FROM dbo.u_outdepot WHERE id in (@id)) and reftype=@reftype)<=0
