@@ -147,6 +147,14 @@ END", new { id = id, reftype = reftype });
         /// <param name="reftype"></param>
         public void batchdel(DbBase db, string id, int reftype)
         {
+            if (id.Contains(","))
+            {
+                foreach (string one in id.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    batchdel(db, one.Trim(), reftype);
+                }
+                return;
+            }
             // Same order as del: reference counts are adjusted first, while the plan rows still
             // exist to resolve cz_id.
             db.Execute("UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-1 WHERE code=(SELECT cz_id FROM dbo.u_plansked WHERE id in (@id)) and reftype=@reftype", new { id = id, reftype = reftype });
