@@ -2104,7 +2104,7 @@ AND (b.act_id = 10 OR b.act_id = 22)", new { id = code }))
                 ManDaoSmsSend manDaoSms = new ManDaoSmsSend(base.self.Params);
                 ManDaoEntity manDaoEntity = new ManDaoEntity();
                 manDaoEntity.mobile = obj_plat.GetString("mobtel");
-                manDaoEntity.content = content;
+                manDaoEntity.content = Fmt_Message;
                 CloudDataEntity manD1 = manDaoSms.SendSms(db, manDaoEntity);
                 result = manD1.MessageInfo;
             }
