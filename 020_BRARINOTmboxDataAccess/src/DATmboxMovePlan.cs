@@ -1025,7 +1025,7 @@ namespace BRARINO.Tmbox.DataAccess
                                     reft.s_price ,
                                     reft.comment ,
                                     ( CASE WHEN reft.wsh_nums - ( ISNULL(breft.nums, 0) - reft.ysh_nums ) > 0
-                                           THEN ( ISNULL(breft.nums, 0) - reft.ysh_nums )
+                                           THEN ( CASE WHEN ISNULL(breft.nums, 0) - reft.ysh_nums > 0 THEN ISNULL(breft.nums, 0) - reft.ysh_nums ELSE 0 END )
                                            ELSE reft.wsh_nums
                                       END ) nums
                             FROM    ( SELECT    mp.id ,
@@ -1244,8 +1244,8 @@ namespace BRARINO.Tmbox.DataAccess
         {
             // Same capping as the dispatch style query, applied to the return receipt
             // (u_msellstyle) and the plan named by its cz_id. Example: plan 10, ysh 4, wsh 8 gives
-            // nums 6 and, at j_cost 50, jcsums 300. With ysh above the plan the cap goes negative:
-            // plan 10, ysh 12, wsh 3 gives -2. The plan total per style counts only clothing
+            // nums 6 and, at j_cost 50, jcsums 300. With ysh above the plan the cap is 0: plan
+            // 10, ysh 12, wsh 3 gives 0. The plan total per style counts only clothing
             // present on this receipt's u_msellsub lines, and counts a plan line once for each
             // matching receipt line.
             string strSql = @"SELECT  reft.style_id ,
@@ -1256,23 +1256,23 @@ namespace BRARINO.Tmbox.DataAccess
                                     reft.s_price ,
                                     reft.comment ,
                                     ( CASE WHEN reft.wsh_nums - ( ISNULL(breft.nums, 0) - reft.ysh_nums ) > 0
-                                           THEN ( ISNULL(breft.nums, 0) - reft.ysh_nums )
+                                           THEN ( CASE WHEN ISNULL(breft.nums, 0) - reft.ysh_nums > 0 THEN ISNULL(breft.nums, 0) - reft.ysh_nums ELSE 0 END )
                                            ELSE reft.wsh_nums
                                       END ) nums ,
                                     ( ( CASE WHEN reft.wsh_nums - ( ISNULL(breft.nums, 0) - reft.ysh_nums ) > 0
-                                             THEN ( ISNULL(breft.nums, 0) - reft.ysh_nums )
+                                             THEN ( CASE WHEN ISNULL(breft.nums, 0) - reft.ysh_nums > 0 THEN ISNULL(breft.nums, 0) - reft.ysh_nums ELSE 0 END )
                                              ELSE reft.wsh_nums
                                         END ) * s_price ) spsums ,
                                     ( ( CASE WHEN reft.wsh_nums - ( ISNULL(breft.nums, 0) - reft.ysh_nums ) > 0
-                                             THEN ( ISNULL(breft.nums, 0) - reft.ysh_nums )
+                                             THEN ( CASE WHEN ISNULL(breft.nums, 0) - reft.ysh_nums > 0 THEN ISNULL(breft.nums, 0) - reft.ysh_nums ELSE 0 END )
                                              ELSE reft.wsh_nums
                                         END ) * j_cost ) jcsums ,
                                     ( ( CASE WHEN reft.wsh_nums - ( ISNULL(breft.nums, 0) - reft.ysh_nums ) > 0
-                                             THEN ( ISNULL(breft.nums, 0) - reft.ysh_nums )
+                                             THEN ( CASE WHEN ISNULL(breft.nums, 0) - reft.ysh_nums > 0 THEN ISNULL(breft.nums, 0) - reft.ysh_nums ELSE 0 END )
                                              ELSE reft.wsh_nums
                                         END ) * x_price ) xpsums ,
                                     ( ( CASE WHEN reft.wsh_nums - ( ISNULL(breft.nums, 0) - reft.ysh_nums ) > 0
-                                             THEN ( ISNULL(breft.nums, 0) - reft.ysh_nums )
+                                             THEN ( CASE WHEN ISNULL(breft.nums, 0) - reft.ysh_nums > 0 THEN ISNULL(breft.nums, 0) - reft.ysh_nums ELSE 0 END )
                                              ELSE reft.wsh_nums
                                         END ) * j_price ) jpsums
                             FROM    ( SELECT  mp.id ,
@@ -1357,7 +1357,7 @@ namespace BRARINO.Tmbox.DataAccess
                                     reft.s_price ,
                                     reft.comment ,
                                     ( CASE WHEN reft.wsh_nums - ( ISNULL(breft.nums, 0) - reft.ysh_nums ) > 0
-                                           THEN ( ISNULL(breft.nums, 0) - reft.ysh_nums )
+                                           THEN ( CASE WHEN ISNULL(breft.nums, 0) - reft.ysh_nums > 0 THEN ISNULL(breft.nums, 0) - reft.ysh_nums ELSE 0 END )
                                            ELSE reft.wsh_nums
                                       END ) nums
                             FROM    ( SELECT    mp.id ,
