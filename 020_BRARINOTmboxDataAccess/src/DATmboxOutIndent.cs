@@ -870,7 +870,7 @@ namespace BRARINO.Tmbox.DataAccess {
             // Builds style lines from this change bill's own style rows. nums is the change
             // quantity capped at the remainder, which is the base minus ysh. For example, with a
             // remainder of 6, a wsh of 8 gives 6 and a wsh of 5 gives 5. If ysh already exceeds
-            // the base, the remainder and nums are negative.
+            // the base, nums is 0.
             string sql = @"SELECT  reft.style_id ,
                                     reft.j_cost ,
                                     reft.j_price ,
@@ -879,23 +879,23 @@ namespace BRARINO.Tmbox.DataAccess {
                                     reft.s_price ,
                                     reft.comment ,
                                     ( CASE WHEN reft.wsh_nums - ( ISNULL(breft.nums, 0) - reft.ysh_nums ) > 0
-                                           THEN ( ISNULL(breft.nums, 0) - reft.ysh_nums )
+                                           THEN ( CASE WHEN ISNULL(breft.nums, 0) - reft.ysh_nums > 0 THEN ISNULL(breft.nums, 0) - reft.ysh_nums ELSE 0 END )
                                            ELSE reft.wsh_nums
                                       END ) nums ,
                                     ( ( CASE WHEN reft.wsh_nums - ( ISNULL(breft.nums, 0) - reft.ysh_nums ) > 0
-                                             THEN ( ISNULL(breft.nums, 0) - reft.ysh_nums )
+                                             THEN ( CASE WHEN ISNULL(breft.nums, 0) - reft.ysh_nums > 0 THEN ISNULL(breft.nums, 0) - reft.ysh_nums ELSE 0 END )
                                              ELSE reft.wsh_nums
                                         END ) * s_price ) spsums ,
                                     ( ( CASE WHEN reft.wsh_nums - ( ISNULL(breft.nums, 0) - reft.ysh_nums ) > 0
-                                             THEN ( ISNULL(breft.nums, 0) - reft.ysh_nums )
+                                             THEN ( CASE WHEN ISNULL(breft.nums, 0) - reft.ysh_nums > 0 THEN ISNULL(breft.nums, 0) - reft.ysh_nums ELSE 0 END )
                                              ELSE reft.wsh_nums
                                         END ) * j_cost ) jcsums ,
                                     ( ( CASE WHEN reft.wsh_nums - ( ISNULL(breft.nums, 0) - reft.ysh_nums ) > 0
-                                             THEN ( ISNULL(breft.nums, 0) - reft.ysh_nums )
+                                             THEN ( CASE WHEN ISNULL(breft.nums, 0) - reft.ysh_nums > 0 THEN ISNULL(breft.nums, 0) - reft.ysh_nums ELSE 0 END )
                                              ELSE reft.wsh_nums
                                         END ) * x_price ) xpsums ,
                                     ( ( CASE WHEN reft.wsh_nums - ( ISNULL(breft.nums, 0) - reft.ysh_nums ) > 0
-                                             THEN ( ISNULL(breft.nums, 0) - reft.ysh_nums )
+                                             THEN ( CASE WHEN ISNULL(breft.nums, 0) - reft.ysh_nums > 0 THEN ISNULL(breft.nums, 0) - reft.ysh_nums ELSE 0 END )
                                              ELSE reft.wsh_nums
                                         END ) * j_price ) jpsums
                             FROM    ( SELECT  oisq.id ,
@@ -975,7 +975,7 @@ namespace BRARINO.Tmbox.DataAccess {
                                     reft.s_price ,
                                     reft.comment ,
                                     ( CASE WHEN reft.wsh_nums - ( ISNULL(breft.nums, 0) - reft.ysh_nums ) > 0
-                                           THEN ( ISNULL(breft.nums, 0) - reft.ysh_nums )
+                                           THEN ( CASE WHEN ISNULL(breft.nums, 0) - reft.ysh_nums > 0 THEN ISNULL(breft.nums, 0) - reft.ysh_nums ELSE 0 END )
                                            ELSE reft.wsh_nums
                                       END ) nums
                             FROM    ( SELECT    oisq.id ,
@@ -1187,7 +1187,7 @@ namespace BRARINO.Tmbox.DataAccess {
         /// <returns></returns>
         public DbArray GetInsertOutIndentFHRefSPStyle(DbBase db, string bill_id) {
             // Builds shipping style lines. nums is the change quantity capped at the remainder,
-            // the base minus ysh, and it goes negative if ysh already exceeds the base. The base
+            // the base minus ysh, and 0 if ysh already exceeds the base. The base
             // counts only the clothing that is on both the requesting-department bill and this
             // shipping bill's sub lines. Styles missing on either side are dropped.
             string sql = @"SELECT  reft.style_id ,
@@ -1198,23 +1198,23 @@ namespace BRARINO.Tmbox.DataAccess {
                                     reft.s_price ,
                                     reft.comment ,
                                     ( CASE WHEN reft.wsh_nums - ( ISNULL(breft.nums, 0) - reft.ysh_nums ) > 0
-                                           THEN ( ISNULL(breft.nums, 0) - reft.ysh_nums )
+                                           THEN ( CASE WHEN ISNULL(breft.nums, 0) - reft.ysh_nums > 0 THEN ISNULL(breft.nums, 0) - reft.ysh_nums ELSE 0 END )
                                            ELSE reft.wsh_nums
                                       END ) nums ,
                                     ( ( CASE WHEN reft.wsh_nums - ( ISNULL(breft.nums, 0) - reft.ysh_nums ) > 0
-                                             THEN ( ISNULL(breft.nums, 0) - reft.ysh_nums )
+                                             THEN ( CASE WHEN ISNULL(breft.nums, 0) - reft.ysh_nums > 0 THEN ISNULL(breft.nums, 0) - reft.ysh_nums ELSE 0 END )
                                              ELSE reft.wsh_nums
                                         END ) * s_price ) spsums ,
                                     ( ( CASE WHEN reft.wsh_nums - ( ISNULL(breft.nums, 0) - reft.ysh_nums ) > 0
-                                             THEN ( ISNULL(breft.nums, 0) - reft.ysh_nums )
+                                             THEN ( CASE WHEN ISNULL(breft.nums, 0) - reft.ysh_nums > 0 THEN ISNULL(breft.nums, 0) - reft.ysh_nums ELSE 0 END )
                                              ELSE reft.wsh_nums
                                         END ) * j_cost ) jcsums ,
                                     ( ( CASE WHEN reft.wsh_nums - ( ISNULL(breft.nums, 0) - reft.ysh_nums ) > 0
-                                             THEN ( ISNULL(breft.nums, 0) - reft.ysh_nums )
+                                             THEN ( CASE WHEN ISNULL(breft.nums, 0) - reft.ysh_nums > 0 THEN ISNULL(breft.nums, 0) - reft.ysh_nums ELSE 0 END )
                                              ELSE reft.wsh_nums
                                         END ) * x_price ) xpsums ,
                                     ( ( CASE WHEN reft.wsh_nums - ( ISNULL(breft.nums, 0) - reft.ysh_nums ) > 0
-                                             THEN ( ISNULL(breft.nums, 0) - reft.ysh_nums )
+                                             THEN ( CASE WHEN ISNULL(breft.nums, 0) - reft.ysh_nums > 0 THEN ISNULL(breft.nums, 0) - reft.ysh_nums ELSE 0 END )
                                              ELSE reft.wsh_nums
                                         END ) * j_price ) jpsums
                             FROM    ( SELECT  oichk.id ,
@@ -1294,7 +1294,7 @@ namespace BRARINO.Tmbox.DataAccess {
                                     reft.s_price ,
                                     reft.comment ,
                                     ( CASE WHEN reft.wsh_nums - ( ISNULL(breft.nums, 0) - reft.ysh_nums ) > 0
-                                           THEN ( ISNULL(breft.nums, 0) - reft.ysh_nums )
+                                           THEN ( CASE WHEN ISNULL(breft.nums, 0) - reft.ysh_nums > 0 THEN ISNULL(breft.nums, 0) - reft.ysh_nums ELSE 0 END )
                                            ELSE reft.wsh_nums
                                       END ) nums
                             FROM    ( SELECT    oichk.id ,
