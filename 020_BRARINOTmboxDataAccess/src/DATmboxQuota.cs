@@ -565,23 +565,23 @@ namespace BRARINO.Tmbox.DataAccess
                                     reft.s_price ,
                                     reft.comment ,
                                     ( CASE WHEN reft.wsh_nums - ( ISNULL(breft.nums, 0) - reft.ysh_nums ) > 0
-                                           THEN ( ISNULL(breft.nums, 0) - reft.ysh_nums )
+                                           THEN ( CASE WHEN ISNULL(breft.nums, 0) - reft.ysh_nums > 0 THEN ISNULL(breft.nums, 0) - reft.ysh_nums ELSE 0 END )
                                            ELSE reft.wsh_nums
                                       END ) nums ,
                                     ( ( CASE WHEN reft.wsh_nums - ( ISNULL(breft.nums, 0) - reft.ysh_nums ) > 0
-                                             THEN ( ISNULL(breft.nums, 0) - reft.ysh_nums )
+                                             THEN ( CASE WHEN ISNULL(breft.nums, 0) - reft.ysh_nums > 0 THEN ISNULL(breft.nums, 0) - reft.ysh_nums ELSE 0 END )
                                              ELSE reft.wsh_nums
                                         END ) * s_price ) spsums ,
                                     ( ( CASE WHEN reft.wsh_nums - ( ISNULL(breft.nums, 0) - reft.ysh_nums ) > 0
-                                             THEN ( ISNULL(breft.nums, 0) - reft.ysh_nums )
+                                             THEN ( CASE WHEN ISNULL(breft.nums, 0) - reft.ysh_nums > 0 THEN ISNULL(breft.nums, 0) - reft.ysh_nums ELSE 0 END )
                                              ELSE reft.wsh_nums
                                         END ) * j_cost ) jcsums ,
                                     ( ( CASE WHEN reft.wsh_nums - ( ISNULL(breft.nums, 0) - reft.ysh_nums ) > 0
-                                             THEN ( ISNULL(breft.nums, 0) - reft.ysh_nums )
+                                             THEN ( CASE WHEN ISNULL(breft.nums, 0) - reft.ysh_nums > 0 THEN ISNULL(breft.nums, 0) - reft.ysh_nums ELSE 0 END )
                                              ELSE reft.wsh_nums
                                         END ) * x_price ) xpsums ,
                                     ( ( CASE WHEN reft.wsh_nums - ( ISNULL(breft.nums, 0) - reft.ysh_nums ) > 0
-                                             THEN ( ISNULL(breft.nums, 0) - reft.ysh_nums )
+                                             THEN ( CASE WHEN ISNULL(breft.nums, 0) - reft.ysh_nums > 0 THEN ISNULL(breft.nums, 0) - reft.ysh_nums ELSE 0 END )
                                              ELSE reft.wsh_nums
                                         END ) * j_price ) jpsums
                             FROM    (   SELECT    i.id ,
@@ -658,7 +658,7 @@ namespace BRARINO.Tmbox.DataAccess
                                     reft.s_price ,
                                     reft.comment ,
                                     ( CASE WHEN reft.wsh_nums - ( ISNULL(breft.nums, 0) - reft.ysh_nums ) > 0
-                                           THEN ( ISNULL(breft.nums, 0) - reft.ysh_nums )
+                                           THEN ( CASE WHEN ISNULL(breft.nums, 0) - reft.ysh_nums > 0 THEN ISNULL(breft.nums, 0) - reft.ysh_nums ELSE 0 END )
                                            ELSE reft.wsh_nums
                                       END ) nums
                             FROM    ( SELECT    i.id ,
@@ -865,23 +865,23 @@ namespace BRARINO.Tmbox.DataAccess
                                     reft.s_price ,
                                     reft.comment ,
                                     ( CASE WHEN reft.wsh_nums - ( ISNULL(breft.nums, 0) - reft.ysh_nums ) > 0
-                                           THEN ( ISNULL(breft.nums, 0) - reft.ysh_nums )
+                                           THEN ( CASE WHEN ISNULL(breft.nums, 0) - reft.ysh_nums > 0 THEN ISNULL(breft.nums, 0) - reft.ysh_nums ELSE 0 END )
                                            ELSE reft.wsh_nums
                                       END ) nums ,
                                     ( ( CASE WHEN reft.wsh_nums - ( ISNULL(breft.nums, 0) - reft.ysh_nums ) > 0
-                                             THEN ( ISNULL(breft.nums, 0) - reft.ysh_nums )
+                                             THEN ( CASE WHEN ISNULL(breft.nums, 0) - reft.ysh_nums > 0 THEN ISNULL(breft.nums, 0) - reft.ysh_nums ELSE 0 END )
                                              ELSE reft.wsh_nums
                                         END ) * s_price ) spsums ,
                                     ( ( CASE WHEN reft.wsh_nums - ( ISNULL(breft.nums, 0) - reft.ysh_nums ) > 0
-                                             THEN ( ISNULL(breft.nums, 0) - reft.ysh_nums )
+                                             THEN ( CASE WHEN ISNULL(breft.nums, 0) - reft.ysh_nums > 0 THEN ISNULL(breft.nums, 0) - reft.ysh_nums ELSE 0 END )
                                              ELSE reft.wsh_nums
                                         END ) * j_cost ) jcsums ,
                                     ( ( CASE WHEN reft.wsh_nums - ( ISNULL(breft.nums, 0) - reft.ysh_nums ) > 0
-                                             THEN ( ISNULL(breft.nums, 0) - reft.ysh_nums )
+                                             THEN ( CASE WHEN ISNULL(breft.nums, 0) - reft.ysh_nums > 0 THEN ISNULL(breft.nums, 0) - reft.ysh_nums ELSE 0 END )
                                              ELSE reft.wsh_nums
                                         END ) * x_price ) xpsums ,
                                     ( ( CASE WHEN reft.wsh_nums - ( ISNULL(breft.nums, 0) - reft.ysh_nums ) > 0
-                                             THEN ( ISNULL(breft.nums, 0) - reft.ysh_nums )
+                                             THEN ( CASE WHEN ISNULL(breft.nums, 0) - reft.ysh_nums > 0 THEN ISNULL(breft.nums, 0) - reft.ysh_nums ELSE 0 END )
                                              ELSE reft.wsh_nums
                                         END ) * j_price ) jpsums
                             FROM    ( SELECT  q.id ,
@@ -958,7 +958,7 @@ namespace BRARINO.Tmbox.DataAccess
                                     reft.s_price ,
                                     reft.comment ,
                                     ( CASE WHEN reft.wsh_nums - ( ISNULL(breft.nums, 0) - reft.ysh_nums ) > 0
-                                           THEN ( ISNULL(breft.nums, 0) - reft.ysh_nums )
+                                           THEN ( CASE WHEN ISNULL(breft.nums, 0) - reft.ysh_nums > 0 THEN ISNULL(breft.nums, 0) - reft.ysh_nums ELSE 0 END )
                                            ELSE reft.wsh_nums
                                       END ) nums
                             FROM    ( SELECT    q.id ,
