@@ -164,7 +164,7 @@ WHERE a.d_type = 5");
                 // Any filter_date value other than 0, 1 or 2 adds no date condition.
                 if (p.Get("filter_date").Value == "0")
                 {
-                    sql.AppendLine(" and a.crdate between @filter_begdate and @filter_enddate");
+                    sql.AppendLine(" and a.cr_date between @filter_begdate and @filter_enddate");
                 }
 
                 if (p.Get("filter_date").Value == "1")
@@ -369,7 +369,7 @@ WHERE a.d_type in(0,1)");
             {
                 if (p.Get("filter_date").Value == "0")
                 {
-                    sql.AppendLine(" and a.crdate between @filter_begdate and @filter_enddate");
+                    sql.AppendLine(" and a.cr_date between @filter_begdate and @filter_enddate");
                 }
 
                 if (p.Get("filter_date").Value == "1")
@@ -473,7 +473,7 @@ WHERE a.d_type in(0,1)");
             {
                 if (p.Get("filter_date").Value == "0")
                 {
-                    sql.AppendLine(" and a.crdate between @filter_begdate and @filter_enddate");
+                    sql.AppendLine(" and a.cr_date between @filter_begdate and @filter_enddate");
                 }
 
                 if (p.Get("filter_date").Value == "1")
@@ -623,7 +623,7 @@ WHERE a.d_type = 3");
             {
                 if (p.Get("filter_date").Value == "0")
                 {
-                    sql.AppendLine(" and a.crdate between @filter_begdate and @filter_enddate");
+                    sql.AppendLine(" and a.cr_date between @filter_begdate and @filter_enddate");
                 }
 
                 if (p.Get("filter_date").Value == "1")
