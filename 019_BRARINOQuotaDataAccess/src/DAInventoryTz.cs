@@ -267,7 +267,7 @@ WHERE 1=1");
             {
                 if (p.Get("filter_date").Value == "0")
                 {
-                    strSql.AppendLine(" and a.crdate between @filter_begdate and @filter_enddate");
+                    strSql.AppendLine(" and a.cr_date between @filter_begdate and @filter_enddate");
                 }
                 if (p.Get("filter_date").Value == "1")
                 {
