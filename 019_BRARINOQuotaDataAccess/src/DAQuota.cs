@@ -768,7 +768,7 @@ WHERE a.style_id=b.id AND a.color_id=c.id AND a.size_id=d.id and b.brand_id=e.id
         public void del(DbBase db, string id, int reftype)
         {
             //引用计数更新
-            db.Execute("UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-1 WHERE code=(SELECT cz_id FROM dbo.u_quota WHERE id=@id)",new{id});
+            db.Execute("UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-1 WHERE code=(SELECT cz_id FROM dbo.u_quota WHERE id=@id) and reftype=@reftype",new{id, reftype});
             //引用计数更新为零或空则删除引用表
             db.Execute(@"IF(SELECT refcount FROM u_form_ref WHERE code=(SELECT cz_id FROM dbo.u_quota WHERE id=@id) and reftype=@reftype)<=0
 BEGIN
@@ -791,7 +791,7 @@ END", new { id, reftype });
         {
             // id holds the ids joined with ',' (quote, comma, quote), as BLQuota.BatchDel builds it.
             //引用计数更新
-            db.Execute("UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-(SELECT COUNT(1) FROM dbo.u_quota q WHERE q.cz_id=u_form_ref.code AND CHARINDEX(''','''+CAST(q.id AS VARCHAR(100))+''',''',''','''+@id+''',''')>0) WHERE code IN(SELECT cz_id FROM dbo.u_quota WHERE CHARINDEX(''','''+CAST(id AS VARCHAR(100))+''',''',''','''+@id+''',''')>0)", new { id });
+            db.Execute("UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-(SELECT COUNT(1) FROM dbo.u_quota q WHERE q.cz_id=u_form_ref.code AND CHARINDEX(''','''+CAST(q.id AS VARCHAR(100))+''',''',''','''+@id+''',''')>0) WHERE code IN(SELECT cz_id FROM dbo.u_quota WHERE CHARINDEX(''','''+CAST(id AS VARCHAR(100))+''',''',''','''+@id+''',''')>0) and reftype=@reftype", new { id, reftype });
             //引用计数更新为零或空则删除引用表
             db.Execute(@"IF EXISTS(SELECT 1 FROM u_form_ref WHERE code IN(SELECT cz_id FROM dbo.u_quota WHERE CHARINDEX(''','''+CAST(id AS VARCHAR(100))+''',''',''','''+@id+''',''')>0) and reftype=@reftype and refcount<=0)
 BEGIN
