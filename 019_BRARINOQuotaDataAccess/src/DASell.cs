@@ -424,7 +424,7 @@ END", new { id = id, reftype = reftype });
         public void batchdel(DbBase db, string id, int reftype)
         {
             // Same order of steps as del, applied to the list passed in @id.
-            db.Execute("UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-1 WHERE code=(SELECT cz_id FROM dbo.u_sell WHERE id in (@id))", new { id = id });
+            db.Execute("UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-1 WHERE code=(SELECT cz_id FROM dbo.u_sell WHERE id in (@id)) and reftype=@reftype", new { id = id, reftype = reftype });
             db.Execute(@"IF(SELECT refcount FROM u_form_ref WHERE code=(SELECT cz_id FROM dbo.u_sell WHERE id in (@id)) and reftype=@reftype)<=0
 BEGIN
 	DELETE FROM u_form_ref WHERE code=(SELECT cz_id FROM dbo.u_sell WHERE id in (@id)) and reftype=@reftype
