@@ -55,6 +55,31 @@ namespace Tests
             Assert.Equal("S1", Api.Sql("FROM dbo.u_tmtake a")[0].Parameters["sell_id"]?.ToString());
         }
 
+        // A return receipt turned into a return dispatch takes its code from the dispatch series
+        // and is stored as a dispatch, like the one made from a shipment.
+        [Fact]
+        public void ReturnDispatchFromAReceiptIsCodedAndStoredAsADispatch()
+        {
+            var r = Api.Call("business.outindentgettooutindentsetdiff.item.hdl", "{\"id\":\"G1\"}",
+                Api.Rows(new DbObject { { "op", 1 } }),
+                Api.Rows(new DbObject { { "id", "G1" }, { "code", "C1" }, { "depot_id", "D1" }, { "setdepot_id", "S1" } }),
+                Api.Rows(), Api.Rows(), Api.Rows(), Api.Rows(new DbObject { { "znums", 0 } }));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal("ftOutIndentSet", Api.Param("update sys_formbill_serial", "form_type"));
+            Assert.Equal(1013, Api.Param("insert into u_outindentset", "ftype"));
+        }
+
+        // A retried upload from the sorting-system log marks the bill it names (cz_id), not the
+        // log entry.
+        [Fact]
+        public void RetriedUploadMarksTheBillOfTheLogEntry()
+        {
+            var r = Api.Call("business.quota.selljh.ygs.upload", "{}",
+                Api.Rows(new DbObject { { "id", "L1" }, { "cz_id", "B1" }, { "type", "发货单" }, { "status", 0 } }), Api.Rows());
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal("B1", Api.Param("update u_sell set wms_states", "id"));
+        }
+
         // The field-list handlers answer their lists without SQL.
         [Theory]
         [InlineData("business.inventory.sub.inventoryfields.get", "\"report_query\":\"Query\"")] // BLInventoryFields
