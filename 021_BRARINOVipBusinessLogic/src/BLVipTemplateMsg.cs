@@ -125,8 +125,6 @@ namespace BRARINO.Vip.BusinessLogic
                         {
                             DbObject setting = da.QueryMsgSettingsByCode(db, "2001");
                             // A missing points setting skips only the points message.
-                            // The order points, then balance, then coupons decides which ones are
-                            // lost when a setting is missing.
                             if (!setting.IsEmpty() && !string.IsNullOrEmpty(setting.GetString("tm_id")))
                                 DoSend(accesstoken, GetJFData(setting, user.GetString("vip_openid"), vipcentum_offset.ToString(), vipcentum.ToString()));
 
@@ -134,10 +132,8 @@ namespace BRARINO.Vip.BusinessLogic
                         if (vipbalance_offset != 0)
                         {
                             DbObject setting = da.QueryMsgSettingsByCode(db, "2003");
-                            if (setting.IsEmpty() || string.IsNullOrEmpty(setting.GetString("tm_id")))
-                                return result;
-
-                            DoSend(accesstoken, GetBalanceData(setting, user.GetString("vip_openid"), vipbalance_offset.ToString(), vipbalance.ToString()));
+                            if (!setting.IsEmpty() && !string.IsNullOrEmpty(setting.GetString("tm_id")))
+                                DoSend(accesstoken, GetBalanceData(setting, user.GetString("vip_openid"), vipbalance_offset.ToString(), vipbalance.ToString()));
                         }
                         if (ticket_nums != 0)
                         {
