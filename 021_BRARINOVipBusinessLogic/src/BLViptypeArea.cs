@@ -72,7 +72,7 @@ namespace BRARINO.Vip.BusinessLogic
 
                 da.edit(db, new
                 {
-                    state = pobj.GetValue("states"),
+                    states = pobj.GetValue("states"),
                     code = pobj.GetValue("code"),
                     name = pobj.GetValue("name"),
                     comment = pobj.GetValue("comment"),
