@@ -159,6 +159,8 @@ namespace BRARINO.Vip.BusinessLogic
                     self.ShowRaiseMessage("单据已登帐，不允许此操作！");
                 if(states == 3 && !chk_sure)
                     self.ShowRaiseMessage("单据没有审核，不允许此操作！");
+                if(states == 4 & !sure)
+                    self.ShowRaiseMessage("单据没有登帐，不允许此操作！");
                 switch (states)
                 {
                     case 1://审核
