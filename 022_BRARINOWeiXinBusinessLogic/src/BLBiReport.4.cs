@@ -267,7 +267,7 @@ FROM {tableName} AS a"));//售罄率合计数据
                 //  3月29日  周六  3    3
                 //  3月30日  周日  4    4
                 //  3月31日  周一  5    5
-                if (filter_type == "本周" || self.Get("filter_begdate").Value.ToString().Substring(0, 10)=="2025-09-15"&&self.Get("filter_enddate").Value.ToString().Substring(0,10)=="2025-09-14")
+                if (filter_type == "本周" || (self.Get("filter_begdate").Value ?? "").StartsWith("2025-09-15", StringComparison.Ordinal)&&(self.Get("filter_enddate").Value ?? "").StartsWith("2025-09-14", StringComparison.Ordinal))
                 {
                     var dayOfWeek = DateTime.Now.DayOfWeek;
                     var dayOfWeek1 = (int)dayOfWeek - 1;
