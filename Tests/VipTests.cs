@@ -178,6 +178,64 @@ namespace Tests
             Assert.Empty(Api.Sql("insert"));
         }
 
+        // A largest multiple stored with decimal places is compared as a number.
+        [Fact]
+        public void CentumTicketByMultiplesTakesALargestMultipleWithDecimals()
+        {
+            var r = Api.Call("business.vipuser.centum.ticket.set", "{\"vipuser_id\":\"7\",\"vipticket_change_id\":\"C1\",\"ticket_id\":\"T1\",\"ticket_count\":\"2\"}",
+                Api.Rows(new DbObject { { "centum", 10 }, { "centums", 20 }, { "by_fold", true }, { "fold_value", 2.00m } }),
+                Api.Rows(new DbObject { { "centum", 40 } }));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.NotEmpty(Api.Sql("commit transaction"));
+        }
+
+        // A batch exchange by a plan that is not by multiples books a coupon row for each member.
+        [Fact]
+        public void CentumTicketBatchNotByMultiplesBooksEachMember()
+        {
+            Api.Call("business.vipuser.centum.ticket.batchset", "{\"vipuser_id\":\"7\",\"vipticket_change_id\":\"C1\",\"ticket_id\":\"T1\",\"ticket_count\":\"2\"}",
+                Api.Rows(new DbObject { { "centum", 10 }, { "centums", 20 }, { "by_fold", false }, { "fold_value", 0 } }),
+                Api.Rows(new DbObject { { "centum", 40 } }));
+            var row = Api.Sql("(vipuser_id, ticket_box, ticket_code").Single();
+            Assert.Equal("7", row.Parameters["vipuser_id"]);
+            Assert.Equal("2", row.Parameters["ticket_count"]);
+        }
+
+        // An audited plan is not edited, and only a posted plan is unposted.
+        [Theory]
+        [InlineData("business.vipuser.birthdaydis.item.edit", "", "单据已审核，不允许编辑！")]
+        [InlineData("business.viptype.centumtj.item.edit", "", "单据已审核，不允许编辑！")]
+        [InlineData("business.vipuser.birthdaydis.states.edit", ",\"states\":\"4\"", "单据没有登帐，不允许此操作！")]
+        [InlineData("business.viptype.centumtj.states.edit", ",\"states\":\"4\"", "单据没有登帐，不允许此操作！")]
+        public void AuditedPlansAreNotEditedAndOnlyPostedOnesUnposted(string api, string json, string message)
+        {
+            var r = Api.Call(api, "{\"id\":\"X1\"" + json + "}", Api.Rows(new DbObject { { "id", "X1" }, { "chk_sure", 1 }, { "sure", 0 } }));
+            Assert.False(r.Success);
+            Assert.Equal(message, r.MessageInfo);
+            Assert.Single(Api.Statements);
+        }
+
+        // Saves keep each value in its own column.
+        [Fact]
+        public void BalancePlanAddStoresCardTextAndSellTypeInTheirColumns()
+        {
+            var r = Api.Call("business.vipbalance.item.add", "{\"id\":\"B1\",\"card_text\":\"CT\",\"selltype\":\"ST\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            var insert = Api.Sql("insert into u_vipbalancepro ").Single();
+            Assert.Equal("CT", insert.Parameters["card_text"]);
+            Assert.Equal("ST", insert.Parameters["selltype"]);
+        }
+
+        [Fact]
+        public void TicketChangeEditKeepsThePlansTotalsAndCreator()
+        {
+            var r = Api.Call("business.vipticket.change.item.edit", "{\"id\":\"C1\",\"code\":\"P1\",\"set_name\":\"Plan\",\"data_vip_type\":\"[]\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            var update = Api.Sql("update vip_ticket_change ").Single();
+            Assert.False(update.Parameters.ContainsKey("credittotal") || update.Parameters.ContainsKey("usedscore") || update.Parameters.ContainsKey("creatorid"));
+            Assert.Equal("admin", update.Parameters["editorid"]);
+        }
+
         [Fact]
         public void BatchDepotMoveRecordsTheTransferFromTheOldDepot()
         {

@@ -224,6 +224,19 @@ namespace Tests
                 new[] { "filter_supplier_id", "filter_depot_id", "filter_style_id", "filter_begdate", "filter_enddate", "filter_search_text" }.Select(n => bound[n]));
         }
 
+        // A refused save of a replenishment style takes back the lines it had already deleted.
+        [Fact]
+        public void IndentStyleSaveRollsBackTheDeletedLinesWhenItIsRefused()
+        {
+            var r = Api.Call("business.weixin.cashier.indentbh.data.sub.save", JsonHelper.ModelToJson(new DbObject { { "id", "I1" }, { "style_id", "S1" },
+                { "data_sub", "[{\"color_id\":1,\"size_id\":2,\"nums\":3}]" } }), Api.Rows(new DbObject { { "id", "I1" }, { "chk_sure", 0 }, { "sure", 0 } }));
+            Assert.False(r.Success);
+            Assert.Equal("单据类型不允许为空！", r.MessageInfo);
+            var sql = Api.Statements.Select(s => s.Sql).ToList();
+            Assert.True(sql.IndexOf("begin transaction") >= 0 && sql.IndexOf("begin transaction") < sql.FindIndex(s => s.Contains("DELETE a")));
+            Assert.Equal("rollback transaction", sql.Last());
+        }
+
         [Theory]
         [InlineData("business.weixin.wholesale.style.color.item.edit", "\"color_id\":\"C1\"", "1010", 2)]
         [InlineData("business.weixin.wholesale.style.size.item.edit", "\"size_id\":\"Z1\",\"rptsizegrp_id\":\"G1\"", "10010", 3)]

@@ -151,6 +151,8 @@ namespace Tests
         [InlineData(2, 0, 0, true, "此单据没有审核，不允许登账！")]
         [InlineData(2, 1, 1, true, "此单据已登账，不允许再次登账！")]
         [InlineData(3, 0, 0, true, "此单据没有审核，不允许反审核！")]
+        [InlineData(2, 1, 2, true, "此单据已登账，不允许再次登账！")]
+        [InlineData(3, 1, 2, true, "此单据已登帐，不允许反审核！")]
         [InlineData(1, 0, 0, false, "没有录入单据明细，不允许审核！")]
         public void IndepotPlanStatesFollowTheNoticesFlags(int states, int chkSure, int sure, bool hasLines, string message)
         {
@@ -169,6 +171,15 @@ namespace Tests
                 Api.Rows(new DbObject { { "id", "P1" }, { "chk_sure", 1 }, { "sure", 0 } }), Api.Rows(new DbObject("x", 1)));
             Assert.True(r.Success, r.MessageInfo);
             Assert.Equal(2, Api.Param("update u_indepotplan", "sure"));
+        }
+
+        [Fact]
+        public void IndepotPlanUnpostingClearsSure()
+        {
+            var r = Api.Call("business.weixin.wholesale.indepotplan.states.edit", "{\"id\":\"P1\",\"states\":\"4\"}",
+                Api.Rows(new DbObject { { "id", "P1" }, { "chk_sure", 1 }, { "sure", 2 } }), Api.Rows(new DbObject("x", 1)));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal(0, Api.Param("update u_indepotplan", "sure"));
         }
 
         [Theory]
