@@ -224,6 +224,19 @@ namespace Tests
                 new[] { "filter_supplier_id", "filter_depot_id", "filter_style_id", "filter_begdate", "filter_enddate", "filter_search_text" }.Select(n => bound[n]));
         }
 
+        // Lines of one SKU are merged, and the merged line keeps the cost, prices and comment.
+        [Fact]
+        public void IndentAddKeepsTheLinesCostPricesAndComment()
+        {
+            var r = Api.Call("business.weixin.wholesale.indent.item.add", JsonHelper.ModelToJson(new DbObject { { "dtype", "3" }, { "setdepot_id", "W1" }, { "depot_id", "D2" },
+                { "arr_sub", "[{\"style_id\":\"S1\",\"color_id\":\"1\",\"size_id\":\"2\",\"nums\":2,\"j_cost\":40,\"s_price\":96,\"comment\":\"gift\"}]" } }));
+            Assert.True(r.Success, r.MessageInfo);
+            var line = Api.Sql("insert into u_indentsub ").Single();
+            Assert.Equal("gift", line.Parameters["comment"]);
+            Assert.Equal("96", Bound.Text(line.Parameters["s_price"]));
+            Assert.Equal("40", Bound.Text(line.Parameters["j_cost"]));
+        }
+
         // A refused save of a replenishment style takes back the lines it had already deleted.
         [Fact]
         public void IndentStyleSaveRollsBackTheDeletedLinesWhenItIsRefused()
