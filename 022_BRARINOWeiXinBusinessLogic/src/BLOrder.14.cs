@@ -72,7 +72,7 @@ namespace BRARINO.WeiXin.BusinessLogic
                         nums = p.GetInt32("nums"),
                         edit_nums = p.GetInt32("edit_nums"),
                         comment = p.GetString("comment"),
-                        check = p.GetInt32("check")
+                        ck = p.GetInt32("check")
                     }).ToList()));
                 // An empty selection is refused.
                 if (arrSub.Count > 0)
