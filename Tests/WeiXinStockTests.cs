@@ -184,8 +184,8 @@ namespace Tests
 
         [Theory]
         [InlineData("四舍五入", 1, 10.3)]
-        [InlineData("只入不舍", 1, 11)]
-        [InlineData("只舍不入", 1, 10)]
+        [InlineData("只入不舍", 1, 10.3)]
+        [InlineData("只舍不入", 1, 10.2)]
         [InlineData("正常收银", 1, 10.25)]
         public void PromoteRunRoundsTheOrderTotalsByTheDepotsRule(string rule, int places, decimal expected)
         {
