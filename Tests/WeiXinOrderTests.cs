@@ -196,7 +196,29 @@ namespace Tests
             Assert.Empty(Api.Sql("u_orderskfs"));
         }
 
+        [Fact]
+        public void VoidingASettledOrderOlderThanTheEmployeesDayLimitIsRefused()
+        {
+            // No indent, no lines; the order settled long ago; the employee may void settled orders of the last 3 days.
+            var r = Api.Call("business.weixin.retail.del", "{\"id\":\"O1\"}", Api.Rows(), Api.Rows(),
+                Api.Rows(new DbObject { { "sure", 1 }, { "ov_sure", 0 }, { "depot_id", "D1" }, { "sure_date", new System.DateTime(2020, 1, 2) } }),
+                Api.Rows(new DbObject { { "bydelorder", 1 }, { "bydelorder_day", 3 } }));
+            Assert.False(r.Success);
+            Assert.Equal("超出修改天数，不允许修改！", r.MessageInfo);
+        }
+
         // ---- values bound under the names their SQL reads ----
+
+        [Theory]
+        [InlineData("business.weixin.wholesale.orderbysell.retail.add", "\"dtype\":\"kd\"")]
+        [InlineData("public.weixin.wholesale.orderbysell.outstock.move", "\"type_name\":\"x\",\"by_auto\":\"1\"")]
+        public void TheCheckedLinesReachTheirTempTableAsTheCkItsSqlReads(string api, string json)
+        {
+            string lines = JsonHelper.ModelToJson(Api.Rows(new DbObject { { "clothing_id", "K1" }, { "style_id", "S1" }, { "nums", 1 }, { "sf_nums", 1 }, { "check", 1 } }));
+            Api.Call(api, "{\"id\":\"O1\"," + json + ",\"arr_sub\":" + JsonHelper.ModelToJson(lines) + "}",
+                Api.Rows(new DbObject("id", "O1")), Api.Rows(), Api.Rows(new DbObject { { "id", "O1" }, { "sure", 1 }, { "ov_sure", 0 } }));
+            Assert.Equal(1, System.Convert.ToInt32(Api.Param("insert into dbtemp.dbo.tmp_", "ck")));
+        }
 
         [Fact]
         public void RetailByGroupBindsTheFiltersUnderTheNamesItsSqlReads()

@@ -198,6 +198,20 @@ namespace Tests
         }
 
         [Theory]
+        [InlineData(2, 10.25, 5.125)]
+        [InlineData(-2, -10.25, 5.125)]
+        public void PromoteRunPricesTheLastLineByWhatIsLeftOfTheTotalForEachPiece(int nums, decimal spsums, decimal price)
+        {
+            var r = Api.Call("business.weixin.depot.promote.pro.run", "{\"order_id\":\"O1\",\"sales_id\":\"S1\"}",
+                Api.Rows(new DbObject("paramjson", "{\"P1102\":\"正常收银\",\"P1103\":2}")),
+                Api.Rows(new DbObject { { "id", "O1" }, { "spsums", spsums }, { "cxsums", 0m }, { "yhsums", 0m } }),
+                Api.Rows(new DbObject { { "id", "L1" }, { "x_price", 10m }, { "s_price", 5m }, { "discount", 0.5m }, { "nums", nums } }),
+                Api.Rows(new DbObject("sums", 0m)));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal(price, (decimal)Api.Param("update dbo.u_ordersub", "s_price"));
+        }
+
+        [Theory]
         [InlineData("business.weixin.depot.promote.pro.run", "{\"sales_id\":\"S1\"}", "订单编号不能为空！")]
         [InlineData("business.weixin.depot.promote.act.run", "{\"order_id\":\"O1\"}", "促销活动不能为空！")]
         [InlineData("business.weixin.wholesale.style.page.get", "{}", "登陆帐号不能为空！")]
@@ -235,6 +249,28 @@ namespace Tests
             Assert.False(r.Success);
             Assert.Equal("参照超出！", r.MessageInfo);
             Assert.Empty(Api.Sql("begin transaction"));
+        }
+
+        [Fact]
+        public void SellPickPostingReversalOfAFullyReferencedListIsNotRefused()
+        {
+            // The posted list itself no longer counts as open on its quota, so the reference check is not made.
+            var r = Api.Call("business.weixin.wholesale.sellpick.states.edit", "{\"id\":\"S1\",\"states\":\"4\"}",
+                Api.Rows(new DbObject { { "id", "S1" }, { "byref", true } }), Api.Rows(new DbObject("x", 1)));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal(3, Api.Param("UPDATE u_sellpick SET states", "states"));
+        }
+
+        [Theory]
+        [InlineData("-1", "DATEADD(DAY, -9000,")]
+        [InlineData("7", "DATEADD(DAY, -6,")]
+        public void RetailByIdCountsTheReturnWindowByTheDepotsDays(string days, string window)
+        {
+            // -1 allows returns at any time, as a blank setting does.
+            var r = Api.Call("business.weixin.cashier.retail.byid.get", "{\"id\":\"R1\"}",
+                Api.Rows(new DbObject("paramjson", "{\"P1020\":\"" + days + "\"}")));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Single(Api.Sql(window));
         }
 
         [Fact]

@@ -106,6 +106,16 @@ namespace Tests
         }
 
         [Theory]
+        [InlineData("按款号", "FROM dbo.b_style AS a", "style")]
+        [InlineData("按条码", "WHERE a.tmid = @value", "value")]
+        public void StyleCodeLookupReadsTheValueAsTheChosenInputType(string type, string sql, string name)
+        {
+            var r = Api.Call("business.weixin.cashier.styleid.info.get", "{\"input_type\":\"" + type + "\",\"value\":\"AB1\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal("AB1", Api.Param(sql, name));
+        }
+
+        [Theory]
         [InlineData("1", false, "insert into")]
         [InlineData("1", true, "【系统】单据款式流水码重复！")]
         [InlineData("-1", false, "【系统】单据没有扫描过此流水码或已扫出！")]
