@@ -533,10 +533,10 @@ INNER JOIN (
                 }
             }
 
-            // The deduction runs only when dk_centum reads as true and is non-zero. The amount is
+            // The deduction runs only when dk_use is set and dk_centum is non-zero. The amount is
             // passed as a negative number to reduce the member's points, and it is linked to the
             // new sale id and the source order id.
-            if (idata.GetBoolean("dk_centum") && idata.GetDecimal("dk_centum") != 0)
+            if (idata.GetBoolean("dk_use") && idata.GetDecimal("dk_centum") != 0)
             {
 
                 // self.Params is reused with the current user's id and name set, so the point
