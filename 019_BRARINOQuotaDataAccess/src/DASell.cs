@@ -423,7 +423,15 @@ END", new { id = id, reftype = reftype });
 
         public void batchdel(DbBase db, string id, int reftype)
         {
-            // Same order of steps as del, applied to the list passed in @id.
+            if (id.Contains(","))
+            {
+                foreach (string one in id.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    batchdel(db, one.Trim().Trim('\''), reftype);
+                }
+                return;
+            }
+            // Same order of steps as del, one id of the list at a time.
             db.Execute("UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-1 WHERE code=(SELECT cz_id FROM dbo.u_sell WHERE id in (@id)) and reftype=@reftype", new { id = id, reftype = reftype });
             db.Execute(@"IF(SELECT refcount FROM u_form_ref WHERE code=(SELECT cz_id FROM dbo.u_sell WHERE id in (@id)) and reftype=@reftype)<=0
 BEGIN
@@ -469,6 +477,14 @@ WHERE a.id = @id and EXISTS(SELECT 1 FROM dbo.u_selljhcode t1 WHERE a.id = t1.cz
         /// <param name="id"></param>
         public void checkBatchSellDelete(DbBase db, string id)
         {
+            if (id.Contains(","))
+            {
+                foreach (string one in id.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    checkBatchSellDelete(db, one.Trim().Trim('\''));
+                }
+                return;
+            }
             string sql = @"SELECT a.id
 FROM u_sell a
 WHERE a.id in (@id) and EXISTS(SELECT 1 FROM dbo.u_selljhcode t1 WHERE a.id = t1.cz_id)";
