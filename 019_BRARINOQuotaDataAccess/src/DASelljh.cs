@@ -558,8 +558,15 @@ where a.code = b.id and b.cz_id = @id";
         /// <param name="id"></param>
         public void batchEditSellstates(DbFactory db, string id)
         {
-            // @id is one parameter, so IN (@id) matches a single id exactly. A comma-joined string
-            // will not be split into several ids.
+            // A comma-joined list is split here, so IN (@id) matches one id at a time.
+            if (id.Contains(","))
+            {
+                foreach (string one in id.Split(new[] { ',' }, System.StringSplitOptions.RemoveEmptyEntries))
+                {
+                    batchEditSellstates(db, one.Trim().Trim('\''));
+                }
+                return;
+            }
             string sql = @"UPDATE a
 SET a.byselljh = 0 
 FROM dbo.u_sell a,dbo.u_selljhcode b
@@ -573,6 +580,14 @@ WHERE a.id = b.cz_id AND b.code in (@id);";
         /// <param name="id"></param>
         public void batchDelItem(DbBase db, string id)
         {
+            if (id.Contains(","))
+            {
+                foreach (string one in id.Split(new[] { ',' }, System.StringSplitOptions.RemoveEmptyEntries))
+                {
+                    batchDelItem(db, one.Trim().Trim('\''));
+                }
+                return;
+            }
             //装箱单箱型数据
             string sql = @"delete a from u_tmboxsub a,u_tmbox b where a.code = b.id and b.cz_id in (@id)";
             db.Execute(sql, new { id = id });
