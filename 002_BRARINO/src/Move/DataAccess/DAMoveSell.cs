@@ -435,8 +435,8 @@ AND EXISTS (
         {
             #region 计划单引用归零
             // The reference count drops by one per deleted order, and a NULL count is treated as
-            // 0. This update does not filter on reftype, but the delete below does.
-            db.Execute("UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-1 WHERE code=(SELECT cz_id FROM dbo.u_msell WHERE id=@id)", new { id });
+            // 0. Like the delete below, this update touches only the row of the given reftype.
+            db.Execute("UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-1 WHERE code=(SELECT cz_id FROM dbo.u_msell WHERE id=@id) and reftype=@reftype", new { id, reftype });
             // The reference row is removed only once its count reaches zero or below, so a plan
             // used by several orders keeps its row until the last of them is deleted.
             db.Execute(@"IF(SELECT refcount FROM u_form_ref WHERE code=(SELECT cz_id FROM dbo.u_msell WHERE id=@id) and reftype=@reftype)<=0
@@ -473,7 +473,7 @@ END", new { id, reftype });
             #region 计划单引用归零
             // The subquery that finds cz_id is matched with IN, so several matched orders may
             // carry a cz_id. Each plan's count drops by the number of matched orders using it.
-            db.Execute("UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-(SELECT COUNT(1) FROM dbo.u_msell WHERE CHARINDEX(',' + CONVERT(NVARCHAR(MAX), id) + ',', ',' + REPLACE(REPLACE(@id, '''', ''), ' ', '') + ',') > 0 AND cz_id=u_form_ref.code) WHERE code IN (SELECT cz_id FROM dbo.u_msell WHERE CHARINDEX(',' + CONVERT(NVARCHAR(MAX), id) + ',', ',' + REPLACE(REPLACE(@id, '''', ''), ' ', '') + ',') > 0)", new { id });
+            db.Execute("UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-(SELECT COUNT(1) FROM dbo.u_msell WHERE CHARINDEX(',' + CONVERT(NVARCHAR(MAX), id) + ',', ',' + REPLACE(REPLACE(@id, '''', ''), ' ', '') + ',') > 0 AND cz_id=u_form_ref.code) WHERE code IN (SELECT cz_id FROM dbo.u_msell WHERE CHARINDEX(',' + CONVERT(NVARCHAR(MAX), id) + ',', ',' + REPLACE(REPLACE(@id, '''', ''), ' ', '') + ',') > 0) and reftype=@reftype", new { id, reftype });
             db.Execute(@"IF EXISTS(SELECT 1 FROM u_form_ref WHERE code IN (SELECT cz_id FROM dbo.u_msell WHERE CHARINDEX(',' + CONVERT(NVARCHAR(MAX), id) + ',', ',' + REPLACE(REPLACE(@id, '''', ''), ' ', '') + ',') > 0) and reftype=@reftype and refcount<=0)
 BEGIN
 	DELETE FROM u_form_ref WHERE code IN (SELECT cz_id FROM dbo.u_msell WHERE CHARINDEX(',' + CONVERT(NVARCHAR(MAX), id) + ',', ',' + REPLACE(REPLACE(@id, '''', ''), ' ', '') + ',') > 0) and reftype=@reftype and refcount<=0
