@@ -536,7 +536,7 @@ AND EXISTS (
         public void del(DbBase db, string id,int reftype)
         {
             //更新计划单占用数量
-            ((DbFactory)db).Execute(@"UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-1 WHERE code=(SELECT cz_id FROM dbo.u_move WHERE id=@id)", new { id = id });
+            ((DbFactory)db).Execute(@"UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-1 WHERE code=(SELECT cz_id FROM dbo.u_move WHERE id=@id) and reftype=@reftype", new { id = id, reftype = reftype });
             //若数量<=0，则删除关联信息
             ((DbFactory)db).Execute(@"IF(SELECT refcount FROM u_form_ref WHERE code=(SELECT cz_id FROM dbo.u_move WHERE id=@id) and reftype=@reftype)<=0
 BEGIN
@@ -585,7 +585,7 @@ END",new {id=id,reftype=reftype });
         public void batchdel(DbBase db, string id,int reftype)
         {
             //更新计划单占用数量
-            ((DbFactory)db).Execute(@"UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-(SELECT COUNT(1) FROM dbo.u_move m WHERE m.cz_id=u_form_ref.code AND CHARINDEX(',' + CONVERT(NVARCHAR(MAX), m.id) + ',', ',' + REPLACE(REPLACE(@id, '''', ''), ' ', '') + ',') > 0) WHERE code IN(SELECT cz_id FROM dbo.u_move WHERE CHARINDEX(',' + CONVERT(NVARCHAR(MAX), id) + ',', ',' + REPLACE(REPLACE(@id, '''', ''), ' ', '') + ',') > 0)", new { id = id });
+            ((DbFactory)db).Execute(@"UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-(SELECT COUNT(1) FROM dbo.u_move m WHERE m.cz_id=u_form_ref.code AND CHARINDEX(',' + CONVERT(NVARCHAR(MAX), m.id) + ',', ',' + REPLACE(REPLACE(@id, '''', ''), ' ', '') + ',') > 0) WHERE code IN(SELECT cz_id FROM dbo.u_move WHERE CHARINDEX(',' + CONVERT(NVARCHAR(MAX), id) + ',', ',' + REPLACE(REPLACE(@id, '''', ''), ' ', '') + ',') > 0) and reftype=@reftype", new { id = id, reftype = reftype });
             //若数量<=0，则删除关联信息
             ((DbFactory)db).Execute(@"IF EXISTS(SELECT 1 FROM u_form_ref WHERE code IN(SELECT cz_id FROM dbo.u_move WHERE CHARINDEX(',' + CONVERT(NVARCHAR(MAX), id) + ',', ',' + REPLACE(REPLACE(@id, '''', ''), ' ', '') + ',') > 0) and reftype=@reftype and refcount<=0)
 BEGIN
