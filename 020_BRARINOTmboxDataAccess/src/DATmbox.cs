@@ -290,8 +290,8 @@ WHERE a.id = b.code AND a.cz_id = c.cz_id AND c.id = @code
             else
             {
                 sql = @"SELECT TOP 1 1
-FROM dbo.u_tmbox a,u_tmbox_czbox b,dbo.u_tmbox c
-WHERE a.id = b.code AND a.cz_id = c.cz_id AND c.id = @code
+FROM u_tmbox_czbox b
+WHERE b.code = @code
 	AND b.czbox_id = @box_id";
                 if (!db.ExistsSql(sql, new {code = id, box_id = bid}))
                     throw new ResultException("业务单据没有扫描该箱，不允许此操作！");
