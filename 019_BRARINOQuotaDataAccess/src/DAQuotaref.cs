@@ -937,9 +937,8 @@ AND CASE WHEN ISNULL(aa.nums,0) - ISNULL(bb.nums,0) > cc.p_num
             }
 
             // This mode is the same as the one above but caps by k_num and ignores the regional
-            // limit. If both flags are set, both scripts run in turn. The IF OBJECT_ID drops let
-            // the second rebuild the temp tables, and the command then returns two result sets.
-            if (p.CheckParameter("filter_ref_knum"))
+            // limit. If both flags are set, only the p_num script above is used.
+            else if (p.CheckParameter("filter_ref_knum"))
             {
                 sql.AppendLine(@"
 --参照明细数量
