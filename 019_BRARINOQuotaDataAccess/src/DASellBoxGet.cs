@@ -374,11 +374,10 @@ HAVING SUM(nums)<>0;");
         //插入柜台订单风格表
         public void insertOutsetStyle(DbBase db, string table, string code)
         {
-            // The j_price column is filled from MAX(a.x_price), not from a.j_price, and the carton
-            // id is the fixed value 'L00001' for every style row.
+            // The carton id is the fixed value 'L00001' for every style row.
             var sql = $@"INSERT INTO u_outindentsetstyle(id,code,boxid,style_id,nums,j_cost,j_price,x_price,discount,s_price)
 SELECT dbo.func_newid(),@code,'L00001',b.style_id,SUM(a.cynums),MAX(a.j_cost),
-	MAX(a.x_price),MAX(a.x_price),MAX(a.discount),MAX(a.s_price)
+	MAX(a.j_price),MAX(a.x_price),MAX(a.discount),MAX(a.s_price)
 FROM {table} a,dbo.b_clothing b
 WHERE a.clothing_id=b.id
 GROUP BY b.style_id;";
