@@ -687,13 +687,12 @@ HAVING SUM(nums)<>0;");
         public void insertOutsetStyle(DbBase db, string table, string code)
         {
             #region SQL
-            // Builds one header row per style_id by summing cynums over that style's items. The
-            // j_price column is filled from MAX(x_price), not from j_cost or j_price. Every row
-            // gets the fixed boxid 'L00001'. Clothing ids with no b_clothing row are dropped by
+            // Builds one header row per style_id by summing cynums over that style's items. Every
+            // row gets the fixed boxid 'L00001'. Clothing ids with no b_clothing row are dropped by
             // the inner join.
             string sql = string.Format(@"INSERT INTO u_outindentsetstyle(id,code,boxid,style_id,nums,j_cost,j_price,x_price,discount,s_price)
 SELECT dbo.func_newid(),@code,'L00001',b.style_id,SUM(a.cynums),MAX(a.j_cost),
-	MAX(a.x_price),MAX(a.x_price),MAX(a.discount),MAX(a.s_price)
+	MAX(a.j_price),MAX(a.x_price),MAX(a.discount),MAX(a.s_price)
 FROM {0} a,dbo.b_clothing b
 WHERE a.clothing_id=b.id
 GROUP BY b.style_id;", table);
