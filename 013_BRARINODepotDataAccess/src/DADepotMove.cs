@@ -640,14 +640,14 @@ VALUES(bb.id,bb.code,bb.clothing_id,bb.nums,bb.nums);";
 
         /// <summary>
         /// One u_movestyle row per style from a difference temp table, with the fixed box id
-        /// 'L00001'. The j_price column is filled from MAX(x_price). Insert these before
-        /// insertOutsetSub, because detail rows join to u_movestyle by style to get style_code.
+        /// 'L00001'. Insert these before insertOutsetSub, because detail rows join to u_movestyle
+        /// by style to get style_code.
         /// </summary>
         public void insertOutsetStyle(DbBase db, string table, string id)
         {
             string sql = String.Format(@"INSERT INTO u_movestyle(id,code,boxid,style_id,nums,j_cost,j_price,x_price,discount,s_price)
 SELECT dbo.func_newid(),@code,'L00001',b.style_id,SUM(a.cynums),MAX(a.j_cost),
-	MAX(a.x_price),MAX(a.x_price),MAX(a.discount),MAX(a.s_price)
+	MAX(a.j_price),MAX(a.x_price),MAX(a.discount),MAX(a.s_price)
 FROM {0} a,dbo.b_clothing b
 WHERE a.clothing_id=b.id
 GROUP BY b.style_id;", table);
@@ -932,15 +932,14 @@ WHERE a.clothing_id=b.id AND b.style_id=c.style_id
 
         /// <summary>
         /// One u_msellstyle row per style, with a fixed box id. nums sums the style's cynums, and
-        /// prices take MAX per style. The j_price column is filled from MAX(x_price), not from
-        /// j_price.
+        /// prices take MAX per style.
         /// </summary>
         public void insertMsellsetStyle(DbBase db, string table, string id)
         {
             string sql = String.Format(@"INSERT INTO u_msellstyle(id,code,boxid,style_id,nums,j_cost,j_price,x_price,discount,s_price,
     get_s_price,get_x_price,get_discount)
 SELECT dbo.func_newid(),@code,'L00001',b.style_id,SUM(a.cynums),MAX(a.j_cost),
-	MAX(a.x_price),MAX(a.x_price),MAX(a.discount),MAX(a.s_price) ,
+	MAX(a.j_price),MAX(a.x_price),MAX(a.discount),MAX(a.s_price) ,
     max(a.get_s_price),max(a.get_x_price),max(a.get_discount)
 FROM {0} a,dbo.b_clothing b
 WHERE a.clothing_id=b.id
