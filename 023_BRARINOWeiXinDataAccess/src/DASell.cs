@@ -709,7 +709,7 @@ HAVING SUM(nums)<>0;");
             // rows up.
             String sql = string.Format(@"INSERT INTO u_outindentsetstyle(id,code,boxid,style_id,nums,j_cost,j_price,x_price,discount,s_price)
 SELECT dbo.func_newid(),@code,'L00001',b.style_id,SUM(a.cynums),MAX(a.j_cost),
-	MAX(a.x_price),MAX(a.x_price),MAX(a.discount),MAX(a.s_price)
+	MAX(a.j_price),MAX(a.x_price),MAX(a.discount),MAX(a.s_price)
 FROM {0} a,dbo.b_clothing b
 WHERE a.clothing_id=b.id
 GROUP BY b.style_id;", table);
