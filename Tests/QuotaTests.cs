@@ -80,6 +80,34 @@ namespace Tests
             Assert.Equal("B1", Api.Param("update u_sell set wms_states", "id"));
         }
 
+        // A batch delete of sales or of pick lists checks, releases and deletes each id of the
+        // client's comma-joined list (DASell and DASelljh mends).
+        [Theory]
+        [InlineData("business.sell.batch.item.del", "WHERE a.id in (@id) and EXISTS")]                // DASell
+        [InlineData("business.sell.batch.item.del", "delete from u_sell where id in (@id)")]          // DASell
+        [InlineData("business.quota.selljh.batch.item.del", "AND b.code in (@id)")]                   // DASelljh
+        [InlineData("business.quota.selljh.batch.item.del", "delete from u_selljh where id in (@id)")] // DASelljh
+        public void BatchDeleteTakesEachIdOfTheList(string api, string sql)
+        {
+            var r = Api.Call(api, "{\"id\":\"B1,B2\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal(new[] { "B1", "B2" }, Api.Sql(sql).Select(s => s.Parameters["id"]?.ToString()).ToArray());
+        }
+
+        // A quota from a demand with both stock filters reads the demand lines with the p_num
+        // script alone (DAQuotaref mend, as DASell_OS).
+        [Fact]
+        public void QuotaFromIndentWithBothStockFiltersReadsTheLinesOnce()
+        {
+            var r = Api.Call("business.quotarz.indenttoquota.ref", "{\"id\":\"I1\",\"filter_ref_sub\":\"1\",\"filter_ref_pnum\":\"1\",\"filter_ref_knum\":\"1\"}",
+                Api.Rows(new DbObject { { "id", "I1" }, { "sure", 1 }, { "d_type", 0 }, { "setdepot_id", "D1" } }),
+                Api.Rows(), Api.Rows(), Api.Rows(), Api.Rows(), Api.Rows(), Api.Rows(new DbObject("znums", 0)));
+            Assert.True(r.Success, r.MessageInfo);
+            var sub = Assert.Single(Api.Sql("FROM u_indentsub AS a"));
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(sub.Sql, "INTO #temp_sub"));
+            Assert.Contains("cc.p_num", sub.Sql);
+        }
+
         // The field-list handlers answer their lists without SQL.
         [Theory]
         [InlineData("business.inventory.sub.inventoryfields.get", "\"report_query\":\"Query\"")] // BLInventoryFields
