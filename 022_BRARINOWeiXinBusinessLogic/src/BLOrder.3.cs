@@ -120,13 +120,10 @@ namespace BRARINO.WeiXin.BusinessLogic
                         comment = t1.GetValue("comment")
                         #endregion
                     }).ToList();
-            // Styles and lines are paired on boxid, so each style row yields one retail line per
-            // order line with the same boxid; a style whose boxid matches no order line produces
-            // no line, and duplicate boxids multiply the rows.
+            // Each style row is paired with the order line it was made from (both in styleid
+            // order), so each order line gives one retail line.
             var r_retailSub =
-                (from t1 in r_rSubStyles
-                 join t2 in arr_orderSub on new { boxid = t1.boxid } equals new { boxid = t2.GetValue("boxid") }
-                 select new
+                r_rSubStyles.Zip(arr_orderSub.OrderBy(t2 => t2.GetString("styleid")), (t1, t2) => new
                  {
                      #region                                         
                      id = stat_id,
@@ -163,7 +160,7 @@ namespace BRARINO.WeiXin.BusinessLogic
             }
 
             // Style rows get fresh box numbers in styleid order, L00001, L00002 and so on, so the
-            // stored style boxid no longer equals the order's boxid used for the join above.
+            // stored style boxid no longer equals the order's boxid.
             int codenumber = 1;
             foreach (var item in r_rSubStyles)
             {
