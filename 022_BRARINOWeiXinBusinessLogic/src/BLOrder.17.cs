@@ -276,7 +276,7 @@ namespace BRARINO.WeiXin.BusinessLogic
             DbArray style_data = dao.GetOrderSub(db, id);
 
             // The ToList makes each style row's NewId be evaluated once. Without it, the deferred
-            // query would run again inside the join below and produce different ids, so style_code
+            // query would run again inside the Zip below and produce different ids, so style_code
             // would no longer match any u_retailstyle row.
             var res_data_style = (from t1 in style_data
                                   orderby t1.GetString("styleid")
@@ -296,13 +296,9 @@ namespace BRARINO.WeiXin.BusinessLogic
                                       comment = t1.GetValue("comment")
                                   }).ToList();
 
-            // boxid is cast to object on both sides so the anonymous key types match. Every detail
-            // row is paired with every style row that has the same boxid; a boxid shared by
-            // several style rows yields several detail rows.
-            var res_data_style_boxid = from t1 in res_data_style
-                                       join t2 in style_data
-                                       on new { boxid = (object)t1.boxid } equals new { boxid = (object)t2.GetValue("boxid") }
-                                       select new
+            // Each style row is paired with the order line it was made from (both in styleid
+            // order), so each order line gives one detail row.
+            var res_data_style_boxid = res_data_style.Zip(style_data.OrderBy(t2 => t2.GetString("styleid")), (t1, t2) => new
                                        {
                                            id = self.NewId,
                                            code = data.id,
@@ -324,7 +320,7 @@ namespace BRARINO.WeiXin.BusinessLogic
                                            cr_name = self.UserInfo.GetString("username"),
                                            comment = t2.GetValue("comment"),
                                            emp_id = t2.GetValue("emp_id")
-                                       };
+                                       });
 
             BulkCopyHelper bulk = new BulkCopyHelper();
             // The projection goes through JSON into a DataTable so it can be bulk-loaded into a
