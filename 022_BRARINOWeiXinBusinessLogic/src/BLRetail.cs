@@ -1052,7 +1052,7 @@ SELECT * FROM #temp ORDER BY cr_date DESC,code", new { id }));
 
 
 				//冲销本单积分换购消耗的会员积分
-				if (orderPart.GetBoolean("dk_centum") && orderPart.GetDecimal("dk_centum") != 0)
+				if (orderPart.GetBoolean("dk_use") && orderPart.GetDecimal("dk_centum") != 0)
 				{
 					// The returned params object is modified directly, so the user id and name
 					// written here stay on self.Params for the RetailSure call below.
