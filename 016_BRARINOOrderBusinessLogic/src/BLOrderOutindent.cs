@@ -22,6 +22,8 @@ namespace BRARINO.Order.BusinessLogic
     [ApiAttr("销售订单-退货-业务")]
     public class BLOrderOutindent : BaseBusiness
     {
+        private static readonly object outindentLockSync = new object();
+
         /// <summary>
         /// 零售单-整单退货
         /// </summary>
@@ -39,11 +41,14 @@ namespace BRARINO.Order.BusinessLogic
             // The lock key is built from the sale id, so a second whole return of the same sale
             // stops here while the key is still held. Returns of different sales do not block each
             // other.
-            if (RdsCheckHelper.ExistsLockValue(lockid))
+            lock (outindentLockSync)
             {
-                RdsCheckHelper.ShowError();
+                if (RdsCheckHelper.ExistsLockValue(lockid))
+                {
+                    RdsCheckHelper.ShowError();
+                }
+                RdsCheckHelper.LockValue(lockid, "");
             }
-            RdsCheckHelper.LockValue(lockid, "");
             using (var db = self.GetDbBase())
             {
                 // 公共参数
@@ -1271,11 +1276,14 @@ namespace BRARINO.Order.BusinessLogic
 
             // 线程操作
             var lockid = "retail_outindent" + id;
-            if (RdsCheckHelper.ExistsLockValue(lockid))
+            lock (outindentLockSync)
             {
-                RdsCheckHelper.ShowError();
+                if (RdsCheckHelper.ExistsLockValue(lockid))
+                {
+                    RdsCheckHelper.ShowError();
+                }
+                RdsCheckHelper.LockValue(lockid, "");
             }
-            RdsCheckHelper.LockValue(lockid, "");
             using (var db = self.GetDbBase())
             {
                 // 公共参数
