@@ -207,6 +207,40 @@ namespace Tests
             Assert.Equal("超出修改天数，不允许修改！", r.MessageInfo);
         }
 
+        // ---- an order's lines to a sale's lines, one each: the shop's lines carry no box ----
+
+        static DbArray TwoLinesWithoutABox()
+        {
+            return Api.Rows(new DbObject { { "clothing_id", "C1" }, { "styleid", "A" }, { "nums", 1 } },
+                new DbObject { { "clothing_id", "C2" }, { "styleid", "A" }, { "nums", 2 } });
+        }
+
+        [Fact]
+        public void CashierSaleGetsOneRetailLinePerOrderLine()
+        {
+            // the order, depot, promotion, lines, employee, lines found, totals; the order, bill number, lines, six queries that find nothing, the sale's totals
+            var answers = new[] { Api.Rows(new DbObject { { "id", "O1" }, { "depot_id", "D01" } }), Api.Rows(), Api.Rows(), TwoLinesWithoutABox(), Api.Rows(),
+                Api.Rows(new DbObject("id", 1)), Api.Rows(), Api.Rows(new DbObject { { "id", "O1" }, { "depot_id", "D01" } }), Api.Rows(), TwoLinesWithoutABox() }
+                .Concat(Enumerable.Repeat(Api.Rows(), 6)).Concat(new[] { Api.Rows(new DbObject("znums", 0)) }).ToArray();
+            var r = Api.Call("business.weixin.order.add", "{\"id\":\"O1\",\"spsums\":\"0\",\"skfssub\":\"[]\",\"openid\":\"E1\",\"ordersub\":\"[]\"}", answers);
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal(new[] { 1, 2 }, Api.Sql("insert into u_retailsub").Select(s => System.Convert.ToInt32(s.Parameters["nums"])));
+        }
+
+        [Fact]
+        public void WholesaleSaleGetsOneRetailLinePerOrderLine()
+        {
+            // the order's checks, customer, order; the order, bill number, lines, seven queries that find nothing, the sale's totals
+            var answers = new[] { Api.Rows(new DbObject("id", "O1")), Api.Rows(new DbObject("id", "O1")), Api.Rows(), Api.Rows(),
+                Api.Rows(new DbObject("id", "O1")), Api.Rows(), TwoLinesWithoutABox() }
+                .Concat(Enumerable.Repeat(Api.Rows(), 7)).Concat(new[] { Api.Rows(new DbObject("znums", 0)) }).ToArray();
+            var r = Api.Call("business.weixin.wholesale.retail.item.sure", "{\"id\":\"O1\",\"customer_id\":\"CU1\",\"by_indent\":\"0\",\"arr_skfs\":\"[]\",\"arr_sub\":"
+                + JsonHelper.ModelToJson(JsonHelper.ModelToJson(TwoLinesWithoutABox())) + "}", answers);
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal(new[] { "C1", "C2" }, Api.Sql("insert into dbtemp.dbo.tmp_").Where(s => s.Parameters.ContainsKey("clothing_id"))
+                .Select(s => (string)s.Parameters["clothing_id"]));
+        }
+
         // ---- values bound under the names their SQL reads ----
 
         [Theory]
