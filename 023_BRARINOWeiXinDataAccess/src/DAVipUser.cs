@@ -472,7 +472,7 @@ namespace BRARINO.WeiXin.DataAccess
         public bool CheckVipTicketNums(DbBase db, string ticket_id)
         {
             DbFactory factory = (DbFactory)db;
-            return factory.ExistsSql("\r\nSELECT TOP 1 1\r\nFROM dbo.vip_ticket AS a\r\nLEFT JOIN dbo.vip_ticketsub AS b ON a.id = b.code\r\nWHERE a.id = @ticket_id\r\nHAVING CASE WHEN MAX(ticket_nums) = 0 THEN 9999999999 ELSE MAX(ticket_nums) END > COUNT(1)", new object[] { new { ticket_id } });
+            return factory.ExistsSql("\r\nSELECT TOP 1 1\r\nFROM dbo.vip_ticket AS a\r\nLEFT JOIN dbo.vip_ticketsub AS b ON a.id = b.code\r\nWHERE a.id = @ticket_id\r\nHAVING CASE WHEN MAX(ticket_nums) = 0 THEN 9999999999 ELSE MAX(ticket_nums) END > COUNT(b.code)", new object[] { new { ticket_id } });
         }
 
         /// <summary>
