@@ -419,7 +419,7 @@ GROUP BY a.id,b.vipuser_id,c.mobtel,c.name,c.vipcode");
                 ManDaoSmsSend sms = new ManDaoSmsSend(self.Params);
                 ManDaoEntity manDao = new ManDaoEntity();
                 manDao.mobile = obj_plat.GetString("mobtel");
-                manDao.content = content;
+                manDao.content = Fmt_Message;
                 CloudDataEntity dataEnitity = sms.SendSms(db, manDao);
                 returnStr = dataEnitity.MessageInfo;
             }
