@@ -2154,7 +2154,7 @@ FROM #temp_data", new
                     ManDaoSmsSend manDaoSmsSend = new ManDaoSmsSend(base.self.Params);
                     ManDaoEntity param = new ManDaoEntity();
                     param.mobile = obj_plat.GetString("mobtel");
-                    param.content = Template;
+                    param.content = Fmt_Message;
                     var result = manDaoSmsSend.SendSms(db, param);
                     sms_result = result.MessageInfo;
                     if (sms_result == "OK")
