@@ -674,8 +674,8 @@ IF OBJECT_ID('tempdb..#temp_group') <> 0 DROP TABLE #temp_group");
             {
                 depot_id = p.Depot_Id,
                 user_id = is_byemp ? p.UserInfo.GetString("system_user_id") : p.User_Id,
-                begdate = p.Get("filter_begdate").Value.ToString().Substring(0, 10) + " 00:00:00:000",
-                enddate = p.Get("filter_enddate").Value.ToString().Substring(0, 10) + " 23:59:59:888",
+                begdate = (p.Get("filter_begdate").Value ?? "").PadRight(10).Substring(0, 10).TrimEnd() + " 00:00:00:000",
+                enddate = (p.Get("filter_enddate").Value ?? "").PadRight(10).Substring(0, 10).TrimEnd() + " 23:59:59:888",
                 menu_depot_id = p.Get("depot_id").Value ?? "",
                 f_depot_id = FilterValue(jlfilter_data, "depot_id"),
                 f_d_type = FilterValue(jlfilter_data, "d_type"),
