@@ -591,15 +591,15 @@ IF OBJECT_ID('tempdb..#temp_merge_lj') <> 0 DROP TABLE #temp_merge_lj
 IF OBJECT_ID('tempdb..#temp_merge_seven') <> 0 DROP TABLE #temp_merge_seven
 IF OBJECT_ID('tempdb..#temp_merge_thirty') <> 0 DROP TABLE #temp_merge_thirty");
 
-            // Both dates keep only their first ten characters, so the filter values must start
-            // with the date part; a shorter string makes Substring throw. The begin date is padded
+            // Both dates keep only their first ten characters, so the filter values should start
+            // with the date part; a shorter or missing one is taken as it is. The begin date is padded
             // to midnight and the end date to the last moment of the day, so the inclusive BETWEEN
             // in the retail queries covers the whole end day.
             s.Execute(new {
                 depot_id = p.Depot_Id,
                 user_id = by_emp ? p.UserInfo.GetString("system_user_id") : p.User_Id,
-                begdate = p.Get("filter_begdate").Value.ToString().Substring(0, 10) + " 00:00:00:000",
-                enddate = p.Get("filter_enddate").Value.ToString().Substring(0, 10) + " 23:59:59:888",
+                begdate = (p.Get("filter_begdate").Value ?? "").PadRight(10).Substring(0, 10).TrimEnd() + " 00:00:00:000",
+                enddate = (p.Get("filter_enddate").Value ?? "").PadRight(10).Substring(0, 10).TrimEnd() + " 23:59:59:888",
                 filter_search = (p.Get("filter_search").Value ?? "").Trim()
             });
             // The paged query reads from the result table that the SELECT ... INTO @@temptable
