@@ -673,14 +673,14 @@ IF OBJECT_ID('tempdb.dbo.#temp_emp') <> 0 DROP TABLE #temp_emp;
 IF OBJECT_ID('tempdb..#temp_group') <> 0 DROP TABLE #temp_group");
             // Both dates are cut to their first 10 characters and padded to the start and end of
             // the day, so any time part sent by the client is ignored. Values shorter than 10
-            // characters throw on Substring. The employee page checks brand rights with the linked
+            // characters are taken as they are. The employee page checks brand rights with the linked
             // system user id.
             sql_buffer.Execute(new
             {
                 depot_id = p.Depot_Id,
                 user_id = is_emp ? p.UserInfo.GetString("system_user_id") : p.User_Id,
-                begdate = p.Get("filter_begdate").Value.ToString().Substring(0, 10) + " 00:00:00:000",
-                enddate = p.Get("filter_enddate").Value.ToString().Substring(0, 10) + " 23:59:59:888",
+                begdate = (p.Get("filter_begdate").Value ?? "").PadRight(10).Substring(0, 10).TrimEnd() + " 00:00:00:000",
+                enddate = (p.Get("filter_enddate").Value ?? "").PadRight(10).Substring(0, 10).TrimEnd() + " 23:59:59:888",
                 sel_depot_id = sel_depot_id,
                 th_depot_id = GetFilterValue(retail_obj, "depot_id"),
                 th_d_type = GetFilterValue(retail_obj, "d_type"),
