@@ -397,14 +397,14 @@ IF OBJECT_ID('tempdb..#temp_group') <> 0 DROP TABLE #temp_group
 --IF OBJECT_ID('tempdb..#temp_merge_lj') <> 0 DROP TABLE #temp_merge_lj
 --IF OBJECT_ID('tempdb..#temp_merge_seven') <> 0 DROP TABLE #temp_merge_seven
 --IF OBJECT_ID('tempdb..#temp_merge_thirty') <> 0 DROP TABLE #temp_merge_thirty");
-            // Both bounds take the first 10 characters of the filter value, so it must begin with
-            // a yyyy-MM-dd date, or Substring throws. The start is padded to midnight and the end
+            // Both bounds take at most the first 10 characters of the filter value, so it should begin
+            // with a yyyy-MM-dd date. The start is padded to midnight and the end
             // to the last moment of that day, so BETWEEN covers both end days in full.
             builder.Execute(new {
                 depot_id = p.Depot_Id,
                 user_id = byempFilter ? p.UserInfo.GetString("system_user_id") : p.User_Id,
-                begdate = p.Get("filter_begdate").Value.ToString().Substring(0,10) + " 00:00:00:000",
-                enddate = p.Get("filter_enddate").Value.ToString().Substring(0, 10) + " 23:59:59:888"
+                begdate = (p.Get("filter_begdate").Value ?? "").PadRight(10).Substring(0, 10).TrimEnd() + " 00:00:00:000",
+                enddate = (p.Get("filter_enddate").Value ?? "").PadRight(10).Substring(0, 10).TrimEnd() + " 23:59:59:888"
             });
 
             var record = builder.TableName;
@@ -697,8 +697,8 @@ IF OBJECT_ID('tempdb..#temp_merge_thirty') <> 0 DROP TABLE #temp_merge_thirty");
             var dvFillInTable = db.Query(builderFillIn.ToString(),new {
                 depot_id = p.Depot_Id,
                 user_id = byempFilter ? p.UserInfo.GetString("system_user_id") : p.User_Id,
-                begdate = p.Get("filter_begdate").Value.ToString().Substring(0, 10) + " 00:00:00:000",
-                enddate = p.Get("filter_enddate").Value.ToString().Substring(0, 10) + " 23:59:59:888"
+                begdate = (p.Get("filter_begdate").Value ?? "").PadRight(10).Substring(0, 10).TrimEnd() + " 00:00:00:000",
+                enddate = (p.Get("filter_enddate").Value ?? "").PadRight(10).Substring(0, 10).TrimEnd() + " 23:59:59:888"
             });
             pt.Data = dvFillInTable;
 
