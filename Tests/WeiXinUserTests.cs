@@ -87,6 +87,20 @@ namespace Tests
             Assert.Equal("U0001", Api.Param("power_id = '100043'", "user_id"));
         }
 
+        [Theory]
+        [InlineData("business.weixin.bi.vip.retailsub.rank.get", "")]
+        [InlineData("business.weixin.bi.vip.retailsub.rank.get", "畅销款排名")]
+        [InlineData("business.weixin.bi.retailsub.rank.get", "")]
+        [InlineData("business.weixin.bi.retailsub.rank.get", "畅销款排名")]
+        public void SubRankTakesAShortOrMissingDateAsItIs(string api, string menu)
+        {
+            var r = Api.Call(api, "{\"filter_report_menu_name\":\"" + menu + "\",\"pageindex\":\"1\",\"filter_exact\":\"{}\",\"filter_begdate\":\"2025-9-1\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            var dates = Api.Statements.First(s => s.Parameters.ContainsKey("begdate"));
+            Assert.Equal("2025-9-1 00:00:00:000", dates.Parameters["begdate"]);
+            Assert.Equal(" 23:59:59:888", dates.Parameters["enddate"]);
+        }
+
         [Fact]
         public void IndentByGroupReadsTheEmployeesDiscountFlagByCode()
         {
