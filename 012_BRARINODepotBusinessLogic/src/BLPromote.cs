@@ -1049,7 +1049,7 @@ namespace BRARINO.Depot.BusinessLogic
                 if (subs.IndexOf(s) == subs.Count - 1)
                 {
                     //如果循环到最后一个
-                    s_price = Math.Abs(spsums - backSums - totalSums) / (nums == 0 ? 1 : nums);//主单的减去实际订单保留几位小数之后的减得到剩余的商品成交价
+                    s_price = Math.Abs(spsums - backSums - totalSums) / (nums == 0 ? 1 : Math.Abs(nums));//主单的减去实际订单保留几位小数之后的减得到剩余的商品成交价
                     discount = s_price / x_price;
                 }
                 else
