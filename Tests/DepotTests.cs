@@ -192,6 +192,23 @@ namespace Tests
             Assert.Contains("delete from u_retailsalespro", Api.Sql("select aa.id from " + table + " aa)").Single().Sql);
         }
 
+        // Rounding up or down works at the depot's decimal places (P1103 1); the last line takes what
+        // is left of the total over its pieces, a return's pieces too.
+        [Theory]
+        [InlineData("只入不舍", 2, 10.25, 10.3, 5.15)]
+        [InlineData("只舍不入", 2, 10.25, 10.2, 5.1)]
+        [InlineData("正常收银", -2, -10.25, -10.25, 5.125)]
+        public void PromoteRunRoundsAtTheDepotsPlacesAndPricesTheLastLinePerPiece(string rule, int nums, decimal spsums, decimal rounded, decimal price)
+        {
+            Ok(Api.Call("business.depot.promote.pro.run", "{\"order_id\":\"O1\",\"sales_id\":\"S1\"}",
+                Api.Rows(new DbObject("paramjson", "{\"P1102\":\"" + rule + "\",\"P1103\":1}")),
+                Api.Rows(new DbObject { { "id", "O1" }, { "spsums", spsums }, { "cxsums", 0m }, { "yhsums", 0m } }),
+                Api.Rows(new DbObject { { "id", "L1" }, { "x_price", 10m }, { "s_price", 5m }, { "discount", 0.5m }, { "nums", nums } }),
+                Api.Rows(new DbObject("sums", 0m))));
+            Assert.Equal(rounded, (decimal)Api.Param("update dbo.u_order set", "u_oldspsums"));
+            Assert.Equal(price, (decimal)Api.Param("update dbo.u_ordersub", "s_price"));
+        }
+
         [Fact]
         public void PromoteBatchSetRollsBackWhenNothingIsSet()
         {
