@@ -192,6 +192,23 @@ namespace Tests
             Assert.Contains("delete from u_retailsalespro", Api.Sql("select aa.id from " + table + " aa)").Single().Sql);
         }
 
+        // Rounding up or down works at the depot's decimal places (P1103 1); the last line takes what
+        // is left of the total over its pieces, a return's pieces too.
+        [Theory]
+        [InlineData("只入不舍", 2, 10.25, 10.3, 5.15)]
+        [InlineData("只舍不入", 2, 10.25, 10.2, 5.1)]
+        [InlineData("正常收银", -2, -10.25, -10.25, 5.125)]
+        public void PromoteRunRoundsAtTheDepotsPlacesAndPricesTheLastLinePerPiece(string rule, int nums, decimal spsums, decimal rounded, decimal price)
+        {
+            Ok(Api.Call("business.depot.promote.pro.run", "{\"order_id\":\"O1\",\"sales_id\":\"S1\"}",
+                Api.Rows(new DbObject("paramjson", "{\"P1102\":\"" + rule + "\",\"P1103\":1}")),
+                Api.Rows(new DbObject { { "id", "O1" }, { "spsums", spsums }, { "cxsums", 0m }, { "yhsums", 0m } }),
+                Api.Rows(new DbObject { { "id", "L1" }, { "x_price", 10m }, { "s_price", 5m }, { "discount", 0.5m }, { "nums", nums } }),
+                Api.Rows(new DbObject("sums", 0m))));
+            Assert.Equal(rounded, (decimal)Api.Param("update dbo.u_order set", "u_oldspsums"));
+            Assert.Equal(price, (decimal)Api.Param("update dbo.u_ordersub", "s_price"));
+        }
+
         [Fact]
         public void PromoteBatchSetRollsBackWhenNothingIsSet()
         {
@@ -214,7 +231,19 @@ namespace Tests
         public void RetailSummaryCountsTheRetails()
         {
             Ok(Api.Call("business.retailsummary.retail.count", "{}"));
-            Assert.Contains("FROM dbo.u_retail a", Api.Sql("SELECT COUNT(*) AS cnt").Single().Sql);
+            Assert.Contains("FROM dbo.u_retail a", Api.Sql("SELECT COUNT(DISTINCT a.id) AS cnt").Single().Sql);
+        }
+
+        // "所有单据" only drops the date filter; the user's depot and style permissions still apply.
+        [Theory]
+        [InlineData("business.retailsummary.retail.count", "AS cnt")]
+        [InlineData("business.retailsummary.retail.get", "select a.id into #retail")]
+        public void RetailSummaryOfAllBillsKeepsTheUsersDepotsAndStyles(string api, string sql)
+        {
+            Ok(Api.Call(api, "{\"combox\":\"所有单据\",\"text\":\"\"}"));
+            var s = Api.Sql(sql).Single().Sql;
+            Assert.Contains("a.depot_id in(select id from dbpower.dbo.power_dptemp_U0001", s);
+            Assert.Contains("dbpower.dbo.power_styemp_U0001 t2 where t1.style_id=t2.id", s);
         }
 
         [Theory]
@@ -276,6 +305,46 @@ namespace Tests
         public void AdvanceRetailStatesOfAMissingOrderIsRefused()
         {
             Fails(Api.Call("business.advance.retail.states.edit", "{\"id\":\"O1\",\"states\":1}"), "单据不存在，不允许此操作！");
+        }
+
+        [Fact]
+        public void AdvanceRetailActivityAddStoresTheRequestedStyleType()
+        {
+            Ok(Api.Call("business.advance.retail.act.item.add", "{\"s_style_type\":2}"));
+            var insert = Api.Sql("insert into u_presell ").Single();
+            Assert.Equal(2, insert.Parameters["s_style_type"]);
+            Assert.False(insert.Parameters.ContainsKey("s_style_types"));
+        }
+
+        [Theory]
+        [InlineData("business.depotmoveget.cynums.add", "insert into u_move ")]
+        [InlineData("business.dptmsellset.cynums.add", "insert into u_msell ")]
+        public void ADiscrepancyBillKeepsTheMerchantOfItsTransfer(string api, string insert)
+        {
+            var bill = new DbObject { { "id", "V1" }, { "code", "DB1" }, { "sure", 1 }, { "get_sure", 1 }, { "merchant_id", "M2" }, { "setmerchant_id", "M1" } };
+            var totals = new DbObject { { "znums", 1 }, { "spsums", 1m }, { "jcsums", 1m }, { "xpsums", 1m }, { "jpsums", 1m }, { "getxpsums", 1m }, { "getspsums", 1m } };
+            Ok(Api.Call(api, "{\"id\":\"V1\"}", Api.Rows(bill), Api.Rows(), Api.Rows(new DbObject { { "x", 1 } }), Api.Rows(), Api.Rows(totals)));
+            Assert.Equal("M2", Api.Param(insert, "merchant_id"));
+        }
+
+        [Fact]
+        public void RevokingThePostOfASalesEmpPlanLeavesItAudited()
+        {
+            var plan = new DbObject { { "id", "E1" }, { "chk_sure", 1 }, { "sure", 2 } };
+            Ok(Api.Call("business.depotsalesemp.plan.chksure.set", "{\"id\":\"E1\",\"states\":4}", Api.Rows(plan)));
+            Assert.Equal(0, Api.Param("update u_dpt_salesemp set", "sure"));
+            Assert.Equal(1, Api.Param("update u_dpt_salesemp set", "states"));
+        }
+
+        [Fact]
+        public void ARechargeWhoseCouponIsNotGivenIsRefused()
+        {
+            var json = "{\"data\":\"{\\\"d_type\\\":0,\\\"id\\\":\\\"B1\\\",\\\"vipuser_id\\\":\\\"V1\\\",\\\"balance\\\":100}\",\"skfs\":\"[]\",\"balancepro_id\":\"P1\"}";
+            var r = Api.Call("business.depotvipuser.balance.list.add", json,
+                Api.Rows(new DbObject { { "ticket_id", "T1" }, { "ticket_nums", 0 } }), Api.Rows(new DbObject { { "vipcode", "C1" } }), Api.Rows(),
+                Api.Rows(new DbObject { { "id", "K1" }, { "s_begdate", "2026-01-01" }, { "s_enddate", "2099-12-31" } }));
+            Fails(r, "优惠券赠与失败，充值未完成！");
+            Assert.Empty(Api.Sql("commit transaction"));
         }
     }
 }

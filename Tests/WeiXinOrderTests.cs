@@ -196,7 +196,63 @@ namespace Tests
             Assert.Empty(Api.Sql("u_orderskfs"));
         }
 
+        [Fact]
+        public void VoidingASettledOrderOlderThanTheEmployeesDayLimitIsRefused()
+        {
+            // No indent, no lines; the order settled long ago; the employee may void settled orders of the last 3 days.
+            var r = Api.Call("business.weixin.retail.del", "{\"id\":\"O1\"}", Api.Rows(), Api.Rows(),
+                Api.Rows(new DbObject { { "sure", 1 }, { "ov_sure", 0 }, { "depot_id", "D1" }, { "sure_date", new System.DateTime(2020, 1, 2) } }),
+                Api.Rows(new DbObject { { "bydelorder", 1 }, { "bydelorder_day", 3 } }));
+            Assert.False(r.Success);
+            Assert.Equal("超出修改天数，不允许修改！", r.MessageInfo);
+        }
+
+        // ---- an order's lines to a sale's lines, one each: the shop's lines carry no box ----
+
+        static DbArray TwoLinesWithoutABox()
+        {
+            return Api.Rows(new DbObject { { "clothing_id", "C1" }, { "styleid", "A" }, { "nums", 1 } },
+                new DbObject { { "clothing_id", "C2" }, { "styleid", "A" }, { "nums", 2 } });
+        }
+
+        [Fact]
+        public void CashierSaleGetsOneRetailLinePerOrderLine()
+        {
+            // the order, depot, promotion, lines, employee, lines found, totals; the order, bill number, lines, six queries that find nothing, the sale's totals
+            var answers = new[] { Api.Rows(new DbObject { { "id", "O1" }, { "depot_id", "D01" } }), Api.Rows(), Api.Rows(), TwoLinesWithoutABox(), Api.Rows(),
+                Api.Rows(new DbObject("id", 1)), Api.Rows(), Api.Rows(new DbObject { { "id", "O1" }, { "depot_id", "D01" } }), Api.Rows(), TwoLinesWithoutABox() }
+                .Concat(Enumerable.Repeat(Api.Rows(), 6)).Concat(new[] { Api.Rows(new DbObject("znums", 0)) }).ToArray();
+            var r = Api.Call("business.weixin.order.add", "{\"id\":\"O1\",\"spsums\":\"0\",\"skfssub\":\"[]\",\"openid\":\"E1\",\"ordersub\":\"[]\"}", answers);
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal(new[] { 1, 2 }, Api.Sql("insert into u_retailsub").Select(s => System.Convert.ToInt32(s.Parameters["nums"])));
+        }
+
+        [Fact]
+        public void WholesaleSaleGetsOneRetailLinePerOrderLine()
+        {
+            // the order's checks, customer, order; the order, bill number, lines, seven queries that find nothing, the sale's totals
+            var answers = new[] { Api.Rows(new DbObject("id", "O1")), Api.Rows(new DbObject("id", "O1")), Api.Rows(), Api.Rows(),
+                Api.Rows(new DbObject("id", "O1")), Api.Rows(), TwoLinesWithoutABox() }
+                .Concat(Enumerable.Repeat(Api.Rows(), 7)).Concat(new[] { Api.Rows(new DbObject("znums", 0)) }).ToArray();
+            var r = Api.Call("business.weixin.wholesale.retail.item.sure", "{\"id\":\"O1\",\"customer_id\":\"CU1\",\"by_indent\":\"0\",\"arr_skfs\":\"[]\",\"arr_sub\":"
+                + JsonHelper.ModelToJson(JsonHelper.ModelToJson(TwoLinesWithoutABox())) + "}", answers);
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal(new[] { "C1", "C2" }, Api.Sql("insert into dbtemp.dbo.tmp_").Where(s => s.Parameters.ContainsKey("clothing_id"))
+                .Select(s => (string)s.Parameters["clothing_id"]));
+        }
+
         // ---- values bound under the names their SQL reads ----
+
+        [Theory]
+        [InlineData("business.weixin.wholesale.orderbysell.retail.add", "\"dtype\":\"kd\"")]
+        [InlineData("public.weixin.wholesale.orderbysell.outstock.move", "\"type_name\":\"x\",\"by_auto\":\"1\"")]
+        public void TheCheckedLinesReachTheirTempTableAsTheCkItsSqlReads(string api, string json)
+        {
+            string lines = JsonHelper.ModelToJson(Api.Rows(new DbObject { { "clothing_id", "K1" }, { "style_id", "S1" }, { "nums", 1 }, { "sf_nums", 1 }, { "check", 1 } }));
+            Api.Call(api, "{\"id\":\"O1\"," + json + ",\"arr_sub\":" + JsonHelper.ModelToJson(lines) + "}",
+                Api.Rows(new DbObject("id", "O1")), Api.Rows(), Api.Rows(new DbObject { { "id", "O1" }, { "sure", 1 }, { "ov_sure", 0 } }));
+            Assert.Equal(1, System.Convert.ToInt32(Api.Param("insert into dbtemp.dbo.tmp_", "ck")));
+        }
 
         [Fact]
         public void RetailByGroupBindsTheFiltersUnderTheNamesItsSqlReads()
@@ -222,6 +278,32 @@ namespace Tests
             var bound = Api.Sql(sql).Single().Parameters;
             Assert.Equal(new object[] { "SU1", "D1", "S1", "2026-01-01", "2026-01-31", keyword },
                 new[] { "filter_supplier_id", "filter_depot_id", "filter_style_id", "filter_begdate", "filter_enddate", "filter_search_text" }.Select(n => bound[n]));
+        }
+
+        // Lines of one SKU are merged, and the merged line keeps the cost, prices and comment.
+        [Fact]
+        public void IndentAddKeepsTheLinesCostPricesAndComment()
+        {
+            var r = Api.Call("business.weixin.wholesale.indent.item.add", JsonHelper.ModelToJson(new DbObject { { "dtype", "3" }, { "setdepot_id", "W1" }, { "depot_id", "D2" },
+                { "arr_sub", "[{\"style_id\":\"S1\",\"color_id\":\"1\",\"size_id\":\"2\",\"nums\":2,\"j_cost\":40,\"s_price\":96,\"comment\":\"gift\"}]" } }));
+            Assert.True(r.Success, r.MessageInfo);
+            var line = Api.Sql("insert into u_indentsub ").Single();
+            Assert.Equal("gift", line.Parameters["comment"]);
+            Assert.Equal("96", Bound.Text(line.Parameters["s_price"]));
+            Assert.Equal("40", Bound.Text(line.Parameters["j_cost"]));
+        }
+
+        // A refused save of a replenishment style takes back the lines it had already deleted.
+        [Fact]
+        public void IndentStyleSaveRollsBackTheDeletedLinesWhenItIsRefused()
+        {
+            var r = Api.Call("business.weixin.cashier.indentbh.data.sub.save", JsonHelper.ModelToJson(new DbObject { { "id", "I1" }, { "style_id", "S1" },
+                { "data_sub", "[{\"color_id\":1,\"size_id\":2,\"nums\":3}]" } }), Api.Rows(new DbObject { { "id", "I1" }, { "chk_sure", 0 }, { "sure", 0 } }));
+            Assert.False(r.Success);
+            Assert.Equal("单据类型不允许为空！", r.MessageInfo);
+            var sql = Api.Statements.Select(s => s.Sql).ToList();
+            Assert.True(sql.IndexOf("begin transaction") >= 0 && sql.IndexOf("begin transaction") < sql.FindIndex(s => s.Contains("DELETE a")));
+            Assert.Equal("rollback transaction", sql.Last());
         }
 
         [Theory]

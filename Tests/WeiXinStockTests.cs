@@ -151,6 +151,8 @@ namespace Tests
         [InlineData(2, 0, 0, true, "此单据没有审核，不允许登账！")]
         [InlineData(2, 1, 1, true, "此单据已登账，不允许再次登账！")]
         [InlineData(3, 0, 0, true, "此单据没有审核，不允许反审核！")]
+        [InlineData(2, 1, 2, true, "此单据已登账，不允许再次登账！")]
+        [InlineData(3, 1, 2, true, "此单据已登帐，不允许反审核！")]
         [InlineData(1, 0, 0, false, "没有录入单据明细，不允许审核！")]
         public void IndepotPlanStatesFollowTheNoticesFlags(int states, int chkSure, int sure, bool hasLines, string message)
         {
@@ -171,10 +173,19 @@ namespace Tests
             Assert.Equal(2, Api.Param("update u_indepotplan", "sure"));
         }
 
+        [Fact]
+        public void IndepotPlanUnpostingClearsSure()
+        {
+            var r = Api.Call("business.weixin.wholesale.indepotplan.states.edit", "{\"id\":\"P1\",\"states\":\"4\"}",
+                Api.Rows(new DbObject { { "id", "P1" }, { "chk_sure", 1 }, { "sure", 2 } }), Api.Rows(new DbObject("x", 1)));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal(0, Api.Param("update u_indepotplan", "sure"));
+        }
+
         [Theory]
         [InlineData("四舍五入", 1, 10.3)]
-        [InlineData("只入不舍", 1, 11)]
-        [InlineData("只舍不入", 1, 10)]
+        [InlineData("只入不舍", 1, 10.3)]
+        [InlineData("只舍不入", 1, 10.2)]
         [InlineData("正常收银", 1, 10.25)]
         public void PromoteRunRoundsTheOrderTotalsByTheDepotsRule(string rule, int places, decimal expected)
         {
@@ -184,6 +195,20 @@ namespace Tests
                 Api.Rows(), Api.Rows(new DbObject("sums", 0m)));
             Assert.True(r.Success, r.MessageInfo);
             Assert.Equal(expected, (decimal)Api.Param("update dbo.u_order", "spsums"));
+        }
+
+        [Theory]
+        [InlineData(2, 10.25, 5.125)]
+        [InlineData(-2, -10.25, 5.125)]
+        public void PromoteRunPricesTheLastLineByWhatIsLeftOfTheTotalForEachPiece(int nums, decimal spsums, decimal price)
+        {
+            var r = Api.Call("business.weixin.depot.promote.pro.run", "{\"order_id\":\"O1\",\"sales_id\":\"S1\"}",
+                Api.Rows(new DbObject("paramjson", "{\"P1102\":\"正常收银\",\"P1103\":2}")),
+                Api.Rows(new DbObject { { "id", "O1" }, { "spsums", spsums }, { "cxsums", 0m }, { "yhsums", 0m } }),
+                Api.Rows(new DbObject { { "id", "L1" }, { "x_price", 10m }, { "s_price", 5m }, { "discount", 0.5m }, { "nums", nums } }),
+                Api.Rows(new DbObject("sums", 0m)));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal(price, (decimal)Api.Param("update dbo.u_ordersub", "s_price"));
         }
 
         [Theory]
@@ -224,6 +249,28 @@ namespace Tests
             Assert.False(r.Success);
             Assert.Equal("参照超出！", r.MessageInfo);
             Assert.Empty(Api.Sql("begin transaction"));
+        }
+
+        [Fact]
+        public void SellPickPostingReversalOfAFullyReferencedListIsNotRefused()
+        {
+            // The posted list itself no longer counts as open on its quota, so the reference check is not made.
+            var r = Api.Call("business.weixin.wholesale.sellpick.states.edit", "{\"id\":\"S1\",\"states\":\"4\"}",
+                Api.Rows(new DbObject { { "id", "S1" }, { "byref", true } }), Api.Rows(new DbObject("x", 1)));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal(3, Api.Param("UPDATE u_sellpick SET states", "states"));
+        }
+
+        [Theory]
+        [InlineData("-1", "DATEADD(DAY, -9000,")]
+        [InlineData("7", "DATEADD(DAY, -6,")]
+        public void RetailByIdCountsTheReturnWindowByTheDepotsDays(string days, string window)
+        {
+            // -1 allows returns at any time, as a blank setting does.
+            var r = Api.Call("business.weixin.cashier.retail.byid.get", "{\"id\":\"R1\"}",
+                Api.Rows(new DbObject("paramjson", "{\"P1020\":\"" + days + "\"}")));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Single(Api.Sql(window));
         }
 
         [Fact]

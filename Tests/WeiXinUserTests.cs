@@ -87,6 +87,20 @@ namespace Tests
             Assert.Equal("U0001", Api.Param("power_id = '100043'", "user_id"));
         }
 
+        [Theory]
+        [InlineData("business.weixin.bi.vip.retailsub.rank.get", "")]
+        [InlineData("business.weixin.bi.vip.retailsub.rank.get", "畅销款排名")]
+        [InlineData("business.weixin.bi.retailsub.rank.get", "")]
+        [InlineData("business.weixin.bi.retailsub.rank.get", "畅销款排名")]
+        public void SubRankTakesAShortOrMissingDateAsItIs(string api, string menu)
+        {
+            var r = Api.Call(api, "{\"filter_report_menu_name\":\"" + menu + "\",\"pageindex\":\"1\",\"filter_exact\":\"{}\",\"filter_begdate\":\"2025-9-1\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            var dates = Api.Statements.First(s => s.Parameters.ContainsKey("begdate"));
+            Assert.Equal("2025-9-1 00:00:00:000", dates.Parameters["begdate"]);
+            Assert.Equal(" 23:59:59:888", dates.Parameters["enddate"]);
+        }
+
         [Fact]
         public void IndentByGroupReadsTheEmployeesDiscountFlagByCode()
         {
@@ -103,6 +117,16 @@ namespace Tests
             var r = Api.Call("business.weixin.lookfilter.get", "{\"code\":\"1029\"}");
             Assert.True(r.Success, r.MessageInfo);
             Assert.Equal("1029", Api.Param("AND code = @code", "code"));
+        }
+
+        [Theory]
+        [InlineData("按款号", "FROM dbo.b_style AS a", "style")]
+        [InlineData("按条码", "WHERE a.tmid = @value", "value")]
+        public void StyleCodeLookupReadsTheValueAsTheChosenInputType(string type, string sql, string name)
+        {
+            var r = Api.Call("business.weixin.cashier.styleid.info.get", "{\"input_type\":\"" + type + "\",\"value\":\"AB1\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal("AB1", Api.Param(sql, name));
         }
 
         [Theory]

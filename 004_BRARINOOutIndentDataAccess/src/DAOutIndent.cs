@@ -385,9 +385,9 @@ AND EXISTS (
         /// <param name="id"></param>
         public void batchdel(DbBase db, string id)
         {
-            db.Execute("delete from u_outindentstyle where code in (@id)", new { id });
-            db.Execute("delete from u_outindentsub where code in (@id)", new { id });
-            db.Execute("delete from u_outindent where id in (@id)", new { id });
+            db.Execute("delete from u_outindentstyle where CHARINDEX(',' + CAST(code AS NVARCHAR(50)) + ',', ',' + @id + ',') > 0", new { id });
+            db.Execute("delete from u_outindentsub where CHARINDEX(',' + CAST(code AS NVARCHAR(50)) + ',', ',' + @id + ',') > 0", new { id });
+            db.Execute("delete from u_outindent where CHARINDEX(',' + CAST(id AS NVARCHAR(50)) + ',', ',' + @id + ',') > 0", new { id });
         }
 
         /// <summary>
@@ -739,7 +739,7 @@ WHERE a.id = b.id
 @"
 INSERT INTO u_sellstyle(id,code,boxid,style_id,nums,j_cost,j_price,x_price,discount,s_price,comment)
 SELECT dbo.func_newid(),@code,'L00001',b.style_id,SUM(a.cynums),MAX(a.j_cost),
-	MAX(a.x_price),MAX(a.x_price),MAX(a.discount),MAX(a.s_price),MAX(a.comment) AS comment
+	MAX(a.j_price),MAX(a.x_price),MAX(a.discount),MAX(a.s_price),MAX(a.comment) AS comment
 FROM {0} a,dbo.b_clothing b
 WHERE a.clothing_id=b.id
 GROUP BY b.style_id;", table);

@@ -615,7 +615,7 @@ AND EXISTS (
         public void del(DbBase db, string id, int reftype)
         {
             //关联次数更改
-            db.Execute("UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-1 WHERE code=(SELECT cz_id FROM dbo.u_outindentset WHERE id=@id)", new { id = id });
+            db.Execute("UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-1 WHERE code=(SELECT cz_id FROM dbo.u_outindentset WHERE id=@id) and reftype=@reftype", new { id = id, reftype = reftype });
             // This must run after the decrement and before the header is deleted. Both statements
             // find the reference row through the header's cz_id, so once the header is gone they
             // match nothing. The reference row is removed only when its count has dropped to zero
@@ -719,23 +719,23 @@ ORDER BY c.styleid";
         public void batchdel(DbBase db, string id, int reftype)
         {
             //关联次数更改
-            db.Execute("UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-1 WHERE code=(SELECT cz_id FROM dbo.u_outindentset WHERE id in (@id))", new { id = id });
+            db.Execute("UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-(SELECT COUNT(*) FROM dbo.u_outindentset t WHERE t.cz_id=u_form_ref.code AND CHARINDEX(',' + CAST(t.id AS NVARCHAR(50)) + ',', ',' + @id + ',') > 0) WHERE reftype=@reftype AND code IN (SELECT cz_id FROM dbo.u_outindentset WHERE CHARINDEX(',' + CAST(id AS NVARCHAR(50)) + ',', ',' + @id + ',') > 0)", new { id = id, reftype = reftype });
             // As in del, this reads cz_id from headers that still exist, so it must come before
             // the header delete below.
-            db.Execute(@"IF(SELECT refcount FROM u_form_ref WHERE code=(SELECT cz_id FROM dbo.u_outindentset WHERE id in (@id)) and reftype=@reftype)<=0
+            db.Execute(@"IF EXISTS(SELECT 1 FROM u_form_ref WHERE code IN (SELECT cz_id FROM dbo.u_outindentset WHERE CHARINDEX(',' + CAST(id AS NVARCHAR(50)) + ',', ',' + @id + ',') > 0) and reftype=@reftype and refcount<=0)
 BEGIN
-	DELETE FROM u_form_ref WHERE code=(SELECT cz_id FROM dbo.u_outindentset WHERE id in (@id)) and reftype=@reftype
+	DELETE FROM u_form_ref WHERE code IN (SELECT cz_id FROM dbo.u_outindentset WHERE CHARINDEX(',' + CAST(id AS NVARCHAR(50)) + ',', ',' + @id + ',') > 0) and reftype=@reftype and refcount<=0
 END", new { id = id, reftype = reftype });
 
-            db.Execute("delete from u_outindentsetstyle where code in (@id)", new
+            db.Execute("delete from u_outindentsetstyle where CHARINDEX(',' + CAST(code AS NVARCHAR(50)) + ',', ',' + @id + ',') > 0", new
             {
                 id = id
             });
-            db.Execute("delete from u_outindentsetsub where code in (@id)", new
+            db.Execute("delete from u_outindentsetsub where CHARINDEX(',' + CAST(code AS NVARCHAR(50)) + ',', ',' + @id + ',') > 0", new
             {
                 id = id
             });
-            db.Execute("delete from u_outindentset where id in (@id)", new
+            db.Execute("delete from u_outindentset where CHARINDEX(',' + CAST(id AS NVARCHAR(50)) + ',', ',' + @id + ',') > 0", new
             {
                 id = id
             });
@@ -947,7 +947,7 @@ update b
 SET b.x_price = c.x_price,
 	b.s_price = c.s_price,
 	b.discount = c.discount
-from u_outindent a,u_outindentstyle b,u_outindentstyle c
+from u_outindent a,u_outindentstyle b,u_outindentsetstyle c
 where a.id = b.code and a.cz_id = @code and c.code = @code and b.style_id = c.style_id;
 ";
             // cz_id selects which u_finan_price batch is applied. id is the order-meeting bill

@@ -455,7 +455,7 @@ namespace BRARINO.Finance.BusinessLogic
                             // Posting requires an existing row that has been audited; the
                             // "chk_sure" flag must already be non-zero.
                             if (dt == null) { throw new ResultException("此单不存在，不允许登帐！"); }
-                            if (dt.GetInt32("sure") == 1) { throw new ResultException("此单据已登账，不允许再次登账！"); }
+                            if (dt.GetInt32("sure") != 0) { throw new ResultException("此单据已登账，不允许再次登账！"); }
                             if (dt.GetInt32("chk_sure") == 0) { throw new ResultException("此单据没有审核，不允许登账！"); }
 
                             // Posting does not touch the audit fields, so the auditor and audit
@@ -477,7 +477,8 @@ namespace BRARINO.Finance.BusinessLogic
                                 id = id
                             };
                             // The status is written before the statistics rows are added, and both
-                            // calls share the same connection.
+                            // calls share one transaction.
+                            dba.BeginTransaction();
                             da.edit_status(dba, sm, sm1);
 
                             // The statistics helper is built from the current request parameters,
@@ -485,6 +486,7 @@ namespace BRARINO.Finance.BusinessLogic
                             // statistics.
                             var sellstyPricetj = new BLSellstyPricetj(this.self.Params);
                             sellstyPricetj.AddRetailPricefixSty(dba, id);//定价单登账写入表core_pricing_tj。
+                            dba.Commit();
                         } break;
                     case 3: //反审核
                         {
@@ -492,7 +494,7 @@ namespace BRARINO.Finance.BusinessLogic
                             // a posted order must have its posting reversed first.
                             if (dt == null) { throw new ResultException("此单不存在，不允许审核！"); }
                             if (dt.GetInt32("chk_sure") == 0) { throw new ResultException("此单据没有审核，不允许反审核！"); }
-                            if (dt.GetInt32("sure") == 1) { throw new ResultException("此单据已登帐，不允许反审核！"); }
+                            if (dt.GetInt32("sure") != 0) { throw new ResultException("此单据已登帐，不允许反审核！"); }
 
                             // The audit flag and the states value go back to 0, so the order can
                             // be audited again. chker and chk_date now hold the user and time of
@@ -536,12 +538,13 @@ namespace BRARINO.Finance.BusinessLogic
                                 id = id
                             };
                             // The status change is written first, then the statistics rows added
-                            // at posting are removed for this order id. Neither call is inside a
-                            // transaction here.
+                            // at posting are removed for this order id, in one transaction.
+                            dba.BeginTransaction();
                             da.edit_status(dba, sm, sm1);
 
                             var stytj = new DASellstyPricetj();
                             stytj.delRetailPricefixSty(dba, id);//定价单反登账处理*core_pricing_tj。
+                            dba.Commit();
                         } break;
                     default: break;
                 }

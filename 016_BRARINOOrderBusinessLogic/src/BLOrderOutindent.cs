@@ -22,6 +22,8 @@ namespace BRARINO.Order.BusinessLogic
     [ApiAttr("销售订单-退货-业务")]
     public class BLOrderOutindent : BaseBusiness
     {
+        private static readonly object outindentLockSync = new object();
+
         /// <summary>
         /// 零售单-整单退货
         /// </summary>
@@ -39,11 +41,14 @@ namespace BRARINO.Order.BusinessLogic
             // The lock key is built from the sale id, so a second whole return of the same sale
             // stops here while the key is still held. Returns of different sales do not block each
             // other.
-            if (RdsCheckHelper.ExistsLockValue(lockid))
+            lock (outindentLockSync)
             {
-                RdsCheckHelper.ShowError();
+                if (RdsCheckHelper.ExistsLockValue(lockid))
+                {
+                    RdsCheckHelper.ShowError();
+                }
+                RdsCheckHelper.LockValue(lockid, "");
             }
-            RdsCheckHelper.LockValue(lockid, "");
             using (var db = self.GetDbBase())
             {
                 // 公共参数
@@ -409,7 +414,7 @@ namespace BRARINO.Order.BusinessLogic
                 bl_auditRules.ChkSureRetail(EnumFormSureType.销售退货, data.id, outdate);
 
                 //更新积分抵扣信息
-                if (obj_order.GetBoolean("dk_centum") && obj_order.GetDecimal("dk_centum") != 0)
+                if (obj_order.GetBoolean("dk_use") && obj_order.GetDecimal("dk_centum") != 0)
                 {
                     var package_vipuser = new DSVipUser(self.Params);
                     package_vipuser.SetCentum(db, data.vipuser_id, -1 * obj_order.GetDecimal("dk_centum"), "积分抵扣", "积分抵扣", newid);
@@ -517,12 +522,13 @@ namespace BRARINO.Order.BusinessLogic
                     try
                     {
                         // 更新退货成本
+                        using (var threadDb = self.GetDbBase())
                         if (self.SystemParams.GetBoolean("P1022011"))
                         {
-                            DbArray retaildata = da.GetRetailSub(db, data.id);
+                            DbArray retaildata = da.GetRetailSub(threadDb, data.id);
                             foreach (DbObject dr in retaildata)
                             {
-                                DbObject costxs = da.QueryXs(db, dr.GetString("style_id"));
+                                DbObject costxs = da.QueryXs(threadDb, dr.GetString("style_id"));
                                 // When the style has no coefficient row, xs stays "0", which makes
                                 // the computed price 0.
                                 string xs = "0";
@@ -533,7 +539,7 @@ namespace BRARINO.Order.BusinessLogic
                                 // The price is cost times coefficient. For example, a j_cost of 80
                                 // and a costxs of 0.6 give 48.
                                 decimal s_price = decimal.Parse(dr.GetString("j_cost")) * decimal.Parse(xs); //成本*折扣
-                                DbObject drtemp = da.getStylecolorTjPricejg(db, self.Depot_Id, dr.GetString("style_id"), dr.GetString("color_id"));
+                                DbObject drtemp = da.getStylecolorTjPricejg(threadDb, self.Depot_Id, dr.GetString("style_id"), dr.GetString("color_id"));
                                 // A line changes only when a price row exists for this shop, style
                                 // and colour. Lines without one keep their copied values.
                                 if (drtemp.Count > 0)
@@ -541,7 +547,7 @@ namespace BRARINO.Order.BusinessLogic
                                     decimal j_cost = drtemp.GetDecimal("s_price");
                                     // The computed price is written to j_price, and the looked-up
                                     // s_price is written to s_price.
-                                    da.EditRetailSub(db, new
+                                    da.EditRetailSub(threadDb, new
                                     {
                                         j_price = s_price, //折前价
                                         s_price = j_cost //成本
@@ -1233,7 +1239,7 @@ namespace BRARINO.Order.BusinessLogic
                 bl_auditRules.ChkSureRetail(EnumFormSureType.销售退货, data.id, outdate);
 
                 //更新积分抵扣信息
-                if (dt.GetBoolean("dk_centum") && dt.GetDecimal("dk_centum") != 0)
+                if (dt.GetBoolean("dk_use") && dt.GetDecimal("dk_centum") != 0)
                 {
                     var package_vipuser = new DSVipUser(self.Params);
                     package_vipuser.SetCentum(db, data.vipuser_id, -1 * dt.GetDecimal("dk_centum"), "积分抵扣", "积分抵扣", newid);
@@ -1270,11 +1276,14 @@ namespace BRARINO.Order.BusinessLogic
 
             // 线程操作
             var lockid = "retail_outindent" + id;
-            if (RdsCheckHelper.ExistsLockValue(lockid))
+            lock (outindentLockSync)
             {
-                RdsCheckHelper.ShowError();
+                if (RdsCheckHelper.ExistsLockValue(lockid))
+                {
+                    RdsCheckHelper.ShowError();
+                }
+                RdsCheckHelper.LockValue(lockid, "");
             }
-            RdsCheckHelper.LockValue(lockid, "");
             using (var db = self.GetDbBase())
             {
                 // 公共参数

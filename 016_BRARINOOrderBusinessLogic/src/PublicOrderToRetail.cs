@@ -160,15 +160,9 @@ namespace BRARINO.Order.BusinessLogic
                 comment = t1.GetValue("comment")
             }).ToList();
 
-            // Pairs each style row with every order line that has the same boxid. One retail sub
-            // row is written per matching pair, so the number of sub rows depends on how many
-            // order lines share a boxid.
-            var retailSubData = from t1 in orderStyleData
-                            join t2 in orderSubData on new { t1.boxid } equals new
-                            {
-                                boxid = t2.GetValue("boxid")
-                            }
-                            select new
+            // Pairs each style row with the order line it was made from (both in styleid order),
+            // so each order line gives one retail sub row.
+            var retailSubData = orderStyleData.Zip(orderSubData.OrderBy(t1 => t1.GetString("styleid")), (t1, t2) => new
                             {
                                // A new id is generated for each pair. The query is enumerated only
                                // once, by the loop below, so each id is created once.
@@ -210,7 +204,7 @@ namespace BRARINO.Order.BusinessLogic
                                acc_sums = t2.GetValue("acc_sums"),
                                by_novip_birthdis = t2.GetValue("by_novip_birthdis"),
                                by_stock_out = t2.GetValue("by_stock_out")
-                            };
+                            });
             foreach (var item in retailSubData)
             {
                 daOrder.AddRetailSub(db, new {
@@ -434,7 +428,7 @@ namespace BRARINO.Order.BusinessLogic
             DSVipUser ds;
             // Loyalty points used as payment are deducted only when a non-zero amount was used.
             // The amount is negated, so 50 used points are passed as -50.
-            if(orderObj.GetBoolean("dk_centum")&&orderObj.GetDecimal("dk_centum")!=0)
+            if(orderObj.GetBoolean("dk_use")&&orderObj.GetDecimal("dk_centum")!=0)
             {
                 ds = new DSVipUser(p);
                 ds.SetCentum_Dk(db, formData.vipuser_id,-1*orderObj.GetDecimal("dk_centum"),"积分抵扣","积分抵扣",formData.id,formData.code);
@@ -603,12 +597,7 @@ namespace BRARINO.Order.BusinessLogic
                 comment = t1.GetValue("comment")
             }).ToList();
 
-            var retailSubData = from t1 in orderStyleData
-                            join t2 in orderSubData on new { t1.boxid } equals new
-                            {
-                                boxid = t2.GetValue("boxid")
-                            }
-                            select new
+            var retailSubData = orderStyleData.Zip(orderSubData.OrderBy(t1 => t1.GetString("styleid")), (t1, t2) => new
                             {
                                id= self.NewId,
                                states=t1.states,
@@ -660,7 +649,7 @@ namespace BRARINO.Order.BusinessLogic
                                fac_spsums = t2.GetValue("fac_spsums"),
                                fac_calcsums = t2.GetValue("fac_calcsums"),
                                pay_hx_price = t2.GetValue("pay_hx_price")
-                            };
+                            });
             foreach (var item in retailSubData)
             {
                 daOrder.AddRetailSub(db, new {
@@ -887,7 +876,7 @@ namespace BRARINO.Order.BusinessLogic
             }
 
             DSVipUser ds;
-            if(orderObj.GetBoolean("dk_centum")&&orderObj.GetDecimal("dk_centum")!=0)
+            if(orderObj.GetBoolean("dk_use")&&orderObj.GetDecimal("dk_centum")!=0)
             {
                 ds = new DSVipUser(p);
                 ds.SetCentum_Dk(db, formData.vipuser_id,-1*orderObj.GetDecimal("dk_centum"),"积分抵扣","积分抵扣",formData.id,formData.code);
@@ -896,7 +885,7 @@ namespace BRARINO.Order.BusinessLogic
             // Reads a negative points-deduction figure from the sale's lines, which marks a
             // partial return. Negating it gives back points: -30 becomes +30. If no such line
             // exists, the value read is 0 and nothing is done.
-            decimal sub_dk_centum = db.QueryItem("SELECT dk_centum FROM dbo.u_retailsub AS a WHERE a.code = @id AND a.dk_centum < 0",new { id = formData.id }).GetDecimal("dk_centum");
+            decimal sub_dk_centum = db.QueryItem("SELECT ISNULL(SUM(a.dk_centum), 0) AS dk_centum FROM dbo.u_retailsub AS a WHERE a.code = @id AND a.dk_centum < 0",new { id = formData.id }).GetDecimal("dk_centum");
             if (sub_dk_centum < 0) {
                 ds = new DSVipUser(p);
                 ds.SetCentum_Dk(db, formData.vipuser_id, -1 * sub_dk_centum, "（部分退）积分抵扣", "积分抵扣", formData.id, formData.code);

@@ -374,11 +374,10 @@ HAVING SUM(nums)<>0;");
         //插入柜台订单风格表
         public void insertOutsetStyle(DbBase db, string table, string code)
         {
-            // The j_price column is filled from MAX(a.x_price), not from a.j_price, and the carton
-            // id is the fixed value 'L00001' for every style row.
+            // The carton id is the fixed value 'L00001' for every style row.
             var sql = $@"INSERT INTO u_outindentsetstyle(id,code,boxid,style_id,nums,j_cost,j_price,x_price,discount,s_price)
 SELECT dbo.func_newid(),@code,'L00001',b.style_id,SUM(a.cynums),MAX(a.j_cost),
-	MAX(a.x_price),MAX(a.x_price),MAX(a.discount),MAX(a.s_price)
+	MAX(a.j_price),MAX(a.x_price),MAX(a.discount),MAX(a.s_price)
 FROM {table} a,dbo.b_clothing b
 WHERE a.clothing_id=b.id
 GROUP BY b.style_id;";
@@ -402,14 +401,14 @@ WHERE a.clothing_id=b.id AND b.style_id=c.style_id
         public DbArray getcyboxList(DbBase db, string id)
         {
             // Only cartons with a nonzero outstanding total are listed; cy_znums is nums minus
-            // get_nums for each carton. Example: a carton of 20 with 15 received lists 5. A carton
-            // whose sums involve NULL drops out because the HAVING comparison is not true.
+            // get_nums for each carton. Example: a carton of 20 with 15 received lists 5. NULL
+            // sums count as zero in the HAVING comparison.
             var sql = @"SELECT a.id,ISNULL(SUM(b.nums),0) - ISNULL(SUM(b.get_nums),0) AS cy_znums
 INTO #sell_box
 FROM dbo.u_tmbox a,u_tmboxsub b 
 WHERE a.id = b.code and a.cz_id = @id
 GROUP BY a.id
-HAVING SUM(b.get_nums) <> SUM(b.nums);
+HAVING ISNULL(SUM(b.get_nums),0) <> ISNULL(SUM(b.nums),0);
 
 SELECT a.*,b.cy_znums
 FROM dbo.u_tmbox a,#sell_box b

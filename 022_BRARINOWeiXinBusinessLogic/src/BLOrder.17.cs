@@ -154,8 +154,10 @@ namespace BRARINO.WeiXin.BusinessLogic
                 request.Method = "HEAD";
                 //设置超时时间
                 request.Timeout = 1000;
-                System.Net.HttpWebResponse response = (System.Net.HttpWebResponse)request.GetResponse();
-                return response.StatusCode == System.Net.HttpStatusCode.OK;
+                using (System.Net.HttpWebResponse response = (System.Net.HttpWebResponse)request.GetResponse())
+                {
+                    return response.StatusCode == System.Net.HttpStatusCode.OK;
+                }
             }
             catch
             {
@@ -274,7 +276,7 @@ namespace BRARINO.WeiXin.BusinessLogic
             DbArray style_data = dao.GetOrderSub(db, id);
 
             // The ToList makes each style row's NewId be evaluated once. Without it, the deferred
-            // query would run again inside the join below and produce different ids, so style_code
+            // query would run again inside the Zip below and produce different ids, so style_code
             // would no longer match any u_retailstyle row.
             var res_data_style = (from t1 in style_data
                                   orderby t1.GetString("styleid")
@@ -294,13 +296,9 @@ namespace BRARINO.WeiXin.BusinessLogic
                                       comment = t1.GetValue("comment")
                                   }).ToList();
 
-            // boxid is cast to object on both sides so the anonymous key types match. Every detail
-            // row is paired with every style row that has the same boxid; a boxid shared by
-            // several style rows yields several detail rows.
-            var res_data_style_boxid = from t1 in res_data_style
-                                       join t2 in style_data
-                                       on new { boxid = (object)t1.boxid } equals new { boxid = (object)t2.GetValue("boxid") }
-                                       select new
+            // Each style row is paired with the order line it was made from (both in styleid
+            // order), so each order line gives one detail row.
+            var res_data_style_boxid = res_data_style.Zip(style_data.OrderBy(t2 => t2.GetString("styleid")), (t1, t2) => new
                                        {
                                            id = self.NewId,
                                            code = data.id,
@@ -322,7 +320,7 @@ namespace BRARINO.WeiXin.BusinessLogic
                                            cr_name = self.UserInfo.GetString("username"),
                                            comment = t2.GetValue("comment"),
                                            emp_id = t2.GetValue("emp_id")
-                                       };
+                                       });
 
             BulkCopyHelper bulk = new BulkCopyHelper();
             // The projection goes through JSON into a DataTable so it can be bulk-loaded into a
@@ -531,10 +529,10 @@ INNER JOIN (
                 }
             }
 
-            // The deduction runs only when dk_centum reads as true and is non-zero. The amount is
+            // The deduction runs only when dk_use is set and dk_centum is non-zero. The amount is
             // passed as a negative number to reduce the member's points, and it is linked to the
             // new sale id and the source order id.
-            if (idata.GetBoolean("dk_centum") && idata.GetDecimal("dk_centum") != 0)
+            if (idata.GetBoolean("dk_use") && idata.GetDecimal("dk_centum") != 0)
             {
 
                 // self.Params is reused with the current user's id and name set, so the point

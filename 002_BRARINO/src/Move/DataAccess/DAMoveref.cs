@@ -267,7 +267,7 @@ WHERE cc.p_num >0 and CASE WHEN ISNULL(aa.nums,0)-ISNULL(bb.nums,0) > cc.p_num
                     a.AppendFormat(" AND EXISTS({0})", UserPowerData.GetStyle(p.UserId, 1, "aa.style_id"));
                 }
             }
-            if (p.CheckParameter("filter_ref_knum"))
+            else if (p.CheckParameter("filter_ref_knum"))
             {
                 #region sql
                 // This is the same calculation as above, capped by k_num instead of p_num.
@@ -292,7 +292,7 @@ GROUP BY b.clothing_id,c.style_id,c.color_id,c.size_id
 	),
 stock AS 
 (
-SELECT a.clothing_id,b.style_id,b.color_id,b.size_id,a.p_num
+SELECT a.clothing_id,b.style_id,b.color_id,b.size_id,a.p_num,a.k_num
 FROM b_stock a(nolock)
 INNER JOIN dbo.b_clothing b ON a.clothing_id=b.id
 WHERE depot_id=@setdepot_id
