@@ -385,6 +385,7 @@ AND EXISTS (
         /// <param name="id"></param>
         public void batchdel(DbBase db, string id)
         {
+            id = DAOutIndentChk.JoinIdList(id);
             db.Execute("delete from u_outindentstyle where CHARINDEX(',' + CAST(code AS NVARCHAR(50)) + ',', ',' + @id + ',') > 0", new { id });
             db.Execute("delete from u_outindentsub where CHARINDEX(',' + CAST(code AS NVARCHAR(50)) + ',', ',' + @id + ',') > 0", new { id });
             db.Execute("delete from u_outindent where CHARINDEX(',' + CAST(id AS NVARCHAR(50)) + ',', ',' + @id + ',') > 0", new { id });

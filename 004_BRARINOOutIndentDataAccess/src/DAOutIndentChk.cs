@@ -731,7 +731,7 @@ WHERE msell.depot_id =@setdepot_id AND sty.style_id=a.style_id)
             db.Query(sql, new { id = id, style_code = JoinIdList(style_code), sub_id = JoinIdList(sub_id) });
         }
 
-        private static string JoinIdList(string list)
+        internal static string JoinIdList(string list)
         {
             if (string.IsNullOrEmpty(list))
             {

@@ -718,6 +718,7 @@ ORDER BY c.styleid";
         /// <param name="id"></param>
         public void batchdel(DbBase db, string id, int reftype)
         {
+            id = DAOutIndentChk.JoinIdList(id);
             //关联次数更改
             db.Execute("UPDATE u_form_ref SET refcount=ISNULL(refcount,0)-(SELECT COUNT(*) FROM dbo.u_outindentset t WHERE t.cz_id=u_form_ref.code AND CHARINDEX(',' + CAST(t.id AS NVARCHAR(50)) + ',', ',' + @id + ',') > 0) WHERE reftype=@reftype AND code IN (SELECT cz_id FROM dbo.u_outindentset WHERE CHARINDEX(',' + CAST(id AS NVARCHAR(50)) + ',', ',' + @id + ',') > 0)", new { id = id, reftype = reftype });
             // As in del, this reads cz_id from headers that still exist, so it must come before
