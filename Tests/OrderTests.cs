@@ -285,6 +285,20 @@ namespace Tests
         }
 
         [Fact]
+        public void PromotionPricesAReturnsLastLinePerPiece()
+        {
+            var r = Api.Call("business.depot.promote.pro.run.pc", "{\"order_id\":\"O1\",\"sales_id\":\"S1\"}",
+                Api.Rows(new DbObject { { "id", "O1" }, { "spsums", -100m } }),
+                Api.Rows(new DbObject { { "id", "L1" }, { "x_price", 50m }, { "s_price", 50m }, { "nums", -2 } }),
+                Api.Rows(new DbObject("sums", 0m)));
+            Assert.True(r.Success, r.MessageInfo);
+            var line = Api.Sql("update dbo.u_orderpcsub set").Single();
+            Assert.Equal(50m, Param(line, "s_sums"));
+            Assert.Equal(1m, Param(line, "discount"));
+            Assert.Equal(-100m, Param(Api.Sql("update dbo.u_orderpc set spsums").Single(), "spsums"));
+        }
+
+        [Fact]
         public void StaffSharesByRateKeepTheCents()
         {
             var r = Api.Call("business.order.employee.add.pc", "{\"code\":\"O1\",\"spsums\":\"99.99\"}", request => request.Data =

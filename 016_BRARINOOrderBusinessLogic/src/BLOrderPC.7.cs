@@ -155,7 +155,7 @@ namespace BRARINO.Order.BusinessLogic
                 // 无价款式
                 if (s_price == 0) {
                     if (ratailsubs.IndexOf(sub) == ratailsubs.Count - 1) {
-                        h_price = Math.Abs(spsums - sums - have_discount_sums) / (nums == 0 ? 1 : nums);
+                        h_price = Math.Abs(spsums - sums - have_discount_sums) / (nums == 0 ? 1 : Math.Abs(nums));
                         discount = 1;
                     } else {
                         have_discount_sums = have_discount_sums + h_price * nums;
@@ -166,7 +166,7 @@ namespace BRARINO.Order.BusinessLogic
                     continue;
                 }
                 if (ratailsubs.IndexOf(sub) == ratailsubs.Count - 1) {
-                    h_price = Math.Abs(spsums - sums - have_discount_sums) / (nums == 0 ? 1 : nums);
+                    h_price = Math.Abs(spsums - sums - have_discount_sums) / (nums == 0 ? 1 : Math.Abs(nums));
                     discount = h_price / s_price;
                 } else {
                     have_discount_sums = have_discount_sums + h_price * nums;
