@@ -157,7 +157,7 @@ INNER JOIN (
     SELECT t1.group_value
     FROM " + exactTable + @" AS t1
     WHERE t1.group_filter = 'filter_dpt_level'
-) AS d ON a.st_area = d.group_value");
+) AS d ON a.st_level = d.group_value");
 
                     depotIsFilter = true;
                     qeDepotFilter.AddRange(depotFilterLevelData);
