@@ -491,8 +491,9 @@ WHERE ISNULL(c." + check + @", 0) - ISNULL(a.nums, 0) < 0");
                 });
 
 
-                // This throws when no order style matches a quota style, because styledpc is then
-                // empty.
+                // When no order style matches a quota style, styledpc is empty and nothing is
+                // written.
+                if (styledpc == "") return;
                 styledpc = styledpc.Remove(styledpc.Length - 1, 1);
 
                 StringBuilder stb = new StringBuilder();
@@ -545,9 +546,9 @@ WHERE ISNULL(c." + check + @", 0) - ISNULL(a.nums, 0) < 0");
                                 Typelist.Add(g);
                             }
                         });
-                        // Removal uses Contains, not equality, so any row whose dp_clothing_id
-                        // merely contains this key is also dropped from the per-item pass below.
-                        styledpsub.RemoveAll(u => u.GetString("dp_clothing_id").Contains(y.Key));
+                        // Rows whose dp_clothing_id equals this key are dropped from the per-item
+                        // pass below.
+                        styledpsub.RemoveAll(u => u.GetString("dp_clothing_id") == y.Key);
                         foreach (var item in Typelist)
                         {
                             data_stylesub.ForEach(delegate(DbObject i)
