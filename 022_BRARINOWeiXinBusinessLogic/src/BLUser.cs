@@ -352,6 +352,9 @@ WHEN NOT MATCHED BY SOURCE THEN DELETE;";
 							case "选收货地":
 								table_view_name = CloudHelper.PowerDB() + ".dbo.power_getdptemp_" + user_id;
 								break;
+							case "选择退货仓":
+								table_view_name = CloudHelper.PowerDB() + ".dbo.power_outdptemp_" + user_id;
+								break;
                             case "选批发客户":
                                 table_view_name = CloudHelper.PowerDB() + ".dbo.power_cstmeremp_" + user_id;
                                 break;
@@ -378,6 +381,9 @@ WHEN NOT MATCHED BY SOURCE THEN DELETE;";
 								break;
 							case "选收货地":
 								table_view_name = CloudHelper.PowerDB() + ".dbo.power_getdpt" + user_id;
+								break;
+							case "选择退货仓":
+								table_view_name = CloudHelper.PowerDB() + ".dbo.power_outdpt" + user_id;
 								break;
 							case "选批发客户":
 								table_view_name = CloudHelper.PowerDB() + ".dbo.power_cstmer" + user_id;
