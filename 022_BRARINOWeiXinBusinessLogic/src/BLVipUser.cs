@@ -66,7 +66,7 @@ namespace BRARINO.WeiXin.BusinessLogic
                 this.self.CheckStringParams("微信唯一标识", openid);
                 this.self.CheckStringParams("手机号码", mobtel);
                 this.self.CheckStringParams("会员生日", birthday);
-                if (!isedit)
+                if (!isedit || !da.CheckVipRegister(db, openid) || da.getVipUserInfo(db, openid).GetString("mobtel") != mobtel)
                 {
                     //进去redis库取验证码
                     using (RedisHelper redis = new RedisHelper())
@@ -647,6 +647,13 @@ SELECT dbo.func_id(),@vipuser_id,@viptype_id,@toviptype_id,@cr_date,'初始开�
                 DASystemFormBill dasystemformbill = new DASystemFormBill();
                 string id = base.self.Get("id").Value;              //传充值单号id
                 string cz_code = base.self.Get("cz_code").Value;
+                DbObject used = da.GetVipBalanceByCzCode(db, cz_code);
+                if (used.Count > 0 && used.GetString("id") != id)
+                {
+                    data.Success = false;
+                    data.MessageInfo = "交易号不匹配";
+                    return data;
+                }
                 int num = da.UpdateVipBalanceCzid(db, id, cz_code);
                 data.Success = true;
                 return data;
@@ -820,6 +827,14 @@ SELECT dbo.func_id(),@vipuser_id,@viptype_id,@toviptype_id,@cr_date,'初始开�
                         db.BeginTransaction();
 
                         DbObject idsss = da.GetVipBalanceById(db, id);
+                        DbObject used = da.GetVipBalanceByCzCode(db, cz_code);
+                        if ((used.Count > 0 && used.GetString("id") != id) || (!string.IsNullOrEmpty(idsss.GetString("cz_code")) && idsss.GetString("cz_code") != cz_code))
+                        {
+                            db.Rollback();
+                            data.Success = false;
+                            data.MessageInfo = "交易号不匹配";
+                            return data;
+                        }
                         if (idsss.GetString("cz_code") == "")
                         {
                             int num = da.UpdateVipBalanceCzid(db, id, cz_code);
