@@ -1041,8 +1041,6 @@ ORDER BY SType");
                                     using (Bitmap returnImage = CropBottomBlank(croppedImage,
                                         bottomBlankToKeep, Color.White,10))
                                     {
-                                        string savePath = @"D:\local_image.jpg";
-                                        returnImage.Save(savePath, ImageFormat.Jpeg);
                                         return ImageToBytes(returnImage);
                                     }
 
