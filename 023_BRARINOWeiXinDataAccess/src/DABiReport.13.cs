@@ -101,12 +101,12 @@ INNER JOIN #sty AS b ON a.style_id = b.id");
                 // it has a line with non-zero fcalcsums.
                 sb.AppendLine(@"
 IF OBJECT_ID('tempdb..#temp') <> 0 DROP TABLE #temp
-SELECT a.id,CASE WHEN ISNULL(a.vipuser_id, '0') != '0' THEN a.vipuser_id ELSE NULL END AS vipuser_id
+SELECT a.id,CASE WHEN ISNULL(NULLIF(a.vipuser_id, ''), '0') != '0' THEN a.vipuser_id ELSE NULL END AS vipuser_id
 INTO #temp
 FROM dbo.u_retail AS a (NOLOCK)
 " + sb_left_join_01.ToString() + @"
 WHERE a.sure > 0 AND a.sure_date BETWEEN @begdate AND @enddate
-AND ISNULL(a.vipuser_id, '0') != '0'
+AND ISNULL(NULLIF(a.vipuser_id, ''), '0') != '0'
 AND EXISTS(
 	SELECT aa.code,aa.fcalcsums
 	FROM (
@@ -278,6 +278,7 @@ INTO #temp_merge
 FROM #temp_main AS a
 INNER JOIN b_depot AS b ON a.depot_id = b.id
 GROUP BY ISNULL(a.st_area, '')
+ORDER BY SUM(ISNULL(a.fcalcsums,0)) DESC,SUM(ISNULL(a.nums,0)) DESC
 
 MERGE INTO #temp_merge AS aa
 USING
@@ -358,6 +359,7 @@ FROM #temp_main AS a
 INNER JOIN b_depot AS b ON a.depot_id = b.id
 WHERE ISNULL(a.st_area, '') = @st_area
 GROUP BY ISNULL(a.st_province, '')
+ORDER BY SUM(ISNULL(a.fcalcsums,0)) DESC,SUM(ISNULL(a.nums,0)) DESC
 
 MERGE INTO #temp_merge AS aa
 USING
@@ -443,6 +445,7 @@ INTO #temp_merge
 FROM #temp_main AS a
 WHERE ISNULL(a.st_area, '') = @st_area AND ISNULL(a.st_province, '') = @st_province
 GROUP BY a.depot_id
+ORDER BY SUM(ISNULL(a.fcalcsums,0)) DESC,SUM(ISNULL(a.nums,0)) DESC
 
 MERGE INTO #temp_merge AS aa
 USING
