@@ -239,7 +239,8 @@ SELECT TOP " + rank_int + @"
 INTO #temp_merge
 FROM #temp_main AS a
 INNER JOIN b_depot AS b ON a.depot_id = b.id
-GROUP BY ISNULL(a.st_area, '');
+GROUP BY ISNULL(a.st_area, '')
+ORDER BY SUM(ISNULL(a.fcalcsums,0)) DESC,SUM(ISNULL(a.nums,0)) DESC,ISNULL(a.st_area, '');
 
 MERGE INTO #temp_merge AS aa
 USING
@@ -314,7 +315,8 @@ INTO #temp_merge
 FROM #temp_main AS a
 INNER JOIN b_depot AS b ON a.depot_id = b.id
 WHERE ISNULL(a.st_area, '') = @st_area
-GROUP BY ISNULL(a.st_province, '');
+GROUP BY ISNULL(a.st_province, '')
+ORDER BY SUM(ISNULL(a.fcalcsums,0)) DESC,SUM(ISNULL(a.nums,0)) DESC,ISNULL(a.st_province, '');
 
 MERGE INTO #temp_merge AS aa
 USING
@@ -324,6 +326,7 @@ USING
 		SELECT ISNULL(b.st_province, '') AS st_province,COUNT(DISTINCT a.id) AS vip_lj_nums
 		FROM vip_user AS a
 		INNER JOIN b_depot AS b ON a.depot_id = b.id
+        " + builder_dpt.ToString() + @"
         WHERE ISNULL(b.st_area, '') = @st_area AND a.states = 1
 		GROUP BY ISNULL(b.st_province, '')
 	) AS t1
@@ -391,7 +394,8 @@ SELECT TOP " + rank_int + @"
 INTO #temp_merge
 FROM #temp_main AS a
 WHERE ISNULL(a.st_area, '') = @st_area AND ISNULL(a.st_province, '') = @st_province
-GROUP BY a.depot_id;
+GROUP BY a.depot_id
+ORDER BY SUM(ISNULL(a.fcalcsums,0)) DESC,SUM(ISNULL(a.nums,0)) DESC,MAX(a.depotid);
 
 MERGE INTO #temp_merge AS aa
 USING
@@ -401,6 +405,7 @@ USING
 		SELECT a.depot_id,MAX(b.depotid) AS depotid,MAX(b.s_name) AS depot_name,COUNT(DISTINCT a.id) AS vip_lj_nums
 		FROM vip_user AS a
 		INNER JOIN b_depot AS b ON a.depot_id = b.id
+        " + builder_dpt.ToString() + @"
         WHERE ISNULL(b.st_area, '') = @st_area AND ISNULL(b.st_province, '') = @st_province
 		GROUP BY a.depot_id
 	) AS t1
