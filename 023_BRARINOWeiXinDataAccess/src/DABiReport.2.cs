@@ -407,8 +407,9 @@ WHERE ISNULL(b.st_xl,'') = @st_xl");
                 #region 按营业员-按单
 
                 // The per-receipt salesperson filter joins against #temp_re. It is only valid
-                // because sb_retaildata is spliced into the query that reads #temp_re after the
-                // main batch has created it. Here alias a is the receipt header.
+                // because sb_retaildata is spliced in after the main batch has created #temp_re,
+                // and the prior-period queries use #temp_tb or #temp_hb in its place. Here alias a
+                // is the receipt header.
                 if (p.Get("filter_group").Value == "营业员-按单")
                 {
                     sb_filtertable.AppendLine("SELECT a.id INTO @@temptable FROM dbo.b_employe AS a WHERE a.id = @employe_id");
@@ -682,6 +683,7 @@ SELECT (CASE WHEN ISNULL(a.vipuser_id,'') != '' THEN '会员' ELSE '非会员' E
 FROM #temp_tb AS a (NOLOCK)
 INNER JOIN dbo.u_retailsub AS b (NOLOCK) ON a.id = b.code
 INNER JOIN #temp_brand AS brand ON b.clothing_id = brand.clothing_id
+" + sb_retaildata.Sql.ToString().Replace("#temp_re AS", "#temp_tb AS") + @"
 WHERE 1 = 1 " + sb_numsparams.Sql.ToString() + @"
 " + (obj_params.GetBoolean("P1001343") ? "AND ISNULL(b.fcalcsums, 0) != 0" : "") + @"
 GROUP BY (CASE WHEN ISNULL(a.vipuser_id,'') != '' THEN '会员' ELSE '非会员' END)
@@ -694,6 +696,7 @@ SELECT (CASE WHEN ISNULL(a.vipuser_id,'') != '' THEN '会员' ELSE '非会员' E
 FROM #temp_hb AS a (NOLOCK)
 INNER JOIN dbo.u_retailsub AS b (NOLOCK) ON a.id = b.code
 INNER JOIN #temp_brand AS brand ON b.clothing_id = brand.clothing_id
+" + sb_retaildata.Sql.ToString().Replace("#temp_re AS", "#temp_hb AS") + @"
 WHERE 1 = 1 " + sb_numsparams.Sql.ToString() + @"
 " + (obj_params.GetBoolean("P1001343") ? "AND ISNULL(b.fcalcsums, 0) != 0" : "") + @"
 GROUP BY (CASE WHEN ISNULL(a.vipuser_id,'') != '' THEN '会员' ELSE '非会员' END)
