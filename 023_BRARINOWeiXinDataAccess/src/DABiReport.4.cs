@@ -433,7 +433,7 @@ INNER JOIN dbo.u_retailsub AS b ON a.id = b.code
 INNER JOIN #temp_brand AS brand ON b.clothing_id = brand.clothing_id
 INNER JOIN dbo.b_depot AS c ON c.id = a.depot_id
 " + sb1.ToString() + @"
-WHERE 1 = 1 " + sb3.ToString() + @"
+WHERE a.sure > 0 " + sb3.ToString() + @"
 " + (obj_params.GetBoolean("P1001343") ? "AND ISNULL(b.fcalcsums, 0) != 0" : "") + @"
 
 INSERT INTO #temp_main(st_area, st_sup_area, depot_id, depotid, depot_name, k_num)
