@@ -346,6 +346,7 @@ LEFT JOIN b_employe AS c ON b.emp_id = c.id
 INNER JOIN b_depot AS d ON a.depot_id = d.id
 " + sb_join1.ToString() + @"
 WHERE 1 = 1
+" + sb_stop.ToString() + @"
 ");
 
             // Lines of the same clothing on one receipt are collapsed into one row per bill and
@@ -392,9 +393,9 @@ INNER JOIN #temp_main AS c ON a.code = c.bill_id
 GROUP BY a.code,b.name
 
 UPDATE a SET a.employe_name = CASE WHEN ISNULL(a.employe_name, '') = '' THEN '' ELSE CASE WHEN ISNULL(b.name, '') = '' THEN '' ELSE LEFT(b.name, LEN(b.name) - 1) END END
-FROM #temp_main AS a
+FROM #temp_merge AS a
 INNER JOIN (
-	SELECT a.id,(SELECT a.name + '，' FROM #temp_emp AS c WHERE c.id = a.id FOR XML PATH('')) AS name
+	SELECT a.id,(SELECT c.name + '，' FROM #temp_emp AS c WHERE c.id = a.id FOR XML PATH('')) AS name
 	FROM #temp_emp AS a
 ) AS b ON a.bill_id = b.id;");
 
