@@ -32,8 +32,8 @@ namespace BRARINO.WeiXin.DataAccess{
 
             var exeJuecated = new StringBuilder();
             // When the obj_params flag is set, items whose style has st_wl = 1 are excluded. The
-            // fragment refers to alias a, so it only applies to queries where a is the clothing or
-            // retail row.
+            // fragment refers to alias a, so it only applies to queries where a is the clothing
+            // row; the cumulative sales queries match it on b.clothing_id instead.
             if (isExcludeJuecated) {
                 exeJuecated.AppendLine(@"
 AND NOT EXISTS(
@@ -462,7 +462,7 @@ FROM dbo.u_retail AS a
 INNER JOIN dbo.u_retailsub AS b ON a.id = b.code
 " + builderFilterDpt + @"
 INNER JOIN #temp_cloth AS cloth ON b.clothing_id = cloth.clothing_id
-WHERE 1 = 1 AND a.sure > 0 AND a.sure_date < @enddate " + exeJuecated.ToString() + @"
+WHERE 1 = 1 AND a.sure > 0 AND a.sure_date < @enddate " + exeJuecated.ToString().Replace("a.id = t1.id", "b.clothing_id = t1.id") + @"
 " + (obj_params.GetBoolean("P1001343") ? "AND ISNULL(b.fcalcsums, 0) != 0" : "") + @"
 
 --7天销售
@@ -497,7 +497,7 @@ INTO #temp_merge_dh_date
 FROM #temp_main_dh_date AS a
 GROUP BY a.style_id
 
-UPDATE a SET a.st_dh_date_day = CONVERT(VARCHAR(10),DATEDIFF(DAY,b.sure_date,GETDATE()),120),a.st_dh_date = b.sure_date
+UPDATE a SET a.st_dh_date_day = CONVERT(VARCHAR(10),DATEDIFF(DAY,b.sure_date,GETDATE()),120),a.st_dh_date = CONVERT(VARCHAR(10),b.sure_date,120)
 FROM " + pt.MainTempTable + @" AS a
 INNER JOIN #temp_merge_dh_date AS b ON a.style_id = b.style_id
 
@@ -594,7 +594,7 @@ FROM dbo.u_retail AS a
 INNER JOIN dbo.u_retailsub AS b ON a.id = b.code
 " + builderFilterDpt + @"
 INNER JOIN #temp_cloth AS cloth ON b.clothing_id = cloth.clothing_id
-WHERE 1 = 1 AND a.sure > 0 AND a.sure_date < @enddate " + exeJuecated.ToString() + @"
+WHERE 1 = 1 AND a.sure > 0 AND a.sure_date < @enddate " + exeJuecated.ToString().Replace("a.id = t1.id", "b.clothing_id = t1.id") + @"
 " + (obj_params.GetBoolean("P1001343") ? "AND ISNULL(b.fcalcsums, 0) != 0" : "") + @"
 
 --7天销售
@@ -630,7 +630,7 @@ INTO #temp_merge_dh_date
 FROM #temp_main_dh_date AS a
 GROUP BY a.style_id,a.color_id
 
-UPDATE a SET a.st_dh_date_day = CONVERT(VARCHAR(10),DATEDIFF(DAY,b.sure_date,GETDATE()),120),a.st_dh_date = b.sure_date
+UPDATE a SET a.st_dh_date_day = CONVERT(VARCHAR(10),DATEDIFF(DAY,b.sure_date,GETDATE()),120),a.st_dh_date = CONVERT(VARCHAR(10),b.sure_date,120)
 FROM " + pt.MainTempTable + @" AS a
 INNER JOIN #temp_merge_dh_date AS b ON a.style_id = b.style_id AND a.color_id = b.color_id
 
