@@ -455,7 +455,7 @@ order by CAST(cast(a.sure_date as date) AS VARCHAR(33)) desc,d.name desc;
             { employee_filter = " and a.vip_emp_id=@emp_id "; }
 
             StringBuilder sql = new StringBuilder();
-            sql.AppendLine(@"SELECT COUNT(1) AS boxid, SUM(aa.znums) AS znums, SUM(aa.spsums) AS spsums, SUM(aa.skfs_sjdk) AS skfs_sjdk,
+            sql.AppendLine(@"SELECT SUM(aa.boxid) AS boxid, SUM(aa.znums) AS znums, SUM(aa.spsums) AS spsums, SUM(aa.skfs_sjdk) AS skfs_sjdk,
 	   SUM(aa.skfs_xj) AS skfs_xj, SUM(aa.skfs_weixin) AS skfs_weixin, SUM(aa.skfs_alipay) AS skfs_alipay,
 	   SUM(aa.skfs_card) AS skfs_card, SUM(aa.skfs_remit) AS skfs_remit 
 FROM (
@@ -1292,7 +1292,7 @@ UPDATE a SET a.k_price = c.sums / b.buy_count,			--客单价
 			 a.out_nums = d.out_nums,					--退货数量
 		     a.out_sums = d.out_sums,					--退货金额    
 		     a.out_rate = CASE ISNULL(c.sums,0) WHEN 0 THEN 0 ELSE d.out_sums/c.sums END,	--退货率
-		     a.net_sums = c.sums - d.out_sums
+		     a.net_sums = c.sums
 FROM #temp_return AS a
 LEFT JOIN (
 	SELECT a.customer_id,COUNT(1) AS buy_count
