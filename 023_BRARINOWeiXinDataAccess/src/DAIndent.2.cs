@@ -315,9 +315,12 @@ AND (
             // The paging order matches the ROW_NUMBER order used for xuhao, so the row numbers
             // follow the page order.
             pt.PrimaryKey = "boxid desc";
+            // With filter_states 3, again_states is worked out for every row of the temp table and
+            // stored there, so rows that stock cannot cover are removed before the page is read.
+            var by_again = !string.IsNullOrEmpty(p.Get("filterData").Value) && filterData.ContainsKey("filter_states") && filterData.GetString("filter_states") == "3";
             var result = db.PageQuery(pt,new { });
             var result_data = result.Data;
-            foreach (DbObject temp_item in result_data)
+            foreach (DbObject temp_item in by_again ? (System.Collections.IEnumerable)db.Query("SELECT id,setdepot_id,states FROM " + temp_main, new { }) : result_data)
             {
                 var indent_id = temp_item.GetString("id");
                 var setdepot_id = temp_item.GetString("setdepot_id");
@@ -474,6 +477,10 @@ HAVING MAX(CASE WHEN ISNULL(b.p_num, 0) - ISNULL(a.nums, 0) - ISNULL(a.schedulin
                     // returns no row, again_states reads as null and is set to 0.
                     temp_item.Set("again_states", dtasd.GetString("again_states") == null?0:dtasd.GetInt32("again_states"));
                 }
+                if (by_again)
+                {
+                    db.Query("UPDATE " + temp_main + " SET again_states = @again_states WHERE id = @indent_id", new { again_states = temp_item.GetInt32("again_states"), indent_id });
+                }
             }
 
             if (!string.IsNullOrEmpty(p.Get("filterData").Value))
@@ -485,6 +492,11 @@ HAVING MAX(CASE WHEN ISNULL(b.p_num, 0) - ISNULL(a.nums, 0) - ISNULL(a.schedulin
                         db.Execute(@"DELETE a FROM " + temp_main + " AS a WHERE a.again_states = 0");
                     }
                 }
+            }
+            if (by_again)
+            {
+                result = db.PageQuery(pt,new { });
+                result_data = result.Data;
             }
             result.Data = result_data;
             return result;
