@@ -51,7 +51,7 @@ FROM "+temp_main+@" AS a");
             // Next box number is the numeric maximum plus one, and 1 when no indent has a boxid.
             // boxid is text, so every non-empty value must convert to INT.
             return db.QueryItem(@"
-SELECT TOP 1 CAST(ISNULL(MAX(a.boxid),0) AS INT) + 1 AS boxid
+SELECT TOP 1 ISNULL(MAX(CAST(a.boxid AS INT)),0) + 1 AS boxid
 FROM u_indent AS a 
 WHERE ISNULL(a.boxid,'') != ''", new { });
         }
