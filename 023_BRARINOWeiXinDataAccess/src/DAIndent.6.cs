@@ -224,7 +224,7 @@ SELECT d.id,d.boxid,d.code,d.setdepot_id,d.depot_id,c.clothing_id,-1 * c.nums AS
 FROM dbo.u_quota AS a
 INNER JOIN dbo.u_sell AS b ON a.id = b.cz_id
 INNER JOIN dbo.u_sellsub AS c ON b.id = c.code
-INNER JOIN #temp_scheduling_data AS d ON a.cz_id = d.id AND c.clothing_id = d.clothing_id
+INNER JOIN (SELECT DISTINCT id,boxid,code,setdepot_id,depot_id,clothing_id,sure_date,is_weixin FROM #temp_scheduling_data) AS d ON a.cz_id = d.id AND c.clothing_id = d.clothing_id
 WHERE b.cz_id > 0 AND b.sure > 0 AND a.ov_sure > 0
 
 IF OBJECT_ID('tempdb..#temp_main') <> 0 DROP TABLE #temp_main
