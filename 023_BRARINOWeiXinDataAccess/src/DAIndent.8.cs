@@ -116,7 +116,8 @@ AND NOT EXISTS (
             StringBuilder sql = new StringBuilder();
             // Whitespace, tabs and line breaks are removed from the code and category columns so
             // that grouping and sorting on them match. Counts, strings and dates start at
-            // placeholder values that the second batch overwrites.
+            // placeholder values that the second batch overwrites; znums is already the made
+            // quantity that the second batch writes, so sort option 6 follows the shown figure.
             sql.AppendLine(@"
 SELECT a.id AS style_id,
        REPLACE(REPLACE(REPLACE(REPLACE(cast(a.styleid as nvarchar(max)) ,CHAR(13),''),CHAR(10),''),CHAR(9),''),' ','') AS styleid,
@@ -128,7 +129,8 @@ SELECT a.id AS style_id,
        a.image_url,
        a.st_year,
        a.st_month,
-       CAST(NULL AS INT) AS znums,
+       CAST((SELECT SUM(t2.nums) FROM dbo.u_make AS t1 INNER JOIN dbo.u_makesub AS t2 ON t1.id = t2.code INNER JOIN dbo.b_clothing AS t3 ON t2.clothing_id = t3.id
+             WHERE t3.style_id = a.id AND t1.sure > 0 AND t1.sure_date BETWEEN CONVERT(VARCHAR(10), @filter_begdate, 126) + ' 00:00:00' AND CONVERT(VARCHAR(10), @filter_enddate, 126) + ' 23:59:59') AS INT) AS znums,
        CAST(c.dp_mq_stock AS INT) AS dp_mq_stock,
        CAST(c.dp_kp_stock AS INT) AS dp_kp_stock,
        CAST(d.ck_mq_stock AS INT) AS ck_mq_stock,
