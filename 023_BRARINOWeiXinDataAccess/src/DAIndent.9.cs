@@ -317,8 +317,8 @@ ORDER BY sure_date DESC");
             // Finds the most recent confirmed price per style for this customer, then copies it
             // onto every row of tableName with a matching style. Styles with no earlier confirmed
             // order keep their current price. When several orders share the latest sure_date, the
-            // highest s_price wins. discount is the new price over x_price, so an x_price of zero
-            // makes the UPDATE fail.
+            // highest s_price wins. discount is the new price over x_price, and 1 where x_price is
+            // zero.
             sqlBuilder.AppendLine($@"
 IF OBJECT_ID('tempdb..#temp1') <> 0 DROP TABLE #temp1
 SELECT a.id,b.style_id,b.s_price,a.sure_date
@@ -340,7 +340,7 @@ FROM (
 ) AS k1
 GROUP BY k1.style_id,k1.sure_date
 
-UPDATE a SET a.discount = CAST(b.s_price / a.x_price AS NUMERIC(18,6)),a.s_price = b.s_price,a.spsums = b.s_price * a.nums
+UPDATE a SET a.discount = CASE WHEN a.x_price = 0 THEN 1 ELSE CAST(b.s_price / a.x_price AS NUMERIC(18,6)) END,a.s_price = b.s_price,a.spsums = b.s_price * a.nums
 FROM {tableName} AS a
 INNER JOIN #temp2 AS b ON a.style_id = b.style_id
 
