@@ -19,7 +19,7 @@ namespace BRARINO.WeiXin.DataAccess
             // with a null or empty boxid are skipped, so with no numbered receipts the result is
             // 1.
             string sql = @"
-SELECT TOP 1 CAST(ISNULL(MAX(a.boxid),0) AS INT) + 1 AS boxid
+SELECT TOP 1 ISNULL(MAX(CAST(a.boxid AS INT)),0) + 1 AS boxid
 FROM u_indepot AS a 
 WHERE ISNULL(a.boxid,'') != ''";
             return db.QueryItem(sql, new { });
@@ -509,7 +509,7 @@ CREATE TABLE " + tableName + @"
         {
             // The style rows must be inserted first, because the line insert joins back to
             // u_indepotstyle on code to get style_code and prices. Line prices therefore come from
-            // the style row and not from the temp table; only comment comes from the temp table.
+            // the style row, except j_price; comment and j_price come from the temp table.
             // The style boxid is 'CZ' plus a five-digit running number, so the 7th style gives
             // CZ00007. clothing_id stays null when no b_clothing row matches the style, colour and
             // size, because of the LEFT JOIN.
@@ -525,7 +525,7 @@ GROUP BY a.style_id;
 --数量明细
 INSERT INTO u_indepotsub(id,code,style_code,clothing_id,nums,j_cost,j_price,x_price,discount,s_price,comment)
 SELECT dbo.func_newid(),@code AS code,b.id AS style_code,c.id AS clothing_id,
-       SUM(CAST(a.nums AS INT)) AS nums,MAX(b.j_cost) AS j_cost,MAX(b.j_price) AS j_price,MAX(b.x_price) AS x_price,MAX(b.discount) AS discount,MAX(b.s_price) AS s_price,MAX(a.comment) AS comment
+       SUM(CAST(a.nums AS INT)) AS nums,MAX(b.j_cost) AS j_cost,MAX(a.j_price) AS j_price,MAX(b.x_price) AS x_price,MAX(b.discount) AS discount,MAX(b.s_price) AS s_price,MAX(a.comment) AS comment
 FROM " + tableName + @" a
 INNER JOIN u_indepotstyle b ON a.style_id = b.style_id
 LEFT JOIN dbo.b_clothing AS c ON a.style_id = c.style_id AND a.color_id = c.color_id AND a.size_id = c.size_id
@@ -697,7 +697,7 @@ ORDER BY a.crdate desc,a.code");
 				filter_states = o.GetString("filter_states"),
 				filter_begdate = o.GetString("filter_begdate"),
 				filter_enddate = o.GetString("filter_enddate"),
-				filter_search_text = o.GetString("filter_keywords"),
+				filter_search_text = p.CheckParameter("filter_search_text") ? p.Get("filter_search_text").Value : o.GetString("filter_keywords"),
 				filter_billtype = o.GetString("filter_billtype"),
 				system_user_id = p.UserInfo.GetString("system_user_id")
 			});
