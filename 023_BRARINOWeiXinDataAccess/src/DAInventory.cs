@@ -411,7 +411,7 @@ FROM #temp_merge AS a");
        public DbObject GetMaxBoxidInventory(DbBase db)
        {
            string strSql = @"
-SELECT TOP 1 CAST(ISNULL(MAX(a.boxid),0) AS INT) + 1 AS boxid
+SELECT TOP 1 ISNULL(MAX(CAST(a.boxid AS INT)),0) + 1 AS boxid
 FROM u_inventory AS a 
 WHERE ISNULL(a.boxid,'') != ''";
 
@@ -583,7 +583,7 @@ WHERE 1 = 1");
                {
                    strSql.AppendLine(@"
 AND (
-   c.name like '%'+@filter_search_text+'%' 
+   b.s_name like '%'+@filter_search_text+'%' 
 OR a.boxid LIKE '%'+@filter_search_text+'%' 
 )");
                }
