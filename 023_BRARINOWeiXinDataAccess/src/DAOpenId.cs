@@ -95,7 +95,7 @@ WHERE a.d_type NOT IN(0,1,80,81,90,91) AND a.states=1
         /// <returns></returns>
         public DbObject GetVipPhone(DbBase db, string vipcode)
         {
-            string sql = "SELECT a.id,a.mobtel,a.sms_phone FROM dbo.vip_user a WHERE a.vipcode=@vipcode OR a.mobtel=@vipcode AND a.states = 1";
+            string sql = "SELECT a.id,a.mobtel,a.sms_phone FROM dbo.vip_user a WHERE (a.vipcode=@vipcode OR a.mobtel=@vipcode) AND a.states = 1";
 
             return db.QueryItem(sql, new { vipcode = vipcode });
             
