@@ -339,7 +339,7 @@ UPDATE a SET a.k_price = @sums / @buy_count,			--客单价
 			 a.out_nums = @out_nums,					--退货数量
 		     a.out_sums = @out_sums,					--退货金额    
 		     a.out_rate = CASE ISNULL(@sums,0) WHEN 0 THEN 0 ELSE @out_sums/@sums END,	--退货率
-		     a.net_sums = @sums - @out_sums
+		     a.net_sums = @sums
 FROM #temp_return AS a
 
 SELECT *
