@@ -351,7 +351,7 @@ AND ISNULL((SELECT StringValue FROM [dbo].[parseJSON](ISNULL(paramjson,'{}')) WH
             // Next box number is the highest numeric boxid plus 1. It is 1 when no document has a
             // box number yet. A boxid that cannot be cast to INT makes the query fail.
             return db.QueryItem(@"
-SELECT TOP 1 CAST(ISNULL(MAX(a.boxid),0) AS INT) + 1 AS boxid
+SELECT TOP 1 ISNULL(MAX(CAST(a.boxid AS INT)),0) + 1 AS boxid
 FROM u_indent AS a 
 WHERE ISNULL(a.boxid,'') != ''", new {});
         }
@@ -365,7 +365,7 @@ WHERE ISNULL(a.boxid,'') != ''", new {});
         {
             // Same rule as the indent box number, applied to transfer documents.
             return db.QueryItem(@"
-SELECT TOP 1 CAST(ISNULL(MAX(a.boxid),0) AS INT) + 1 AS boxid
+SELECT TOP 1 ISNULL(MAX(CAST(a.boxid AS INT)),0) + 1 AS boxid
 FROM u_move AS a 
 WHERE ISNULL(a.boxid,'') != ''", new {});
         }
@@ -379,7 +379,7 @@ WHERE ISNULL(a.boxid,'') != ''", new {});
         {
             // Same rule as the indent box number, applied to u_msell documents.
             return db.QueryItem(@"
-SELECT TOP 1 CAST(ISNULL(MAX(a.boxid),0) AS INT) + 1 AS boxid
+SELECT TOP 1 ISNULL(MAX(CAST(a.boxid AS INT)),0) + 1 AS boxid
 FROM u_msell AS a 
 WHERE ISNULL(a.boxid,'') != ''", new {});
         }
