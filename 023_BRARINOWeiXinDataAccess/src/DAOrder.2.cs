@@ -212,7 +212,7 @@ INSERT INTO dbo.u_ordersub(id,showorder,states,code,clothing_id,style_id,color_i
                        fcalcprice, fssums, fcalcsums, back, comment, cr_name, cr_date, emp_id)
 SELECT dbo.func_id(),a.showorder,
        CASE WHEN ISNULL(a.nums, 0) < 0 THEN - 1 ELSE 0 END AS states,
-       " + id + @" AS code,
+       @id AS code,
        b.id AS clothing_id,
        a.style_id,
        a.color_id,
@@ -233,6 +233,7 @@ SELECT dbo.func_id(),a.showorder,
 FROM " + temp + @" AS a
 LEFT JOIN dbo.b_clothing AS b ON a.style_id = b.style_id AND a.color_id = b.color_id AND a.size_id = b.size_id", new
             {
+                id = id,
                 username = username,
                 cr_date = cr_date,
                 employe_id = employe_id
@@ -314,7 +315,7 @@ WHERE d_type = 3 AND depot_id = @depot_id AND style_id = @style_id AND color_id 
 SELECT CAST(a.id AS VARCHAR(50)) AS id,a.styleid AS code,a.s_name AS name,a.styleid+'、'+a.s_name+'、'+a.helpid AS show_name,
        a.x_price,a.j_cost,a.j_price,a.x_price AS s_price,1.000000 AS discount,a.image_url,a.px_price,a.k_price,a.jy_price
 FROM dbo.b_style AS a
-WHERE a.states = 1 AND a.styleid+','+a.s_name+','+a.helpid LIKE '%'+@filter_search_text+'%'");
+WHERE a.states = 1 AND a.styleid+','+a.s_name+','+ISNULL(a.helpid, '') LIKE '%'+@filter_search_text+'%'");
 
             pt.Sql = s.ToString();
             pt.PrimaryKey = "code";
