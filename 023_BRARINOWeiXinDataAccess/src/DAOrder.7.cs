@@ -458,7 +458,7 @@ WHERE 1 = 1");
                     //款号搜索
                     if (pdict.ContainsKey("style_id"))
                     {
-                        strSql.AppendLine("AND c.style_id = @filter_style_id");
+                        strSql.AppendLine("AND EXISTS(SELECT TOP 1 1 FROM dbo.u_ordersub AS t1 (NOLOCK) INNER JOIN dbo.b_clothing AS t2 ON t2.id = t1.clothing_id WHERE t2.style_id = @filter_style_id AND t1.code = b.id)");
                     }
                 }
                 if (!string.IsNullOrEmpty(p.Get("filterData").Value))
@@ -517,7 +517,7 @@ WHERE 1 = 1");
                     //款号搜索
                     if (pdict.ContainsKey("style_id"))
                     {
-                        strSql.AppendLine("AND c.style_id = @filter_style_id");
+                        strSql.AppendLine("AND EXISTS(SELECT TOP 1 1 FROM dbo.u_ordersub AS t1 (NOLOCK) INNER JOIN dbo.b_clothing AS t2 ON t2.id = t1.clothing_id WHERE t2.style_id = @filter_style_id AND t1.code = b.id)");
                     }
                 }
                 if (!string.IsNullOrEmpty(p.Get("filterData").Value))
