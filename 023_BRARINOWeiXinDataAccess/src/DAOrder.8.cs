@@ -148,6 +148,7 @@ INNER JOIN dbo.b_clothing AS cloth (NOLOCK) ON b.clothing_id = cloth.id
 LEFT JOIN dbo.h_customer AS c (NOLOCK) ON a.customer_id = c.id
 INNER JOIN dbo.b_depot AS d (NOLOCK) ON a.depot_id = d.id
 LEFT JOIN dbo.b_employe AS e (NOLOCK) ON a.vip_emp_id = e.id
+INNER JOIN #temp_id AS t ON a.id = t.id
 WHERE 1 = 1");
             if (!string.IsNullOrEmpty(p.Get("filterData").Value))
             {
