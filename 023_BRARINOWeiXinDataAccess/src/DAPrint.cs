@@ -196,8 +196,8 @@ WHERE id = @id";
             StringBuilder sql = new StringBuilder();
             // 退数 sums only the negative quantities, so returns show as a negative number. For
             // lines of 5, 3 and -2, 销数 is 8 and 退数 is -2. 款数 counts distinct styles, not lines.
-            // The final SELECT casts each amount to FLOAT and then to text, which drops the
-            // padding zeros of NUMERIC(18,6), so 12.500000 prints as "12.5".
+            // The final SELECT turns each amount into text and strips the padding zeros of
+            // NUMERIC(18,6), so 12.500000 prints as "12.5".
             sql.AppendLine(@"IF OBJECT_ID('tempdb..#temp_summery')<>0 DROP TABLE #temp_summery
 SELECT a.id,a.boxid AS 批次号,a.set_date AS 日期,a.comment AS 备注,
        a.depot_id,a.customer_id,a.cr_date,
@@ -287,20 +287,20 @@ SELECT id,批次号,日期,备注,depot_id,customer_id,cr_date,
        状态,店铺编号,店铺名称,店铺地址,店铺固定电话,店铺联系人,
 	   店铺移动电话,营业员编号,营业员名称,客户编号,客户名称,
 	   客户手机号,客户地址,款数,总数量,
-	   CAST(CAST(ISNULL(a.总金额, 0) AS FLOAT) AS VARCHAR(30)) AS 总金额,
+	   ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.总金额, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 总金额,
 	   销数,退数,
-	   CAST(CAST(ISNULL(a.还款抵扣, 0) AS FLOAT) AS VARCHAR(30)) AS 还款抵扣,
-	   CAST(CAST(ISNULL(a.现金, 0) AS FLOAT) AS VARCHAR(30)) AS 现金,
-	   CAST(CAST(ISNULL(a.微信, 0) AS FLOAT) AS VARCHAR(30)) AS 微信,
-	   CAST(CAST(ISNULL(a.支付宝, 0) AS FLOAT) AS VARCHAR(30)) AS 支付宝,
-	   CAST(CAST(ISNULL(a.刷卡, 0) AS FLOAT) AS VARCHAR(30)) AS 刷卡,
-	   CAST(CAST(ISNULL(a.汇款, 0) AS FLOAT) AS VARCHAR(30)) AS 汇款,
-	   CAST(CAST(ISNULL(a.应付, 0) AS FLOAT) AS VARCHAR(30)) AS 应付,
-	   CAST(CAST(ISNULL(a.实收, 0) AS FLOAT) AS VARCHAR(30)) AS 实收,
-	   CAST(CAST(ISNULL(a.结余, 0) AS FLOAT) AS VARCHAR(30)) AS 结余,
-	   CAST(CAST(ISNULL(a.本单前余额, 0) AS FLOAT) AS VARCHAR(30)) AS 本单前余额,
-	   CAST(CAST(ISNULL(a.本单发生额, 0) AS FLOAT) AS VARCHAR(30)) AS 本单发生额,
-	   CAST(CAST(ISNULL(a.本单后余额, 0) AS FLOAT) AS VARCHAR(30)) AS 本单后余额
+	   ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.还款抵扣, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 还款抵扣,
+	   ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.现金, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 现金,
+	   ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.微信, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 微信,
+	   ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.支付宝, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 支付宝,
+	   ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.刷卡, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 刷卡,
+	   ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.汇款, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 汇款,
+	   ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.应付, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 应付,
+	   ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.实收, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 实收,
+	   ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.结余, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 结余,
+	   ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.本单前余额, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 本单前余额,
+	   ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.本单发生额, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 本单发生额,
+	   ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.本单后余额, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 本单后余额
 FROM #temp_summery AS a");
             return db.QueryItem(sql.ToString(), new { id });
         }
