@@ -241,7 +241,7 @@ WHERE a.num_id = @check_id", new { check_id = list_type[index - a].GetValue("che
 
             //截一下右边，看看有没有新款做，如果没有新款号，则以当前的最大的为基础加1
             string query = @"SELECT TOP 1 styleid FROM b_style_desgin
-WHERE styleid like @styleid + '%' order by styleid desc;";
+WHERE styleid like @styleid + '%' order by LEN(styleid) desc, styleid desc;";
             DataTable query_style = db.QueryTable(query, new { styleid });
 
             //获取款号长度
@@ -262,10 +262,10 @@ WHERE styleid like @styleid + '%' order by styleid desc;";
                 //截取款式流水号
                 string old_styleid = query_style.Rows[0]["styleid"].ToString().Trim();
                 int endnum = 0;
-                // A tail that is not all digits leaves endnum at 0, so the new number restarts at
-                // 1. Substring throws when the found style number is shorter than
-                // style_num_length.
-                int.TryParse(old_styleid.Substring(old_styleid.Length - style_num_length, style_num_length), out endnum);
+                // The serial is the whole tail after the prefix, so a counter that grew past the
+                // width is read whole. A tail that is not all digits leaves endnum at 0, so the new
+                // number restarts at 1.
+                int.TryParse(old_styleid.Substring(styleid.Length), out endnum);
                 //加1个
                 endnum++;
 
@@ -424,28 +424,28 @@ WHERE 1 = 1");
             // "-1" turns date filtering off. Values 0/1/2 also repeat the status condition, and
             // plans still in progress are filtered by creation date while approved or rejected
             // ones use check date. A range is applied only when at least one end is not "-1"; if
-            // only one end is given, the other "-1" is still bound into BETWEEN.
+            // only one end is given, the other end is left open.
             if (p.Get("filter_date").Value != "-1")
             {
                 if (p.Get("filter_date").Value == "0")
                 {
                     if (p.Get("filter_begdate").AsString != "-1" || p.Get("filter_enddate").AsString != "-1")
                     {
-                        s.AppendLine(@"AND ISNULL(states,0) = 0 AND ISNULL(chk_sure,0) = 0 AND a.cr_date BETWEEN @filter_begdate AND @filter_enddate");
+                        s.AppendLine(@"AND ISNULL(states,0) = 0 AND ISNULL(chk_sure,0) = 0 AND a.cr_date BETWEEN COALESCE(@filter_begdate, a.cr_date) AND COALESCE(@filter_enddate, a.cr_date)");
                     }
                 }
                 if (p.Get("filter_date").Value == "1")
                 {
                     if (p.Get("filter_begdate").AsString != "-1" || p.Get("filter_enddate").AsString != "-1")
                     {
-                        s.AppendLine(@"AND ISNULL(states,0) = 1 AND ISNULL(chk_sure,0) = 1 AND a.chk_date BETWEEN @filter_begdate AND @filter_enddate");
+                        s.AppendLine(@"AND ISNULL(states,0) = 1 AND ISNULL(chk_sure,0) = 1 AND a.chk_date BETWEEN COALESCE(@filter_begdate, a.chk_date) AND COALESCE(@filter_enddate, a.chk_date)");
                     }
                 }
                 if (p.Get("filter_date").Value == "2")
                 {
                     if (p.Get("filter_begdate").AsString != "-1" || p.Get("filter_enddate").AsString != "-1")
                     {
-                        s.AppendLine(@"AND ISNULL(states,0) = -1 AND ISNULL(chk_sure,0) = -1 AND a.chk_date BETWEEN @filter_begdate AND @filter_enddate");
+                        s.AppendLine(@"AND ISNULL(states,0) = -1 AND ISNULL(chk_sure,0) = -1 AND a.chk_date BETWEEN COALESCE(@filter_begdate, a.chk_date) AND COALESCE(@filter_enddate, a.chk_date)");
                     }
                 }
                 
@@ -455,7 +455,7 @@ WHERE 1 = 1");
             // Paging sort key: newest first, with code breaking ties so page borders stay stable.
             pt.PrimaryKey = "cr_date desc,code";
 
-            return db.PageQuery(pt, new { filter_begdate = p.Get("filter_begdate").Value,filter_enddate = p.Get("filter_enddate").Value });
+            return db.PageQuery(pt, new { filter_begdate = p.Get("filter_begdate").AsString == "-1" ? null : p.Get("filter_begdate").Value,filter_enddate = p.Get("filter_enddate").AsString == "-1" ? null : p.Get("filter_enddate").Value });
         }
         #endregion
 
