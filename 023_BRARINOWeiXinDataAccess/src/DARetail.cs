@@ -586,8 +586,8 @@ AND b.sure > 0");
             
             #region 查询条件
 
-            // Because of the OR, a single "-1" bound still turns the date filter on.
-            if (p.Get("startTime").AsString != "-1" || p.Get("endTime").AsString != "-1")
+            // The date filter is applied only when both bounds are given.
+            if (p.Get("startTime").AsString != "-1" && p.Get("endTime").AsString != "-1")
             {
                 // The comparison is between yyyy-mm-dd strings, so the whole end date is included.
                 sql.AppendLine("AND b.sure > 0 AND CONVERT(VARCHAR(10),b.sure_date,126) BETWEEN @startTime AND @endTime");
@@ -839,7 +839,7 @@ INNER JOIN (
                 sql.AppendLine("AND t3.styleid LIKE '%'+@screen+'%'");
             }
             //查询日期
-            if (p.Get("startTime").AsString != "-1".Trim() || p.Get("endTime").AsString != "-1".Trim())
+            if (p.Get("startTime").AsString != "-1".Trim() && p.Get("endTime").AsString != "-1".Trim())
             {
                 // The bounds here are compared with sure_date directly, with no CONVERT. A bare
                 // end date therefore stops at midnight at the start of that day.
@@ -858,7 +858,7 @@ WHERE a.depot_id=@depot_id AND isnull(b.nums,0)!=0");
                 sql.AppendLine("AND d.styleid LIKE '%'+@screen+'%'");
             }
             //查询日期
-            if (p.Get("startTime").AsString != "-1".Trim() || p.Get("endTime").AsString != "-1".Trim())
+            if (p.Get("startTime").AsString != "-1".Trim() && p.Get("endTime").AsString != "-1".Trim())
             {
                 sql.AppendLine("AND a.sure_date BETWEEN @startTime AND @endTime");
             }
@@ -891,7 +891,7 @@ WHERE a.depot_id=@depot_id AND isnull(b.nums,0)!=0");
             #region 查询条件
             
             //查询日期
-            if (p.Get("startTime").AsString != "-1".Trim() || p.Get("endTime").AsString != "-1".Trim())
+            if (p.Get("startTime").AsString != "-1".Trim() && p.Get("endTime").AsString != "-1".Trim())
             {
                 // Unlike the list queries, this compares the bounds with the raw sure_date.
                 sql.AppendLine("AND a.sure_date BETWEEN @startTime AND @endTime");
