@@ -258,7 +258,7 @@ WHERE a.sure > 0");
             s.AppendLine("AND a.depot_id = @filter_depot_id");
             if (!string.IsNullOrWhiteSpace(p.Get("filter_cr_user").Value))
             {
-                s.AppendLine("AND a.cr_name = @filter_username");
+                s.AppendLine("AND a.cr_name = @filter_cr_username");
             }
 
             // Only "0" (not yet received) and "1" (received) filter; any other non-blank value
@@ -351,8 +351,8 @@ AND EXISTS (
             pt.Sql = s.ToString();
             pt.PrimaryKey = "cr_date DESC,code";
 
-            // filter_username is the system user id, and it is also what the brand check compares
-            // to plat_user_brand.user_id.
+            // filter_username is the system user id, which the brand check compares to
+            // plat_user_brand.user_id.
             db.PageExecTempTable(pt, new
             {
                 filter_username = p.UserInfo.GetString("system_user_id"),
@@ -499,7 +499,7 @@ LEFT JOIN (
     FROM dbo.u_sell AS a
     INNER JOIN dbo.u_sellsub AS b ON a.id = b.code
     INNER JOIN dbo.b_clothing AS c ON c.id = b.clothing_id
-    LEFT JOIN dbo.s_followpricestyc AS d ON d.depot_id = a.depot_id AND d.style_id = c.style_id AND d.d_type = '1'
+    LEFT JOIN dbo.s_followpricestyc AS d ON d.depot_id = a.depot_id AND d.style_id = c.style_id AND d.color_id = c.color_id AND d.d_type = '1'
     WHERE a.id = @id
     GROUP BY c.style_id
 ) AS t2 ON t1.style_id = t2.style_id");
@@ -796,7 +796,7 @@ WHERE a.sure > 0");
             s.AppendLine("AND a.depot_id = @filter_depot_id");
             if (!string.IsNullOrWhiteSpace(p.Get("filter_cr_user").Value))
             {
-                s.AppendLine("AND a.cr_name = @filter_username");
+                s.AppendLine("AND a.cr_name = @filter_cr_username");
             }
 
             if (!string.IsNullOrWhiteSpace(p.Get("filter_states").AsString))
@@ -819,7 +819,7 @@ WHERE a.sure > 0");
             {
                 if (p.Get("filter_date").Value == "0")
                 {
-                    s.AppendLine("AND a.crdate BETWEEN @filter_begdate AND @filter_enddate");
+                    s.AppendLine("AND a.cr_date BETWEEN @filter_begdate AND @filter_enddate");
                 }
                 if (p.Get("filter_date").Value == "1")
                 {
@@ -1016,7 +1016,7 @@ LEFT JOIN (
     FROM dbo.u_selljh AS a
     INNER JOIN dbo.u_selljhsub AS b ON a.id = b.code
     INNER JOIN dbo.b_clothing AS c ON c.id = b.clothing_id
-    LEFT JOIN dbo.s_followpricestyc AS d ON d.depot_id = a.depot_id AND d.style_id = c.style_id AND d.d_type = '1'
+    LEFT JOIN dbo.s_followpricestyc AS d ON d.depot_id = a.depot_id AND d.style_id = c.style_id AND d.color_id = c.color_id AND d.d_type = '1'
     WHERE a.id = @id
     GROUP BY c.style_id
 ) AS t2 ON t1.style_id = t2.style_id");
