@@ -98,7 +98,7 @@ AND CASE WHEN ISNULL(byselljh,0)=1 THEN a.sure ELSE 1 END > 0");
                 
                 if (filter.ContainsKey("setdepot_id"))
                 {
-                    sql.AppendLine("AND a.setdepot_id = @filter_supplier_id");
+                    sql.AppendLine("AND a.setdepot_id = @filter_setdepot_id");
                 }
                 if (filter.ContainsKey("depot_id"))
                 {
@@ -168,11 +168,12 @@ WHERE 1 = 1");
 
             // Every parameter is bound even when its filter text was not added, so unused names
             // are harmless. setdepot_id filters compare against the value read from the
-            // supplier_id key, not from setdepot_id.
+            // setdepot_id key.
             db.Execute(sql.ToString(), new
             {
                 depot_id = p.Depot_Id,
                 filter_supplier_id = filter.GetString("supplier_id"),
+                filter_setdepot_id = filter.GetString("setdepot_id"),
                 filter_depot_id = filter.GetString("depot_id"),
                 filter_customer_id = filter.GetString("customer_id"),
                 filter_style_id = filter.GetString("style_id"),
