@@ -393,7 +393,7 @@ FROM dbo.u_indepot AS a
 INNER JOIN dbo.u_indepotsub AS b ON a.id = b.code
 INNER JOIN dbo.b_clothing AS c ON b.clothing_id = c.id
 INNER JOIN #temp_cloth AS t2 ON t2.clothing_id = c.id
-LEFT JOIN #temp_indepot_id AS t3 ON a.id = t3.indepot_id
+INNER JOIN #temp_indepot_id AS t3 ON a.id = t3.indepot_id
 WHERE a.sure > 0
 AND EXISTS(SELECT TOP 1 1 FROM #temp AS t1 WHERE t1.depot_id = a.depot_id)
 GROUP BY a.depot_id,c.id
@@ -842,14 +842,14 @@ WHERE k1.id = @depot_id");
 IF OBJECT_ID('tempdb.dbo.#sty')<>0 DROP TABLE #sty;
 SELECT id INTO #sty FROM " + CloudHelper.PowerDB() + ".dbo." + tb_sty + @" WHERE selection=1 AND access = 1;
 
-SELECT b.id AS clothing_id
+SELECT b.id AS clothing_id,b.style_id
 INTO @@temptable
 FROM dbo.s_followpricestyc AS a
 INNER JOIN dbo.b_clothing AS b ON a.style_id = b.style_id AND a.color_id = b.color_id
 INNER JOIN " + db_list + @" AS c ON a.depot_id = c.id
 INNER JOIN #sty AS d ON b.style_id = d.id
 WHERE a.d_type = 1 AND CAST(CASE WHEN ISNULL(a.s_price,0) != 0 THEN a.s_price ELSE b.x_price END AS FLOAT) = '" + search_value.ToString().Trim() + @"'
-GROUP BY b.id");
+GROUP BY b.id,b.style_id");
                     }
 
                     sqlclo.Execute(new { });
@@ -955,7 +955,7 @@ GROUP BY a.id");
             StringBuilder sbSql = new StringBuilder();
 
             //汇总
-            if (p.Get("filter_group").Value == "按款式")
+            if (p.Get("filter_group").Value != "按仓店+款式")
             {
                 StringBuilder sqlMain = new StringBuilder();
 
