@@ -452,7 +452,7 @@ using
 WHEN 
 NOT MATCHED THEN INSERT(id,style_id,color_id,size_id,j_cost,j_price,x_price,pj_price,px_price,clothingid,styleid,colorid,sizeid,oldclothing,cr_date)
 	VALUES(bb.id,bb.style_id,bb.color_id,bb.size_id,bb.j_cost,bb.j_price,bb.x_price,bb.j_price,bb.x_price,bb.clothingid,
-        bb.styleid,bb.colorid,bb.sizeid,bb.oldclothing,getdate())
+        bb.styleid,bb.colorid,bb.sizeid,NULL,getdate())
 WHEN MATCHED THEN UPDATE 
 SET aa.j_cost=bb.j_cost,
 	aa.j_price=bb.j_price,
@@ -473,6 +473,9 @@ FROM dbo.b_clothing a,dbo.b_style b,dbo.b_sizegroups c
 WHERE a.style_id = b.id AND b.rptsizegrp_id=c.code AND a.size_id = c.size_id
     and isnull(a.oldclothing,'')=''
     AND b.id=@id;
+
+UPDATE dbo.b_clothing SET oldclothing = clothingid
+WHERE style_id=@id AND isnull(oldclothing,'')='';
 
 --生成报表尺码组尺码
 UPDATE a SET a.rptsize_id=c.rptsize_id
