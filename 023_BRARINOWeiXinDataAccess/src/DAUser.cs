@@ -193,9 +193,8 @@ WHERE a.access = 1");
                 // Search rules as the code applies them. "#abc#" matches name_id, name or helpid
                 // equal to "abc". "#abc" matches values starting with "abc". "abc#" matches values
                 // ending with "abc". Anything else matches values containing "abc". A search of
-                // just "#" reaches both Substring calls and the second gets length -1, which
-                // throws ArgumentOutOfRangeException.
-                if (p.Get("search").Value.ToString().StartsWith("#") && p.Get("search").Value.ToString().EndsWith("#"))
+                // just "#" is treated as a prefix match on the empty text.
+                if (p.Get("search").Value.ToString().StartsWith("#") && p.Get("search").Value.ToString().EndsWith("#") && search.Length > 1)
                 {
                     search = search.Substring(1);
                     search = search.Substring(0, search.Length - 1);
@@ -270,7 +269,7 @@ FROM #temp_main AS a");
                 search = p.Get("search").Value;
                 if (search != "")
                 {
-                    if (p.Get("search").Value.ToString().StartsWith("#") && p.Get("search").Value.ToString().EndsWith("#"))
+                    if (p.Get("search").Value.ToString().StartsWith("#") && p.Get("search").Value.ToString().EndsWith("#") && search.Length > 1)
                     {
                         search = search.Substring(1);
                         search = search.Substring(0, search.Length - 1);
@@ -302,7 +301,7 @@ FROM #temp_main AS a");
                 search = p.Get("search").Value;
                 if (search != "")
                 {
-                    if (p.Get("search").Value.ToString().StartsWith("#") && p.Get("search").Value.ToString().EndsWith("#"))
+                    if (p.Get("search").Value.ToString().StartsWith("#") && p.Get("search").Value.ToString().EndsWith("#") && search.Length > 1)
                     {
                         search = search.Substring(1);
                         search = search.Substring(0, search.Length - 1);
