@@ -82,7 +82,7 @@ namespace BRARINO.WeiXin.DataAccess
         public void Update(DbBase db, string openid, string depot_id, string phoneNumbers, string birthday)
         {
             DbFactory factory = (DbFactory)db;
-            if (factory.ExistsSql("SELECT *\r\nFROM dbo.vip_user AS a\r\nWHERE vipcode = @phoneNumbers OR mobtel = @phoneNumbers\r\nAND ISNULL(a.st_birthday, '') = ''", new object[] { new { openid, depot_id, phoneNumbers, birthday } }))
+            if (factory.ExistsSql("SELECT *\r\nFROM dbo.vip_user AS a\r\nWHERE (vipcode = @phoneNumbers OR mobtel = @phoneNumbers)\r\nAND ISNULL(a.st_birthday, '') = ''", new object[] { new { openid, depot_id, phoneNumbers, birthday } }))
             {
                 factory.Execute("UPDATE a SET weixin_openid = @openid, depot_id = @depot_id, st_birthday = @birthday\r\nFROM dbo.vip_user AS a\r\nWHERE vipcode = @phoneNumbers OR mobtel = @phoneNumbers;", new object[] { new { openid, depot_id, phoneNumbers, birthday } });
             }
