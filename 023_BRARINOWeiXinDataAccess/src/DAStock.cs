@@ -898,7 +898,7 @@ WHERE 1 = 1");
                         // "#ABC#" matches tmid exactly, "#ABC" matches tmid starting with ABC,
                         // "ABC#" matches tmid ending with ABC, and anything else is a substring
                         // match.
-                        if (search_value.StartsWith("#") && search_value.EndsWith("#"))
+                        if (search_value.StartsWith("#") && search_value.EndsWith("#") && search_value.Length > 1)
                         {
                             search_value = search_value.Substring(1);
                             search_value = search_value.Substring(0, search_value.Length - 1);
@@ -1197,7 +1197,7 @@ FROM dbo.b_clothing AS a
 INNER JOIN #sty AS d ON a.style_id = d.id
 WHERE 1 = 1");
                     // The same '#' rules as above, applied to clothingid.
-                    if (search_value.StartsWith("#") && search_value.EndsWith("#"))
+                    if (search_value.StartsWith("#") && search_value.EndsWith("#") && search_value.Length > 1)
                     {
                         search_value = search_value.Substring(1);
                         search_value = search_value.Substring(0, search_value.Length - 1);
@@ -1461,7 +1461,7 @@ INNER JOIN #temp_follow AS b ON a.style_id = b.style_id AND a.color_id = b.color
                     }
                     else
                     {
-                        if (search_value.StartsWith("#") && search_value.EndsWith("#"))
+                        if (search_value.StartsWith("#") && search_value.EndsWith("#") && search_value.Length > 1)
                         {
                             search_value = search_value.Substring(1);
                             search_value = search_value.Substring(0, search_value.Length - 1);
@@ -1841,7 +1841,7 @@ INNER JOIN #temp_follow AS b ON a.style_id = b.style_id AND a.color_id = b.color
                 }
                 else
                 {
-                    if (search_value.StartsWith("#") && search_value.EndsWith("#"))
+                    if (search_value.StartsWith("#") && search_value.EndsWith("#") && search_value.Length > 1)
                     {
                         search_value = search_value.Substring(1);
                         search_value = search_value.Substring(0, search_value.Length - 1);
