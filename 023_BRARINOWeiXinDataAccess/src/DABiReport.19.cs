@@ -175,7 +175,7 @@ INNER JOIN #temp_follow AS b ON a.style_id = b.style_id AND a.color_id = b.color
                         // "#" only at the start means prefix match, "#" only at the end means
                         // suffix match, and no "#" means contains. For example, "#A12#" becomes
                         // "A12" with equality.
-                        if (filter_last_val.StartsWith("#") && filter_last_val.EndsWith("#"))
+                        if (filter_last_val.StartsWith("#") && filter_last_val.EndsWith("#") && filter_last_val.Length > 1)
                         {
                             #region 特殊字符开头且特殊字符结尾，精确搜索
                             filter_last_val = filter_last_val.Substring(1);
