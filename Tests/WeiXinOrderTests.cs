@@ -316,5 +316,29 @@ namespace Tests
             Assert.True(r.Success, r.MessageInfo);
             Assert.Equal(kind, Api.Param("exec proc_check_stylestates", "is_style"));
         }
+
+        [Fact]
+        public void AnEditWithAPhoneNotTheMembersOwnNeedsTheSmsCode()
+        {
+            // The openid is a member whose own phone is another one, so the edit flag alone does
+            // not skip the SMS code, and no member row is bound to the caller's openid.
+            var r = Api.Call("business.weixin.vipuser.item.reg",
+                "{\"isedit\":\"true\",\"openid\":\"O1\",\"mobtel\":\"13800000001\",\"verificode\":\"000000\",\"birthday\":\"2000-01-01\",\"depot_id\":\"D1\"}",
+                Api.Rows(new DbObject("x", 1)), Api.Rows(new DbObject { { "weixin_openid", "O1" }, { "mobtel", "13900000000" } }));
+            Assert.False(r.Success);
+            Assert.Equal("验证码错误，请检查验证码是否正确！", r.MessageInfo);
+            Assert.Empty(Api.Sql("SET weixin_openid"));
+        }
+
+        [Theory]
+        [InlineData("B1", true)]
+        [InlineData("B2", false)]
+        public void AnOrderNumberIsStoredOnlyOnTheTopUpThatHoldsItOrOnANewOne(string id, bool stored)
+        {
+            var r = Api.Call("business.weixin.vip.balance.edit", "{\"id\":\"" + id + "\",\"cz_code\":\"WX1\"}",
+                Api.Rows(new DbObject { { "id", "B1" }, { "cz_code", "WX1" } }));
+            Assert.Equal(stored, r.Success);
+            Assert.Equal(stored ? 1 : 0, Api.Sql("UPDATE vip_balance SET cz_code").Count);
+        }
     }
 }

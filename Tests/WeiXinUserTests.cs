@@ -160,5 +160,59 @@ namespace Tests
                 Assert.Equal("admin", write.Parameters["cr_name"]);
             }
         }
+
+        [Fact]
+        public void TheDepotLevelFilterMatchesTheLevelColumn()
+        {
+            var r = Api.Call("business.weixin.cashier.filter.temp.add",
+                "{\"filter_exact\":\"{\\\"filter_dpt_level\\\":[{\\\"group_filter\\\":\\\"filter_dpt_level\\\",\\\"group_value\\\":\\\"A\\\"}]}\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Contains("AS d ON a.st_level = d.group_value", Api.Sql("FROM dbo.b_depot AS a").Single().Sql);
+        }
+
+        [Theory]
+        [InlineData("false", "dbpower.dbo.power_outdptU0001 ")]
+        [InlineData("true", "dbpower.dbo.power_outdptemp_U0001 ")]
+        public void SavingTheReturnWarehouseChoiceWritesItsPowerTable(string byemp, string table)
+        {
+            var r = Api.Call("business.weixin.dialog.power.edit",
+                "{\"d_type\":\"选择退货仓\",\"chk_type\":\"all\",\"byemp\":\"" + byemp + "\",\"user_id\":\"P1\"}",
+                Api.Rows(new DbObject("x", 1)));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Single(Api.Sql("UPDATE a SET selection = 1 FROM " + table));
+        }
+
+        static CloudDataEntity RequisitionCheck(params DbArray[] rows)
+        {
+            return Api.Call("business.weixin.system.form.check.get", "{\"id\":\"I1\",\"dtype\":\"需求单\",\"states\":\"1\"}",
+                request => request.SystemParams["P1002034"] = true, rows);
+        }
+
+        [Fact]
+        public void BoxApportioningWithNoOrderStyleInTheQuotaWritesNothing()
+        {
+            var r = RequisitionCheck(Api.Rows(new DbObject("style_id", "S1")), Api.Rows(new DbObject { { "clothing_id", "C1" }, { "nums", 1 } }),
+                Api.Rows(new DbObject("boxid", "L00001")), Api.Rows(new DbObject { { "style_id", "S2" }, { "sure", 1 } }),
+                Api.Rows(new DbObject("style_id", "S9")));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Empty(Api.Sql("insert into u_indentsub"));
+        }
+
+        [Fact]
+        public void BoxApportioningKeepsATargetItemWhoseIdHoldsAnotherTargetsId()
+        {
+            // Target 12 is reached from two items and merged; target 123 from one, and is written
+            // on its own.
+            var r = RequisitionCheck(Api.Rows(new DbObject("style_id", "S1")),
+                Api.Rows(new DbObject { { "clothing_id", "C1" }, { "nums", 1 } }, new DbObject { { "clothing_id", "C2" }, { "nums", 1 } }, new DbObject { { "clothing_id", "C3" }, { "nums", 2 } }),
+                Api.Rows(new DbObject("boxid", "L00001")), Api.Rows(new DbObject { { "style_id", "S1" }, { "sure", 1 } }),
+                Api.Rows(new DbObject("style_id", "S9")),
+                Api.Rows(new DbObject { { "dp_clothing_id", "12" }, { "clothing_id", "C1" }, { "nums", 3 } }, new DbObject { { "dp_clothing_id", "12" }, { "clothing_id", "C2" }, { "nums", 3 } },
+                    new DbObject { { "dp_clothing_id", "123" }, { "clothing_id", "C3" }, { "nums", 5 } }));
+            Assert.True(r.Success, r.MessageInfo);
+            var batch = Api.Sql("insert into u_indentsub").Single().Sql;
+            Assert.Contains("AND clothing_id='12';", batch);
+            Assert.Contains("AND clothing_id='123';", batch);
+        }
     }
 }
