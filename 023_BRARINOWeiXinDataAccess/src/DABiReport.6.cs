@@ -256,7 +256,8 @@ SELECT TOP " + show_count.ToString() + @"
 	   SUM(a.tb_fcalcsums) AS tb_fcalcsums
 FROM #temp_main AS a
 INNER JOIN b_depot AS b ON a.depot_id = b.id
-GROUP BY b.st_area");
+GROUP BY b.st_area
+ORDER BY SUM(a.znums) DESC,SUM(a.tb_znums) DESC");
                 }
                 // This is the same as the area grouping but uses b_depot.st_province as the group
                 // name.
@@ -341,7 +342,8 @@ SELECT TOP " + show_count.ToString() + @"
 	   SUM(a.tb_fcalcsums) AS tb_fcalcsums
 FROM #temp_main AS a
 INNER JOIN b_depot AS b ON a.depot_id = b.id
-GROUP BY b.st_province");
+GROUP BY b.st_province
+ORDER BY SUM(a.znums) DESC,SUM(a.tb_znums) DESC");
                 }
                 // Grouped by store code depotid. MAX(s_name) only fetches the name, which is taken
                 // to be one per code.
@@ -426,7 +428,8 @@ SELECT TOP " + show_count.ToString() + @"
        SUM(a.fcalcsums) AS fcalcsums,SUM(a.tb_fcalcsums) AS tb_fcalcsums
 FROM #temp_main AS a
 INNER JOIN b_depot AS b ON a.depot_id = b.id
-GROUP BY b.depotid");
+GROUP BY b.depotid
+ORDER BY SUM(a.znums) DESC,SUM(a.tb_znums) DESC");
                 }
             }
             else
@@ -514,7 +517,8 @@ SELECT TOP " + show_count.ToString() + @"
        SUM(a.fcalcsums) AS fcalcsums,SUM(a.tb_fcalcsums) AS tb_fcalcsums
 FROM #temp_main AS a
 INNER JOIN b_depot AS b ON a.depot_id = b.id
-GROUP BY b.depotid");
+GROUP BY b.depotid
+ORDER BY SUM(a.znums) DESC,SUM(a.tb_znums) DESC");
                 }
                 // Stores map to a type through view_dptype on d_type. A store whose d_type is not
                 // in the view is left out of every type row but stays in the total.
@@ -600,7 +604,8 @@ SELECT TOP " + show_count.ToString() + @"
 FROM #temp_main AS a
 INNER JOIN b_depot AS b ON a.depot_id = b.id
 INNER JOIN view_dptype AS c ON b.d_type = c.d_type
-GROUP BY c.typename");
+GROUP BY c.typename
+ORDER BY SUM(a.znums) DESC,SUM(a.tb_znums) DESC");
                 }
                 // Keyed by clothing_id, so the detail queries read u_retailsub straight from the
                 // document ids and skip u_retail. Store scope still applies through #temp_re and
@@ -684,7 +689,8 @@ SELECT TOP " + show_count.ToString() + @"
        SUM(a.fcalcsums) AS fcalcsums,SUM(a.tb_fcalcsums) AS tb_fcalcsums
 FROM #temp_main AS a
 INNER JOIN b_clothing AS b ON a.clothing_id = b.id
-GROUP BY b.clothingid");
+GROUP BY b.clothingid
+ORDER BY SUM(a.znums) DESC,SUM(a.tb_znums) DESC");
                 }
                 // Style and colour go into separate group columns: group_name1 and subgroup_name1
                 // hold the style, group_name2 and subgroup_name2 hold the colour. Each style and
@@ -771,7 +777,8 @@ FROM #temp_main AS a
 INNER JOIN b_clothing AS b ON a.clothing_id = b.id
 INNER JOIN b_style AS c ON b.style_id = c.id
 INNER JOIN b_color AS d ON b.color_id = d.id
-GROUP BY c.styleid,d.colorid");
+GROUP BY c.styleid,d.colorid
+ORDER BY SUM(a.znums) DESC,SUM(a.tb_znums) DESC");
                 }
                 // Clothing rows roll up to their style through b_clothing.style_id.
                 if (p.Get("filter_group").Value == "款式")
@@ -854,7 +861,8 @@ SELECT TOP " + show_count.ToString() + @"
 FROM #temp_main AS a
 INNER JOIN b_clothing AS b ON a.clothing_id = b.id
 INNER JOIN b_style AS c ON b.style_id = c.id
-GROUP BY c.styleid");
+GROUP BY c.styleid
+ORDER BY SUM(a.znums) DESC,SUM(a.tb_znums) DESC");
                 }
                 // Styles with no st_year are put together under '-'. The grouping is on the ISNULL
                 // expression, so they form one group and do not disappear.
@@ -938,7 +946,8 @@ SELECT TOP " + show_count.ToString() + @"
 FROM #temp_main AS a
 INNER JOIN b_clothing AS b ON a.clothing_id = b.id
 INNER JOIN b_style AS c ON b.style_id = c.id
-GROUP BY ISNULL(c.st_year,'-')");
+GROUP BY ISNULL(c.st_year,'-')
+ORDER BY SUM(a.znums) DESC,SUM(a.tb_znums) DESC");
                 }
                 // This is the same as the year grouping but uses st_month. Styles with no value
                 // are grouped under '-'.
@@ -1022,7 +1031,8 @@ SELECT TOP " + show_count.ToString() + @"
 FROM #temp_main AS a
 INNER JOIN b_clothing AS b ON a.clothing_id = b.id
 INNER JOIN b_style AS c ON b.style_id = c.id
-GROUP BY ISNULL(c.st_month,'-')");
+GROUP BY ISNULL(c.st_month,'-')
+ORDER BY SUM(a.znums) DESC,SUM(a.tb_znums) DESC");
                 }
                 // This is the same as the year grouping but uses st_type. Styles with no value are
                 // grouped under '-'.
@@ -1106,7 +1116,8 @@ SELECT TOP " + show_count.ToString() + @"
 FROM #temp_main AS a
 INNER JOIN b_clothing AS b ON a.clothing_id = b.id
 INNER JOIN b_style AS c ON b.style_id = c.id
-GROUP BY ISNULL(c.st_type,'-')");
+GROUP BY ISNULL(c.st_type,'-')
+ORDER BY SUM(a.znums) DESC,SUM(a.tb_znums) DESC");
                 }
                 // This is the same as the year grouping but uses st_dl. Styles with no value are
                 // grouped under '-'.
@@ -1190,7 +1201,8 @@ SELECT TOP " + show_count.ToString() + @"
 FROM #temp_main AS a
 INNER JOIN b_clothing AS b ON a.clothing_id = b.id
 INNER JOIN b_style AS c ON b.style_id = c.id
-GROUP BY ISNULL(c.st_dl,'-')");
+GROUP BY ISNULL(c.st_dl,'-')
+ORDER BY SUM(a.znums) DESC,SUM(a.tb_znums) DESC");
                 }
                 // This is the same as the year grouping but uses st_xl. Styles with no value are
                 // grouped under '-'.
@@ -1274,7 +1286,8 @@ SELECT TOP " + show_count.ToString() + @"
 FROM #temp_main AS a
 INNER JOIN b_clothing AS b ON a.clothing_id = b.id
 INNER JOIN b_style AS c ON b.style_id = c.id
-GROUP BY ISNULL(c.st_xl,'-')");
+GROUP BY ISNULL(c.st_xl,'-')
+ORDER BY SUM(a.znums) DESC,SUM(a.tb_znums) DESC");
                 }
                 // Salespeople are taken per document from u_retailemp, and every line is joined to
                 // every employee on its document. A document with 3 units and two employees adds 3
@@ -1361,7 +1374,8 @@ SELECT TOP " + show_count.ToString() + @"
        SUM(a.fcalcsums) AS fcalcsums,SUM(a.tb_fcalcsums) AS tb_fcalcsums
 FROM #temp_main AS a
 INNER JOIN dbo.b_employe AS b ON a.emp_id = b.id
-GROUP BY ISNULL(b.code,'-')");
+GROUP BY ISNULL(b.code,'-')
+ORDER BY SUM(a.znums) DESC,SUM(a.tb_znums) DESC");
                 }
                 // Salespeople are taken from u_retailsub.emp_id, so each line counts once. Lines
                 // whose emp_id has no b_employe row stay in the total but in no salesperson row.
@@ -1445,7 +1459,8 @@ SELECT TOP " + show_count.ToString() + @"
        SUM(a.fcalcsums) AS fcalcsums,SUM(a.tb_fcalcsums) AS tb_fcalcsums
 FROM #temp_main AS a
 INNER JOIN dbo.b_employe AS b ON a.emp_id = b.id
-GROUP BY ISNULL(b.code,'-')");
+GROUP BY ISNULL(b.code,'-')
+ORDER BY SUM(a.znums) DESC,SUM(a.tb_znums) DESC");
                 }
                 // Grouped by the document creator fields on u_retail, with no lookup join, so
                 // every key shown in #temp_main reaches a group row. Empty creator codes are
@@ -1529,7 +1544,8 @@ SELECT TOP " + show_count.ToString() + @"
        SUM(a.spsums) AS spsums,SUM(a.tb_spsums) AS tb_spsums,
        SUM(a.fcalcsums) AS fcalcsums,SUM(a.tb_fcalcsums) AS tb_fcalcsums
 FROM #temp_main AS a
-GROUP BY ISNULL(a.cr_user,'-')");
+GROUP BY ISNULL(a.cr_user,'-')
+ORDER BY SUM(a.znums) DESC,SUM(a.tb_znums) DESC");
                 }
                 // Store and clothing code are one key. group_name2 carries the clothing code with
                 // a '款号：' prefix, so it is not the bare code.
@@ -1617,7 +1633,8 @@ SELECT TOP " + show_count.ToString() + @"
 FROM #temp_main AS a
 INNER JOIN b_depot AS b ON a.depot_id = b.id
 INNER JOIN b_clothing AS c ON a.clothing_id = c.id
-GROUP BY b.depotid,c.clothingid");
+GROUP BY b.depotid,c.clothingid
+ORDER BY SUM(a.znums) DESC,SUM(a.tb_znums) DESC");
                 }
                 // Three levels: store, then style, then colour, each with its name in the matching
                 // subgroup column.
@@ -1708,7 +1725,8 @@ INNER JOIN b_depot AS b ON a.depot_id = b.id
 INNER JOIN b_clothing AS c ON a.clothing_id = c.id
 INNER JOIN b_style AS d ON c.style_id = d.id
 INNER JOIN b_color AS e ON c.color_id = e.id
-GROUP BY b.depotid,d.styleid,e.colorid");
+GROUP BY b.depotid,d.styleid,e.colorid
+ORDER BY SUM(a.znums) DESC,SUM(a.tb_znums) DESC");
                 }
                 // Store and style are one key. sb_jc is not added in this branch, unlike the store
                 // plus clothing code and store plus colour groupings.
@@ -1795,7 +1813,8 @@ FROM #temp_main AS a
 INNER JOIN b_depot AS b ON a.depot_id = b.id
 INNER JOIN b_clothing AS c ON a.clothing_id = c.id
 INNER JOIN b_style AS d ON c.style_id = d.id
-GROUP BY b.depotid,d.styleid");
+GROUP BY b.depotid,d.styleid
+ORDER BY SUM(a.znums) DESC,SUM(a.tb_znums) DESC");
                 }
             }
             // "实销" reports fcalcsums rounded to 2 decimals as sums and tb_sums; any other value
