@@ -90,7 +90,7 @@ INTO #temp_re
 FROM dbo.u_retail AS a (NOLOCK)
 " + sqlWhereType.ToString() + @"
 WHERE a.sure > 0 AND a.sure_date BETWEEN @begdate AND @calc_enddate
-AND ISNULL(a.vipuser_id, '0') != '0'
+AND ISNULL(NULLIF(a.vipuser_id, ''), '0') != '0'
 AND EXISTS(
 	SELECT aa.code,aa.fcalcsums
 	FROM (
@@ -110,7 +110,7 @@ INTO #temp_tb
 FROM dbo.u_retail AS a (NOLOCK)
 " + sqlWhereType.ToString() + @"
 WHERE a.sure > 0 AND a.sure_date BETWEEN @tb_begdate AND @tb_enddate
-AND ISNULL(a.vipuser_id, '0') != '0'
+AND ISNULL(NULLIF(a.vipuser_id, ''), '0') != '0'
 AND EXISTS(
 	SELECT aa.code,aa.fcalcsums
 	FROM (
@@ -228,6 +228,7 @@ SELECT TOP " + topSelect.ToString() + @"
 FROM #temp_main AS a
 INNER JOIN b_depot AS b ON a.depot_id = b.id
 GROUP BY b.st_area
+ORDER BY SUM(a.vip_count) DESC,SUM(a.tb_vip_count) DESC,SUM(a.znums) DESC
 ");
 
 				}
@@ -321,6 +322,7 @@ SELECT TOP " + topSelect.ToString() + @"
 FROM #temp_main AS a
 INNER JOIN b_depot AS b ON a.depot_id = b.id
 GROUP BY b.st_province
+ORDER BY SUM(a.vip_count) DESC,SUM(a.tb_vip_count) DESC,SUM(a.znums) DESC
 ");
 				}
 				// Rows are grouped by store code, with the store name carried in subgroup_name1.
@@ -413,6 +415,7 @@ SELECT TOP " + topSelect.ToString() + @"
 FROM #temp_main AS a
 INNER JOIN b_depot AS b ON a.depot_id = b.id
 GROUP BY b.depotid
+ORDER BY SUM(a.vip_count) DESC,SUM(a.tb_vip_count) DESC,SUM(a.znums) DESC
 ");
 				}
 			}
