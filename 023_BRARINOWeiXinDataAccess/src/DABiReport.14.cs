@@ -307,7 +307,7 @@ INTO #temp_re
 FROM dbo.u_retail AS a WITH ( NOLOCK)
 " + sb_dpt.ToString() + @"
 WHERE a.sure > 0 AND a.sure_date BETWEEN @begdate AND @enddate
-AND ISNULL(a.vipuser_id, '0') != '0'");
+AND ISNULL(NULLIF(a.vipuser_id, ''), '0') != '0'");
 
             // #temp_brand limits #temp_main to clothing of brands granted to @user_id; with byemp
             // this is the employee's system user id, not the employee id used for the power
@@ -391,9 +391,9 @@ INNER JOIN #temp_main AS c ON a.code = c.bill_id
 GROUP BY a.code,b.name
 
 UPDATE a SET a.employe_name = CASE WHEN ISNULL(a.employe_name, '') = '' THEN '' ELSE CASE WHEN ISNULL(b.name, '') = '' THEN '' ELSE LEFT(b.name, LEN(b.name) - 1) END END
-FROM #temp_main AS a
+FROM #temp_merge AS a
 INNER JOIN (
-	SELECT a.id,(SELECT a.name + '，' FROM #temp_emp AS c WHERE c.id = a.id FOR XML PATH('')) AS name
+	SELECT a.id,(SELECT c.name + '，' FROM #temp_emp AS c WHERE c.id = a.id FOR XML PATH('')) AS name
 	FROM #temp_emp AS a
 ) AS b ON a.bill_id = b.id;");
 
@@ -424,7 +424,8 @@ INTO #temp_group
 FROM #temp_merge AS a
 INNER JOIN dbo.b_style AS c ON a.style_id = c.id
 INNER JOIN dbo.b_looksub AS f ON c.brand_id = f.id
-GROUP BY a.style_id");
+GROUP BY a.style_id
+ORDER BY SUM(ISNULL(a.nums, 0)) DESC,SUM(ISNULL(a.fcalcsums, 0)) DESC,MAX(c.styleid)");
             }
             if (filter_dtype == "按款色汇总")
             {
@@ -453,7 +454,8 @@ FROM #temp_merge AS a
 INNER JOIN dbo.b_style AS c ON a.style_id = c.id
 INNER JOIN dbo.b_color AS d ON a.color_id = d.id
 INNER JOIN dbo.b_looksub AS f ON c.brand_id = f.id
-GROUP BY a.style_id,a.color_id");
+GROUP BY a.style_id,a.color_id
+ORDER BY SUM(ISNULL(a.nums, 0)) DESC,SUM(ISNULL(a.fcalcsums, 0)) DESC,MAX(c.styleid),MAX(d.colorid)");
             }
             if (filter_dtype == "按款号汇总")
             {
@@ -485,7 +487,8 @@ INNER JOIN dbo.b_style AS c ON a.style_id = c.id
 INNER JOIN dbo.b_color AS d ON a.color_id = d.id
 INNER JOIN dbo.b_size AS e ON a.size_id = e.id
 INNER JOIN dbo.b_looksub AS f ON c.brand_id = f.id
-GROUP BY a.style_id,a.color_id,a.size_id");
+GROUP BY a.style_id,a.color_id,a.size_id
+ORDER BY SUM(ISNULL(a.nums, 0)) DESC,SUM(ISNULL(a.fcalcsums, 0)) DESC,MAX(c.styleid),MAX(d.colorid),MAX(e.sizeid)");
             }
             if (filter_dtype == "按单+款号汇总")
             {
@@ -529,7 +532,8 @@ INNER JOIN dbo.b_style AS c ON a.style_id = c.id
 INNER JOIN dbo.b_color AS d ON a.color_id = d.id
 INNER JOIN dbo.b_size AS e ON a.size_id = e.id
 INNER JOIN dbo.b_looksub AS f ON c.brand_id = f.id
-GROUP BY a.bill_id,a.style_id,a.color_id,a.size_id");
+GROUP BY a.bill_id,a.style_id,a.color_id,a.size_id
+ORDER BY MAX(a.sure_date) DESC,SUM(ISNULL(a.nums, 0)) DESC,SUM(ISNULL(a.fcalcsums, 0)) DESC,MAX(c.styleid),MAX(d.colorid),MAX(e.sizeid)");
             }
 
             // Discounts are sums over tag-price sums: spsums 80 over xpsums 100 gives 0.8. A zero
