@@ -239,7 +239,7 @@ FROM #temp_re_lj AS tb
 INNER JOIN dbo.u_retail AS a ON tb.id = a.id
 INNER JOIN dbo.u_retailsub AS b ON a.id = b.code
 " + sql_yushou_inner + @"
-WHERE 1 = 1 " + sql_IsVirtual.ToString() + @"
+WHERE 1 = 1 " + sql_IsVirtual.ToString().Replace("a.id = t1.id", "b.clothing_id = t1.id") + @"
 " + (obj_params.GetBoolean("P1001343") ? "AND ISNULL(b.fcalcsums, 0) != 0" : "") + @"
 
 --七天销售
@@ -310,6 +310,7 @@ FROM #temp_merge AS a
 INNER JOIN dbo.b_style AS c ON a.style_id = c.id
 INNER JOIN dbo.b_looksub AS f ON c.brand_id = f.id
 GROUP BY a.style_id
+ORDER BY SUM(ISNULL(a.nums, 0)) DESC,SUM(ISNULL(a.fcalcsums, 0)) DESC,MAX(c.styleid)
 
 INSERT INTO #temp_group(style_id,image_url,brand_name,styleid,style_name,x_price,znums,spsums,fcalcsums,sty_jcsums)
 SELECT a.style_id,MAX(ISNULL(c.image_url, c.image_url)) AS image_url,MAX(f.name) AS brand_name,MAX(c.styleid) AS styleid,
@@ -355,7 +356,7 @@ INTO #temp_merge_thirty
 FROM #temp_main_thirty AS a
 GROUP BY a.style_id
 
-UPDATE a SET a.st_dh_date_day = CONVERT(VARCHAR(10),DATEDIFF(DAY,b.sure_date,GETDATE()),120),a.st_dh_date = b.sure_date
+UPDATE a SET a.st_dh_date_day = CONVERT(VARCHAR(10),DATEDIFF(DAY,b.sure_date,GETDATE()),120),a.st_dh_date = CONVERT(VARCHAR(10),b.sure_date,120)
 FROM #temp_group AS a
 LEFT JOIN #temp_merge_dh_date AS b ON a.style_id = b.style_id
 
@@ -456,6 +457,7 @@ INNER JOIN dbo.b_color AS d ON a.color_id = d.id
 INNER JOIN dbo.b_looksub AS f ON c.brand_id = f.id
 LEFT JOIN b_stylesubc AS e ON e.style_id = a.style_id AND e.color_id = a.color_id
 GROUP BY a.style_id,a.color_id
+ORDER BY SUM(ISNULL(a.nums, 0)) DESC,SUM(ISNULL(a.fcalcsums, 0)) DESC,MAX(c.styleid),MAX(d.colorid)
 
 INSERT INTO #temp_group(style_id,color_id,image_url,brand_name,styleid,style_name,colorid,color_name,x_price,znums,spsums,fcalcsums,sty_jcsums)
 SELECT a.style_id,a.color_id,MAX(ISNULL(c.image_url, c.image_url)) AS image_url,MAX(f.name) AS brand_name,MAX(c.styleid) AS styleid,
@@ -502,7 +504,7 @@ INTO #temp_merge_thirty
 FROM #temp_main_thirty AS a
 GROUP BY a.style_id,a.color_id
 
-UPDATE a SET a.st_dh_date_day = CONVERT(VARCHAR(10),DATEDIFF(DAY,b.sure_date,GETDATE()),120),a.st_dh_date = b.sure_date
+UPDATE a SET a.st_dh_date_day = CONVERT(VARCHAR(10),DATEDIFF(DAY,b.sure_date,GETDATE()),120),a.st_dh_date = CONVERT(VARCHAR(10),b.sure_date,120)
 FROM #temp_group AS a
 LEFT JOIN #temp_merge_dh_date AS b ON a.style_id = b.style_id AND b.color_id = a.color_id
 
