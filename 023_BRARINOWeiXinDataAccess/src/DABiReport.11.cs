@@ -302,7 +302,7 @@ INSERT INTO #temp(d_type,vip_lj_nums)
 SELECT '会员' AS d_type,COUNT(*) AS vip_lj_nums FROM #temp_vip AS a
 
 IF OBJECT_ID('tempdb..#temp_re')<>0 DROP TABLE #temp_re
-SELECT a.id,a.depot_id,CASE WHEN ISNULL(a.vipuser_id, '0') != '0' THEN a.vipuser_id ELSE NULL END AS vipuser_id
+SELECT a.id,a.depot_id,CASE WHEN ISNULL(NULLIF(a.vipuser_id, ''), '0') != '0' THEN a.vipuser_id ELSE NULL END AS vipuser_id
 INTO #temp_re
 FROM dbo.u_retail AS a (NOLOCK)
 " + s_dpt_join.ToString() + @"
@@ -322,7 +322,7 @@ AND EXISTS(
 )
 
 IF OBJECT_ID('tempdb..#temp_tb')<>0 DROP TABLE #temp_tb
-SELECT a.id,a.depot_id,CASE WHEN ISNULL(a.vipuser_id, '0') != '0' THEN a.vipuser_id ELSE NULL END AS vipuser_id
+SELECT a.id,a.depot_id,CASE WHEN ISNULL(NULLIF(a.vipuser_id, ''), '0') != '0' THEN a.vipuser_id ELSE NULL END AS vipuser_id
 INTO #temp_tb
 FROM dbo.u_retail AS a (NOLOCK)
 " + s_dpt_join.ToString() + @"
@@ -341,7 +341,7 @@ AND EXISTS(
 )
 
 IF OBJECT_ID('tempdb..#temp_hb')<>0 DROP TABLE #temp_hb
-SELECT a.id,a.depot_id,CASE WHEN ISNULL(a.vipuser_id, '0') != '0' THEN a.vipuser_id ELSE NULL END AS vipuser_id
+SELECT a.id,a.depot_id,CASE WHEN ISNULL(NULLIF(a.vipuser_id, ''), '0') != '0' THEN a.vipuser_id ELSE NULL END AS vipuser_id
 INTO #temp_hb
 FROM dbo.u_retail AS a (NOLOCK)
 " + s_dpt_join.ToString() + @"
