@@ -283,7 +283,7 @@ FROM #temp AS a
 INNER JOIN #size AS b ON b.style_id = a.style_id
 
 --上市日期
-UPDATE a SET a.st_dh_date = b.st_dh_date,a.st_dh_date_day = CONVERT(VARCHAR(10),DATEDIFF(DAY,b.st_dh_date,GETDATE()),120)
+UPDATE a SET a.st_dh_date = CONVERT(VARCHAR(10),b.st_dh_date,120),a.st_dh_date_day = CONVERT(VARCHAR(10),DATEDIFF(DAY,b.st_dh_date,GETDATE()),120)
 FROM #temp AS a
 INNER JOIN (
 	SELECT b.style_id,MIN(a.sure_date) AS st_dh_date
