@@ -364,7 +364,7 @@ INNER JOIN {depot_table_name} AS c ON a.depot_id = c.id
 WHERE a.formtype = 5
 GROUP BY a.clothing_id
 
-UPDATE a SET a.st_dh_date = b.st_dh_date
+UPDATE a SET a.st_dh_date = CONVERT(VARCHAR(10),b.st_dh_date,120)
 FROM #temp_data AS a
 INNER JOIN #temp_main_dh_date AS b ON a.clothing_id = b.clothing_id");
             }
