@@ -214,5 +214,92 @@ namespace Tests
             Assert.Contains("AND clothing_id='12';", batch);
             Assert.Contains("AND clothing_id='123';", batch);
         }
+
+        const string Range = "\"filter_exact\":\"{}\",\"pageindex\":\"1\",\"filter_begdate\":\"2026-01-01\",\"filter_enddate\":\"2026-01-31\"";
+
+        /// <summary>The text of the one statement holding from, from there up to the next to.</summary>
+        static string Part(string from, string to)
+        {
+            var sql = Api.Sql(from).Single().Sql;
+            sql = sql.Substring(sql.IndexOf(from));
+            return sql.Substring(0, sql.IndexOf(to, from.Length));
+        }
+
+        [Theory]
+        [InlineData("business.weixin.bi.vip.retail.rank.get", "会员总览指标", "店铺")]
+        [InlineData("business.weixin.bi.new.vip.retail.rank.get", "会员纳新指标", "店铺地区")]
+        [InlineData("business.weixin.bi.retail.btrate.get", "销售排名", "店铺省份")]
+        [InlineData("business.weixin.bi.vip.retail.btrate.get", "会员总览指标", "店铺")]
+        [InlineData("business.weixin.bi.vip.retailsub.rank.get", "畅销款排名", "")]
+        [InlineData("business.weixin.bi.vip.retailsub.rank.get", "", "")]
+        public void ARankingsTopNKeepsTheLeadingGroups(string api, string menu, string group)
+        {
+            var r = Api.Call(api, "{\"filter_report_menu_name\":\"" + menu + "\",\"filter_group\":\"" + group + "\",\"filter_dtype\":\"按款汇总\",\"filter_data\":\"[]\"," + Range + "}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Matches(@"SELECT TOP 100\b[^;]*?\nGROUP BY [^\n]*\nORDER BY SUM\(", Api.Sql("SELECT TOP 100").Single().Sql);
+        }
+
+        [Fact]
+        public void SellThroughCountsOnlyConfirmedRetailBillsAsSold()
+        {
+            var r = Api.Call("business.weixin.bi.retail.rank.get", "{\"filter_report_menu_name\":\"售罄率\",\"filter_group\":\"店铺地区\",\"filter_data\":\"[]\",\"filter_exact\":\"{}\",\"pageindex\":\"1\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Contains("WHERE a.sure > 0", Part("FROM dbo.u_retail AS a", "INSERT INTO"));
+        }
+
+        [Fact]
+        public void RetailSummaryComparesThePriorPeriodsOnTheSameItems()
+        {
+            var r = Api.Call("business.weixin.bi.retail.item.get", "{\"filter_group\":\"款号\",\"filter_data\":\"{\\\"clothing_id\\\":\\\"C1\\\"}\"," + Range + "}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Contains("AS th ON b.clothing_id = th.id", Part("FROM #temp_tb AS a", "GROUP BY"));
+            Assert.Contains("AS th ON b.clothing_id = th.id", Part("FROM #temp_hb AS a", "GROUP BY"));
+        }
+
+        [Theory]
+        [InlineData("店铺省份")]
+        [InlineData("店铺")]
+        public void NewMemberRankingCountsOnlyMembersOfPermittedStores(string group)
+        {
+            var r = Api.Call("business.weixin.bi.new.vip.retail.rank.get", "{\"filter_report_menu_name\":\"会员纳新指标\",\"filter_group\":\"" + group + "\",\"filter_data\":\"[]\"," + Range + "}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Contains("AS dpt ON a.depot_id = dpt.id", Part("FROM vip_user AS a", "WHERE"));
+        }
+
+        [Fact]
+        public void SalesDetailRankingDropsSt_wlStylesAndNamesEveryReceiptSalesperson()
+        {
+            var r = Api.Call("business.weixin.bi.retailsub.rank.get", "{\"filter_dtype\":\"按单+款号汇总\"," + Range + "}",
+                request => request.SystemParams["P1001303"] = true);
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Contains("ISNULL(t2.st_wl,0) = 1 AND b.clothing_id = t1.id", Part("INTO #temp_main", "IF OBJECT_ID"));
+            var names = Part("UPDATE a SET a.employe_name", ";");
+            Assert.Contains("FROM #temp_merge AS a", names);
+            Assert.Contains("SELECT c.name + ", names);
+        }
+
+        [Theory]
+        [InlineData("business.weixin.bi.vip.retail.rank.get")]
+        [InlineData("business.weixin.bi.vip.retail.btrate.get")]
+        [InlineData("business.weixin.bi.vip.retailsub.rank.get")]
+        [InlineData("business.weixin.bi.vip.retail.item.get")]
+        public void MemberReportsTakeAnEmptyMemberIdAsNoMember(string api)
+        {
+            var r = Api.Call(api, "{\"filter_report_menu_name\":\"会员总览指标\",\"filter_group\":\"店铺\",\"filter_dtype\":\"按款汇总\",\"filter_data\":\"[]\"," + Range + "}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Contains(Api.Statements, s => s.Sql.Contains("ISNULL(NULLIF(a.vipuser_id, ''), '0') != '0'"));
+        }
+
+        [Theory]
+        [InlineData("business.weixin.bi.retailsub.rank.get")]
+        [InlineData("business.weixin.bi.vip.retailsub.rank.get")]
+        public void BestsellerFillInDropsSt_wlItemsByClothingAndGivesTheLaunchDay(string api)
+        {
+            var r = Api.Call(api, "{\"filter_report_menu_name\":\"畅销款排名\",\"filter_dtype\":\"按款汇总\"," + Range + "}",
+                request => request.SystemParams["P1001303"] = true);
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Contains("AND b.clothing_id = t1.id", Part("INTO #temp_main_lj", "--"));
+            Assert.Contains(Api.Statements, s => s.Sql.Contains("a.st_dh_date = CONVERT(VARCHAR(10),b.sure_date,120)"));
+        }
     }
 }
