@@ -35,7 +35,7 @@ namespace BRARINO.WeiXin.DataAccess
             // Rows with an empty box number are skipped. If the highest is 41, this returns 42.
             // With no rows, ISNULL gives 0, so it returns 1.
             return db.QueryItem(@"
-SELECT TOP 1 CAST(ISNULL(MAX(a.boxid),0) AS INT) + 1 AS boxid
+SELECT TOP 1 ISNULL(MAX(CAST(a.boxid AS INT)),0) + 1 AS boxid
 FROM u_indepotplan AS a 
 WHERE ISNULL(a.boxid,'') != ''", new { });
         }
