@@ -1231,7 +1231,7 @@ WHERE a.id = @id;";
             // The next box number is the maximum plus 1, so a maximum of 41 gives 42. On an empty
             // table MAX returns NULL and so does the result. Two callers reading at the same time
             // get the same number.
-            return db.QueryItem("SELECT CAST(MAX(ISNULL(a.boxid,0)) AS INT) + 1 AS boxid FROM u_move AS a", new { });
+            return db.QueryItem("SELECT MAX(CAST(ISNULL(a.boxid,0) AS INT)) + 1 AS boxid FROM u_move AS a", new { });
         }
 
         /// <summary>
@@ -1239,7 +1239,7 @@ WHERE a.id = @id;";
         /// </summary>
         public DbObject GetMaxBoxidMsell(DbBase db)
         {
-            return db.QueryItem("SELECT CAST(MAX(ISNULL(a.boxid,0)) AS INT) + 1 AS boxid FROM u_msell AS a", new { });
+            return db.QueryItem("SELECT MAX(CAST(ISNULL(a.boxid,0) AS INT)) + 1 AS boxid FROM u_msell AS a", new { });
         }
 
         /// <summary>
@@ -1247,7 +1247,7 @@ WHERE a.id = @id;";
         /// </summary>
         public DbObject GetMaxBoxidOutIndentSet(DbBase db)
         {
-            return db.QueryItem("SELECT CAST(MAX(ISNULL(a.boxid,0)) AS INT) + 1 AS boxid FROM dbo.u_outindentset AS a", new { });
+            return db.QueryItem("SELECT MAX(CAST(ISNULL(a.boxid,0) AS INT)) + 1 AS boxid FROM dbo.u_outindentset AS a", new { });
         }
 
         /// <summary>
