@@ -22,7 +22,7 @@ namespace BRARINO.WeiXin.DataAccess
             // max order boxid 41 and boxunid holds 39 gives 42.
             string sql = @"SELECT ISNULL(MAX(boxid), 1) AS boxid
 FROM (
-	SELECT TOP 1 CAST(MAX(ISNULL(a.boxid, 0)) AS INT) + 1 AS boxid 
+	SELECT TOP 1 MAX(CAST(ISNULL(a.boxid, 0) AS INT)) + 1 AS boxid 
 	FROM dbo.u_order AS a 
 	WHERE a.d_type = @d_type
 	UNION ALL
