@@ -487,5 +487,28 @@ namespace Tests
             Assert.Equal(message, r.MessageInfo);
             Assert.Single(Api.Statements);
         }
+
+        // The next box number of a goods-in bill or arrival notice is the numeric maximum of the
+        // text boxid plus 1, so 10 follows 9 and not 9 follows 10 again.
+        [Theory]
+        [InlineData("business.weixin.wholesale.indepot.item.add", "FROM u_indepot AS a")]
+        [InlineData("business.weixin.wholesale.indepotplan.item.add", "FROM u_indepotplan AS a")]
+        public void NextBoxNumberTakesTheNumericMaximum(string api, string table)
+        {
+            var r = Api.Call(api, "{\"supplier_id\":\"S1\",\"depot_id\":\"D1\",\"arr_sub\":\"[]\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Contains("MAX(CAST(a.boxid AS INT))", Api.Sql(table).Single(s => s.Sql.Contains("AS boxid")).Sql);
+        }
+
+        // A plan search typed into filter_search_text, with no filter_keywords in filterData, is
+        // what the search block reads.
+        [Fact]
+        public void PlanReferenceSearchBindsTheTypedText()
+        {
+            var r = Api.Call("business.weixin.wholesale.indepot.indepotplandata.ref",
+                "{\"pageindex\":\"1\",\"filter_search_text\":\"P7\",\"filterData\":\"{\\\"depot_id\\\":\\\"D1\\\"}\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal("P7", Api.Param("u_plansked", "filter_search_text"));
+        }
     }
 }

@@ -301,5 +301,21 @@ namespace Tests
             Assert.Contains("AND b.clothing_id = t1.id", Part("INTO #temp_main_lj", "--"));
             Assert.Contains(Api.Statements, s => s.Sql.Contains("a.st_dh_date = CONVERT(VARCHAR(10),b.sure_date,120)"));
         }
+
+        // Filter state 3 keeps the requisitions that stock can cover: again_states is stored in the
+        // temp table for each of its rows before the others are deleted, and the page is read after.
+        [Fact]
+        public void RequisitionsStockCanCoverAreKeptAndPagedAfterTheDelete()
+        {
+            var r = Api.Call("business.weixin.wholesale.indent.page.get", "{\"pageindex\":\"1\",\"filterData\":\"{\\\"filter_states\\\":\\\"3\\\"}\"}",
+                Api.Rows(), Api.Rows(), Api.Rows(), Api.Rows(new DbObject { { "id", "I1" }, { "setdepot_id", "W1" }, { "states", 2 } }),
+                Api.Rows(new DbObject { { "again_states", 1 } }), Api.Rows(), Api.Rows(new DbObject { { "id", "I1" }, { "again_states", 1 } }));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal(1, Api.Param("SET again_states = @again_states", "again_states"));
+            Assert.Equal("I1", Api.Param("SET again_states = @again_states", "indent_id"));
+            var sql = Api.Statements.Select(s => s.Sql).ToList();
+            Assert.InRange(sql.FindIndex(s => s.StartsWith("DELETE a FROM")), sql.FindIndex(s => s.Contains("SET again_states")) + 1, sql.FindLastIndex(s => s.Contains("row_number()")) - 1);
+            Assert.Contains("I1", r.Data);
+        }
     }
 }
