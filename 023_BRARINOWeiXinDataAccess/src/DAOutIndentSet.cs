@@ -190,6 +190,7 @@ INTO #temp_main_bysty
 FROM #temp AS tb
 INNER JOIN dbo.u_outindentsetstyle AS b ON tb.id = b.code
 WHERE ISNULL(b.nums, 0) = 0
+AND NOT EXISTS(SELECT 1 FROM #temp_merge AS m WHERE m.style_id = CAST(b.style_id AS VARCHAR(50)))
 
 INSERT INTO #temp_merge(style_id,styleid,style_name,nums,x_price,s_price,xpsums,spsums,image_url)
 SELECT CAST(a.style_id AS VARCHAR(50)) AS style_id,
