@@ -340,5 +340,38 @@ namespace Tests
             Assert.Equal(stored, r.Success);
             Assert.Equal(stored ? 1 : 0, Api.Sql("UPDATE vip_balance SET cz_code").Count);
         }
+
+        // A wholesale sale's lines are written under the new order's id, bound as a value.
+        [Fact]
+        public void WholesaleSaleAddWritesItsLinesUnderTheNewOrdersId()
+        {
+            var r = Api.Call("business.weixin.wholesale.retail.item.add", JsonHelper.ModelToJson(new DbObject { { "customer_id", "CU1" }, { "employe_id", "E1" },
+                { "arr_sub", "[{\"style_id\":\"S1\",\"color_id\":\"1\",\"size_id\":\"2\",\"nums\":1,\"s_price\":10}]" } }));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal(Api.Param("insert into u_order ", "id"), Api.Param("INSERT INTO dbo.u_ordersub", "id"));
+        }
+
+        // The per-style totals read only the orders that the filters kept.
+        [Fact]
+        public void RetailByGroupTotalsOnlyTheFilteredOrders()
+        {
+            var r = Api.Call("business.weixin.wholesale.retailbygroup.page.get", JsonHelper.ModelToJson(new DbObject { { "group_type", "1" },
+                { "filterData", JsonHelper.ModelToJson(new DbObject("filter_states", "0")) } }));
+            Assert.True(r.Success, r.MessageInfo);
+            var sql = Api.Sql("INTO #temp_summery").Single().Sql;
+            Assert.Contains("#temp_id", sql.Substring(sql.IndexOf("INTO #temp_summery")));
+        }
+
+        // The style filter of the by-order and by-customer views names only tables their final SELECT reads.
+        [Theory]
+        [InlineData("按单")]
+        [InlineData("按客户")]
+        public void OrderGroupViewsFilterByStyleThroughTheOrdersLines(string group)
+        {
+            var r = Api.Call("business.weixin.wholesale.orderbygroup.sub.page.get", JsonHelper.ModelToJson(new DbObject { { "style_id", "S1" }, { "dtype_name", group },
+                { "filterData", JsonHelper.ModelToJson(new DbObject("style_id", "S1")) } }));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.DoesNotContain("c.style_id = @filter_style_id", string.Concat(Api.Statements.Select(s => s.Sql)));
+        }
     }
 }

@@ -510,5 +510,14 @@ namespace Tests
             Assert.True(r.Success, r.MessageInfo);
             Assert.Equal("P7", Api.Param("u_plansked", "filter_search_text"));
         }
+
+        // The inventory list's keyword search names only tables its statement reads.
+        [Fact]
+        public void InventoryListKeywordSearchNamesOnlyItsTables()
+        {
+            var r = Api.Call("business.weixin.wholesale.inventory.page.get", "{\"filterData\":\"{\\\"filter_keywords\\\":\\\"K1\\\"}\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.DoesNotContain("c.name", string.Concat(Api.Statements.Select(s => s.Sql)));
+        }
     }
 }
