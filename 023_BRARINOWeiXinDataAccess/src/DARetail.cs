@@ -521,9 +521,8 @@ AND a.sure>0 ");
             
             #region 查询条件
 
-            // The date filter is added when either bound is not "-1", so one "-1" is still passed
-            // in and compared as a date string.
-            if (startTime != "-1" || endTime != "-1")
+            // The date filter is applied only when both bounds are given.
+            if (startTime != "-1" && endTime != "-1")
             {
                 // CONVERT style 126 reduces sure_date to yyyy-mm-dd, so callers must pass bounds
                 // in that same form for the comparison to work.
