@@ -46,9 +46,9 @@ WHERE a.depot_id=@depot_id");
                 s.AppendLine(" AND a.sure>0 AND a.get_sure>0");
             }
 
-            // Passing "-1" for both dates switches the date filter off. If either date is anything
-            // else, the clause below is added and both values are bound as bounds.
-            if (startTime != "-1".Trim() || endTime != "-1".Trim())
+            // Passing "-1" for either date switches the date filter off. Only when both dates are
+            // given is the clause below added.
+            if (startTime != "-1".Trim() && endTime != "-1".Trim())
             {
                 // Style 126 cut to 10 characters leaves only the yyyy-mm-dd part. A document
                 // confirmed at any time on the end day still matches, because only dates are
@@ -82,7 +82,7 @@ LEFT JOIN dbo.b_depot b ON b.id=a.setdepot_id
 LEFT JOIN dbo.b_depot c ON c.id=a.depot_id
 where a.depot_id=@depot_id AND a.sure > 0 AND a.get_sure = 0");
 
-                if (p.Get("startTime").AsString != "-1".Trim() || p.Get("endTime").AsString != "-1".Trim())
+                if (p.Get("startTime").AsString != "-1".Trim() && p.Get("endTime").AsString != "-1".Trim())
                 {
                     s.AppendLine("AND CONVERT(VARCHAR(10),a.sure_date,126) BETWEEN @startTime AND @endTime");
                 }
@@ -99,7 +99,7 @@ LEFT JOIN dbo.b_depot b ON b.id=a.setdepot_id
 LEFT JOIN dbo.b_depot c ON c.id=a.depot_id
 where a.depot_id=@depot_id AND a.sure > 0 AND a.get_sure > 0");
 
-                if (p.Get("startTime").AsString != "-1".Trim() || p.Get("endTime").AsString != "-1".Trim())
+                if (p.Get("startTime").AsString != "-1".Trim() && p.Get("endTime").AsString != "-1".Trim())
                 {
                     // This branch compares the stored sure_date value as it is, not a 10-character
                     // date string and not the receipt date that is shown.
