@@ -428,7 +428,7 @@ WHERE a.sure > 0 ");
             {
                 if (p.Get("filter_date").Value == "0")
                 {
-                    s.AppendLine(" AND a.crdate between @filter_begdate AND @filter_enddate");
+                    s.AppendLine(" AND a.cr_date between @filter_begdate AND @filter_enddate");
                 }
                 if (p.Get("filter_date").Value == "1")
                 {
