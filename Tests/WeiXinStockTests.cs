@@ -519,5 +519,59 @@ namespace Tests
             Assert.True(r.Success, r.MessageInfo);
             Assert.DoesNotContain("c.name", string.Concat(Api.Statements.Select(s => s.Sql)));
         }
+
+        // ---- receipt, pick, retail and plan lists: the creator switch, the shipping depot, a lone start date; style serials ----
+
+        /// <summary>The value bound under the @name that the one statement holding the text compares with.</summary>
+        static object ComparedWith(string text)
+        {
+            var s = Api.Sql(text).Single();
+            return s.Parameters[System.Text.RegularExpressions.Regex.Match(s.Sql.Substring(s.Sql.IndexOf(text)), @"@(\w+)").Groups[1].Value];
+        }
+
+        // "查询我建立单据" is a switch: on, it keeps the bills that the signed-in user made.
+        [Theory]
+        [InlineData("business.weixin.cashier.sellget.item.get")]
+        [InlineData("business.weixin.cashier.selljhget.item.get")]
+        public void TheCreatorSwitchKeepsTheSignedInUsersBills(string api)
+        {
+            var r = Api.Call(api, "{\"filter_cr_user\":\"true\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal("admin", ComparedWith("a.cr_name = @"));
+        }
+
+        [Fact]
+        public void SellPickListFiltersTheShippingDepotByItsOwnKey()
+        {
+            var r = Api.Call("business.weixin.wholesale.sellpick.page.get",
+                JsonHelper.ModelToJson(new DbObject("filterData", JsonHelper.ModelToJson(new DbObject("setdepot_id", "W1")))));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal("W1", ComparedWith("a.setdepot_id = @"));
+        }
+
+        // A start date with the end left "-1" never compares a date with "-1".
+        [Theory]
+        [InlineData("business.weixin.retailstyle.report.page.get", "{\"startTime\":\"2026-01-01\",\"endTime\":\"-1\"}")]
+        [InlineData("business.weixin.sell.get", "{\"d_type\":\"1\",\"startTime\":\"2026-01-01\",\"endTime\":\"-1\"}")]
+        [InlineData("business.weixin.purchplan.desgin.item.get", "{\"filter_date\":\"0\",\"filter_begdate\":\"2026-01-01\",\"filter_enddate\":\"-1\"}")]
+        public void ALoneStartDateComparesNoDateWithMinusOne(string api, string json)
+        {
+            var r = Api.Call(api, json);
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.NotEmpty(Api.Statements);
+            Assert.DoesNotContain(Api.Statements, s => s.Parameters.Any(p => "-1".Equals(p.Value) && s.Sql.Contains("AND @" + p.Key)));
+        }
+
+        // The serial goes on from the longest style of the prefix, a counter that outgrew its width too.
+        [Fact]
+        public void NewStyleSerialGoesOnFromACounterPastItsWidth()
+        {
+            var types = JsonHelper.ModelToJson(Api.Rows(Enumerable.Range(1, 5).Select(i => new DbObject("check_id", i.ToString())).ToArray()));
+            var r = Api.Call("business.weixin.purchplan.sub.get", JsonHelper.ModelToJson(new DbObject("list_type", types)),
+                Api.Rows(new DbObject("value_str", "AB24")), Api.Rows(new DbObject("styleid", "AB241000")), Api.Rows(new DbObject("number", 3)));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Contains("order by LEN(styleid) desc", Api.Sql("FROM b_style_desgin").Single().Sql);
+            Assert.Equal("AB241001", Api.Param("AS clothingid", "styleid"));
+        }
     }
 }
