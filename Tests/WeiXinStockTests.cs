@@ -573,5 +573,23 @@ namespace Tests
             Assert.Contains("order by LEN(styleid) desc", Api.Sql("FROM b_style_desgin").Single().Sql);
             Assert.Equal("AB241001", Api.Param("AS clothingid", "styleid"));
         }
+
+        [Fact]
+        public void CashierStockWithoutAGroupingTotalsThePageItWrote()
+        {
+            var r = Api.Call("business.weixin.cashier.stock.style.page.get", "{\"filter_store_all\":\"true\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            var page = System.Text.RegularExpressions.Regex.Match(Api.Sql("row_number()").Single().Sql, @"from (#t\w+)").Groups[1].Value;
+            Assert.Contains("FROM " + page + " AS a", Api.Sql("INTO #temp").Single().Sql);
+        }
+
+        [Fact]
+        public void CashierStockPriceSearchKeepsTheStyleTheTotalJoinsOn()
+        {
+            var r = Api.Call("business.weixin.cashier.stock.style.page.get",
+                "{\"filter_store_all\":\"true\",\"filter_group\":\"按款式\",\"filter_search\":\"12.5\",\"is_price_search\":\"true\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Contains("SELECT b.id AS clothing_id,b.style_id", Api.Sql("FROM dbo.s_followpricestyc").Single().Sql);
+        }
     }
 }

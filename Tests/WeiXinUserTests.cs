@@ -317,5 +317,16 @@ namespace Tests
             Assert.InRange(sql.FindIndex(s => s.StartsWith("DELETE a FROM")), sql.FindIndex(s => s.Contains("SET again_states")) + 1, sql.FindLastIndex(s => s.Contains("row_number()")) - 1);
             Assert.Contains("I1", r.Data);
         }
+
+        [Theory]
+        [InlineData("business.weixin.dialog.power.get", "")]
+        [InlineData("business.weixin.dialog.power.edit", "all")]
+        [InlineData("business.weixin.dialog.power.edit", "no_all")]
+        public void ASearchOfJustTheMarkerMatchesFromTheStartOfAnyValue(string api, string chk)
+        {
+            var r = Api.Call(api, "{\"d_type\":\"选择店铺\",\"chk_type\":\"" + chk + "\",\"search\":\"#\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal("", Api.Param("a.name_id LIKE @search_value + '%'", "search_value"));
+        }
     }
 }
