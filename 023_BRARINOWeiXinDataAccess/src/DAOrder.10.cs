@@ -620,7 +620,7 @@ FROM #tmp
         public DbObject GetMaxBoxidMove(DbBase db)
         {
             // This is the next box number after the highest in u_move; a maximum of 41 gives 42.
-            string sql = @"SELECT CAST(MAX(ISNULL(a.boxid,0)) AS INT) + 1 AS boxid FROM u_move AS a";
+            string sql = @"SELECT MAX(CAST(ISNULL(a.boxid,0) AS INT)) + 1 AS boxid FROM u_move AS a";
             return db.QueryItem(sql, new { });
         }
 
@@ -631,7 +631,7 @@ FROM #tmp
         public DbObject GetMaxBoxidMsell(DbBase db)
         {
             // This is the next box number after the highest in u_msell; a maximum of 41 gives 42.
-            string sql = @"SELECT CAST(MAX(ISNULL(a.boxid,0)) AS INT) + 1 AS boxid FROM u_msell AS a";
+            string sql = @"SELECT MAX(CAST(ISNULL(a.boxid,0) AS INT)) + 1 AS boxid FROM u_msell AS a";
             return db.QueryItem(sql, new { });
         }
 
