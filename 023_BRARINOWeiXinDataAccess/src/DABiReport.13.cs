@@ -369,6 +369,7 @@ USING
 		SELECT ISNULL(b.st_province, '') AS st_province,COUNT(DISTINCT a.id) AS vip_lj_nums
 		FROM vip_user AS a
 		INNER JOIN b_depot AS b ON a.depot_id = b.id
+        " + sb_left_join_01.ToString() + @"
         WHERE ISNULL(b.st_area, '') = @st_area AND a.states = 1
 		GROUP BY ISNULL(b.st_province, '')
 	) AS t1
@@ -455,6 +456,7 @@ USING
 		SELECT a.depot_id,MAX(b.depotid) AS depotid,MAX(b.s_name) AS depot_name,COUNT(DISTINCT a.id) AS vip_lj_nums
 		FROM vip_user AS a
 		INNER JOIN b_depot AS b ON a.depot_id = b.id
+        " + sb_left_join_01.ToString() + @"
         WHERE ISNULL(b.st_area, '') = @st_area AND ISNULL(b.st_province, '') = @st_province
 		GROUP BY a.depot_id
 	) AS t1
