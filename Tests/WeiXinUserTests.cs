@@ -257,11 +257,13 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData("店铺省份")]
-        [InlineData("店铺")]
-        public void NewMemberRankingCountsOnlyMembersOfPermittedStores(string group)
+        [InlineData("business.weixin.bi.new.vip.retail.rank.get", "会员纳新指标", "店铺省份")]
+        [InlineData("business.weixin.bi.new.vip.retail.rank.get", "会员纳新指标", "店铺")]
+        [InlineData("business.weixin.bi.vip.retail.rank.get", "会员总览指标", "店铺省份")]
+        [InlineData("business.weixin.bi.vip.retail.rank.get", "会员总览指标", "店铺")]
+        public void MemberRankingsCountOnlyMembersOfPermittedStores(string api, string menu, string group)
         {
-            var r = Api.Call("business.weixin.bi.new.vip.retail.rank.get", "{\"filter_report_menu_name\":\"会员纳新指标\",\"filter_group\":\"" + group + "\",\"filter_data\":\"[]\"," + Range + "}");
+            var r = Api.Call(api, "{\"filter_report_menu_name\":\"" + menu + "\",\"filter_group\":\"" + group + "\",\"filter_data\":\"[]\"," + Range + "}");
             Assert.True(r.Success, r.MessageInfo);
             Assert.Contains("AS dpt ON a.depot_id = dpt.id", Part("FROM vip_user AS a", "WHERE"));
         }
