@@ -487,5 +487,109 @@ namespace Tests
             Assert.Equal(message, r.MessageInfo);
             Assert.Single(Api.Statements);
         }
+
+        // The next box number of a goods-in bill or arrival notice is the numeric maximum of the
+        // text boxid plus 1, so 10 follows 9 and not 9 follows 10 again.
+        [Theory]
+        [InlineData("business.weixin.wholesale.indepot.item.add", "FROM u_indepot AS a")]
+        [InlineData("business.weixin.wholesale.indepotplan.item.add", "FROM u_indepotplan AS a")]
+        public void NextBoxNumberTakesTheNumericMaximum(string api, string table)
+        {
+            var r = Api.Call(api, "{\"supplier_id\":\"S1\",\"depot_id\":\"D1\",\"arr_sub\":\"[]\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Contains("MAX(CAST(a.boxid AS INT))", Api.Sql(table).Single(s => s.Sql.Contains("AS boxid")).Sql);
+        }
+
+        // A plan search typed into filter_search_text, with no filter_keywords in filterData, is
+        // what the search block reads.
+        [Fact]
+        public void PlanReferenceSearchBindsTheTypedText()
+        {
+            var r = Api.Call("business.weixin.wholesale.indepot.indepotplandata.ref",
+                "{\"pageindex\":\"1\",\"filter_search_text\":\"P7\",\"filterData\":\"{\\\"depot_id\\\":\\\"D1\\\"}\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal("P7", Api.Param("u_plansked", "filter_search_text"));
+        }
+
+        // The inventory list's keyword search names only tables its statement reads.
+        [Fact]
+        public void InventoryListKeywordSearchNamesOnlyItsTables()
+        {
+            var r = Api.Call("business.weixin.wholesale.inventory.page.get", "{\"filterData\":\"{\\\"filter_keywords\\\":\\\"K1\\\"}\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.DoesNotContain("c.name", string.Concat(Api.Statements.Select(s => s.Sql)));
+        }
+
+        // ---- receipt, pick, retail and plan lists: the creator switch, the shipping depot, a lone start date; style serials ----
+
+        /// <summary>The value bound under the @name that the one statement holding the text compares with.</summary>
+        static object ComparedWith(string text)
+        {
+            var s = Api.Sql(text).Single();
+            return s.Parameters[System.Text.RegularExpressions.Regex.Match(s.Sql.Substring(s.Sql.IndexOf(text)), @"@(\w+)").Groups[1].Value];
+        }
+
+        // "查询我建立单据" is a switch: on, it keeps the bills that the signed-in user made.
+        [Theory]
+        [InlineData("business.weixin.cashier.sellget.item.get")]
+        [InlineData("business.weixin.cashier.selljhget.item.get")]
+        public void TheCreatorSwitchKeepsTheSignedInUsersBills(string api)
+        {
+            var r = Api.Call(api, "{\"filter_cr_user\":\"true\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal("admin", ComparedWith("a.cr_name = @"));
+        }
+
+        [Fact]
+        public void SellPickListFiltersTheShippingDepotByItsOwnKey()
+        {
+            var r = Api.Call("business.weixin.wholesale.sellpick.page.get",
+                JsonHelper.ModelToJson(new DbObject("filterData", JsonHelper.ModelToJson(new DbObject("setdepot_id", "W1")))));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal("W1", ComparedWith("a.setdepot_id = @"));
+        }
+
+        // A start date with the end left "-1" never compares a date with "-1".
+        [Theory]
+        [InlineData("business.weixin.retailstyle.report.page.get", "{\"startTime\":\"2026-01-01\",\"endTime\":\"-1\"}")]
+        [InlineData("business.weixin.sell.get", "{\"d_type\":\"1\",\"startTime\":\"2026-01-01\",\"endTime\":\"-1\"}")]
+        [InlineData("business.weixin.purchplan.desgin.item.get", "{\"filter_date\":\"0\",\"filter_begdate\":\"2026-01-01\",\"filter_enddate\":\"-1\"}")]
+        public void ALoneStartDateComparesNoDateWithMinusOne(string api, string json)
+        {
+            var r = Api.Call(api, json);
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.NotEmpty(Api.Statements);
+            Assert.DoesNotContain(Api.Statements, s => s.Parameters.Any(p => "-1".Equals(p.Value) && s.Sql.Contains("AND @" + p.Key)));
+        }
+
+        // The serial goes on from the longest style of the prefix, a counter that outgrew its width too.
+        [Fact]
+        public void NewStyleSerialGoesOnFromACounterPastItsWidth()
+        {
+            var types = JsonHelper.ModelToJson(Api.Rows(Enumerable.Range(1, 5).Select(i => new DbObject("check_id", i.ToString())).ToArray()));
+            var r = Api.Call("business.weixin.purchplan.sub.get", JsonHelper.ModelToJson(new DbObject("list_type", types)),
+                Api.Rows(new DbObject("value_str", "AB24")), Api.Rows(new DbObject("styleid", "AB241000")), Api.Rows(new DbObject("number", 3)));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Contains("order by LEN(styleid) desc", Api.Sql("FROM b_style_desgin").Single().Sql);
+            Assert.Equal("AB241001", Api.Param("AS clothingid", "styleid"));
+        }
+
+        [Fact]
+        public void CashierStockWithoutAGroupingTotalsThePageItWrote()
+        {
+            var r = Api.Call("business.weixin.cashier.stock.style.page.get", "{\"filter_store_all\":\"true\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            var page = System.Text.RegularExpressions.Regex.Match(Api.Sql("row_number()").Single().Sql, @"from (#t\w+)").Groups[1].Value;
+            Assert.Contains("FROM " + page + " AS a", Api.Sql("INTO #temp").Single().Sql);
+        }
+
+        [Fact]
+        public void CashierStockPriceSearchKeepsTheStyleTheTotalJoinsOn()
+        {
+            var r = Api.Call("business.weixin.cashier.stock.style.page.get",
+                "{\"filter_store_all\":\"true\",\"filter_group\":\"按款式\",\"filter_search\":\"12.5\",\"is_price_search\":\"true\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Contains("SELECT b.id AS clothing_id,b.style_id", Api.Sql("FROM dbo.s_followpricestyc").Single().Sql);
+        }
     }
 }

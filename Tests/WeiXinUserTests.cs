@@ -160,5 +160,175 @@ namespace Tests
                 Assert.Equal("admin", write.Parameters["cr_name"]);
             }
         }
+
+        [Fact]
+        public void TheDepotLevelFilterMatchesTheLevelColumn()
+        {
+            var r = Api.Call("business.weixin.cashier.filter.temp.add",
+                "{\"filter_exact\":\"{\\\"filter_dpt_level\\\":[{\\\"group_filter\\\":\\\"filter_dpt_level\\\",\\\"group_value\\\":\\\"A\\\"}]}\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Contains("AS d ON a.st_level = d.group_value", Api.Sql("FROM dbo.b_depot AS a").Single().Sql);
+        }
+
+        [Theory]
+        [InlineData("false", "dbpower.dbo.power_outdptU0001 ")]
+        [InlineData("true", "dbpower.dbo.power_outdptemp_U0001 ")]
+        public void SavingTheReturnWarehouseChoiceWritesItsPowerTable(string byemp, string table)
+        {
+            var r = Api.Call("business.weixin.dialog.power.edit",
+                "{\"d_type\":\"选择退货仓\",\"chk_type\":\"all\",\"byemp\":\"" + byemp + "\",\"user_id\":\"P1\"}",
+                Api.Rows(new DbObject("x", 1)));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Single(Api.Sql("UPDATE a SET selection = 1 FROM " + table));
+        }
+
+        static CloudDataEntity RequisitionCheck(params DbArray[] rows)
+        {
+            return Api.Call("business.weixin.system.form.check.get", "{\"id\":\"I1\",\"dtype\":\"需求单\",\"states\":\"1\"}",
+                request => request.SystemParams["P1002034"] = true, rows);
+        }
+
+        [Fact]
+        public void BoxApportioningWithNoOrderStyleInTheQuotaWritesNothing()
+        {
+            var r = RequisitionCheck(Api.Rows(new DbObject("style_id", "S1")), Api.Rows(new DbObject { { "clothing_id", "C1" }, { "nums", 1 } }),
+                Api.Rows(new DbObject("boxid", "L00001")), Api.Rows(new DbObject { { "style_id", "S2" }, { "sure", 1 } }),
+                Api.Rows(new DbObject("style_id", "S9")));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Empty(Api.Sql("insert into u_indentsub"));
+        }
+
+        [Fact]
+        public void BoxApportioningKeepsATargetItemWhoseIdHoldsAnotherTargetsId()
+        {
+            // Target 12 is reached from two items and merged; target 123 from one, and is written
+            // on its own.
+            var r = RequisitionCheck(Api.Rows(new DbObject("style_id", "S1")),
+                Api.Rows(new DbObject { { "clothing_id", "C1" }, { "nums", 1 } }, new DbObject { { "clothing_id", "C2" }, { "nums", 1 } }, new DbObject { { "clothing_id", "C3" }, { "nums", 2 } }),
+                Api.Rows(new DbObject("boxid", "L00001")), Api.Rows(new DbObject { { "style_id", "S1" }, { "sure", 1 } }),
+                Api.Rows(new DbObject("style_id", "S9")),
+                Api.Rows(new DbObject { { "dp_clothing_id", "12" }, { "clothing_id", "C1" }, { "nums", 3 } }, new DbObject { { "dp_clothing_id", "12" }, { "clothing_id", "C2" }, { "nums", 3 } },
+                    new DbObject { { "dp_clothing_id", "123" }, { "clothing_id", "C3" }, { "nums", 5 } }));
+            Assert.True(r.Success, r.MessageInfo);
+            var batch = Api.Sql("insert into u_indentsub").Single().Sql;
+            Assert.Contains("AND clothing_id='12';", batch);
+            Assert.Contains("AND clothing_id='123';", batch);
+        }
+
+        const string Range = "\"filter_exact\":\"{}\",\"pageindex\":\"1\",\"filter_begdate\":\"2026-01-01\",\"filter_enddate\":\"2026-01-31\"";
+
+        /// <summary>The text of the one statement holding from, from there up to the next to.</summary>
+        static string Part(string from, string to)
+        {
+            var sql = Api.Sql(from).Single().Sql;
+            sql = sql.Substring(sql.IndexOf(from));
+            return sql.Substring(0, sql.IndexOf(to, from.Length));
+        }
+
+        [Theory]
+        [InlineData("business.weixin.bi.vip.retail.rank.get", "会员总览指标", "店铺")]
+        [InlineData("business.weixin.bi.new.vip.retail.rank.get", "会员纳新指标", "店铺地区")]
+        [InlineData("business.weixin.bi.retail.btrate.get", "销售排名", "店铺省份")]
+        [InlineData("business.weixin.bi.vip.retail.btrate.get", "会员总览指标", "店铺")]
+        [InlineData("business.weixin.bi.vip.retailsub.rank.get", "畅销款排名", "")]
+        [InlineData("business.weixin.bi.vip.retailsub.rank.get", "", "")]
+        public void ARankingsTopNKeepsTheLeadingGroups(string api, string menu, string group)
+        {
+            var r = Api.Call(api, "{\"filter_report_menu_name\":\"" + menu + "\",\"filter_group\":\"" + group + "\",\"filter_dtype\":\"按款汇总\",\"filter_data\":\"[]\"," + Range + "}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Matches(@"SELECT TOP 100\b[^;]*?\nGROUP BY [^\n]*\nORDER BY SUM\(", Api.Sql("SELECT TOP 100").Single().Sql);
+        }
+
+        [Fact]
+        public void SellThroughCountsOnlyConfirmedRetailBillsAsSold()
+        {
+            var r = Api.Call("business.weixin.bi.retail.rank.get", "{\"filter_report_menu_name\":\"售罄率\",\"filter_group\":\"店铺地区\",\"filter_data\":\"[]\",\"filter_exact\":\"{}\",\"pageindex\":\"1\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Contains("WHERE a.sure > 0", Part("FROM dbo.u_retail AS a", "INSERT INTO"));
+        }
+
+        [Fact]
+        public void RetailSummaryComparesThePriorPeriodsOnTheSameItems()
+        {
+            var r = Api.Call("business.weixin.bi.retail.item.get", "{\"filter_group\":\"款号\",\"filter_data\":\"{\\\"clothing_id\\\":\\\"C1\\\"}\"," + Range + "}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Contains("AS th ON b.clothing_id = th.id", Part("FROM #temp_tb AS a", "GROUP BY"));
+            Assert.Contains("AS th ON b.clothing_id = th.id", Part("FROM #temp_hb AS a", "GROUP BY"));
+        }
+
+        [Theory]
+        [InlineData("business.weixin.bi.new.vip.retail.rank.get", "会员纳新指标", "店铺省份")]
+        [InlineData("business.weixin.bi.new.vip.retail.rank.get", "会员纳新指标", "店铺")]
+        [InlineData("business.weixin.bi.vip.retail.rank.get", "会员总览指标", "店铺省份")]
+        [InlineData("business.weixin.bi.vip.retail.rank.get", "会员总览指标", "店铺")]
+        public void MemberRankingsCountOnlyMembersOfPermittedStores(string api, string menu, string group)
+        {
+            var r = Api.Call(api, "{\"filter_report_menu_name\":\"" + menu + "\",\"filter_group\":\"" + group + "\",\"filter_data\":\"[]\"," + Range + "}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Contains("AS dpt ON a.depot_id = dpt.id", Part("FROM vip_user AS a", "WHERE"));
+        }
+
+        [Fact]
+        public void SalesDetailRankingDropsSt_wlStylesAndNamesEveryReceiptSalesperson()
+        {
+            var r = Api.Call("business.weixin.bi.retailsub.rank.get", "{\"filter_dtype\":\"按单+款号汇总\"," + Range + "}",
+                request => request.SystemParams["P1001303"] = true);
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Contains("ISNULL(t2.st_wl,0) = 1 AND b.clothing_id = t1.id", Part("INTO #temp_main", "IF OBJECT_ID"));
+            var names = Part("UPDATE a SET a.employe_name", ";");
+            Assert.Contains("FROM #temp_merge AS a", names);
+            Assert.Contains("SELECT c.name + ", names);
+        }
+
+        [Theory]
+        [InlineData("business.weixin.bi.vip.retail.rank.get")]
+        [InlineData("business.weixin.bi.vip.retail.btrate.get")]
+        [InlineData("business.weixin.bi.vip.retailsub.rank.get")]
+        [InlineData("business.weixin.bi.vip.retail.item.get")]
+        public void MemberReportsTakeAnEmptyMemberIdAsNoMember(string api)
+        {
+            var r = Api.Call(api, "{\"filter_report_menu_name\":\"会员总览指标\",\"filter_group\":\"店铺\",\"filter_dtype\":\"按款汇总\",\"filter_data\":\"[]\"," + Range + "}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Contains(Api.Statements, s => s.Sql.Contains("ISNULL(NULLIF(a.vipuser_id, ''), '0') != '0'"));
+        }
+
+        [Theory]
+        [InlineData("business.weixin.bi.retailsub.rank.get")]
+        [InlineData("business.weixin.bi.vip.retailsub.rank.get")]
+        public void BestsellerFillInDropsSt_wlItemsByClothingAndGivesTheLaunchDay(string api)
+        {
+            var r = Api.Call(api, "{\"filter_report_menu_name\":\"畅销款排名\",\"filter_dtype\":\"按款汇总\"," + Range + "}",
+                request => request.SystemParams["P1001303"] = true);
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Contains("AND b.clothing_id = t1.id", Part("INTO #temp_main_lj", "--"));
+            Assert.Contains(Api.Statements, s => s.Sql.Contains("a.st_dh_date = CONVERT(VARCHAR(10),b.sure_date,120)"));
+        }
+
+        // Filter state 3 keeps the requisitions that stock can cover: again_states is stored in the
+        // temp table for each of its rows before the others are deleted, and the page is read after.
+        [Fact]
+        public void RequisitionsStockCanCoverAreKeptAndPagedAfterTheDelete()
+        {
+            var r = Api.Call("business.weixin.wholesale.indent.page.get", "{\"pageindex\":\"1\",\"filterData\":\"{\\\"filter_states\\\":\\\"3\\\"}\"}",
+                Api.Rows(), Api.Rows(), Api.Rows(), Api.Rows(new DbObject { { "id", "I1" }, { "setdepot_id", "W1" }, { "states", 2 } }),
+                Api.Rows(new DbObject { { "again_states", 1 } }), Api.Rows(), Api.Rows(new DbObject { { "id", "I1" }, { "again_states", 1 } }));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal(1, Api.Param("SET again_states = @again_states", "again_states"));
+            Assert.Equal("I1", Api.Param("SET again_states = @again_states", "indent_id"));
+            var sql = Api.Statements.Select(s => s.Sql).ToList();
+            Assert.InRange(sql.FindIndex(s => s.StartsWith("DELETE a FROM")), sql.FindIndex(s => s.Contains("SET again_states")) + 1, sql.FindLastIndex(s => s.Contains("row_number()")) - 1);
+            Assert.Contains("I1", r.Data);
+        }
+
+        [Theory]
+        [InlineData("business.weixin.dialog.power.get", "")]
+        [InlineData("business.weixin.dialog.power.edit", "all")]
+        [InlineData("business.weixin.dialog.power.edit", "no_all")]
+        public void ASearchOfJustTheMarkerMatchesFromTheStartOfAnyValue(string api, string chk)
+        {
+            var r = Api.Call(api, "{\"d_type\":\"选择店铺\",\"chk_type\":\"" + chk + "\",\"search\":\"#\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal("", Api.Param("a.name_id LIKE @search_value + '%'", "search_value"));
+        }
     }
 }

@@ -101,12 +101,12 @@ INNER JOIN #sty AS b ON a.style_id = b.id");
                 // it has a line with non-zero fcalcsums.
                 sb.AppendLine(@"
 IF OBJECT_ID('tempdb..#temp') <> 0 DROP TABLE #temp
-SELECT a.id,CASE WHEN ISNULL(a.vipuser_id, '0') != '0' THEN a.vipuser_id ELSE NULL END AS vipuser_id
+SELECT a.id,CASE WHEN ISNULL(NULLIF(a.vipuser_id, ''), '0') != '0' THEN a.vipuser_id ELSE NULL END AS vipuser_id
 INTO #temp
 FROM dbo.u_retail AS a (NOLOCK)
 " + sb_left_join_01.ToString() + @"
 WHERE a.sure > 0 AND a.sure_date BETWEEN @begdate AND @enddate
-AND ISNULL(a.vipuser_id, '0') != '0'
+AND ISNULL(NULLIF(a.vipuser_id, ''), '0') != '0'
 AND EXISTS(
 	SELECT aa.code,aa.fcalcsums
 	FROM (
@@ -278,6 +278,7 @@ INTO #temp_merge
 FROM #temp_main AS a
 INNER JOIN b_depot AS b ON a.depot_id = b.id
 GROUP BY ISNULL(a.st_area, '')
+ORDER BY SUM(ISNULL(a.fcalcsums,0)) DESC,SUM(ISNULL(a.nums,0)) DESC
 
 MERGE INTO #temp_merge AS aa
 USING
@@ -358,6 +359,7 @@ FROM #temp_main AS a
 INNER JOIN b_depot AS b ON a.depot_id = b.id
 WHERE ISNULL(a.st_area, '') = @st_area
 GROUP BY ISNULL(a.st_province, '')
+ORDER BY SUM(ISNULL(a.fcalcsums,0)) DESC,SUM(ISNULL(a.nums,0)) DESC
 
 MERGE INTO #temp_merge AS aa
 USING
@@ -367,6 +369,7 @@ USING
 		SELECT ISNULL(b.st_province, '') AS st_province,COUNT(DISTINCT a.id) AS vip_lj_nums
 		FROM vip_user AS a
 		INNER JOIN b_depot AS b ON a.depot_id = b.id
+        " + sb_left_join_01.ToString() + @"
         WHERE ISNULL(b.st_area, '') = @st_area AND a.states = 1
 		GROUP BY ISNULL(b.st_province, '')
 	) AS t1
@@ -443,6 +446,7 @@ INTO #temp_merge
 FROM #temp_main AS a
 WHERE ISNULL(a.st_area, '') = @st_area AND ISNULL(a.st_province, '') = @st_province
 GROUP BY a.depot_id
+ORDER BY SUM(ISNULL(a.fcalcsums,0)) DESC,SUM(ISNULL(a.nums,0)) DESC
 
 MERGE INTO #temp_merge AS aa
 USING
@@ -452,6 +456,7 @@ USING
 		SELECT a.depot_id,MAX(b.depotid) AS depotid,MAX(b.s_name) AS depot_name,COUNT(DISTINCT a.id) AS vip_lj_nums
 		FROM vip_user AS a
 		INNER JOIN b_depot AS b ON a.depot_id = b.id
+        " + sb_left_join_01.ToString() + @"
         WHERE ISNULL(b.st_area, '') = @st_area AND ISNULL(b.st_province, '') = @st_province
 		GROUP BY a.depot_id
 	) AS t1

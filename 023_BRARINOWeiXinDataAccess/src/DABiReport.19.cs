@@ -175,7 +175,7 @@ INNER JOIN #temp_follow AS b ON a.style_id = b.style_id AND a.color_id = b.color
                         // "#" only at the start means prefix match, "#" only at the end means
                         // suffix match, and no "#" means contains. For example, "#A12#" becomes
                         // "A12" with equality.
-                        if (filter_last_val.StartsWith("#") && filter_last_val.EndsWith("#"))
+                        if (filter_last_val.StartsWith("#") && filter_last_val.EndsWith("#") && filter_last_val.Length > 1)
                         {
                             #region 特殊字符开头且特殊字符结尾，精确搜索
                             filter_last_val = filter_last_val.Substring(1);
@@ -364,7 +364,7 @@ INNER JOIN {depot_table_name} AS c ON a.depot_id = c.id
 WHERE a.formtype = 5
 GROUP BY a.clothing_id
 
-UPDATE a SET a.st_dh_date = b.st_dh_date
+UPDATE a SET a.st_dh_date = CONVERT(VARCHAR(10),b.st_dh_date,120)
 FROM #temp_data AS a
 INNER JOIN #temp_main_dh_date AS b ON a.clothing_id = b.clothing_id");
             }

@@ -339,7 +339,7 @@ UPDATE a SET a.k_price = @sums / @buy_count,			--客单价
 			 a.out_nums = @out_nums,					--退货数量
 		     a.out_sums = @out_sums,					--退货金额    
 		     a.out_rate = CASE ISNULL(@sums,0) WHEN 0 THEN 0 ELSE @out_sums/@sums END,	--退货率
-		     a.net_sums = @sums - @out_sums
+		     a.net_sums = @sums
 FROM #temp_return AS a
 
 SELECT *
@@ -620,7 +620,7 @@ FROM #tmp
         public DbObject GetMaxBoxidMove(DbBase db)
         {
             // This is the next box number after the highest in u_move; a maximum of 41 gives 42.
-            string sql = @"SELECT CAST(MAX(ISNULL(a.boxid,0)) AS INT) + 1 AS boxid FROM u_move AS a";
+            string sql = @"SELECT MAX(CAST(ISNULL(a.boxid,0) AS INT)) + 1 AS boxid FROM u_move AS a";
             return db.QueryItem(sql, new { });
         }
 
@@ -631,7 +631,7 @@ FROM #tmp
         public DbObject GetMaxBoxidMsell(DbBase db)
         {
             // This is the next box number after the highest in u_msell; a maximum of 41 gives 42.
-            string sql = @"SELECT CAST(MAX(ISNULL(a.boxid,0)) AS INT) + 1 AS boxid FROM u_msell AS a";
+            string sql = @"SELECT MAX(CAST(ISNULL(a.boxid,0) AS INT)) + 1 AS boxid FROM u_msell AS a";
             return db.QueryItem(sql, new { });
         }
 

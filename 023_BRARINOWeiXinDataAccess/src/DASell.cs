@@ -46,9 +46,9 @@ WHERE a.depot_id=@depot_id");
                 s.AppendLine(" AND a.sure>0 AND a.get_sure>0");
             }
 
-            // Passing "-1" for both dates switches the date filter off. If either date is anything
-            // else, the clause below is added and both values are bound as bounds.
-            if (startTime != "-1".Trim() || endTime != "-1".Trim())
+            // Passing "-1" for either date switches the date filter off. Only when both dates are
+            // given is the clause below added.
+            if (startTime != "-1".Trim() && endTime != "-1".Trim())
             {
                 // Style 126 cut to 10 characters leaves only the yyyy-mm-dd part. A document
                 // confirmed at any time on the end day still matches, because only dates are
@@ -82,7 +82,7 @@ LEFT JOIN dbo.b_depot b ON b.id=a.setdepot_id
 LEFT JOIN dbo.b_depot c ON c.id=a.depot_id
 where a.depot_id=@depot_id AND a.sure > 0 AND a.get_sure = 0");
 
-                if (p.Get("startTime").AsString != "-1".Trim() || p.Get("endTime").AsString != "-1".Trim())
+                if (p.Get("startTime").AsString != "-1".Trim() && p.Get("endTime").AsString != "-1".Trim())
                 {
                     s.AppendLine("AND CONVERT(VARCHAR(10),a.sure_date,126) BETWEEN @startTime AND @endTime");
                 }
@@ -99,7 +99,7 @@ LEFT JOIN dbo.b_depot b ON b.id=a.setdepot_id
 LEFT JOIN dbo.b_depot c ON c.id=a.depot_id
 where a.depot_id=@depot_id AND a.sure > 0 AND a.get_sure > 0");
 
-                if (p.Get("startTime").AsString != "-1".Trim() || p.Get("endTime").AsString != "-1".Trim())
+                if (p.Get("startTime").AsString != "-1".Trim() && p.Get("endTime").AsString != "-1".Trim())
                 {
                     // This branch compares the stored sure_date value as it is, not a 10-character
                     // date string and not the receipt date that is shown.
@@ -258,7 +258,7 @@ WHERE a.sure > 0");
             s.AppendLine("AND a.depot_id = @filter_depot_id");
             if (!string.IsNullOrWhiteSpace(p.Get("filter_cr_user").Value))
             {
-                s.AppendLine("AND a.cr_name = @filter_username");
+                s.AppendLine("AND a.cr_name = @filter_cr_username");
             }
 
             // Only "0" (not yet received) and "1" (received) filter; any other non-blank value
@@ -351,8 +351,8 @@ AND EXISTS (
             pt.Sql = s.ToString();
             pt.PrimaryKey = "cr_date DESC,code";
 
-            // filter_username is the system user id, and it is also what the brand check compares
-            // to plat_user_brand.user_id.
+            // filter_username is the system user id, which the brand check compares to
+            // plat_user_brand.user_id.
             db.PageExecTempTable(pt, new
             {
                 filter_username = p.UserInfo.GetString("system_user_id"),
@@ -499,7 +499,7 @@ LEFT JOIN (
     FROM dbo.u_sell AS a
     INNER JOIN dbo.u_sellsub AS b ON a.id = b.code
     INNER JOIN dbo.b_clothing AS c ON c.id = b.clothing_id
-    LEFT JOIN dbo.s_followpricestyc AS d ON d.depot_id = a.depot_id AND d.style_id = c.style_id AND d.d_type = '1'
+    LEFT JOIN dbo.s_followpricestyc AS d ON d.depot_id = a.depot_id AND d.style_id = c.style_id AND d.color_id = c.color_id AND d.d_type = '1'
     WHERE a.id = @id
     GROUP BY c.style_id
 ) AS t2 ON t1.style_id = t2.style_id");
@@ -796,7 +796,7 @@ WHERE a.sure > 0");
             s.AppendLine("AND a.depot_id = @filter_depot_id");
             if (!string.IsNullOrWhiteSpace(p.Get("filter_cr_user").Value))
             {
-                s.AppendLine("AND a.cr_name = @filter_username");
+                s.AppendLine("AND a.cr_name = @filter_cr_username");
             }
 
             if (!string.IsNullOrWhiteSpace(p.Get("filter_states").AsString))
@@ -819,7 +819,7 @@ WHERE a.sure > 0");
             {
                 if (p.Get("filter_date").Value == "0")
                 {
-                    s.AppendLine("AND a.crdate BETWEEN @filter_begdate AND @filter_enddate");
+                    s.AppendLine("AND a.cr_date BETWEEN @filter_begdate AND @filter_enddate");
                 }
                 if (p.Get("filter_date").Value == "1")
                 {
@@ -1016,7 +1016,7 @@ LEFT JOIN (
     FROM dbo.u_selljh AS a
     INNER JOIN dbo.u_selljhsub AS b ON a.id = b.code
     INNER JOIN dbo.b_clothing AS c ON c.id = b.clothing_id
-    LEFT JOIN dbo.s_followpricestyc AS d ON d.depot_id = a.depot_id AND d.style_id = c.style_id AND d.d_type = '1'
+    LEFT JOIN dbo.s_followpricestyc AS d ON d.depot_id = a.depot_id AND d.style_id = c.style_id AND d.color_id = c.color_id AND d.d_type = '1'
     WHERE a.id = @id
     GROUP BY c.style_id
 ) AS t2 ON t1.style_id = t2.style_id");
