@@ -23,6 +23,16 @@ namespace BRARINO.WeiXin.DataAccess
             return db.QueryItem(sql).GetString("system_value");
         }
 
+        /// <summary>
+        /// The SQL that turns an amount into text without the padding zeros of NUMERIC(18,6) and
+        /// without going through FLOAT, so 12.500000 prints as "12.5", 12345.670000 as
+        /// "12345.67" and 0 as "0".
+        /// </summary>
+        private static string AmountText(string amount)
+        {
+            return "ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(" + amount + ", 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0')";
+        }
+
         public void GetPrintDepotReceipt(DbBase db,string main_table,string sub_table,string emp_table,string skfs_table,string ticket_table,string id)
         {
             // Fills four caller-named print tables for one till receipt, plus a coupon table. Each
@@ -287,20 +297,20 @@ SELECT id,批次号,日期,备注,depot_id,customer_id,cr_date,
        状态,店铺编号,店铺名称,店铺地址,店铺固定电话,店铺联系人,
 	   店铺移动电话,营业员编号,营业员名称,客户编号,客户名称,
 	   客户手机号,客户地址,款数,总数量,
-	   ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.总金额, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 总金额,
+	   " + AmountText("a.总金额") + @" AS 总金额,
 	   销数,退数,
-	   ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.还款抵扣, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 还款抵扣,
-	   ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.现金, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 现金,
-	   ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.微信, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 微信,
-	   ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.支付宝, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 支付宝,
-	   ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.刷卡, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 刷卡,
-	   ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.汇款, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 汇款,
-	   ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.应付, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 应付,
-	   ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.实收, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 实收,
-	   ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.结余, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 结余,
-	   ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.本单前余额, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 本单前余额,
-	   ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.本单发生额, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 本单发生额,
-	   ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.本单后余额, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 本单后余额
+	   " + AmountText("a.还款抵扣") + @" AS 还款抵扣,
+	   " + AmountText("a.现金") + @" AS 现金,
+	   " + AmountText("a.微信") + @" AS 微信,
+	   " + AmountText("a.支付宝") + @" AS 支付宝,
+	   " + AmountText("a.刷卡") + @" AS 刷卡,
+	   " + AmountText("a.汇款") + @" AS 汇款,
+	   " + AmountText("a.应付") + @" AS 应付,
+	   " + AmountText("a.实收") + @" AS 实收,
+	   " + AmountText("a.结余") + @" AS 结余,
+	   " + AmountText("a.本单前余额") + @" AS 本单前余额,
+	   " + AmountText("a.本单发生额") + @" AS 本单发生额,
+	   " + AmountText("a.本单后余额") + @" AS 本单后余额
 FROM #temp_summery AS a");
             return db.QueryItem(sql.ToString(), new { id });
         }
@@ -384,15 +394,15 @@ WITH sub AS
 SELECT ROW_NUMBER() OVER(ORDER BY styleid,colorid) AS system_xuhao, 
        a.styleid AS 款式编号,s_name AS 款式名称,helpid AS 助记码,st_xl AS 款式小类,
        a.colorid AS 颜色编号,a.colorname AS 颜色名称,'[' + a.colorid + '] ' + a.colorname AS 颜色,
-       ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.j_cost, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 成本,
-       ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(j_price, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 原价,
-       ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(x_price, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 现价,
-       ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(discount, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 折扣,
-       ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(s_price, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 结算价,
-       ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.jcsums, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 成本金额,
-       ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.jpsums, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 原价金额,
-       ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.xpsums, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 现价金额,
-       ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.spsums, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 结算金额,
+       " + AmountText("a.j_cost") + @" AS 成本,
+       " + AmountText("j_price") + @" AS 原价,
+       " + AmountText("x_price") + @" AS 现价,
+       " + AmountText("discount") + @" AS 折扣,
+       " + AmountText("s_price") + @" AS 结算价,
+       " + AmountText("a.jcsums") + @" AS 成本金额,
+       " + AmountText("a.jpsums") + @" AS 原价金额,
+       " + AmountText("a.xpsums") + @" AS 现价金额,
+       " + AmountText("a.spsums") + @" AS 结算金额,
        " + stb_column + @",total AS 小计
 FROM sub a
 PIVOT(SUM(nums) FOR KeyId IN (" + stb_column + @")) AS a
@@ -413,10 +423,10 @@ ORDER BY styleid,colorid", new { id});
             sql.AppendLine(@"
 SELECT a.id,a.states,code AS 单号,bill,a.d_type,set_date AS 日期,
 	   CAST(CAST(ISNULL(a.znums, 0) AS FLOAT) AS VARCHAR(30)) AS 总数量,
-	   ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.spsums, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 结算价金额,
-	   ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.xpsums, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 现价金额,
-	   ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.jcsums, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 成本金额,
-	   ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.jpsums, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 原价金额,
+	   " + AmountText("a.spsums") + @" AS 结算价金额,
+	   " + AmountText("a.xpsums") + @" AS 现价金额,
+	   " + AmountText("a.jcsums") + @" AS 成本金额,
+	   " + AmountText("a.jpsums") + @" AS 原价金额,
        a.crdate,a.chk_sure,a.chk_date,a.chk_user,a.chk_name,a.chk_comment,
 	   a.sure,a.sure_date,sure_user,sure_name,a.cr_date,a.cr_name,
        CASE ISNULL(a.sure, 0) WHEN 1 THEN '已登账' ELSE '未登账' END AS 状态,
@@ -509,15 +519,15 @@ WITH sub AS
 SELECT ROW_NUMBER() OVER(ORDER BY styleid,colorid) AS system_xuhao, 
        a.styleid AS 款式编号,s_name AS 款式名称,helpid AS 助记码,st_xl AS 款式小类,
        a.colorid AS 颜色编号,a.colorname AS 颜色名称,'[' + a.colorid + '] ' + a.colorname AS 颜色,
-       ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.j_cost, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 成本,
-       ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(j_price, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 原价,
-       ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(x_price, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 现价,
-       ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(discount, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 折扣,
-       ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(s_price, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 结算价,
-       ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.jcsums, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 成本金额,
-       ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.jpsums, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 原价金额,
-       ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.xpsums, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 现价金额,
-       ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.spsums, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 结算金额,
+       " + AmountText("a.j_cost") + @" AS 成本,
+       " + AmountText("j_price") + @" AS 原价,
+       " + AmountText("x_price") + @" AS 现价,
+       " + AmountText("discount") + @" AS 折扣,
+       " + AmountText("s_price") + @" AS 结算价,
+       " + AmountText("a.jcsums") + @" AS 成本金额,
+       " + AmountText("a.jpsums") + @" AS 原价金额,
+       " + AmountText("a.xpsums") + @" AS 现价金额,
+       " + AmountText("a.spsums") + @" AS 结算金额,
        " + stb_column + @",total AS 小计
 FROM sub a
 PIVOT(SUM(nums) FOR KeyId IN (" + stb_column + @")) AS a
@@ -537,10 +547,10 @@ ORDER BY styleid,colorid", new { id});
             sql.AppendLine(@"
 SELECT a.id,a.states,code AS 单号,bill,a.d_type,set_date AS 日期,
 	   CAST(CAST(ISNULL(a.znums, 0) AS FLOAT) AS VARCHAR(30)) AS 总数量,
-	   ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.spsums, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 结算价金额,
-	   ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.xpsums, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 现价金额,
-	   ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.jcsums, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 成本金额,
-	   ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.jpsums, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 原价金额,
+	   " + AmountText("a.spsums") + @" AS 结算价金额,
+	   " + AmountText("a.xpsums") + @" AS 现价金额,
+	   " + AmountText("a.jcsums") + @" AS 成本金额,
+	   " + AmountText("a.jpsums") + @" AS 原价金额,
        a.crdate,a.chk_sure,a.chk_date,a.chk_user,a.chk_name,a.chk_comment,
 	   a.sure,a.sure_date,sure_user,sure_name,a.cr_date,a.cr_name,
        CASE ISNULL(a.sure, 0) WHEN 1 THEN '已登账' ELSE '未登账' END AS 状态,
@@ -631,15 +641,15 @@ WITH sub AS
 SELECT ROW_NUMBER() OVER(ORDER BY styleid,colorid) AS system_xuhao, 
        a.styleid AS 款式编号,s_name AS 款式名称,helpid AS 助记码,st_xl AS 款式小类,
        a.colorid AS 颜色编号,a.colorname AS 颜色名称,'[' + a.colorid + '] ' + a.colorname AS 颜色,
-       ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.j_cost, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 成本,
-       ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(j_price, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 原价,
-       ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(x_price, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 现价,
-       ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(discount, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 折扣,
-       ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(s_price, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 结算价,
-       ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.jcsums, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 成本金额,
-       ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.jpsums, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 原价金额,
-       ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.xpsums, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 现价金额,
-       ISNULL(NULLIF(REPLACE(RTRIM(REPLACE(REPLACE(RTRIM(REPLACE(CAST(ISNULL(a.spsums, 0) AS VARCHAR(30)),'0',' ')),' ','0'),'.',' ')),' ','.'),''),'0') AS 结算金额,
+       " + AmountText("a.j_cost") + @" AS 成本,
+       " + AmountText("j_price") + @" AS 原价,
+       " + AmountText("x_price") + @" AS 现价,
+       " + AmountText("discount") + @" AS 折扣,
+       " + AmountText("s_price") + @" AS 结算价,
+       " + AmountText("a.jcsums") + @" AS 成本金额,
+       " + AmountText("a.jpsums") + @" AS 原价金额,
+       " + AmountText("a.xpsums") + @" AS 现价金额,
+       " + AmountText("a.spsums") + @" AS 结算金额,
        " + stb_column + @",total AS 小计
 FROM sub a
 PIVOT(SUM(nums) FOR KeyId IN (" + stb_column + @")) AS a
