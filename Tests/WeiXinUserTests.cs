@@ -310,7 +310,7 @@ namespace Tests
         public void RequisitionsStockCanCoverAreKeptAndPagedAfterTheDelete()
         {
             var r = Api.Call("business.weixin.wholesale.indent.page.get", "{\"pageindex\":\"1\",\"filterData\":\"{\\\"filter_states\\\":\\\"3\\\"}\"}",
-                Api.Rows(), Api.Rows(), Api.Rows(), Api.Rows(new DbObject { { "id", "I1" }, { "setdepot_id", "W1" }, { "states", 2 } }),
+                Api.Rows(), Api.Rows(), Api.Rows(new DbObject { { "id", "I1" }, { "setdepot_id", "W1" }, { "states", 2 } }),
                 Api.Rows(new DbObject { { "again_states", 1 } }), Api.Rows(), Api.Rows(new DbObject { { "id", "I1" }, { "again_states", 1 } }));
             Assert.True(r.Success, r.MessageInfo);
             Assert.Equal(1, Api.Param("SET again_states = @again_states", "again_states"));

@@ -316,9 +316,10 @@ AND (
             // follow the page order.
             pt.PrimaryKey = "boxid desc";
             // With filter_states 3, again_states is worked out for every row of the temp table and
-            // stored there, so rows that stock cannot cover are removed before the page is read.
+            // stored there, so rows that stock cannot cover are removed before the page is read:
+            // the page is read only after that.
             var by_again = !string.IsNullOrEmpty(p.Get("filterData").Value) && filterData.ContainsKey("filter_states") && filterData.GetString("filter_states") == "3";
-            var result = db.PageQuery(pt,new { });
+            var result = by_again ? pt : db.PageQuery(pt,new { });
             var result_data = result.Data;
             foreach (DbObject temp_item in by_again ? (System.Collections.IEnumerable)db.Query("SELECT id,setdepot_id,states FROM " + temp_main, new { }) : result_data)
             {
