@@ -989,7 +989,7 @@ FROM " + pt.MainTempTable + @" AS a
 INNER JOIN dbo.b_style AS b ON a.style_id = b.id
 GROUP BY a.style_id");
             }
-            else if (p.Get("filter_group").Value == "按仓店+款式")
+            else
             {
                 StringBuilder sqlMain = new StringBuilder();
 
@@ -1027,21 +1027,6 @@ FROM " + pt.MainTempTable + @" AS a
 INNER JOIN dbo.b_depot AS b ON a.depot_id = b.id
 INNER JOIN dbo.b_style AS c ON a.style_id = c.id
 GROUP BY a.depot_id,a.style_id");
-            }
-            else
-            {
-                sbSql.AppendLine(@"
-IF OBJECT_ID('tempdb..#temp') <> 0 DROP TABLE #temp
-SELECT CONVERT(VARCHAR(30), a.style_id) AS style_id,
-       MAX(b.styleid) AS styleid,
-       MAX(b.s_name) AS style_name,
-       MAX(b.image_url) AS image_url,
-       SUM(a.style_nums) AS style_nums,
-       CAST(NULL AS INT) AS znums
-INTO #temp
-FROM " + pt.MainTempTable + @" AS a
-INNER JOIN dbo.b_style AS b ON a.style_id = b.id
-GROUP BY a.style_id");
             }
 
             // znums is the total stock of all selected depots and filtered clothing within
