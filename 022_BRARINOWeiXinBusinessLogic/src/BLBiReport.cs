@@ -626,7 +626,7 @@ namespace BRARINO.WeiXin.BusinessLogic
         }
 
         /// <summary>
-        /// The filter groups of BLUser.FilterExactType (BLUser.7.cs), asked here by their
+        /// The filter groups of BLUser.FilterExactType (BLUser.ExactFilterTypes.cs), asked here by their
         /// group_filter name: "filter_dpt_type" is the group of type "dpt_type".
         /// check_params and level are passed by the callers and read by no form of it here.
         /// </summary>
