@@ -140,20 +140,20 @@ namespace BRARINO.Order.BusinessLogic
                 self.CheckStringParams("订单编号", id);
 
                 dOrder.Refreshfcalcprice(db, id);
-                DbObject valore = dOrder.GetOrder(db, id);
+                DbObject order = dOrder.GetOrder(db, id);
                 /****************操作于预售取货****************/
-                if (valore.GetInt32("d_type") == -9)
+                if (order.GetInt32("d_type") == -9)
                 {
                     dOrder.UpdateTakeGoodOrder(db, id);
                 }
                 /****************操作于预售订单****************/
-                if (valore.GetInt32("d_type") == 9)
+                if (order.GetInt32("d_type") == 9)
                 {
                     dOrder.UpdatePreSellOrder(db, id);
                     dOrder.UpdatePreSellOrderSub(db, id);
                 }
-                valore = dOrder.GetOrder(db, id);
-                entity.Data = JsonHelper.ModelToJson(valore);
+                order = dOrder.GetOrder(db, id);
+                entity.Data = JsonHelper.ModelToJson(order);
             }
             return entity;
         }
@@ -616,12 +616,12 @@ namespace BRARINO.Order.BusinessLogic
             self.CheckStringParams("销售单号", code);
 
             DAOrder oInst = new DAOrder();
-            DbObject valore = new DbObject();
+            DbObject order = new DbObject();
             using (DbBase db = self.GetDbBase())
             {
-                valore = oInst.GetOrder(db, code);
+                order = oInst.GetOrder(db, code);
             }
-            if (valore.GetInt32("d_type") == 9)
+            if (order.GetInt32("d_type") == 9)
             {
                 SaveOrderByPreSell(code);
             }
@@ -916,17 +916,17 @@ namespace BRARINO.Order.BusinessLogic
             string code = self.Get("code").Value;
             self.CheckStringParams("订单编号", code);
 
-            DbObject valore = null;
+            DbObject order = null;
             using (DbBase db = self.GetDbBase())
             {
-                valore = oInst.GetOrder(db, code);
+                order = oInst.GetOrder(db, code);
             }
 
             //筛选单头类型
             int dtype = self.Get("filter_dtype").AsInt32;
-            if (valore.GetInt32("d_type") == 9)
+            if (order.GetInt32("d_type") == 9)
             {
-                if (valore.GetInt32("states") == 1 && valore.GetInt32("chk_sure") == 1 && valore.GetInt32("sure") == 0)
+                if (order.GetInt32("states") == 1 && order.GetInt32("chk_sure") == 1 && order.GetInt32("sure") == 0)
                     return AddOrderEmpByTakeGood();
                 else
                     return AddOrderEmpByPreSell();
@@ -1098,21 +1098,21 @@ namespace BRARINO.Order.BusinessLogic
                 }
 
                 DAOrder oInst = new DAOrder();
-                DbObject valore = oInst.getClothing(db, cloth);
-                if (valore.Count > 0)
+                DbObject clothing = oInst.getClothing(db, cloth);
+                if (clothing.Count > 0)
                 {
                     // 款式,颜色,尺码规则判断
-                    if (valore.GetInt32("style_states") != 1)
+                    if (clothing.GetInt32("style_states") != 1)
                     {
-                        base.self.ShowRaiseMessage("款式 " + valore.GetString("styleid") + " 已停用，不允许此操作！");
+                        base.self.ShowRaiseMessage("款式 " + clothing.GetString("styleid") + " 已停用，不允许此操作！");
                     }
-                    if (valore.GetInt32("color_states") != 1)
+                    if (clothing.GetInt32("color_states") != 1)
                     {
-                        base.self.ShowRaiseMessage("款式的颜色 " + valore.GetString("colorid") + " 已停用，不允许此操作！");
+                        base.self.ShowRaiseMessage("款式的颜色 " + clothing.GetString("colorid") + " 已停用，不允许此操作！");
                     }
-                    if (valore.GetInt64("size_states") != 1L)
+                    if (clothing.GetInt64("size_states") != 1L)
                     {
-                        base.self.ShowRaiseMessage("款式的尺码 " + valore.GetString("sizeid") + " 已停用，不允许此操作！");
+                        base.self.ShowRaiseMessage("款式的尺码 " + clothing.GetString("sizeid") + " 已停用，不允许此操作！");
                     }
 
                     //系统控制当前店铺不允许销售
@@ -1120,39 +1120,39 @@ namespace BRARINO.Order.BusinessLogic
                     {
                         SqlBuilderEntity sqlBuilder = new SqlBuilderEntity(db, base.Self.Params);
                         sqlBuilder.AppendLine("select * from b_style_depot(nolock) where depot_id = @depot_id and style_id = @style_id;");
-                        var dbstyledepot = sqlBuilder.QueryItem(new { depot_id = base.self.Depot_Id, style_id = valore.GetString("style_id") });
+                        var dbstyledepot = sqlBuilder.QueryItem(new { depot_id = base.self.Depot_Id, style_id = clothing.GetString("style_id") });
                         if (dbstyledepot.Count > 0)
                         {
-                            base.self.ShowRaiseMessage("款式 " + valore.GetString("styleid") + " 系统控制当前店铺不允许销售！");
+                            base.self.ShowRaiseMessage("款式 " + clothing.GetString("styleid") + " 系统控制当前店铺不允许销售！");
                         }
                     }
                     //取价方式
-                    var depotStyleRetailPrice = new BLDepotStyleRetailPriceDomain(db, depot_id, valore.GetString("clothing_id"));
+                    var depotStyleRetailPrice = new BLDepotStyleRetailPriceDomain(db, depot_id, clothing.GetString("clothing_id"));
                     var priceItem = depotStyleRetailPrice.GetPrice();
 
-                    valore.Set("x_price", priceItem.GetDecimal("x_price"));
-                    valore.Set("s_price", priceItem.GetDecimal("s_price"));
-                    valore.Set("j_price", priceItem.GetDecimal("j_price"));
-                    valore.Set("discount", priceItem.GetDecimal("discount"));
+                    clothing.Set("x_price", priceItem.GetDecimal("x_price"));
+                    clothing.Set("s_price", priceItem.GetDecimal("s_price"));
+                    clothing.Set("j_price", priceItem.GetDecimal("j_price"));
+                    clothing.Set("discount", priceItem.GetDecimal("discount"));
 
                     // 获取挂单货品库存信息
-                    var dboj = new { depot_id = depot_id, clothing_id = valore.GetString("clothing_id") };
+                    var dboj = new { depot_id = depot_id, clothing_id = clothing.GetString("clothing_id") };
                     int num = oInst.getClothingStock(db, dboj);
-                    valore.Set("stock_num", num);
-                    valore.Set("k_num", num);
+                    clothing.Set("stock_num", num);
+                    clothing.Set("k_num", num);
                     //获取店铺使用共享库存时的可用库存
                     DbObject oDepot = SystemParamsHelper.GetDepotParams(self.Depot_Id);
                     if (oDepot.GetBoolean("P1126"))
                     {
                         var clorinentObj = new
                         {
-                            clothing_id = valore.GetString("clothing_id"),
+                            clothing_id = clothing.GetString("clothing_id"),
                         };
                         int nums2 = oInst.getClothShareStock(db, clorinentObj);
-                        valore.Set("share_k_nums", nums2);//门店当前缺货数 但本门店可用库存为当前缺货数
+                        clothing.Set("share_k_nums", nums2);//门店当前缺货数 但本门店可用库存为当前缺货数
                     }
                 }
-                entity.Data = JsonHelper.ModelToJson(valore);
+                entity.Data = JsonHelper.ModelToJson(clothing);
             }
             return entity;
         }
@@ -1472,12 +1472,12 @@ WHERE a.depot_id = (SELECT TOP 1 t1.depot_id FROM dbo.u_order AS t1 WHERE t1.id 
 
             string code = item.GetString("id");
 
-            DbObject valore = null;
+            DbObject order = null;
 
             int dtype = self.Get("filter_dtype").AsInt32;
             using (DbBase db = self.GetDbBase())
             {
-                valore = oInst.GetOrderByAdvenceRetail(db, code);
+                order = oInst.GetOrderByAdvenceRetail(db, code);
 
                 /****************判断是否有商城促销，商城促销不能订单收银*********************/
 
@@ -1507,10 +1507,10 @@ AND (b.act_id = 10 OR b.act_id = 22)", new { id = code }))
             }
             else
             {
-                if (valore.GetInt32("d_type") == -9)
+                if (order.GetInt32("d_type") == -9)
                 {
-                    if (valore.GetInt32("states") == 1 && valore.GetInt32("chk_sure") == 1 && valore.GetInt32("sure") == 0)
-                        return TakeGoodRetailSure(valore.GetString("id"), code);
+                    if (order.GetInt32("states") == 1 && order.GetInt32("chk_sure") == 1 && order.GetInt32("sure") == 0)
+                        return TakeGoodRetailSure(order.GetString("id"), code);
                     else
                         throw new ResultException("未审批通过，不允许取货！");
                 }
@@ -1892,20 +1892,20 @@ AND (b.act_id = 10 OR b.act_id = 22)", new { id = code }))
                 {
                     if (self.SystemParams.GetBoolean("P1009005"))
                     {
-                        DbObject valore = oInst.getRetailFcalcAndEmpSums(db, code);
-                        if (valore.GetDecimal("s1") != valore.GetDecimal("s2"))
+                        DbObject empSums = oInst.getRetailFcalcAndEmpSums(db, code);
+                        if (empSums.GetDecimal("s1") != empSums.GetDecimal("s2"))
                         {
                             self.ShowRaiseMessage("【参数控制】营业员业绩与实销金额不一致！");
                         }
                     }
                     else
                     {
-                        DbObject valore = oInst.getRetailSpSumsAndEmpSums(db, code);
+                        DbObject empSums = oInst.getRetailSpSumsAndEmpSums(db, code);
                         if (self.SystemParams.GetBoolean("P1009033"))
                         {
-                            valore = oInst.getRetailSpSumsAndEmpSums2(db, code);
+                            empSums = oInst.getRetailSpSumsAndEmpSums2(db, code);
                         }
-                        if (valore.GetDecimal("s1") != valore.GetDecimal("s2"))
+                        if (empSums.GetDecimal("s1") != empSums.GetDecimal("s2"))
                         {
                             self.ShowRaiseMessage("【参数控制】营业员业绩与结算金额不一致！");
                         }
@@ -2272,20 +2272,20 @@ AND (b.act_id = 10 OR b.act_id = 22)", new { id = code }))
                 {
                     if (self.SystemParams.GetBoolean("P1009005"))
                     {
-                        DbObject valore = oInst.getRetailFcalcAndEmpSums(db, id);
-                        if (valore.GetDecimal("s1") != valore.GetDecimal("s2"))
+                        DbObject empSums = oInst.getRetailFcalcAndEmpSums(db, id);
+                        if (empSums.GetDecimal("s1") != empSums.GetDecimal("s2"))
                         {
                             self.ShowRaiseMessage("【参数控制】营业员业绩与实销金额不一致！");
                         }
                     }
                     else
                     {
-                        DbObject valore = oInst.getRetailSpSumsAndEmpSums(db, id);
+                        DbObject empSums = oInst.getRetailSpSumsAndEmpSums(db, id);
                         if (self.SystemParams.GetBoolean("P1009033"))
                         {
-                            valore = oInst.getRetailSpSumsAndEmpSums2(db, id);
+                            empSums = oInst.getRetailSpSumsAndEmpSums2(db, id);
                         }
-                        if (valore.GetDecimal("s1") != valore.GetDecimal("s2"))
+                        if (empSums.GetDecimal("s1") != empSums.GetDecimal("s2"))
                         {
                             self.ShowRaiseMessage("【参数控制】营业员业绩与结算金额不一致！");
                         }
@@ -2526,20 +2526,20 @@ AND (b.act_id = 10 OR b.act_id = 22)", new { id = code }))
                 {
                     if (self.SystemParams.GetBoolean("P1009005"))
                     {
-                        DbObject valore = oInst.getRetailFcalcAndEmpSums(db, id);
-                        if (valore.GetDecimal("s1") != valore.GetDecimal("s2"))
+                        DbObject empSums = oInst.getRetailFcalcAndEmpSums(db, id);
+                        if (empSums.GetDecimal("s1") != empSums.GetDecimal("s2"))
                         {
                             self.ShowRaiseMessage("【参数控制】营业员业绩与实销金额不一致！");
                         }
                     }
                     else
                     {
-                        DbObject valore = oInst.getRetailSpSumsAndEmpSums(db, id);
+                        DbObject empSums = oInst.getRetailSpSumsAndEmpSums(db, id);
                         if (self.SystemParams.GetBoolean("P1009033"))
                         {
-                            valore = oInst.getRetailSpSumsAndEmpSums2(db, id);
+                            empSums = oInst.getRetailSpSumsAndEmpSums2(db, id);
                         }
-                        if (valore.GetDecimal("s1") != valore.GetDecimal("s2"))
+                        if (empSums.GetDecimal("s1") != empSums.GetDecimal("s2"))
                         {
                             self.ShowRaiseMessage("【参数控制】营业员业绩与结算金额不一致！");
                         }
@@ -2786,9 +2786,9 @@ AND (b.act_id = 10 OR b.act_id = 22)", new { id = code }))
                     return entity;
                 }
 
-                DbObject valore = oInst.GetOrder(db, id);
+                DbObject order = oInst.GetOrder(db, id);
 
-                if (valore.GetInt32("d_type") == -9)
+                if (order.GetInt32("d_type") == -9)
                 {
                     DbObject t1 = oInst.GetOrderByAdvenceRetail(db, id);
                     id = t1.GetString("id");
@@ -2859,13 +2859,13 @@ AND (b.act_id = 10 OR b.act_id = 22)", new { id = code }))
             base.self.CheckStringParams("销售单号", id);
             using (DbBase db = self.GetDbBase())
             {
-                DbObject valore = new DbObject();
+                DbObject orderInfo = new DbObject();
                 DAOrder oInst = new DAOrder();
-                valore.Add("data_header", JsonHelper.ModelToJson(oInst.getRetail(db, id)));
-                valore.Add("data_sub", JsonHelper.ModelToJson(oInst.getRetailSub(db, id)));
-                valore.Add("data_emp", JsonHelper.ModelToJson(oInst.GetRetailEmp2(db, id)));
-                valore.Add("data_skfs", JsonHelper.ModelToJson(oInst.GetRetailSkfs2(db, id)));
-                entity.Data = JsonHelper.ModelToJson(valore);
+                orderInfo.Add("data_header", JsonHelper.ModelToJson(oInst.getRetail(db, id)));
+                orderInfo.Add("data_sub", JsonHelper.ModelToJson(oInst.getRetailSub(db, id)));
+                orderInfo.Add("data_emp", JsonHelper.ModelToJson(oInst.GetRetailEmp2(db, id)));
+                orderInfo.Add("data_skfs", JsonHelper.ModelToJson(oInst.GetRetailSkfs2(db, id)));
+                entity.Data = JsonHelper.ModelToJson(orderInfo);
             }
             return entity;
         }
@@ -2877,12 +2877,12 @@ AND (b.act_id = 10 OR b.act_id = 22)", new { id = code }))
             base.self.CheckStringParams("销售单号", id);
             using (DbBase db = self.GetDbBase())
             {
-                DbObject valore = new DbObject();
+                DbObject orderInfo = new DbObject();
                 DAOrder oInst = new DAOrder();
                 var order = oInst.getRetail3(db, id);
-                valore.Add("data_header", JsonHelper.ModelToJson(order));
-                valore.Add("data_sub", JsonHelper.ModelToJson(oInst.getRetailSub3(db, id)));
-                entity.Data = JsonHelper.ModelToJson(valore);
+                orderInfo.Add("data_header", JsonHelper.ModelToJson(order));
+                orderInfo.Add("data_sub", JsonHelper.ModelToJson(oInst.getRetailSub3(db, id)));
+                entity.Data = JsonHelper.ModelToJson(orderInfo);
             }
             return entity;
         }
@@ -2911,50 +2911,50 @@ AND (b.act_id = 10 OR b.act_id = 22)", new { id = code }))
             {
                 DAOrder oInst = new DAOrder();
 
-                DbObject valore = oInst.getTickItem(db, ticketcode);
+                DbObject ticket = oInst.getTickItem(db, ticketcode);
 
                 var vipTicketOrder = oInst.GetOrder(db, order_id);
 
-                if (db.ExistsSql("select  top 1 1 from vip_ticket where id=@ticket_id and by_depot=1", new { ticket_id = valore.GetString("ticket_id") }))
+                if (db.ExistsSql("select  top 1 1 from vip_ticket where id=@ticket_id and by_depot=1", new { ticket_id = ticket.GetString("ticket_id") }))
                 {
-                    if (!db.ExistsSql("select top 1 1 from vip_ticket_depot a inner join u_order b on a.depot_id=b.depot_id where b.id=@order_id and a.code=@ticket_id ", new { order_id = order_id, ticket_id = valore.GetString("ticket_id") }))
+                    if (!db.ExistsSql("select top 1 1 from vip_ticket_depot a inner join u_order b on a.depot_id=b.depot_id where b.id=@order_id and a.code=@ticket_id ", new { order_id = order_id, ticket_id = ticket.GetString("ticket_id") }))
                     {
                         base.self.ShowRaiseMessage($"优惠券[{ticketcode}]已指定店铺,本店不能使用!");
                     }
                 }
 
-                if (db.ExistsSql("select  top 1 1 from vip_ticket where id=@ticket_id and isnull(by_style,0)<>0", new { ticket_id = valore.GetString("ticket_id") }))
+                if (db.ExistsSql("select  top 1 1 from vip_ticket where id=@ticket_id and isnull(by_style,0)<>0", new { ticket_id = ticket.GetString("ticket_id") }))
                 {
-                    if (db.ExistsSql("select  top 1 1 from vip_ticket where id=@ticket_id and isnull(by_style,0)=1", new { ticket_id = valore.GetString("ticket_id") }))
+                    if (db.ExistsSql("select  top 1 1 from vip_ticket where id=@ticket_id and isnull(by_style,0)=1", new { ticket_id = ticket.GetString("ticket_id") }))
                     {
-                        if (!db.ExistsSql("select top 1 1  from vip_ticket_style a inner join u_ordersub b on a.style_id=b.style_id where b.code=@order_id and a.code=@ticket_id", new { order_id = order_id, ticket_id = valore.GetString("ticket_id") }))
+                        if (!db.ExistsSql("select top 1 1  from vip_ticket_style a inner join u_ordersub b on a.style_id=b.style_id where b.code=@order_id and a.code=@ticket_id", new { order_id = order_id, ticket_id = ticket.GetString("ticket_id") }))
                         {
                             base.self.ShowRaiseMessage($"优惠券[{ticketcode}]已指定款式,此订单未包含!");
                         }
                     }
                     else 
                     {
-                        if (db.ExistsSql("select top 1 1  from vip_ticket_style a inner join u_ordersub b on a.style_id=b.style_id where b.code=@order_id and a.code=@ticket_id ", new { order_id = order_id, ticket_id = valore.GetString("ticket_id") }))
+                        if (db.ExistsSql("select top 1 1  from vip_ticket_style a inner join u_ordersub b on a.style_id=b.style_id where b.code=@order_id and a.code=@ticket_id ", new { order_id = order_id, ticket_id = ticket.GetString("ticket_id") }))
                         {
                             base.self.ShowRaiseMessage($"优惠券[{ticketcode}]已排除指定款式,此订单包含排除款式");
                         }
                     }
                 }
 
-                if (valore.IsEmpty())
+                if (ticket.IsEmpty())
                 {
                     base.self.ShowRaiseMessage("优惠券不存在或已使用！");
                 }
-                if (valore.GetDecimal("ticket_value") <= decimal.Zero)
+                if (ticket.GetDecimal("ticket_value") <= decimal.Zero)
                 {
                     base.self.ShowRaiseMessage("券面值或折扣不能小于零！");
                 }
-                if (valore.GetInt32("states") == (int)Enumstatus.Stop)//停用
+                if (ticket.GetInt32("states") == (int)Enumstatus.Stop)//停用
                 {
                     base.self.ShowRaiseMessage("优惠券已停用，不允许此操作！");
                 }
 
-                string key = base.self.GetRedisKey("depot.input.ticket.list", formtag + "." + valore.GetString("id"));
+                string key = base.self.GetRedisKey("depot.input.ticket.list", formtag + "." + ticket.GetString("id"));
 
                 /************************判断券是否已有类似录入****************************/
                 using (var redis = new RedisHelper())
@@ -2968,32 +2968,32 @@ AND (b.act_id = 10 OR b.act_id = 22)", new { id = code }))
 
                 if (formdtype == 1001)//复核验证
                 {
-                    if (valore.GetInt32("ticktype_val") != (int)enum_vipTicket_ticktype.折扣券)
+                    if (ticket.GetInt32("ticktype_val") != (int)enum_vipTicket_ticktype.折扣券)
                     {
                         base.self.ShowRaiseMessage("请添加折扣券！");
                     }
-                    if (valore.GetDecimal("ticket_value") > 1M)
+                    if (ticket.GetDecimal("ticket_value") > 1M)
                     {
                         base.self.ShowRaiseMessage("折扣券值不允许大于1，折扣范围【0.01~1.00】！");
                     }
                 }
                 if (formdtype == 0)//结算单据验证
                 {
-                    if (valore.GetInt32("ticktype_val") == (int)enum_vipTicket_ticktype.折扣券)
+                    if (ticket.GetInt32("ticktype_val") == (int)enum_vipTicket_ticktype.折扣券)
                     {
                         base.self.ShowRaiseMessage("收银结算不允许添加折扣券！");
                     }
                 }
 
-                if (!string.IsNullOrWhiteSpace(valore.GetString("vipuser_id")))
+                if (!string.IsNullOrWhiteSpace(ticket.GetString("vipuser_id")))
                 {
-                    if (valore.GetString("vipuser_id") != vipuser_id)
+                    if (ticket.GetString("vipuser_id") != vipuser_id)
                     {
                         base.self.ShowRaiseMessage("优惠券属于其他会员，不可以使用！");
                     }
                 }
 
-                if (valore.GetInt32("usetype") == (int)enum_vipTicket_usetype.限会员使用)
+                if (ticket.GetInt32("usetype") == (int)enum_vipTicket_usetype.限会员使用)
                 {
                     if (string.IsNullOrWhiteSpace(vipuser_id))
                     {
@@ -3001,7 +3001,7 @@ AND (b.act_id = 10 OR b.act_id = 22)", new { id = code }))
                     }
                 }
 
-                if (valore.GetInt32("usetype") == (int)enum_vipTicket_usetype.会员限制发券)
+                if (ticket.GetInt32("usetype") == (int)enum_vipTicket_usetype.会员限制发券)
                 {
                     if (string.IsNullOrWhiteSpace(vipuser_id))
                     {
@@ -3017,9 +3017,9 @@ AND (b.act_id = 10 OR b.act_id = 22)", new { id = code }))
                     }
                 }
 
-                if (valore.GetInt32("by_depot") == 1)
+                if (ticket.GetInt32("by_depot") == 1)
                 {
-                    DbObject item2 = oInst.getTickDepot(db, valore.GetString("ticket_id"), base.self.Depot_Id);
+                    DbObject item2 = oInst.getTickDepot(db, ticket.GetString("ticket_id"), base.self.Depot_Id);
                     if (item2.IsEmpty())
                     {
                         base.self.ShowRaiseMessage("优惠券不可以在当前店铺使用！");
@@ -3027,59 +3027,59 @@ AND (b.act_id = 10 OR b.act_id = 22)", new { id = code }))
                 }
 
                 //检查是不是有同类型的单据
-                if (oInst.existsOrderTickType(db, new { order_id = order_id, d_type = valore.GetInt32("d_type") }))
+                if (oInst.existsOrderTickType(db, new { order_id = order_id, d_type = ticket.GetInt32("d_type") }))
                 {
                     base.self.ShowRaiseMessage("不同类型的优惠券不允许同时使用！");
                 }
 
                 //使用优惠券最低消费金额判断
-                if (valore.GetDecimal("min_spsums") > 0)
+                if (ticket.GetDecimal("min_spsums") > 0)
                 {
                     decimal spsums1 = vipTicketOrder.GetDecimal("spsums");
                     string spsumsName = "结算金额";
-                    if (valore.GetInt32("min_spsums_type") == 1)//使用现价
+                    if (ticket.GetInt32("min_spsums_type") == 1)//使用现价
                     {
                         spsums1 = vipTicketOrder.GetDecimal("xpsums");
                         spsumsName = "现价金额";
                     }
 
-                    if (spsums1 < valore.GetDecimal("min_spsums"))
+                    if (spsums1 < ticket.GetDecimal("min_spsums"))
                     {
-                        base.self.ShowRaiseMessage($"优惠券[{ticketcode}]满[{valore.GetDecimal("min_spsums")}]可使用，当前{spsumsName}[{vipTicketOrder.GetDecimal("spsums")}]，不可使用！");
+                        base.self.ShowRaiseMessage($"优惠券[{ticketcode}]满[{ticket.GetDecimal("min_spsums")}]可使用，当前{spsumsName}[{vipTicketOrder.GetDecimal("spsums")}]，不可使用！");
                     }
 
                     //判断款式金额
-                    if (valore.GetInt32("by_style") == 1)
+                    if (ticket.GetInt32("by_style") == 1)
                     {
-                        var dbItemss = oInst.getOrderSubTickSpSums(db, order_id, valore.GetString("vip_ticket_id"));
+                        var dbItemss = oInst.getOrderSubTickSpSums(db, order_id, ticket.GetString("vip_ticket_id"));
                         decimal spsumsSubs = dbItemss.GetDecimal("spsums");
-                        if (valore.GetInt32("min_spsums_type") == 1)
+                        if (ticket.GetInt32("min_spsums_type") == 1)
                         {
                             spsumsSubs = dbItemss.GetDecimal("xpsums");
                         }
-                        if (spsumsSubs < valore.GetDecimal("min_spsums"))
+                        if (spsumsSubs < ticket.GetDecimal("min_spsums"))
                         {
-                            base.self.ShowRaiseMessage($"优惠券[{ticketcode}]指定款式不满足金额[{valore.GetDecimal("min_spsums")}]，款式金额[{spsumsSubs}]，不可使用！");
+                            base.self.ShowRaiseMessage($"优惠券[{ticketcode}]指定款式不满足金额[{ticket.GetDecimal("min_spsums")}]，款式金额[{spsumsSubs}]，不可使用！");
                         }
                     }
                 }
 
                 using (var redis = new RedisHelper())
                 {
-                    redis.Set(key, JsonHelper.ModelToJson(valore), 300);//失效时间300秒
+                    redis.Set(key, JsonHelper.ModelToJson(ticket), 300);//失效时间300秒
                 }
 
                 oInst.addorderTicket(db, new
                 {
                     ID = base.self.NewId,
                     Code = order_id,
-                    vipTicket_Id = valore.GetString("id"),
-                    Value = valore.GetValue("ticket_value"),
+                    vipTicket_Id = ticket.GetString("id"),
+                    Value = ticket.GetValue("ticket_value"),
                     cr_date = base.self.GetDate,
                     cr_name = base.self.UserName
                 });
 
-                entity.Data = JsonHelper.ModelToJson(valore);
+                entity.Data = JsonHelper.ModelToJson(ticket);
             }
             return entity;
         }
@@ -4162,9 +4162,9 @@ AND ISNULL(e.STOCK_SHARE_FLAG,0)=1";
 
         public void ExistsReturnTmid(DbBase db, string id)
         {
-            DbObject valore = Get_retail(db, id);
+            DbObject retail = Get_retail(db, id);
             //存在储值
-            if (valore.GetString("d_type") == "0" && valore.GetString("cz_id") != null)
+            if (retail.GetString("d_type") == "0" && retail.GetString("cz_id") != null)
             {
                 DAOrder oInst = new DAOrder();
                 oInst.InsertTmid(db, id);
