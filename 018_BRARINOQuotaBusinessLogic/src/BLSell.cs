@@ -358,10 +358,10 @@ namespace BRARINO.Quota.BusinessLogic
                 string id = tmp_item.GetString("id");
 
                 self.CheckStringParams("单据编号", id, true, EnumCheckError.NullOrEmpty);
-                BLFormCheckPublic heck = new BLFormCheckPublic(self.Params);
+                BLFormCheckPublic check = new BLFormCheckPublic(self.Params);
                 // Edits are allowed only while the order's state check passes; the same check
                 // guards delete and every line-item change.
-                heck.CheckBillStates(db, id);
+                check.CheckBillStates(db, id);
                 // Only header fields are taken from the request; the number, state and totals are
                 // not editable here.
                 var item = new
@@ -407,10 +407,10 @@ namespace BRARINO.Quota.BusinessLogic
                 string id = self.Get("id").Value;
                 self.CheckStringParams("单据编号", id, true, EnumCheckError.NullOrEmpty);
 
-                BLFormCheckPublic heck = new BLFormCheckPublic(self.Params);
+                BLFormCheckPublic check = new BLFormCheckPublic(self.Params);
                 // The state check runs before the push below, so a refused delete sends no cancel
                 // notice.
-                heck.CheckBillStates(db, id);
+                check.CheckBillStates(db, id);
 
                 DSSell blsell = new DSSell(self.Params);
 
@@ -475,9 +475,9 @@ namespace BRARINO.Quota.BusinessLogic
                 string code = self.Get("code").Value;
                 self.CheckStringParams("单据编号", code, true, EnumCheckError.NullOrEmpty);
                 self.CheckStringParams("款式明细", id, true, EnumCheckError.NullOrEmpty);
-                BLFormCheckPublic heck = new BLFormCheckPublic(self.Params);
+                BLFormCheckPublic check = new BLFormCheckPublic(self.Params);
                 // Here the order number, not the style line id, is what the state check receives.
-                heck.CheckBillStates(db, code);
+                check.CheckBillStates(db, code);
                 DASell sellDA = new DASell();
                 db.BeginTransaction();
                 StringBuilder sql = new StringBuilder();
@@ -555,8 +555,8 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                 DASell sellDA = new DASell();
                 string id = self.Get("id").Value;
                 string code = self.Get("code").Value;
-                BLFormCheckPublic heck = new BLFormCheckPublic(self.Params);
-                heck.CheckBillStates(db, code);
+                BLFormCheckPublic check = new BLFormCheckPublic(self.Params);
+                check.CheckBillStates(db, code);
                 self.CheckStringParams("id", id, true, EnumCheckError.NullOrEmpty);
                 db.BeginTransaction();
                 // The form list rows, the line and the order totals change in one transaction.
@@ -579,8 +579,8 @@ nums,j_cost,j_price,x_price,discount,s_price,comment)values(
                 DbObject tmp_item = self.GetDbObject;
                 string id = tmp_item.GetString("id");
                 string code = self.Get("code").Value;
-                BLFormCheckPublic heck = new BLFormCheckPublic(self.Params);
-                heck.CheckBillStates(db, code);
+                BLFormCheckPublic check = new BLFormCheckPublic(self.Params);
+                check.CheckBillStates(db, code);
                 var item = new
                 {
                     x_price = tmp_item.GetValue("x_price"),
