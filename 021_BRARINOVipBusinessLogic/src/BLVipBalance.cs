@@ -300,12 +300,12 @@ namespace BRARINO.Vip.BusinessLogic
                 DAVipBalance sql = new DAVipBalance();
                 // Store scope may only change while the plan exists and chk_sure is not positive,
                 // meaning it is not approved.
-                Cloud.Public.DbObject shtalon = sql.getItem(db, code);
-                if (shtalon.IsEmpty())
+                Cloud.Public.DbObject plan = sql.getItem(db, code);
+                if (plan.IsEmpty())
                 {
                     throw new ResultException("单据不存在，不允许此操作！");
                 }
-                if (shtalon.GetInt32("chk_sure") > 0)
+                if (plan.GetInt32("chk_sure") > 0)
                 {
                     throw new ResultException("单据已审核，不允许此操作！");
                 }
@@ -336,12 +336,12 @@ namespace BRARINO.Vip.BusinessLogic
             using (Cloud.Public.DbBase db = this.self.GetDbBase())
             {
                 DAVipBalance sql = new DAVipBalance();
-                Cloud.Public.DbObject shtalon = sql.getItem(db, code);
-                if (shtalon.IsEmpty())
+                Cloud.Public.DbObject plan = sql.getItem(db, code);
+                if (plan.IsEmpty())
                 {
                     throw new ResultException("单据不存在，不允许此操作！");
                 }
-                if (shtalon.GetInt32("chk_sure") > 0)
+                if (plan.GetInt32("chk_sure") > 0)
                 {
                     throw new ResultException("单据已审核，不允许此操作！");
                 }
@@ -367,12 +367,12 @@ namespace BRARINO.Vip.BusinessLogic
             using (Cloud.Public.DbBase db = this.self.GetDbBase())
             {
                 var sql = new DAVipBalance();
-                var shtalon = sql.getItem(db, code);
-                if (shtalon.IsEmpty())
+                var plan = sql.getItem(db, code);
+                if (plan.IsEmpty())
                 {
                     this.self.ShowRaiseMessage("方案已删除，不允许此操作！");
                 }
-                if (shtalon.GetInt32("chk_sure") > 0)
+                if (plan.GetInt32("chk_sure") > 0)
                 {
                     this.self.ShowRaiseMessage("方案已审核，不允许此操作！");
                 }
