@@ -567,11 +567,11 @@ namespace BRARINO.Vip.BusinessLogic
             F100NextSDK.NextVipInfoResponse nextVipInfoResponse = nextSDK.GetVipInfoFromNext(nextVipInfoRequest);
             if (nextVipInfoResponse.Success)
             {
-                DbObject fff = nextVipInfoResponse.data == null || string.IsNullOrWhiteSpace(nextVipInfoResponse.data.ToString())
+                DbObject vipInfo = nextVipInfoResponse.data == null || string.IsNullOrWhiteSpace(nextVipInfoResponse.data.ToString())
                 ? new DbObject()
                 : JsonHelper.JsonToDbObject(nextVipInfoResponse.data.ToString());
 
-                DbArray vipopenidlist = fff.GetArray("vipopenidlist");
+                DbArray vipopenidlist = vipInfo.GetArray("vipopenidlist");
 
                 // The delete runs even when the returned list is empty, which leaves the member
                 // with no cached rows.
