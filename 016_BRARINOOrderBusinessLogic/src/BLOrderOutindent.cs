@@ -811,14 +811,14 @@ namespace BRARINO.Order.BusinessLogic
                                 // An expired coupon of this kind is skipped and not reissued.
                                 if (DateTime.Compare(DateTime.Now, dtDataEnd) < 0) //判断有赞的token券是否未过期
                                 {
-                                    var guiguno = self.NewId;
+                                    var ticketNo = self.NewId;
                                     var ticketsub = new
                                     {
                                         id = self.NewId,
                                         z_state = EnumTicketStates.可用,
                                         z_ticketid = TicketInfo.GetString("id"),
-                                        code = guiguno,
-                                        z_no = guiguno,
+                                        code = ticketNo,
+                                        z_no = ticketNo,
                                         z_tickettype_id = TicketInfo.GetString("ticktype_id"),
                                         z_usetype = System.Convert.ToInt32(dt.Rows[i]["usetype"].ToString()),
                                         z_sums = System.Convert.ToDecimal(dt.Rows[i]["value"].ToString()),
