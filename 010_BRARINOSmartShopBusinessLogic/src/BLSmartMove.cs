@@ -1538,9 +1538,9 @@ AND c.d_type IN(0,1,10,80,81,90,91)
                 string typename = self.GetDbObject.GetString("typename");
                 DateTime date = self.GetDbObject.GetDateTime("date");
                 string comment = self.GetDbObject.GetString("comment");
-                DbObject newber = dabill.GetBillInfo(dbbase, id);
-                var bill = newber.GetString("bill");//是否按需求生成
-                DbArray orldata = new DbArray();//原有数据
+                DbObject billInfo = dabill.GetBillInfo(dbbase, id);
+                var bill = billInfo.GetString("bill");//是否按需求生成
+                DbArray oldData = new DbArray();//原有数据
 
                 int cnt = 0;
                 switch (typename)
@@ -1566,12 +1566,12 @@ AND c.d_type IN(0,1,10,80,81,90,91)
                         }
 
                         //超过可配库存检查
-                        orldata = dabill.onExistsPnumsIsOut(dbbase, id);
-                        if (orldata.Count > 0)
+                        oldData = dabill.onExistsPnumsIsOut(dbbase, id);
+                        if (oldData.Count > 0)
                         {
                             data.Success = false;
                             data.MessageInfo = "可配库存不足";
-                            data.Data = JsonHelper.ModelToJson(orldata);
+                            data.Data = JsonHelper.ModelToJson(oldData);
                             data.Tag = 9002;
                             return data;
                         }
@@ -1598,12 +1598,12 @@ AND c.d_type IN(0,1,10,80,81,90,91)
                         }
 
                         //超过可配库存检查
-                        orldata = dabill.onExistsPnumsIsOut(dbbase, id);
-                        if (orldata.Count > 0)
+                        oldData = dabill.onExistsPnumsIsOut(dbbase, id);
+                        if (oldData.Count > 0)
                         {
                             data.Success = false;
                             data.MessageInfo = "可配库存不足";
-                            data.Data = JsonHelper.ModelToJson(orldata);
+                            data.Data = JsonHelper.ModelToJson(oldData);
                             data.Tag = 9002;
                             return data;
                         }
@@ -1613,8 +1613,8 @@ AND c.d_type IN(0,1,10,80,81,90,91)
 
                         Dictionary<string, string> resetdeotidp = new Dictionary<string, string>();
 
-                        int setdistype = newber.GetInt32("setdistype");
-                        int getdistype = newber.GetInt32("getdistype");
+                        int setdistype = billInfo.GetInt32("setdistype");
+                        int getdistype = billInfo.GetInt32("getdistype");
 
 
                         DbArray dbdata = dbbase.Query(@"
@@ -1730,9 +1730,9 @@ where a.code=@code and a.nums>0", new { code = id });
                                 merchant_id = getmerchant_id,
                                 date = self.GetDate.ToString(),
                                 cr_name = self.UserName,
-                                comment = newber.GetString("comment") ?? "",
-                                selltype = newber.GetValue("selltype"),
-                                salestype = newber.GetValue("salestype"),
+                                comment = billInfo.GetString("comment") ?? "",
+                                selltype = billInfo.GetValue("selltype"),
+                                salestype = billInfo.GetValue("salestype"),
                                 cr_user = self.UserId.ToString()
                             });
 
