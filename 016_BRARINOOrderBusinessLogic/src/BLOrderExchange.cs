@@ -506,8 +506,8 @@ SELECT TOP 1 1 WHERE @begdate > @sure_date", paramjson.GetInt32("P1131")));
                 }
 
                 //款式明细
-                DbArray arr9nf = dal.GetRetailStyle(db, tableName, rid);
-                foreach (DbObject mf in arr9nf)
+                DbArray styles = dal.GetRetailStyle(db, tableName, rid);
+                foreach (DbObject mf in styles)
                 {
                     dal.AddStyle(db, new
                     {
