@@ -794,9 +794,9 @@ namespace BRARINO.Order.BusinessLogic
                     string temp_table = self.GetTempTable;
                     db.Execute($"CREATE TABLE {temp_table}(clothing_id BIGINT)");
 
-                    var jsonValore = (from g in data group g by g.GetString("clothing_id") into e select new { clothing_id = e.Key }).ToList();
+                    var clothingIds = (from g in data group g by g.GetString("clothing_id") into e select new { clothing_id = e.Key }).ToList();
 
-                    DbArray param_data = JsonHelper.JsonToDbArray(JsonHelper.ModelToJson(jsonValore));
+                    DbArray param_data = JsonHelper.JsonToDbArray(JsonHelper.ModelToJson(clothingIds));
                     db.InsertDbArry(temp_table, param_data);
 
                     DbArray dbjson = oInst.ExistsAdvanceRetailStyleType(db, temp_table, depot_id);
@@ -1144,11 +1144,11 @@ namespace BRARINO.Order.BusinessLogic
                     DbObject oDepot = SystemParamsHelper.GetDepotParams(self.Depot_Id);
                     if (oDepot.GetBoolean("P1126"))
                     {
-                        var clorinentObj = new
+                        var shareWhere = new
                         {
                             clothing_id = clothing.GetString("clothing_id"),
                         };
-                        int nums2 = oInst.getClothShareStock(db, clorinentObj);
+                        int nums2 = oInst.getClothShareStock(db, shareWhere);
                         clothing.Set("share_k_nums", nums2);//门店当前缺货数 但本门店可用库存为当前缺货数
                     }
                 }
