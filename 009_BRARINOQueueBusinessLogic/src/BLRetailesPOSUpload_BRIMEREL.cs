@@ -34,7 +34,7 @@ namespace BRARINO.Queue.BusinessLogic
                         // failure while reading it is caught below and reported as unsuccessful.
                         if ((daDepot != null) && (daDepot.Count > 0))
                         {
-                            foreach (DbObject docEpot in daDepot)
+                            foreach (DbObject depot in daDepot)
                             {
                                 string _key = "";
                                 bool _isEmpty = false;
@@ -42,7 +42,7 @@ namespace BRARINO.Queue.BusinessLogic
                                 // depotid, apiurl and apiKey. A null value makes ToString throw,
                                 // which the outer catch turns into a failed result for the whole
                                 // run.
-                                foreach (KeyValuePair<string, object> item in docEpot)
+                                foreach (KeyValuePair<string, object> item in depot)
                                 {
                                     if (string.IsNullOrEmpty(item.Value.ToString()))
                                     {
@@ -60,9 +60,9 @@ namespace BRARINO.Queue.BusinessLogic
                                     // updated, while the remaining stores are skipped.
                                     return _cdeReturn;
                                 }
-                                string depotid = docEpot.GetString("depotid");
-                                string url = docEpot.GetString("apiurl");
-                                string apiKey = docEpot.GetString("apiKey");
+                                string depotid = depot.GetString("depotid");
+                                string url = depot.GetString("apiurl");
+                                string apiKey = depot.GetString("apiKey");
                                 DbArray daSale = _da.Sel_DptRetailList(_dbBase, new { depotid = depotid });
 
                                 if ((daSale != null) && (daSale.Count > 0))
