@@ -687,8 +687,8 @@ where a.code = @code and isnull(a.x_price,0) = 0;";
                     dao.edit(db, isert, code);
 
                     //插入销售款式特价单
-                    var biSart = new BLSellstyPricetj(self.Params);
-                    biSart.AddSellPriceChangetjsty(db, code);
+                    var blsp = new BLSellstyPricetj(self.Params);
+                    blsp.AddSellPriceChangetjsty(db, code);
                 }
                 //3、反审核
                 if (states == 3)
@@ -715,8 +715,8 @@ where a.code = @code and isnull(a.x_price,0) = 0;";
                     dao.edit(db, isert, code);
                     
                     //删除销售款式特价单
-                    var biSart = new BLSellstyPricetj(self.Params);
-                    biSart.DelSellPriceChangetjsty(db, code);
+                    var blsp = new BLSellstyPricetj(self.Params);
+                    blsp.DelSellPriceChangetjsty(db, code);
                 }
 
                 db.Commit();
