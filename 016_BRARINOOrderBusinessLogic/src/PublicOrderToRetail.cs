@@ -357,9 +357,9 @@ namespace BRARINO.Order.BusinessLogic
                 daOrder.AddRetailPromoteSub(db, proSub);
             }
 
-            DbArray proArrProArr = daOrder.GetRetailPromotePro(db, id);
+            DbArray proArrPro = daOrder.GetRetailPromotePro(db, id);
             decimal sc_scale = 0 ;
-            foreach (DbObject item in proArrProArr)
+            foreach (DbObject item in proArrPro)
             {
                 var proPro = new
                 {
@@ -811,9 +811,9 @@ namespace BRARINO.Order.BusinessLogic
                 daOrder.AddRetailPromoteSub(db, proSub);
             }
 
-            DbArray proArrProArr = daOrder.GetRetailPromotePro(db, id);
+            DbArray proArrPro = daOrder.GetRetailPromotePro(db, id);
             decimal sc_scale = 0;
-            foreach (DbObject item in proArrProArr)
+            foreach (DbObject item in proArrPro)
             {
                 var proPro = new
                 {
