@@ -267,17 +267,17 @@ AND (b.act_id = 10 OR b.act_id = 22)", new { id = id }))
                     }
                 }
                 //券抵扣
-                DbArray ttrudj_items = JsonHelper.JsonToDbArray(self.Get("usedj_sums").Value);
+                DbArray usedj_items = JsonHelper.JsonToDbArray(self.Get("usedj_sums").Value);
                 DbArray dj_items = new DbArray();
 
                 bool useDj = false;
                 decimal djSumsTemp = 0;
 
-                if (ttrudj_items != null)
+                if (usedj_items != null)
                 {
-                    if (ttrudj_items.Count > 0)
+                    if (usedj_items.Count > 0)
                     {
-                        foreach (DbObject item in ttrudj_items)
+                        foreach (DbObject item in usedj_items)
                         {
                             // Each chosen deposit is checked with its full requested amount,
                             // before that amount is trimmed to fit the deposit payment line.
@@ -811,7 +811,7 @@ WHERE a.id = @id", new { id = id });
                 // djSumsTemp.
                 if (useDj)
                 {
-                    string djcode = ttrudj_items[0].GetString("id");
+                    string djcode = usedj_items[0].GetString("id");
                     DbObject obj_dj = daOrder.GetDjItem(db, djcode);
                     DbObject obj_data_dj = daOrder.GetRetaildjVipInfo(db, obj_dj.GetString("vipcode"));
                     obj_data_dj.Add("type_name", "订金使用");
