@@ -271,7 +271,7 @@ ORDER BY
             // rule can be displaced by a
             // downgrade rule with a lower ShowOrder. Rows left at d_type -1 or s_type 0 are
             // dropped before totals are computed.
-            return (DbArray)db.Query(fromsql);
+            return db.Query(fromsql);
         }
 
 
