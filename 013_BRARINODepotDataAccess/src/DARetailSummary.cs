@@ -404,7 +404,7 @@ ORDER BY a.set_date,b.styleid,c.colorid,d.showorder,d.sizeid", val));
                 filter_begdate=p.Get("filter_begdate").Value,
                 filter_enddate=p.Get("filter_enddate").Value
             };
-            return (DbArray)db.Query(sql.ToString(), pm);
+            return db.Query(sql.ToString(), pm);
         }
     }
 }
