@@ -122,7 +122,7 @@ namespace BRARINO.Quota.BusinessLogic
                     chk_sure = 0,
                     chk_sure2 = 0,
                     chk_date = self.GetDate,
-                    chk_user = (string)this.self.UserName,
+                    chk_user = this.self.UserName,
                     user_id = dbo.GetValue("cr_user"),
                     edit_states = 1,
                     //1 编辑中，0 定稿
@@ -166,7 +166,7 @@ namespace BRARINO.Quota.BusinessLogic
                     retail_card = dbo.GetValue("retail_card"),
                     comment = dbo.GetValue("comment"),
                     chk_date = this.self.GetDate,
-                    chk_user = (string)this.self.UserName,
+                    chk_user = this.self.UserName,
                     st_tpname = dbo.GetValue("st_tpname"),
                 };
 
