@@ -465,7 +465,7 @@ namespace BRARINO.Queue.BusinessLogic
             }
             else if (FileLength > KB)
             {
-                newFileLength = (long)(FileLength / KB);
+                newFileLength = (FileLength / KB);
                 return newFileLength.ToString() + " KB";
             }
             else
