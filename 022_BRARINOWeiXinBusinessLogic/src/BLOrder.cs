@@ -343,9 +343,9 @@ AND (b.act_id = 6 OR b.act_id = 7)", new
 
                 var orderSubArray = daorder.GetOrderSub(db, orderID);
                 var skfsdata = JsonHelper.JsonToDbArray(json1);
-                foreach (var csc in skfsdata) {
-                    if (csc.GetString("lookid") == "2011") {
-                        decimal escmoney = csc.GetString("sums") == "" ? 0 : csc.GetDecimal("sums");
+                foreach (var payment in skfsdata) {
+                    if (payment.GetString("lookid") == "2011") {
+                        decimal escmoney = payment.GetString("sums") == "" ? 0 : payment.GetDecimal("sums");
                         if (escmoney != 0) {
                             if (escmoney < PRETwomic || escmoney >PRETwomax) {
                                 throw new System.Exception("系统控制，抹零不在范围内!");
@@ -364,11 +364,11 @@ AND (b.act_id = 6 OR b.act_id = 7)", new
                     orderSubSums += obj.GetDecimal("s_price") * obj.GetDecimal("nums");
                 }
                 decimal skfstotalsum = 0;
-                foreach (var csx in skfsdata)
+                foreach (var payment in skfsdata)
                 {
-                    if (csx.GetString("lookid") != "2008")
+                    if (payment.GetString("lookid") != "2008")
                     {
-                        skfstotalsum += csx.GetString("sums") == "" ? 0 : csx.GetDecimal("sums");
+                        skfstotalsum += payment.GetString("sums") == "" ? 0 : payment.GetDecimal("sums");
                     }
 
                 }
