@@ -178,8 +178,8 @@ WHERE a.id = @id AND ISNULL(a.customer_id, '') != ''", new { id = msell_id }))
                 ds_move.ChkSure(db, new_moveplan_id, self.GetDate, data_msell.comment);
                 ds_move.Sure(db, new_moveplan_id, self.GetDate, data_msell.comment);
                 //出仓
-                var csx = new DSMove(this.self.Params);
-                csx.GetSure(db, new_moveplan_id, self.GetDate, data_msell.comment);
+                var ds_move_get = new DSMove(this.self.Params);
+                ds_move_get.GetSure(db, new_moveplan_id, self.GetDate, data_msell.comment);
             }
 
 
