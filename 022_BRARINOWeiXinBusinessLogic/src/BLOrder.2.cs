@@ -417,15 +417,15 @@ UNION ALL");
                     if (orderTick.GetInt32("by_style") == 1)
                     {
                         DbObject sump = dao.getOrderSubTickSpSums(tran, order_id, orderTick.GetString("vip_ticket_id"));
-                        decimal xxxxx = sump.GetDecimal("spsums");
+                        decimal style_sums = sump.GetDecimal("spsums");
                         if (orderTick.GetInt32("min_spsums_type") == 1)
                         {
-                            xxxxx = sump.GetDecimal("xpsums");
+                            style_sums = sump.GetDecimal("xpsums");
                         }
-                        if (xxxxx < orderTick.GetDecimal("min_spsums"))
+                        if (style_sums < orderTick.GetDecimal("min_spsums"))
                         {
                             self.ShowRaiseMessage(string.Format("优惠券[{0}]指定款式不满足金额[{1}]，款式金额[{2}]，不可使用！",
-                                ticket_code, orderTick.GetDecimal("min_spsums"), xxxxx));
+                                ticket_code, orderTick.GetDecimal("min_spsums"), style_sums));
                         }
                     }
                 }
