@@ -217,7 +217,7 @@ namespace BRARINO.WeiXin.BusinessLogic
                     string district = null;                                                                                    //"["district"]"
                     string area = null;                                                                                        //"["area"]"
                     string village = null;                                                                                     //"["village"]"
-                    string balance2 = birthday;                                                                                    //"["balance"]"
+                    string birthday2 = birthday;                                                                                   //"["birthday"]"
                     string depotname = null;                                                                                    //"["depot"]"
                     string empid = null;                                                                                       //"["empid"]"
                     DbObject empl = da.getEmploye(db, depotid);
@@ -236,8 +236,8 @@ namespace BRARINO.WeiXin.BusinessLogic
                             break;
                     }
 
-                    DbObject num = JsonHelper.JsonToDbObject(depot.GetString("paramjson"));
-                    string mc = num.GetString("P1030");
+                    DbObject depot_params = JsonHelper.JsonToDbObject(depot.GetString("paramjson"));
+                    string mc = depot_params.GetString("P1030");
                     string mcs = "";
                     if (string.IsNullOrWhiteSpace(mc))
                     {
@@ -277,7 +277,7 @@ namespace BRARINO.WeiXin.BusinessLogic
                         district = district,
                         area = area,
                         village = village,
-                        birthday = balance2,
+                        birthday = birthday2,
                         weixin_openid = weixin_openid,
                         member_category = depotname,
                         empid = empid,
@@ -826,16 +826,16 @@ SELECT dbo.func_id(),@vipuser_id,@viptype_id,@toviptype_id,@cr_date,'初始开�
 
                         db.BeginTransaction();
 
-                        DbObject idsss = da.GetVipBalanceById(db, id);
+                        DbObject balance = da.GetVipBalanceById(db, id);
                         DbObject used = da.GetVipBalanceByCzCode(db, cz_code);
-                        if ((used.Count > 0 && used.GetString("id") != id) || (!string.IsNullOrEmpty(idsss.GetString("cz_code")) && idsss.GetString("cz_code") != cz_code))
+                        if ((used.Count > 0 && used.GetString("id") != id) || (!string.IsNullOrEmpty(balance.GetString("cz_code")) && balance.GetString("cz_code") != cz_code))
                         {
                             db.Rollback();
                             data.Success = false;
                             data.MessageInfo = "交易号不匹配";
                             return data;
                         }
-                        if (idsss.GetString("cz_code") == "")
+                        if (balance.GetString("cz_code") == "")
                         {
                             int num = da.UpdateVipBalanceCzid(db, id, cz_code);
                             if (num <= 0)
@@ -847,7 +847,7 @@ SELECT dbo.func_id(),@vipuser_id,@viptype_id,@toviptype_id,@cr_date,'初始开�
                             }
                         }
 
-                        if (idsss.GetInt32("sure") == 0)
+                        if (balance.GetInt32("sure") == 0)
                         {
                             DbObject parameter3 = new DbObject
                             {
