@@ -335,7 +335,7 @@ AND (
                 // need 5. That gives 10 - 4 - 5 = 1 >= 0, so again_states is 1. One coverable item
                 // is enough, because MAX is taken over the items. Items whose own outstanding
                 // total is 0 are dropped first by HAVING SUM(nums) != 0.
-                var dtasd = db.QueryItem(@"
+                var again_item = db.QueryItem(@"
 --排单数据
 IF OBJECT_ID('tempdb..#temp_scheduling_data') <> 0 DROP TABLE #temp_scheduling_data
 CREATE TABLE #temp_scheduling_data
@@ -476,7 +476,7 @@ HAVING MAX(CASE WHEN ISNULL(b.p_num, 0) - ISNULL(a.nums, 0) - ISNULL(a.schedulin
                 {
                     // The stock query returns a row only when its HAVING clause passes. When it
                     // returns no row, again_states reads as null and is set to 0.
-                    temp_item.Set("again_states", dtasd.GetString("again_states") == null?0:dtasd.GetInt32("again_states"));
+                    temp_item.Set("again_states", again_item.GetString("again_states") == null?0:again_item.GetInt32("again_states"));
                 }
                 if (by_again)
                 {
