@@ -33,7 +33,7 @@ namespace BRARINO.WeiXin.BusinessLogic
             {
                 var daIndent = new DAIndent();
 
-                var order = (DbObject)db.QueryItem("SELECT * FROM u_order WHERE id = @id", new { id });
+                var order = db.QueryItem("SELECT * FROM u_order WHERE id = @id", new { id });
                 // A deleted order or a closed one (ov_sure above zero) is rejected before any
                 // permission check or listing.
                 if (order.IsEmpty()) self.ShowRaiseMessage("单据已删除，不允许此操作！");
@@ -49,7 +49,7 @@ namespace BRARINO.WeiXin.BusinessLogic
                     // When system parameter P1001309 is on, only the customer's exclusive
                     // salesperson may read the order's shipments. The customer id is re-read from
                     // u_order by the id of the row already loaded.
-                    var dbObject = (DbObject)db.QueryItem(@"SELECT a.customer_id FROM u_order AS a WHERE a.id = @id", new { id = order.GetString("id") });
+                    var dbObject = db.QueryItem(@"SELECT a.customer_id FROM u_order AS a WHERE a.id = @id", new { id = order.GetString("id") });
                     var clientId = dbObject.GetString("customer_id");
 
                     //客户是存在的
@@ -57,7 +57,7 @@ namespace BRARINO.WeiXin.BusinessLogic
                     {
                         // The inner join yields a row only when the customer's employe_id points
                         // to an existing employee.
-                        var clientDbObject = (DbObject)db.QueryItem(@"SELECT b.id AS employe_id
+                        var clientDbObject = db.QueryItem(@"SELECT b.id AS employe_id
 FROM dbo.h_customer AS a 
 INNER JOIN dbo.b_employe AS b ON a.employe_id = b.id
 WHERE a.id = @customer_id", new { customer_id = clientId });
@@ -89,7 +89,7 @@ WHERE a.id = @customer_id", new { customer_id = clientId });
                     // is 6 and 6 - 6 = 0, so it is dropped by the HAVING clause. Rows whose depot
                     // is missing from b_depot are lost by the inner join.
                     DbArray res=
-                    (DbArray)db.Query(@"
+                    db.Query(@"
 IF OBJECT_ID('tempdb..#temp_order_data')<>0 DROP TABLE #temp_order_data
 SELECT CAST(a.id AS VARCHAR(50)) AS id,a.boxid,CAST(NULL AS INT) AS indent_znums,a.ov_sure
 INTO #temp_order_data
@@ -270,7 +270,7 @@ HAVING SUM(ISNULL(a.mh_nums, 0)) - SUM(ISNULL(a.fh_nums, 0)) > 0", new {id});
                 // and the order row has no setdepot_id. The final LEFT JOINs keep rows whose
                 // depots cannot be resolved.
                 DbArray temp;
-                temp = (DbArray)db.Query(@"
+                temp = db.Query(@"
 IF OBJECT_ID('tempdb..#temp_data') <> 0 DROP TABLE #temp_data
 CREATE TABLE #temp_data
 (
@@ -419,7 +419,7 @@ LEFT JOIN dbo.b_depot AS c ON a.depot_id = c.id", new { id});
                     // UNION ALL over four tables, and QueryItem keeps one row. If the same id
                     // exists in more than one table, the table listed first supplies the code. The
                     // order's code is converted so that every branch returns a VARCHAR column.
-                    var sell = (DbObject)db.QueryItem(@"
+                    var sell = db.QueryItem(@"
 SELECT a.id,a.code FROM dbo.u_sell AS a WHERE a.id = @id
 UNION ALL
 SELECT a.id,a.code FROM dbo.u_move AS a WHERE a.id = @id
@@ -436,7 +436,7 @@ SELECT a.id,CONVERT(VARCHAR(100), a.code) FROM dbo.u_order AS a WHERE a.id = @id
                     // The returned code is the document's own number, passed in as a parameter,
                     // and isedit is always '1'. When no logistics row exists, the result is
                     // whatever QueryItem returns for no match.
-                    data = (DbObject)db.QueryItem(@"
+                    data = db.QueryItem(@"
 SELECT @code AS code,a.exp_name,a.exp_number,a.get_company,a.get_name,
        a.get_province,a.get_city,a.get_region,a.get_phone,
        a.get_address,a.exp_weight_sure,a.exp_extra,a.exptype AS exp_type,a.exp_fkfs,
@@ -453,7 +453,7 @@ WHERE a.code = @id", new { id = sell.GetString("id"), code = sell.GetString("cod
 
                 // Without bysell the id must be an order, and the same deleted and closed rules as
                 // the listing apply.
-                var indent = (DbObject)db.QueryItem("SELECT * FROM u_order WHERE id = @id", new { id });
+                var indent = db.QueryItem("SELECT * FROM u_order WHERE id = @id", new { id });
                 if (indent.IsEmpty()) self.ShowRaiseMessage("单据已删除，不允许此操作！");
                 if (indent.GetInt32("ov_sure") > 0) self.ShowRaiseMessage("单据已结案，不允许此操作！");
 
@@ -461,7 +461,7 @@ WHERE a.code = @id", new { id = sell.GetString("id"), code = sell.GetString("cod
                 var indentData = new DbObject();
                 // The order's delivery details use the same u_logistics lookup and column set, so
                 // the client can render both cases with one form.
-                indentData = (DbObject)db.QueryItem(@"
+                indentData = db.QueryItem(@"
 SELECT @code AS code,a.exp_name,a.exp_number,a.get_company,a.get_name,
        a.get_province,a.get_city,a.get_region,a.get_phone,
 	   a.get_address,a.exp_weight_sure,a.exp_extra,a.exptype AS exp_type,a.exp_fkfs,
