@@ -79,7 +79,7 @@ namespace BRARINO.WeiXin.BusinessLogic
 
                 // The page index comes straight from the request and is handed to the DAO without
                 // a range check.
-                int pageIndex = (int)self.Get("pageindex").ToInt32();
+                int pageIndex = self.Get("pageindex").ToInt32();
                 pageTable.PageIndex = pageIndex;
                 pageTable.PageSize = pageSize;
 
@@ -101,7 +101,7 @@ namespace BRARINO.WeiXin.BusinessLogic
                 // RecordCount is sent back as a page count, not a row count: adding pageSize - 1
                 // before the integer division rounds up. For example, 45 rows at 20 per page give
                 // (45 + 19) / 20 = 3 pages, and 0 rows give 0 pages.
-                result.RecordCount = (pageTable.RecordCount + (int)pageSize - 1) / (int)pageSize;
+                result.RecordCount = (pageTable.RecordCount + pageSize - 1) / pageSize;
             }
             return result;
         }
@@ -227,7 +227,7 @@ namespace BRARINO.WeiXin.BusinessLogic
                 if (pageSize == 0)
                     pageSize = 20;//默认20条
 
-                int pageIndex = (int)self.Get("pageindex").ToInt32();
+                int pageIndex = self.Get("pageindex").ToInt32();
                 pageTable.PageIndex = pageIndex;
                 pageTable.PageSize = pageSize;
 
@@ -243,7 +243,7 @@ namespace BRARINO.WeiXin.BusinessLogic
                     }
                 }
                 result.Data = pageTable.ToJson();
-                result.RecordCount = (pageTable.RecordCount + (int)pageSize - 1) / (int)pageSize;
+                result.RecordCount = (pageTable.RecordCount + pageSize - 1) / pageSize;
             }
             return result;
         }
