@@ -297,7 +297,7 @@ WHEN NOT MATCHED BY SOURCE THEN DELETE;";
 				table.PageSize = PageSize;
 				table = dauser.GetSelectInfo(db,table, table_view_name, self.Params);
 				ret.Data = table.ToJson();
-				ret.RecordCount = (int)((table.RecordCount + PageSize - 1) / PageSize);
+				ret.RecordCount = (table.RecordCount + PageSize - 1) / PageSize;
 				ret.MessageInfo = date_time;
 			}
 			return ret;
