@@ -423,7 +423,7 @@ HAVING SUM(ISNULL(a.indent_nums, 0) - ISNULL(a.kd_nums, 0)) <= 0", new
 					obj.Add("by_occupy", 0);
 					cfa.OrderSure(dbBase, obj);
 
-					#region #19999-【批发改零售2-0做法】 自动生成零售单登账
+					#region 【批发改零售2-0做法】 自动生成零售单登账
 					// A retail order and VIP points are generated only when detail lines were
 					// sent; an empty arr_sub posts the account alone.
 					if (arr_sub.Count != 0)
@@ -437,7 +437,7 @@ HAVING SUM(ISNULL(a.indent_nums, 0) - ISNULL(a.kd_nums, 0)) <= 0", new
 					}
 					#endregion
 
-					#region #19999-【批发改零售】 批发驳交时跳转退货单
+					#region 【批发改零售】 批发驳交时跳转退货单
 					if (self.SystemParams.GetBoolean("P1001313"))
 					{
 						// With P1001313 on, sales and returns may not share one order; only an
