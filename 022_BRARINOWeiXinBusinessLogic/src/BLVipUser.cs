@@ -568,9 +568,9 @@ SELECT dbo.func_id(),@vipuser_id,@viptype_id,@toviptype_id,@cr_date,'初始开�
             base.self.CheckStringParams("微信唯一标识不能为空！", weixin_openid);
             using (DbBase db = base.self.GetDbBase())
             {                
-                DbObject viptypeId = bl.getVipuserByWeixinopenid(db, weixin_openid);        
+                DbObject vipuser = bl.getVipuserByWeixinopenid(db, weixin_openid);        
                 DAVipUser da = new DAVipUser();                
-                DbArray array = da.getBalanceList(db, viptypeId.GetString("viptype_id"));
+                DbArray array = da.getBalanceList(db, vipuser.GetString("viptype_id"));
                 data.Data = JsonHelper.ModelToJson<DbArray>(array);
             }
             return data;
@@ -594,18 +594,18 @@ SELECT dbo.func_id(),@vipuser_id,@viptype_id,@toviptype_id,@cr_date,'初始开�
                 DbObject buldata = da.getVipBalanceproById(factory, id);
                 if (buldata==null)throw new Exception("未找到该充值方案或充值方案已失效");
                 factory.BeginTransaction();
-                DbObject viptypeId = bl.getVipuserByWeixinopenid(factory, weixin_openid);
+                DbObject vipuser = bl.getVipuserByWeixinopenid(factory, weixin_openid);
                 string cOde = base.self.NewId;
                 var parameter = new
                 {
                     id = cOde,     //充值id
                     print_times = 0,
-                    org_id = viptypeId.GetString("depot_id"),
+                    org_id = vipuser.GetString("depot_id"),
                     code = dasystemformbill.GetID(factory, EnumFormType.Single_DAVipBalance, "0000", cOde),
                     type_code = enum_vip_balance_d_type.App,
                     date = this.self.GetDate,
                     comment = "小程序充值",
-                    real_comment = "会员：" + viptypeId.GetString("vipcode") + "充值",
+                    real_comment = "会员：" + vipuser.GetString("vipcode") + "充值",
                     cr_date = this.self.GetDate,
                     cr_name = "微信小程序",
                     sh_state = 0,
@@ -618,7 +618,7 @@ SELECT dbo.func_id(),@vipuser_id,@viptype_id,@toviptype_id,@cr_date,'初始开�
                     id = base.self.NewId,  //详细id
                     balance_id = cOde,      //储值记录id
                     recharge_id = id,      //方案id
-                    vipuser_id = viptypeId.GetString("id"),//会员id
+                    vipuser_id = vipuser.GetString("id"),//会员id
                     Amount = buldata.GetDecimal("card_sums"),//储值金额
                     give_amount = buldata.GetDecimal("card_way"), //赠送金额
                     cr_date = this.self.GetDate,
