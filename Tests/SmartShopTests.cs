@@ -144,6 +144,15 @@ namespace Tests
             Assert.Equal(20, q.Parameters["page_to"]);
         }
 
+        [Fact]
+        public void SmartMovePnumCheckListsTheLinesOfTheBillOverTheAllocatableStock()
+        {
+            var r = Api.Call("business.smartmove.pnumcheck.get", "{\"id\":\"M1\"}", Api.Rows(new DbObject { { "clothingid", "C1" }, { "fpcy_nums", -1 } }));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Contains("\"C1\"", r.Data);
+            Assert.Equal("M1", Api.Param("INNER JOIN dbo.u_smart_movesub AS b ON a.id = b.code", "id"));
+        }
+
         // ---- rules the jobs rest on ----
 
         [Theory]

@@ -1309,8 +1309,8 @@ where b.id=@style_code;
             using (var dbbase = self.GetDbBase())
             {
                 var dabill = new DASmartMove();
-                var str = self.GetDbObject.GetString("str");
-                data.Data = JsonHelper.ModelToJson(dabill.ExquteQuery(dbbase, str));
+                var id = self.GetDbObject.GetString("id");
+                data.Data = JsonHelper.ModelToJson(dabill.onExistsPnumsIsOut(dbbase, id));
             }
             return data;
         }
