@@ -124,6 +124,17 @@ namespace Tests
         }
 
         [Fact]
+        public void SubDiffReadsTheItemsWhoseBoxesDifferFromTheBill()
+        {
+            var r = Api.Call("business.tmbox.sub.diff.get", "{\"code\":\"S1\",\"data\":\"select * from #t1 order by xuhao\"}",
+                Api.Rows(new DbObject { { "clothing_id", "C1" } }));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal("S1", P("FROM dbo.u_sellsub WHERE code=@code", "code"));
+            Assert.Empty(Api.Sql("#t1"));
+            Assert.Equal(2, Api.Sql("WHERE a.cz_id=@id AND c.id IN(N'C1')").Count);
+        }
+
+        [Fact]
         public void InputSellReadsAClothingIdOnceThenFromRedis()
         {
             var barcode = "T" + Guid.NewGuid().ToString("N");

@@ -533,12 +533,15 @@ WHERE code = @cz_id AND tmid = @clothingid;";
             {
                 DATmbox da = new DATmbox();
                 string code = self.Get("code").Value;
-                string data = self.Get("data").Value;
                 string temp = this.self.GetTempTable;
                 self.CheckStringParams("参照单据", code);
 
                 DbArray result = new DbArray();
-                DbArray query_form = db.Query(data);
+                DbArray query_form = db.Query(@"SELECT clothing_id FROM
+(SELECT clothing_id,nums FROM dbo.u_sellsub WHERE code=@code
+UNION ALL SELECT clothing_id,nums FROM dbo.u_selljhsub WHERE code=@code
+UNION ALL SELECT b.clothing_id,-b.nums FROM dbo.u_tmbox a,dbo.u_tmboxsub b WHERE a.id=b.code AND a.cz_id=@code) t
+GROUP BY clothing_id HAVING SUM(ISNULL(nums,0))<>0", new { code });
                 string styledpc = "";
                 query_form.ForEach(x => { styledpc += "'"+x.GetString("clothing_id") + "'," ;});
                 styledpc = styledpc.Remove(styledpc.Length - 1, 1);
