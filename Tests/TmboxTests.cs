@@ -135,6 +135,14 @@ namespace Tests
         }
 
         [Fact]
+        public void SubDiffOfABillWhoseBoxesMatchItIsEmpty()
+        {
+            var r = Api.Call("business.tmbox.sub.diff.get", "{\"code\":\"S1\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal("[]", r.Data);
+        }
+
+        [Fact]
         public void InputSellReadsAClothingIdOnceThenFromRedis()
         {
             var barcode = "T" + Guid.NewGuid().ToString("N");

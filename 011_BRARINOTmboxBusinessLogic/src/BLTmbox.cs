@@ -544,7 +544,7 @@ UNION ALL SELECT b.clothing_id,-b.nums FROM dbo.u_tmbox a,dbo.u_tmboxsub b WHERE
 GROUP BY clothing_id HAVING SUM(ISNULL(nums,0))<>0", new { code });
                 string styledpc = "";
                 query_form.ForEach(x => { styledpc += "'"+x.GetString("clothing_id") + "'," ;});
-                styledpc = styledpc.Remove(styledpc.Length - 1, 1);
+                styledpc = styledpc.TrimEnd(',');
                 DbArray array = da.Querytmboxsubdiff(db, code, styledpc);
                 DbArray array2 = da.Querytmboxsubdiff2(db, code, styledpc);
 
