@@ -320,6 +320,23 @@ namespace Tests
             Assert.Contains("I1", r.Data);
         }
 
+        // The data call reads the temp table the report's first call made and handed back, and no other table.
+        [Theory]
+        [InlineData("business.weixin.bi.report.frame.columns.get", "business.weixin.bi.report.frame.sql.execute")]
+        public void AReportsDataIsReadOnlyFromATempTableOfTheCall(string columns, string execute)
+        {
+            var first = Api.Call(columns, "{\"id\":\"R1\",\"query\":\"1\"}",
+                Api.Rows(new DbObject { { "id", "R1" }, { "sql_query", "SELECT 1 AS n INTO @@temptable" } }));
+            Assert.True(first.Success, first.MessageInfo);
+            var r = Api.Call(execute, "{\"temp\":\"" + first.Data + "\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Single(Api.Sql("FROM " + first.Data + " AS a"));
+            r = Api.Call(execute, "{\"temp\":\"dbo.plat_user\"}");
+            Assert.False(r.Success);
+            Assert.Equal("报表数据无效！", r.MessageInfo);
+            Assert.Empty(Api.Statements);
+        }
+
         [Theory]
         [InlineData("business.weixin.dialog.power.get", "")]
         [InlineData("business.weixin.dialog.power.edit", "all")]

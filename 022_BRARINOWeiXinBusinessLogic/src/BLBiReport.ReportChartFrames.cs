@@ -268,7 +268,7 @@ ORDER BY code", new { id = report_id });
             {
                 string table_name = self.Get("temp").Value;
                 self.CheckStringParams("报表数据", table_name, true, 301);
-                if (!IsSafeSqlName(table_name))
+                if (!IsTempTableName(table_name))
                 {
                     self.ShowRaiseMessage("报表数据无效！");
                     return result;
@@ -470,6 +470,14 @@ ORDER BY ISNULL(t1.gtext,'无'),t1.code;", new { user_id = user_id });
         private static bool IsSafeSqlName(string name)
         {
             return !string.IsNullOrEmpty(name) && Regex.IsMatch(name, @"^[\w#\.\[\]]+$");
+        }
+
+        /// <summary>
+        /// 报表结果表只能是本次会话的临时表（#开头，不带库名、架构名）
+        /// </summary>
+        private static bool IsTempTableName(string name)
+        {
+            return !string.IsNullOrEmpty(name) && Regex.IsMatch(name, @"^#\w+$");
         }
     }
 }
