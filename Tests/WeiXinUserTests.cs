@@ -323,6 +323,7 @@ namespace Tests
         // The data call reads the temp table the report's first call made and handed back, and no other table.
         [Theory]
         [InlineData("business.weixin.bi.report.frame.columns.get", "business.weixin.bi.report.frame.sql.execute")]
+        [InlineData("business.weixin.bi.chart.frame.columns.get", "business.weixin.bi.chart.frame.sql.execute")]
         public void AReportsDataIsReadOnlyFromATempTableOfTheCall(string columns, string execute)
         {
             var first = Api.Call(columns, "{\"id\":\"R1\",\"query\":\"1\"}",

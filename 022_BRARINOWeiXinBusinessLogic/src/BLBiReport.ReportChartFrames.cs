@@ -455,7 +455,7 @@ ORDER BY ISNULL(t1.gtext,'无'),t1.code;", new { user_id = user_id });
             {
                 string table_name = self.Get("temp").Value;
                 self.CheckStringParams("报表数据", table_name, true, 301);
-                if (!IsSafeSqlName(table_name))
+                if (!IsTempTableName(table_name))
                 {
                     self.ShowRaiseMessage("报表数据无效！");
                     return result;
