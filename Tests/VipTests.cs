@@ -285,5 +285,17 @@ namespace Tests
             Assert.Contains("\"ColumnName\":\"code\"", r.MessageInfo);
             Assert.Equal("V1", JsonHelper.JsonToDbArray(r.Data).Single().GetString("code"));
         }
+
+        // A redemption weighs the member's points against the points stored on the offer's line,
+        // not against the points the request carries.
+        [Fact]
+        public void RedemptionWeighsThePointsStoredOnTheOffersLine()
+        {
+            var r = Api.Call("business.vipjfchange.style.centum.set", "{\"vipuser_id\":\"V1\",\"id\":\"S1\",\"clothing_id\":\"C1\",\"centum\":0,\"s_price\":0}",
+                Api.Rows(new DbObject { { "clothing_id", "C1" }, { "centum", 30 }, { "s_price", 5 } }),
+                Api.Rows(new DbObject { { "id", "V1" }, { "centum", 10 } }));
+            Assert.False(r.Success);
+            Assert.Equal("会员积分小于允许兑换积分，不允许此操作！", r.MessageInfo);
+        }
     }
 }

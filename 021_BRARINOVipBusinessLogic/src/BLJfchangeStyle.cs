@@ -338,13 +338,17 @@ VALUES(@code,bb.data_id,1);");
 		{
             using (DbBase conn = self.GetDbBase())
             {
-				DbObject jfchange = self.GetDbObject;
+				DbObject jfchange = conn.QueryItem("select clothing_id,centum,s_price from vip_jfchangestylesub where id = @id", new { id = self.GetDbObject.GetString("id") });
                 string vipuser_id = self.Get("vipuser_id").Value;
 				DAJfchangeStyle da = new DAJfchangeStyle();
 				DbObject vipuser_item = da.getVipUser(conn, vipuser_id);
 				if(vipuser_item.GetString("id") == "")
 				{
 					throw new ResultException("会员不存在，不允许此操作！");
+				}
+				if(jfchange.IsEmpty())
+				{
+					throw new ResultException("兑换商品不存在，不允许此操作！");
 				}
 				if(vipuser_item.GetDecimal("centum") < jfchange.GetDecimal("centum")){
 					throw new ResultException("会员积分小于允许兑换积分，不允许此操作！");
