@@ -104,14 +104,13 @@ WHERE a.depot_id=@depot_id");
         /// <summary>
         /// Records a third-party payment (skfs_id 2004) on order id and takes the same amount off
         /// the 2001 row for that code. The MERGE only inserts when no 2004 row exists yet, so a
-        /// repeat call leaves the stored 2004 sum unchanged but still subtracts money from 2001
-        /// again.
+        /// repeat call leaves both the stored 2004 sum and the 2001 row unchanged.
         /// </summary>
         public void UpdateOrderSkfs(Cloud.Public.DbBase db, string orderid, string id, decimal money, CloudParamEntity p)
         {
-            // The UPDATE runs even when the MERGE inserts nothing, and does nothing if there is no
-            // 2001 row for this code. Example: 2001 sum 100 and money 30 leaves 2001 at 70 with a
-            // new 2004 row of 30.
+            // The UPDATE runs only when the MERGE inserted the 2004 row, and does nothing if there
+            // is no 2001 row for this code. Example: 2001 sum 100 and money 30 leaves 2001 at 70
+            // with a new 2004 row of 30.
             db.Execute(@"
 --插入空的第三方支付金额
 MERGE INTO dbo.u_orderpcskfs AS aa 
@@ -124,6 +123,7 @@ USING
 WHEN NOT MATCHED THEN INSERT(id,code,skfs_id,sums,byfcalc,cr_name,cr_date,skfs_code)
 VALUES(dbo.func_newid(),@code,@skfs_id,@money,bb.byfcalc,@cr_name,GETDATE(),@orderid);
 
+IF @@ROWCOUNT > 0
 UPDATE a SET a.sums=a.sums-@money
 FROM dbo.u_orderpcskfs a
 WHERE code=@code AND a.skfs_id='2001'"
