@@ -223,5 +223,17 @@ namespace Tests
             bl.GetQueryDepotQuotaSub();
             Assert.Equal("U0001", Api.Sql("CREATE TABLE #billsub").Single().Parameters["user_id"]);
         }
+
+        // With the audited-and-open flag the orders counted are only those audited and not closed.
+        [Fact]
+        public void DepotQuotaWithTheAuditedFlagCountsOnlyAuditedOpenOrders()
+        {
+            var r = Api.Call("business.smartshop.depotquota.data.get", "{\"filter_indent_dh\":\"1\",\"filter_indent_chkorsure\":\"1\"}",
+                Api.Rows(new DbObject { { "sty_count", 1 }, { "getdpt_count", 1 } }));
+            Assert.True(r.Success, r.MessageInfo);
+            var q = Assert.Single(Api.Sql("FROM dbo.u_indent a,u_indentsub b")).Sql;
+            Assert.Contains("\tAND a.sure >0 AND ISNULL(a.ov_sure,0) = 0", q);
+            Assert.DoesNotContain("--AND a.sure >0", q);
+        }
     }
 }

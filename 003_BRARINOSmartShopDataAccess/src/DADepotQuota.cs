@@ -140,7 +140,7 @@ GROUP BY a.depot_id,b.clothing_id;",temptable,day,get_temptable);
         public string executeGetdptIndentDh(string temptable)
         {
             string sql ="";
-            if (this.filter_indent_chkorsure)
+            if (!this.filter_indent_chkorsure)
             {
                 sql = string.Format(@"
 --查询收货地未结案订货单
@@ -169,7 +169,7 @@ GROUP BY a.depot_id,b.clothing_id;",temptable);
         public string executeGetdptIndentPc(string temptable)
         {
             string sql = "";
-            if (this.filter_indent_chkorsure)
+            if (!this.filter_indent_chkorsure)
             {
                 sql = string.Format(@"
 --查询收货地未结案铺货单
@@ -198,7 +198,7 @@ GROUP BY a.depot_id,b.clothing_id;", temptable);
         public string executeGetdptIndentMd(string temptable)
         {
             string sql = "";
-            if (this.filter_indent_chkorsure)
+            if (!this.filter_indent_chkorsure)
             {
                 sql = string.Format(@"
 --查询收货地未结案买断单
@@ -227,7 +227,7 @@ GROUP BY a.depot_id,b.clothing_id;",temptable);
         public string executeGetdptIndentDx(string temptable)
         {
             string sql = "";
-            if (this.filter_indent_chkorsure)
+            if (!this.filter_indent_chkorsure)
             {
                 sql = string.Format(@"
 --查询收货地未结案代销单
@@ -256,7 +256,7 @@ GROUP BY a.depot_id,b.clothing_id;",temptable);
         public string executeGetdptIndentBh(string temptable)
         {
             string sql = "";
-            if (this.filter_indent_chkorsure)
+            if (!this.filter_indent_chkorsure)
             {
                 sql = string.Format(@"
 --查询收货地未结案补货单

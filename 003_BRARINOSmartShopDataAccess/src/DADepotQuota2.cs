@@ -115,7 +115,7 @@ namespace BRARINO.SmartShop.DataAccess
         public string executeGetdptIndentDh()
         {
             string str = "";
-            if (filter_indent_chkorsure)
+            if (!filter_indent_chkorsure)
             {
                 str = string.Format("\r\n--查询收货地未结案订货单\r\nwith sub as \r\n(\r\n    SELECT a.depot_id,b.clothing_id,SUM(b.nums) AS nums\r\n    FROM dbo.u_indent a,u_indentsub b\r\n    WHERE a.id = b.code AND a.d_type = 0\t    \r\n\t    AND EXISTS(SELECT top 1 1 FROM #clothing t1 WHERE b.clothing_id = t1.id)\r\n\t    AND EXISTS(SELECT top 1 1 FROM #getdpt t2 WHERE a.depot_id = t2.id)\r\n    GROUP BY a.depot_id,b.clothing_id\r\n)\r\nupdate aa\r\nset aa.dh_nums = bb.nums\r\nfrom {0} aa,sub bb\r\nwhere aa.depot_id = bb.depot_id and aa.clothing_id = bb.clothing_id;",this.get_temptable);
             }
@@ -130,7 +130,7 @@ namespace BRARINO.SmartShop.DataAccess
         public string executeGetdptIndentPc()
         {
             string str = "";
-            if (filter_indent_chkorsure)
+            if (!filter_indent_chkorsure)
             {
                 str = string.Format("\r\n--查询收货地未结案铺货单\r\nwith sub as \r\n(\r\n    SELECT a.depot_id,b.clothing_id,SUM(b.nums) AS nums\r\n    FROM dbo.u_indent a,u_indentsub b\r\n    WHERE a.id = b.code AND a.d_type = 2\r\n\t    --AND a.sure >0 AND ISNULL(a.ov_sure,0) = 0\r\n\t    AND EXISTS(SELECT 1 FROM #clothing t1 WHERE b.clothing_id = t1.id)\r\n\t    AND EXISTS(SELECT 1 FROM #getdpt t2 WHERE a.depot_id = t2.id)\r\n    GROUP BY a.depot_id,b.clothing_id\r\n)\r\nupdate aa\r\nset aa.ph_nums = bb.nums\r\nfrom {0} as aa,sub bb\r\nwhere aa.depot_id = bb.depot_id and aa.clothing_id = bb.clothing_id;\r\n",this.get_temptable);
             }
@@ -145,7 +145,7 @@ namespace BRARINO.SmartShop.DataAccess
         public string executeGetdptIndentMd()
         {
             string str = "";
-            if (filter_indent_chkorsure)
+            if (!filter_indent_chkorsure)
             {
                 str = string.Format("\r\n--查询收货地未结案买断单\r\nwith sub as \r\n(\r\n    SELECT a.depot_id,b.clothing_id,SUM(b.nums) AS nums\r\n    FROM dbo.u_indent a,u_indentsub b\r\n    WHERE a.id = b.code AND a.d_type = 4\t\r\n\t    --AND a.sure >0 AND ISNULL(a.ov_sure,0) = 0\r\n\t    AND EXISTS(SELECT 1 FROM #clothing t1 WHERE b.clothing_id = t1.id)\r\n\t    AND EXISTS(SELECT 1 FROM #getdpt t2 WHERE a.depot_id = t2.id)\r\n    GROUP BY a.depot_id,b.clothing_id\r\n)\r\nupdate aa\r\nset aa.md_nums = bb.nums\r\nfrom {0} as aa,sub as bb\r\nwhere aa.depot_id = bb.depot_id and aa.clothing_id = bb.clothing_id;\r\n",this.get_temptable);
             }
@@ -160,7 +160,7 @@ namespace BRARINO.SmartShop.DataAccess
         public string executeGetdptIndentDx()
         {
             string str = "";
-            if (filter_indent_chkorsure)
+            if (!filter_indent_chkorsure)
             {
                 str = string.Format("\r\n--查询收货地未结案代销单\r\nwith sub as \r\n(\r\n    SELECT a.depot_id,b.clothing_id,SUM(b.nums) AS nums\r\n    FROM dbo.u_indent a,u_indentsub b\r\n    WHERE a.id = b.code AND a.d_type = 3\t\r\n\t    --AND a.sure >0 AND ISNULL(a.ov_sure,0) = 0\r\n\t    AND EXISTS(SELECT 1 FROM #clothing t1 WHERE b.clothing_id = t1.id)\r\n\t    AND EXISTS(SELECT 1 FROM #getdpt t2 WHERE a.depot_id = t2.id)\r\n    GROUP BY a.depot_id,b.clothing_id \r\n)\r\nupdate aa\r\nset aa.dx_nums = bb.nums\r\nfrom {0} as aa,sub as bb\r\nwhere aa.depot_id = bb.depot_id and aa.clothing_id = bb.clothing_id;\r\n",this.get_temptable);
             }
@@ -175,7 +175,7 @@ namespace BRARINO.SmartShop.DataAccess
         public string executeGetdptIndentBh()
         {
             string str = "";
-            if (filter_indent_chkorsure)
+            if (!filter_indent_chkorsure)
             {
                 str = string.Format("\r\n--查询收货地未结案补货单\r\nwith sub as\r\n(\r\n    SELECT a.depot_id,b.clothing_id,SUM(b.nums) AS nums\r\n    FROM dbo.u_indent a,u_indentsub b\r\n    WHERE a.id = b.code AND a.d_type = 1\t\r\n        --AND a.sure >0 AND ISNULL(a.ov_sure,0) = 0\r\n        AND EXISTS(SELECT 1 FROM #clothing t1 WHERE b.clothing_id = t1.id)\r\n        AND EXISTS(SELECT 1 FROM #getdpt t2 WHERE a.depot_id = t2.id)\r\n    GROUP BY a.depot_id,b.clothing_id\r\n)\r\nupdate aa\r\nset aa.bh_nums = bb.nums\r\nfrom {0} aa,sub bb\r\nwhere aa.depot_id = bb.depot_id and aa.clothing_id = bb.clothing_id;",this.get_temptable);
             }
