@@ -63,6 +63,18 @@ namespace Tests
         }
 
         [Fact]
+        public void RetailReportCommitsTheSyncMarkOnlyAfterTheCopy()
+        {
+            Api.Call("queue.retail.report.data.get", null,
+                Api.Rows(new DbObject("max_sync_time", 50L)), Api.Rows(new DbObject("max_updatetime", 90L)),
+                Api.Rows(new DbObject { { "id", "S1" }, { "depot_id", "D01" }, { "clothing_id", "K1" }, { "p_num", 1 }, { "k_num", 2 } }));
+            var sql = Api.Statements.Select(s => s.Sql).ToList();
+            int begin = sql.IndexOf("begin transaction"), mark = sql.FindIndex(s => s.Contains("update s_table_syncinfo"));
+            int copy = sql.FindIndex(s => s.Contains("MERGE INTO stock_b_stock")), commit = sql.IndexOf("commit transaction");
+            Assert.True(0 <= begin && begin < mark && mark < copy && copy < commit, string.Join("\n", sql));
+        }
+
+        [Fact]
         public void PosUploadStopsAtADepotSettingLeftEmpty()
         {
             var r = Api.Call("business.retail.espos.upload", null,

@@ -44,6 +44,7 @@ namespace BRARINO.Queue.BusinessLogic
                     // point are selected by this run if they already exist, and they will also be
                     // above the stored mark next run.
                     var maxinfo = logdb.QueryItem("select max(cast(updatetime as bigint)) as max_updatetime from b_stock(nolock)");
+                    logdb.BeginTransaction();
                     if (table_remarks.IsEmpty())
                     {
                         logdb.Insert("s_table_syncinfo", new
@@ -76,6 +77,7 @@ WHEN MATCHED THEN UPDATE SET a.k_num = b.k_num,a.p_num = b.p_num
 WHEN NOT MATCHED THEN INSERT(id,depot_id,clothing_id,k_num,p_num)
 VALUES(b.id,b.depot_id,b.clothing_id,b.k_num,b.p_num);", dr);
                     }
+                    logdb.Commit();
                 }
             }
         }
