@@ -122,16 +122,18 @@ namespace BRARINO.Tmbox.BusinessLogic {
                     nums = nums
                 });
                 BLThreadExecute bl = new BLThreadExecute("编辑捡货装箱单明细刷新合计", () => {
-                    da.editboxNums(db, new {
-                        nums = nums,
-                        code = item.GetString("cz_id")
-                    });
-                    da.UpdateBoxTakeInfo(db, new {
-                        take_name = this.self.UserName,
-                        take_date = this.self.GetDate,
-                        code = item.GetString("cz_id")
-                    });
-                    da.updateBoxSummary(db, obj.GetString("code"));
+                    using (DbBase threadDb = self.GetDbBase()) {
+                        da.editboxNums(threadDb, new {
+                            nums = nums,
+                            code = item.GetString("cz_id")
+                        });
+                        da.UpdateBoxTakeInfo(threadDb, new {
+                            take_name = this.self.UserName,
+                            take_date = this.self.GetDate,
+                            code = item.GetString("cz_id")
+                        });
+                        da.updateBoxSummary(threadDb, obj.GetString("code"));
+                    }
                 });
                 bl.Start();
             }
