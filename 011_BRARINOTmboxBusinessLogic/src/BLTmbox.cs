@@ -287,12 +287,15 @@ namespace BRARINO.Tmbox.BusinessLogic
                 db.Commit();
 
                 BLThreadExecute bl = new BLThreadExecute("添加装箱明细后刷新合计",()=>{
-                    da.editBoxNums(db, new
+                    using (DbBase threadDb = this.self.GetDbBase())
                     {
-                        code = obj2.GetString("cz_id"),
-                        nums = data.nums
-                    });
-                    da.refreshSummarySub(db, obj.GetString("code"));
+                        da.editBoxNums(threadDb, new
+                        {
+                            code = obj2.GetString("cz_id"),
+                            nums = data.nums
+                        });
+                        da.refreshSummarySub(threadDb, obj.GetString("code"));
+                    }
                 
                 });
 
