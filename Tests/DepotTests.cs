@@ -273,6 +273,16 @@ namespace Tests
             Assert.Equal("D01", Api.Statements.Single().Parameters["depot_id"]);
         }
 
+        [Fact]
+        public void TmpRetailSubSaveReplacesTheLinesInOneTransaction()
+        {
+            Ok(Api.Call("business.tmpretail.sub.save", "{\"id\":\"T1\",\"style_id\":\"S1\",\"nums\":\"2\"}"));
+            var sql = Api.Statements.Select(s => s.Sql).ToList();
+            Assert.Equal("begin transaction", sql.First());
+            Assert.StartsWith("delete from u_tmpretailsub", sql[1]);
+            Assert.Equal("commit transaction", sql.Last());
+        }
+
         // ---- the approval states of a pre-sale order ----
 
         [Theory]

@@ -118,10 +118,10 @@ namespace BRARINO.Depot.BusinessLogic
 
                 DATmpRetail stockOut = new DATmpRetail();
 
+                db.BeginTransaction();
                 //先删除明细
                 stockOut.delSub(db, id);
 
-                db.BeginTransaction();
                 foreach (var row in subList)
                 {
                     // Each line gets a new id and is tied to the receipt through its pid.
