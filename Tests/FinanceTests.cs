@@ -119,6 +119,16 @@ namespace Tests
         }
 
         [Fact]
+        public void MCostCalcSubEditUpdatesTheChosenLine()
+        {
+            var r = Api.Call("business.cost.calc.sub.edit", @"{""id"":""K1"",""subid"":""L7"",""qm_cost_price"":12.5}");
+            Assert.True(r.Success, r.MessageInfo);
+            var update = One("FROM u_cost_calcsub A");
+            Assert.Equal("L7", P(update, "id"));
+            Assert.Equal(12.5m, Convert.ToDecimal(P(update, "qm_cost_price")));
+        }
+
+        [Fact]
         public void MCostConfigSaveStoresTheStartMonth()
         {
             var r = Api.Call("business.cost.configs.save", @"{""beg_yearmonth"":""2026-03-15""}");

@@ -176,9 +176,7 @@ namespace BRARINO.Finance.BusinessLogic {
       CloudDataEntity response = new CloudDataEntity();
       DAMCostCalc da = new DAMCostCalc();
       string id = self.Get("id").Value;
-      // The line id is read from the same "id" parameter as the bill, so both names hold the same
-      // value here.
-      string subid = self.Get("id").Value;
+      string subid = self.Get("subid").Value;
       decimal qm_cost_price = self.Get("qm_cost_price").ToDecimal();
       CheckEdit(id);
       using ( DbBase db = self.GetDbBase() ) {
