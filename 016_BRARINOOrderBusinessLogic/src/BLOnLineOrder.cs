@@ -986,7 +986,7 @@ WHERE a.nums != b.nums", new { id }))
                         get_province,
                         get_city,
                         get_district,
-                        get_region = get_district,
+                        get_region = get_street,
                         get_address,
                         st_longitude = (xy["lng"]).ToString(),
                         st_latitude = (xy["lat"]).ToString()
