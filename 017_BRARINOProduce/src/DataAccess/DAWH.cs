@@ -1179,7 +1179,7 @@ FROM u_inventory a WHERE a.id=@code
 
         public string getBoxid(DbBase db,string boxid)
         {
-            string sql = @"SELECT RIGHT('000000'+LTRIM(ISNULL(MAX(RIGHT(boxid,6)),0)+1),5) as maxid
+            string sql = @"SELECT RIGHT('000000'+LTRIM(ISNULL(MAX(RIGHT(boxid,5)),0)+1),5) as maxid
 FROM dbo.u_stylebox 
 WHERE boxid LIKE @boxid+'%'";
             DbObject obj = db.QueryItem(sql, new { boxid = boxid });
