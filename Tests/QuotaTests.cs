@@ -210,5 +210,20 @@ namespace Tests
             Assert.Equal("P9", Bound.Value("business.quota.page.get", "{}", new string[0], "and b.parentid = @parentid", "parentid",
                 p => { p.UserType = EnumUserType.Supplier; p.MenuId = 3001008; p.Parent_Id = "P9"; }));
         }
+
+        // A scan reads its box line inside the transaction that writes it, holding the line until
+        // the commit, so a second scan of the same item waits and adds to this one's total.
+        [Fact]
+        public void ScanReadsItsBoxLineLockedInsideItsTransaction()
+        {
+            var r = Api.Call("business.sellboxget.sub.getnums.add", "{\"cz_id\":\"S1\",\"box_id\":\"B1\",\"clothing_id\":\"K1\",\"nums\":\"2\"}",
+                Api.Rows(new DbObject { { "sure", 1 } }), Api.Rows(new DbObject { { "id", "L1" }, { "nums", 10 }, { "get_nums", 5 } }));
+            Assert.True(r.Success, r.MessageInfo);
+            var sql = Api.Statements.Select(s => s.Sql.Trim()).ToList();
+            int read = sql.FindIndex(s => s.Contains("FROM dbo.u_tmboxsub"));
+            Assert.InRange(sql.IndexOf("begin transaction"), 0, read - 1);
+            Assert.Contains("UPDLOCK", sql[read]);
+            Assert.Equal(7, Api.Param("update u_tmboxsub", "get_nums"));
+        }
     }
 }

@@ -119,7 +119,10 @@ namespace BRARINO.Quota.BusinessLogic
                 if (!cansureget)
                 {
                     // The box line is looked up by box and item code, so each item appears at most
-                    // once per box. Both branches rely on this.
+                    // once per box. Both branches rely on this. The line is read inside the
+                    // transaction and locked until the commit, so a concurrent scan of the same
+                    // item waits and adds to this one's total.
+                    dbbase.BeginTransaction();
                     DbObject box_sub = da.getBoxSub(dbbase, box_id, getobj.GetString("clothing_id"));
                     // The scan is a delta added to the stored received quantity, so a negative
                     // scan takes units off. For example, 5 already received plus a scan of -2
@@ -143,7 +146,6 @@ namespace BRARINO.Quota.BusinessLogic
                     }
 
 
-                    dbbase.BeginTransaction();
                     da.updateSub(dbbase, new { get_nums = new_get }, new { id = box_sub.GetString("id") });
 
                     dbbase.Commit();
@@ -154,6 +156,7 @@ namespace BRARINO.Quota.BusinessLogic
                 }
                 else
                 {
+                    dbbase.BeginTransaction();
                     DbObject box_sub = da.getBoxSub(dbbase, box_id, getobj.GetString("clothing_id"));
                     // When P1002024 is on, the scanned quantity is added to what the line already
                     // holds, with no upper limit from the packed quantity. A negative scan is
@@ -169,7 +172,6 @@ namespace BRARINO.Quota.BusinessLogic
                     if (box_sub.IsEmpty()) // 并且不存在，那么就增加装箱单明细
                     {
                         var tuple_list = new { id = self.NewId, code = box_id, clothing_id = getobj.GetString("clothing_id"), nums = 0, get_nums = new_nums };
-                        dbbase.BeginTransaction();
                         da.addSubClothing(dbbase, tuple_list);
 
                         dbbase.Commit();
@@ -178,7 +180,6 @@ namespace BRARINO.Quota.BusinessLogic
                     }
                     else
                     {
-                        dbbase.BeginTransaction();
                         da.updateSub(dbbase, new { get_nums = new_nums }, new { id = box_sub.GetString("id") });
 
                         dbbase.Commit();

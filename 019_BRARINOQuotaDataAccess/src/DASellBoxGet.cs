@@ -250,7 +250,7 @@ WHERE c.id = @clothing_id AND c.style_id = d.id AND c.color_id = s1.id";
 
         public DbObject getBoxSub(DbBase db, string box_id, string clothing_id)
         {
-            var sql = "SELECT * FROM dbo.u_tmboxsub WHERE code = @box_id AND clothing_id=@clothing_id";
+            var sql = "SELECT * FROM dbo.u_tmboxsub WITH (UPDLOCK, HOLDLOCK) WHERE code = @box_id AND clothing_id=@clothing_id";
             return db.QueryItem(sql, new { box_id = box_id, clothing_id = clothing_id });
         }
 
