@@ -225,5 +225,17 @@ namespace Tests
             Assert.Contains("UPDLOCK", sql[read]);
             Assert.Equal(7, Api.Param("update u_tmboxsub", "get_nums"));
         }
+
+        // The inbound release list (filter_type 9) takes its remainder and its states from the
+        // inbound quantity it shows as ref_nums.
+        [Fact]
+        public void InboundReleaseRemainderTakesTheInboundQuantity()
+        {
+            var r = Api.Call("business.over.order.item.get", "{\"filter_type\":\"9\",\"filter_states\":\"2\",\"pageindex\":\"1\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            var sql = Api.Sql("FROM dbo.u_indepotplan a").Single().Sql;
+            Assert.Contains("ISNULL(a.znums,0)-ISNULL(b.ckrk_nums,0) cy_nums", sql);
+            Assert.Contains("ISNULL(a.znums,0)-ISNULL(b.ckrk_nums,0) != 0", sql);
+        }
     }
 }

@@ -574,21 +574,21 @@ or d.s_name like '%'+@filter_search_text+'%' or d.s_name like '%'+@filter_search
             // an unconfirmed u_indepot row refers to it.
             s.AppendLine(@"SELECT isnull(a.ov_sure,0) as ov_sure_states,d.supplierid,d.supplierid AS setdepotid,d.s_name AS setdepot_name,
 e.depotid AS depotid,e.s_name AS depot_name,a.*
-,b.ckrk_nums AS ref_nums,ISNULL(a.znums,0)-ISNULL(b.sczd_nums,0) cy_nums
+,b.ckrk_nums AS ref_nums,ISNULL(a.znums,0)-ISNULL(b.ckrk_nums,0) cy_nums
 FROM dbo.u_indepotplan a
 LEFT JOIN dbo.u_form_refsub AS b ON b.code=a.id
 LEFT JOIN dbo.u_form_ref c ON a.id = c.code AND c.reftype=@reftype
 INNER JOIN dbo.b_supplier d ON d.id=a.supplier_id
 INNER JOIN dbo.b_depot e ON e.id=a.depot_id
 WHERE NOT EXISTS(SELECT 1 FROM dbo.[u_indepot] t1 WHERE t1.cz_id=a.id AND t1.sure=0) AND a.sure>0");
-            // The state tests here use sczd_nums, the same column as the cy_nums expression above.
+            // The state tests here use ckrk_nums, the same column as the cy_nums expression above.
             if (p.Get("filter_states").AsInt32 == 1)
             {
-                s.AppendLine("AND ISNULL(a.ov_sure,0)=0 AND ISNULL(a.znums,0)-ISNULL(b.sczd_nums,0) = 0");//引用之后的已结单和人工结单的排除
+                s.AppendLine("AND ISNULL(a.ov_sure,0)=0 AND ISNULL(a.znums,0)-ISNULL(b.ckrk_nums,0) = 0");//引用之后的已结单和人工结单的排除
             }
             if (p.Get("filter_states").AsInt32 == 2)
             {
-                s.AppendLine("AND ISNULL(a.ov_sure,0)=0 AND ISNULL(a.znums,0)-ISNULL(b.sczd_nums,0) != 0");//未引用
+                s.AppendLine("AND ISNULL(a.ov_sure,0)=0 AND ISNULL(a.znums,0)-ISNULL(b.ckrk_nums,0) != 0");//未引用
             }
             if (p.Get("filter_states").AsInt32 == 3)
             {
