@@ -237,5 +237,17 @@ namespace Tests
             Assert.Contains("ISNULL(a.znums,0)-ISNULL(b.ckrk_nums,0) cy_nums", sql);
             Assert.Contains("ISNULL(a.znums,0)-ISNULL(b.ckrk_nums,0) != 0", sql);
         }
+
+        // The plan form's init runs its empty style query and answers with its result, not the
+        // query's text.
+        [Fact]
+        public void PlanFormInitRunsItsEmptyStyleQuery()
+        {
+            var r = Api.Call("business.inventory.plan.form.init", "{}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Single(Api.Sql("from b_style where 1=2"));
+            Assert.Equal("[]", r.Data);
+            Assert.Equal("", r.MessageInfo);
+        }
     }
 }

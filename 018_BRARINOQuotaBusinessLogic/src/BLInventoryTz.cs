@@ -34,9 +34,12 @@ namespace BRARINO.Quota.BusinessLogic
             // The empty query (where 1=2) returns b_style's column layout plus brand_name and
             // supplier_name as null varchar(200), so the client can build an empty grid with the
             // right schema.
-            obj.MessageInfo = @"select *,cast(null as varchar(200)) as brand_name,
+            using (var db = this.self.GetDbBase())
+            {
+                obj.Data = JsonHelper.ModelTofastJSON(db.QueryTable(@"select *,cast(null as varchar(200)) as brand_name,
     cast(null as varchar(200)) as supplier_name
-from b_style where 1=2;";
+from b_style where 1=2;"));
+            }
             return obj;
         }
 
