@@ -68,6 +68,13 @@ namespace Tests
         }
 
         [Fact]
+        public void DepotIndentPageCountsEachSellOfEqualQuantity()
+        {
+            Ok(Api.Call("business.depotindentdh.page.get", "{}"));
+            Assert.Contains("SELECT DISTINCT t1.cz_id,t2.id,t2.znums", Api.Sql("FROM dbo.u_indent a").Single().Sql);
+        }
+
+        [Fact]
         public void DepotMoveSetPageQueriesTheMoves()
         {
             Ok(Api.Call("business.depotmoveset.page.get", "{}"));

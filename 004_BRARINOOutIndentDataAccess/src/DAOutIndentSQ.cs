@@ -137,7 +137,7 @@ FROM dbo.u_outindentsq a
     --收货
     LEFT JOIN (
 		SELECT sub.cz_id,SUM(sub.znums) AS get_nums FROM (
-			SELECT DISTINCT t1.cz_id,t3.znums
+			SELECT DISTINCT t1.cz_id,t3.id,t3.znums
 			FROM dbo.u_outindentchk t1
 			INNER JOIN u_outindentset t2 ON t1.id=t2.cz_id
 			INNER JOIN u_outindent t3 ON t2.id=t3.cz_id
@@ -330,7 +330,7 @@ FROM dbo.u_outindentsq a
     --收货
     LEFT JOIN (
 		SELECT sub.cz_id,SUM(sub.znums) AS get_nums FROM (
-			SELECT DISTINCT t1.cz_id,t3.znums
+			SELECT DISTINCT t1.cz_id,t3.id,t3.znums
 			FROM dbo.u_outindentchk t1
 			INNER JOIN u_outindentset t2 ON t1.id=t2.cz_id
 			INNER JOIN u_outindent t3 ON t2.id=t3.cz_id

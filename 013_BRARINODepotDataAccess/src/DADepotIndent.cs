@@ -12,8 +12,8 @@ namespace BRARINO.Depot.DataAccess
         public DbPageTable query(DbBase db, DbPageTable pt, CloudParamEntity p)
         {
             StringBuilder sb = new StringBuilder();
-            // The h subquery applies DISTINCT to (cz_id, znums) before summing. Equal quantities
-            // under the same quota therefore count once.
+            // The h subquery applies DISTINCT to (cz_id, sell id, znums) before summing, so each
+            // sell counts once, also when two sells carry equal quantities.
             sb.AppendLine(@"
 SELECT a.*,f.wms_name,d.xqph_nums AS xqph_nums,(a.znums-d.xqph_nums) AS xqcynums,g.phfc_nums AS phfc_nums,
        (a.znums-g.phfc_nums) AS pfcynums,b.depotid AS setdepotid,b.s_name AS setdepot_name,c.depotid AS depotid,
@@ -31,7 +31,7 @@ LEFT JOIN (
 ) g ON g.cz_id=a.id
 LEFT JOIN (
 SELECT sub.cz_id,SUM(sub.znums) AS sell_nums FROM (
-	SELECT DISTINCT t1.cz_id,t2.znums
+	SELECT DISTINCT t1.cz_id,t2.id,t2.znums
 	FROM dbo.u_quota t1
 	INNER JOIN u_sell t2 ON t1.id=t2.cz_id
 ) as sub

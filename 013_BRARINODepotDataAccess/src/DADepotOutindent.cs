@@ -49,7 +49,7 @@ FROM dbo.u_outindentsq AS a
     --收货
     LEFT JOIN (
 		SELECT sub.cz_id,SUM(sub.znums) AS get_nums FROM (
-			SELECT DISTINCT t1.cz_id,t3.znums
+			SELECT DISTINCT t1.cz_id,t3.id,t3.znums
 			FROM dbo.u_outindentchk AS t1
 			INNER JOIN u_outindentset AS t2 ON t1.id=t2.cz_id
 			INNER JOIN u_outindent AS t3 ON t2.id=t3.cz_id
