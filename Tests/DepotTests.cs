@@ -141,6 +141,14 @@ namespace Tests
         }
 
         [Fact]
+        public void DepotSalesPlanPostSetsTheDailyAmountOfMatchedRows()
+        {
+            var plan = new DbObject { { "id", "P1" }, { "chk_sure", 1 }, { "sure", 0 } };
+            Ok(Api.Call("business.dptsales.plan.chksure.set", "{\"id\":\"P1\",\"states\":2,\"date\":\"2026-12-01\"}", Api.Rows(plan)));
+            Assert.Contains("a.st_day_sums = b.sums / dbo.func_get_days(b.st_year,b.st_month);", Api.Sql("MERGE INTO s_dpt_salesplan").Single().Sql);
+        }
+
+        [Fact]
         public void DepotSellPageQueriesTheSells()
         {
             Ok(Api.Call("business.depotsell.page.get", "{}"));

@@ -166,11 +166,12 @@ namespace BRARINO.Depot.DataAccess
             p.Append("	VALUES(b.depot_id,b.st_year,b.st_month,b.sums,@id,dbo.func_get_days(b.st_year,b.st_month))\r\n");
             p.Append("WHEN MATCHED THEN UPDATE \r\n");
             p.Append("SET a.m_sums = b.sums,\r\n");
-            p.Append("	a.st_day_nums = dbo.func_get_days(b.st_year,b.st_month);\r\n");
+            p.Append("	a.st_day_nums = dbo.func_get_days(b.st_year,b.st_month),\r\n");
+            p.Append("	a.st_day_sums = b.sums / dbo.func_get_days(b.st_year,b.st_month);\r\n");
             p.Append("\r\n");
             // The daily amount is worked out after the merge so it uses the day count just stored;
             // for example 31000 over 31 days gives 1000 a day. Rows first written by another plan
-            // keep their old cz_id and are not recalculated here.
+            // keep their old cz_id and get their daily amount in the merge itself.
             p.Append("UPDATE s_dpt_salesplan SET st_day_sums = m_sums / st_day_nums\r\n");
             p.Append("WHERE cz_id = @id;");
             db.Execute(p.ToString(), new { id = id });

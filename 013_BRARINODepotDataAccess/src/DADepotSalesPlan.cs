@@ -142,7 +142,7 @@ namespace BRARINO.Depot.DataAccess
         }
         /// <summary>
         /// Merges monthly amounts into s_dpt_salesplan for the plan's year; matched rows are
-        /// overwritten but keep their existing cz_id.
+        /// overwritten, daily amount included, but keep their existing cz_id.
         /// </summary>
         public void intoDptSalesPlan(DbBase db, string id)
         {
@@ -158,10 +158,12 @@ namespace BRARINO.Depot.DataAccess
             p.Append("	VALUES(b.depot_id,b.st_year,b.st_month,b.sums,@id,dbo.func_get_days(b.st_year,b.st_month))\r\n");
             p.Append("WHEN MATCHED THEN UPDATE \r\n");
             p.Append("SET a.m_sums = b.sums,\r\n");
-            p.Append("	a.st_day_nums = dbo.func_get_days(b.st_year,b.st_month);\r\n");
+            p.Append("	a.st_day_nums = dbo.func_get_days(b.st_year,b.st_month),\r\n");
+            p.Append("	a.st_day_sums = b.sums / dbo.func_get_days(b.st_year,b.st_month);\r\n");
             p.Append("\r\n");
             // Runs after the merge so the new day count is used, for example 28000 over 28 days
-            // gives 1000; only rows owned by this plan through cz_id are recalculated.
+            // gives 1000; only rows owned by this plan through cz_id are recalculated here, the
+            // matched rows of another plan got theirs in the merge.
             p.Append("UPDATE s_dpt_salesplan SET st_day_sums = m_sums / st_day_nums\r\n");
             p.Append("WHERE cz_id = @id;");
             db.Execute(p.ToString(), new { id = id });
