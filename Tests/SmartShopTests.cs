@@ -153,6 +153,19 @@ namespace Tests
             Assert.Equal("M1", Api.Param("INNER JOIN dbo.u_smart_movesub AS b ON a.id = b.code", "id"));
         }
 
+        [Fact]
+        public void SmartMoveStylecDateInfoShowsTheRowReadForTheStyleColourAndStore()
+        {
+            var r = Api.Call("business.smartmove.stylec.date.get",
+                "{\"style_id\":\"S1\",\"color_id\":\"C1\",\"depot_id\":\"D1\",\"begdate\":\"2024-01-01\",\"enddate\":\"2024-01-31\"}",
+                Api.Rows(new DbObject { { "d0", "2024-01-02" }, { "n6", 5 }, { "n8", 7 } }));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Contains("首次到货：2024-01-02\n", r.Data);
+            Assert.Contains("销售数量：5\n", r.Data);
+            Assert.Contains("目前库存：7\n", r.Data);
+            Assert.Equal("D1", Api.Param("--首次到货", "depot_id"));
+        }
+
         // ---- rules the jobs rest on ----
 
         [Theory]

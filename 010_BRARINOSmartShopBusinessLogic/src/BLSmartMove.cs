@@ -461,7 +461,7 @@ INNER JOIN " + tempTable + @" AS b ON a.id = b.id");
             {
                 var dabill = new DASmartMove();
 
-                DbObject result = new DbObject();
+                DbObject result = dabill.GetStylecDateInfo(dbbase, style_id, color_id, depot_id, begdate, enddate) ?? new DbObject();
 
                 str = string.Format(@"首次到货：{0}
 最后到货：{1}
