@@ -86,6 +86,16 @@ namespace Tests
             Assert.Equal("D9", P(s, "w_id"));
         }
 
+        [Fact]
+        public void DepotCertEditStoresTheClientsBillAsTheOrderId()
+        {
+            var r = Api.Call("business.cert.depot.item.edit", @"{""id"":""C1"",""bill"":""O77"",""depot_id"":""D1""}");
+            Assert.True(r.Success, r.MessageInfo);
+            var s = One("update u_certdpt");
+            Assert.Equal("O77", P(s, "orderid"));
+            Assert.DoesNotContain("bill=", s.Sql);
+        }
+
         [Theory]
         [InlineData("business.finace.retailpricefix.item.get", "FROM dbo.u_retailpricefollow")]
         [InlineData("business.finace.sellpricefix.item.get", "FROM dbo.u_sellpricefollow")]

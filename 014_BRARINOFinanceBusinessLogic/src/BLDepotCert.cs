@@ -114,7 +114,7 @@ namespace BRARINO.Finance.BusinessLogic
                 // Edit neither reads nor checks the approval or posting flags.
                 var srm = new
                 {
-                    bill = vo.GetValue("bill"),
+                    orderid = vo.GetValue("bill"),
                     selltype = vo.GetValue("selltype"),
                     salestype = vo.GetValue("salestype"),
                     depot_id = vo.GetValue("depot_id"),
@@ -128,7 +128,7 @@ namespace BRARINO.Finance.BusinessLogic
                 };
                 self.CheckStringParams("单据id", vo.GetString("id"), true, 301);
                 self.CheckObjectParams("店铺id", srm.depot_id, true, 301);
-                // bill is part of the update set, so an edit can overwrite the voucher number.
+                // As in Add, the client's bill field is the order id; the voucher number stays.
                 dbi.edit(db, srm, vo.GetString("id"));
             }
 
