@@ -228,6 +228,18 @@ namespace Tests
             Assert.Equal("R1", P(s, "w_id"));
         }
 
+        [Theory]
+        [InlineData(2, "sure_name", "sure_date")]
+        public void ReceiptVoucherStateChangeStoresTheUsersNameAndADate(int states, string name, string date)
+        {
+            var r = Api.Call("business.certlist.states.edit", @"{""id"":""R1"",""states"":" + states + @",""date"":""2026-03-01""}",
+                Api.Rows(new DbObject { { "id", "R1" }, { "chk_sure", 1 }, { "sure", 0 } }));
+            Assert.True(r.Success, r.MessageInfo);
+            var s = One("update u_certlist");
+            Assert.Equal("admin", P(s, name));
+            Assert.IsType<DateTime>(P(s, date));
+        }
+
         [Fact]
         public void ReceiptVoucherMerchantsAddsOnlyThoseNotYetLines()
         {

@@ -302,8 +302,8 @@ values(dbo.func_newid(),'{0}','{1}','{2}','{3}','{4}');", EscapeSql(id), EscapeS
                         {
                             states = 2,
                             sure = 1,
-                            sure_name = self.UserId,
-                            sure_date = self.UserName,
+                            sure_name = self.UserName,
+                            sure_date = date,
                             comment = comment,
                             upd_date = date
                         };
