@@ -230,6 +230,7 @@ namespace Tests
 
         [Theory]
         [InlineData(2, "sure_name", "sure_date")]
+        [InlineData(4, "chk_sure_name", "chk_del_date")]
         public void ReceiptVoucherStateChangeStoresTheUsersNameAndADate(int states, string name, string date)
         {
             var r = Api.Call("business.certlist.states.edit", @"{""id"":""R1"",""states"":" + states + @",""date"":""2026-03-01""}",

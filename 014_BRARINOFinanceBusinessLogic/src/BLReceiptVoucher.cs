@@ -325,7 +325,7 @@ values(dbo.func_newid(),'{0}','{1}','{2}','{3}','{4}');", EscapeSql(id), EscapeS
                             chk_sure = 0,
                             chk_del_name = 0,
                             chk_name = self.UserId,
-                            chk_del_date = self.UserName,
+                            chk_del_date = self.GetDate,
                             chk_date = self.GetDate,
                             chk_sure_date = self.GetDate,
                             chk_sure_name = self.UserName,
