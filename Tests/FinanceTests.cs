@@ -86,6 +86,16 @@ namespace Tests
             Assert.Equal("D9", P(s, "w_id"));
         }
 
+        [Fact]
+        public void DepotCertEditStoresTheClientsBillAsTheOrderId()
+        {
+            var r = Api.Call("business.cert.depot.item.edit", @"{""id"":""C1"",""bill"":""O77"",""depot_id"":""D1""}");
+            Assert.True(r.Success, r.MessageInfo);
+            var s = One("update u_certdpt");
+            Assert.Equal("O77", P(s, "orderid"));
+            Assert.DoesNotContain("bill=", s.Sql);
+        }
+
         [Theory]
         [InlineData("business.finace.retailpricefix.item.get", "FROM dbo.u_retailpricefollow")]
         [InlineData("business.finace.sellpricefix.item.get", "FROM dbo.u_sellpricefollow")]
@@ -216,6 +226,19 @@ namespace Tests
             var s = One("update u_certlist");
             Assert.Equal(1, Convert.ToInt32(P(s, "chk_sure")));
             Assert.Equal("R1", P(s, "w_id"));
+        }
+
+        [Theory]
+        [InlineData(2, "sure_name", "sure_date")]
+        [InlineData(4, "chk_sure_name", "chk_del_date")]
+        public void ReceiptVoucherStateChangeStoresTheUsersNameAndADate(int states, string name, string date)
+        {
+            var r = Api.Call("business.certlist.states.edit", @"{""id"":""R1"",""states"":" + states + @",""date"":""2026-03-01""}",
+                Api.Rows(new DbObject { { "id", "R1" }, { "chk_sure", 1 }, { "sure", 0 } }));
+            Assert.True(r.Success, r.MessageInfo);
+            var s = One("update u_certlist");
+            Assert.Equal("admin", P(s, name));
+            Assert.IsType<DateTime>(P(s, date));
         }
 
         [Fact]

@@ -302,8 +302,8 @@ values(dbo.func_newid(),'{0}','{1}','{2}','{3}','{4}');", EscapeSql(id), EscapeS
                         {
                             states = 2,
                             sure = 1,
-                            sure_name = self.UserId,
-                            sure_date = self.UserName,
+                            sure_name = self.UserName,
+                            sure_date = date,
                             comment = comment,
                             upd_date = date
                         };
@@ -325,7 +325,7 @@ values(dbo.func_newid(),'{0}','{1}','{2}','{3}','{4}');", EscapeSql(id), EscapeS
                             chk_sure = 0,
                             chk_del_name = 0,
                             chk_name = self.UserId,
-                            chk_del_date = self.UserName,
+                            chk_del_date = self.GetDate,
                             chk_date = self.GetDate,
                             chk_sure_date = self.GetDate,
                             chk_sure_name = self.UserName,
