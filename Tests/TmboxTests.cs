@@ -93,6 +93,15 @@ namespace Tests
             Assert.True(Api.Statements.IndexOf(copy) < Api.Statements.Count - 1);
         }
 
+        // An item that the other boxes of the bill already hold in full gets no line, not 0 or less.
+        [Fact]
+        public void SubCopyLeavesOutItemsTheOtherBoxesHoldInFull()
+        {
+            var r = Api.Call("business.tmbox.msellset.sub.copy", "{\"id\":\"S1\",\"boxid\":\"B1\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Contains("HAVING SUM(sub.nums) > 0", Api.Sql("FROM u_msellsub WHERE code = @id").Single().Sql);
+        }
+
         [Fact]
         public void SelljhStampsThePickerOnThePickingBill()
         {

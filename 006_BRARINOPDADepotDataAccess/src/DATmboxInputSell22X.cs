@@ -87,7 +87,7 @@ from u_tmbox a,sub b where a.id=b.code;";
             // Fills the box with what is left to pack: the ordered quantity minus what all boxes
             // of the order hold. The delete runs first so this box's own lines do not count
             // against it. Example: ordered 10, other boxes 7 gives a line of 3. Items that are
-            // already fully packed get 0.
+            // already fully packed get no line.
             string sqlCmd = @"DELETE FROM dbo.u_tmboxsub WHERE code = @boxid;
 WITH sub AS
 (
@@ -99,7 +99,8 @@ WITH sub AS
 INSERT INTO u_tmboxsub(id,code,clothing_id,nums)
 SELECT dbo.func_newid(),@boxid,sub.clothing_id,SUM(sub.nums)
 FROM sub 
-GROUP BY sub.clothing_id;";
+GROUP BY sub.clothing_id
+HAVING SUM(sub.nums) > 0;";
             db.Execute(sqlCmd, new { id = id, boxid = box_id });
         }
         #endregion

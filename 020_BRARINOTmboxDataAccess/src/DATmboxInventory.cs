@@ -94,7 +94,7 @@ from u_tmbox a,sub b where a.id=b.code;";
         {
             // The box's own lines are deleted first, so the remainder counts only the other boxes
             // of the source. For example, 10 on the source with 4 in other boxes puts 6 into this
-            // box. Over-packed items get negative quantities, and fully packed items get a 0 line.
+            // box. Fully packed or over-packed items get no line.
             string s = @"DELETE FROM dbo.u_tmboxsub WHERE code = @boxid;
 WITH sub AS
 (
@@ -106,7 +106,8 @@ WITH sub AS
 INSERT INTO u_tmboxsub(id,code,clothing_id,nums)
 SELECT dbo.func_newid(),@boxid,sub.clothing_id,SUM(sub.nums)
 FROM sub 
-GROUP BY sub.clothing_id;";
+GROUP BY sub.clothing_id
+HAVING SUM(sub.nums) > 0;";
             db.Execute(s, new object[] { new { id, boxid = box_id } });
         }
     }

@@ -83,14 +83,15 @@ WITH sub AS
 INSERT INTO u_tmboxsub(id,code,clothing_id,nums)
 SELECT dbo.func_newid(),@boxid,sub.clothing_id,SUM(sub.nums)
 FROM sub 
-GROUP BY sub.clothing_id;";
+GROUP BY sub.clothing_id
+HAVING SUM(sub.nums) > 0;";
             db.Execute(s, new object[] { new { id, boxid = box_id } });
         }
 
         public void copySubTobox(DbBase db, string id, string box_id)
         {
             // Clears this box, then stores the move quantity minus what other boxes already hold,
-            // for example 12 - 12 = 0, which still writes a 0 line.
+            // for example 12 - 5 = 7. An item the other boxes already hold in full gets no line.
             string s = @"DELETE FROM dbo.u_tmboxsub WHERE code = @boxid;
 WITH sub AS
 (
@@ -102,7 +103,8 @@ WITH sub AS
 INSERT INTO u_tmboxsub(id,code,clothing_id,nums)
 SELECT dbo.func_newid(),@boxid,sub.clothing_id,SUM(sub.nums)
 FROM sub 
-GROUP BY sub.clothing_id;";
+GROUP BY sub.clothing_id
+HAVING SUM(sub.nums) > 0;";
             db.Execute(s, new object[] { new { id, boxid = box_id } });
         }
 

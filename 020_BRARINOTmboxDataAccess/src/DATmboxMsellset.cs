@@ -45,7 +45,7 @@ from u_tmbox a,sub b where a.id=b.code;";
         {
             // Clears this box first so its old lines are not subtracted. It then stores the
             // u_msellsub quantity minus what other boxes of the document already hold, for example
-            // 8 - 5 = 3.
+            // 8 - 5 = 3. An item the other boxes already hold in full gets no line.
             string s = @"DELETE FROM dbo.u_tmboxsub WHERE code = @boxid;
 WITH sub AS
 (
@@ -57,7 +57,8 @@ WITH sub AS
 INSERT INTO u_tmboxsub(id,code,clothing_id,nums)
 SELECT dbo.func_newid(),@boxid,sub.clothing_id,SUM(sub.nums)
 FROM sub 
-GROUP BY sub.clothing_id;";
+GROUP BY sub.clothing_id
+HAVING SUM(sub.nums) > 0;";
             db.Execute(s, new object[] { new { id, boxid = box_id } });
         }
 

@@ -42,8 +42,8 @@ from u_tmbox a,sub b where a.id=b.code;";
         public void copySubTobox(DbBase db, string id, string box_id)
         {
             // Clears this box, then stores the outbound quantity minus what other boxes of the
-            // document already hold. For example, 9 - 3 = 6, and over-packed items come out
-            // negative.
+            // document already hold. For example, 9 - 3 = 6, and fully packed or over-packed
+            // items get no line.
             string s = @"DELETE FROM dbo.u_tmboxsub WHERE code = @boxid;
 WITH sub AS
 (
@@ -55,7 +55,8 @@ WITH sub AS
 INSERT INTO u_tmboxsub(id,code,clothing_id,nums)
 SELECT dbo.func_newid(),@boxid,sub.clothing_id,SUM(sub.nums)
 FROM sub 
-GROUP BY sub.clothing_id;";
+GROUP BY sub.clothing_id
+HAVING SUM(sub.nums) > 0;";
             db.Execute(s, new object[] { new { id, boxid = box_id } });
         }
 

@@ -93,7 +93,7 @@ from u_tmbox a,sub b where a.id=b.code;";
         public void copySubTobox(DbBase db, string id, string box_id)
         {
             // Clears this box, then stores the notice quantity minus what other boxes of the
-            // notice hold. Over-packed items come out negative.
+            // notice hold. Items the other boxes already hold in full get no line.
             string s = @"DELETE FROM dbo.u_tmboxsub WHERE code = @boxid;
 WITH sub AS
 (
@@ -105,7 +105,8 @@ WITH sub AS
 INSERT INTO u_tmboxsub(id,code,clothing_id,nums)
 SELECT dbo.func_newid(),@boxid,sub.clothing_id,SUM(sub.nums)
 FROM sub 
-GROUP BY sub.clothing_id;";
+GROUP BY sub.clothing_id
+HAVING SUM(sub.nums) > 0;";
             db.Execute(s, new object[] { new { id, boxid = box_id } });
         }
 

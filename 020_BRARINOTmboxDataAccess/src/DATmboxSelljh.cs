@@ -68,7 +68,7 @@ WHERE a.code = @code", new object[] { where });
         public void copySubTobox(DbBase db, string id, string box_id)
         {
             // Clears this box, then fills it with the combined sell lines not yet packed in any
-            // other box. Over-packed items get negative quantities.
+            // other box. Items the other boxes already hold in full get no line.
             string s = @"DELETE FROM dbo.u_tmboxsub WHERE code = @boxid;
 WITH sub AS
 (
@@ -80,7 +80,8 @@ WITH sub AS
 INSERT INTO u_tmboxsub(id,code,clothing_id,nums)
 SELECT dbo.func_newid(),@boxid,sub.clothing_id,SUM(sub.nums)
 FROM sub 
-GROUP BY sub.clothing_id;";
+GROUP BY sub.clothing_id
+HAVING SUM(sub.nums) > 0;";
             db.Execute(s, new object[] { new { id, boxid = box_id } });
         }
 
