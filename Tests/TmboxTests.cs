@@ -234,6 +234,16 @@ namespace Tests
             Assert.Equal("F1", main.Parameters["w_id"]);
         }
 
+        // Two lines of one item on the dispatch bill are capped together against what the plan leaves open.
+        [Fact]
+        public void DispatchRebuildCapsTheBillsLinesOfAnItemTogether()
+        {
+            var r = Api.Call("business.boxmovecdfh.item.editrefplandif", "{\"id\":\"M1\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            var sub = Api.Sql("LEFT OUTER JOIN dbo.b_clothing ci ON reft.clothing_id = ci.id").Single();
+            Assert.Contains("GROUP BY m.cz_id , msub.clothing_id ) qwsh", System.Text.RegularExpressions.Regex.Replace(sub.Sql, @"\s+", " "));
+        }
+
         // The pick list's box count is kept on u_sellpick by the sale id, which its SQL reads as @code.
         [Theory]
         [InlineData("business.tmbox.sub.diff.update", "{\"box_id\":\"B1\",\"boxsub_id\":\"S1\",\"tm_id\":\"T1\",\"sell_id\":\"X1\"}", new string[0], "update u_sellpick set box_nums", "X1")]

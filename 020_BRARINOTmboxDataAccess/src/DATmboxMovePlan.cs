@@ -1010,12 +1010,10 @@ namespace BRARINO.Tmbox.DataAccess
         {
             #region sql
 
-            // Each row is one u_movesub line of this dispatch bill, capped at what the plan still
-            // leaves open, using the same CASE as the style query: nums = plan - ysh when wsh
-            // exceeds it, else wsh. Example: plan 10, ysh 4, wsh 8 gives nums 6. qwsh is not
-            // grouped, so two bill lines for the same clothing_id each get capped separately
-            // against the same open amount. With plan 10, ysh 4 and lines of 5 and 5, each yields
-            // 5 and the total of 10 is above the open 6.
+            // Each row is one clothing_id of this dispatch bill, its u_movesub lines summed into
+            // wsh and capped at what the plan still leaves open, using the same CASE as the style
+            // query: nums = plan - ysh when wsh exceeds it, else wsh. Example: plan 10, ysh 4, wsh
+            // 8 gives nums 6, and so do two lines of 5 and 5.
             string strSql = @"SELECT  ci.style_id ,
                                     reft.clothing_id ,
                                     reft.j_cost ,
@@ -1048,16 +1046,18 @@ namespace BRARINO.Tmbox.DataAccess
                                                         qwsh.comment
                                                  FROM   ( SELECT    m.cz_id ,
                                                                     msub.clothing_id ,
-                                                                    ISNULL(msub.nums, 0) nums ,
-                                                                    msub.j_cost ,
-                                                                    msub.j_price ,
-                                                                    msub.x_price ,
-                                                                    msub.discount ,
-                                                                    msub.s_price ,
-                                                                    msub.comment
+                                                                    SUM(ISNULL(msub.nums, 0)) nums ,
+                                                                    MAX(msub.j_cost) j_cost ,
+                                                                    MAX(msub.j_price) j_price ,
+                                                                    MAX(msub.x_price) x_price ,
+                                                                    MAX(msub.discount) discount ,
+                                                                    MAX(msub.s_price) s_price ,
+                                                                    MAX(msub.comment) comment
                                                           FROM      dbo.u_move m
                                                                     INNER JOIN dbo.u_movesub msub ON m.id = msub.code
                                                           WHERE     m.id = @bill_id
+                                                          GROUP BY  m.cz_id ,
+                                                                    msub.clothing_id
                                                         ) qwsh
                                                         LEFT OUTER JOIN ( SELECT    m.cz_id ,
                                                                                     msub.clothing_id ,
@@ -1343,11 +1343,10 @@ namespace BRARINO.Tmbox.DataAccess
         {
             #region sql
 
-            // One row per u_msellsub line of this receipt, each capped separately at plan - ysh
-            // when wsh exceeds it. Example: plan 10, ysh 4, wsh 8 gives 6. Lines of the same
-            // clothing_id are not merged, so together they can exceed the open amount. Unplanned
-            // goods are dropped by the INNER JOIN, and plan lines are not summed, so a clothing_id
-            // planned on two lines produces two rows per bill line.
+            // One row per clothing_id of this receipt, its u_msellsub lines summed into wsh and
+            // capped at plan - ysh when wsh exceeds it. Example: plan 10, ysh 4, wsh 8 gives 6, and
+            // so do two lines of 5 and 5. Unplanned goods are dropped by the INNER JOIN, and plan
+            // lines are not summed, so a clothing_id planned on two lines produces two rows.
             string strSql = @"SELECT  ci.style_id ,
                                     reft.clothing_id ,
                                     reft.j_cost ,
@@ -1380,16 +1379,18 @@ namespace BRARINO.Tmbox.DataAccess
                                                         qwsh.comment
                                                  FROM   ( SELECT    ms.cz_id ,
                                                                     mssub.clothing_id ,
-                                                                    ISNULL(mssub.nums, 0) nums ,
-                                                                    mssub.j_cost ,
-                                                                    mssub.j_price ,
-                                                                    mssub.x_price ,
-                                                                    mssub.discount ,
-                                                                    mssub.s_price ,
-                                                                    mssub.comment
+                                                                    SUM(ISNULL(mssub.nums, 0)) nums ,
+                                                                    MAX(mssub.j_cost) j_cost ,
+                                                                    MAX(mssub.j_price) j_price ,
+                                                                    MAX(mssub.x_price) x_price ,
+                                                                    MAX(mssub.discount) discount ,
+                                                                    MAX(mssub.s_price) s_price ,
+                                                                    MAX(mssub.comment) comment
                                                           FROM      dbo.u_msell ms
                                                                     INNER JOIN dbo.u_msellsub mssub ON ms.id = mssub.code
                                                           WHERE     ms.id = @bill_id
+                                                          GROUP BY  ms.cz_id ,
+                                                                    mssub.clothing_id
                                                         ) qwsh
                                                         LEFT OUTER JOIN ( SELECT    ms.cz_id ,
                                                                                     mssub.clothing_id ,
