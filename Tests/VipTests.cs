@@ -215,6 +215,17 @@ namespace Tests
             Assert.Single(Api.Statements);
         }
 
+        // Closing a top-up plan keeps its approval, so the guards of an approved plan still hold.
+        [Fact]
+        public void BalancePlanCloseKeepsTheApproval()
+        {
+            var r = Api.Call("business.vipbalance.item.ovsure", "{\"id\":\"P1\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            var update = Api.Sql("update u_vipbalancepro set ov_sure=@ov_sure").Single();
+            Assert.Equal("P1", update.Parameters["w_id"]);
+            Assert.False(update.Parameters.ContainsKey("chk_sure"));
+        }
+
         // Saves keep each value in its own column.
         [Fact]
         public void BalancePlanAddStoresCardTextAndSellTypeInTheirColumns()

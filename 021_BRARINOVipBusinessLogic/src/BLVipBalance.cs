@@ -280,10 +280,9 @@ namespace BRARINO.Vip.BusinessLogic
             {
                 DAVipBalance sql = new DAVipBalance();
 
-                // Closing sets ov_sure = 1 and chk_sure = -1 together with the closer's name and
-                // date. Add and the depot and coupon guards treat chk_sure > 0 as approved, so a
-                // closed plan is not blocked by those guards.
-                var d = new { ov_sure = 1, ou_name = this.self.UserName, ou_date = this.self.GetDate, chk_sure = -1 };
+                // Closing sets ov_sure = 1 together with the closer's name and date, and keeps
+                // chk_sure, so the depot and coupon guards still block a closed approved plan.
+                var d = new { ov_sure = 1, ou_name = this.self.UserName, ou_date = this.self.GetDate };
                 sql.edit(db, d, id);
 
             }
