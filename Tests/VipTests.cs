@@ -80,6 +80,18 @@ namespace Tests
             Assert.NotEmpty(Api.Sql("FROM vip_account"));
         }
 
+        // The stored value used is weighed against the stored balance, the gift used against the gift balance.
+        [Fact]
+        public void BalanceUseWeighsEachAmountAgainstItsOwnBalance()
+        {
+            var r = Api.Call("business.vip.balance.item.jud", "{\"vipuser_id\":\"7\",\"balance\":\"10\",\"waysums\":\"5\"}",
+                Api.Rows(new DbObject { { "vipuser_id", "7" } }));
+            Assert.False(r.Success);
+            Assert.Equal("使用的赠送金额不能大于赠送余额！", r.MessageInfo);
+            Assert.Equal(10m, Api.Param("ISNULL(balance, 0) >=", "balance"));
+            Assert.Equal(5m, Api.Param("ISNULL(waysums, 0) >=", "cal_waysums"));
+        }
+
         [Fact]
         public void DepotTransferClearsTheEmployeeOnlyWhenAsked()
         {

@@ -13,10 +13,19 @@ namespace BRARINO.Vip.DataAccess
         /// <summary>
         /// 核对余额
         /// </summary>
-        public bool ExistsAccountBalance(DbBase db, decimal cal_waysums, string vipuser_id)
+        public bool ExistsAccountBalance(DbBase db, decimal balance, string vipuser_id)
         {
-            // True only when the member's account holds at least cal_waysums. A null waysums
-            // counts as 0, so a null balance passes only when the amount needed is 0 or less.
+            // True only when the member's stored balance is at least balance. A null balance
+            // counts as 0, so it passes only when the amount needed is 0 or less.
+            string strSql = @"SELECT * FROM vip_account
+WHERE ISNULL(balance, 0) >= @balance AND vipuser_id = @vipuser_id";
+            return db.ExistsSql(strSql, new { balance = balance, vipuser_id = vipuser_id });
+        }
+
+        public bool ExistsAccountWaysums(DbBase db, decimal cal_waysums, string vipuser_id)
+        {
+            // The same for the gift balance: true only when waysums, null counted as 0, is at
+            // least cal_waysums.
             string strSql = @"SELECT * FROM vip_account
 WHERE ISNULL(waysums, 0) >= @cal_waysums AND vipuser_id = @vipuser_id";
             return db.ExistsSql(strSql, new { cal_waysums = cal_waysums, vipuser_id = vipuser_id });

@@ -30,7 +30,7 @@ namespace BRARINO.Vip.BusinessLogic
                     entity.Tag = -1;
                     throw new ResultException("使用的储值金额不能大于储值余额！");                   
                 }
-                if (!daVipBalanceUse.ExistsAccountBalance(db, para.GetDecimal("waysums"), para.GetString("vipuser_id")))
+                if (!daVipBalanceUse.ExistsAccountWaysums(db, para.GetDecimal("waysums"), para.GetString("vipuser_id")))
                 {
                     entity.Tag = -1;
                     throw new ResultException("使用的赠送金额不能大于赠送余额！");                 
