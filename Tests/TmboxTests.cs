@@ -93,6 +93,15 @@ namespace Tests
             Assert.True(Api.Statements.IndexOf(copy) < Api.Statements.Count - 1);
         }
 
+        // An item that the other boxes of the bill already hold in full gets no line, not 0 or less.
+        [Fact]
+        public void SubCopyLeavesOutItemsTheOtherBoxesHoldInFull()
+        {
+            var r = Api.Call("business.tmbox.msellset.sub.copy", "{\"id\":\"S1\",\"boxid\":\"B1\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Contains("HAVING SUM(sub.nums) > 0", Api.Sql("FROM u_msellsub WHERE code = @id").Single().Sql);
+        }
+
         [Fact]
         public void SelljhStampsThePickerOnThePickingBill()
         {
@@ -223,6 +232,16 @@ namespace Tests
             Assert.Equal(5, main.Parameters["nums"]);
             Assert.Equal(50m, main.Parameters["s_sums"]);
             Assert.Equal("F1", main.Parameters["w_id"]);
+        }
+
+        // Two lines of one item on the dispatch bill are capped together against what the plan leaves open.
+        [Fact]
+        public void DispatchRebuildCapsTheBillsLinesOfAnItemTogether()
+        {
+            var r = Api.Call("business.boxmovecdfh.item.editrefplandif", "{\"id\":\"M1\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            var sub = Api.Sql("LEFT OUTER JOIN dbo.b_clothing ci ON reft.clothing_id = ci.id").Single();
+            Assert.Contains("GROUP BY m.cz_id , msub.clothing_id ) qwsh", System.Text.RegularExpressions.Regex.Replace(sub.Sql, @"\s+", " "));
         }
 
         // The pick list's box count is kept on u_sellpick by the sale id, which its SQL reads as @code.

@@ -80,6 +80,18 @@ namespace Tests
             Assert.NotEmpty(Api.Sql("FROM vip_account"));
         }
 
+        // The stored value used is weighed against the stored balance, the gift used against the gift balance.
+        [Fact]
+        public void BalanceUseWeighsEachAmountAgainstItsOwnBalance()
+        {
+            var r = Api.Call("business.vip.balance.item.jud", "{\"vipuser_id\":\"7\",\"balance\":\"10\",\"waysums\":\"5\"}",
+                Api.Rows(new DbObject { { "vipuser_id", "7" } }));
+            Assert.False(r.Success);
+            Assert.Equal("使用的赠送金额不能大于赠送余额！", r.MessageInfo);
+            Assert.Equal(10m, Api.Param("ISNULL(balance, 0) >=", "balance"));
+            Assert.Equal(5m, Api.Param("ISNULL(waysums, 0) >=", "cal_waysums"));
+        }
+
         [Fact]
         public void DepotTransferClearsTheEmployeeOnlyWhenAsked()
         {
@@ -213,6 +225,17 @@ namespace Tests
             Assert.False(r.Success);
             Assert.Equal(message, r.MessageInfo);
             Assert.Single(Api.Statements);
+        }
+
+        // Closing a top-up plan keeps its approval, so the guards of an approved plan still hold.
+        [Fact]
+        public void BalancePlanCloseKeepsTheApproval()
+        {
+            var r = Api.Call("business.vipbalance.item.ovsure", "{\"id\":\"P1\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            var update = Api.Sql("update u_vipbalancepro set ov_sure=@ov_sure").Single();
+            Assert.Equal("P1", update.Parameters["w_id"]);
+            Assert.False(update.Parameters.ContainsKey("chk_sure"));
         }
 
         // Saves keep each value in its own column.
