@@ -2234,7 +2234,7 @@ AND a.id = @id",new { id });
                 }
                 else if (itemname.Equals("退货发货"))
                 {
-                    var ds = new Cloud.DataService.BusinessLogic.DSMsell(self.Params);
+                    var ds = new Cloud.DataService.BusinessLogic.DSOutindentSet(self.Params);
                     var bill = da.GetOutIndentSetBill(db, id);
                     if (bill.GetInt32("get_sure") > 0)
                     {
@@ -2245,7 +2245,7 @@ AND a.id = @id",new { id });
                         if (bill.GetInt32("sure") > 0)
                         {
                             db.BeginTransaction();
-                            ds.UnSure(db, id);
+                            ds.Unsure(db, id);
                             db.Update("u_outindentset", new { sure = 0, get_sure = 0 }, new { id });
                             db.Delete("u_outindentset", new { id });
                             //销售打印表同样删除
