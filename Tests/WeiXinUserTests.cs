@@ -292,6 +292,16 @@ namespace Tests
             Assert.Contains(Api.Statements, s => s.Sql.Contains("ISNULL(NULLIF(a.vipuser_id, ''), '0') != '0'"));
         }
 
+        [Fact]
+        public void MemberDetailRankingBySalespersonPerBillGivesItsBillsTheirOwnAlias()
+        {
+            var r = Api.Call("business.weixin.bi.vip.retailsub.rank.get", "{\"filter_group\":\"营业员-按单\",\"filter_data\":\"{\\\"employe_id\\\":\\\"E1\\\"}\",\"filter_dtype\":\"按款汇总\"," + Range + "}");
+            Assert.True(r.Success, r.MessageInfo);
+            var main = Part("INTO #temp_main", "WHERE 1 = 1");
+            Assert.Contains("LEFT JOIN b_employe AS c ON", main);
+            Assert.Contains(") AS emp ON a.id = emp.code", main);
+        }
+
         [Theory]
         [InlineData("business.weixin.bi.retailsub.rank.get")]
         [InlineData("business.weixin.bi.vip.retailsub.rank.get")]

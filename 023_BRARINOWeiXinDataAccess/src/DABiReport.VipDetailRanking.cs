@@ -243,7 +243,7 @@ INNER JOIN (
 	FROM dbo.u_retailemp AS a
 	INNER JOIN #temp_re AS b ON a.code = b.id
 	INNER JOIN #through AS c ON a.emp_id = c.id
-) AS c ON a.id = c.code");
+) AS emp ON a.id = emp.code");
             }
             if (p.Get("filter_group").Value == "营业员-按明细")
             {
