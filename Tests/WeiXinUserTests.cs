@@ -67,6 +67,14 @@ namespace Tests
             Assert.Empty(Api.Statements);
         }
 
+        [Fact]
+        public void LookPictureIndentTakesTheLastPickDateOfItsOwnCustomer()
+        {
+            var r = Api.Call("business.weixin.wholesale.lookpicture.indent.item.get", "{\"employe_id\":\"E1\"}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Contains("WHERE k.sure > 0 AND k.customer_id = a.customer_id", Api.Sql("AS max_pick_date").Single().Sql);
+        }
+
         [Theory]
         [InlineData("畅销款排名", 4)]
         [InlineData("no such title", 0)]

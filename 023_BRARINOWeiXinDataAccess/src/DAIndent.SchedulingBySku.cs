@@ -160,9 +160,8 @@ ORDER BY e.styleid,f.colorid,g.showorder,g.sizeid;");
         public DbObject GetWholeSaleLookPictureIndent(DbBase db, string employe_id)
         {
             StringBuilder sb = new StringBuilder();
-            // The max_pick_date subquery reuses alias a for u_indent. It therefore returns the
-            // latest confirm date over all confirmed indents, not one tied to this employee or
-            // pickup order.
+            // max_pick_date is the latest confirm date of the indents of this pickup order's
+            // customer.
             sb.AppendLine(@"
 SELECT CAST(a.id AS VARCHAR(50)) AS id,
        CAST(a.customer_id AS VARCHAR(50)) AS customer_id,
@@ -172,9 +171,9 @@ SELECT CAST(a.id AS VARCHAR(50)) AS id,
        c.depotid AS setdepotid,c.s_name AS setdepot_name,
        d.depotid AS depotid,d.s_name AS depot_name,a.comment,a.cr_date,a.cr_name,
        (
-			SELECT MAX(CONVERT(VARCHAR(19), a.sure_date, 120)) AS max_pick_date
-			FROM dbo.u_indent AS a
-			WHERE a.sure > 0
+			SELECT MAX(CONVERT(VARCHAR(19), k.sure_date, 120)) AS max_pick_date
+			FROM dbo.u_indent AS k
+			WHERE k.sure > 0 AND k.customer_id = a.customer_id
 	   ) AS max_pick_date
 FROM dbo.u_picture_indent AS a
 LEFT JOIN dbo.h_customer AS b ON a.customer_id = b.id
