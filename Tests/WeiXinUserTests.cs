@@ -68,11 +68,11 @@ namespace Tests
         }
 
         [Fact]
-        public void LookPictureIndentTakesTheLastPickDateOfItsOwnCustomer()
+        public void LookPictureIndentTakesTheLastPickDateOfItsOwnIndents()
         {
             var r = Api.Call("business.weixin.wholesale.lookpicture.indent.item.get", "{\"employe_id\":\"E1\"}");
             Assert.True(r.Success, r.MessageInfo);
-            Assert.Contains("WHERE k.sure > 0 AND k.customer_id = a.customer_id", Api.Sql("AS max_pick_date").Single().Sql);
+            Assert.Contains("WHERE k.sure > 0 AND k.by_look = 1 AND k.customer_id = a.customer_id", Api.Sql("AS max_pick_date").Single().Sql);
         }
 
         [Theory]

@@ -160,8 +160,8 @@ ORDER BY e.styleid,f.colorid,g.showorder,g.sizeid;");
         public DbObject GetWholeSaleLookPictureIndent(DbBase db, string employe_id)
         {
             StringBuilder sb = new StringBuilder();
-            // max_pick_date is the latest confirm date of the indents of this pickup order's
-            // customer.
+            // max_pick_date is the latest confirm date of the indents made from this pickup order
+            // (by_look, with its customer and depots, as the look-picture handlers find them).
             sb.AppendLine(@"
 SELECT CAST(a.id AS VARCHAR(50)) AS id,
        CAST(a.customer_id AS VARCHAR(50)) AS customer_id,
@@ -173,7 +173,8 @@ SELECT CAST(a.id AS VARCHAR(50)) AS id,
        (
 			SELECT MAX(CONVERT(VARCHAR(19), k.sure_date, 120)) AS max_pick_date
 			FROM dbo.u_indent AS k
-			WHERE k.sure > 0 AND k.customer_id = a.customer_id
+			WHERE k.sure > 0 AND k.by_look = 1 AND k.customer_id = a.customer_id
+				AND k.setdepot_id = a.setdepot_id AND k.depot_id = a.depot_id
 	   ) AS max_pick_date
 FROM dbo.u_picture_indent AS a
 LEFT JOIN dbo.h_customer AS b ON a.customer_id = b.id
