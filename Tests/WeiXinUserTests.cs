@@ -264,6 +264,15 @@ namespace Tests
             Assert.Contains("AS th ON b.clothing_id = th.id", Part("FROM #temp_hb AS a", "GROUP BY"));
         }
 
+        [Fact]
+        public void YearOnYearByStoreAndStyleCountsOnlyThePermittedStyles()
+        {
+            var r = Api.Call("business.weixin.bi.retail.btrate.get", "{\"filter_group\":\"店铺+款式\"," + Range + "}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Contains("AS cloth ON b.clothing_id = cloth.clothing_id", Part("FROM #temp_re AS tb", "GROUP BY"));
+            Assert.Contains("AS cloth ON b.clothing_id = cloth.clothing_id", Part("FROM #temp_tb AS tb", "GROUP BY"));
+        }
+
         [Theory]
         [InlineData("business.weixin.bi.new.vip.retail.rank.get", "会员纳新指标", "店铺省份")]
         [InlineData("business.weixin.bi.new.vip.retail.rank.get", "会员纳新指标", "店铺")]

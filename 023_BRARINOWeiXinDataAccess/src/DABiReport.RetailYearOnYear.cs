@@ -1728,8 +1728,7 @@ INNER JOIN b_color AS e ON c.color_id = e.id
 GROUP BY b.depotid,d.styleid,e.colorid
 ORDER BY SUM(a.znums) DESC,SUM(a.tb_znums) DESC");
                 }
-                // Store and style are one key. sb_jc is not added in this branch, unlike the store
-                // plus clothing code and store plus colour groupings.
+                // Store and style are one key.
                 if (p.Get("filter_group").Value == "店铺+款式")
                 {
                     main_sql.AppendLine(@"
@@ -1756,6 +1755,7 @@ FROM #temp_re AS tb (NOLOCK)
 INNER JOIN dbo.u_retail AS a ON tb.id = a.id
 INNER JOIN dbo.u_retailsub AS b ON a.id = b.code
 INNER JOIN #temp_brand AS brand ON b.clothing_id = brand.clothing_id
+" + sb_jc.ToString() + @"
 WHERE 1 = 1 " + sb_wl.ToString() + @"
 " + (obj_params.GetBoolean("P1001343") ? "AND ISNULL(b.fcalcsums, 0) != 0" : "") + @"
 GROUP BY a.depot_id,b.clothing_id
@@ -1768,6 +1768,7 @@ FROM #temp_tb AS tb (NOLOCK)
 INNER JOIN dbo.u_retail AS a ON tb.id = a.id
 INNER JOIN dbo.u_retailsub AS b ON a.id = b.code
 INNER JOIN #temp_brand AS brand ON b.clothing_id = brand.clothing_id
+" + sb_jc.ToString() + @"
 WHERE 1 = 1 " + sb_wl.ToString() + @"
 " + (obj_params.GetBoolean("P1001343") ? "AND ISNULL(b.fcalcsums, 0) != 0" : "") + @"
 GROUP BY a.depot_id,b.clothing_id
