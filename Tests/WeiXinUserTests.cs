@@ -331,6 +331,16 @@ namespace Tests
             Assert.Contains(Api.Statements, s => s.Sql.Contains("a.st_dh_date = CONVERT(VARCHAR(10),b.sure_date,120)"));
         }
 
+        [Theory]
+        [InlineData("按款汇总", "t1.style_id = a.style_id)")]
+        [InlineData("按款色汇总", "t1.style_id = a.style_id AND t1.color_id = a.color_id)")]
+        public void MemberBestsellerFillInAddsOnlyItemsWithoutASalesRow(string dtype, string key)
+        {
+            var r = Api.Call("business.weixin.bi.vip.retailsub.rank.get", "{\"filter_report_menu_name\":\"畅销款排名\",\"filter_dtype\":\"" + dtype + "\"," + Range + "}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Contains("WHERE NOT EXISTS(SELECT TOP 1 1 FROM #temp_group AS t1 WHERE " + key, Part("INSERT INTO #temp_group", "GROUP BY"));
+        }
+
         // Filter state 3 keeps the requisitions that stock can cover: again_states is stored in the
         // temp table for each of its rows before the others are deleted, and the page is read after.
         [Fact]

@@ -283,8 +283,8 @@ WHERE 1 = 1
             var filter_dtype = p.Get("filter_dtype").Value;
             if (filter_dtype == "按款汇总") {
                 // TOP takes at most by_top styles from the grouped sales. The INSERT after it then
-                // adds a zero-sales row for every style in #temp_cloth, including styles that
-                // already have a sales row, so unsold styles still reach the result.
+                // adds a zero-sales row for every other style in #temp_cloth, so unsold styles
+                // still reach the result.
                 s.AppendLine(@"
 IF OBJECT_ID('tempdb..#temp_group') <> 0 DROP TABLE #temp_group
 SELECT TOP " + by_top + @"
@@ -319,6 +319,7 @@ FROM dbo.b_clothing AS a
 INNER JOIN #temp_cloth AS cloth ON a.id = cloth.clothing_id
 INNER JOIN dbo.b_style AS c ON a.style_id = c.id
 INNER JOIN dbo.b_looksub AS f ON c.brand_id = f.id
+WHERE NOT EXISTS(SELECT TOP 1 1 FROM #temp_group AS t1 WHERE t1.style_id = a.style_id)
 GROUP BY a.style_id
 
 --上市日期
@@ -467,6 +468,7 @@ INNER JOIN #temp_cloth AS cloth ON a.id = cloth.clothing_id
 INNER JOIN dbo.b_style AS c ON a.style_id = c.id
 INNER JOIN dbo.b_color AS d ON a.color_id = d.id
 INNER JOIN dbo.b_looksub AS f ON c.brand_id = f.id
+WHERE NOT EXISTS(SELECT TOP 1 1 FROM #temp_group AS t1 WHERE t1.style_id = a.style_id AND t1.color_id = a.color_id)
 GROUP BY a.style_id,a.color_id
 
 --上市日期
