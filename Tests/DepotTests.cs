@@ -224,6 +224,17 @@ namespace Tests
             Assert.Equal(price, (decimal)Api.Param("update dbo.u_ordersub", "s_price"));
         }
 
+        // A date-range refresh rounds each sale's invoice prices by its own shop's settings, not the user's (D01).
+        [Fact]
+        public void ScRefreshRoundsBySettingsOfTheSalesShop()
+        {
+            Ok(Api.Call("business.depot.sc.refresh", "{\"refresh_type\":\"1\",\"begdate\":\"2024-01-01\",\"enddate\":\"2024-01-31\"}",
+                Api.Rows(new DbObject("id", "D02")),
+                Api.Rows(new DbObject { { "id", "R1" }, { "code", "C1" } }),
+                Api.Rows(new DbObject { { "id", "L1" }, { "nums", 1 }, { "s_price", 10m }, { "x_price", 10m } })));
+            Assert.Equal("D02", Api.Param("select * from b_depot", "depot_id"));
+        }
+
         [Fact]
         public void PromoteBatchSetRollsBackWhenNothingIsSet()
         {

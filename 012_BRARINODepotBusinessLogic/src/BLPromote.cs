@@ -459,7 +459,7 @@ namespace BRARINO.Depot.BusinessLogic
                             // Rounding each non-last line before adding it to d_refreshsums2
                             // pushes all rounding error onto the last line. That keeps the sum of
                             // sc_sums equal to the pool.
-                            uprice = keepDecimal(da, DbBase, order_id, uprice);
+                            uprice = keepDecimal(da, DbBase, order_id, this.self.Depot_Id, uprice);
                             if (x_price == 0)
                             {
                                 udiscount = 0;//折扣
@@ -485,7 +485,7 @@ namespace BRARINO.Depot.BusinessLogic
                                 uprice = (d_sums2 == 0) ? s_price : ((s_sums - d_refreshsums2) / nums);
                             }
 
-                            uprice = keepDecimal(da, DbBase, order_id, uprice);
+                            uprice = keepDecimal(da, DbBase, order_id, this.self.Depot_Id, uprice);
                             if (x_price == 0)
                             {
                                 udiscount = 0;//折扣
@@ -688,7 +688,7 @@ namespace BRARINO.Depot.BusinessLogic
                 {
                     // A sale with several plan rows comes back once per plan, so a sale can be
                     // listed more than once in the returned codes.
-                    DbArray orders = db.Query("select distinct a.id,a.code,b.salespro_id from u_retail a (NOLOCK) left join u_retailsalespro b (NOLOCK) on a.id=b.code where a.code=@code", new { code = code });
+                    DbArray orders = db.Query("select distinct a.id,a.code,a.depot_id,b.salespro_id from u_retail a (NOLOCK) left join u_retailsalespro b (NOLOCK) on a.id=b.code where a.code=@code", new { code = code });
                     if (orders.Count == 0)
                     {
                         // Only the single-code refresh fails when nothing is found. The date-range
@@ -709,7 +709,7 @@ namespace BRARINO.Depot.BusinessLogic
                         {
                             // refreshSC swallows its own errors, so one failing sale does not stop
                             // the rest.
-                            refreshSC(db, id);
+                            refreshSC(db, id, order.GetString("depot_id"));
                         }
 
                     }
@@ -742,7 +742,7 @@ namespace BRARINO.Depot.BusinessLogic
                             }
                             else
                             {
-                                refreshSC(db, id);
+                                refreshSC(db, id, depot_id);
                             }
 
                         }
@@ -1065,12 +1065,12 @@ namespace BRARINO.Depot.BusinessLogic
         }
 
         /// <summary>
-        /// Rounds one amount by the shop's P1102 and P1103 settings. The settings are read from the
-        /// database again on every call, once per line in the split loops.
+        /// Rounds one amount by the given shop's P1102 and P1103 settings. The settings are read from
+        /// the database again on every call, once per line in the split loops.
         /// </summary>
-        private decimal keepDecimal(DAPromote da, DbFactory db, string order_id, decimal d)
+        private decimal keepDecimal(DAPromote da, DbFactory db, string order_id, string depot_id, decimal d)
         {
-            DbObject depotJudge = da.SelDepot(db, this.self.Depot_Id);
+            DbObject depotJudge = da.SelDepot(db, depot_id);
             DbObject order = da.getorder(db, order_id);
             string strJson = JsonHelper.ModelToJson(depotJudge.GetString("paramjson"));
             string P1102 = JsonHelper.JsonToDbObject(depotJudge.GetString("paramjson")).GetString("P1102");//开票价不含小数点之后的保留数字
@@ -1110,7 +1110,7 @@ namespace BRARINO.Depot.BusinessLogic
         /// Recalculates a sale's invoice prices from its saved tenders, splitting the same way as
         /// SetSC. All errors are swallowed, and updates already run stay in place.
         /// </summary>
-        private void refreshSC(DbFactory db, string id)
+        private void refreshSC(DbFactory db, string id, string depot_id)
         {
             DAPromote da = new DAPromote();
             try
@@ -1184,7 +1184,7 @@ select SUM(CASE WHEN ISNULL(b.by_set5,0)=0 THEN 0 ELSE a.sums END) as sums
                             uprice = (all_sums == 0) ? s_price : (total * sums) / all_sums / nums1;
                         }
 
-                        uprice = keepDecimal(da, db, id, uprice);
+                        uprice = keepDecimal(da, db, id, depot_id, uprice);
                         if (x_price == 0)
                         {
                             udiscount = 0;//折扣
@@ -1211,7 +1211,7 @@ select SUM(CASE WHEN ISNULL(b.by_set5,0)=0 THEN 0 ELSE a.sums END) as sums
                             uprice = (all_sums == 0) ? s_price : ((sums - sums_sc) / nums1);
                         }
 
-                        uprice = keepDecimal(da, db, id, uprice);
+                        uprice = keepDecimal(da, db, id, depot_id, uprice);
                         if (x_price == 0)
                         {
                             udiscount = 0;//折扣
