@@ -298,6 +298,17 @@ namespace Tests
             Assert.Equal(-100m, Param(Api.Sql("update dbo.u_orderpc set spsums").Single(), "spsums"));
         }
 
+        // Refreshing a sale's invoice prices rounds them by its own shop's settings, not the user's (D01).
+        [Fact]
+        public void InvoiceRefreshRoundsBySettingsOfTheSalesShop()
+        {
+            var r = Api.Call("business.depot.sc.refresh.pc", "{\"refresh_type\":\"0\",\"code\":\"C1\"}",
+                Api.Rows(new DbObject { { "id", "R1" }, { "code", "C1" }, { "depot_id", "D02" } }),
+                Api.Rows(new DbObject { { "id", "L1" }, { "nums", 1 }, { "s_price", 10m }, { "x_price", 10m } }));
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal("D02", Api.Param("SELECT * FROM b_depot", "depot_id"));
+        }
+
         [Fact]
         public void StaffSharesByRateKeepTheCents()
         {

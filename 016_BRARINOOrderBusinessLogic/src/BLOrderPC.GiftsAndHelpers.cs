@@ -180,10 +180,10 @@ namespace BRARINO.Order.BusinessLogic
             dao.EditOrder(db, new { spsums = discount_sums }, new { id = order_id }); //生成促销之前的      金额-优惠券（使用订金单金额 优惠发生后）
         }
 
-        private decimal KeepDecimal(DbBase db, string order_id, decimal d)
+        private decimal KeepDecimal(DbBase db, string order_id, string depot_id, decimal d)
         {
             DAOrderPC dao = new DAOrderPC();
-            var depot = dao.GetDepotInfo(db, self.Depot_Id);
+            var depot = dao.GetDepotInfo(db, depot_id);
             var order = dao.GetOrder(db, order_id);
 
             string paramjson = depot.GetString("paramjson").ModelToJson<string>();
@@ -210,7 +210,7 @@ namespace BRARINO.Order.BusinessLogic
         /// </summary>
         /// <param name="db"></param>
         /// <param name="id"></param>
-        private void refreshSC(DbBase db, string id)
+        private void refreshSC(DbBase db, string id, string depot_id)
         {
             DAOrderPC dao = new DAOrderPC();
             try {
@@ -257,7 +257,7 @@ select SUM(CASE WHEN ISNULL(b.by_set5,0)=0 THEN 0 ELSE a.sums END) as sums
                                 } else {
                                     sc_price = x_price2 == 0 ? s_price : s_width * retailskfs_sums / x_price2 / nums;
                                 }
-                                sc_price = KeepDecimal(db, id, sc_price);
+                                sc_price = KeepDecimal(db, id, depot_id, sc_price);
                                 if (x_price == 0) {
                                     sc_discount = 0;
                                 } else {
@@ -271,7 +271,7 @@ select SUM(CASE WHEN ISNULL(b.by_set5,0)=0 THEN 0 ELSE a.sums END) as sums
                                 } else {
                                     sc_price = x_price2 == 0 ? s_price : (retailskfs_sums - x_sums2) / nums;
                                 }
-                                sc_price = KeepDecimal(db, id, sc_price);
+                                sc_price = KeepDecimal(db, id, depot_id, sc_price);
                                 if (x_price == 0) {
                                     sc_discount = 0;
                                 } else {

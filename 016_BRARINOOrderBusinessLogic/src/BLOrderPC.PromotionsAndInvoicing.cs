@@ -532,7 +532,7 @@ AND act_id = 22)", new { order_id = orderId }))  //将商品统一叠加活动�
                                     {
                                         newprice1 = zzje1 == 0 ? price : newprice * zzskfsums / zzje1 / nums;
                                     }
-                                    newprice1 = KeepDecimal(db, orderId, newprice1);
+                                    newprice1 = KeepDecimal(db, orderId, self.Depot_Id, newprice1);
                                     // A zero x_price would make the discount ratio divide by zero,
                                     // so the discount is written as 0.
                                     if (x_price == 0)
@@ -560,7 +560,7 @@ AND act_id = 22)", new { order_id = orderId }))  //将商品统一叠加活动�
                                         // units gives 33.33… before KeepDecimal rounds it.
                                         newprice1 = zzje1 == 0 ? price : (zzskfsums - zxse2) / nums;
                                     }
-                                    newprice1 = KeepDecimal(db, orderId, newprice1);
+                                    newprice1 = KeepDecimal(db, orderId, self.Depot_Id, newprice1);
                                     if (x_price == 0)
                                     {
                                         newprice2 = 0;
@@ -753,7 +753,7 @@ AND act_id = 22)", new { order_id = orderId }))  //将商品统一叠加活动�
             {
                 using (DbBase db = self.GetDbBase())
                 {
-                    DbArray retails = db.Query("select distinct a.id,a.code,b.salespro_id from u_retail a (NOLOCK) left join u_retailsalespro b (NOLOCK) on a.id=b.code where a.code=@code", new { code = code });
+                    DbArray retails = db.Query("select distinct a.id,a.code,a.depot_id,b.salespro_id from u_retail a (NOLOCK) left join u_retailsalespro b (NOLOCK) on a.id=b.code where a.code=@code", new { code = code });
 
                     // Only a lookup by order code fails when nothing is found. A date-range
                     // refresh with no matches returns empty.
@@ -772,7 +772,7 @@ AND act_id = 22)", new { order_id = orderId }))  //将商品统一叠加活动�
                             red.Add(new DbObject("code", code));
                             continue;
                         }
-                        refreshSC(db, retail_id);
+                        refreshSC(db, retail_id, row.GetString("depot_id"));
                     }
                 }
             }
@@ -801,7 +801,7 @@ AND act_id = 22)", new { order_id = orderId }))  //将商品统一叠加活动�
                                 red.Add(new DbObject("code", code));
                                 continue;
                             }
-                            refreshSC(db, retail_id);
+                            refreshSC(db, retail_id, depot_id);
                         }
                     }
                 }
