@@ -232,8 +232,6 @@ WHERE (retailskfs.skfs_id is null OR skfs.lookid NOT BETWEEN '2006' AND '2013')"
                 }
                 sql.AppendLine(String.Format(@" and a.depot_id in(select id from {0} t2 where t2.selection=1 and t2.access=1)",p.PowerDepotTable));
 				sql.AppendLine(String.Format(@" and a.id in(select code from dbo.u_retailstyle t1,{0} t2 where t1.style_id=t2.id and t2.selection=1 and t2.access=1)",p.PowerStyleTable));
-                // Unlike GetListRetail, the bill code filter here is applied only when combox is
-                // not "所有单据".
                 if (text != "")
                 {
                     sql.AppendLine(" and a.code=@text");
@@ -263,6 +261,10 @@ WHERE (retailskfs.skfs_id is null OR skfs.lookid NOT BETWEEN '2006' AND '2013')"
             {
                 sql.AppendLine(String.Format(@" WHERE a.depot_id in(select id from {0} t2 where t2.selection=1 and t2.access=1)",p.PowerDepotTable));
                 sql.AppendLine(String.Format(@" and a.id in(select code from dbo.u_retailstyle t1,{0} t2 where t1.style_id=t2.id and t2.selection=1 and t2.access=1)",p.PowerStyleTable));
+                if (text != "")
+                {
+                    sql.AppendLine(" and a.code=@text");
+                }
             }
             pt.Sql = sql.ToString();
             // PrimaryKey holds the sort clause that PageQuery uses when it pages the result.
