@@ -269,6 +269,18 @@ namespace Tests
             Assert.Equal(new[] { "C1", "C2" }, Api.Sql("insert into u_retailsub").Select(s => (string)Param(s, "clothing_id")));
         }
 
+        [Fact]
+        public void PublicOrderToRetailFilesEachLineUnderTheSaleAndItsStyleRow()
+        {
+            // the order line L1 becomes the style row L1, and its retail line lies under the sale R9 and that row
+            var answers = new[] { Api.Rows(new DbObject { { "id", "R9" }, { "depot_id", "D01" } }), Api.Rows(), Api.Rows(new DbObject { { "id", "L1" }, { "clothing_id", "C1" }, { "nums", 1 } }) }
+                .Concat(Enumerable.Repeat(Api.Rows(), 9)).Concat(new[] { Api.Rows(new DbObject("znums", 0)) }).ToArray();
+            var r = Api.Call("business.order.netpay.mispos.do", "{\"order_id\":\"O1\",\"io_type\":\"1\"}", answers);
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Equal("R9", Api.Param("insert into u_retailsub", "code"));
+            Assert.Equal("L1", Api.Param("insert into u_retailsub", "style_code"));
+        }
+
         // The last line takes what is left of the order's total: 100 over its 2 pieces is 50 each.
         [Fact]
         public void PromotionGivesTheLastLineAUnitPrice()

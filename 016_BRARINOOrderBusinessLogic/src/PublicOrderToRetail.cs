@@ -141,7 +141,7 @@ namespace BRARINO.Order.BusinessLogic
             var orderSubData = daOrder.GetOrderSub(db, id);
 
             // Each order line becomes one style row with a new id. The list is materialised with
-            // ToList so these ids stay fixed; the sub rows below store them in single_code, and
+            // ToList so these ids stay fixed; the sub rows below store them in style_code, and
             // the same ids are then inserted as style rows.
             var orderStyleData = orderSubData.OrderBy(t1 => t1.GetString("styleid")).Select(t1 => new
             {
@@ -168,9 +168,8 @@ namespace BRARINO.Order.BusinessLogic
                                // once, by the loop below, so each id is created once.
                                id= self.NewId,
                                states=t1.states,
-                               code = t1.style_id,
-                               style_code = formData.id,
-                               single_code = t1.id,
+                               code = formData.id,
+                               style_code = t1.id,
                                clothing_id = t2.GetValue("clothing_id"),
                                nums = t2.GetInt32("nums"),
                                j_cost = t2.GetDecimal("j_cost"),
@@ -578,7 +577,7 @@ namespace BRARINO.Order.BusinessLogic
             daOrder.AddRetail(db, formData);
             var orderSubData = daOrder.GetOrderSub(db, id);
 
-            // Style rows keep the order lines' own ids, so single_code on the sub rows refers to
+            // Style rows keep the order lines' own ids, so style_code on the sub rows refers to
             // ids that already exist on the order.
             var orderStyleData = orderSubData.OrderBy(t1 => t1.GetString("styleid")).Select(t1 => new
             {
@@ -601,9 +600,8 @@ namespace BRARINO.Order.BusinessLogic
                             {
                                id= self.NewId,
                                states=t1.states,
-                               code = t1.style_id,
-                               style_code = formData.id,
-                               single_code = t1.id,
+                               code = formData.id,
+                               style_code = t1.id,
                                boxid = t2.GetValue("boxid"),
                                clothing_id = t2.GetValue("clothing_id"),
                                nums = t2.GetInt32("nums"),
