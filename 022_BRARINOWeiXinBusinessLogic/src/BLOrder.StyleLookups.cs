@@ -137,9 +137,11 @@ SELECT * INTO @@temptable FROM #temp_data AS a");
                     result = dao.GetStyleVague(db, search, this.self.Params, hasAllCus, tableName, OnlyOptStyle, isLimit);
                 }
 
-                // This loop changes every row of result in place. Each branch then serialises the
-                // whole result again on every pass. The last serialisation therefore holds all the
-                // changes made so far.
+                // This loop changes every row of result in place. Each branch then serialises its
+                // rows again on every pass: the wholesale branch the whole result, the sell-price
+                // branch the rows with a price so far. The last serialisation therefore holds all
+                // the changes made so far.
+                DbArray pricedRows = new DbArray();
                 foreach (DbObject dataItem in result)
                 {
                     string depotId = this.self.Depot_Id;//获取仓库编号
@@ -187,8 +189,9 @@ SELECT * INTO @@temptable FROM #temp_data AS a");
                         blSellPrice.sellprice.price_type = this.self.Get("price_type").AsInt32;
                         Cloud.Public.Domain.styleprice.DepotStyleSellPrice getPrice = blSellPrice.GetPrice();
 
-                        // When a row's style has no price, Tag is set to -1. Data keeps whatever
-                        // an earlier row serialised. If no row has a price, Data is never set.
+                        // A row whose style has no price is left out of Data. Tag is 1 once any
+                        // row has a price, and -1 while none has. If no row has a price, Data is
+                        // never set.
                         if (getPrice.exists == true)
                         {
                             //无此价格则不显示
@@ -231,15 +234,16 @@ SELECT * INTO @@temptable FROM #temp_data AS a");
 
                             dataItem.Set("one_s_price", onePrice.GetDecimal("one_s_price"));
                             dataItem.Set("cus_discount", customerStyle.GetDecimal("discount"));//客户折扣
+                            pricedRows.Add(dataItem);
 
                             DbObject returnObj = new DbObject
                             {
-                                {"Data", JsonHelper.ModelToJson<DbArray>( result)},
+                                {"Data", JsonHelper.ModelToJson<DbArray>( pricedRows)},
                                 {"datetime",datetime}
                             };
                             returnData.Data = JsonHelper.ModelToJson<DbObject>(returnObj);
                         }
-                        else { returnData.Tag = -1; }
+                        else if (pricedRows.Count == 0) { returnData.Tag = -1; }
                     }
                 }
             }
