@@ -241,6 +241,19 @@ namespace Tests
             Assert.IsType<DateTime>(P(s, date));
         }
 
+        [Theory]
+        [InlineData(1, 0, "chk_name", 1)]
+        public void ReceiptVoucherAuditKeepsTheCreatorAndStoresTheUserAndState(int states, int chkSure, string name, int newStates)
+        {
+            var r = Api.Call("business.certlist.states.edit", @"{""id"":""R1"",""states"":" + states + @",""date"":""2026-03-01""}",
+                Api.Rows(new DbObject { { "id", "R1" }, { "chk_sure", chkSure }, { "sure", 0 } }));
+            Assert.True(r.Success, r.MessageInfo);
+            var s = One("update u_certlist");
+            Assert.Equal("admin", P(s, name));
+            Assert.Equal(newStates, Convert.ToInt32(P(s, "states")));
+            Assert.DoesNotContain("cr_", s.Sql);
+        }
+
         [Fact]
         public void ReceiptVoucherMerchantsAddsOnlyThoseNotYetLines()
         {

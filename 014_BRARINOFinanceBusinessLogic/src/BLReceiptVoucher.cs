@@ -278,8 +278,8 @@ values(dbo.func_newid(),'{0}','{1}','{2}','{3}','{4}');", EscapeSql(id), EscapeS
                             chk_sure = 1,
                             states = 1,
                             upd_date = date,
-                            cr_id = self.UserId,
-                            cr_name = self.UserName,
+                            chk_id = self.UserId,
+                            chk_name = self.UserName,
                             comment = comment,
                             chk_date = date
                         };
