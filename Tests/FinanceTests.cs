@@ -242,11 +242,14 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData(1, 0, "chk_name", 1)]
-        public void ReceiptVoucherAuditKeepsTheCreatorAndStoresTheUserAndState(int states, int chkSure, string name, int newStates)
+        [InlineData(1, 0, 0, "chk_name", 1)]
+        [InlineData(4, 1, 0, "chk_name", 0)]
+        [InlineData(4, 1, 0, "chk_del_name", 0)]
+        [InlineData(5, 1, 1, "chk_del_name", 1)]
+        public void ReceiptVoucherStateChangeKeepsTheCreatorAndStoresTheUserAndState(int states, int chkSure, int sure, string name, int newStates)
         {
             var r = Api.Call("business.certlist.states.edit", @"{""id"":""R1"",""states"":" + states + @",""date"":""2026-03-01""}",
-                Api.Rows(new DbObject { { "id", "R1" }, { "chk_sure", chkSure }, { "sure", 0 } }));
+                Api.Rows(new DbObject { { "id", "R1" }, { "chk_sure", chkSure }, { "sure", sure } }));
             Assert.True(r.Success, r.MessageInfo);
             var s = One("update u_certlist");
             Assert.Equal("admin", P(s, name));

@@ -323,8 +323,9 @@ values(dbo.func_newid(),'{0}','{1}','{2}','{3}','{4}');", EscapeSql(id), EscapeS
                         var entity_four = new
                         {
                             chk_sure = 0,
-                            chk_del_name = 0,
-                            chk_name = self.UserId,
+                            states = 0,
+                            chk_del_name = self.UserName,
+                            chk_name = self.UserName,
                             chk_del_date = self.GetDate,
                             chk_date = self.GetDate,
                             chk_sure_date = self.GetDate,
@@ -333,7 +334,7 @@ values(dbo.func_newid(),'{0}','{1}','{2}','{3}','{4}');", EscapeSql(id), EscapeS
                         da.edit(db, entity_four, id);
                         break;
                     // Reverse-post only needs sure > 0. It clears sure but does not touch
-                    // chk_sure, so the document stays audited.
+                    // chk_sure, so the document stays audited (states 1).
                     case (int)EnumBillState.反登账:
                         if (data.GetInt32("sure") == 0)
                         {
@@ -342,6 +343,7 @@ values(dbo.func_newid(),'{0}','{1}','{2}','{3}','{4}');", EscapeSql(id), EscapeS
                         var entity_five = new
                         {
                             chk_del = 1,
+                            states = 1,
                             sure = 0,
                             chk_del_id = self.UserId,
                             chk_del_name = self.UserName,
