@@ -258,6 +258,16 @@ namespace Tests
         }
 
         [Fact]
+        public void ReceiptVoucherGeneratesMerchantVouchersWithADateInSDate()
+        {
+            var sub = Api.Rows(new DbObject { { "mch_sup_dpt_id", "M1" }, { "st_zy", "rent" }, { "yfsums", 10m }, { "yssums", 0m } });
+            var r = Api.Call("business.certlist.certmch.item.add", @"{""id"":""L1"",""type"":""0"",""dateTime"":""2026-03-01""}",
+                Api.Rows(new DbObject { { "id", "L1" }, { "code", "C1" }, { "d_type", 1 } }), Api.Rows(), sub, sub);
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.IsType<DateTime>(P(One("insert into u_certmch"), "s_date"));
+        }
+
+        [Fact]
         public void ReceiptVoucherMerchantsAddsOnlyThoseNotYetLines()
         {
             var r = Api.Call("business.certlistsub.Merchant.get", @"{""id"":""L1""}",

@@ -416,7 +416,7 @@ values(dbo.func_newid(),'{0}','{1}','{2}','{3}','{4}');", EscapeSql(id), EscapeS
                         cr_id = self.UserId,
                         cr_name = self.UserName,
                         upd_date = self.GetDate,
-                        s_date = self.UserName,
+                        s_date = self.GetDate,
                         s_name = self.UserName,
                         chk_sure_date = date,
                         chk_date = date,
