@@ -268,6 +268,18 @@ namespace Tests
         }
 
         [Fact]
+        public void ReceiptVoucherReversingDepositVoucherNegatesItsLineToo()
+        {
+            var sub = Api.Rows(new DbObject { { "mch_sup_dpt_id", "M1" }, { "st_zy", "rent" }, { "yfsums", 10m }, { "yssums", 4m } });
+            var r = Api.Call("business.certlist.DJcertmch.item.add", @"{""id"":""L1"",""type"":""0"",""states"":""true""}",
+                Api.Rows(new DbObject { { "id", "L1" }, { "code", "C1" }, { "d_type", 1 } }), sub, sub);
+            Assert.True(r.Success, r.MessageInfo);
+            var line = Api.Sql("insert into u_certsub")[1];
+            Assert.Equal(-10m, P(line, "yfsums"));
+            Assert.Equal(-4m, P(line, "yssums"));
+        }
+
+        [Fact]
         public void ReceiptVoucherMerchantsAddsOnlyThoseNotYetLines()
         {
             var r = Api.Call("business.certlistsub.Merchant.get", @"{""id"":""L1""}",

@@ -607,8 +607,8 @@ values(dbo.func_newid(),'{0}','{1}','{2}','{3}','{4}');", EscapeSql(id), EscapeS
                             bar_code = "",
                             st_pink = "",
                             st_zy = dbos.GetValue("st_zy"),
-                            yfsums = dbos.GetDecimal("yfsums"),
-                            yssums = dbos.GetDecimal("yssums"),
+                            yfsums = dbos.GetDecimal("yfsums") * (-1),
+                            yssums = dbos.GetDecimal("yssums") * (-1),
                             comment = dbos.GetValue("comment"),
                             cr_name = self.UserName,
                             cr_date = self.GetDate
