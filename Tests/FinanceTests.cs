@@ -293,6 +293,14 @@ namespace Tests
         }
 
         [Fact]
+        public void ReceiptVoucherWithoutLinesListsTheMerchants()
+        {
+            var r = Api.Call("business.merchant.type.get", @"{""id"":""L1""}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Contains("WHERE merchantid NOT IN('')", One("FROM b_merchant").Sql);
+        }
+
+        [Fact]
         public void ScjsListsTheUsersSelectedDepotsOfAYear()
         {
             var r = Api.Call("business.scjs.dpts.query", @"{""set_year"":2026}",

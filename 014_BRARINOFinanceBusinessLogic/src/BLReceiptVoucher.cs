@@ -656,9 +656,8 @@ values(dbo.func_newid(),'{0}','{1}','{2}','{3}','{4}');", EscapeSql(id), EscapeS
                     styledpc = styledpc + "'" + EscapeSql(j.GetString("style_id")) + "',";
                 });
                 // This drops the trailing comma from the quoted list, for example "'a','b',"
-                // becomes "'a','b'". It needs at least one line: with none the string is empty and
-                // Remove throws.
-                styledpc = styledpc.Remove(styledpc.Length - 1, 1);
+                // becomes "'a','b'". With no lines the list is '', so no merchant is left out.
+                styledpc = styledpc == "" ? "''" : styledpc.Remove(styledpc.Length - 1, 1);
                 data.Data = JsonHelper.ModelToJson(da.GetTargetSetType(db, self.Params, styledpc));
             }
                 return data;
