@@ -241,6 +241,44 @@ namespace Tests
             Assert.IsType<DateTime>(P(s, date));
         }
 
+        [Theory]
+        [InlineData(1, 0, 0, "chk_name", 1)]
+        [InlineData(4, 1, 0, "chk_name", 0)]
+        [InlineData(4, 1, 0, "chk_del_name", 0)]
+        [InlineData(5, 1, 1, "chk_del_name", 1)]
+        public void ReceiptVoucherStateChangeKeepsTheCreatorAndStoresTheUserAndState(int states, int chkSure, int sure, string name, int newStates)
+        {
+            var r = Api.Call("business.certlist.states.edit", @"{""id"":""R1"",""states"":" + states + @",""date"":""2026-03-01""}",
+                Api.Rows(new DbObject { { "id", "R1" }, { "chk_sure", chkSure }, { "sure", sure } }));
+            Assert.True(r.Success, r.MessageInfo);
+            var s = One("update u_certlist");
+            Assert.Equal("admin", P(s, name));
+            Assert.Equal(newStates, Convert.ToInt32(P(s, "states")));
+            Assert.DoesNotContain("cr_", s.Sql);
+        }
+
+        [Fact]
+        public void ReceiptVoucherGeneratesMerchantVouchersWithADateInSDate()
+        {
+            var sub = Api.Rows(new DbObject { { "mch_sup_dpt_id", "M1" }, { "st_zy", "rent" }, { "yfsums", 10m }, { "yssums", 0m } });
+            var r = Api.Call("business.certlist.certmch.item.add", @"{""id"":""L1"",""type"":""0"",""dateTime"":""2026-03-01""}",
+                Api.Rows(new DbObject { { "id", "L1" }, { "code", "C1" }, { "d_type", 1 } }), Api.Rows(), sub, sub);
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.IsType<DateTime>(P(One("insert into u_certmch"), "s_date"));
+        }
+
+        [Fact]
+        public void ReceiptVoucherReversingDepositVoucherNegatesItsLineToo()
+        {
+            var sub = Api.Rows(new DbObject { { "mch_sup_dpt_id", "M1" }, { "st_zy", "rent" }, { "yfsums", 10m }, { "yssums", 4m } });
+            var r = Api.Call("business.certlist.DJcertmch.item.add", @"{""id"":""L1"",""type"":""0"",""states"":""true""}",
+                Api.Rows(new DbObject { { "id", "L1" }, { "code", "C1" }, { "d_type", 1 } }), sub, sub);
+            Assert.True(r.Success, r.MessageInfo);
+            var line = Api.Sql("insert into u_certsub")[1];
+            Assert.Equal(-10m, P(line, "yfsums"));
+            Assert.Equal(-4m, P(line, "yssums"));
+        }
+
         [Fact]
         public void ReceiptVoucherMerchantsAddsOnlyThoseNotYetLines()
         {
@@ -252,6 +290,14 @@ namespace Tests
             var insert = One("insert into u_certlistsub").Sql;
             Assert.Contains("'L1','M2','4'", insert);
             Assert.DoesNotContain("'M1'", insert);
+        }
+
+        [Fact]
+        public void ReceiptVoucherWithoutLinesListsTheMerchants()
+        {
+            var r = Api.Call("business.merchant.type.get", @"{""id"":""L1""}");
+            Assert.True(r.Success, r.MessageInfo);
+            Assert.Contains("WHERE merchantid NOT IN('')", One("FROM b_merchant").Sql);
         }
 
         [Fact]

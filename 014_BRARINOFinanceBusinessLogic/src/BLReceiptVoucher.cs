@@ -278,8 +278,8 @@ values(dbo.func_newid(),'{0}','{1}','{2}','{3}','{4}');", EscapeSql(id), EscapeS
                             chk_sure = 1,
                             states = 1,
                             upd_date = date,
-                            cr_id = self.UserId,
-                            cr_name = self.UserName,
+                            chk_id = self.UserId,
+                            chk_name = self.UserName,
                             comment = comment,
                             chk_date = date
                         };
@@ -323,8 +323,9 @@ values(dbo.func_newid(),'{0}','{1}','{2}','{3}','{4}');", EscapeSql(id), EscapeS
                         var entity_four = new
                         {
                             chk_sure = 0,
-                            chk_del_name = 0,
-                            chk_name = self.UserId,
+                            states = 0,
+                            chk_del_name = self.UserName,
+                            chk_name = self.UserName,
                             chk_del_date = self.GetDate,
                             chk_date = self.GetDate,
                             chk_sure_date = self.GetDate,
@@ -333,7 +334,7 @@ values(dbo.func_newid(),'{0}','{1}','{2}','{3}','{4}');", EscapeSql(id), EscapeS
                         da.edit(db, entity_four, id);
                         break;
                     // Reverse-post only needs sure > 0. It clears sure but does not touch
-                    // chk_sure, so the document stays audited.
+                    // chk_sure, so the document stays audited (states 1).
                     case (int)EnumBillState.反登账:
                         if (data.GetInt32("sure") == 0)
                         {
@@ -342,6 +343,7 @@ values(dbo.func_newid(),'{0}','{1}','{2}','{3}','{4}');", EscapeSql(id), EscapeS
                         var entity_five = new
                         {
                             chk_del = 1,
+                            states = 1,
                             sure = 0,
                             chk_del_id = self.UserId,
                             chk_del_name = self.UserName,
@@ -414,7 +416,7 @@ values(dbo.func_newid(),'{0}','{1}','{2}','{3}','{4}');", EscapeSql(id), EscapeS
                         cr_id = self.UserId,
                         cr_name = self.UserName,
                         upd_date = self.GetDate,
-                        s_date = self.UserName,
+                        s_date = self.GetDate,
                         s_name = self.UserName,
                         chk_sure_date = date,
                         chk_date = date,
@@ -605,8 +607,8 @@ values(dbo.func_newid(),'{0}','{1}','{2}','{3}','{4}');", EscapeSql(id), EscapeS
                             bar_code = "",
                             st_pink = "",
                             st_zy = dbos.GetValue("st_zy"),
-                            yfsums = dbos.GetDecimal("yfsums"),
-                            yssums = dbos.GetDecimal("yssums"),
+                            yfsums = dbos.GetDecimal("yfsums") * (-1),
+                            yssums = dbos.GetDecimal("yssums") * (-1),
                             comment = dbos.GetValue("comment"),
                             cr_name = self.UserName,
                             cr_date = self.GetDate
@@ -654,9 +656,8 @@ values(dbo.func_newid(),'{0}','{1}','{2}','{3}','{4}');", EscapeSql(id), EscapeS
                     styledpc = styledpc + "'" + EscapeSql(j.GetString("style_id")) + "',";
                 });
                 // This drops the trailing comma from the quoted list, for example "'a','b',"
-                // becomes "'a','b'". It needs at least one line: with none the string is empty and
-                // Remove throws.
-                styledpc = styledpc.Remove(styledpc.Length - 1, 1);
+                // becomes "'a','b'". With no lines the list is '', so no merchant is left out.
+                styledpc = styledpc == "" ? "''" : styledpc.Remove(styledpc.Length - 1, 1);
                 data.Data = JsonHelper.ModelToJson(da.GetTargetSetType(db, self.Params, styledpc));
             }
                 return data;
